@@ -1,0 +1,412 @@
+using GardeNo.Logging;
+using GardeNo.UI.Dialogs.MessageBox;
+using GardeNo.UI.Utilities;
+using GardeNo.Utilities;
+using System;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Engine = GardeNo.HardlinkBackup.Engine;
+using UI = GardeNo.HardlinkBackup.UI;
+using MessageBoxButton = GardeNo.UI.Dialogs.MessageBox.MessageBoxButton;
+
+/// <summary>
+/// Handler for backup finish action
+/// </summary>
+public sealed class BackupFinishHandler
+{
+    #region properties
+    /// <summary>
+    /// Get or set action after finishing the backup
+    /// </summary>
+    public Engine.TO.BackupFinishAction FinishAction
+    {
+        get;
+        set;
+    }
+
+    /// <summary>
+    /// Hosting window
+    /// </summary>
+    private Window finishActionWindow;
+    public Window GetWindow()
+    {
+        return finishActionWindow;
+    }
+
+    private void setWindow(Window value)
+    {
+        finishActionWindow = value;
+    }
+
+    /// <summary>
+    /// Time of start of waiting for finish action
+    /// </summary>
+    private DateTime waitingStartedTime = DateTime.MinValue;
+
+    /// <summary>
+    /// True while waiting for the finish action to start
+    /// </summary>
+    private bool windowIsVisible = false;
+
+    /// <summary>
+    /// Flag for executed finish action
+    /// </summary>
+    private bool finishActionExecuted = false;
+
+    /// <summary>
+    /// Flag for close application after executing finish action
+    /// </summary>
+    private bool closeApplicationAfterFinishAction = false;
+
+    public bool GetCloseAfterAction()
+    {
+        return closeApplicationAfterFinishAction;
+    }
+
+    public void SetCloseAfterAction(bool value)
+    {
+        closeApplicationAfterFinishAction = value;
+    }
+
+    /// <summary>
+    /// Sleep action while waiting for finish action
+    /// </summary>
+    private Action sleepAction = null;
+
+    /// <summary>
+    /// Flag for external executed finish action
+    /// </summary>
+    public bool IsActionDone()
+    {
+        lock ((object)this)
+        {
+            return finishActionExecuted;
+        }
+    }
+    #endregion
+
+    #region constructor
+    /// <summary>
+    /// Constructor of handler
+    /// </summary>
+    /// <param name="window">parent window</param>
+    /// <param name="finishAction">backup finish action</param>
+    public BackupFinishHandler(Window window, Engine.TO.BackupFinishAction finishAction)
+    {
+        ArgumentChecker.CheckNotNull(window, "window");
+
+        FinishAction = finishAction;
+
+        setWindow(window);
+
+        window.IsVisibleChanged += (_, __) =>
+        {
+            if (GetWindow().IsVisible && windowIsVisible)
+            {
+                GetWindow().Dispatcher.BeginInvoke((Action)continueWaiting);
+            }
+        };
+    }
+    #endregion
+
+    #region methods
+    private void continueWaiting()
+    {
+        TimeSpan timeLeft = TimeSpan.FromSeconds(UI.TO.OptionsTO.Instance.FinishActionDelay)
+            .Subtract(DateTime.Now.Subtract(waitingStartedTime));
+        if (timeLeft.TotalSeconds >= 1)
+        {
+            windowIsVisible = false;
+
+            notifyRemainingSeconds((int)timeLeft.TotalSeconds);
+
+            Action action = sleepAction;
+            if (action != null)
+            {
+                action();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Executes finish action after the configured delay
+    /// </summary>
+    /// <param name="showCountdown">true, if the countdown message is shown at once</param>
+    public void ExecuteFinishAction(bool showCountdown)
+    {
+        windowIsVisible = false;
+
+        if (showCountdown)
+        {
+            if (FinishAction == Engine.TO.BackupFinishAction.None)
+            {
+                lock ((object)this)
+                {
+                    finishActionExecuted = true;
+                }
+            }
+            else
+            {
+                waitingStartedTime = DateTime.Now;
+                notifyRemainingSeconds(GetFinishActionDelay());
+            }
+        }
+        else
+        {
+            if (UI.TO.OptionsTO.Instance.FinishActionDelay > 0
+                && FinishAction != Engine.TO.BackupFinishAction.None)
+            {
+                waitingStartedTime = DateTime.Now;
+                windowIsVisible = true;
+
+                if (Application.Current != null)
+                {
+                    DispatcherExtension.Sleep(Application.Current.Dispatcher,
+                        TimeSpan.FromSeconds(GetFinishActionDelay()),
+                        action => { sleepAction = action; });
+                }
+
+                if (windowIsVisible)
+                {
+                    PerformFinishAction(false);
+                }
+            }
+            else
+            {
+                PerformFinishAction(false);
+            }
+        }
+    }
+
+    private void notifyRemainingSeconds(int remainingSeconds)
+    {
+        MessageBoxButton result = MessageBoxButton.Cancel;
+        switch (FinishAction)
+        {
+            case Engine.TO.BackupFinishAction.None:
+                {
+                    return;
+                }
+            case Engine.TO.BackupFinishAction.CloseApplication:
+                {
+                    result = ShowCloseMessage(remainingSeconds);
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.LogOffUser:
+                {
+                    result = ShowLogOffMessage(remainingSeconds);
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.SuspendComputer:
+                {
+                    result = ShowSuspendMessage(remainingSeconds);
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.HibernateComputer:
+                {
+                    result = ShowHibernateMessage(remainingSeconds);
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.ShutDownComputer:
+                {
+                    result = ShowShutDownMessage(remainingSeconds);
+                    break;
+                }
+        }
+
+        if (result != MessageBoxButton.Cancel)
+        {
+            //execute finish action
+            PerformFinishAction(true);
+        }
+    }
+
+    private void closeApplication()
+    {
+        if (Application.Current != null && Application.Current.Dispatcher != null
+            && !Application.Current.Dispatcher.CheckAccess())
+        {
+            Application.Current.Dispatcher.BeginInvoke((Action)delegate ()
+            {
+                closeApplication();
+            });
+        }
+        else
+        {
+            try
+            {
+                ApplicationCommands.Close.Execute(null, GetWindow());
+            }
+            catch (Exception e)
+            {
+                Logger.Exception(e, "Error on closing application:");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Wait for finish action start
+    /// </summary>
+    public int GetFinishActionDelay()
+    {
+        return UI.TO.OptionsTO.Instance.FinishActionDelay;
+    }
+
+    public string GetFinishActionName()
+    {
+        string result;
+        switch (FinishAction)
+        {
+            case Engine.TO.BackupFinishAction.None:
+                {
+                    result = GlobalStrings.BackupFinishActionNothing();
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.CloseApplication:
+                {
+                    result = GlobalStrings.BackupFinishActionClose();
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.LogOffUser:
+                {
+                    result = GlobalStrings.BackupFinishActionLogOff();
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.SuspendComputer:
+                {
+                    result = GlobalStrings.BackupFinishActionStandby();
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.HibernateComputer:
+                {
+                    result = GlobalStrings.BackupFinishActionHibernate();
+                    break;
+                }
+            case Engine.TO.BackupFinishAction.ShutDownComputer:
+                {
+                    result = GlobalStrings.BackupFinishActionShutdown();
+                    break;
+                }
+            default:
+                {
+                    result = GlobalStrings.BackupFinishActionNothing();
+                    break;
+                }
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Performs finish action
+    /// </summary>
+    /// <param name="showExceptions">true, if shows exceptions at showing UI</param>
+    public void PerformFinishAction(bool showExceptions)
+    {
+        string finishActionText = GetFinishActionName();
+
+        try
+        {
+            Logger.Info("Performing backup finish action \"{0}\"", finishActionText);
+
+            switch (FinishAction)
+            {
+                case Engine.TO.BackupFinishAction.None:
+                    {
+                        break;
+                    }
+                case Engine.TO.BackupFinishAction.CloseApplication:
+                    {
+                        closeApplication();
+                        break;
+                    }
+                case Engine.TO.BackupFinishAction.LogOffUser:
+                    {
+                        SystemUtilities.LogOffCurrentUser();
+                        break;
+                    }
+                case Engine.TO.BackupFinishAction.SuspendComputer:
+                    {
+                        SystemUtilities.SuspendComputer();
+                        break;
+                    }
+                case Engine.TO.BackupFinishAction.HibernateComputer:
+                    {
+                        SystemUtilities.HibernateComputer();
+                        break;
+                    }
+                case Engine.TO.BackupFinishAction.ShutDownComputer:
+                    {
+                        SystemUtilities.ShutDownComputer();
+                        break;
+                    }
+            }
+
+            lock ((object)this)
+            {
+                finishActionExecuted = true;
+            }
+        }
+        catch (Exception e)
+        {
+            Logger.Exception(e, "Error on executing backup finish action \"{0}\":", finishActionText);
+            if (showExceptions)
+            {
+                MessageBoxHelper.ShowErrorMessage(GardeNo.UI.Resources.MessageBoxResources.MessageBox_Title_Error,
+                    string.Format(ErrorMessages.PerformFinishAction(), finishActionText, e));
+            }
+        }
+        finally
+        {
+            if (closeApplicationAfterFinishAction
+                && FinishAction != Engine.TO.BackupFinishAction.CloseApplication)
+            {
+                Logger.Info("Close application additionally after performing finish action \"{0}\"", finishActionText);
+
+                closeApplication();
+            }
+        }
+    }
+
+    public MessageBoxButton ShowSuspendMessage(int remainingSeconds)
+    {
+        return MessageBoxHelper.ShowActionCancelMessage(MessageBoxType.Warning,
+            GlobalStrings.BackupFinishActionStandbyTitle(), GlobalStrings.BackupFinishActionStandbyMessage(),
+            GlobalStrings.BackupFinishActionStandbyButton(), GlobalStrings.BackupFinishActionStandbyCountdown(),
+            remainingSeconds);
+    }
+
+    public MessageBoxButton ShowHibernateMessage(int remainingSeconds)
+    {
+        return MessageBoxHelper.ShowActionCancelMessage(MessageBoxType.Warning,
+            GlobalStrings.BackupFinishActionHibernateTitle(), GlobalStrings.BackupFinishActionHibernateMessage(),
+            GlobalStrings.BackupFinishActionHibernateButton(), GlobalStrings.BackupFinishActionHibernateCountdown(),
+            remainingSeconds);
+    }
+
+    public MessageBoxButton ShowLogOffMessage(int remainingSeconds)
+    {
+        return MessageBoxHelper.ShowActionCancelMessage(MessageBoxType.Warning,
+            GlobalStrings.BackupFinishActionLogOffTitle(), GlobalStrings.BackupFinishActionLogOffMessage(),
+            GlobalStrings.BackupFinishActionLogOffButton(), GlobalStrings.BackupFinishActionLogOffCountdown(),
+            remainingSeconds);
+    }
+
+    public MessageBoxButton ShowShutDownMessage(int remainingSeconds)
+    {
+        return MessageBoxHelper.ShowActionCancelMessage(MessageBoxType.Warning,
+            GlobalStrings.BackupFinishActionShutdownTitle(), GlobalStrings.BackupFinishActionShutdownMessage(),
+            GlobalStrings.BackupFinishActionShutdownButton(), GlobalStrings.BackupFinishActionShutdownCountdown(),
+            remainingSeconds);
+    }
+
+    public MessageBoxButton ShowCloseMessage(int remainingSeconds)
+    {
+        return MessageBoxHelper.ShowActionCancelMessage(MessageBoxType.Warning,
+            GlobalStrings.BackupFinishActionCloseTitle(), GlobalStrings.BackupFinishActionCloseMessage(),
+            GlobalStrings.BackupFinishActionCloseButton(), GlobalStrings.BackupFinishActionCloseCountdown(),
+            remainingSeconds);
+    }
+    #endregion
+}

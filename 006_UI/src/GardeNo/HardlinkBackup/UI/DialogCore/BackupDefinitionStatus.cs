@@ -1,0 +1,14 @@
+namespace GardeNo.HardlinkBackup.UI.DialogCore
+{
+  /// <summary>
+  /// Determines the status of the current Backup Definition
+  /// </summary>
+  public enum BackupDefinitionStatus
+  {
+    Offline,
+
+    TargetOffline,
+
+    Online,
+  }
+}

@@ -1,0 +1,29 @@
+using System;
+using System.Globalization;
+using System.Threading;
+using System.Windows.Data;
+
+using GardeNo.HardlinkBackup.UI.DialogCore;
+
+namespace GardeNo.HardlinkBackup.UI.Presentation.Converter
+{
+	public abstract class AbstractBackupDefinitionModelConverter : IValueConverter
+	{
+		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			if (value == null)
+			{
+				return null;
+			}
+
+			return ConvertBackupDefinition((BackupDefinitionModel)value, targetType, parameter, Thread.CurrentThread.CurrentCulture);
+		}
+
+		protected abstract object ConvertBackupDefinition(BackupDefinitionModel value, Type targetType, object parameter, CultureInfo culture);
+
+		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+		{
+			throw new NotSupportedException("ConvertBack is not supported by this Converter.");
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+using GardeNo.Component;
+
+using GardeNo.HardlinkBackup.Engine.TO;
+
+[ServiceInterface]
+public interface IDirectoryView
+{
+  void LoadAndShowNewDirectory(SourceDirectoryTO source, bool includeSystem, System.Action<SourceDirectoryTO, bool> OkCallback);
+  void LoadAndShowExisting(SourceDirectoryTO source, bool includeSystem, System.Action<SourceDirectoryTO, bool> OkCallback, IEnumerable<string> checkForPrefixUnique);
+}

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.ObjectModel;
+
+using GardeNo.Component;
+
+using GardeNo.HardlinkBackup.Engine.Service;
+using GardeNo.HardlinkBackup.Engine.Service.Client;
+using GardeNo.HardlinkBackup.Engine.TO;
+
+[ServiceInterface]
+public interface IBackupDefinitionEditor
+{
+  void AddFileStateHandler(Action<string, bool> callback);
+  void RemoveFileStateHandler(Action<string, bool> callback);
+
+  string FileName { get; }
+  string NiceFileName { get; }
+
+  BackupDefinitionTO BackupDefinition { get; }
+  BackupRunDefinitionTO BackupRunDefinition { get; }
+  ObservableCollection<BackupSetTO> ExistingBackupSets { get; }
+
+  /// <summary>
+  /// The <c>BackupSetTO</c> to store new Backup beneath
+  /// </summary>
+  BackupSetTO TargetBackupSet { get; }
+
+  /// <summary>
+  /// The <c>BackupSetTO</c> to store new Backup beneath
+  /// </summary>
+  BackupSetTO TargetBackupSet2 { get; }
+
+  bool HasSecondBackupTarget { get; set; }
+
+  bool HasChangedSinceLastSave { get; }
+
+  int FindBackupSetIndex(string backupSetName);
+  void RefreshBackupSets();
+  void SaveBackupDefinition();
+  void SwitchOfflineTarget();
+  GardeNo.States.IBooleanState IsRefreshingBackupSetsState { get; }
+
+  void SelectBackupSetByName(string backupSetName);
+  bool IsBackupSetNameTaken(string backupSetName);
+  void DeleteBackupSet(string backupSetName);
+  bool ValidateDefinition();
+}
+
+public enum BackupState
+{
+  None,
+  Modifying,
+  Executing,
+  Finshed,
+}
+
+[ServiceInterface]
+public interface IBackupController
+{
+  void AddMessageHandler(Action<string> callback);
+  void RemoveMessageHandler(Action<string> callback);
+  void AddProgressHandler(Action<string, string> callback);
+  void RemoveProgressHandler(Action<string, string> callback);
+  void AddCompletedHandler(Action<string> callback);
+  void RemoveCompletedHandler(Action<string> callback);
+  void AddFailedHandler(Action<string> callback);
+  void RemoveFailedHandler(Action<string> callback);
+  void AddCancelledHandler(Action<string> callback);
+  void RemoveCancelledHandler(Action<string> callback);
+
+  BackupState CurrentBackupState { get; }
+
+  string FileName { get; }
+  string NiceFileName { get; }
+  bool IsScriptMode { get; }
+
+  bool CanStartBackup();
+  bool Start();
+  void Reset();
+  bool CanRestoreSession(SessionInfoTO session);
+  bool IsBackupPathValid(string path);
+  bool AreSourcesValid(string[] sources);
+  bool HasSourceFiles();
+  void StopBackup();
+  bool IsBackupRunning();
+  bool ExistsBackupSet(string backupSetName);
+  bool CanRestore(BackupRestoreDefinitionTO restoreDefinition);
+  void ExecuteScript(string[] args, string definitionFileName);
+  bool HasScheduledTask();
+  bool IsReadOnlyTarget();
+  bool CanRunInBackground();
+  bool SetScriptMode(bool isScriptMode);
+}
+
+/// <summary>Service client</summary>
+[ServiceInterface]
+public interface IBackupRunner
+{
+  void Connect(IWorkerSessionClient sessionClient);
+  void Disconnect();
+  bool RequestCloseBackup(out bool cancelUpdate);
+  BackupFinishAction BackupFinishAction { get; }
+
+}

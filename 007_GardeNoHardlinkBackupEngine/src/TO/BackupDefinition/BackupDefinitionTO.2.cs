@@ -1,0 +1,78 @@
+using System;
+
+namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
+
+#region Enums
+
+[Serializable]
+public enum BackupMode {
+    Hardlink,
+    LinkScript,
+    Move,
+    Mirror,
+    DataStore
+}
+
+[Serializable]
+public enum IndexMode {
+    UseAndCreateIndex,
+    UseAndCreateCachedIndex,
+    CreateIndexOnly,
+    UseNoIndex
+}
+
+[Serializable]
+public enum VerifyMode {
+    None,
+    VerifyLinkedFiles,
+    VerifyLinkedTargetFiles
+}
+
+[Serializable]
+public enum MoveDetectionMode {
+    Off,
+    MovedOnly,
+    MovedAndRenamed
+}
+
+[Serializable]
+public enum SchedulingMode {
+    None,
+    TimeSchedule,
+    DriveDetection
+}
+
+[Serializable]
+public enum TriggerType {
+    Once,
+    Hourly,
+    Daily,
+    Weekly,
+    Monthly
+}
+
+[Serializable]
+public enum NotificationMode {
+    None,
+    ShowSummary,
+    SendMail
+}
+
+[Serializable]
+public enum NotificationCause {
+    Always,
+    OnlyIfErrorsOccured,
+    OnlyIfFailed
+}
+
+[Serializable]
+public enum BackupFinishAction {
+    Nothing,
+    Close,
+    LogOff,
+    Shutdown,
+    Hibernate,
+    Standby
+}
+
+#endregion

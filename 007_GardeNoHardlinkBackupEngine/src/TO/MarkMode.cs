@@ -1,0 +1,10 @@
+using System;
+
+namespace GardeNo.HardlinkBackup.Engine.TO;
+
+[Serializable]
+public enum MarkMode {
+    Unmarked,
+    MarkedByRule,
+    Marked
+}

@@ -1,0 +1,12 @@
+namespace GardeNo.HardlinkBackup.Engine.TO
+{
+    [System.Serializable]
+    public enum NotificationMode
+    {
+        None,
+
+        ShowSummary,
+
+        SendMail,
+    }
+}

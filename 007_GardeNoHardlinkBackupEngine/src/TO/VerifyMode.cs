@@ -1,0 +1,10 @@
+namespace GardeNo.HardlinkBackup.Engine.TO
+{
+    [System.Serializable]
+    public enum VerifyMode
+    {
+        None,
+        VerifyLinkedFiles,
+        VerifyLinkedTargetFiles,
+    }
+}

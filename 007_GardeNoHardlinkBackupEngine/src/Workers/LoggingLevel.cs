@@ -1,0 +1,10 @@
+using System;
+
+namespace GardeNo.HardlinkBackup.Engine.Workers;
+
+[Serializable]
+public enum LoggingLevel {
+    Verbose,
+    Normal,
+    Compact
+}

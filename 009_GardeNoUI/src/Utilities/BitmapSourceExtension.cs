@@ -1,0 +1,40 @@
+namespace GardeNo.UI.Utilities {
+    using System;
+    using System.Drawing;
+    using System.Windows;
+    using System.ComponentModel;
+    using System.Windows.Media.Imaging;
+    using System.Windows.Interop;
+
+
+    public static class BitmapSourceExtension {
+        /// ---------------------------------------------------------------------
+        public static BitmapSource ToBitmapSource(this Image source) {
+            // Copies the image into a Bitmap so that any Image subclass can be converted. The copy
+            // is disposed once the conversion is done.
+            Bitmap bitmapSource = new Bitmap(source);
+            BitmapSource arSource = ToBitmapSource(bitmapSource);
+            bitmapSource.Dispose();
+            return arSource;
+        }
+        /// ---------------------------------------------------------------------
+        public static BitmapSource ToBitmapSource(this Bitmap source) {
+            BitmapSource bitmapSource = null;
+
+            // GetHbitmap creates a GDI bitmap handle; this method never releases it.
+            IntPtr bitmapHandle = source.GetHbitmap();
+            try {
+                bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(
+                    bitmapHandle, IntPtr.Zero, Int32Rect.Empty,
+                    BitmapSizeOptions.FromEmptyOptions()
+                );
+            }
+            catch (Win32Exception) {
+                // A failed conversion returns null instead of throwing, so callers must check for
+                // null.
+                bitmapSource = null;
+            }
+            return bitmapSource;
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Security.AccessControl;
+using GardeNo.IO.FileAccess;
+using GardeNo.Transfer;
+using GardeNo.Utilities;
+
+namespace GardeNo.IO.FileInfo {
+#pragma warning disable BE0051 // Typname und Dateiname stimmen nicht überein
+
+    /// <summary>Delegate für die Erzeugung der IFileInfo-Objekte in CreateFileInfo.</summary>
+    public delegate IFileInfo FileInfoFilter(IFileInfo fileInfo);
+
+    /// <summary>Gibt an, welche Eigenschaften eines IFileInfo befüllt sind.</summary>
+    [Flags]
+    public enum FileInfoFillLevel : uint {
+        Empty = 0,
+        FilePath = 1,
+        FileAttributes = 2,
+        CreationTime = 4,
+        ModificationTime = 8,
+        AccessTime = 16,
+        Security = 32,
+        Length = 256,
+        Checksum = 512,
+        Extended = 4096,
+    }
+
+    /// <summary>Art des Dateisystemeintrags.</summary>
+    [Serializable]
+    public enum FileType {
+        Directory = 0,
+        File = 1,
+        FileHardlink = 2,
+        FileSymbolicLink = 3,
+        DirectoryJunction = 4,
+        DirectorySymbolicLink = 5,
+        ShreddedFile = 6,
+    }
+
+#pragma warning restore BE0051 // Typname und Dateiname stimmen nicht überein
+
+}

@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using GardeNo.Utilities;
+
+namespace GardeNo.Net
+{
+    [DataContract]
+    public class ExceptionFault : IExtensibleDataObject
+    {
+        private ExtensionDataObject extensionDataObjectValue = null;
+
+        [DataMember]
+        private string exceptionTypeName = null;
+
+        [DataMember]
+        private string exceptionToString = null;
+
+        private Exception exception = null;
+
+        [DataMember]
+        private byte[] exceptionSerialized = null;
+
+        public ExceptionFault(Exception exception)
+        {
+            ArgumentChecker.CheckNotNull(exception, "exception");
+            this.exceptionTypeName = exception.GetType().FullName;
+            this.exceptionToString = exception.ToString();
+            MemoryStream memoryStream = new MemoryStream();
+             BinaryFormatter binaryFormatter = new BinaryFormatter();
+            binaryFormatter.Serialize(memoryStream, exception);
+            this.exceptionSerialized = memoryStream.ToArray();
+        }
+
+        private void RebuildException()
+        {
+            if (exception == null && exceptionSerialized != null)
+            {
+                try
+                {
+                    MemoryStream memoryStream = new MemoryStream(exceptionSerialized);
+                    BinaryFormatter binaryFormatter = new BinaryFormatter();
+                    exception = (Exception)binaryFormatter.Deserialize(memoryStream);
+                }
+                catch (Exception)
+                {
+                    exception = new ServerException(exceptionTypeName, exceptionToString);
+                    exceptionSerialized = null;
+                }
+            }
+        }
+
+        public ExtensionDataObject ExtensionData
+        {
+            set { this.extensionDataObjectValue = value; }
+            get { return this.extensionDataObjectValue; }
+        }
+
+
+
+        public Exception Exception
+        {
+            get
+            {
+                if (this.exception == null)
+                {
+                    RebuildException();
+                }
+                return exception;
+            }
+        }
+
+        public ServerException ServerException
+        {
+            get { return new ServerException(exceptionTypeName, exceptionToString); }
+        }
+
+        public void Rethrow()
+        {
+            throw this.Exception;
+        }
+
+        public void ThrowServerException()
+        {
+            throw this.ServerException;
+        }
+    }
+}

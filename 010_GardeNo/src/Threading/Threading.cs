@@ -1,0 +1,3 @@
+namespace GardeNo.Threading {
+    public delegate object RunDelegateDelegate(System.Delegate runMethod, object[] parameters);
+}

@@ -1,0 +1,67 @@
+using System;
+
+
+namespace GardeNo.Utilities.Command
+{
+
+	/// <summary>
+	/// A command file writer that writes Windows batch (bat) files.
+	/// </summary>
+	public class BatchCommandFileWriter : CommandFileWriter<ShellCommands>
+	{
+		/// <summary>
+		/// The header is written in the constructor, before any file is open. It goes into the
+		/// buffer and ends up at the top of the file when it is opened or written.
+		/// </summary>
+		public BatchCommandFileWriter()
+		{
+			DefineCommandPattern(ShellCommands.Comment, "rem $", ParamType.Text);
+			DefineCommandPattern(ShellCommands.Echo, "echo/$", ParamType.Text);
+			DefineCommandPattern(ShellCommands.ChangeDir, @"cd $ > NUL", ParamType.Path);
+			DefineCommandPattern(ShellCommands.Move, @"move $ $", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.Copy, @"copy $ $", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.CopyWithOptions, @"copy $ $ $", ParamType.Path, ParamType.Path, ParamType.Option);
+			DefineCommandPattern(ShellCommands.CopyPlusWithOptions, @"if not exist $ copy $ $ $", ParamType.Path, ParamType.Path, ParamType.Path, ParamType.Option);
+			DefineCommandPattern(ShellCommands.Link, @"mklink $ $", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.SymLink, @"mklink/j $ $", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.SymLinkDir, @"mklink/j/$ $", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.JunctionDir, @"mklink/h/$ $", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.Delete, @"del $", ParamType.Path);
+			DefineCommandPattern(ShellCommands.DeleteDir, @"rd/s$ $", ParamType.Path);
+			DefineCommandPattern(ShellCommands.MakeDir, @"mkdir $", ParamType.Path);
+			DefineCommandPattern(ShellCommands.Set, @"set $=$", ParamType.VariableName, ParamType.Path);
+
+			// ReSharper disable ExplicitCallerInfoArgument
+
+			// Set default environment
+			WriteCommand(ShellCommands.Echo, "Batch file started.");
+			WriteLine("echo.");
+			// The leading variable marker sends this argument through ParameterToVariableValue
+			// instead of path handling, so it is not made relative or quoted.
+			WriteCommand(ShellCommands.ChangeDir, "$$%~dp0");
+
+			// ReSharper restore ExplicitCallerInfoArgument
+		}
+
+		protected override string ParameterToVariableValue(ShellCommands command, int parameterIndex, string parameter)
+		{
+			// Batch variables are resolved as %name%.
+			return String.Format("%{0}%", parameter);
+		}
+
+		protected override string ParameterToOptionValue(ShellCommands command, int parameterIndex, string parameter)
+		{
+			// Batch options use a slash prefix. For example, "y" becomes "/y".
+			return String.Format("/{0}", parameter);
+		}
+
+		protected override string ParameterToPathValue(ShellCommands command, int parameterIndex, string parameter)
+		{
+			// Forward slashes become backslashes, and the path is quoted so spaces survive. For
+			// example, a/b c becomes "a\b c".
+			parameter = parameter.Replace(@"/", @"\");
+			return String.Format("\"{0}\"", parameter);
+		}
+	}
+
+}

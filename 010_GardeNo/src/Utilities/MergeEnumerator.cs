@@ -1,0 +1,148 @@
+namespace GardeNo.Utilities
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+
+    /// <summary>Class implements an enumerator, which merges multiple enumerators.</summary>
+    /// <remarks>Values of the elements of the input enumerators should be in an ascending order.</remarks>
+    public partial class MergeEnumerator<T> : IEnumerator<T>
+    {
+        private readonly IEnumerator<T>[] enumerators;
+        // States of input enumerators
+        private readonly ei[] indices;
+        private readonly IComparer<T> comparer;
+
+        /// <summary>Creates a new instance.</summary>
+        /// <param name="comparer">The comparer to use for comparison.</param>
+        /// <param name="enumerators">Enumerators to merge.</param>
+        public MergeEnumerator(IComparer<T> comparer, params IEnumerator<T>[] enumerators)
+        {
+            // Only the input enumerators are null-checked; the comparer is not checked and is
+            // needed whenever an input has an element.
+            ArgumentChecker.CheckAllNotNull(enumerators, "enumerators");
+            this.comparer = comparer;
+            this.enumerators = enumerators;
+            this.indices = new ei[enumerators.Length];
+            for (Int32 i = 0; i < enumerators.Length; i++)
+            {
+                // Invalid means not started yet, Valid means positioned but not yet yielded, Old
+                // means it holds the value just yielded, Disposed means exhausted.
+                indices[i] = ei.Invalid;
+            }
+        }
+
+        /// <summary>Disposes resources of all input enumerators.</summary>
+        public void Dispose()
+        {
+            for (Int32 i = 0; i < enumerators.Length; i++)
+            {
+                enumerators[i].Dispose();
+                this.indices[i] = ei.Disposed;
+            }
+        }
+
+        /// <summary>Move to the next position of the enumeration (merged enumerators).</summary>
+        /// <returns>true if another position could be found.</returns>
+        public Boolean MoveNext()
+        {
+            Int32 validEnumC = 0;
+            T commonValue = default(T);
+            for (Int32 i = 0; i < this.enumerators.Length; i++)
+            {
+                if (indices[i] != ei.Disposed)
+                {
+                    if (indices[i] == ei.Invalid
+                        || indices[i] == ei.Old)
+                    {
+                        // Only inputs that took part in the last yield, or have not started yet,
+                        // are advanced; Valid ones keep their pending element.
+                        if (enumerators[i].MoveNext())
+                        {
+                            indices[i] = ei.Valid;
+                            // Only inputs advanced in this call are counted, so an input that is
+                            // still Valid from earlier does not keep the merge going once all
+                            // others are exhausted.
+                            validEnumC++;
+                        }
+                        else
+                        {
+                            indices[i] = ei.Disposed;
+                        }
+                    }
+                    if (indices[i] != ei.Disposed)
+                    {
+                        // The null check seeds the minimum for reference types; for value types
+                        // default(T) is never null and then takes part in the comparison.
+                        if (commonValue == null || comparer.Compare(commonValue, enumerators[i].Current) > 0)
+                        {
+                            commonValue = enumerators[i].Current;
+                        }
+                    }
+                }
+            }
+            if (validEnumC > 0)
+            {
+                for (Int32 i = 0; i < this.enumerators.Length; i++)
+                {
+                    if (indices[i] != ei.Invalid
+                        && indices[i] != ei.Disposed)
+                    {
+                        // Equals, not the comparer, picks the inputs that are yielded; an input
+                        // that the comparer rates equal but Equals does not stays pending.
+                        if (Object.Equals(commonValue, enumerators[i].Current))
+                        {
+                            indices[i] = ei.Old;
+                        }
+                        else
+                        {
+                            indices[i] = ei.Valid;
+
+                        }
+                    }
+                }
+                return true;
+            }
+            else
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Resets all input enumerators.</summary>
+        public void Reset()
+        {
+            for (Int32 i = 0; i < enumerators.Length; i++)
+            {
+                enumerators[i].Reset();
+                indices[i] = ei.Invalid;
+            }
+        }
+
+        /// <summary>
+        /// Gets the element in the collection at the current position of the enumerator.
+        /// </summary>
+        /// <value>The current element...</value>
+        public T Current
+        {
+            get
+            {
+                // The first input marked Old holds the value yielded; default(T) is returned
+                // before MoveNext or after the end.
+                for (Int32 i = 0; i < enumerators.Length; i++)
+                {
+                    if (indices[i] == ei.Old)
+                    {
+                        return enumerators[i].Current;
+                    }
+                }
+                return default(T);
+            }
+        }
+
+        object IEnumerator.Current
+        {
+            get { return Current; }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace GardeNo.Worker
+{
+    /// <summary>
+    /// Serializable; numeric values may be stored, so do not renumber.
+    /// </summary>
+    [Serializable]
+    public enum WorkerState
+    {
+        Init = 0,
+        Running = 1,
+        Stopped = 2,
+        Paused = 3,
+        FinishedSuccessful = 4,
+        FinishedWithErrors = 5,
+        Failed = 6
+    }
+}
