@@ -91,5 +91,19 @@ namespace GardeNo.HardlinkBackup.Engine.FileInfoFilter
             version = -1;
             return null;
         }
+
+        /// <summary>Stores the filter under the name, replacing a filter of the same name.</summary>
+        public void StoreFileFilter(string filterName, IFileInfoFilter filter)
+        {
+            ArgumentChecker.CheckNotNull(filterName, nameof(filterName));
+            ArgumentChecker.CheckNotNull(filter, nameof(filter));
+            fileFilters[filterName] = filter;
+        }
+
+        public void RemoveFileFilter(string filterName)
+        {
+            ArgumentChecker.CheckNotNull(filterName, nameof(filterName));
+            fileFilters.Remove(filterName);
+        }
     }
 }

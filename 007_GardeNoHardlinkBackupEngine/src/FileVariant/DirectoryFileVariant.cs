@@ -58,7 +58,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
         /// Entries whose ParentName differs from FullName are ignored, so only direct children are
         /// counted; deeper levels arrive already summed in a child's statistics.
         /// </summary>
-        internal void AddSubFileVariant(IFileVariant fileVariant)
+        internal void BeforeNewChild(IFileVariant fileVariant)
         {
             if (fileVariant.ParentName.Equals(FullName))
             {

@@ -884,6 +884,12 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 			}
 		}
 
+		// The creator's names for the in-work stack operations below.
+		public IFileVariant CurrentDirectory => LastDirInWork;
+		public ulong AddFileVariant(IFileVariant fileVariant) => Push(fileVariant);
+		public ulong FinishDirectory() => PushLastDirInWork();
+		public ulong RemoveCurrentDirectory() => RemoveAllInvalidAndTrip();
+
 		/// <summary>
 		/// Pops entries from the end until the last directory in work has itself been popped.
 		/// Popping its enter entry takes it off the in-work stack. The return value is the new last

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GardeNo.HardlinkBackup.Engine.DS;
 
 namespace GardeNo.HardlinkBackup.Engine.FileVariant
 {

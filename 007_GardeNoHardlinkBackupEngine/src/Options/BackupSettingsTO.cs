@@ -20,6 +20,8 @@ namespace GardeNo.HardlinkBackup.Engine.Options {
         /// setters below go through these definitions, so a new setting needs both a definition
         /// here and a property that uses it.
         /// </summary>
+        private const string backupSetNamingRuleDefault = "{day}_{second}{if[name} {name}{fi}";
+
         public static readonly PropertyDefinition MARK_BACKUP_SET_COUNT_PROPERTY    = PropertyDefinition.Register<int, BackupSettingsTO>($"{nameof(MarkBackupSetCount)}", 3);
         public static readonly PropertyDefinition USE_UNBUFFERED_FOR_BIG_FILES_PROPERTY = PropertyDefinition.Register<bool, BackupSettingsTO>($"{nameof(UseUnbufferedForBigFiles)}", true);
         public static readonly PropertyDefinition DETECT_ONLY_REMOVABLE_DRIVES_PROPERTY = PropertyDefinition.Register<bool, BackupSettingsTO>($"{nameof(DetectOnlyRemovableDrives)}", true);
@@ -99,7 +101,7 @@ namespace GardeNo.HardlinkBackup.Engine.Options {
             // Characters that Path.GetInvalidFileNameChars reports are removed before storing, so
             // the getter can return a shorter string than was assigned; a null value reaches
             // FilterOut unchanged.
-            set => SetPropertyValue(BACKUPSET_NAMING_RULE_PROPERTY, value.FilterOut(Path.GetInvalidFileNameChars()));
+            set => SetPropertyValue(BACKUPSET_NAMING_RULE_PROPERTY, value.FilterOut(new string(Path.GetInvalidFileNameChars())));
         }
 
         [DataMember, XmlElement(nameof(EMailOptions))]

@@ -14,15 +14,15 @@ namespace GardeNo.HardlinkBackup.Engine.Options {
     [Serializable, DataContract, XmlRoot(ElementName = "email")]
     public class EMailOptionsTO : AbstractDeepTO, IEquatable<EMailOptionsTO> {
         /// <summary>
-        /// Server, user and address are tagged with the AllNotNull validator; the encrypted
-        /// password is tagged with OnlyHexChars.
+        /// Server, user and address were tagged with an AllNotNull validator and the encrypted
+        /// password with OnlyHexChars; PropertyDefinition has no validators, so the tags are left out.
         /// </summary>
-        public static readonly PropertyDefinition SMTP_SERVER_PROPERTY          = PropertyDefinition.Register<string, EMailOptionsTO>($"{nameof(SMTPServer)}", null, validators: $"{nameof(AllNotNull)}");
+        public static readonly PropertyDefinition SMTP_SERVER_PROPERTY          = PropertyDefinition.Register<string, EMailOptionsTO>($"{nameof(SMTPServer)}", null);
         public static readonly PropertyDefinition SMTP_PORT_PROPERTY            = PropertyDefinition.Register<int, EMailOptionsTO>($"{nameof(SMTPPort)}", 25);
         public static readonly PropertyDefinition SMTPSSL_PROPERTY              = PropertyDefinition.Register<bool, EMailOptionsTO>($"{nameof(SMTPSSL)}", false);
-        public static readonly PropertyDefinition SMTP_USER_PROPERTY            = PropertyDefinition.Register<string, EMailOptionsTO>($"{nameof(SMTPUser)}", null, validators: $"{nameof(AllNotNull)}");
-        public static readonly PropertyDefinition E_MAIL_ADDRESS_PROPERTY       = PropertyDefinition.Register<string, EMailOptionsTO>($"{nameof(EMailAddress)}", null, validators: $"{nameof(AllNotNull)}");
-        public static readonly PropertyDefinition SMTP_PASSWORD_ENCRYPTED_PROPERTY = PropertyDefinition.Register<string, EMailOptionsTO>($"{nameof(SMTPPasswordEncrypted)}", null, validators: $"{nameof(OnlyHexChars)}");
+        public static readonly PropertyDefinition SMTP_USER_PROPERTY            = PropertyDefinition.Register<string, EMailOptionsTO>($"{nameof(SMTPUser)}", null);
+        public static readonly PropertyDefinition E_MAIL_ADDRESS_PROPERTY       = PropertyDefinition.Register<string, EMailOptionsTO>($"{nameof(EMailAddress)}", null);
+        public static readonly PropertyDefinition SMTP_PASSWORD_ENCRYPTED_PROPERTY = PropertyDefinition.Register<string, EMailOptionsTO>($"{nameof(SMTPPasswordEncrypted)}", null);
 
         [XmlAttribute(nameof(SMTPServer)), DataMember]
         public string SMTPServer {

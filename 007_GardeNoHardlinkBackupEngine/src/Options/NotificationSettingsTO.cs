@@ -152,21 +152,21 @@ namespace GardeNo.HardlinkBackup.Engine.Options {
                 string parent = PathUtilities.GetParentPath(file);
                 if (!fileAccess.DirectoryExists(parent)) {
                     if (fileAccess.FileExists(parent)) {
-                        throw new ArgumentException(string.Format(Resources.Engine_ConfigDir_0_IsFileNotDirectory, parent));
+                        throw new ArgumentException(string.Format(Properties.Resources.Engine_ConfigDir_0_IsFileNotDirectory, parent));
                     }
                     else {
                         try {
                             fileAccess.CreateDirectory(parent);
                         }
                         catch {
-                            throw new ArgumentException(string.Format(Resources.Engine_ConfigDir_0_does_not_exist_and_cannot_be_created, parent));
+                            throw new ArgumentException(string.Format(Properties.Resources.Engine_ConfigDir_0_does_not_exist_and_cannot_be_created, parent));
                         }
                     }
                 }
 
                 // FileMode.Create truncates an existing file, so the whole settings set is
                 // rewritten each time, encoded as UTF-8.
-                using (TextWriter tw = new StreamWriter(fileAccess.Open(file, FileMode.Create, FileAccess.Write), Encoding.UTF8)) {
+                using (TextWriter tw = new StreamWriter(fileAccess.Open(file, FileMode.Create, System.IO.FileAccess.Write), Encoding.UTF8)) {
                     XmlSerializer s = new XmlSerializer(typeof(NotificationSettingsTO));
                     s.Serialize(tw, this);
                 }

@@ -82,7 +82,7 @@ namespace GardeNo.HardlinkBackup.Engine.Options
                     catch { throw new ArgumentException(string.Format("Cannot create directory '{0}'.", dataDir)); }
                 }
 
-                using (TextWriter oWriter = new StreamWriter(fileAccess.Open(file, FileMode.Create, FileAccess.Write, FileShare.None), Encoding.UTF8))
+                using (TextWriter oWriter = new StreamWriter(fileAccess.Open(file, FileMode.Create, System.IO.FileAccess.Write, FileShare.None), Encoding.UTF8))
                 {
                     XmlSerializer oSerializer = new XmlSerializer(typeof(ReminderSettingsTO));
                     oSerializer.Serialize(oWriter, this);

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using System.Linq.Expressions;
 using GardeNo.Transfer;
 using GardeNo.HardlinkBackup.Engine.Service;
-using GardeNo.Transfer.Findings;
 
 namespace GardeNo.HardlinkBackup.Engine.TO
 {

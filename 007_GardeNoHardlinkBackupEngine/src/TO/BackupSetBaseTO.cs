@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.Transfer;
 using GardeNo.Utilities;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace GardeNo.HardlinkBackup.Engine.TO;
 
@@ -10,14 +11,18 @@ public enum BackupStatus {
     InProgress,
     Completed,
     Modified,
-    Failed
+    Failed,
+    // Names of the version 2 files and readers (XmlIgnore: no duplicate values for XmlSerializer)
+    [XmlIgnore] Finished = Completed,
+    [XmlIgnore] Broken = Failed
 }
 
 [Serializable]
 public enum BackupSetManagingMode {
     Auto,
     Manual,
-    Delete
+    Delete,
+    [XmlIgnore] Automatic = Auto
 }
 
 #endregion

@@ -382,7 +382,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                 // FileShare.None keeps other handles, including other processes, off the file
                 // while it is rewritten.
                 TextWriter writer = new StreamWriter(
-                    fileSystem.Open(backupSetFile, FileMode.Create, FileAccess.Write, FileShare.None),
+                    fileSystem.Open(backupSetFile, FileMode.Create, System.IO.FileAccess.Write, FileShare.None),
                     Encoding.UTF8);
                 try
                 {
@@ -421,7 +421,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                 directory = String.Intern(directory); // Intern directory as lock object
                 lock (directory) // Do not read data file within two threads simultaneously!
                 {
-                    using (TextReader writer = new StreamReader( fileSystem.Open(backupSetFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                    using (TextReader writer = new StreamReader( fileSystem.Open(backupSetFile, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read)))
                     {
                             using(XmlTextReader reader = new XmlTextReader(writer))
                             {

@@ -394,7 +394,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
                 Logger.Info("{0} logfile: {1}", append ? "Appending to" : "Creating", filename );
                 String directory = PathUtilities.GetParentPath(filename);
                 if( !Directory.Exists( directory ) ) Directory.CreateDirectory(directory);
-                stream = new FileStream(filename, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read );
+                stream = new FileStream(filename, append ? FileMode.Append : FileMode.Create, System.IO.FileAccess.Write, FileShare.Read );
                 return filename;
             };
         }

@@ -347,6 +347,9 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                             if (entry != null)
                                 BackupErrors.Add(entry);
                         }
+                        // closes the errors and the summary element, as above without errors
+                        reader.ReadEndElement();
+                        reader.ReadEndElement();
                     }
                 }
             }

@@ -39,7 +39,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
 			{
 				// Every eligible set starts as MarkedByRule, and each later rule can only turn
 				// MarkedByRule back to Unmarked, so the rules add up and none of them marks a set.
-				if (backupSets[i].IsBackupComplete && backupSets[i].MarkedForDeletion == MarkMode.Unmarked && backupSets[i].ManagingMode == BackupManagingMode.Auto)
+				if (backupSets[i].IsBackupComplete && backupSets[i].MarkedForDeletion == MarkMode.Unmarked && backupSets[i].ManagingMode == BackupSetManagingMode.Auto)
 				{
 					backupSets[i].MarkedForDeletion = MarkMode.MarkedByRule;
 				}

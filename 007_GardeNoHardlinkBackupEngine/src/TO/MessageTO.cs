@@ -135,9 +135,9 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
          // The protocol match ignores case. Entries with no protocol and no '@' return a null
          // protocol, so they never match and can only be read through Receivers.
          return (from receiver in Receivers
-                 let recProtocol = GetReceiverProtocol(receiver, out var receiverAdress)
-                 where String.Compare(recProtocol, protocol, StringComparison.OrdinalIgnoreCase) == 0
-                 select receiverAdress).ToArray();
+                 let rec = (protocol: GetReceiverProtocol(receiver, out var receiverAdress), adress: receiverAdress)
+                 where String.Compare(rec.protocol, protocol, StringComparison.OrdinalIgnoreCase) == 0
+                 select rec.adress).ToArray();
       }
 
 

@@ -9,15 +9,14 @@ using GardeNo.Utilities;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.Engine.TO;
-using GardeNo.HardlinkBackup.Engine.TO.VolumeShadowCopyService;
 using GardeNo.Utilities.Extensions;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
 using System.Resources;
 using GardeNo.UI.Utilities;
-using GardeNo.HardlinkBackup.Engine.Utilities.VolumeShadowCopyService;
 using GardeNo.HardlinkBackup.Engine.Resources;
 using System.IO;
 using AlphaFS = Alphaleonis.Win32.Filesystem;
+using BackupOperation = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers
 {

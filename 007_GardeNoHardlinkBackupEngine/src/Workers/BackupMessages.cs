@@ -17,5 +17,17 @@ public enum BackupMessages {
     DeleteBackupSet,
     DeleteDirectory,
     DeleteFile,
-    CalculateFileChecksum
+    CalculateFileChecksum,
+    DownloadIndex,
+    DownloadIndexCache,
+    ErrorWhileCalcChecksum,
+    AccessDenied,
+    DirectoryNotEmpty,
+    MissingFile,
+    BackupFailed,
+    BackupTokenExpired,
+    StoreFileFailed,
+    ErrorCreateLink,
+    ErrorCreateHardLink,
+    ErrorCreateSoftlink
 }

@@ -112,14 +112,14 @@ namespace GardeNo.UI.Dialogs {
 				return;
 			}
 			Progress.Value = taskProgress;
-			if (pmTask.State == ProgressMonitorTaskState.RUNNING) {
+			if (pmTask.State == ProgressMonitorTaskState.Running) {
 				// The task ID, with the optional prefix in front, is the resource key. If no
 				// resource is found, the previous measurement text stays.
 				string templateString = _resourceManager.GetString(_resourcePrefix == null ? pmTask.ID : _resourcePrefix + pmTask.ID);
 				if (templateString != null) {
 					Measurement.Text = pmTask.FormatMessage(templateString);
 				}
-			} else if (pmTask.State == ProgressMonitorTaskState.FINISHED || pmTask.State == ProgressMonitorTaskState.CANCLED) {
+			} else if (pmTask.State == ProgressMonitorTaskState.Finished || pmTask.State == ProgressMonitorTaskState.Canceled) {
 				Measurement.Text = string.Empty;
 			}
 		}

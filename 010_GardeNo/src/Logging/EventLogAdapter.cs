@@ -127,7 +127,6 @@ namespace GardeNo.Logging
 							break;
 						case LogLevel.Info:
 						case LogLevel.Message:
-						case LogLevel.Emphasized:
 							LogMessage(eventLogSource, message, EventLogEntryType.Information);
 							break;
 					}

@@ -15,6 +15,7 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
 using GardeNo.Utilities;
+using TimingLogger = GardeNo.Utilities.Stopwatch;
 
 
 

@@ -11,5 +11,8 @@ namespace GardeNo.Logging {
         Warn = 16,
         Error = 32,
         Fatal = 64,
+        // Other spellings used by callers.
+        None = 0, DEBUG = Debug, Trace = Debug, INFO = Info, Notify = Info, Warning = Warn, WARNING = Warn,
+        Important = Warn, ERROR = Error, FATAL = Fatal, Normal = Info | Message | Warn | Error | Fatal,
     }
 }

@@ -67,7 +67,7 @@ namespace GardeNo.Logging
         /// </summary>
         public void LogMessage(LogMessage logMessage)
         {
-            myLogManager.AddLogEntry(logMessage);
+            myLogManager.Log(logMessage);
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace GardeNo.Logging
     {
     }
     public StringBufferLogAdapter()
-      : this(NAME, Constants.DEFAULT_LOG_MESSAGE_PATTERN)
+      : this(NAME, DEFAULT_MESSAGE_PATTERN)
     {
     }
 

@@ -36,7 +36,7 @@ namespace GardeNo.Net {
 			// Each thread gets its own timing logger on first use, cancelled before it is
 			// returned; BeforeCall restarts it for each logged call.
 			threadLocalTimingLogger = new ThreadLocal<ITimingLogger>(() => {
-				ITimingLogger timingLogger = Logger.LogTiming(logLevel);
+				ITimingLogger timingLogger = Logger.LogTiming(logLevel, null);
 				timingLogger.Cancel();
 				return timingLogger;
 			});
@@ -86,7 +86,7 @@ namespace GardeNo.Net {
 			// "GetStatus" sets the flag to true and nothing is logged for that call.
 			if (Logger.IsEnabled(logLevel) && (operationName == null || filterOutRegex == null || !filterOutRegex.IsMatch(operationName))) {
 				ITimingLogger timingLogger = threadLocalTimingLogger.Value;
-				Logger.Log(logLevel, "Calling service method {0} with {1}", operationName, StringUtilities.ArrayToString(inputs));
+				Logger.Log(logLevel, "Calling service method {0} with {1}", operationName, StringUtilities.ArrayToString(inputs, ", "));
 				timingLogger.Restart("Executed service method");
 				isBeforeInvoked = false;
 			} else {

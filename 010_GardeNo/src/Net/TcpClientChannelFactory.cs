@@ -199,13 +199,14 @@ namespace GardeNo.Net
 				String.Format("{0} is no valid service interface", serviceType.FullName));
 
 			string endpointUri = null;
+			int port = WcfServiceHelper.GetServicePort(m_servicePort, serviceType);
 			if (m_ipAddress != null && m_ipAddress.AddressFamily == AddressFamily.InterNetworkV6)
 			{
-				endpointUri = "net.tcp://[" + m_ipAddress.ToString() + "]:" + m_servicePort + "/" + serviceType.FullName;
+				endpointUri = "net.tcp://[" + m_ipAddress.ToString() + "]:" + port + "/" + serviceType.FullName;
 			}
 			else
 			{
-				endpointUri = "net.tcp://" + (m_ipAddress == null ? "localhost" : m_ipAddress.ToString()) + ":" + m_servicePort + "/" +
+				endpointUri = "net.tcp://" + (m_ipAddress == null ? "localhost" : m_ipAddress.ToString()) + ":" + port + "/" +
 							  serviceType.FullName;
 			}
 			var url = new Uri(endpointUri);

@@ -1,6 +1,6 @@
 /*
- * Creates WCF service hosts that expose one contract over net.tcp at localhost on a fixed port,
- * under a path equal to the contract's full type name. CreateServiceHost checks that the
+ * Creates WCF service hosts that expose one contract over net.tcp at localhost on a port per contract
+ * (WcfServiceHelper.GetServicePort), under a path equal to the contract's full type name. CreateServiceHost checks that the
  * implementation fits the contract and builds a NetTcpBinding with either certificate transport
  * security or none. It then applies the size limits, adds the endpoint from GetServiceUri and
  * makes sure a throttling behavior exists. Security is turned on only by the constructor that
@@ -242,7 +242,7 @@ namespace GardeNo.Net
 			ArgumentChecker.CheckTrue(IsValidServiceInterface(serviceType),
 				String.Format("'{0}' is not a valid service type", serviceType.FullName));
 
-			return new Uri(String.Format("net.tcp://localhost:{1}/{0}", serviceType.FullName, m_portNumber));
+			return new Uri(String.Format("net.tcp://localhost:{1}/{0}", serviceType.FullName, WcfServiceHelper.GetServicePort(m_portNumber, serviceType)));
 		}
 	}
 }

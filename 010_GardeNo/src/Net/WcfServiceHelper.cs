@@ -51,5 +51,18 @@ namespace GardeNo.Net
             // A type without the attribute reports no callback instead of throwing.
             return attr != null && ((ServiceContractAttribute) attr).CallbackContract != null;
         }
+
+		/// <summary>
+		///     Gets the TCP port of a service: the configured port plus 0-999 from a stable hash of the
+		///     contract's full name. Mono opens only one endpoint per TCP port in a process, so each
+		///     contract gets its own port; host and client factories both call this and so agree.
+		/// </summary>
+		public static int GetServicePort(int basePort, Type serviceType)
+		{
+			uint hash = 0;
+			foreach (char c in serviceType.FullName)
+				hash = unchecked(hash * 31 + c);
+			return basePort + (int)(hash % 1000);
+		}
 	}
 }

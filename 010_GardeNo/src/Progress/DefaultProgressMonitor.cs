@@ -1,7 +1,7 @@
 /*
  * Tracks one running subtask at a time, passes its progress to subscribers and supplies an
  * estimate of when it will finish. StartTask creates a ProgressMonitorTask, hands it this monitor,
- * stores it as the inner task and reports it once. The IProgressMonitorCallback methods raise
+ * stores it as the inner task and reports it once. The IProgressSubTaskController methods raise
  * UpdateProgress and compute finish-time estimates. Most read-only properties forward to the inner
  * task and return neutral values while none exists. Cancellation is split in two: Cancel forwards
  * to the inner task, while RequestCancel and registered cancellation tokens only set the
@@ -17,7 +17,7 @@ namespace GardeNo.Progress
 	/// <summary>
 	///     A default progress monitor for subtasks with cancel support and estimated finish time.
 	/// </summary>
-	public class DefaultProgressMonitor : IProgressMonitor, IDisposable, IProgressMonitorCallback
+	public class DefaultProgressMonitor : IProgressMonitor, IDisposable, IProgressSubTaskController
 	{
 		/// <summary>
 		/// Holds the current or last subtask. Only StartTask replaces it, and it stays in place
@@ -148,7 +148,7 @@ namespace GardeNo.Progress
 		///     Informs this monitor when progress is updated.
 		/// </summary>
 		/// <param name="progressMonitorTask">the progress monitor task that forwards the update.</param>
-		void IProgressMonitorCallback.OnProgressUpdated(IProgressMonitorTask progressMonitorTask)
+		void IProgressSubTaskController.FireProgressChanged(IProgressMonitorTask progressMonitorTask)
 		{
 			ArgumentChecker.CheckNotNull(progressMonitorTask, "progressMonitorTask");
 
@@ -181,7 +181,7 @@ namespace GardeNo.Progress
 		/// <param name="progressMonitorTask">the progress monitor task to be estimated.</param>
 		/// <param name="prevEstimateCompletionTime">the previous estimation.</param>
 		/// <returns>the new estimated time of completion.</returns>
-		DateTime IProgressMonitorCallback.EstimateCompletionTime(IProgressMonitorTask progressMonitorTask,
+		DateTime IProgressSubTaskController.JumpAndFilterNewEstimatedFinishTime(IProgressMonitorTask progressMonitorTask,
 			DateTime prevEstimateCompletionTime)
 		{
 			ArgumentChecker.CheckNotNull(progressMonitorTask, "progressMonitorTask");
@@ -413,7 +413,7 @@ namespace GardeNo.Progress
 				if (m_innerMonitor != null && m_innerMonitor.IsRunning)
 					throw new ArgumentException("Starting multiple concurrent sub monitor tasks is not supported");
 
-				// The last argument is this monitor, which implements IProgressMonitorCallback.
+				// The last argument is this monitor, which implements IProgressSubTaskController.
 				newInnerMonitor = new ProgressMonitorTask(id, totalWork, 0, null, this);
 				// Each name and value pair is stored only when its name is non-null, and a null
 				// value paired with a name is still stored.
@@ -457,7 +457,7 @@ namespace GardeNo.Progress
 				// partly configured task. The notification that follows runs outside the lock.
 				m_innerMonitor = newInnerMonitor;
 			}
-		    ((IProgressMonitorCallback) this).OnProgressUpdated(newInnerMonitor);
+		    ((IProgressSubTaskController) this).FireProgressChanged(newInnerMonitor);
 			return newInnerMonitor;
 		}
 

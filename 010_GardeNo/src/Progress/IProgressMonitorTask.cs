@@ -7,6 +7,7 @@ namespace GardeNo.Progress {
 	/// <summary>The status the the monitor task is in.</summary>
 	public enum ProgressMonitorTaskState {
 		Started,
+		Initial = Started,
 		Running,
 		Finished,
 		Canceled

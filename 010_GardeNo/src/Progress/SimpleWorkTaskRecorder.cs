@@ -17,7 +17,7 @@ using GardeNo.Worker.Statistics;
 
 namespace GardeNo.Progress
 {
-    public class SimpleWorkTaskRecorder : IWorkTaskRecorder, WorkTask.ITaskRunner
+    public class SimpleWorkTaskRecorder : IWorkTaskRecorder, WorkTask.IWorkTaskEventListener
     {
         #region Operation Statistics
         /// <summary>
@@ -128,7 +128,7 @@ namespace GardeNo.Progress
                 argName10, argValue10 );
             lock ( this )
             {
-                workerTask.AssignToTaskRunner( this );
+                workerTask.AttachToTaskListener( this );
                 /* determine percentage of parent task */
                 Double parentPercentage = 0;
                 // No share is computed without a real, different parent and a positive
@@ -172,7 +172,7 @@ namespace GardeNo.Progress
         /// Called for a sub-task: a new WorkTask with taskId and totalWork is recorded with
         /// workerTask as its parent and parentTaskWork as its share of the parent's work.
         /// </summary>
-        IWorkTask WorkTask.ITaskRunner.RecordTask( WorkTask workerTask, long parentTaskWork, String taskId, long totalWork,
+        IWorkTask WorkTask.IWorkTaskEventListener.RecordTask( WorkTask workerTask, long parentTaskWork, String taskId, long totalWork,
             String argName1, Object argValue1, String argName2, Object argValue2, String argName3, Object argValue3,
             String argName4, Object argValue4, String argName5, Object argValue5, String argName6, Object argValue6,
             String argName7, Object argValue7, String argName8, Object argValue8, String argName9, Object argValue9,
@@ -188,7 +188,7 @@ namespace GardeNo.Progress
             );
         }
 
-        void WorkTask.ITaskRunner.ReportTaskEventOf( WorkTask workerTask, WorkTask.TaskEvent taskEvent )
+        void WorkTask.IWorkTaskEventListener.TaskEvent( WorkTask workerTask, WorkTask.TaskEvent taskEvent )
         {
             ReportTaskEventOf_( workerTask, taskEvent );
         }
@@ -210,7 +210,7 @@ namespace GardeNo.Progress
                         // Index 0 holds ticks used as the run duration, index 1 the work count and
                         // index 2 the size change, in the order they are passed to
                         // ReportTaskProgress.
-                        var elapsed_timesChanges_sizeChanged_changeCount = workerTask.GetCapturedProgessInfo();
+                        var elapsed_timesChanges_sizeChanged_changeCount = workerTask.PopProgressData();
                         ReportTaskProgress( workerTask, elapsed_timesChanges_sizeChanged_changeCount[1],
                             elapsed_timesChanges_sizeChanged_changeCount[2],
                             TimeSpan.FromTicks( elapsed_timesChanges_sizeChanged_changeCount[0] ) );

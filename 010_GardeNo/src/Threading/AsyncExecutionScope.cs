@@ -140,7 +140,7 @@ namespace GardeNo.Threading {
       try {
         var caller = new ExecuteActionCaller(true, action, parameters);
         caller.AddCaller(this.execute_action);
-        caller.AddCaller(ExecuteAction);
+        caller.AddCaller<ExecuteActionCaller>(ExecuteAction);
         caller.InvokeNext();
       } catch (TargetInvocationException ex) {
         throw ex.InnerException;
@@ -161,7 +161,7 @@ namespace GardeNo.Threading {
       try { 
         var caller = new ExecuteActionCaller(true, action, parameters);
         caller.AddCaller(this.execute_action);
-        caller.AddCaller(ExecuteAction);
+        caller.AddCaller<ExecuteActionCaller>(ExecuteAction);
         caller.InvokeNext();
       } catch (TargetInvocationException ex) {
         throw ex.InnerException;
@@ -187,7 +187,7 @@ namespace GardeNo.Threading {
         try {
           var caller = new ExecuteActionCaller(false, action, parameters);
           caller.AddCaller(this.execute_action);
-          caller.AddCaller(ExecuteAction);
+          caller.AddCaller<ExecuteActionCaller>(ExecuteAction);
           caller.InvokeNext();
         } catch (TargetInvocationException ex) {
           throw ex.InnerException;

@@ -88,7 +88,7 @@ namespace GardeNo.Threading
             get
             {
                 if (logger == null)
-                    return Net.Logging.Logger.Instance;
+                    return GardeNo.Logging.Logger.Instance;
                 return logger;
             }
             set

@@ -220,6 +220,8 @@ namespace GardeNo.Transfer
         /// <summary>
         /// Gets the current <see cref="INotifyCollectionChanged"/> value.
         /// </summary>
+        public INotifyCollectionChanged Source { get => GetCurrentValue(); set => SetCurrentValue(value); }
+
         public INotifyCollectionChanged GetCurrentValue()
         {
             return currentValue;

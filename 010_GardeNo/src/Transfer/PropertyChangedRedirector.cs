@@ -76,6 +76,8 @@ namespace GardeNo.Transfer
             }
         }
 
+        public INotifyPropertyChanged Source { get => GetCurrentValue(); set => SetCurrentValue(value); }
+
         public INotifyPropertyChanged GetCurrentValue()
         {
             return currentValue;

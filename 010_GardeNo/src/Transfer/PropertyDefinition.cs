@@ -200,6 +200,8 @@ namespace GardeNo.Transfer
         /// <returns>
         /// A new instance of the <see cref="PropertyDefinition"/> class.
         /// </returns>
+        // Preferred over the factory overload when a plain null is passed as default value.
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         public static PropertyDefinition Register<TPropertyType, TOwningType>(string propertyName, TPropertyType defaultValue = default, params string[] dependentProperties)
         {
             // Casting to object keeps the constant path; the default of a value type, e.g. 0, is

@@ -419,7 +419,7 @@ namespace GardeNo.Update
 			try
 			{
 				progressMonitorTask.SubtaskWork = 1L;
-				IProgressMonitorTask startTask = progressMonitorTask.StartTask(Encoding.Unicode.GetString(Convert.FromBase64String("RgECAAAAUSU9ARYBAQ==")), 1L, -1L, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+				IProgressMonitorTask startTask = progressMonitorTask.StartTask(Encoding.Unicode.GetString(Convert.FromBase64String("RgECAAAAUSU9ARYBAQ==")), 1L, -1L, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
 				startTask[Encoding.Unicode.GetString(Convert.FromBase64String("AQECAAAAUQDwAQIAAAA="))] = currentVersionBundle.LocalDownloadedStartObject;
 				startTask[Encoding.Unicode.GetString(Convert.FromBase64String("KQECAAAAWQDwAQIAAAA="))] = currentVersionBundle.StartObject;
 				startTask[Encoding.Unicode.GetString(Convert.FromBase64String("IgECAAAAVRYBAQ=="))] = currentVersionBundle.LocalDownloadPath;

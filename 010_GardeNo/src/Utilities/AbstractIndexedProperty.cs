@@ -7,7 +7,7 @@ namespace GardeNo.Utilities
     /// A base class for indexed property types.
     /// </summary>
     /// <typeparam name="T">The type of the indexed property</typeparam>
-    public abstract class AbstractIndexedProperty<T> : IIndexedProperty<T>
+    public abstract class AbstractIndexedProperty<T> : IIndexedProperty<T>, IIndexedReadOnlyProperty<T>
     {
         /// <summary>.
         /// Initializes a new instance of the <see cref="AbstractIndexedProperty{T}"/> type.

@@ -6,14 +6,8 @@ namespace GardeNo.Utilities
     /// <summary>.
     /// Simple and indispensable argument checker makes life easier
     /// </summary>
-    public class ArgumentChecker
+    public static class ArgumentChecker
     {
-        /// <summary>.
-        /// Initializes a new instance of the ArgumentChecker type.
-        /// </summary>
-        public ArgumentChecker()
-        {
-        }
 
         /// <summary>
         /// Fails with an optional formatted message.
@@ -86,7 +80,7 @@ namespace GardeNo.Utilities
         /// <param name="arg">Element to test</param>
         /// <param name="argName">Name of argument variable</param>
         /// <returns>the argument for in-place use</returns>
-        public static T CheckNotNull<T>(T arg, string argName)
+        public static T CheckNotNull<T>(this T arg, string argName = null)
         {
             argName = string.IsNullOrEmpty(argName) ? string.Empty : $"({argName}) ";
 
@@ -105,7 +99,7 @@ namespace GardeNo.Utilities
         /// <typeparam name="T">The type of the elements of the enumerable</typeparam>
         /// <param name="enumerable">The enumerable to test</param>
         /// <param name="argName">The name of the argument to test</param>
-        public static void CheckAllNotNull<T>(IEnumerable<T> enumerable, string argName)
+        public static void CheckAllNotNull<T>(IEnumerable<T> enumerable, string argName = null)
         {
             if (enumerable == null)
             {
@@ -220,7 +214,35 @@ namespace GardeNo.Utilities
         /// <param name="upperBound">Upper-Bound of the range.</param>
         /// <param name="argName">The argument name to be used in case we need to fail.</param>
         /// <returns>The value being tested for quick in-line checking.</returns>
-        public static long CheckRange(long value, long lowerBound, long upperBound, string argName)
+        public static long CheckRange(long value, long lowerBound, long upperBound, string argName = null)
+        {
+            argName = string.IsNullOrEmpty(argName) ? string.Empty : $"({argName}) ";
+            if (lowerBound > value || value >= upperBound)
+            {
+                Fail(
+                    "{0} (value) must be in the range [{1},{2}). found {3}", argName, lowerBound, upperBound, value);
+            }
+
+            return value;
+        }
+
+        /// <summary>Extension form for int values (see the long overload).</summary>
+        public static int CheckRange(this int value, int lowerBound, int upperBound, string argName = null)
+        {
+            CheckRange((long)value, lowerBound, upperBound, argName);
+            return value;
+        }
+
+        /// <summary>
+        /// Checks if the value is within specified lower bound and upper bound.
+        /// It includes the lower bound check but excludes the check for upper bound.
+        /// </summary>
+        /// <param name="value">Value that needs to be checked for range.</param>
+        /// <param name="lowerBound">Lower-Bound of the range.</param>
+        /// <param name="upperBound">Upper-Bound of the range.</param>
+        /// <param name="argName">The argument name to be used in case we need to fail.</param>
+        /// <returns>The value being tested for quick in-line checking.</returns>
+        public static ulong CheckRange(ulong value, ulong lowerBound, ulong upperBound, string argName = null)
         {
             argName = string.IsNullOrEmpty(argName) ? string.Empty : $"({argName}) ";
             if (lowerBound > value || value >= upperBound)
@@ -241,28 +263,7 @@ namespace GardeNo.Utilities
         /// <param name="upperBound">Upper-Bound of the range.</param>
         /// <param name="argName">The argument name to be used in case we need to fail.</param>
         /// <returns>The value being tested for quick in-line checking.</returns>
-        public static ulong CheckRange(ulong value, ulong lowerBound, ulong upperBound, string argName)
-        {
-            argName = string.IsNullOrEmpty(argName) ? string.Empty : $"({argName}) ";
-            if (lowerBound > value || value >= upperBound)
-            {
-                Fail(
-                    "{0} (value) must be in the range [{1},{2}). found {3}", argName, lowerBound, upperBound, value);
-            }
-
-            return value;
-        }
-
-        /// <summary>
-        /// Checks if the value is within specified lower bound and upper bound.
-        /// It includes the lower bound check but excludes the check for upper bound.
-        /// </summary>
-        /// <param name="value">Value that needs to be checked for range.</param>
-        /// <param name="lowerBound">Lower-Bound of the range.</param>
-        /// <param name="upperBound">Upper-Bound of the range.</param>
-        /// <param name="argName">The argument name to be used in case we need to fail.</param>
-        /// <returns>The value being tested for quick in-line checking.</returns>
-        public static double CheckRange(double value, double lowerBound, double upperBound, string argName)
+        public static double CheckRange(double value, double lowerBound, double upperBound, string argName = null)
         {
             argName = string.IsNullOrEmpty(argName) ? string.Empty : $"({argName}) ";
             if (!(lowerBound <= value) || !(value < upperBound))
@@ -342,7 +343,7 @@ namespace GardeNo.Utilities
         /// </summary>
         /// <param name="arg">the string that is tested to be not empty</param>
         /// <param name="argName">the name of the argument which is used in the output message when test fails</param>
-        public static void CheckNotEmpty(string arg, string argName)
+        public static void CheckNotEmpty(string arg, string argName = null)
         {
             argName = string.IsNullOrEmpty(argName) ? string.Empty : $"({argName}) ";
             if (string.IsNullOrWhiteSpace(arg))

@@ -14,7 +14,7 @@ namespace GardeNo.Utilities
 {
 	/// <summary>Converts byte values between binary byte units (1 KiB = 1024 Byte, 1 MiB = 1024 KiB, ...) and
 	/// creates and parses their string representations.</summary>
-	public class ByteUnitConverter
+	public static class ByteUnitConverter
 	{
 		// The base value of each byte unit as integer.
 		public static readonly ulong[] BYTE_BASES_LONG = new ulong[] { 
@@ -42,10 +42,6 @@ namespace GardeNo.Utilities
 			1024.0 * 1024 * 1024 * 1024 * 1024 * 1024 * 1024, //7
 			1024.0 * 1024 * 1024 * 1024 * 1024 * 1024 * 1024 * 1024,
 		};
-
-		public ByteUnitConverter()
-		{
-		}
 
 		// For parsing and string representation of byte units.
 		static string[] _SHORT_BYTE_UNIT_IDENTIFIERS =
@@ -157,7 +153,7 @@ namespace GardeNo.Utilities
 
 		/// <summary>Converts a byte value into its display string by selecting the ideal byte unit to
 		/// display the value in and the ideal number format.</summary>
-		public static string ConvertByteToByteUnitString(ulong byteValue, bool shortUnitIdentifier, 
+		public static string ConvertByteToByteUnitString(this ulong byteValue, bool shortUnitIdentifier = true, 
 			CultureInfo culture = null)
 		{
 			ByteUnit byteUnit = GetIdealByteUnitToDisplay(byteValue);
@@ -168,7 +164,7 @@ namespace GardeNo.Utilities
 
 		/// <summary>Converts a byte value into its display string by selecting the ideal byte unit to
 		/// display the value in and the ideal number format.</summary>
-		public static string ConvertByteToByteUnitString(long byteValue, bool shortUnitIdentifier, 
+		public static string ConvertByteToByteUnitString(this long byteValue, bool shortUnitIdentifier = true, 
 			CultureInfo culture = null)
 		{
 			ByteUnit byteUnit = GetIdealByteUnitToDisplay((ulong)byteValue);
@@ -179,7 +175,7 @@ namespace GardeNo.Utilities
 
 		/// <summary>Converts a byte value into its display string by using the byte unit parameter to
 		/// display the value in and the ideal number format.</summary>
-		public static string ConvertByteToByteUnitString(ulong byteValue, ByteUnit displayUnit, bool shortUnitIdentifier,
+		public static string ConvertByteToByteUnitString(ulong byteValue, ByteUnit displayUnit, bool shortUnitIdentifier = true,
 			CultureInfo culture = null)
 		{
 			double newByteValue = ConvertByteToByteUnit(byteValue, displayUnit);
@@ -189,7 +185,7 @@ namespace GardeNo.Utilities
 
 		/// <summary>Converts a byte value into its display string by using the byte unit parameter to
 		/// display the value in and the ideal number format.</summary>
-		public static string ConvertByteToByteUnitString(long byteValue, ByteUnit displayUnit, bool shortUnitIdentifier, 
+		public static string ConvertByteToByteUnitString(long byteValue, ByteUnit displayUnit, bool shortUnitIdentifier = true, 
 			CultureInfo culture = null)
 		{
 			double newByteValue = ConvertByteToByteUnit((ulong)byteValue, displayUnit);

@@ -2,7 +2,7 @@ using System;
 
 namespace GardeNo.Utilities
 {
-	public class DelegateIndexedTypeProperty<T, I> : DelegateIndexedProperty<T>, IIndexedTypeProperty<T, I>
+	public class DelegateIndexedTypeProperty<T, I> : DelegateIndexedProperty<T>, IIndexedTypeProperty<T, I>, IIndexedTypeReadOnlyProperty<T, I>
 	{
 		private readonly GetElementIndexDelegate _getElementIndex;
 

@@ -6,7 +6,6 @@ namespace GardeNo.Utilities
     using System.Runtime.InteropServices;
     using GardeNo.Win32;
     using GardeNo.Utilities.Extensions;
-    using IWshRuntimeLibrary;
     using System.Security;
 
     /// <summary>
@@ -574,9 +573,9 @@ namespace GardeNo.Utilities
             ArgumentChecker.CheckNotNull(shortcutpath, "shortcutpath");
             ArgumentChecker.CheckNotNull(target, "target");
 
-            // Uses the Windows Script Host COM object; the shortcut file is written only by Save.
-            WshShell wshell = new WshShell();
-            IWshShortcut shortcut = (IWshShortcut)wshell.CreateShortcut(shortcutpath);
+            // Uses the Windows Script Host COM object (late bound); the shortcut file is written only by Save.
+            dynamic wshell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shortcut = wshell.CreateShortcut(shortcutpath);
 
             shortcut.TargetPath = target;
             // Empty optional values are skipped so the defaults of the shortcut remain.

@@ -4,8 +4,8 @@ using System.Linq;
 using GardeNo.Logging;
 using GardeNo.Progress;
 using GardeNo.Utilities;
-using GardeNo.Utilities.Extensions.ArrayExtension;
-using GardeNo.Utilities.Extensions.StringVariableReplacerExtension;
+using static GardeNo.Utilities.Extensions.ArrayExtension;
+using static GardeNo.Utilities.Extensions.StringVariableReplacerExtension;
 using GardeNo.Worker;
 using GardeNo.Worker.Progress;
 using GardeNo.Worker.Statistics;
@@ -144,7 +144,7 @@ namespace GardeNo.Utilities
 			}
 
 			// Ende: Log-Variablen-Ersetzung
-			stopwatchInstanceLogger.SpecificLog(logLevel, formatedText, context, instanceLoggerStackTraceSkip + 1, args);
+			stopwatchInstanceLogger.Logger(logLevel, formatedText, context, instanceLoggerStackTraceSkip + 1, args);
 		}
 
 		#endregion
@@ -978,7 +978,7 @@ namespace GardeNo.Utilities
 		#endregion
 	} // END: Task Class
 
-	internal sealed class WorkerProgress : GardeNo.Worker.Progress.IProgress
+	internal sealed class WorkerStateProgressWrapper : GardeNo.Worker.Progress.IProgress
 	{
 		#region Fields
 
@@ -999,7 +999,7 @@ namespace GardeNo.Utilities
 
 		#region Constructors
 
-		internal WorkerProgress(Func<WorkerState> funcGetState)
+		internal WorkerStateProgressWrapper(Func<WorkerState> funcGetState)
 		{
 			ArgumentChecker.CheckNotNull(funcGetState, "funcGetState");
 			this.funcGetState = funcGetState;

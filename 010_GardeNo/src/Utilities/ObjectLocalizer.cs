@@ -1,4 +1,3 @@
-using GardeNo.Localization;
 using System;
 using System.Globalization;
 using System.Linq;

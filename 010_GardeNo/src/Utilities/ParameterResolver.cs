@@ -45,7 +45,7 @@ namespace GardeNo.Utilities
         public Object ResolveParmeter()
         {
             // Resolution runs again on every call; nothing is cached.
-            return this.textReplacer.ReplaceParameters(this.parameterString, this.currentElement, this.controller, true);
+            return this.textReplacer.EvaluateExpression(this.parameterString, this.currentElement, this.controller, true);
         }
     }
 }

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Linq;
+using GardeNo.Utilities.Properties;
 
 namespace GardeNo.Utilities
 {

@@ -61,7 +61,7 @@ namespace GardeNo.Worker
 		/// </summary>
 		public static String BuildWorkerName(params WorkDelegate[] workActions)
 		{
-			return workActions.ToString(e => e.Method.Name);
+			return workActions.ToString(e => e.Method.Name, "+");
 		}
 
 		public Boolean CheckIsStopRequested()

@@ -139,7 +139,7 @@ namespace GardeNo.Worker
 						{
 							// A child returning false fails this worker. An exception thrown by
 							// the child is swallowed and the loop moves on to the next child.
-							if (!worker.Run())
+							if (!worker.Run(true))
 							{
 								return false;
 							}

@@ -34,7 +34,9 @@ namespace GardeNo.Worker
 		{
 			Skip,
 			Execute,
-			Transparent
+			Transparent,
+			// Other spellings used by callers.
+			Regular = Execute, None = Skip, Final = Transparent, ON_FINISH = Execute, UNDEFINED = Skip
 		}
 
 		internal ParentSettings(IWorker parent, String role = null)

@@ -1,4 +1,3 @@
-using GardeNo.Configuration;
 using GardeNo.Logging;
 using GardeNo.States;
 using GardeNo.Utilities;

@@ -14,6 +14,9 @@ namespace GardeNo.Worker
         Paused = 3,
         FinishedSuccessful = 4,
         FinishedWithErrors = 5,
-        Failed = 6
+        Failed = 6,
+        // Other spellings used by callers.
+        Created = Init,
+        Finished = FinishedSuccessful
     }
 }

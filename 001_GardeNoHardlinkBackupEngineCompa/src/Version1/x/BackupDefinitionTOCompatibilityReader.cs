@@ -1,4 +1,5 @@
-using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
+using GardeNo.IO.FileAccess;
 using GardeNo.Transfer;
 using GardeNo.Utilities;
 
@@ -28,7 +29,7 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version1.x
             }
         }
 
-        public static BackupDefinitionTO ReadBackupDefinitionTO (string filename)
+        public static BackupDefinitionTO ReadBackupDefinitionTO (string filename, IFileAccessBasicRead fileAccess)
         {
             try
             {
@@ -59,8 +60,8 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version1.x
                     backupDefinition.SourceDirectories.Add (sourceDirectory);
                 }
 
-                backupDefinition.BackupOptions.InnerLinkBehaviour = FileVariant.LinkTraversalBehaviour.Link; // Link (reparse point),
-                backupDefinition.BackupOptions.OuterLinkBehaviour = FileVariant.LinkTraversalBehaviour.Link; // Link (reparse point),
+                backupDefinition.BackupOptions.InnerLinkBehaviour = FileVariant.LinkTraversalBehaviour.Crop; // Link (reparse point),
+                backupDefinition.BackupOptions.OuterLinkBehaviour = FileVariant.LinkTraversalBehaviour.Crop; // Link (reparse point),
 
                 switch (definition.BackupOptions.LinkMode)
                 {
@@ -79,19 +80,19 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version1.x
                 switch (definition.BackupOptions.FinishOption)
                 {
                     case Engine.BackupOptions.FinishOptionEnum.Nothing:
-                        backupDefinition.BackupOptions.FinishAction = TO.BackupFinishAction.Nothing;
+                        backupDefinition.BackupOptions.FinishAction = BackupFinishAction.Nothing;
                         break;
                     case Engine.BackupOptions.FinishOptionEnum.Close:
-                        backupDefinition.BackupOptions.FinishAction = TO.BackupFinishAction.Close;
+                        backupDefinition.BackupOptions.FinishAction = BackupFinishAction.Close;
                         break;
                     case Engine.BackupOptions.FinishOptionEnum.Standby:
-                        backupDefinition.BackupOptions.FinishAction = TO.BackupFinishAction.Standby;
+                        backupDefinition.BackupOptions.FinishAction = BackupFinishAction.Standby;
                         break;
                     case Engine.BackupOptions.FinishOptionEnum.Hibernate:
-                        backupDefinition.BackupOptions.FinishAction = TO.BackupFinishAction.Hibernate;
+                        backupDefinition.BackupOptions.FinishAction = BackupFinishAction.Hibernate;
                         break;
                     case Engine.BackupOptions.FinishOptionEnum.Shutdown:
-                        backupDefinition.BackupOptions.FinishAction = TO.BackupFinishAction.Shutdown;
+                        backupDefinition.BackupOptions.FinishAction = BackupFinishAction.Shutdown;
                         break;
                     default:
                         break;
@@ -131,7 +132,7 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version1.x
                 if (definition.NotificationSettings.Enabled)
                 {
                     if (definition.NotificationSettings.NotifyOnlyOnErrors)
-                        backupDefinition.Notifications.NotificationCause = NotificationCause.ErrorsOnly;
+                        backupDefinition.Notifications.NotificationCause = NotificationCause.OnlyIfErrorsOccured;
                     else
                         backupDefinition.Notifications.NotificationCause = NotificationCause.Always;
 

@@ -1,4 +1,6 @@
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
+using GardeNo.IO.FileAccess;
 using GardeNo.Transfer;
 using GardeNo.Utilities;
 using System;
@@ -35,7 +37,7 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version1.x
             }
         }
 
-        public static BackupSetTO ReadBackupSetTO (string directory)
+        public static BackupSetTO ReadBackupSetTO (string directory, IFileAccessBasicRead fileAccess)
         {
             try
             {

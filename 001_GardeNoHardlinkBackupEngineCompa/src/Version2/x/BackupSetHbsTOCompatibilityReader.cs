@@ -1,4 +1,5 @@
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.Transfer;
 using GardeNo.Utilities.Serialization;
 using System;

@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
@@ -10,7 +11,10 @@ public enum BackupMode {
     LinkScript,
     Move,
     Mirror,
-    DataStore
+    DataStore,
+    // Names of the version 2 files and readers (XmlIgnore: no duplicate values for XmlSerializer)
+    [XmlIgnore] HardLink = Hardlink,
+    [XmlIgnore] NoLink = Move
 }
 
 [Serializable]

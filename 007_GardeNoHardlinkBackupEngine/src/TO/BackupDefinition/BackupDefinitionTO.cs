@@ -34,6 +34,11 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
         /// </summary>
         public const int MAX_BACKUPDEFINITION_RECURSION_DEPTH = 5;
 
+        /// <summary>
+        /// Prefix of the registered property names (they follow the XML element names).
+        /// </summary>
+        private const string NAMESPACE = "";
+
         #endregion
 
         #region Constructor
@@ -515,8 +520,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
                             if (attr == "time" && x.ObjectBeingDeserialized is SchedulingTO)
                             {
                                 ((SchedulingTO) x.ObjectBeingDeserialized).SchedulingMode = bool.Parse(x.Attr.Value)
-                                    ? SchedulingMode.Simple
-                                    : SchedulingMode.Custom;
+                                    ? SchedulingMode.TimeSchedule // "Simple"
+                                    : SchedulingMode.None; // "Custom", as the former "Active" attribute mapped false
                             }
                         }
                         catch
@@ -588,7 +593,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
                     return;
                 }
 
-                var backupDefinitionFiles = fileSystem.ListEntries(directory, false, true)
+                var backupDefinitionFiles = fileSystem.ListEntries(directory, false, true, false)
                     .Where(e => PathUtilities.GetFileExtension(e).Equals(DEFAULT_FILENAME_EXTENSION));
                 foreach (var file in backupDefinitionFiles)
                 {

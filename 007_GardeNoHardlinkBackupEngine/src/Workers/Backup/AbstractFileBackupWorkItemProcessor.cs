@@ -67,6 +67,12 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
         protected abstract void FinishDirectory(BackupWorkItem backupWorkItem, IWorkTask workTask);
         protected abstract void ProcessFile(BackupWorkItem backupWorkItem, IWorkTask workTask);
 
+        // ProcessWorkItem below records the task and calls the overloads above; these bridge the
+        // task-less base methods to them.
+        protected override void EnterDirectory(BackupWorkItem backupWorkItem) => EnterDirectory(backupWorkItem, null);
+        protected override void FinishDirectory(BackupWorkItem backupWorkItem) => FinishDirectory(backupWorkItem, null);
+        protected override void ProcessFile(BackupWorkItem backupWorkItem) => ProcessFile(backupWorkItem, null);
+
         /// <summary>
         /// Averages the statistics of earlier backup sets and seeds the progress calculator with
         /// them. Returns false when no set has a readable summary, and in that case nothing is set.

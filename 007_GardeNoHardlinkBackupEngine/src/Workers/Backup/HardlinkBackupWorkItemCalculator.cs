@@ -4,7 +4,6 @@ using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.Workers.WorkItem;
 using GardeNo.IO.FileInfo;
 using GardeNo.Utilities;
-using GardeNo.Utilities.Logging;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
 {

@@ -8,7 +8,6 @@ using GardeNo.IO.FileInfo;
 using GardeNo.Progress;
 using GardeNo.Utilities;
 using GardeNo.Utilities.Command;
-using GardeNo.Utilities.Logging;
 using GardeNo.Worker.Progress;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Backup

@@ -4,7 +4,7 @@ using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.Utilities;
 using GardeNo.Worker;
-using GardeNo.Worker.ParentSettings;
+using static GardeNo.Worker.ParentSettings;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Threading;
-using GardeNo.Extensions;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.TO;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using GardeNo.Extensions;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.TO;

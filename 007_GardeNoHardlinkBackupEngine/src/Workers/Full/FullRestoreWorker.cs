@@ -4,29 +4,24 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using CSharpTest.Net.Collections;
 using GardeNo.Logging;
 using GardeNo.Progress;
 using GardeNo.UI.Utilities;
 using GardeNo.Utilities;
-using GardeNo.Utilities.Configuration;
 using GardeNo.Worker;
 using GardeNo.Worker.Error;
 using GardeNo.Worker.Progress;
 using GardeNo.Worker.Statistics;
 using GardeNo.HardlinkBackup.Engine;
-using GardeNo.HardlinkBackup.Engine.FileId;
 using GardeNo.HardlinkBackup.Engine.FileVariant;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
-using GardeNo.HardlinkBackup.Engine.Workers.Cleanup;
 using GardeNo.HardlinkBackup.Engine.Workers.Init;
 using GardeNo.HardlinkBackup.Engine.Workers.Restore;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
-using GardeNo.HardlinkBackup.Engine.Workers.Util;
 using GardeNo.HardlinkBackup.Engine.Workers.WorkItem;
 using WorkerExecutionMode = GardeNo.Worker.ParentSettings.WorkerExecutionMode;
 
@@ -232,8 +227,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
                 VariantIndexLength = 1,
                 RestoreMode = restoreDefinition.RestoreMode,
             };
-            var backupTargetDirectory = new BackupTargetDirectory(restoreDefinition.BackupDefinition.TargetDirectory);
-            backupTargetDirectory.AddBackupSet(restoreDefinition.RestoreBackupSet);
+            var backupTargetDirectory = new TargetBackupSetHandler(restoreDefinition.BackupDefinition.TargetDirectory);
+            backupTargetDirectory.Collect(restoreDefinition.RestoreBackupSet);
             var backupWorkItemContainer = new BackupWorkItemContainer(backupTargetDirectory, 0, fileScanWorker.FileVariantStore, restoreItemCalculator, FileSystem);
 
             // item processor

@@ -3,10 +3,8 @@ using System.Linq;
 using GardeNo.Utilities;
 using GardeNo.Worker;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
-using GardeNo.Utilities.Extensions.StringExtensions;
 using GardeNo.States;
 using GardeNo.Logging;
-using GardeNo.HardlinkBackup.Engine.States;
 using GardeNo.HardlinkBackup.Engine.FileVariant;
 using GardeNo.HardlinkBackup.Engine.Options;
 

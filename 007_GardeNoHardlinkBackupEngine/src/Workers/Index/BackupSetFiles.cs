@@ -4,22 +4,15 @@ using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.IO.FileAccess;
 using GardeNo.Utilities;
 using GardeNo.HardlinkBackup.Engine.FileIterator;
-using GardeNo.HardlinkBackup.Engine.ResourceIndexer;
 using GardeNo.HardlinkBackup.Engine.Workers.Full;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
 using GardeNo.Logging;
 using GardeNo.Progress;
 using GardeNo.IO;
-using GardeNo.HardlinkBackup.Engine.Workers.PostBackupEvents;
 using System.IO;
-using GardeNo.Utilities.Extensions.ArrayExtensions;
 using GardeNo.HardlinkBackup.Engine.Workers.Restore;
 using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.FileVariant;
-using GardeNo.Utilities.Extensions.StringExtensions;
-using GardeNo.HardlinkBackup.Engine.TaskPrototypes;
-using GardeNo.Progress.Task;
-using GardeNo.HardlinkBackup.Engine.Workers.Detailed;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
     /// <summary>

@@ -35,7 +35,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index
 			IFileAccessBasic indexFileAccess, IFileAccessBasic cacheFileAccess,
 			Crypter crypter = null) : this(
 			PathUtilities.CombinePaths(ArgumentChecker.CheckNotNull(backupSet, nameof(backupSet)).TargetDirectory,
-				FileSystem.INDEX_FILE_NAME), GetCachedIndexFileName(backupSet, cacheDirectory), indexFileAccess,
+				IndexConstants.INDEX_FILE_NAME), GetCachedIndexFileName(backupSet, cacheDirectory), indexFileAccess,
 			cacheFileAccess, crypter)
 		{
 		}
@@ -62,7 +62,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index
 		{
 			ArgumentChecker.CheckNotNull(backupSet, nameof(backupSet));
 
-			return PathUtilities.CombinePaths(backupSet.TargetDirectory, FileSystem.INDEX_FILE_NAME);
+			return PathUtilities.CombinePaths(backupSet.TargetDirectory, IndexConstants.INDEX_FILE_NAME);
 		}
 
 		/// <summary>
@@ -74,8 +74,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index
 			// name. In a shared directory the name is prefixed with the set Id, so sets don't
 			// overwrite each other. Example: Id 7 gives "7." followed by the index file name.
 			return cacheDirectory == null
-				? PathUtilities.CombinePaths(backupSet.CacheDirectory, FileSystem.INDEX_FILE_NAME)
-				: PathUtilities.CombinePaths(cacheDirectory, backupSet.Id.ToString() + "." + FileSystem.INDEX_FILE_NAME);
+				? PathUtilities.CombinePaths(backupSet.CacheDirectory, IndexConstants.INDEX_FILE_NAME)
+				: PathUtilities.CombinePaths(cacheDirectory, backupSet.Id.ToString() + "." + IndexConstants.INDEX_FILE_NAME);
 		}
 
 		/// <summary>

@@ -17,6 +17,7 @@ using FileType     = GardeNo.IO.FileInfo.FileType;
 using IFileInfo    = GardeNo.IO.FileInfo.IFileInfo;
 using FileTypeExtension = GardeNo.IO.FileInfo.FileTypeExtension;
 using FileInfoFactory   = GardeNo.IO.FileInfo.FileInfoFactory;
+using FileAttributes = System.IO.FileAttributes;
 using GardeNo.Utilities;
 using GardeNo.Utilities.Extensions;
 using GardeNo.Utilities.Serialization;
@@ -221,7 +222,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
                 settings.CheckCharacters = false;
                 // The DTD is loaded from an embedded resource through this alias, so parsing never
                 // needs the DTD file next to the index.
-                LocalRessourceXmlResolver resolver = new LocalRessourceXmlResolver(ResourceNames.INDEX_DTD_RESNAME);
+                LocalRessourceXmlResolver resolver = new LocalRessourceXmlResolver(typeof(FileIndexReaderWriter).Assembly);
                 resolver.SetResourceAlias(ConfigConstants.INDEX_DTD_FILENAME, ResourceNames.INDEX_DTD_RESNAME);
                 settings.XmlResolver    = resolver;
 
@@ -251,7 +252,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
                         try {
                             string versionStr = xmlReader.GetAttribute(ConfigConstants.INDEX_ATTRIBUTENAME_VERSION);
 #pragma warning disable CS8629
-                            fileVersion = versionStr.ParseMajorMinorRevisionString();
+                            fileVersion = VersionExtension.ParseMajorMinorRevisionString(versionStr);
 #pragma warning restore CS8629
                         }
                         catch {
@@ -283,7 +284,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
             // The root entry has no name, so CreateFullPath and GetBaseDirectoryName skip it and
             // index paths stay relative to the root. It must stay at the bottom of the stack while
             // the index is open.
-            directoryStack.Push(new DirectoryEntry(FileInfo.FileInfoFactory.CreateFileInfo(FileType.Directory,
+            directoryStack.Push(new DirectoryEntry(FileInfoFactory.CreateFileInfo(FileType.Directory,
                 path, DateTime.MinValue, 0L, null)));
             entriesCount = 0L;
         }

@@ -4,7 +4,6 @@ using System.Linq;
 using GardeNo.Progress;
 using GardeNo.Utilities;
 using GardeNo.IO.FileAccess;
-using GardeNo.IO.DirectoryInfo;
 using GardeNo.Worker;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.Engine.IO;

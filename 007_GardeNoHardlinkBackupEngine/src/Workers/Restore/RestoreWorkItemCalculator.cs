@@ -2,11 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using GardeNo.Utilities;
 using GardeNo.HardlinkBackup.Engine.FileVariant;
-using GardeNo.HardlinkBackup.Engine.IO.FileSystemEntry;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.Engine.Workers.WorkItem;
 using GardeNo.IO.FileInfo;
+using BackupOperation = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Restore
 {

@@ -10,6 +10,7 @@ using GardeNo.IO.FileAccess;
 using GardeNo.IO.FileInfo;
 using GardeNo.Progress;
 using GardeNo.Utilities;
+using BackupOperation = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Restore
 {

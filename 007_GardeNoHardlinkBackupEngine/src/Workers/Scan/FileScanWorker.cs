@@ -27,6 +27,7 @@ using GardeNo.Utilities;
 using GardeNo.Worker;
 using GardeNo.Worker.Progress;
 using GardeNo.Worker.Statistics;
+using BackupOperation = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
 {

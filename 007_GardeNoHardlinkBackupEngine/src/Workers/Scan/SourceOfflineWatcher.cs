@@ -1,9 +1,6 @@
 using GardeNo.Utilities;
 using GardeNo.Logging;
-using GardeNo.Resource;
 using ResourceAlias = GardeNo.HardlinkBackup.Engine.Properties.Resources;
-using GardeNo.Utilities.Extensions.ExceptionExtensions;
-using GardeNo.HardlinkBackup.Engine.Workers.Abandoned;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Scan {
     /// <summary>

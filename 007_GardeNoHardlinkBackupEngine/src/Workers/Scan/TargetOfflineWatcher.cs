@@ -1,14 +1,7 @@
-using GardeNo.HardlinkBackup.Engine.Workers.CleanupSource;
 using GardeNo.Utilities;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
 using GardeNo.Logging;
-using GardeNo.Resource;
-using GardeNo.HardlinkBackup.Engine.FileMover;
-using GardeNo.Utilities.Extensions.ArrayExtensions;
-using GardeNo.Utilities.Extensions.ExceptionExtensions;
 using ResourceAlias = GardeNo.HardlinkBackup.Engine.Properties.Resources;
-using GardeNo.Utilities.Extensions.StringExtensions;
-using GardeNo.HardlinkBackup.Engine.Workers.Abandoned;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Scan {
     /// <summary>

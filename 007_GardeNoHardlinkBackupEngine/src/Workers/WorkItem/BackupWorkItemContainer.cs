@@ -4,9 +4,7 @@ using GardeNo.HardlinkBackup.Engine.FileVariant;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.Utilities;
-using GardeNo.Utilities.Logging;
 using GardeNo.Worker.WorkItem;
-using GardeNo.Worker.WorkItem.Events;
 using GardeNo.Win32;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
@@ -53,7 +51,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
             {
                 // The fixed spool is calculated before per-variant items are created, so item
                 // creation can depend on it.
-                abstractBackupWorkItemCalculator.CalculateFixWorkItemSpool(this.fileVariantStore);
+                abstractBackupWorkItemCalculator.SetFileVariantStore(this.fileVariantStore);
             }
 
             // Replays the add handler for every variant already in the store, since those raised

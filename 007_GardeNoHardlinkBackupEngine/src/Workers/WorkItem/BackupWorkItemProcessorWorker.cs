@@ -1,14 +1,11 @@
 using System.Threading;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
-using GardeNo.HardlinkBackup.Engine.Workers.Reference;
 using GardeNo.Progress;
-using GardeNo.Threading.AsyncExecutionScope;
+using static GardeNo.Threading.AsyncExecutionScope;
 using GardeNo.Utilities;
 using GardeNo.Worker;
-using GardeNo.Worker.Configuration;
 using GardeNo.Worker.WorkItem;
 using GardeNo.HardlinkBackup.Engine.FileVariant;
-using GardeNo.HardlinkBackup.Engine.IO.Impersonation;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
 {

@@ -1,8 +1,5 @@
 using System;
-using GardeNo.Worker.Configuration;
 using GardeNo.Progress;
-using GardeNo.Progress.Task;
-using GardeNo.HardlinkBackup.Engine.Workers.Reference;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
 {

@@ -158,7 +158,7 @@ namespace GardeNo.IO.FileInfo
         /// </summary>
         /// <param name="fullName">Clean path, <see cref="GetCleanName"/> returns a valid clean name.</param>
         /// <returns>Returns a complete evaluted clean name.</returns>
-        public static string AsFullFileName(string fullName)
+        public static string AsFullFileName(this string fullName)
         {
             string cleanName = GetCleanName(fullName);
             return ROOT_SEPARATOR + cleanName;
@@ -173,7 +173,7 @@ namespace GardeNo.IO.FileInfo
         /// <param name="fullName">The path name.</param>
         /// <param name="entering">When true indicated that we are entering that, when false exiting it.</param>
         /// <returns>Returns a complete evaluted name.</returns>
-        public static string AsFullDirectoryName(string fullName, bool entering = true)
+        public static string AsFullDirectoryName(this string fullName, bool entering = true)
         {
             return AsFullFileName(fullName) + (entering ? STEP_ENTERING_DIRECTORY_SEPARATOR : STEP_EXITING_DIRECTORY_SEPARATOR);
         }

@@ -16,6 +16,12 @@ namespace GardeNo.IO.FileInfoFilter
 	{
 		private string name;
 
+		/// <summary>XML namespace of the filter elements.</summary>
+		protected const string XML_NAME_SPACE = "http://www.filtertools.example/fileinfofilter/V1";
+
+		/// <summary>Parses a part of a filter string (see <see cref="ICreateFileInfoFilter.Parse" />).</summary>
+		public delegate IFileInfoFilter FilterParseMethod(ParsePosition text, bool asPart);
+
 		protected abstract IFileInfo DoFilter(IFileInfo fileInfo, string fullName, FileInfoFilterHitlist hitlist = null);
 
 		public string Name => this.name ?? this.CalculateGenericName();

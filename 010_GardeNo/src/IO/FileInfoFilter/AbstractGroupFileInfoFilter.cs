@@ -306,7 +306,7 @@ namespace GardeNo.IO.FileInfoFilter
 			AbstractGroupFileInfoFilter abstractGroupFileInfoFilter = obj as AbstractGroupFileInfoFilter;
 			// Groups are equal only when their names match and their filters and metadata match in
 			// the same order.
-			return (abstractGroupFileInfoFilter != null && base.Equals((object) abstractGroupFileInfoFilter) && this.filters.ArrayEquals(abstractGroupFileInfoFilter.filters) && this.metadata.ArrayEquals(abstractGroupFileInfoFilter.metadata));
+			return (abstractGroupFileInfoFilter != null && base.Equals((object) abstractGroupFileInfoFilter) && this.filters.ArrayEquals(abstractGroupFileInfoFilter.filters, false) && this.metadata.ArrayEquals(abstractGroupFileInfoFilter.metadata, false));
 		}
 
 		/// <summary>
@@ -395,13 +395,13 @@ namespace GardeNo.IO.FileInfoFilter
 				// Escaped dividers and braces are swapped for placeholders so the divider searches
 				// do not match them. They are put back in each child string.
 				filterString = filterString.Replace(StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER, StringStatics.STRING_DOUBLE_DIVIDER_PLACEHOLDER).Replace(StringStatics.STRING_FILTER_ESCAPED_CURLY_BRACE_OPEN, StringStatics.STRING_CURLY_BRACE_OPEN_PLACEHOLDER);
-				int groupSeperator = filterString.FindOutsideBraces(startIndex: 0, dividers: StringStatics.STRING_FILTER_GROUP_NAME_SEPERATOR, onOffsets: StringStatics.FILTER_STRING_SINGLE_UNESCAPED_OFFSET, offOffsets: StringStatics.FILTER_STRING_SINGLE_ESCAPED_OFFSET, escaper: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
-				int localFilterDivider = filterString.FindOutsideBraces(startIndex: 0, dividers: StringStatics.STRING_FILTER_SUB_DIVIDER, onOffsets: StringStatics.FILTER_STRING_SINGLE_UNESCAPED_OFFSET, offOffsets: StringStatics.FILTER_STRING_SINGLE_ESCAPED_OFFSET, escaper: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
+				int groupSeperator = filterString.FindOutsideBraces(index: 0, searchString: StringStatics.STRING_FILTER_GROUP_NAME_SEPERATOR, bracesIn: StringStatics.FILTER_STRING_SINGLE_UNESCAPED_OFFSET, bracesOut: StringStatics.FILTER_STRING_SINGLE_ESCAPED_OFFSET, esc: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
+				int localFilterDivider = filterString.FindOutsideBraces(index: 0, searchString: StringStatics.STRING_FILTER_SUB_DIVIDER, bracesIn: StringStatics.FILTER_STRING_SINGLE_UNESCAPED_OFFSET, bracesOut: StringStatics.FILTER_STRING_SINGLE_ESCAPED_OFFSET, esc: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
 				int subDivider;
 				int lastSubDividerOffset = filterString.Length;
-				// A name separator counts only when it comes before the first sub divider;
-				// otherwise the text has no name.
-				if (groupSeperator < 0 || groupSeperator > localFilterDivider)
+				// A name separator counts only when it comes before the first sub divider (or there is
+				// none); otherwise the text has no name.
+				if (groupSeperator < 0 || (localFilterDivider >= 0 && groupSeperator > localFilterDivider))
 				{
 					filterName = null;
 					groupSeperator = 0;
@@ -415,11 +415,11 @@ namespace GardeNo.IO.FileInfoFilter
 				localFilterDivider = groupSeperator;
 				if (readLocalFilterString)
 				{
-					localFilterDivider = filterString.FindOutsideBraces(startIndex: groupSeperator, dividers: StringStatics.STRING_FILTER_LOCAL_DIVIDER, onOffsets: StringStatics.FILTER_STRING_LOCAL_DIVIDER_OFFSET, offOffsets: StringStatics.FILTER_STRING_CURLY_BRACE_CLOSE_OFFSET, escaper: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
+					localFilterDivider = filterString.FindOutsideBraces(index: groupSeperator, searchString: StringStatics.STRING_FILTER_LOCAL_DIVIDER, bracesIn: StringStatics.FILTER_STRING_LOCAL_DIVIDER_OFFSET, bracesOut: StringStatics.FILTER_STRING_CURLY_BRACE_CLOSE_OFFSET, esc: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
 					if (localFilterDivider > 0)
 					{
-						int localSub = filterString.FindOutsideBraces(startIndex: localFilterDivider + 2, dividers: StringStatics.STRING_FILTER_OR_DIVIDER, onOffsets: StringStatics.FILTER_STRING_LOCAL_DIVIDER_OFFSET, offOffsets: StringStatics.FILTER_STRING_CURLY_BRACE_CLOSE_OFFSET, escaper: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
-						subDivider = filterString.FindOutsideBraces(startIndex: localFilterDivider, dividers: StringStatics.STRING_FILTER_SUB_DIVIDER, onOffsets: StringStatics.FILTER_STRING_SINGLE_UNESCAPED_OFFSET, offOffsets: StringStatics.FILTER_STRING_SINGLE_ESCAPED_OFFSET, escaper: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
+						int localSub = filterString.FindOutsideBraces(index: localFilterDivider + 2, searchString: StringStatics.STRING_FILTER_OR_DIVIDER, bracesIn: StringStatics.FILTER_STRING_LOCAL_DIVIDER_OFFSET, bracesOut: StringStatics.FILTER_STRING_CURLY_BRACE_CLOSE_OFFSET, esc: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
+						subDivider = filterString.FindOutsideBraces(index: localFilterDivider, searchString: StringStatics.STRING_FILTER_SUB_DIVIDER, bracesIn: StringStatics.FILTER_STRING_SINGLE_UNESCAPED_OFFSET, bracesOut: StringStatics.FILTER_STRING_SINGLE_ESCAPED_OFFSET, esc: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
 						// The text after the local divider is treated as a local condition only
 						// when its or-divider comes before the next sub divider.
 						if (subDivider < 0 || localSub < 0 || localSub > subDivider)
@@ -431,10 +431,11 @@ namespace GardeNo.IO.FileInfoFilter
 					}
 				}
 				childFilterStrings = (IList<ParsePosition>) new List<ParsePosition>();
-				subDivider = localFilterDivider;
+				// Parts are split from the start of the part list (after the name or the local divider).
+				subDivider = groupSeperator;
 				while (subDivider >= 0)
 				{
-					subDivider = filterString.FindOutsideBraces(startIndex: subDivider, dividers: StringStatics.STRING_FILTER_SUB_DIVIDER, onOffsets: StringStatics.FILTER_STRING_SINGLE_UNESCAPED_OFFSET, offOffsets: StringStatics.FILTER_STRING_SINGLE_ESCAPED_OFFSET, escaper: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
+					subDivider = filterString.FindOutsideBraces(index: subDivider, searchString: StringStatics.STRING_FILTER_SUB_DIVIDER, bracesIn: StringStatics.FILTER_STRING_SINGLE_UNESCAPED_OFFSET, bracesOut: StringStatics.FILTER_STRING_SINGLE_ESCAPED_OFFSET, esc: StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER);
 					if (subDivider > groupSeperator)
 					{
 						childFilterStrings.Add(new ParsePosition(filterString.Substring(groupSeperator, subDivider - groupSeperator).Replace(StringStatics.STRING_CURLY_BRACE_OPEN_PLACEHOLDER, StringStatics.STRING_FILTER_SUB_DIVIDER).Replace(StringStatics.STRING_DOUBLE_DIVIDER_PLACEHOLDER, StringStatics.STRING_FILTER_ESCAPED_DOUBLE_DIVIDER), groupSeperator));

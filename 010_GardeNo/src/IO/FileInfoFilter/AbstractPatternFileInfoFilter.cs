@@ -218,9 +218,8 @@ public abstract class AbstractPatternFileInfoFilter : GroupFileInfoFilter
 		// is returned as it stands.
 		if (pattern.StartsWith("^")&&pattern.EndsWith("$"))
 		{
-			return Regex.Unescape(pattern.Substring(1,pattern.Length-2)
-				.Replace(".*","*").Replace(".","?").
-				Replace("\\\\","\\"));
+			return Regex.Unescape(Regex.Replace(pattern.Substring(1,pattern.Length-2),
+				@"\\.|\.\*|\.",m => m.Value==".*" ? "*" : m.Value=="." ? "?" : m.Value));
 		}
 		return pattern;
 	}

@@ -199,6 +199,16 @@ public class FileAgeFileInfoFilter : GroupFileInfoFilter, IXmlSerializable
 		return true;
 	}
 
+	/// <summary>
+	/// Adds the age condition to the group's equality, so a group can hold several age filters.
+	/// </summary>
+	public override bool Equals(object obj)
+	{
+		FileAgeFileInfoFilter other=obj as FileAgeFileInfoFilter;
+		return other!=null&&base.Equals(obj)&&before==other.before&&refDate==other.refDate&&
+			age==other.age;
+	}
+
 	#region IXmlSerializable Member
 
 	XmlSchema IXmlSerializable.GetSchema()

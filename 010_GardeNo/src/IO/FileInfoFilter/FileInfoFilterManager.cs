@@ -5,8 +5,6 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using GardeNo.Collections.Generic;
-using GardeNo.Collections.ObjectModel;
 using GardeNo.IO.FileAccess;
 using GardeNo.Logging;
 using GardeNo.Utilities;
@@ -159,7 +157,7 @@ namespace GardeNo.IO.FileInfoFilter
       // The name is reduced to valid file name characters before the lookup, so "a:b" and "ab"
       // refer to the same filter; a name made only of invalid characters or blanks throws
       // ArgumentException.
-      String name = filterName.FilterOut(System.IO.Path.GetInvalidFileNameChars()).TrimEnd();
+      String name = filterName.FilterOut(new string(System.IO.Path.GetInvalidFileNameChars())).TrimEnd();
       ArgumentChecker.CheckTrue(!String.IsNullOrEmpty(name), "filterName");
       // check...
       if (filterNames.Contains(name))
@@ -189,7 +187,7 @@ namespace GardeNo.IO.FileInfoFilter
 
       // expectations...
       ArgumentChecker.CheckNotNull(filterName, "filterName");
-      String name = filterName.FilterOut(System.IO.Path.GetInvalidFileNameChars()).TrimEnd();
+      String name = filterName.FilterOut(new string(System.IO.Path.GetInvalidFileNameChars())).TrimEnd();
       ArgumentChecker.CheckTrue(!String.IsNullOrEmpty(name), "filterName");
       // Delegates to the parent only when this store lacks the name and the parent has it;
       // otherwise the local path is tried and a missing file gives null with version -1.
@@ -265,7 +263,7 @@ namespace GardeNo.IO.FileInfoFilter
       // expectations...
       ArgumentChecker.CheckNotNull(filterName, "filterName");
       ArgumentChecker.CheckNotNull(filter, "filter");
-      String name = filterName.FilterOut(System.IO.Path.GetInvalidFileNameChars()).TrimEnd();
+      String name = filterName.FilterOut(new string(System.IO.Path.GetInvalidFileNameChars())).TrimEnd();
       ArgumentChecker.CheckTrue(!String.IsNullOrEmpty(name), "filterName");
       // Only IXmlSerializable filters are accepted, because the filter types control their own XML
       // through ReadXml and WriteXml.
@@ -336,7 +334,7 @@ namespace GardeNo.IO.FileInfoFilter
 
       // expectations...
       ArgumentChecker.CheckNotNull(filterName, "filterName");
-      String name = filterName.FilterOut(System.IO.Path.GetInvalidFileNameChars()).TrimEnd();
+      String name = filterName.FilterOut(new string(System.IO.Path.GetInvalidFileNameChars())).TrimEnd();
       ArgumentChecker.CheckTrue(!String.IsNullOrEmpty(name), "filterName");
       // build path...
       string path = PathUtilities.CombinePaths(storePath, PathUtilities.CombineFileName(name, FILTER_FILE_EXTENSION));

@@ -91,10 +91,12 @@ namespace GardeNo.IO.FileInfoFilter
     /// </summary>
     /// <exception cref="ArgumentNullException">A parameter is <c>null</c>.</exception>
     /// <exception cref="ArgumentException">The format of the given string is invalid.</exception>
+    internal new static FileNameFileInfoFilter Parse(string filterString, bool asPart, ICreateFileInfoFilter context) => IfiCreateFileNameFilter(filterString, asPart, context);
+
     internal static FileNameFileInfoFilter IfiCreateFileNameFilter(
       string expression,
       bool isPattern,
-      IfiContext context
+      ICreateFileInfoFilter context
     )
     {
 
@@ -118,9 +120,8 @@ namespace GardeNo.IO.FileInfoFilter
       FileNameFileInfoFilter fnf = new FileNameFileInfoFilter(description, regexPattern, patternType);
       foreach (ParsePosition parameter in parameters)
       {
-        // Nested parameters are parsed past their one leading character; those that fail to parse
-        // are dropped silently.
-        var ff = context.ParseParameter(parameter.CreateOffsetPosition(1), true);
+        // Nested parameters that fail to parse are dropped silently.
+        var ff = context.Parse(parameter, true);
         if (ff != null)
           fnf.Add(ff);
       } // foreach...

@@ -154,10 +154,12 @@ namespace GardeNo.IO.FileInfoFilter
     /// </summary>
     /// <exception cref="ArgumentNullException">A parameter is <c>null</c>.</exception>
     /// <exception cref="ArgumentException">The format of the given string is invalid.</exception>
+    internal new static FilePathFileInfoFilter Parse(string filterString, bool asPart, ICreateFileInfoFilter context) => IfiCreateFilePathFilter(filterString, asPart, context);
+
     internal static FilePathFileInfoFilter IfiCreateFilePathFilter(
       string expression,
       bool isPattern,
-      IfiContext context
+      ICreateFileInfoFilter context
     )
     {
 
@@ -186,7 +188,7 @@ namespace GardeNo.IO.FileInfoFilter
       FilePathFileInfoFilter fpf = new FilePathFileInfoFilter(description, isDirectory ? FileType.Directory|FileType.DirectoryJunction|FileType.DirectorySymbolicLink : FileType.File|FileType.FileHardlink|FileType.FileSymbolicLink, regexPattern, patternType);
       foreach (ParsePosition parameter in parameters)
       {
-        var ff = context.ParseParameter(parameter.CreateOffsetPosition(1), true);
+        var ff = context.Parse(parameter, true);
         if (ff != null)
           fpf.Add(ff);
       } // foreach...

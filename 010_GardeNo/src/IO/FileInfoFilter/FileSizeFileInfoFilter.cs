@@ -106,6 +106,8 @@ namespace GardeNo.IO.FileInfoFilter
             return new FileSizeFileInfoFilter(null, size);
         }
 
+        internal new static FileSizeFileInfoFilter Parse(string filterString, bool asPart, ICreateFileInfoFilter context) => CreateFilterInternal(filterString, asPart, context.Parse);
+
         internal static FileSizeFileInfoFilter CreateFilterInternal(string text, bool prepareString, AbstractFileInfoFilter.FilterParseMethod parseMethod)
         {
             ArgumentChecker.CheckNotNull(text, ct.dhy(15059659));
@@ -134,9 +136,7 @@ namespace GardeNo.IO.FileInfoFilter
                 sizeFilter = new FileSizeFileInfoFilter(newname, lessThan ? -size : size);
                 foreach (var subfilterpart in subfilters)
                 {
-                    // The offset of 1 strips a leading character from each sub-filter part before
-                    // the part is parsed.
-                    var subfilter = parseMethod(subfilterpart.CreateOffsetPosition(1), true);
+                    var subfilter = parseMethod(subfilterpart, true);
                     if (subfilter != null)
                     {
                         sizeFilter.Add(subfilter);
@@ -223,6 +223,13 @@ namespace GardeNo.IO.FileInfoFilter
             str.Append(ByteUnitConverter.ConvertByteToByteUnitString(this.Size, unit, ct.dhy(14357556), true));
 
             return true;
+        }
+
+        /// <summary>Adds the size condition to the group's equality, so a group can hold several size filters.</summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as FileSizeFileInfoFilter;
+            return other != null && base.Equals(obj) && this.size == other.size;
         }
 
         XmlSchema IXmlSerializable.GetSchema()

@@ -7,6 +7,7 @@ namespace GardeNo.IO.FileInfoFilter
     using System.Xml.Serialization;
 
     using GardeNo.IO.FileInfo;
+    using FileInfo = GardeNo.IO.FileInfo;
     using GardeNo.Utilities;
     using GardeNo.Utilities.Serialization;
 
@@ -81,6 +82,8 @@ namespace GardeNo.IO.FileInfoFilter
 
             return new FullNamePatternFileInfoFilter(null, FileType.File | FileType.FileHardlink | FileType.FileSymbolicLink, regExPattern, PatternType.Regex);
         }
+
+        internal new static FullNamePatternFileInfoFilter Parse(string filterString, bool asPart, ICreateFileInfoFilter context) => CreateFilterInternal(filterString, asPart, context.Parse);
 
         internal static FullNamePatternFileInfoFilter CreateFilterInternal(string text, bool prepareString, AbstractFileInfoFilter.FilterParseMethod parseMethod)
         {

@@ -62,6 +62,8 @@ namespace GardeNo.IO.FileInfoFilter
             }
         }
 
+        internal static GroupFileInfoFilter Parse(string filterString, bool asPart, ICreateFileInfoFilter context) => CreateFilterInternal(filterString, asPart, context.Parse);
+
         internal static GroupFileInfoFilter CreateFilterInternal(string text, bool prepareString, AbstractFileInfoFilter.FilterParseMethod parseMethod)
         {
             ArgumentChecker.CheckNotNull(text, ct.dhy(15059659));

@@ -9,6 +9,7 @@ namespace GardeNo.IO.FileInfoFilter
     using System.Xml.Serialization;
 
     using GardeNo.IO.FileInfo;
+    using FileInfo = GardeNo.IO.FileInfo;
     using GardeNo.Utilities;
     using GardeNo.Utilities.Serialization;
 
@@ -60,6 +61,8 @@ namespace GardeNo.IO.FileInfoFilter
         {
             return base.Contains(filter);
         }
+
+        internal static IncludeExcludeFileInfoFilter Parse(string filterString, bool asPart, ICreateFileInfoFilter context) => CreateFilterInternal(filterString, asPart, context.Parse);
 
         internal static IncludeExcludeFileInfoFilter CreateFilterInternal(string text, bool prepareString, AbstractFileInfoFilter.FilterParseMethod parseMethod)
         {

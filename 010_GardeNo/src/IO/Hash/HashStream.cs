@@ -3,6 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using GardeNo.Utilities;
+using GardeNo.Utilities.Extensions;
 
 namespace GardeNo.IO.Hash
 {
@@ -279,7 +280,7 @@ namespace GardeNo.IO.Hash
             var computedHash = _hashAlgorithm.Hash;
 
             // 2) Compare the two hash codes.
-            if ((_hashCode != null) && (_state == StateType.EndOfData) && !Arrays.Equals(computedHash, _hashCode))
+            if ((_hashCode != null) && (_state == StateType.EndOfData) && !computedHash.ArrayEquals(_hashCode, false))
             {
                 // The exception is thrown here instead of on Read for one simple reason:
                 // Dispose would hide the use IOException if a second exception is thrown from

@@ -296,7 +296,8 @@ namespace GardeNo.Utilities.Command
 				{
 					return arg.Substring(2).Trim().ToLowerInvariant();
 				}
-				if (arg.StartsWith("/"))
+				// "/" starts an option only where it does not start an absolute path (not on Linux).
+				if (arg.StartsWith("/") && System.IO.Path.DirectorySeparatorChar != '/')
 				{
 					return arg.Substring(1).Trim().ToLowerInvariant();
 				}

@@ -18,7 +18,7 @@ namespace GardeNo.Utilities.Extensions
     /// <param name="compareArray"></param>
     /// <param name="sort"></param>
     /// <returns></returns>
-    public static bool ArrayEquals<T>(this T [] array, T [] compareArray, bool sort)
+    public static bool ArrayEquals<T>(this T [] array, T [] compareArray, bool sort = false)
     {
       if (array == compareArray) return true;
       if (array == null || compareArray == null) return false;

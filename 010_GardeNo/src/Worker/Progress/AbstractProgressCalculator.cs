@@ -86,7 +86,7 @@ namespace GardeNo.Worker.Progress
 				}
 
 				this.workerStateProgressWrapper.SetProgress(progressValue);
-				this.workerStateProgressWrapper.SetRemainingTime(remTime);
+				this.workerStateProgressWrapper.SetRemainingDuration(remTime);
 				return workerStateProgressWrapper;
 			}
 		}
@@ -126,7 +126,7 @@ namespace GardeNo.Worker.Progress
 		{
 			lock (this)
 			{
-				this.workerStateProgressWrapper.Clear();
+				this.workerStateProgressWrapper.Init();
 			}
 		}
 
@@ -134,7 +134,7 @@ namespace GardeNo.Worker.Progress
 		{
 			get
 			{
-				return this.workerStateProgressWrapper.CurrentStateStartTime;
+				return this.workerStateProgressWrapper.GetBeginSinceOwnTime();
 			}
 		}
 
@@ -147,9 +147,9 @@ namespace GardeNo.Worker.Progress
 			TimeSpan intervalDuration;
 			lock (this)
 			{
-				intervalStartTime = this.workerStateProgressWrapper.CurrentStateStartTime;
+				intervalStartTime = this.workerStateProgressWrapper.GetBeginSinceOwnTime();
 				intervalDuration = endTime.Subtract(intervalStartTime);
-				this.workerStateProgressWrapper.SetCurrentState(state, endTime);
+				this.workerStateProgressWrapper.SetWorkerState(state, endTime);
 			}
 			// The subclass hook runs outside the lock, and it receives the new state together with
 			// the previous state's start time and length.

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using GardeNo.Progress;
 using GardeNo.Utilities;
 using GardeNo.Logging;
-using GardeNo.Configuration;
 
 namespace GardeNo.Worker.Progress
 {
@@ -33,7 +32,7 @@ namespace GardeNo.Worker.Progress
 		/// <summary>
 		/// The task writer, that reports the state of this task.
 		/// </summary>
-		private IWorkTaskWriter? m_TaskWriter;
+		private IWorkTaskEventListener? m_TaskWriter;
 		/// <summary>
 		/// The task recorder.
 		/// </summary>
@@ -72,7 +71,7 @@ namespace GardeNo.Worker.Progress
 			this.m_ExternalTotalWork = totalWork;
 		}
 
-		internal void SetTaskWriter(IWorkTaskWriter e)
+		internal void AttachToTaskListener(IWorkTaskEventListener e)
 		{
 			// The writer is swapped under the same lock TryGetTaskWriter uses, so a reader sees
 			// either the old or the new writer, never a half state.
@@ -94,13 +93,13 @@ namespace GardeNo.Worker.Progress
 		/// <returns>
 		/// Tells whether a task writer was found.
 		/// </returns>
-		private bool TryGetTaskWriter(out IWorkTaskWriter e, bool remove)
+		private bool TryGetTaskWriter(out IWorkTaskEventListener e, bool remove)
         {
 			lock (this)
 			{
 				// Reading and clearing happen in one lock, so when remove is true only one caller
 				// can get the writer and send the final code.
-				IWorkTaskWriter t = this.m_TaskWriter;
+				IWorkTaskEventListener t = this.m_TaskWriter;
 				if (remove)
 				{
 					this.m_TaskWriter = null;
@@ -118,7 +117,7 @@ namespace GardeNo.Worker.Progress
 		/// 1-Index = external units of computation executed since last report; 
 		/// 2-Index = units of computation executed since last report.
 		/// </returns>
-		internal long[] ReadOutData_()
+		internal long[] PopProgressData()
 		{
 			// actually read progress
 			long[] res_out = this.ReadOutData();
@@ -201,7 +200,7 @@ namespace GardeNo.Worker.Progress
 		/// <param name="pauseDuration">
 		/// The length of time pause should last.
 		/// </param>
-		internal void Pause(TimeSpan pauseDuration)
+		internal void AddPauseDuration(TimeSpan pauseDuration)
 		{
 			// Paused time is subtracted from the run duration, not from the work done.
 			this.GetProgress().AddPauseDuration(pauseDuration);
@@ -220,11 +219,11 @@ namespace GardeNo.Worker.Progress
 			// updates the progress
 			this.GetProgress().Progress = 1;
 			// update external progress
-			if (TryGetTaskWriter(out IWorkTaskWriter w, true))
+			if (TryGetTaskWriter(out IWorkTaskEventListener w, true))
 			{
 				// The writer was removed before this call, so a second Cancel or a later Finish
 				// sends nothing further.
-				w.UpdateProgress(this, UpdateProgressCode.CANCELED);
+				w.TaskEvent(this, TaskEvent.CANCELED);
 			}
 		}
 
@@ -241,11 +240,11 @@ namespace GardeNo.Worker.Progress
 			// updates the progress
 			this.GetProgress().Progress = 1;
 			// update external progress
-			if (TryGetTaskWriter(out IWorkTaskWriter w, true))
+			if (TryGetTaskWriter(out IWorkTaskEventListener w, true))
 			{
 				// As in Cancel, the writer is detached first, so COMPLETE is sent at most once per
 				// task.
-				w.UpdateProgress(this, UpdateProgressCode.COMPLETE);
+				w.TaskEvent(this, TaskEvent.COMPLETE);
 			}
 		}
 
@@ -255,11 +254,11 @@ namespace GardeNo.Worker.Progress
 		public virtual void Revert()
 		{
 			// update external progress
-			if (TryGetTaskWriter(out IWorkTaskWriter w, true))
+			if (TryGetTaskWriter(out IWorkTaskEventListener w, true))
 			{
 				// REVERT is sent before the counters are reset, so the writer still sees the work
 				// and size being taken back.
-				w.UpdateProgress(this, UpdateProgressCode.REVERT);
+				w.TaskEvent(this, TaskEvent.REVERT);
 			}
 			// updates the task state 
 			this.TaskInfo.Work = 0;
@@ -304,7 +303,7 @@ namespace GardeNo.Worker.Progress
             {
                 // Without a writer the task is treated as cancelled, so loops that poll this stop
                 // once the task is finished, cancelled or reverted.
-                return this.TryGetTaskWriter(out IWorkTaskWriter i, false) ? i.CancelRequested : true;
+                return this.TryGetTaskWriter(out IWorkTaskEventListener i, false) ? i.CancelRequested : true;
             }
         }        
 
@@ -336,7 +335,7 @@ namespace GardeNo.Worker.Progress
             string? argName9 = null, object? argValue9 = null,
             string? argName10 = null, object? argValue10 = null)
         {
-			if (TryGetTaskWriter(out IWorkTaskWriter i, false))
+			if (TryGetTaskWriter(out IWorkTaskEventListener i, false))
 			{
 				// A given parent share is cut to what remains, e.g. 80 asked with 60 left gives
 				// 60; a negative one takes NextSubTaskWork.
@@ -345,7 +344,7 @@ namespace GardeNo.Worker.Progress
 				// A negative sub-task total means the sub-task counts in the same units as its
 				// share of this task.
 				totalWork = totalWork < 0 ? parentTotalWork : totalWork;
-				return i.RecordSubTask(this, parentTotalWork, taskId, totalWork,
+				return i.RecordTask(this, parentTotalWork, taskId, totalWork,
 					argName1, argValue1, argName2, argValue2, argName3, argValue3, argName4, argValue4, argName5, argValue5,
 					argName6, argValue6, argName7, argValue7, argName8, argValue8, argName9, argValue9, argName10, argValue10);
 			}
@@ -394,9 +393,9 @@ namespace GardeNo.Worker.Progress
 		private void NotifyProgress()
         {
             // Without a writer, progress changes are kept locally but not reported.
-            if (TryGetTaskWriter(out IWorkTaskWriter i, false))
+            if (TryGetTaskWriter(out IWorkTaskEventListener i, false))
             {
-                i.UpdateProgress(this, UpdateProgressCode.UPDATE);
+                i.TaskEvent(this, TaskEvent.UPDATE);
             }
         }
 
@@ -728,7 +727,7 @@ namespace GardeNo.Worker.Progress
 		/// <summary>
 		/// The kind of a progress update.
 		/// </summary>
-		internal enum UpdateProgressCode
+		public enum TaskEvent
 		{
 			/// <summary>
 			/// The codes distinguish a running update from the three final states, which are sent
@@ -737,13 +736,15 @@ namespace GardeNo.Worker.Progress
 			UPDATE = 1,
 			COMPLETE = 2,
 			CANCELED = 3,
-			REVERT = 4
+			REVERT = 4,
+			// Other spellings used by the listeners.
+			PROGESS = UPDATE, WORKED = UPDATE, FINISH = COMPLETE, FINISHED = COMPLETE, CANCEL = CANCELED
 		}
 
 		/// <summary>
 		/// Writes the state of a task and records its sub-tasks.
 		/// </summary>
-		internal interface IWorkTaskWriter
+		public interface IWorkTaskEventListener
 		{
 			/// <summary>
 			/// Determines whether the task was cancelled.
@@ -753,7 +754,7 @@ namespace GardeNo.Worker.Progress
 			/// <summary>
 			/// Records a new sub-task of the specified task.
 			/// </summary>
-			IWorkTask RecordSubTask(WorkTask parent, long parentTotalWork, string taskId, long totalWork,
+			IWorkTask RecordTask(WorkTask parent, long parentTotalWork, string taskId, long totalWork,
 				string? argName1, object? argValue1,
 				string? argName2, object? argValue2,
 				string? argName3, object? argValue3,
@@ -768,7 +769,7 @@ namespace GardeNo.Worker.Progress
 			/// <summary>
 			/// Reports the progress of the specified task.
 			/// </summary>
-			void UpdateProgress(WorkTask task, UpdateProgressCode code);
+			void TaskEvent(WorkTask task, WorkTask.TaskEvent code);
 		}
     }
 }

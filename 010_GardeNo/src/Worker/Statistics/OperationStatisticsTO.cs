@@ -296,7 +296,7 @@ namespace GardeNo.Worker.Statistics
 		}
 		public IOperationView CreateView(params string[] operations)
 		{
-			return new OperationViewImpl(this, operations);
+			return new OperationView(this, operations);
 		}
 
 		public UInt64 GetCount<T>(params T[] operations)
@@ -839,7 +839,7 @@ namespace GardeNo.Worker.Statistics
 					firstXfer = false;
 				}
 
-				sb.Append(string.Format("{0}:{1}x{2}/{3}", operation, GetCount(operation), ByteUnitConverter.ConvertByteToByteUnitString((long)GetSize(operation)), GetDuration(operation)));
+				sb.Append(string.Format("{0}:{1}x{2}/{3}", operation, GetCount(operation), ByteUnitConverter.ConvertByteToByteUnitString((long)GetSize(operation), true), GetDuration(operation)));
 			}
 			sb.Append(']');
 

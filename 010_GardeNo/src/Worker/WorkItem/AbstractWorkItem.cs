@@ -25,6 +25,9 @@ namespace GardeNo.Worker.WorkItem
 		{
 		}
 
+		/// <summary>Mark of the container holding this item (0 = none), kept in bits 8..30.</summary>
+		internal int Mark { get { return GetState(); } set { SetState(value); } }
+
 		internal int GetState()
 		{
 			// For example, a state of 0x305 gives 3 here and 5 from GetWorkItemState.

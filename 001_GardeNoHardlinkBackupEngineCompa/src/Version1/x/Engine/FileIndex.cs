@@ -99,7 +99,7 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version1.x.Engine
         resolver.SetResourceAlias("FILEINDEX", "fileindex.dtd");
         settings.XmlResolver = resolver;
         fileStream = new FileStream(fileName, FileMode.Open,
-          FileAccess.Read, FileShare.Read);
+          System.IO.FileAccess.Read, FileShare.Read);
         reader = XmlReader.Create(fileStream, settings);
 
         fileVersion = null;

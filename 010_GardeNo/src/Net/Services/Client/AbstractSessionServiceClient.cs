@@ -1,5 +1,3 @@
-using GardeNo.Disposable;
-using GardeNo.Services;
 using GardeNo.Strings.Message;
 using GardeNo.Threading;
 using GardeNo.Utilities;

@@ -1,5 +1,4 @@
 using GardeNo.Component;
-using GardeNo.Services;
 using GardeNo.Strings.Message;
 using GardeNo.Transfer;
 using GardeNo.Utilities;
@@ -9,7 +8,6 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.ServiceModel;
-using GardeNo.Disposable;
 
 namespace GardeNo.Net.Services.Client
 {

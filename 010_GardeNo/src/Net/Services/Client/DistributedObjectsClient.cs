@@ -1,11 +1,9 @@
-using GardeNo.Services;
 using GardeNo.Strings.Message;
 using GardeNo.Transfer;
 using GardeNo.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GardeNo.Disposable;
 
 namespace GardeNo.Net.Services.Client
 {
