@@ -127,8 +127,8 @@ public sealed partial class ShredderFeature : AbstractFeature
             if ((opTimeSpan.Ticks > 0) && (_shreddedFile != null))
             {
                 return RebuildMode.IsEnabled()
-                    ? string.Format(MessageResources.GetRebuildCompletedFormat(), ByteUnitConverter.ConvertByteToByteUnitString(_shreddedFile.Length), DateTimeExtension.ToNiceString(opTimeSpan), ByteUnitConverter.ConvertByteToByteUnitString((long)(_shreddedFile.Length / opTimeSpan.TotalSeconds)))
-                    : string.Format(MessageResources.GetShredCompletedFormat(), ByteUnitConverter.ConvertByteToByteUnitString(_shreddedFile.Length), DateTimeExtension.ToNiceString(opTimeSpan), ByteUnitConverter.ConvertByteToByteUnitString((long)(_shreddedFile.Length / opTimeSpan.TotalSeconds)));
+                    ? string.Format(MessageResources.GetRebuildCompletedFormat(), ByteUnitConverter.ConvertByteToByteUnitString(_shreddedFile.Length), DateTimeExtension.ToNiceString(opTimeSpan, true), ByteUnitConverter.ConvertByteToByteUnitString((long)(_shreddedFile.Length / opTimeSpan.TotalSeconds)))
+                    : string.Format(MessageResources.GetShredCompletedFormat(), ByteUnitConverter.ConvertByteToByteUnitString(_shreddedFile.Length), DateTimeExtension.ToNiceString(opTimeSpan, true), ByteUnitConverter.ConvertByteToByteUnitString((long)(_shreddedFile.Length / opTimeSpan.TotalSeconds)));
             }
 
             return string.Empty;

@@ -26,6 +26,7 @@ using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.Utilities.Extensions;
 using System.Linq;
 using Application = System.Windows.Application;
+using BackupOperation = GardeNo.HardlinkBackup.UI.DialogCore.BackupOperation;
 
 /// <summary>
 /// Handles the backup feature.
@@ -233,7 +234,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Opens a backup file.
     /// </summary>
-    public bool OpenBackupFile()
+    public bool OpenBackupSet()
     {
         // close old document
         if (SetScriptMode(false) == false)
@@ -312,7 +313,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
     }
 
-    public void ShowDispatcherBackupPage()
+    public void CreateNewBackupDefinition()
     {
         switch (this.CurrentBackupState)
         {
@@ -389,6 +390,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
                 case WorkerState.Disposing_Error:
                 case WorkerState.Disposing_Aborted:
                 case WorkerState.Disposing_Success:
+                case WorkerState.FinishedWithErrors:
                     this.GetBackupSessionClosed((BackupSessionClient)session);
                     break;
             }
@@ -838,7 +840,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Reopens the backup file.
     /// </summary>
-    public bool ReopenBackupFile()
+    public bool BackToBackupSelection()
     {
         // check call
         if (CurrentBackupState != BackupState.Finshed)
@@ -976,6 +978,32 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         {
             return SaveAsBackupFile(FileName);
         }
+    }
+
+    /// <summary>
+    /// Writes the backup definition to the file and hands its scheduling to the service.
+    /// </summary>
+    private bool SaveAsBackupFile(string fileName)
+    {
+        string oldFileName = FileName;
+        try
+        {
+            documentModel.DeleteBackupSet(fileName);
+            ServiceLocator.GetService<IScheduleEditor>().SaveToScheduler(fileName);
+        }
+        catch (Exception e)
+        {
+            Logger.Exception(e, "Could not save backup definition \"{0}\"", fileName);
+            if (IsUserInteractionAllowed)
+            {
+                MessageBoxHelper.ShowErrorMessage(e, ErrorMessages.GetResourceManager(), false);
+            }
+            return false;
+        }
+
+        UpdateTitle();
+        BackupFileCreated?.Invoke(oldFileName, fileName);
+        return true;
     }
 
     private bool ValidatePages(bool showMessage)
@@ -1190,6 +1218,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             case WorkerState.Disposing_Error:
             case WorkerState.Disposing_Aborted:
             case WorkerState.Disposing_Success:
+            case WorkerState.FinishedWithErrors:
                 this.GetBackupSessionClosed((BackupSessionClient)sender);
                 break;
         }
@@ -1202,6 +1231,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             case WorkerState.Disposing_Error:
             case WorkerState.Disposing_Aborted:
             case WorkerState.Disposing_Success:
+            case WorkerState.FinishedWithErrors:
                 this.GetRestoreSessionClosed((RestoreSessionClient)sender);
                 break;
         }

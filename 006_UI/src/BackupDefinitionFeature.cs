@@ -202,6 +202,27 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 		m__BackupRunDefinition.UpdateBackupTargetDirectories(m__BackupSetDirectoryNameHelper.CalculateBackupDirectoryName);
 	}
 
+	/// <summary>
+	/// Readies the run definition for a run: waits for the backup set refresh, lines the targets up with
+	/// the definition's target directories and names the new backup sets.
+	/// </summary>
+	public void PrepareBackupRunDefinition()
+	{
+		WaitTillRefreshingBackupSetsFinished();
+		PrepareBackupRunDefinition(m__BackupRunDefinition, m__BackupSetDirectoryNameHelper, OptionsTO.Instance.BackupSetNamingRule);
+	}
+
+	/// <summary>
+	/// One target per target directory, each with its new backup set named by the definition's naming rule
+	/// (or the program's default rule).
+	/// </summary>
+	public static void PrepareBackupRunDefinition(BackupRunDefinitionTO runDefinition, BackupSetDirectoryNameHelper nameHelper, string defaultNamingRule)
+	{
+		runDefinition.UpdateBackupTargets();
+		nameHelper.BackupNamePattern = runDefinition.BackupDefinition.BackupOptions.BackupSetNamingRule ?? defaultNamingRule;
+		runDefinition.UpdateBackupTargetDirectories(nameHelper.CalculateBackupDirectoryName);
+	}
+
 	public BackupSetTO TargetBackupSet => m__BackupRunDefinition.BackupTargets.Count > 0 ? m__BackupRunDefinition.BackupTargets[0].TargetBackupSetTO : null;
 
 	public BackupSetTO TargetBackupSet2 => m__BackupRunDefinition.BackupTargets.Count > 1 ? m__BackupRunDefinition.BackupTargets[1].TargetBackupSetTO : null;
@@ -216,7 +237,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 		}
 	}
 
-	public int FindBackupSetIndex(string targetDirectory)
+	public int CountFiles(string targetDirectory)
 	{
 		if (!HasSecondBackupTarget)
 		{

@@ -11,6 +11,7 @@ using GardeNo.Worker.Statistics.Extensions;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.Transfer;
 using GardeNo.UI.Utilities;
+using BackupOperation = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation;
 
 public sealed class BackupSummaryViewModel : AbstractFeature
 {

@@ -34,7 +34,7 @@ public interface IBackupDefinitionEditor
 
   bool HasChangedSinceLastSave { get; }
 
-  int FindBackupSetIndex(string backupSetName);
+  int CountFiles(string backupSetName);
   void RefreshBackupSets();
   void SaveBackupDefinition();
   void SwitchOfflineTarget();
@@ -44,6 +44,7 @@ public interface IBackupDefinitionEditor
   bool IsBackupSetNameTaken(string backupSetName);
   void DeleteBackupSet(string backupSetName);
   bool ValidateDefinition();
+  void PrepareBackupRunDefinition();
 }
 
 public enum BackupState
@@ -90,6 +91,9 @@ public interface IBackupController
   bool IsReadOnlyTarget();
   bool CanRunInBackground();
   bool SetScriptMode(bool isScriptMode);
+  bool OpenBackupSet();
+  bool BackToBackupSelection();
+  void CreateNewBackupDefinition();
 }
 
 /// <summary>Service client</summary>

@@ -237,12 +237,20 @@ public sealed class Program
     }
     else
     {
-      // run application....
-      Application app = new Application();
-      app.Exit += new ExitEventHandler(OnExit);
-      app.Startup += new System.Windows.StartupEventHandler(App_Startup);
-      app.Run();
+      RunApplication();
     }
+  }
+
+  /// <summary>
+  /// Runs the WPF application; kept apart from Main so the modes above run without WPF (Mono compiles whole methods).
+  /// </summary>
+  private static void RunApplication()
+  {
+    // run application....
+    Application app = new Application();
+    app.Exit += new ExitEventHandler(OnExit);
+    app.Startup += new System.Windows.StartupEventHandler(App_Startup);
+    app.Run();
   }
 
   static void App_StartupUnhandledException(object sender, UnhandledExceptionEventArgs e)

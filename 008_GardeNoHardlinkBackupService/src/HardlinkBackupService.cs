@@ -160,7 +160,7 @@ public class HardlinkBackupService : ServiceBase {
 			Logger.Info( "Starting {0} Version {1} {2}", ServiceName, AssemblyHelper.GetAssemblyVersionAsString( AssemblyHelper.GetAssembly() ), startAsRealService ? "as real service" : "in client process" );
 			using ITimingLogger sw = Logger.LogTiming( "Started Service {0} in {TIME}.", ServiceName );
 			try {
-				Engine.Service.Server.HardlinkBackupServiceFactory.Start( ServiceName, serviceHostFactory );
+				Engine.Service.Server.HardlinkBackupServiceFactory.Start( ServiceName, serviceHostFactory, startAsRealService );
 			}
 			catch ( Exception e ) {
 				// A failed server start is not rethrown: the timing message is rewritten, the

@@ -626,5 +626,16 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 				return -1;
 			}
 		}
+
+		// Names the index and HelperData use for the helpers above.
+		internal static int CompareDateTime(DateTime first, DateTime second) => CompareDateTimes(first, second);
+
+		internal static bool SpanEquals(byte[] first, byte[] second) => BytesEqual(first, second);
+
+		internal static string ChecksumToString(byte[] checksum) => ByteArrayToString(checksum);
+
+		internal static string checksumToString(byte[] checksum) => ByteArrayToString(checksum);
+
+		internal static byte[] checksumFromString(string checksum) => ParseChecksumString(checksum);
 	}
 }

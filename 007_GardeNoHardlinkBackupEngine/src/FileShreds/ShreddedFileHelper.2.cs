@@ -16,6 +16,15 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
     {
         public delegate void ShredOperationDelegate(FileShred shred, DateRange operationDuration);
 
+        // Task ids and argument names of the progress tasks of ShreddedFileProcess.
+        internal const string PROGRESS_TASK_NAME = ShreddedFileTaskIDs.SHRED_PROCESS_BLOCK;
+        internal const string PROGRESS_TASK_VERIFY_NAME = ShreddedFileTaskIDs.SHRED_VERIFY_BLOCK;
+        internal const string PROGRESS_TASK_SHREDINDEX = ShreddedFileTaskIDs.ARG_SHRED_NUMBER;
+        internal const string PROGRESS_TASK_ORIGIN = "ShredOriginNumber";
+        internal const string PROGRESS_TASK_SHREDORIGIN = ShreddedFileTaskIDs.ARG_SHRED_ORIGIN;
+        internal const string PROGRESS_TASK_CHECKSUM = ShreddedFileTaskIDs.ARG_SHRED_CHECKSUM;
+        internal const string PROGRESS_TASK_SHREDFILENAME = ShreddedFileTaskIDs.ARG_SHRED_FILEPATH;
+
         public static bool IsPartedFile(string fileName, FileSystem fileSystem = null)
         {
             return ShreddedFile.IsShreddedFile(fileName, fileSystem);

@@ -13,11 +13,12 @@ using GardeNo.Progress;
 using GardeNo.Threading;
 using GardeNo.Utilities;
 using GardeNo.Win32;
+using CopyResult = GardeNo.IO.FileAccess.CopyResult;
 
 
 namespace GardeNo.HardlinkBackup.Engine.FileShreds
 {
-	internal sealed partial class ShreddedFileHelper
+	internal sealed class ShreddedFileProcess
 	{
 		readonly IFileAccessInfoWrite		FileAccessInfoWrite;
 		readonly IFileAccessBasic			FileAccessBasic;
@@ -30,7 +31,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		ShreddedFileHelper.ShredOperationDelegate							shredOperationDelegate;
 
 
-		public ShreddedFileHelper(
+		public ShreddedFileProcess(
 			string										shreddedFilePath,
 			string										accessIdentifier							= null,
 			IFileAccessInfoWrite						fileAccessInfoWrite							= null,
@@ -42,7 +43,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		{ }
 
 
-		public ShreddedFileHelper(
+		public ShreddedFileProcess(
 			ShreddedFile								shreddedFile,
 			IFileAccessInfoWrite						fileAccessInfoWrite							= null,
 			IFileAccessBasic							fileAccessBasic								= null,
@@ -53,9 +54,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 			ArgumentChecker.CheckNotNull(innerIndirectShreddedFiles, "indirectShreddedFiles");
 
 			this.FileAccessInfoWrite													= fileAccessInfoWrite	?? FileSystem.Instance;
-			// When no basic access is given, it falls back to the info-write argument as passed,
-			// not to the FileSystem.Instance default, so it may stay null.
-			this.FileAccessBasic														= fileAccessBasic		?? fileAccessInfoWrite;
+			// When no basic access is given, it falls back to the info-write access (FileSystem.Instance by default).
+			this.FileAccessBasic														= fileAccessBasic		?? this.FileAccessInfoWrite;
 
 			this.shreddedFile															= shreddedFile;
 			if (innerIndirectShreddedFiles == null) {
@@ -72,7 +72,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		/// Lock-free add: the delegate is combined again and the swap retried until no other thread
 		/// has changed the field in the meantime.
 		/// </summary>
-		public void AddShredOperationDelegate(ShreddedFileHelper.ShredOperationDelegate shredOperationDelegate)
+		public void AddShredOperationCallback(ShreddedFileHelper.ShredOperationDelegate shredOperationDelegate)
 		{
 			ShreddedFileHelper.ShredOperationDelegate										expected;
 			ShreddedFileHelper.ShredOperationDelegate										result					= this.shredOperationDelegate;
@@ -85,7 +85,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		}
 
 
-		public void RemoveShredOperationDelegate(ShreddedFileHelper.ShredOperationDelegate shredOperationDelegate)
+		public void RemoveShredOperationCallback(ShreddedFileHelper.ShredOperationDelegate shredOperationDelegate)
 		{
 			ShreddedFileHelper.ShredOperationDelegate										expected;
 			ShreddedFileHelper.ShredOperationDelegate										result					= this.shredOperationDelegate;
@@ -112,9 +112,9 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		}
 
 
-		public ShreddedFile GetShreddedFile()
+		public ShreddedFile ShreddedFile
 		{
-			return this.shreddedFile;
+			get { return this.shreddedFile; }
 		}
 
 
@@ -154,7 +154,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		}
 
 
-		public IEnumerable<Exception> WriteTo(string filePath, CopyFileOptions copyFileOptions, IProgressMonitor progressMonitor)
+		public IEnumerable<Exception> RebuildFileTo(string filePath, CopyFileOptions copyFileOptions, IProgressMonitor progressMonitor)
 		{
 			if (filePath == null) {
 				filePath = shreddedFile.FilePath;
@@ -168,17 +168,21 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 			IFileSystemEntryInfo	fsei					= new FileSystemEntryInfo(filePath, false, null, shreddedFile.FileAttributes.Attributes, shreddedFile.Length, null, shreddedFile.FileAttributes.CreationTime, shreddedFile.FileAttributes.ModificationTime, shreddedFile.FileAttributes.AccessTime, shreddedFile.FileAttributes.SecurityDescription, false, false, false, new Exception[] { });
 			// Attributes, times and security are applied only after the stream is written, because
 			// writing the content would change the modification and access times.
-			this.WriteTo(this.FileAccessInfoWrite.Open(filePath, FileMode.Create, FileAccess.Write, FileShare.None, CopyFileOptions.None), filePath, copyFileOptions, progressMonitor);
+			this.RebuildFileTo(this.FileAccessInfoWrite.Open(filePath, FileMode.Create, System.IO.FileAccess.Write, FileShare.None, CopyFileOptions.None), filePath, copyFileOptions, progressMonitor);
 
 			// Access-denied errors while setting attributes are turned into warnings only when
 			// lowest privileges are requested.
-			FileSystemEntryResult	fser					= FileAccessInfoWrite.ApplyFileAttributes(filePath, fsei, ensureFile: true, ensureFileTimes: true, ensureHiddenAttribute: true, ensureAclProtection: true, ignoreAccessDeniedExceptions: copyFileOptions.Includes(CopyFileOptions.LowestPriviledges));
+			try {
+				FileAccessInfoWrite.ApplyFileAttributes(filePath, fsei, true, true, true, true, true);
+			} catch (UnauthorizedAccessException e) when (copyFileOptions.Includes(CopyFileOptions.LowestPriviledges)) {
+				return new Exception[] { e };
+			}
 
-			return fser.Warnings;
+			return new Exception[0];
 		}
 
 
-		public void WriteTo(Stream outputStream, string filePath, CopyFileOptions copyFileOptions, IProgressMonitor progressMonitor)
+		public void RebuildFileTo(Stream outputStream, string filePath, CopyFileOptions copyFileOptions, IProgressMonitor progressMonitor)
 		{
 			if (filePath == null) {
 				filePath = shreddedFile.FilePath;
@@ -196,7 +200,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		}
 
 
-		public void CreateFrom(string filePath, CopyFileOptions copyFileOptions, bool write, IProgressMonitor progressMonitor)
+		public void ShredFile(string filePath, CopyFileOptions copyFileOptions, bool write, IProgressMonitor progressMonitor)
 		{
 			ArgumentChecker.CheckNotNull(filePath, "filePath");
 
@@ -240,7 +244,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		/// Rebuilds this block set from another one, keeping the source block length and order, so
 		/// whole blocks are copied or hardlinked without re-reading the original file.
 		/// </summary>
-		public void CreateFrom(IShreddedFile source, CopyFileOptions copyFileOptions, bool write, IInnerFilesFilter innerFilesFilter, IProgressMonitor progressMonitor)
+		public void ShredFile(IShreddedFile source, CopyFileOptions copyFileOptions, bool write, IInnerFilesFilter innerFilesFilter, IProgressMonitor progressMonitor)
 		{
 			ArgumentChecker.CheckNotNull(source, "source");
 
@@ -297,7 +301,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 							// still exists on disk is used as the shared source.
 							if (!foundInternally && (innerFilesFilter != null)) {
 								IFileAccessHardlink					hardlinkFileAccess					= FileAccessBasic.ElevateTo<IFileAccessHardlink>();
-								string[]							allMaybeIndirectShreddedFiles		= Enumerable.ToArray(innerFilesFilter.GetInnerTargetFilePaths(shredFileName, hardlinkFileAccess.GetHardlinks(sourceShredFilePath), withStreamCountList: false).Where(path => ShreddedFile.IsValidShredFilePath(path)));
+								string[]							allMaybeIndirectShreddedFiles		= Enumerable.ToArray(innerFilesFilter.GetInnerTargetFilePaths(shredFileName, hardlinkFileAccess.GetHardlinks(sourceShredFilePath)).Where(path => ShreddedFile.IsValidShredFilePath(path)));
 								if (allMaybeIndirectShreddedFiles.Length != 0) {
 									int									indexOfFirstExisting				= 0;
 									while ((indexOfFirstExisting < allMaybeIndirectShreddedFiles.Length) && !FileAccessBasic.FileExists(allMaybeIndirectShreddedFiles[indexOfFirstExisting])) { ++indexOfFirstExisting; }
@@ -427,7 +431,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 			try {
 				// Each call creates its own hash algorithm because calls can run in parallel and a
 				// HashAlgorithm instance must not be used by two threads at once.
-				string							shredChecksum							= ShreddedFile.ChecksumToString(ShreddedFileHelper.CreateHashAlgorithm().ComputeHash(buffer, 0, bufferLength));
+				string							shredChecksum							= ShreddedFile.ChecksumToString(CreateHashAlgorithm().ComputeHash(buffer, 0, bufferLength));
 				shredProgressMonitorTask[ShreddedFileHelper.PROGRESS_TASK_ORIGIN]		= fileShredIndex;
 				shredProgressMonitorTask[ShreddedFileHelper.PROGRESS_TASK_CHECKSUM]		= shredChecksum;
 				shredProgressMonitorTask.Worked(90);

@@ -107,16 +107,16 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 		/// <summary>"" for the parent itself, the rest for a child, null for anything else.</summary>
 		private static string GetRelative(string parent, string path)
 		{
-			if (path == null)
+			if (path == null || string.IsNullOrEmpty(parent))
+			{
+				return path;
+			}
+			if (!PathUtilities.IsParentOrEqual(parent, path))
 			{
 				return null;
 			}
-			if (string.IsNullOrEmpty(parent) || path.Equals(parent))
-			{
-				return string.IsNullOrEmpty(parent) ? path : string.Empty;
-			}
 			string suffixed = PathUtilities.GetSuffixedPathName(parent);
-			return path.StartsWith(suffixed) ? path.Substring(suffixed.Length) : null;
+			return path.Length <= suffixed.Length ? string.Empty : path.Substring(suffixed.Length);
 		}
 
 		private static string Combine(string parent, string relative)

@@ -75,9 +75,9 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
                 }
                 else if(fileVariant.IsDirectory && fileVariant.FileStatistics != null)
                 {
-                    // Falls back to Unknown when the original file info is missing so that
+                    // Falls back to Directory when the original file info is missing so that
                     // GetFileTypeIndex does not throw.
-                    FileType type = (FileType?) fileVariant.OriginalFileInfo?.FileType ?? FileType.Unknown;
+                    FileType type = (FileType?) fileVariant.OriginalFileInfo?.FileType ?? FileType.Directory;
                     fileStatistics.AddSubDirectory(type, fileVariant.FileStatistics);
                 }
             }

@@ -19,5 +19,9 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
         /// WARNING! if any subdirectory has applied filter, subdirectories of that directory are not considered!
         /// </summary>
         All,
+        /// <summary>
+        /// The files counted by DirInfo: the same as <see cref="All"/>.
+        /// </summary>
+        VisibleFiles = All,
     }
 }

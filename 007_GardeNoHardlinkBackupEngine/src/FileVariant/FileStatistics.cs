@@ -18,14 +18,15 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
         private const int COUNT_MEASURES = 2;
 
         private static readonly FileType[] FILETYPES = new FileType[]
-            {FileType.Unknown, FileType.Directory, FileType.Junction, FileType.File, FileType.Hardlink, FileType.Symlink, FileType.Symdir};
+            {FileType.ShreddedFile, FileType.Directory, FileType.DirectoryJunction, FileType.File, FileType.FileHardlink, FileType.FileSymbolicLink, FileType.DirectorySymbolicLink};
 
         private static readonly FileCompareState[] FILECOMPARESTATES = new FileCompareState[]
-            {FileCompareState.NotExisting, FileCompareState.Unchanged, FileCompareState.Reverted, FileCompareState.New, FileCompareState.Changed, FileCompareState.Deleted};
+            {FileCompareState.NotExisting, FileCompareState.Unchanged, FileCompareState.Reverted, FileCompareState.New, FileCompareState.Changed, FileCompareState.Deleted,
+             FileCompareState.DirectoryInternalHardlink, FileCompareState.DirectoryInternalHardlinkOrSymlinkTarget, FileCompareState.External};
 
         /// <summary>
-        /// Layout: type slots first (7 types × 2 = 14), then compare-state slots (6 states × 2 =
-        /// 12), 26 in total. For example, Changed has state index 4, so its count slot is 14 + 4*2
+        /// Layout: type slots first (7 types × 2 = 14), then compare-state slots (9 states × 2 =
+        /// 18), 32 in total. For example, Changed has state index 4, so its count slot is 14 + 4*2
         /// = 22 and its size slot is 23.
         /// </summary>
         private static readonly int COUNT_FILETYPES_SIZE = FILETYPES.Length * 2;
@@ -299,19 +300,19 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
         {
             switch (fileType)
             {
-                case FileType.Unknown:
+                case FileType.ShreddedFile:
                     return 0;
                 case FileType.Directory:
                     return 1;
-                case FileType.Junction:
+                case FileType.DirectoryJunction:
                     return 2;
                 case FileType.File:
                     return 3;
-                case FileType.Hardlink:
+                case FileType.FileHardlink:
                     return 4;
-                case FileType.Symlink:
+                case FileType.FileSymbolicLink:
                     return 5;
-                case FileType.Symdir:
+                case FileType.DirectorySymbolicLink:
                     return 6;
                 default:
                     // FileType values outside these seven throw, including values added to the
@@ -340,6 +341,12 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
                     return 4;
                 case FileCompareState.Deleted:
                     return 5;
+                case FileCompareState.DirectoryInternalHardlink:
+                    return 6;
+                case FileCompareState.DirectoryInternalHardlinkOrSymlinkTarget:
+                    return 7;
+                case FileCompareState.External:
+                    return 8;
                 default:
                     throw new ArgumentException("Wrong backup state");
             }

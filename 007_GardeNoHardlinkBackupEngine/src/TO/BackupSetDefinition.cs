@@ -14,7 +14,9 @@ public enum BackupStatus {
     Failed,
     // Names of the version 2 files and readers (XmlIgnore: no duplicate values for XmlSerializer)
     [XmlIgnore] Finished = Completed,
-    [XmlIgnore] Broken = Failed
+    [XmlIgnore] Broken = Failed,
+    // a completed set whose errors are in its summary (BackupMessageHelper: COMPLETEDWITHERRORS)
+    [XmlIgnore] CompletedWithErrors = Completed
 }
 
 [Serializable]

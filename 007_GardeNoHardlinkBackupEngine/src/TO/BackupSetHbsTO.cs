@@ -43,7 +43,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
             PropertyDefinition.Register<Guid, BackupSetHbsTO>("Id", () => Guid.Empty);
 
         public static readonly PropertyDefinition BACKUP_NAME_PROPERTY =
-            PropertyDefinition.Register<String, BackupSetHbsTO>("BackupName", () => null);
+            PropertyDefinition.Register<String, BackupSetHbsTO>("BackupName", (String)null);
         public static readonly PropertyDefinition BACKUP_DATE_PROPERTY =
             PropertyDefinition.Register<DateTime, BackupSetHbsTO>("BackupDate", () => DateTime.Now);
         public static readonly PropertyDefinition BACKUP_MODE_PROPERTY =
@@ -55,15 +55,15 @@ namespace GardeNo.HardlinkBackup.Engine.TO
             PropertyDefinition.Register<BackupSetManagingMode, BackupSetHbsTO>(
                 "ManagingMode", () => BackupSetManagingMode.Auto);
         public static readonly PropertyDefinition BACKUP_SET_DIRECTORY_PROPERTY =
-            PropertyDefinition.Register<String, BackupSetHbsTO>("BackupSetDirectory", () => null);
+            PropertyDefinition.Register<String, BackupSetHbsTO>("BackupSetDirectory", (String)null);
         public static readonly PropertyDefinition LOG_FILE_PROPERTY =
-            PropertyDefinition.Register<String, BackupSetHbsTO>("LogFile", () => null);
+            PropertyDefinition.Register<String, BackupSetHbsTO>("LogFile", (String)null);
 
         public static readonly PropertyDefinition BACKUP_SUMMARY_PROPERTY =
-            PropertyDefinition.Register<BackupSummaryTO, BackupSetHbsTO>("BackupSummary", () => null);
+            PropertyDefinition.Register<BackupSummaryTO, BackupSetHbsTO>("BackupSummary", (BackupSummaryTO)null);
 
         public static readonly PropertyDefinition BACKUP_DEFINITION_PROPERTY =
-            PropertyDefinition.Register<BackupDefinitionTO, BackupSetHbsTO>("BackupDefinition", () => null);
+            PropertyDefinition.Register<BackupDefinitionTO, BackupSetHbsTO>("BackupDefinition", (BackupDefinitionTO)null);
 
 
         public BackupSetHbsTO()
@@ -252,7 +252,9 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                 {
                     if (includeSummary)
                     {
-                        XmlSerializer backupDefinitionSerializer = new XmlSerializer(typeof(BackupDefinitionTO), reader.NamespaceURI);
+                        // the same root as WriteXml gives it (XmlRoot of BackupDefinitionTO names another element and namespace)
+                        XmlSerializer backupDefinitionSerializer = new XmlSerializer(typeof(BackupDefinitionTO),
+                            new XmlRootAttribute { ElementName = XML_ELEMENT_DEFINITION, Namespace = reader.NamespaceURI, IsNullable = true });
                         BackupDefinition = (BackupDefinitionTO)backupDefinitionSerializer.Deserialize(reader);
                     }
                     else

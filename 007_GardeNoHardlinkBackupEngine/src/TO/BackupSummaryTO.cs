@@ -347,10 +347,10 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                             if (entry != null)
                                 BackupErrors.Add(entry);
                         }
-                        // closes the errors and the summary element, as above without errors
-                        reader.ReadEndElement();
                         reader.ReadEndElement();
                     }
+                    // the summary's own end tag, so a following sibling (the definition) is read
+                    reader.ReadEndElement();
                 }
             }
         }

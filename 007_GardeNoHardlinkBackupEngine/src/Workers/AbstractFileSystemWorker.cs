@@ -56,7 +56,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
         /// </summary>
         protected void CheckErrorOnStopRequested(Exception exception)
         {
-            if (CheckIsStopRequested(false, errorOnIsStopped: true))
+            if (CheckIsStopRequested(false, true))
                 throw new WorkerStoppedException(this, exception);
         }
 

@@ -139,7 +139,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
         /// </summary>
         public static readonly BackupMessageCommand BACKUPMODEMIRROR = new BackupMessageCommand(BackupResources.MSG_BACKUP_MODE_MIRROR, "TVR", delegate(BackupMessageHelper e)
         {
-            return e.BackupDefinition.BackupMode == BackupDefinition.BackupMode.Mirror;
+            return e.BackupDefinition.BackupMode == BackupMode.Mirror;
         });
 
         public static readonly BackupMessageCommand COPYCOUNT = new BackupMessageCommand("CopyCount", delegate(BackupMessageHelper e)
@@ -275,17 +275,17 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 
         public static readonly BackupMessageCommand BACKUPMODEHARDLINK = new BackupMessageCommand(BackupResources.MSG_BACKUP_MODE_HARDLINK, "TVR", delegate(BackupMessageHelper e)
         {
-            return e.BackupDefinition.BackupMode == BackupDefinition.BackupMode.Hardlink;
+            return e.BackupDefinition.BackupMode == BackupMode.Hardlink;
         });
 
         public static readonly BackupMessageCommand BACKUPMODELINKSCRIPT = new BackupMessageCommand(BackupResources.MSG_BACKUP_MODE_LINKSCRIPT, "TVR", delegate(BackupMessageHelper e)
         {
-            return e.BackupDefinition.BackupMode == BackupDefinition.BackupMode.LinkScript;
+            return e.BackupDefinition.BackupMode == BackupMode.LinkScript;
         });
 
         public static readonly BackupMessageCommand BACKUPMODEMOVE = new BackupMessageCommand(BackupResources.MSG_BACKUP_MODE_MOVE, "TVR", delegate(BackupMessageHelper e)
         {
-            return e.BackupDefinition.BackupMode == BackupDefinition.BackupMode.Move;
+            return e.BackupDefinition.BackupMode == BackupMode.Move;
         });
 
         public static readonly BackupMessageCommand FAILED = new BackupMessageCommand(BackupResources.MSG_FAILED, "TVR", delegate(BackupMessageHelper e)

@@ -1,5 +1,5 @@
 using System;
-using GardeNo.HardlinkBackup.Engine.FileInfo;
+using GardeNo.IO.FileInfo;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.Engine.Workers.WorkItem;
 using GardeNo.Utilities;
@@ -16,6 +16,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
         public const string ARG_SOURCE_PATH = "sourcepath";
         public const string ARG_SOURCE_DISPLAY_PATH = "sourcedisplaypath";
         public const string ARG_FILE_INFO = "fileinfo";
+        public const string ARG_TARGET_FILE_SYSTEM_ENTRY_INFO = "targetfilesystementryinfo";
 
         public static void Set(this WorkTaskInfo taskInfo, string name, string targetPath, IFileInfo finfo)
         {

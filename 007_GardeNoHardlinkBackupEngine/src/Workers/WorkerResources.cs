@@ -46,6 +46,8 @@ namespace GardeNo.HardlinkBackup.Engine.Properties
 		public static string FullBackup_Info_Finish => nameof(FullBackup_Info_Finish);
 		public static string FullBackup_Info_PrepareBackupSets => nameof(FullBackup_Info_PrepareBackupSets);
 		public static string FullBackup_Info_Start => nameof(FullBackup_Info_Start);
+		public static string Engine_ConfigDir_0_IsFileNotDirectory => nameof(Engine_ConfigDir_0_IsFileNotDirectory);
+		public static string Engine_ConfigDir_0_does_not_exist_and_cannot_be_created => nameof(Engine_ConfigDir_0_does_not_exist_and_cannot_be_created);
 	}
 }
 
@@ -79,6 +81,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 		public static string CheckDirectoryNotExistsCreateFailed => nameof(CheckDirectoryNotExistsCreateFailed);
 		public static string CompareDirectory => nameof(CompareDirectory);
 		public static string Directory => nameof(Directory);
+		public static string DirectoryIsInconsistent => nameof(DirectoryIsInconsistent);
 		public static string InitializeCheckBackupSetsMessage => nameof(InitializeCheckBackupSetsMessage);
 		public static string InitializeCreateTargetDirectory => nameof(InitializeCreateTargetDirectory);
 		public static string InitializeCreateTargetDirectoryFailed => nameof(InitializeCreateTargetDirectoryFailed);

@@ -12,6 +12,8 @@ namespace GardeNo.Net {
     /// <summary>Holds a service instance.</summary>
     public interface IServiceHolder<out TServiceType> {
         TServiceType Service { get; }
+        /// <summary>Raised when the channel to the service faults (the tray exits on it).</summary>
+        event Action ChannelFaulted;
     }
 
     /// <summary>Creates service hosts for service interfaces.</summary>

@@ -286,6 +286,9 @@ namespace GardeNo.Progress
 			}
 		}
 
+		/// <summary>The name the file shredder's window model reads (same as <see cref="CancelRequested" />).</summary>
+		public bool IsCancelRequested => CancelRequested;
+
 		/// <summary>
 		///     Gets or sets whether the task should enable its cancel support.
 		/// </summary>

@@ -71,25 +71,6 @@ namespace GardeNo.Worker
 			return base.CheckIsStopRequested(false, false);
 		}
 
-		public IWorkTask RecordTask(String taskId, Int64 totalWork,
-											   String argName1 = null, Object argValue1 = null,
-											   String argName2 = null, Object argValue2 = null,
-											   String argName3 = null, Object argValue3 = null,
-											   String argName4 = null, Object argValue4 = null,
-											   String argName5 = null, Object argValue5 = null,
-											   String argName6 = null, Object argValue6 = null,
-											   String argName7 = null, Object argValue7 = null,
-											   String argName8 = null, Object argValue8 = null,
-											   String argName9 = null, Object argValue9 = null,
-											   String argName10 = null, Object argValue10 = null)
-		{
-			return ((IWorkTaskRecorder)(this.ProgressCalculator)).RecordTask(taskId, totalWork,
-												  argName1, argValue1, argName2, argValue2, argName3, argValue3,
-												  argName4, argValue4, argName5, argValue5, argName6, argValue6,
-												  argName7, argValue7, argName8, argValue8, argName9, argValue9,
-												  argName10, argValue10);
-		}
-
 		public new CancellationToken StopAbortCancellationToken
 		{
 			get

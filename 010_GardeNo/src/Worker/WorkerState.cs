@@ -17,6 +17,13 @@ namespace GardeNo.Worker
         Failed = 6,
         // Other spellings used by callers.
         Created = Init,
-        Finished = FinishedSuccessful
+        Finished = FinishedSuccessful,
+        Unknown = Init, NotStarted = Init, NOT_STARTED = Init,
+        RUNNING = Running,
+        StopRequested = Paused,
+        Disposing_Aborted = Stopped,
+        Success = FinishedSuccessful, OK = FinishedSuccessful, FINISHED = FinishedSuccessful, Disposing_Success = FinishedSuccessful,
+        HintsOrInfo = FinishedWithErrors, Alert = FinishedWithErrors, FINISHED_WITH_ERROR = FinishedWithErrors,
+        CANCELED = Failed, Error = Failed, Disposing_Error = Failed
     }
 }

@@ -489,6 +489,20 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
             return FileVersionChangeResult.NoChange;
         }
 
+        /// <summary>
+        /// Records <paramref name="alias"/> (with the Alias flag) as used by the backup set and
+        /// standing for <paramref name="original"/>, which ResolveAlias then returns.
+        /// </summary>
+        public FileVersionChangeResult AddAlias(FileVersion alias, FileVersion original, Guid backupSetId)
+        {
+            FileVersionChangeResult result = AddUsedBy(alias, backupSetId);
+            FilesTableEntry table = FilesTable(FilesTableEntry.CreateKey(alias));
+            table.OriginalName = original.FullName;
+            table.LastWriteTimeUtc = original.VersionTime;
+            this.db[table.Key] = table.ToValueString();
+            return result;
+        }
+
         public FileVersionChangeResult RemoveUsedBy(FileVersion fileVersion, Guid backupSetId)
         {
             ArgumentChecker.CheckNotNull(fileVersion, "fileVersion");

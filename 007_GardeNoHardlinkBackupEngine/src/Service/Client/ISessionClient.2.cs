@@ -5,7 +5,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
     /// <summary>
     /// Client for the session to perform actions with the session
     /// </summary>
-    public interface ISessionClient
+    public partial interface ISessionClient
     {
         /// <summary>
         /// Fired, if the state of the session changed

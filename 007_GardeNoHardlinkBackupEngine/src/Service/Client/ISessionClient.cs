@@ -2,17 +2,10 @@ using System;
 
 namespace GardeNo.HardlinkBackup.Engine.Service.Client;
 
-public interface ISessionClient : IDisposable, ISession
+// The events, DispatchAction and ReconnectAction are declared in ISessionClient.2.cs.
+public partial interface ISessionClient : IDisposable, ISession
 {
-    event Action<ISession, SessionState> SessionStateChanged;
-    event Action<ISession> SessionConnected;
-    event Action<ISession, Exception> SessionDisconnected;
-    
     string ClientId { get; }
 
-    DispatchDelegate DispatchAction { get; set; }
-
-    Func<bool> ReconnectAction { get; set; }
-    
     Exception DisconnectException { get; }
 }

@@ -15,7 +15,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client {
   /// Client proxy for the notification session; it connects to the service in the constructor, so
   /// it is usable as soon as it is created.
   /// </summary>
-  public class NotificationSessionClient : AbstractDeamonSessionClient<INotificationSession>, INotificationSession {
+  public class NotificationSessionClient : AbstractDeamonSessionClient<INotificationSession>, INotificationSession, INotificationSessionCallBack {
     public NotificationSessionClient(
       ServiceFactoryDelegate<ISessionService>
         sessionServiceFactory) : base(sessionServiceFactory) {

@@ -7,6 +7,7 @@ using GardeNo.Logging;
 using GardeNo.Net;
 using GardeNo.Utilities;
 using GardeNo.Worker;
+using BackupDefinition = GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 #endregion
 
@@ -88,7 +89,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client {
       if (!IsConnected) {
         return;
       }
-      if (propertyName == PROPERTY_FINISH_ACTION) {
+      if (propertyName == RestoreSessionProperties.FINISH_ACTION_PROPERTY_NAME) {
         Logger.Info(@"OnSessionPropertyChanged(BackupSetFinishAction) invoked.");
         try {
           lock (this) {

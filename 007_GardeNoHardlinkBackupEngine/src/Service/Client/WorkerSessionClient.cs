@@ -16,7 +16,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client {
   /// the cancel button state from the user's permission.
   /// </summary>
   public abstract class WorkerSessionClient<TSession> :
-      AbstractSessionClient<TSession>, IWorkerSessionClient
+      AbstractSessionClient<TSession>, IWorkerSessionClient, IWorkerSessionCallback
     where TSession : IWorkerSession {
     private readonly MutableBooleanState _cancelButtonState = new MutableBooleanState(true);
     /// <summary>

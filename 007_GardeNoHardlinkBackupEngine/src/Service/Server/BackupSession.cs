@@ -8,6 +8,7 @@ using GardeNo.HardlinkBackup.Engine.Workers.Full;
 using GardeNo.Logging;
 using GardeNo.Utilities;
 using GardeNo.Worker;
+using BackupDefinition = GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 namespace GardeNo.HardlinkBackup.Engine.Service.Server {
    public class BackupSession : WorkerSession, IBackupSession {

@@ -109,12 +109,12 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
          }
 
          try {
-            string[] adressesEMail = message.GetReceiverAdresses(MessageTO.EMailProtocol);
+            string[] adressesEMail = message.GetReceiverAdresses(MessageTO.PROTOCOL_EMAIL);
             if(adressesEMail.Length > 0) {
-               var eMailMailMessage = message.CopyToAddresses(MessageTO.EMailProtocol, adressesEMail);
-               eMailMailMessage.AddReceivers(MessageTO.CCEMailProtocol, message.GetReceiverAdresses(MessageTO.CCEMailProtocol));
-               message.RemoveReceiversByProtocol(MessageTO.EMailProtocol, null);
-               message.RemoveReceiversByProtocol(MessageTO.CCEMailProtocol, null);
+               var eMailMailMessage = message.CopyToAddresses(MessageTO.PROTOCOL_EMAIL, adressesEMail);
+               eMailMailMessage.AddReceivers(MessageTO.PROTOCOL_EMAILCC, message.GetReceiverAdresses(MessageTO.PROTOCOL_EMAILCC));
+               message.RemoveReceiversByProtocol(MessageTO.PROTOCOL_EMAIL, null);
+               message.RemoveReceiversByProtocol(MessageTO.PROTOCOL_EMAILCC, null);
                SendMessageAsMail(eMailMailMessage);
             }
          } finally {
@@ -126,19 +126,19 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
       {
          var eMailMessage = GetEMailConfiguration(message.Sender);
          if(eMailMessage == null || !eMailMessage.IsEMailEnabled) {
-            throw new BackupException(ErrorMessageResources.BackupException_Notification_NoEMailSenderForUserOrDefault, ServiceErrorMessageResources.BackupException_Notification_Location, message.Sender, message.GetReceiverAdressesAsString(MessageTO.EMailProtocol), null);
+            throw new BackupException(ErrorMessageResources.BackupException_Notification_NoEMailSenderForUserOrDefault, ServiceErrorMessageResources.BackupException_Notification_Location, message.Sender, message.GetReceiverAdressesAsString(MessageTO.PROTOCOL_EMAIL), null);
          }
 
          var mailHelper = new EMailHelper(eMailMessage.SMTPServer, eMailMessage.SMTPPort, eMailMessage.SMTPSSL, eMailMessage.EMailAddress, eMailMessage.SMTPUser, eMailMessage.SMTPPassword);
 
          try {
-            mailHelper.SendMail(message.GetReceiverAdresses(MessageTO.EMailProtocol), message.GetReceiverAdresses(MessageTO.CCEMailProtocol), message.Title, message.Text, message.TextFormat == MessageTO.MessageTextFormat.Html);
+            mailHelper.SendMail(message.GetReceiverAdresses(MessageTO.PROTOCOL_EMAIL), message.GetReceiverAdresses(MessageTO.PROTOCOL_EMAILCC), message.Title, message.Text, message.TextFormat == MessageTO.MessageTextFormat.Html);
          } catch(Exception ex) {
             var finalException = ex;
             if(finalException.InnerException != null) {
                finalException = finalException.InnerException;
             }
-            throw new BackupException(ErrorMessageResources.BackupException_Notification_FailedToSendMail, ServiceErrorMessageResources.BackupException_Notification_Location, message.Sender, message.GetReceiverAdressesAsString(MessageTO.EMailProtocol), null, finalException);
+            throw new BackupException(ErrorMessageResources.BackupException_Notification_FailedToSendMail, ServiceErrorMessageResources.BackupException_Notification_Location, message.Sender, message.GetReceiverAdressesAsString(MessageTO.PROTOCOL_EMAIL), null, finalException);
          } finally {
             mailHelper.Dispose();
          }

@@ -24,7 +24,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
       protected override void OnStart()
       {
          try {
-            isReminderFolderSupported = FileSystem.Instance.GetFileSystemCapabilities(@"D:\", false).IsSupported(GardeNo.IO.FileAccess.FileSystemCapability.FileAttributes);
+            isReminderFolderSupported = FileSystem.Instance.GetFileSystemCapabilities(@"D:\", false).IsSupported(GardeNo.IO.FileAccess.FileSystemCapability.CaseSensitiveSearch);
          } catch {
             //Silencing
          }
@@ -40,7 +40,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
             foreach(var r in dRs) {
                foreach(var protocol in r.Message.ReceiverProtocols) {
                   switch(protocol) {
-                     case MessageTO.EMailProtocol:
+                     case MessageTO.PROTOCOL_EMAIL:
                         break;
                      default:
                         throw new Exception("EMail not supported yet");

@@ -6,9 +6,9 @@ using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.Workers.Full;
 using GardeNo.Worker;
-using AbstractSession=GardeNo.Session.AbstractSession;
+using BackupDefinition=GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using Logger=GardeNo.Logging.Logger;
-using ISessionServiceService=GardeNo.Session.AbstractSession.ISessionServiceService;
+using ISessionServiceService=GardeNo.HardlinkBackup.Engine.Service.Server.AbstractSession.ISessionServiceService;
 using GardeNo.Utilities;
 
 #endregion
@@ -122,7 +122,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
 
             lock (this)
             {
-                SessionState.AssertIs(SessionState.NotStarted);
+                SessionState.AssertIs(SessionState.Init);
                 // Set inside the lock together with the state check, so a second ExecuteRestore on
                 // a started session throws before any finish action is changed.
                 FinishAction = restoreDefinition.BackupDefinition.BackupOptions.FinishAction;

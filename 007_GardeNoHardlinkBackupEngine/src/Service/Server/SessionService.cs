@@ -159,7 +159,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
           if ( !FileSystem.Instance.FileExists ( mSnapshotFileName ) ) return;
 
           mTimerSnapshot.Stop ();
-          using ( var stream = FileSystem.Instance.Open ( mSnapshotFileName, FileMode.Open, FileAccess.Read, FileShare.Read ) )
+          using ( var stream = FileSystem.Instance.Open ( mSnapshotFileName, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read ) )
           {
             var streamLength = stream.Length;
             var serializer = new DataContractSerializer ( typeof ( SessionInfoTO ) );
@@ -209,7 +209,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
         try
         {
           var snapshot = 0;
-          using ( var stream = FileSystem.Instance.Open ( mSnapshotFileName, FileMode.Create, FileAccess.Write, FileShare.None ) )
+          using ( var stream = FileSystem.Instance.Open ( mSnapshotFileName, FileMode.Create, System.IO.FileAccess.Write, FileShare.None ) )
           {
             var serializer = new DataContractSerializer ( typeof ( SessionInfoTO ) );
             foreach ( var session in mSessions.Values.Where ( e => e.SessionState != SessionState.Disposing && !( e.SessionState == SessionState.Terminated ) ) )
@@ -425,7 +425,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
       var session        = GetSession ( sessionId );
       var clientCallback = OperationContext.Current.GetCallbackChannel<ISessionServiceCallback> ();
       Logger.Info ( "Connecting session, sessionId: '{0}', clientCallback: '{1}', username: '{2}'", sessionId, clientCallback, username );
-      session.ConnectClient ( clientCallback );
+      session.Attach ( clientCallback );
     }
 
     public void DisconnectSession ( string sessionId )
@@ -436,7 +436,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
         var session        = GetSession ( sessionId );
         var clientCallback = OperationContext.Current.GetCallbackChannel<ISessionServiceCallback> ();
         Logger.Info ( "Disconnecting session, sessionId: '{0}', clientCallback: '{1}'", sessionId, clientCallback );
-        session.DisconnectClient ( clientCallback );
+        session.Detach ( clientCallback );
       }
       catch ( Exception e )
       {

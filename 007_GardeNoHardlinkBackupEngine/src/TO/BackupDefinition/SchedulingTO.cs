@@ -23,6 +23,12 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
 		{
 		}
 
+		/// <summary>Extension of the backup definition files a schedule runs.</summary>
+		public const string DEFAULT_EXTENSION = "." + BackupDefinitionTO.DEFAULT_FILENAME_EXTENSION;
+
+		/// <summary>Extension of the task scheduler's task (plan) files.</summary>
+		public const string PLAN_EXTENSION = ".job";
+
 
 		#region Properties
 		/// <summary>Field property definition</summary>

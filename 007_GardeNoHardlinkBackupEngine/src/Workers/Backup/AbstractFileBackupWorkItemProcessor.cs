@@ -137,7 +137,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
 
         protected void CheckErrorOnStopRequested(Exception exception)
         {
-            if (CheckIsStopRequested(false, errorOnIsStopped: true))
+            if (CheckIsStopRequested(false, true))
                 throw new WorkerStoppedException(Worker, exception);
         }
 
@@ -215,7 +215,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                 {
                     // An error that happens while a stop is pending is treated as a stop, not as a
                     // failure of the item.
-                    if (CheckIsStopRequested(false, errorOnIsStopped: true))
+                    if (CheckIsStopRequested(false, true))
                     {
                         task.Revert();
                         throw new WorkerStoppedException(Worker, exception);

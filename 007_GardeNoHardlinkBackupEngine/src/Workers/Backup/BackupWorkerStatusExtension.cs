@@ -64,7 +64,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
         {
             // No null check here, so a null workerStatus fails inside the LINQ call instead of
             // through the argument checker.
-            return workerStatus.CurrentWorkTasks.FirstOrDefault(e => e[WorkTaskInfoExtension.ARG_BACKUP_OPERATION] != null);
+            return workerStatus.CurrentWorkTasks.FirstOrDefault(e => e[BackupWorkTaskInfoExtension.ARG_OPERATION] != null);
         }
 
         public static BackupOperation GetCurrentBackupOperation(this WorkerStatus workerStatus)
@@ -120,8 +120,18 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                     return GetTargetBackupSetDirectory(baseObject);
                 default:
                     // Unknown keys go to the current work task, and yield null if there is none.
-                    return wti?.GetCalculatedValue(key);
+                    return wti == null ? null : BackupWorkTaskInfoExtension.GetCalculatedValue(wti, key);
             }
         }
+    }
+
+    /// <summary>Variable names a progress message may use (matched in lower case).</summary>
+    public static class VariableExpandingFormatter
+    {
+        public const string NAME_CURRENT_PATH = "currentpath";
+        public const string NAME_CURRENT_PATH_ROOT = "currentpathroot";
+        public const string NAME_TARGET_ROOT_DIRECTORY = "targetrootdirectory";
+        public const string NAME_BACKUP_SET_NAME = "backupsetname";
+        public const string NAME_BACKUP_SET_DIRECTORY = "backupsetdirectory";
     }
 }

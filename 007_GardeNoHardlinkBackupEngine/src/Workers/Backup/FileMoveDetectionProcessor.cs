@@ -8,6 +8,7 @@ using GardeNo.Progress;
 using GardeNo.Utilities.Command;
 using GardeNo.Worker;
 using GardeNo.Worker.Statistics;
+using GardeNo.HardlinkBackup.Engine.FileVariant;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
 {
@@ -62,7 +63,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                         Logger.Message(BackupMessages.ProcessMovedFile, "{0}|{1}", x.Path, e.Path, sameName ? "CLONE" : "DUPLI", x.Name, e.Name);
                     }
                     targetEntryInfo = FileSystem.GetFileSystemEntryInfo(x.Path, false);
-                    workTask[WorkTaskInfoExtension.ARG_TARGET_FILE_SYSTEM_ENTRY_INFO] = targetEntryInfo;
+                    workTask[BackupWorkTaskInfoExtension.ARG_TARGET_FILE_SYSTEM_ENTRY_INFO] = targetEntryInfo;
                     // A negative size from the entry info is recorded as 0 for progress.
                     workTask.Size = targetEntryInfo.FileSize < 0 ? 0 : targetEntryInfo.FileSize;
 
@@ -72,7 +73,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                     while (FileSystem.FileExists(deletePattern))
                         deletePattern = string.Format("{0}.DELETE{1}", e.Path, index++);
 
-                    FileSystem.MoveFile(e.Path, deletePattern);
+                    FileSystem.MoveFile(e.Path, deletePattern, null);
                 }
                 catch (Exception ex)
                 {
@@ -110,7 +111,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                     {
                         // Puts the original back. If that also fails, the target path is left
                         // empty and this is reported as an error.
-                        FileSystem.MoveFile(deletePattern, e.Path);
+                        FileSystem.MoveFile(deletePattern, e.Path, null);
                         ErrorProtocol.AddWarning(new BackupException("ProcessMovedFailed", e.Name, x.Path, e.Path, null, ex));
                     }
                     catch { ErrorProtocol.AddError(new BackupException("ProcessMovedFailedAndRestorefailed", e.Name, x.Path, e.Path, null, ex)); }

@@ -49,7 +49,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
     protected override void CalculateTotalWork(BackupWorkItem workItem)
     {
       // Only items whose calculation finished add to the progress total.
-      if (workItem.WorkItemState != BackupWorkItemState.Finished)
+      if (workItem.WorkItemState != BackupWorkItemState.Created)
         return;
       ProgressCalculator.AddTotalWork(workItem.Operation, workItem.TotalWork);
     }
@@ -69,7 +69,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
       else
       {
         followupScript = new BatchCommandFileWriter();
-        ((ICommandFileWriter<ShellCommands>) followupScript).RootDirectory = WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory;
+        followupScript.RootDirectory = WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory;
       }
     }
 
@@ -83,8 +83,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
         return;
       lock (followupScript)
       {
-        if (((ICommandFileWriter<ShellCommands>) followupScript).Offline)
-          ((ICommandFileWriter<ShellCommands>) followupScript).OpenFile(FileSystem.Open(PathUtilities.CombinePaths(((ICommandFileWriter<ShellCommands>) followupScript).RootDirectory, "followup-error-corrections.bat"), FileMode.Create, FileAccess.Write, FileShare.None, CopyFileOptions.None, -1), Encoding.Default);
+        if (followupScript.Offline)
+          followupScript.OpenFile(FileSystem.Open(PathUtilities.CombinePaths(followupScript.RootDirectory, "followup-error-corrections.bat"), FileMode.Create, System.IO.FileAccess.Write, FileShare.None, CopyFileOptions.None, -1), Encoding.Default);
         ((ICommandFileWriter<ShellCommands>) followupScript).WriteCommand(command, arguments);
       }
     }

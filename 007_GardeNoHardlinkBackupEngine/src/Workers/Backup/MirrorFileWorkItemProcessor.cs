@@ -6,6 +6,7 @@ using GardeNo.Logging;
 using GardeNo.Progress;
 using GardeNo.Utilities;
 using System.IO;
+using GardeNo.HardlinkBackup.Engine.TO;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
 {
@@ -22,7 +23,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
         {
             // Only unstarted items add their work, so a resumed item is not counted into the total
             // twice.
-            if (workItem.WorkItemState == WorkItemState.Unstarted)
+            if (workItem.WorkItemState == BackupWorkItemState.Created)
                 base.ProgressCalculator.AddTotalWork(workItem.Operation, workItem.TotalWork);
         }
 
@@ -54,8 +55,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
             base.InitializeWork();
             // Runs after the base initialization, so the log directory in the target is maintained
             // before any item is processed.
-            FileLogAdapter.MaintainLogDirectory(LogSource.MirrorOrVersionedBackup, 
-                WorkItemContainer.BackupTarget.TargetDirectory, SR.ClearedLogDeletedSourcesMirrorBackup);
+            FileLogAdapter.MaintainLogDirectory(Init.AbstractCreateTargetDirectoryWorker.MAX_MIRROR_BACKUP_LOGS,
+                WorkItemContainer.BackupTarget.TargetDirectory, BackupSetTO.BACKUPLOG_FILENAME_PATTERN);
         }
 
         /// <inheritdoc/>

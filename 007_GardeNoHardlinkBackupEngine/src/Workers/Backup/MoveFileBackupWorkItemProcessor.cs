@@ -51,7 +51,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                                 if (FileSystem.ListEntries(_path, true, true, true).Any())
                                     break;
                                 else DeleteDirectory(backupWorkItem.FullName, _path,
-                                    false, FileLogAdapter.DirectoryIsInconsistent);
+                                    false, Message.DirectoryIsInconsistent);
                             }
                             catch { }
                             _path = PathUtilities.GetParentPath(_path, false);

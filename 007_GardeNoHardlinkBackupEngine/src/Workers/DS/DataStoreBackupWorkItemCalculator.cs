@@ -8,6 +8,7 @@ using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.DS;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.Engine.Workers.WorkItem;
+using BackupOperation = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.DS
 {

@@ -146,7 +146,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS
         /// </summary>
         protected override void CalculateTotalWork(BackupWorkItem workItem)
         {
-            if (workItem.WorkItemState == Iterator.WorkItemState.New)
+            if (workItem.WorkItemState == BackupWorkItemState.Created)
             {
                 this.ProgressCalculator.AddTotalWork(workItem.Operation, workItem.TotalWork);
             }
@@ -161,13 +161,13 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS
             // when opening the store fails below. FileMode.Create truncates scripts left by an
             // earlier run into the same backup set.
             UnixShellCommandFileWriter unixWriter = (UnixShellCommandFileWriter)_linkScript[0];
-            unixWriter.OpenFile(FileSystem.Open(PathUtilities.CombinePaths(this.WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory, "linkto.sh"), FileMode.Create, FileAccess.Write, FileShare.None, CopyFileOptions.None, -1), System.Text.Encoding.UTF8);
+            unixWriter.OpenFile(FileSystem.Open(PathUtilities.CombinePaths(this.WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory, "linkto.sh"), FileMode.Create, System.IO.FileAccess.Write, FileShare.None, CopyFileOptions.None, -1), System.Text.Encoding.UTF8);
             unixWriter.RootDirectory = this.WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory;
 
             BatchCommandFileWriter dosWriter = (BatchCommandFileWriter)_linkScript[1];
             // The batch script uses the system ANSI code page instead of UTF-8, since cmd.exe
             // reads batch files in that code page.
-            dosWriter.OpenFile(FileSystem.Open(PathUtilities.CombinePaths(this.WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory, "linkto.bat"), FileMode.Create, FileAccess.Write, FileShare.None, CopyFileOptions.None, -1), System.Text.Encoding.Default);
+            dosWriter.OpenFile(FileSystem.Open(PathUtilities.CombinePaths(this.WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory, "linkto.bat"), FileMode.Create, System.IO.FileAccess.Write, FileShare.None, CopyFileOptions.None, -1), System.Text.Encoding.Default);
             dosWriter.RootDirectory = this.WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory;
             _linkScript.WriteCommand(ShellCommands.Echo, string.Format("Linking files in '{0}'", this.WorkItemContainer.BackupTarget.TargetBackupSetName));
 

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using CSharpTest.Net.Synchronization;
 using GardeNo.HardlinkBackup.Engine.DS;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.Workers.Delete;
 using GardeNo.HardlinkBackup.Engine.Workers.Index;
 using GardeNo.IO.FileInfoFilter;
-using GardeNo.IO.Logging;
 using GardeNo.Utilities;
 using GardeNo.Worker;
 using GardeNo.Worker.Progress;

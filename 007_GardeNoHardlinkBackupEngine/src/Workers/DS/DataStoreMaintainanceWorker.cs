@@ -10,10 +10,10 @@ using GardeNo.HardlinkBackup.Engine.Workers.Index;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
 using GardeNo.IO.FileAccess;
 using GardeNo.IO.FileInfoFilter;
-using GardeNo.IO.Logging;
 using GardeNo.Utilities;
 using GardeNo.Worker;
 using GardeNo.Worker.Progress;
+using BackupDefinition = GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 	/// <summary>
@@ -155,7 +155,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 							// enumerator is resumed.
 							IEnumerator<IBackupSet> iterator = mainSteps.GetTag<IEnumerator<IBackupSet>>(0);
 							if(iterator == null && !hasLinkBackupSets) {
-								List<IBackupSet> keepSets = existingBackupSets.Where(e => (e.BackupMode == BackupDefinition.BackupMode.HardlinkBackupSet || e.BackupMode == BackupDefinition.BackupMode.LinkScript || e.BackupMode == BackupDefinition.BackupMode.Mirror || e.BackupMode == BackupDefinition.BackupMode.Move) &&
+								List<IBackupSet> keepSets = existingBackupSets.Where(e => (e.BackupMode == BackupDefinition.BackupMode.Hardlink || e.BackupMode == BackupDefinition.BackupMode.LinkScript || e.BackupMode == BackupDefinition.BackupMode.Mirror || e.BackupMode == BackupDefinition.BackupMode.Move) &&
 									e.BackupStatus == BackupStatus.Completed).ToList();
 								hasLinkBackupSets = keepSets.Count > 0;
 								iterator = keepSets.GetEnumerator();
@@ -235,7 +235,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 								// The scan count from the set's summary only adds to the expected
 								// work. Without a summary, progress may run past its estimate.
 								if(backupSet.BackupSummary != null && backupSet.BackupSummary.OperationStatistics != null) {
-									GetCalculator().TotalWork += backupSet.BackupSummary.OperationStatistics.GetCount<ScanOperation>(default(ScanOperation));
+									GetCalculator().TotalWork += (long)backupSet.BackupSummary.OperationStatistics.GetCount<ScanOperation>(default(ScanOperation));
 								}
 								Logger.Info(w.kz(136427405), backupSet.TargetDirectory);
 								String cachePath;
@@ -285,7 +285,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 			while(e.MoveNext()) {
 				IBackupSet backupSet = e.Current;
 				if(backupSet.BackupSummary != null && backupSet.BackupSummary.OperationStatistics != null) {
-					GetCalculator().TotalWork += backupSet.BackupSummary.OperationStatistics.GetCount<ScanOperation>(default(ScanOperation));
+					GetCalculator().TotalWork += (long)backupSet.BackupSummary.OperationStatistics.GetCount<ScanOperation>(default(ScanOperation));
 				}
 				try {
 					Logger.Info(w.kz(136427405), backupSet.TargetDirectory);

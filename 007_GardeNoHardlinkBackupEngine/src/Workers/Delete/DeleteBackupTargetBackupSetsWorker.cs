@@ -77,7 +77,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     /// </summary>
     protected override void OnSubWorkerTerminated(AbstractFileSystemWorker subWorker)
     {
-      if (subWorker.WorkerState == WorkerState.Terminated && subWorker is DeleteBackupSetWorker)
+      if (subWorker.WorkerState == WorkerState.FinishedSuccessful && subWorker is DeleteBackupSetWorker)
       {
         bdf.Add(((DeleteBackupSetWorker) subWorker).BackupSet);
       }
@@ -103,7 +103,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
           DeleteBackupSetWorker dbw = new DeleteBackupSetWorker(backupSet, FileSystem);
           // Each delete worker runs after the previous one has finished, in the order given by
           // MarkedBackupSetsForDeletion.
-          Insert(dbw, WorkerExecutionMode.ON_FINISH, WorkerExecutionMode.ON_FINISH, null);
+          Add(dbw, WorkerExecutionMode.ON_FINISH, WorkerExecutionMode.ON_FINISH);
         }
       }
     }

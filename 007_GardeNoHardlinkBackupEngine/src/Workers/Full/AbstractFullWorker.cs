@@ -132,7 +132,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
 			sessionToCommonLogTarget.Install( new LogManagerLogAdapter( "SESSION_Logger", this._localSessionsLogManager ) );
 			Logger = new InstanceLogger( sessionToCommonLogTarget, 1 );
 			this._common.Logger = Logger;
-			this.ErrorProtocol.Threshold = backupOptions.MaxErrorsThreshold;
+			((ErrorProtocol)this.ErrorProtocol).Threshold = backupOptions.MaxErrorsThreshold;
 		}
 
 		/// <summary>

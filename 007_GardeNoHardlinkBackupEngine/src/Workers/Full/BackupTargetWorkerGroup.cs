@@ -11,6 +11,7 @@ using GardeNo.Logging;
 using GardeNo.Utilities;
 using GardeNo.Worker;
 using GardeNo.Worker.Error;
+using GardeNo.HardlinkBackup.Engine.Workers.Scan;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
 	/// <summary>
@@ -191,19 +192,19 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
 
 			try {
 				switch ( this.BackupProcessorWorker.WorkerState ) {
-					case WorkerState.Completed:
+					case WorkerState.FinishedSuccessful:
+					case WorkerState.FinishedWithErrors:
 						this.BackupSet.BackupStatus = ( this.IsChildWorkerFailed( currentWorkerGroup ) ? BackupStatus.CompletedWithErrors : BackupStatus.Completed );
 						break;
 
-					case WorkerState.Run:
-					case WorkerState.Ready:
-					case WorkerState.Zombie:
+					case WorkerState.Running:
+					case WorkerState.Init:
+					case WorkerState.Paused:
 						this.BackupSet.BackupStatus = BackupStatus.InProgress;
 						break;
 
 					// Canceled and aborted runs are still recorded as Completed.
-					case WorkerState.Canceled:
-					case WorkerState.Aborted:
+					case WorkerState.Stopped:
 						this.BackupSet.BackupStatus = BackupStatus.Completed;
 						break;
 

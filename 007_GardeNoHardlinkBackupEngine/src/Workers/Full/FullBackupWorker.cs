@@ -311,7 +311,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 			DateTime now = DateTime.Now;
 			// When the previous state was Aborted, the notification rules below treat this run as
 			// failed.
-			bool isAbortedRestored = base.PreviousWorkerState == WorkerState.Aborted;
+			bool isAbortedRestored = base.PreviousWorkerState == WorkerState.Failed;
 			IWorkTask workTask = worker.ProgressCalculator.RecordTask("BuildOverallSummary", 1L, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
 			this.OverallBackupSummary.OperationStatistics.Clear();
 			this.OverallBackupSummary.EndTime = now;
@@ -464,8 +464,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 					Text = backupMessageHelper.GenerateMessage(this.BackupRunDefinition.BackupDefinition.Notifications.NotificationEMailMessage),
 					TextFormat = MessageTO.MessageTextFormat.Html
 				};
-				messageTO.AddReceivers(MessageTO.MessageReceiverType.To, this.BackupRunDefinition.BackupDefinition.Notifications.NotificationEMailTo);
-				messageTO.AddReceivers(MessageTO.MessageReceiverType.Cc, this.BackupRunDefinition.BackupDefinition.Notifications.NotificationEMailCc);
+				messageTO.AddReceivers(MessageTO.PROTOCOL_EMAIL, this.BackupRunDefinition.BackupDefinition.Notifications.NotificationEMailTo);
+				messageTO.AddReceivers(MessageTO.PROTOCOL_EMAILCC, this.BackupRunDefinition.BackupDefinition.Notifications.NotificationEMailCc);
 				service.SendMessage(messageTO);
 				break;
 			}
@@ -539,6 +539,11 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 		{
 			OperationStatisticsTO operationStatistics = this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.OperationStatistics;
 			ILogger logger = this.mBackupTargetWorkerGroups[targetIndex].BackupSet.Logger;
+			if (logger == null)
+			{
+				// the run ended before the target set (and its log) was created
+				return;
+			}
 			DateTime endTime = this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.EndTime;
 			TimeSpan timeSpan = endTime.Subtract(this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.StartTime);
 			// This switches the whole thread to the invariant culture, and it stays that way after

@@ -264,7 +264,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             moveItemProcessorWorker.ProgressCalculator.DependentProgressReportable = fileScanWorker.ProgressCalculator;
 
             //add move detection processor
-            if (BackupDefinition.BackupOptions.MoveDetectionMode != FileMoveDetectionMode.None) {
+            if (BackupDefinition.BackupOptions.MoveDetectionMode != MoveDetectionMode.Off) {
                 var moveDetectionProcessor = new FileMoveDetectionProcessor();
                 moveItemProcessorWorker.AddWorkItemProcessor(moveDetectionProcessor);
             }

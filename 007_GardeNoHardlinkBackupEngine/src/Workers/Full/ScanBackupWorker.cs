@@ -109,10 +109,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             worker.StopCondition.Add(workerChacheAndResultCapacityReachedCondition.FollowerStopCondition);
             worker.State.StateChanged += (sender) => {
                 switch (sender.Value) {
-                    case WorkerState.Aborted:
                     case WorkerState.Failed:
-                    case WorkerState.Finished:
-                    case WorkerState.FinishedWithWarnings:
+                    case WorkerState.FinishedSuccessful:
+                    case WorkerState.FinishedWithErrors:
                         // Any terminal state moves the minimum index forward, so the cache can be
                         // trimmed behind it.
                         TrimFileVariantStore();
@@ -204,10 +203,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             secondary.StopCondition.Add(workerChacheAndResultCapacityReachedCondition.FollowerStopCondition);
             secondary.State.StateChanged += (sender) => {
                 switch (sender.Value) {
-                    case WorkerState.Aborted:
                     case WorkerState.Failed:
-                    case WorkerState.Finished:
-                    case WorkerState.FinishedWithWarnings:
+                    case WorkerState.FinishedSuccessful:
+                    case WorkerState.FinishedWithErrors:
                         TrimFileVariantStore();
                         break;
                     case WorkerState.Stopped:

@@ -19,6 +19,11 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index
 
 		public const string TASK_ID_UPLOAD_INDEX = "Index.Upload";
 
+		// The writer's tasks under the names WriteFileIndexProcessor uses: OpenWrite records the
+		// download task while it creates the cache file, Close the upload of the written cache.
+		public const string TASK_ID_INDEX_WRITE_CACHE_FILE_CHECKSUM = TASK_ID_DOWNLOAD_INDEX;
+		public const string TASK_ID_WRITE_INDEX_CACHE_FILE = TASK_ID_UPLOAD_INDEX;
+
 		/// <summary>
 		/// Downloads the index into a local cache file, works on that copy, and uploads it back on
 		/// Close only if it was opened for writing.

@@ -222,7 +222,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
                 settings.CheckCharacters = false;
                 // The DTD is loaded from an embedded resource through this alias, so parsing never
                 // needs the DTD file next to the index.
-                LocalRessourceXmlResolver resolver = new LocalRessourceXmlResolver(typeof(FileIndexReaderWriter).Assembly);
+                LocalRessourceXmlResolver resolver = new LocalRessourceXmlResolver(ResourceNames.INDEX_DTD_RESNAME);
                 resolver.SetResourceAlias(ConfigConstants.INDEX_DTD_FILENAME, ResourceNames.INDEX_DTD_RESNAME);
                 settings.XmlResolver    = resolver;
 

@@ -4,6 +4,7 @@ using GardeNo.IO.FileAccess;
 using GardeNo.Worker;
 using GardeNo.HardlinkBackup.Engine.Workers.WorkItem;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
+using Error = GardeNo.Worker.Error;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
   /// <summary>

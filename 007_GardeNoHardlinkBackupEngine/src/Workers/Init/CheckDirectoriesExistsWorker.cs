@@ -238,7 +238,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init {
         if (driveWatcher.GetValue(true)) {
           return true;
         } else {
-          Logger.Info(Message.WaitForDriveAvailable, rootPath, maximumTimeout.ToNiceString());
+          Logger.Info(Message.WaitForDriveAvailable, rootPath, maximumTimeout.ToNiceString(true));
           // wait for directory exists
           if (driveWatcher.WaitForValue(true, maximumTimeout, StopAbortCancellationToken)) {
             recorder.Finish();

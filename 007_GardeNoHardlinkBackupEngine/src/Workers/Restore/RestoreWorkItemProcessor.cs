@@ -96,7 +96,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Restore
         {
             // Work is counted only for items still in the Initial state, so an item that has
             // already been counted does not add its total again.
-            if (workItem.WorkItemState == WorkItemState.Initial)
+            if (workItem.WorkItemState == BackupWorkItemState.Created)
             {
                 base.ProgressCalculator.AddTotalWork(workItem.Operation, workItem.TotalWork);
             }

@@ -344,7 +344,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
             ++ usableBackupSetCount;
 
             expectedOverallTotalWork 
-                  += backupSetTO.BackupSummary.OperationStatistics.GetCount( 
+                  += (long) backupSetTO.BackupSummary.OperationStatistics.GetCount( 
                                                             ScanOperationExtension.ALL_SCAN_OPERATIONS );
             // Each set's total scan duration is weighted by its operation count, so the average
             // reflects the duration per operation across all usable sets.

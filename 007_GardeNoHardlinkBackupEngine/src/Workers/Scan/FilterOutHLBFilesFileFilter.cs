@@ -1,6 +1,6 @@
 namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
 {
-    using GardeNo.HardlinkBackup.Engine.FileInfo;
+    using GardeNo.IO.FileInfo;
     using GardeNo.HardlinkBackup.Engine.FileIterator;
     using GardeNo.HardlinkBackup.Engine.IO;
     using GardeNo.Utilities;

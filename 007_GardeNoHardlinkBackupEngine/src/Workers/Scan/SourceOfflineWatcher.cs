@@ -1,6 +1,7 @@
 using GardeNo.Utilities;
 using GardeNo.Logging;
 using ResourceAlias = GardeNo.HardlinkBackup.Engine.Properties.Resources;
+using GardeNo.HardlinkBackup.Engine.Workers.Full;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Scan {
     /// <summary>

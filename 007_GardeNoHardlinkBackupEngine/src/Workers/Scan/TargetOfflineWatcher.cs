@@ -2,6 +2,8 @@ using GardeNo.Utilities;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
 using GardeNo.Logging;
 using ResourceAlias = GardeNo.HardlinkBackup.Engine.Properties.Resources;
+using GardeNo.HardlinkBackup.Engine.Workers.Full;
+using GardeNo.Utilities.Extensions;
 
 namespace GardeNo.HardlinkBackup.Engine.Workers.Scan {
     /// <summary>

@@ -95,7 +95,6 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
 					return BackupOperation.FileCopy;
 				case FileType.SymLinkDirWin32:
 				case FileType.SymLinkDirDotNet:
-				case FileType.SymLinkFileWin32:
 				case FileType.SymLinkFileDotNet:
 					break;
 			}

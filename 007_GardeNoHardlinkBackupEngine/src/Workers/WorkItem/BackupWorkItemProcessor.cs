@@ -43,6 +43,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem {
             get { return WorkItemContainer.FileSystem; }
         }
 
+        /// <summary>The role of the worker this processor runs in, for error locations.</summary>
+        protected string Role => Worker.ParentRole;
+
         protected virtual IFileAccessBasic TargetFileAccess
         {
             get { return FileSystem; }
@@ -148,7 +151,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem {
             }
         }
 
-        protected void HardLinkFile(string name, string sourcePath, string targetPath, bool overwrite)
+        protected void HardLinkFile(string name, string sourcePath, string targetPath, bool overwrite = true)
         {
             ArgumentChecker.CheckNotNull(sourcePath, "sourcePath");
             ArgumentChecker.CheckNotNull(targetPath, "targetPath");

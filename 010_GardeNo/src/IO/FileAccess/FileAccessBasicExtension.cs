@@ -1,6 +1,7 @@
 using GardeNo.IO;
 using GardeNo.Progress;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GardeNo.Utilities;
@@ -20,6 +21,11 @@ namespace GardeNo.IO.FileAccess
             // The two flags select directories only; includeLinks decides whether linked entries
             // are listed as well.
             return fileAccess.ListEntries(directory, true, false, includeLinks).ToArray();
+        }
+
+        public static IEnumerable<string> ListEntries(this IFileAccessBasicRead fileAccess, string directory)
+        {
+            return fileAccess.ListEntries(directory, true, true, true);
         }
 
         public static string[] ListFiles(this IFileAccessBasicRead fileAccess, string directory, bool includeLinks = true)
@@ -119,7 +125,9 @@ namespace GardeNo.IO.FileAccess
                 // gives a block size of 0.
                 var blockSize = fileAccess.CalculateCopyBufferSize(sourceFile, srcFileSize);
 
-                copyResult = inputStream.BlockReadFile(sourceFile, blockSize, (i, pos, buffer, len, inputMonitor) => memoryStream.Write(buffer, 0, len), progressMonitor: progressMonitor);
+                // As in WriteAllBytes, CalculateChecksum (Verify) makes the result carry the checksum.
+                copyResult = inputStream.BlockReadFile(sourceFile, blockSize, (i, pos, buffer, len, inputMonitor) => memoryStream.Write(buffer, 0, len),
+                    (copyFileOptions & CopyFileOptions.CalculateChecksum) != 0 ? fileAccess.CreateChecksumHashAlgorithm() : null, progressMonitor: progressMonitor);
                 // The result is rebuilt so that it carries the entry info read above, which the
                 // block reader does not know.
                 copyResult = new CopyResult(copyResult.FileSize, sourceInfo, copyResult.Checksum);

@@ -103,5 +103,17 @@ namespace GardeNo.IO.FileAccess {
         /// The filesystem can set file/directory to hidden.
         /// </summary>
         WriteCreationTime = 0x80000,
+
+        // Names the engine's workers use for the members above.
+        AccessControlList = PersistentAcls, SecurityFile = PersistentAcls,
+        SecurityFileFAT = WritePermissions,
+        ArchiveBit = WriteAccess,
+        FileBasicInfo = WriteCreationTime,
+        CaseSensitive = CaseSensitiveSearch,
+        FileCompression = SupportCompression,
+        HardLinks = SupportsHardLinks, Hardlinks = SupportsHardLinks,
+        Junctions = SupportsReparsePoints, ExtendedSymbolicLinks = SupportsReparsePoints,
+        Symlinks = SupportsSymLinks, SymbolicLinksDirectory = SupportsSymLinks, ReparsePointsOrSynbolicLinks = SupportsSymLinks,
+        MetaData = SupportsAlternativeDataStreams, ExtendedAttributes = SupportsAlternativeDataStreams,
     }
 }

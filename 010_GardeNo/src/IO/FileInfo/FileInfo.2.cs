@@ -35,6 +35,23 @@ namespace GardeNo.IO.FileInfo {
         DirectoryJunction = 4,
         DirectorySymbolicLink = 5,
         ShreddedFile = 6,
+
+        // Names the engine's data store code uses for the members above.
+        RegularFile = File,
+        Hardlink = FileHardlink,
+        HardLink = FileHardlink,
+        OtherSymlink = FileSymbolicLink,
+        DirectorySymlink = DirectorySymbolicLink,
+        Partition = ShreddedFile,
+        FileShred = ShreddedFile,
+
+        // Names the engine's workers use for the members above.
+        Regular = File,
+        Device = FileHardlink, Link = FileHardlink, Conflict = FileHardlink,
+        Symlink = FileSymbolicLink, SymLink = FileSymbolicLink, SoftLink = FileSymbolicLink, SymLinkFileDotNet = FileSymbolicLink,
+        Junction = DirectoryJunction, SymLinkDirDotNet = DirectoryJunction,
+        DirectorySoftLink = DirectorySymbolicLink, ReparsePoint = DirectorySymbolicLink, Other = DirectorySymbolicLink, SymLinkDirWin32 = DirectorySymbolicLink,
+        FileShredded = ShreddedFile,
     }
 
 #pragma warning restore BE0051 // Typname und Dateiname stimmen nicht überein

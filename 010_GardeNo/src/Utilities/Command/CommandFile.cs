@@ -22,5 +22,15 @@ namespace GardeNo.Utilities.Command {
         Delete = 12,
         DeleteDir = 13,
         Set = 14,
+
+        // Names the engine's link scripts use for the commands above.
+        CreateHardlink = Link,
+        CreateSymbolicLink = SymLink,
+        CreateDirectorySymbolicLink = SymLinkDir,
+        CreateJunction = JunctionDir,
+        CreateDirectory = MakeDir,
+        CreateSoftlink = SymLink,
+        CreateDirectorySoftlink = SymLinkDir,
+        Hardlink = Link,
     }
 }

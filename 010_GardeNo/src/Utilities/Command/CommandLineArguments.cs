@@ -60,7 +60,7 @@ namespace GardeNo.Utilities.Command
 			else
 			{
 // ReSharper disable AssignNullToNotNullAttribute
-				_executableFile = System.Reflection.Assembly.GetEntryAssembly().CodeBase;
+				_executableFile = System.Reflection.Assembly.GetEntryAssembly()?.CodeBase;
 // ReSharper restore AssignNullToNotNullAttribute
 			}
 

@@ -7,6 +7,9 @@ namespace GardeNo.Worker.Error
     {
         Warning, // Ignorable warning
         Error,   // non fatal error
-        Fatal    // fatal error
+        Fatal,   // fatal error
+        // Other spellings used by callers.
+        WARNING = Warning, ERROR = Error, STOPPER = Fatal,
+        Information = Warning, SkippedEntry = Warning, Normal = Error, Normalerror = Error, Critical = Fatal
     }
 }

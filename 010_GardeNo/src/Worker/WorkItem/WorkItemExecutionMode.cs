@@ -7,6 +7,8 @@ namespace GardeNo.Worker.WorkItem
     {
         Serial = 0,
         SerialParallel = 1,
-        Parallel
+        Parallel,
+        // Names the engine's workers use: wait for all running items / run beside them / run in the background.
+        SyncAll = Serial, AsyncWorkSingle = SerialParallel, AsyncWorkAll = Parallel
     }
 }

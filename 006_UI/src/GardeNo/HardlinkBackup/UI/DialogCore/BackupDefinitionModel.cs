@@ -5,7 +5,6 @@ using GardeNo.HardlinkBackup.Engine.Service;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.UI.Resources;
 using GardeNo.Transfer;
-using GardeNo.UI.NavigationTool;
 using GardeNo.UI.Utilities;
 using GardeNo.Utilities;
 #pragma warning disable 1591

@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Linq.Expressions;
 
 using GardeNo.States;
-using GardeNo.Extensions;
 
 using GardeNo.UI.Base;
 

@@ -11,6 +11,7 @@ using GardeNo.Utilities;
 using GardeNo.Utilities.Extensions;
 using GardeNo.Worker;
 using GardeNo.Worker.Progress;
+using BackupOperation = GardeNo.HardlinkBackup.UI.DialogCore.BackupOperation;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation
 {
@@ -34,7 +35,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             DataContext = this;
             SetOperation(BackupOperation.Backup, BackupMode.Normal, null);
             _backupMessageParameters = new StringParameters();
-            n.RegisterBackupVariables(_backupMessageParameters);
+            _backupMessageParameters.AddBackUpVariableResolver();
         }
 
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
@@ -161,7 +162,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
                 statusImage.ShowRunning();
                 statusText.Text = null;
                 break;
-            case WorkerState.Canceled:
+            case WorkerState.Failed:
                 Visibility = Visibility.Visible;
                 statusImage.ShowError();
                 statusText.Text = BackupProgressPageStrings.WorkerStateFailed();

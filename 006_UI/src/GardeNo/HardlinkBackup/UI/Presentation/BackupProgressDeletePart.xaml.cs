@@ -108,7 +108,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
                 statusImage.ShowRunning();
                 statusText.Text = null;
                 break;
-            case WorkerState.Canceled:
+            case WorkerState.Failed:
                 Visibility = Visibility.Visible;
                 statusImage.ShowError();
                 statusText.Text = BackupProgressPageStrings.WorkerStateFailed();

@@ -22,8 +22,9 @@ using GardeNo.Transfer;
 using GardeNo.Utilities;
 using GardeNo.Worker.Progress;
 using GardeNo.HardlinkBackup.Engine.Workers.Delete;
-using GardeNo.HardlinkBackup.Engine.Workers.Full.FullRestoreWorker;
+using static GardeNo.HardlinkBackup.Engine.Workers.Full.FullRestoreWorker;
 using MessageBoxButton = GardeNo.UI.Dialogs.MessageBox.MessageBoxButton;
+using BackupOperation = GardeNo.HardlinkBackup.UI.DialogCore.BackupOperation;
 
 #endregion
 

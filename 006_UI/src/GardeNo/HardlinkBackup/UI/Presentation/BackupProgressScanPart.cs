@@ -17,6 +17,7 @@ using GardeNo.Worker;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
 using GardeNo.UI.Utilities;
+using BackupOperation = GardeNo.HardlinkBackup.UI.DialogCore.BackupOperation;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation {
     /// <summary>
@@ -76,7 +77,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation {
             this.scanCountMessageReplacer = TextVariableReplacer.FromText(BackupProgressScanPartStrings.ScanCountMessage(), this, "${", "}", ":", ",");
             this.scanSizeMessageReplacer = TextVariableReplacer.FromText(BackupProgressScanPartStrings.ScanSizeMessage(), this, "${", "}", ":", ",");
             this.stopReasonParameters = new StringParameters();
-            ParameterSetup.RegisterBackupVariables(this.stopReasonParameters);
+            DialogCore.BackupStringParameters.AddBackUpVariableResolver(this.stopReasonParameters);
         }
 
         /// <summary>
@@ -126,7 +127,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation {
                     this.ScanStatusImage.ShowSleep();
                     this.ScanStatusText.Text = BackupProgressPageStrings.WorkerStateInit();
                     break;
-                case WorkerState.Finished:
+                case WorkerState.Paused:
                 case WorkerState.Stopped:
                     this.Visibility = Visibility.Visible;
                     ScanStatusImage.ShowSleep();

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using GardeNo.HardlinkBackup.Engine;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup;
-using GardeNo.HardlinkBackup.UI.Dialogs;
 using GardeNo.UI.Dialogs.Services;
 using GardeNo.Utilities;
 using GardeNo.HardlinkBackup.UI.DialogCore;

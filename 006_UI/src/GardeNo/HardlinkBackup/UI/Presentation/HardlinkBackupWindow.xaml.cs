@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shell;
-using GardeNo.HardlinkBackup.UI.Presentation.BackupSetManagement;
-using GardeNo.HardlinkBackup.UI.Presentation.UserControls.Helper;
 using GardeNo.Logging;
 using GardeNo.States;
 using GardeNo.UI.Dialogs;
@@ -43,6 +41,54 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         private readonly ANDBooleanState closeApplicationEnabledBooleanState;
         private readonly ANDBooleanState showEnabledBooleanState;
         private string currentPageTitle;
+
+        /// <summary>
+        /// Creates the page controller with the window's services and the backup controller, binds the
+        /// commands, adds the tray icon and registers the pages of the tabs.
+        /// </summary>
+        public HardlinkBackupWindow()
+        {
+            InitializeComponent();
+            Title = GlobalStrings.WindowTitle();
+            HomeButton.Content = HardlinkBackupWindowResources.HomeButtonContent();
+            this.RestoreWindowPosition(Properties.Settings.Default.LastWindowPosition);
+
+            pageController = new PageController();
+            pageController.RegisterService<IApplicationShell>(this);
+            pageController.RegisterService<ITitleService>(this);
+            IBackupController backup = new BackupController(pageController);
+
+            CanExecuteRoutedEventHandler whenOpen = (s, e) => e.CanExecute = backup.CurrentBackupState != BackupState.None;
+            CanExecuteRoutedEventHandler whenEditing = (s, e) => e.CanExecute = backup.CurrentBackupState == BackupState.Modifying;
+            CommandBindings.Add(new CommandBinding(ApplicationCommands.New, NewCommand));
+            CommandBindings.Add(new CommandBinding(ApplicationCommands.Open, OpenCommand));
+            CommandBindings.Add(new CommandBinding(ApplicationCommands.Save, SaveCommand, whenEditing));
+            CommandBindings.Add(new CommandBinding(ApplicationCommands.SaveAs, SaveAsCommand, whenEditing));
+            CommandBindings.Add(new CommandBinding(ApplicationCommands.Stop, StopCommand, whenOpen));
+            CommandBindings.Add(new CommandBinding(HardlinkBackupCommands.ExecuteBackupCommand, ExecuteCommand, whenEditing));
+            CommandBindings.Add(new CommandBinding(ApplicationCommands.Close, CloseCommand));
+            CommandBindings.Add(new CommandBinding(NavigationCommands.BrowseBack, BackCommand));
+            CommandBindings.Add(new CommandBinding(HardlinkBackupCommands.SettingsCommand, SettingsCommand));
+            CommandBindings.Add(new CommandBinding(HardlinkBackupCommands.ShowCommand, ShowCommand));
+            CommandBindings.Add(new CommandBinding(HardlinkBackupCommands.AboutCommand, AboutCommand));
+            CommandBindings.Add(new CommandBinding(ApplicationCommands.Help, HelpCommand));
+
+            new TrayIconFeature2(this).ServiceLocator = pageController;
+
+            closeApplicationEnabledBooleanState = ANDBooleanState.Create(ConstantBooleanState.TrueBooleanState);
+            homeSelectedSate = new OnPageVisibleBooleanState(pageController, false, HomePage.NAME, SettingsPage.NAME, AboutPage.NAME);
+            homeSelectedSate.StateChanged += OnHomeSelectedStateChanged;
+            pageController.OnPageSwitch += (shown, parameters, previous) => CommandManager.InvalidateRequerySuggested();
+
+            tabPageHandler = new TabControlPageHandler(ContentTab, pageController);
+            pageController.ShowPage(HomePage.NAME);
+        }
+
+        private void HelpCommand(object sender, ExecutedRoutedEventArgs e)
+        {
+            object helpId = ProvideHelpId(null, this, out HelpLinkType linkType);
+            Logger.Info("Help requested for topic {0} ({1})", helpId, linkType);
+        }
 
         #region IHelpService support
 

@@ -61,7 +61,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         /// <summary>
         /// Timer to trigger refreshs in a background thread
         /// </summary>
-        private readonly SingleThreadTimer refreshTimer = new SingleThreadTimer(Settings.Default.HomePageRefreshTime, isBackgroundTimer: true);
+        private readonly SingleThreadTimer refreshTimer = new SingleThreadTimer(Settings.Default.HomePageRefreshTime, isExcludeTickInterval: true);
 
         /// <summary>
         /// The <see cref="IPageController"/>
@@ -80,6 +80,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         public HomePage()
         {
             InitializeComponent();
+            NewButton.Content = GlobalStrings.NewButtonContent();
+            OpenButton.Content = GlobalStrings.OpenButtonContent();
+            CloseButton.Content = GlobalStrings.CloseButtonContent();
+            LastBackupDefinitionsLabel.Content = HomePageStrings.LastBackupDefinitionsLabelContent();
+            PlannedBackupDefinitionLabel.Content = HomePageStrings.PlannedBackupDefinitionLabelContent();
 
             homePageRefresher = new BackupListRefresher(definitionModels, RefereshViews);
             refreshTimer.Tick += RefreshBackupDefinitionModelsTimer;
@@ -182,7 +187,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         {
             PageController.GetService<ITitleService>().UpdateTitle(HomePageStrings.WindowTitle(), PageName);
  
-            refreshTimer.Start(fireFirstEvent: true);
+            refreshTimer.Start(fireImmediately: true);
         }
 
         /// <inheritdoc />

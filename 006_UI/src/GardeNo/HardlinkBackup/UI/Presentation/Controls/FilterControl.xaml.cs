@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using GardeNo.HardlinkBackup.UI.DialogCore;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using GardeNo.HardlinkBackup.Engine.FileSystem;
 using GardeNo.HardlinkBackup.Engine.Resources;
 using GardeNo.HardlinkBackup.Engine.TO;
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text;
 using System.Threading;
 using System.Windows.Data;
-using GardeNo.HardlinkBackup.Engine.FileSystem;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.Utilities.Extensions;
 
