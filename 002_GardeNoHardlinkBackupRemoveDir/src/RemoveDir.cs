@@ -100,7 +100,7 @@ namespace GardeNo.HardlinkBackup.RemoveDir {
                     Console.Write(Resources.MSG_DELETE_DIR, dir);
 
                     int col = Console.CursorLeft;
-                    int cwidth = Console.WindowWidth - col - 1;
+                    int cwidth = Math.Max(Console.WindowWidth, 80) - col - 1;
                     IProgressMonitor progressMonitor = new DefaultProgressMonitor(
 
                         (double totalProgress, IProgressMonitorTask currentTask, IProgressMonitor pm) => {

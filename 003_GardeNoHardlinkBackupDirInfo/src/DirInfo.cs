@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using GardeNo.HardlinkBackup.Engine.FileInfo;
+using GardeNo.IO.FileInfo;
 using GardeNo.HardlinkBackup.Engine.FileIterator;
 using GardeNo.HardlinkBackup.Engine.FileVariant;
 using GardeNo.HardlinkBackup.Engine.IO;
@@ -40,7 +40,7 @@ namespace GardeNo.HardlinkBackup.DirInfo
             throw new DirectoryNotFoundException(directory);
           }
 
-          if (!FileSystem.Instance.GetFileSystemCapabilities(directory, false).IsSupported(FileSystemCapability.Hardlink))
+          if (!FileSystem.Instance.GetFileSystemCapabilities(directory, false).IsSupported(GardeNo.IO.FileAccess.FileSystemCapability.SupportsHardLinkRead))
           {
             Console.WriteLine();
             Console.WriteLine();
@@ -66,17 +66,17 @@ namespace GardeNo.HardlinkBackup.DirInfo
           long externalSize = totalSize - (long)directoryStatistics.GetFileSize(FileCountRange.VisibleFiles, FileCompareState.DirectoryInternalHardlink);
 
           Console.CursorLeft = countLeft;
-          Console.WriteLine("(took {0})".FillUpRight(Console.WindowWidth - countLeft - 1), sw.Elapsed.ToNiceString());
+          Console.WriteLine("(took {0})".FillUpRight(Console.WindowWidth - countLeft - 1), sw.Elapsed.ToNiceString(true));
 
           Console.WriteLine(Resources.MSG_RESULT_1, directory);
-          WriteResultLine(Resources.MSG_RESULT_2, directoryStatistics.TotalSubDirsCount, directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.Junction), directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.SymlinkDirectory));
-          WriteResultLine(Resources.MSG_RESULT_3, directoryStatistics.TotalFilesCount, directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.Symlink), directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.Hardlink));
+          WriteResultLine(Resources.MSG_RESULT_2, directoryStatistics.TotalSubDirsCount, directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.DirectoryJunction), directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.DirectorySymbolicLink));
+          WriteResultLine(Resources.MSG_RESULT_3, directoryStatistics.TotalFilesCount, directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.FileSymbolicLink), directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.FileHardlink));
           if (errorCount > 0)
           {
             WriteResultLine(Resources.MSG_RESULT_4, errorCount);
           }
           WriteResultLine(Resources.MSG_RESULT_5, directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileCompareState.DirectoryInternalHardlink, FileCompareState.DirectoryInternalHardlinkOrSymlinkTarget), directory);
-          WriteResultLine(Resources.MSG_RESULT_6, directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.Hardlink) - directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileCompareState.DirectoryInternalHardlink, FileCompareState.DirectoryInternalHardlinkOrSymlinkTarget), directory);
+          WriteResultLine(Resources.MSG_RESULT_6, directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileType.FileHardlink) - directoryStatistics.GetFileCount(FileCountRange.VisibleFiles, FileCompareState.DirectoryInternalHardlink, FileCompareState.DirectoryInternalHardlinkOrSymlinkTarget), directory);
           WriteResultLine(Resources.MSG_RESULT_7, ByteUnitConverter.ConvertByteToByteUnitString(totalSize), ByteUnitConverter.ConvertByteToByteUnitString(totalSize, ByteUnit.Byte));
           WriteResultLine(Resources.MSG_RESULT_8, ByteUnitConverter.ConvertByteToByteUnitString(externalSize), ByteUnitConverter.ConvertByteToByteUnitString(externalSize, ByteUnit.Byte));
           WriteResultLine(Resources.MSG_RESULT_9, ByteUnitConverter.ConvertByteToByteUnitString(size), ByteUnitConverter.ConvertByteToByteUnitString(size, ByteUnit.Byte));
@@ -102,13 +102,14 @@ namespace GardeNo.HardlinkBackup.DirInfo
 
     public static long CountRealDiskSpace(string dir, Action<IFileStatistics> callback, out IFileStatistics directoryStatistics, out int errorCount)
     {
+      dir = FileSystem.Instance.GetFullPath(dir);
       FileIterator fileIterator = new FileIterator(dir, null, FileSystem.Instance);
       long size = 0;
       int i = 0;
       int err = 0;
       var dirStats = new System.Collections.Generic.Stack<Engine.FileVariant.FileStatistics>();
       FileStatistics rfs = null;
-      using (var executionContext = new Net.Threading.AsyncExecutionScope())
+      using (var executionContext = new Threading.AsyncExecutionScope(4))
       {
         executionContext.ParallelOptions.MaxDegreeOfParallelism = 4;
 
@@ -153,7 +154,7 @@ namespace GardeNo.HardlinkBackup.DirInfo
               bool outerLink = false;
               bool singleLink = true;
 
-              if (fileInfo.FileType == FileType.File || fileInfo.FileType == FileType.Hardlink)
+              if (fileInfo.FileType == FileType.File || fileInfo.FileType == FileType.FileHardlink)
               {
                 try
                 {

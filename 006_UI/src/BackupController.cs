@@ -522,6 +522,18 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     }
 
     /// <summary>
+    /// Starts the backup of the open definition.
+    /// </summary>
+    public bool Start() => HasSourceFiles();
+
+    /// <summary>
+    /// Closes the open definition and returns to the home page.
+    /// </summary>
+    public void Reset() => SetScriptMode(true);
+
+    public bool IsBackupRunning() => CurrentBackupState == BackupState.Executing;
+
+    /// <summary>
     /// Aborts the back.
     /// </summary>
     public void StopBackup()

@@ -257,6 +257,18 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 		return 2;
 	}
 
+	/// <summary>
+	/// Swaps the first and the second target directory, so a backup goes to the second when the first is offline.
+	/// </summary>
+	public void SwitchOfflineTarget()
+	{
+		string[] targets = BackupDefinition.TargetDirectories;
+		if (targets.Length > 1)
+		{
+			BackupDefinition.TargetDirectories = new[] { targets[1], targets[0] }.Concat(targets.Skip(2)).ToArray();
+		}
+	}
+
 	public bool HasChangedSinceLastSave
 	{
 		get

@@ -28,7 +28,7 @@ namespace Alphaleonis.Win32.Filesystem
     [Flags]
     public enum ExtendedFileAttributes
     {
-        None = 0, Normal = 0x80, BackupSemantics = 0x02000000, SequentialScan = 0x08000000, NoBuffering = 0x20000000, Overlapped = 0x40000000
+        None = 0, Normal = 0x80, BackupSemantics = 0x02000000, NoBuffering = 0x20000000, Overlapped = 0x40000000
     }
 
     /// <summary>One directory entry as read by lstat; a symbolic link is a reparse point (SymLink tag).</summary>
@@ -50,7 +50,6 @@ namespace Alphaleonis.Win32.Filesystem
 
         public string FullPath { get; }
         public string LongFullPath => FullPath;
-        public string FileName => System.IO.Path.GetFileName(FullPath);
         public string AlternateFileName => string.Empty;
         public FileAttributes Attributes { get; }
         public long FileSize { get; }
@@ -62,7 +61,6 @@ namespace Alphaleonis.Win32.Filesystem
         public bool IsSymbolicLink { get; }
         public bool IsMountPoint => false;
         public ReparsePointTag ReparsePointTag => IsSymbolicLink ? ReparsePointTag.SymLink : ReparsePointTag.None;
-        public override string ToString() => FullPath;
     }
 
     public class LinkTargetInfo
@@ -89,15 +87,7 @@ namespace Alphaleonis.Win32.Filesystem
     /// <summary>A data stream of a file; Linux files have only the unnamed main stream.</summary>
     public sealed class AlternateDataStreamInfo
     {
-        internal AlternateDataStreamInfo(string fullPath, long size)
-        {
-            FullPath = fullPath;
-            Size = size;
-        }
-
         public string StreamName => string.Empty;
-        public string FullPath { get; }
-        public long Size { get; }
     }
 
     public static class Path
@@ -149,7 +139,7 @@ namespace Alphaleonis.Win32.Filesystem
 
         public static IEnumerable<AlternateDataStreamInfo> EnumerateAlternateDataStreams(string path)
         {
-            yield return new AlternateDataStreamInfo(System.IO.Path.GetFullPath(path), GetSize(path));
+            yield return new AlternateDataStreamInfo();
         }
 
         public static FileSecurity GetAccessControl(string path, AccessControlSections includeSections) => System.IO.File.GetAccessControl(path, includeSections);
@@ -159,8 +149,6 @@ namespace Alphaleonis.Win32.Filesystem
         public static void SetAccessControl(string path, FileSystemSecurity fileSecurity, AccessControlSections includeSections) => System.IO.File.SetAccessControl(path, (FileSecurity)fileSecurity);
 
         public static void SetAccessControl(string path, FileSystemSecurity fileSecurity, AccessControlSections includeSections, PathFormat pathFormat) => SetAccessControl(path, fileSecurity, includeSections);
-
-        public static void SetAttributes(string path, FileAttributes fileAttributes) => System.IO.File.SetAttributes(path, fileAttributes);
 
         public static void SetAttributes(string path, FileAttributes fileAttributes, PathFormat pathFormat) => System.IO.File.SetAttributes(path, fileAttributes);
 
@@ -172,21 +160,14 @@ namespace Alphaleonis.Win32.Filesystem
         public static DateTime GetLastAccessTimeUtc(string path, PathFormat pathFormat) => System.IO.File.GetLastAccessTimeUtc(path);
         public static void SetCreationTimeUtc(string path, DateTime time) => System.IO.File.SetCreationTimeUtc(path, time);
         public static void SetCreationTimeUtc(string path, DateTime time, PathFormat pathFormat) => System.IO.File.SetCreationTimeUtc(path, time);
-        public static void SetLastWriteTimeUtc(string path, DateTime time) => System.IO.File.SetLastWriteTimeUtc(path, time);
         public static void SetLastWriteTimeUtc(string path, DateTime time, PathFormat pathFormat) => System.IO.File.SetLastWriteTimeUtc(path, time);
-        public static void SetLastAccessTimeUtc(string path, DateTime time) => System.IO.File.SetLastAccessTimeUtc(path, time);
         public static void SetLastAccessTimeUtc(string path, DateTime time, PathFormat pathFormat) => System.IO.File.SetLastAccessTimeUtc(path, time);
 
-        public static void SetTimestampsUtc(string path, DateTime creationTimeUtc, DateTime lastAccessTimeUtc, DateTime lastWriteTimeUtc)
+        public static void SetTimestampsUtc(string path, DateTime creationTimeUtc, DateTime lastAccessTimeUtc, DateTime lastWriteTimeUtc, PathFormat pathFormat)
         {
             System.IO.File.SetCreationTimeUtc(path, creationTimeUtc);
             System.IO.File.SetLastAccessTimeUtc(path, lastAccessTimeUtc);
             System.IO.File.SetLastWriteTimeUtc(path, lastWriteTimeUtc);
-        }
-
-        public static void SetTimestampsUtc(string path, DateTime creationTimeUtc, DateTime lastAccessTimeUtc, DateTime lastWriteTimeUtc, PathFormat pathFormat)
-        {
-            SetTimestampsUtc(path, creationTimeUtc, lastAccessTimeUtc, lastWriteTimeUtc);
         }
     }
 
@@ -221,33 +202,20 @@ namespace Alphaleonis.Win32.Filesystem
 
         public static DirectorySecurity GetAccessControl(string path, AccessControlSections includeSections, PathFormat pathFormat) => System.IO.Directory.GetAccessControl(path, includeSections);
 
-        public static void SetAccessControl(string path, DirectorySecurity directorySecurity, AccessControlSections includeSections) => System.IO.Directory.SetAccessControl(path, directorySecurity);
-
         public static void SetAccessControl(string path, DirectorySecurity directorySecurity, AccessControlSections includeSections, PathFormat pathFormat) => System.IO.Directory.SetAccessControl(path, directorySecurity);
 
-        public static DateTime GetCreationTimeUtc(string path) => System.IO.Directory.GetCreationTimeUtc(path);
         public static DateTime GetCreationTimeUtc(string path, PathFormat pathFormat) => System.IO.Directory.GetCreationTimeUtc(path);
-        public static DateTime GetLastWriteTimeUtc(string path) => System.IO.Directory.GetLastWriteTimeUtc(path);
         public static DateTime GetLastWriteTimeUtc(string path, PathFormat pathFormat) => System.IO.Directory.GetLastWriteTimeUtc(path);
-        public static DateTime GetLastAccessTimeUtc(string path) => System.IO.Directory.GetLastAccessTimeUtc(path);
         public static DateTime GetLastAccessTimeUtc(string path, PathFormat pathFormat) => System.IO.Directory.GetLastAccessTimeUtc(path);
-        public static void SetCreationTimeUtc(string path, DateTime time) => System.IO.Directory.SetCreationTimeUtc(path, time);
         public static void SetCreationTimeUtc(string path, DateTime time, PathFormat pathFormat) => System.IO.Directory.SetCreationTimeUtc(path, time);
-        public static void SetLastWriteTimeUtc(string path, DateTime time) => System.IO.Directory.SetLastWriteTimeUtc(path, time);
         public static void SetLastWriteTimeUtc(string path, DateTime time, PathFormat pathFormat) => System.IO.Directory.SetLastWriteTimeUtc(path, time);
-        public static void SetLastAccessTimeUtc(string path, DateTime time) => System.IO.Directory.SetLastAccessTimeUtc(path, time);
         public static void SetLastAccessTimeUtc(string path, DateTime time, PathFormat pathFormat) => System.IO.Directory.SetLastAccessTimeUtc(path, time);
 
-        public static void SetTimestampsUtc(string path, DateTime creationTimeUtc, DateTime lastAccessTimeUtc, DateTime lastWriteTimeUtc)
+        public static void SetTimestampsUtc(string path, DateTime creationTimeUtc, DateTime lastAccessTimeUtc, DateTime lastWriteTimeUtc, PathFormat pathFormat)
         {
             System.IO.Directory.SetCreationTimeUtc(path, creationTimeUtc);
             System.IO.Directory.SetLastAccessTimeUtc(path, lastAccessTimeUtc);
             System.IO.Directory.SetLastWriteTimeUtc(path, lastWriteTimeUtc);
-        }
-
-        public static void SetTimestampsUtc(string path, DateTime creationTimeUtc, DateTime lastAccessTimeUtc, DateTime lastWriteTimeUtc, PathFormat pathFormat)
-        {
-            SetTimestampsUtc(path, creationTimeUtc, lastAccessTimeUtc, lastWriteTimeUtc);
         }
     }
 

@@ -64,7 +64,6 @@ namespace Alphaleonis.Win32.Filesystem
 
         public string Name { get; }
         public string FullPath { get; }
-        public string Guid => null;
         public long SerialNumber { get; }
         public int MaximumComponentLength { get; }
         public string FileSystemName { get; }
@@ -92,7 +91,6 @@ namespace Alphaleonis.Win32.Filesystem
             DriveName = driveName;
             BytesPerSector = 512;
             SectorsPerCluster = (int)Math.Max(1, vfs.f_frsize / 512);
-            ClusterSize = (long)vfs.f_frsize;
             TotalNumberOfClusters = (long)vfs.f_blocks;
             NumberOfFreeClusters = (long)vfs.f_bfree;
             TotalNumberOfBytes = (long)(vfs.f_blocks * vfs.f_frsize);
@@ -103,7 +101,6 @@ namespace Alphaleonis.Win32.Filesystem
         public string DriveName { get; }
         public int BytesPerSector { get; }
         public int SectorsPerCluster { get; }
-        public long ClusterSize { get; }
         public long TotalNumberOfClusters { get; }
         public long NumberOfFreeClusters { get; }
         public long TotalNumberOfBytes { get; }
@@ -163,8 +160,8 @@ namespace Alphaleonis.Win32.Filesystem
                 {
                     for (Dirent entry; (entry = Syscall.readdir(handle)) != null;)
                     {
-                        if (entry.d_name == "." || entry.d_name == "..")
-                            continue;
+                        if (entry.d_name == "." || entry.d_name == ".." || entry.d_type != 0 && entry.d_type != 4 && entry.d_type != 8)
+                            continue; // only directories and regular files (DT_DIR, DT_REG, or DT_UNKNOWN) are looked at
                         string path = dir + "/" + entry.d_name;
                         Stat st;
                         if (Syscall.lstat(path, out st) != 0 || st.st_dev != device)

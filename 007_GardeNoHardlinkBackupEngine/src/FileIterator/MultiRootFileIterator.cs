@@ -50,8 +50,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
         /// argument to true, and the end of MoveNext sets it to false; its file info, name and
         /// depth never change.
         /// </summary>
-        private readonly DirectoryFileEntry directoryFileEntry =
-            new DirectoryFileEntry(CreateFileInfo(default(FileType),
+        private readonly FileIteratorFileInfo directoryFileEntry =
+            new FileIteratorFileInfo(CreateFileInfo(default(FileType),
                                                   "root",
                                                   DateTime.MinValue,
                                                   0L,
@@ -94,7 +94,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
                 {
                     var hardLinksSupported =
                         !fileAccess.GetFileSystemCapabilities(fileIterator.RootDirectory)
-                                   .IsUnsupported(FileSystemCapability.HardLink);
+                                   .IsUnsupported(FileSystemCapability.SupportsHardLinkRead);
                     fileIterator.ReadHardLinks = hardLinksSupported;
                 }
                 else
@@ -161,7 +161,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
                     };
                     var fileSystemCapabilities = fileAccess.GetFileSystemCapabilities(rootPath);
                     var hardLinksSupported =
-                        !fileSystemCapabilities.IsUnsupported(FileSystemCapability.HardLink);
+                        !fileSystemCapabilities.IsUnsupported(FileSystemCapability.SupportsHardLinkRead);
                     // Hard links are read only when they are requested and this root's volume
                     // doesn't report them as unsupported.
                     fileIterator.ReadHardLinks = readHardLinks && hardLinksSupported;
@@ -185,7 +185,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
                     state = IteratorState.AfterLast;
                     // Setting the third argument to false turns the shared entry into the end
                     // marker that Current returns in the AfterLast state.
-                    directoryFileEntry.ChangeEntryData(directoryFileEntry.FileInfo,
+                    directoryFileEntry.Initialize(directoryFileEntry.FileInfo,
                                                        directoryFileEntry.Name,
                                                        false,
                                                        directoryFileEntry.DirectoryDepth,
@@ -206,7 +206,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
             // Restores the start marker and rewinds to the first sorted root; the next MoveNext
             // opens a fresh FileIterator for it.
             state = IteratorState.BeforeFirst;
-            directoryFileEntry.ChangeEntryData(directoryFileEntry.FileInfo,
+            directoryFileEntry.Initialize(directoryFileEntry.FileInfo,
                                                directoryFileEntry.Name,
                                                true,
                                                directoryFileEntry.DirectoryDepth,

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GardeNo.Threading;
 using GardeNo.Utilities;
-using GardeNo.Utilities.AsyncCallUtilities;
+using static GardeNo.Utilities.AsyncCallUtilities;
 using GardeNo.States;
 
 namespace GardeNo.HardlinkBackup.Engine.IO
@@ -111,7 +111,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 					Monitor.Exit(lockObject);
 				}
 			}
-			if (runningCall != null && runningCall.State == CallState.Processing)
+			if (runningCall != null && runningCall.State == CallState.Running)
 			{
 				runningCall.WaitToProcessingFinished();
 				return this.GetValue(false);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using GardeNo.HardlinkBackup.Engine.IO.Attributes;
 using GardeNo.HardlinkBackup.Engine.IO.Common;
 using GardeNo.HardlinkBackup.Engine.IO.Raw;
 using GardeNo.IO.FileAccess;
@@ -268,7 +269,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 				}
 				else
 				{
-					var fileSystemCapabilities = this.CheckFileSystemCapabilities(path, FileSystemCapability.ALL, forceCheck);
+					var fileSystemCapabilities = this.CheckFileSystemCapabilities(path, FileSystemCapability.All, forceCheck);
 					if (this.capabilitiesCache.ContainsKey(path))
 					{
 						this.capabilitiesCache[path] = fileSystemCapabilities;

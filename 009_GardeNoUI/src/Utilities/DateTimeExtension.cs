@@ -50,13 +50,13 @@ namespace GardeNo.UI.Utilities
             switch ((int)timeSpan.TotalDays)
             {
                 case -1:
-                    return CommonResources.ResourceManager.GetString("Tomorrow", culture);
+                    return CommonResources.ResourceManager.GetString("Days_Tomorrow", culture);
 
                 case 0:
-                    return CommonResources.ResourceManager.GetString("Today", culture);
+                    return CommonResources.ResourceManager.GetString("Days_Today", culture);
 
                 case 1:
-                    return CommonResources.ResourceManager.GetString("Yesterday", culture);
+                    return CommonResources.ResourceManager.GetString("Days_Yesterday", culture);
 
                 default:
                     // The remaining cases are two to five days ago, shown as the abbreviated
@@ -210,49 +210,49 @@ namespace GardeNo.UI.Utilities
             switch (timeSpan.GetTimeDisplayMode(allowSecondUnit, minTimeSpan))
             {
                 case TimeDisplayMode.WholeDays:
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("DayUnit", culture), timeSpan.TotalDays.ToString("N0", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Days", culture), timeSpan.TotalDays.ToString("N0", culture));
 
                 case TimeDisplayMode.Days:
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("DayUnit", culture), timeSpan.TotalDays.ToString("N1", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Days", culture), timeSpan.TotalDays.ToString("N1", culture));
 
                 case TimeDisplayMode.DaysAndHours:
                     // Singular and plural use separate resource strings. The Days and Hours
                     // components are used, not the totals, so 1 d 5 h gives "1 Day" plus "5
                     // Hours".
-                    var daysTime = timeSpan.Days == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("Day", culture), timeSpan.Days.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("DayUnit", culture), timeSpan.Days.ToString("N0", culture));
-                    var hourTime = timeSpan.Hours == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("Hour", culture), timeSpan.Hours.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("HourUnit", culture), timeSpan.Hours.ToString("N0", culture));
+                    var daysTime = timeSpan.Days == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Day", culture), timeSpan.Days.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Days", culture), timeSpan.Days.ToString("N0", culture));
+                    var hourTime = timeSpan.Hours == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hour", culture), timeSpan.Hours.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.Hours.ToString("N0", culture));
                     // This CompositeComma lookup passes no culture, so it uses the current UI
                     // culture and not the culture argument.
                     return daysTime + CommonResources.ResourceManager.GetString("CompositeComma") + hourTime;
 
                 case TimeDisplayMode.WholeHours:
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("HourUnit", culture), timeSpan.TotalHours.ToString("N0", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.TotalHours.ToString("N0", culture));
 
                 case TimeDisplayMode.Hours:
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("HourUnit", culture), timeSpan.TotalHours.ToString("N1", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.TotalHours.ToString("N1", culture));
 
                 case TimeDisplayMode.HoursAndMinutes:
-                    var fnhours = timeSpan.Hours == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("Hour", culture), timeSpan.Hours.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("HourUnit", culture), timeSpan.Hours.ToString("N0", culture));
-                    var minutes = timeSpan.Minutes == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("Minute", culture), timeSpan.Minutes.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("MinuteUnit", culture), timeSpan.Minutes.ToString("N0", culture));
+                    var fnhours = timeSpan.Hours == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hour", culture), timeSpan.Hours.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.Hours.ToString("N0", culture));
+                    var minutes = timeSpan.Minutes == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minute", culture), timeSpan.Minutes.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minutes", culture), timeSpan.Minutes.ToString("N0", culture));
 
                     return fnhours + CommonResources.ResourceManager.GetString("CompositeComma") + minutes;
 
                 case TimeDisplayMode.WholeMinutes:
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("MinuteUnit", culture), timeSpan.TotalMinutes.ToString("N0", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minutes", culture), timeSpan.TotalMinutes.ToString("N0", culture));
 
                 case TimeDisplayMode.MinutesAndSeconds:
                     // The mm:ss text is put into the MinuteUnit pattern. Example: 3 m 7 s gives
                     // "03:07" in front of the minute unit.
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("MinuteUnit", culture), timeSpan.ToString("mm\\:ss", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minutes", culture), timeSpan.ToString("mm\\:ss", culture));
 
                 case TimeDisplayMode.WholeSeconds:
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("SecondTimeUnit", culture), timeSpan.ToString("ss", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Seconds", culture), timeSpan.ToString("ss", culture));
 
                 case TimeDisplayMode.SecondsAndMilliseconds:
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("SecondTimeUnit", culture), timeSpan.ToString("ss\\:fff", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Seconds", culture), timeSpan.ToString("ss\\:fff", culture));
 
                 case TimeDisplayMode.WholeMilliseconds:
-                    return string.Format(culture, CommonResources.ResourceManager.GetString("MillisecondUnit", culture), timeSpan.TotalMilliseconds.ToString("N0", culture));
+                    return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Milliseconds", culture), timeSpan.TotalMilliseconds.ToString("N0", culture));
 
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -7,7 +7,7 @@ using GardeNo.Progress;
 using GardeNo.Utilities;
 using GardeNo.Utilities.Extensions;
 using GardeNo.Win32;
-using GardeNo.Win32.Impersonator;
+using static GardeNo.Win32.Impersonator;
 
 namespace GardeNo.HardlinkBackup.Engine.IO.Common
 {
@@ -52,7 +52,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Common
 		/// target method. This relies on PrivilegeAccess ordering None &lt; Read &lt; Write. A
 		/// method with no attribute yields None, which means no privileges are raised.
 		/// </summary>
-		protected PrivilegeAccess DetermineRequiredAccess(Delegate method)
+		protected PrivilegeAccess DetermineRequiredAccess(System.Delegate method)
 		{
 			PrivilegeAccess accessRightsAttributeValue = PrivilegeAccess.None;
 			// method.Method is the method on the delegate instance, so the attributes are read
@@ -116,7 +116,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Common
 		/// <summary>
 		/// A proxy method to access the underlying DelegateInstance and call a method on it returning a value
 		/// </summary>
-		protected virtual object CallMethodProxy(Delegate method, params object[] args)
+		protected virtual object CallMethodProxy(System.Delegate method, params object[] args)
 		{
 			try
 			{

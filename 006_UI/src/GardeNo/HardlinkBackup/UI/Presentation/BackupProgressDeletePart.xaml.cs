@@ -20,7 +20,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             InitializeComponent();
             DataContext = this;
             _stopReasonParameters = new StringParameters();
-            n.RegisterBackupVariables(_stopReasonParameters);
+            DialogCore.BackupStringParameters.AddBackUpVariableResolver(_stopReasonParameters);
         }
 
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
