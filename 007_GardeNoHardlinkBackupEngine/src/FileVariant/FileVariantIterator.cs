@@ -293,7 +293,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant {
 				if (fileIterator.State != FileVariantIteratorItem.AT_END) {
 					if (fileIterator.FileIterator.Current.HasScanError) {
 						++scanErrorFileStructures;
-					} else if (FileNameComparer.CompareFileNames(currentName, currentIsDirectory, currentIsEntering, fileIterator.FileIterator.Current.Name, fileIterator.FileIterator.Current.IsDirectory, fileIterator.FileIterator.Current.IsEntering) > 0) {
+					} else if (currentName == null || FileNameComparer.CompareFileNames(currentName, currentIsDirectory, currentIsEntering, fileIterator.FileIterator.Current.Name, fileIterator.FileIterator.Current.IsDirectory, fileIterator.FileIterator.Current.IsEntering) > 0) {
 						currentName = fileIterator.FileIterator.Current.Name;
 						currentIsDirectory = fileIterator.FileIterator.Current.IsDirectory;
 						currentIsEntering = fileIterator.FileIterator.Current.IsEntering;

@@ -61,6 +61,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers {
       }
 
       protected override void Initialize() {
+         base.Initialize();
 
          // prevent standby in the current thread because the worker is typically used in a background task which normaly don't require any UI
          lastAllowStandby = SystemUtilities.GetAllowStandbyInCurrentThread();

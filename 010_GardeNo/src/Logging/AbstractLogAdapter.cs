@@ -207,10 +207,10 @@ namespace GardeNo.Logging
 			// Expands MessagePattern using the callback below; logMessage is passed as the
 			// context, and the callback reads it back from controller.Context.
 			return (MessagePattern.ReplaceVariables(
-				"TIME",
-				"LOGLEVEL",
-				"MESSAGE",
-				"TYPE",
+				"{",
+				"}",
+				":",
+				".",
 				(variable, controller) =>
 				{
 					var m = (LogMessage)controller.Context;

@@ -144,6 +144,14 @@ namespace GardeNo.Worker
             return worker;
         }
 
+        /// <summary>The status of this worker with the statuses of all children (recursively).</summary>
+        public override TInfoType QueryStatusInfo<TInfoType>()
+        {
+            TInfoType status = base.QueryStatusInfo<TInfoType>();
+            status.ChildWorkerStatus = Snapshot().Select(e => e.QueryStatusInfo<WorkerStatus>()).ToArray();
+            return status;
+        }
+
         /// <summary>Removes (and unregisters) all children.</summary>
         protected void Clear()
         {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using GardeNo.HardlinkBackup.Engine.IO;
+using GardeNo.HardlinkBackup.Engine.IO.Alpha;
 using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
@@ -14,13 +15,18 @@ using Xunit;
 namespace GardeNo.Tests.Engine
 {
     /// <summary>
-    /// Backup runs of Workers.Full.FullBackupWorker (and a restore through FullRestoreWorker), created,
+    /// Backup runs of Workers.Full.FullBackupWorker (and restores through FullRestoreWorker), created,
     /// configured and run as Service/Server/BackupSession and RestoreSession do, on folders in the temp
     /// directory. Each run names its new set through the naming rule "{name}".
     /// </summary>
     public class BackupRunTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "backuprun-" + Guid.NewGuid().ToString("N"));
+
+        static BackupRunTests()
+        {
+            FileSystem.InstallFileSystemAccess(AlphaFileSystemAccess.Factory);
+        }
 
         public BackupRunTests()
         {
@@ -43,7 +49,9 @@ namespace GardeNo.Tests.Engine
             File.WriteAllText(In(name), text);
         }
 
-        private static ulong Inode(string path) => (ulong)new UnixFileInfo(path).Inode;
+        private long Inode(string name) => new UnixFileInfo(In(name)).Inode;
+
+        private string[] Sets(string target) => Directory.GetDirectories(In(target)).Select(Path.GetFileName).OrderBy(e => e).ToArray();
 
         private BackupDefinitionTO Definition(BackupMode mode = BackupMode.Hardlink, string docs = "docs", string photos = "photos")
         {
@@ -65,6 +73,18 @@ namespace GardeNo.Tests.Engine
             return worker;
         }
 
+        private FullRestoreWorker Restore(string set, RestoreMode mode, string docs = "docs", string photos = "photos")
+        {
+            var restoreDefinition = new BackupRestoreDefinitionTO(Definition(BackupMode.Hardlink, docs, photos), BackupSetTO.Read(In(set), true, FileSystem.Instance))
+            {
+                RestoreMode = mode
+            };
+            var worker = new FullRestoreWorker(FileSystem.Instance);
+            worker.Configure(new ServiceLocator(), restoreDefinition, new BackupSettingsTO(), false);
+            worker.Run(false);
+            return worker;
+        }
+
         [Fact]
         public void FirstHardlinkBackupCopiesEverySourceIntoANewSet()
         {
@@ -74,7 +94,7 @@ namespace GardeNo.Tests.Engine
             Assert.Equal("beta", File.ReadAllText(In("target/one/Docs/sub/b.txt")));
             Assert.Equal("gamma", File.ReadAllText(In("target/one/Photos/c.jpg")));
             BackupSetTO written = BackupSetTO.Read(In("target/one"), true, FileSystem.Instance);
-            Assert.Equal(BackupStatus.Completed, written.BackupStatus);
+            Assert.True(written.IsBackupComplete);
             Assert.Equal(3UL, written.BackupSummary.OperationStatistics.GetCopiedFileCount());
             Assert.Equal(In("target/one"), worker.LastBackupSetWritten.TargetDirectory);
         }
@@ -89,8 +109,8 @@ namespace GardeNo.Tests.Engine
 
             Backup(Definition(), "two");
 
-            Assert.Equal(Inode(In("target/one/Docs/sub/b.txt")), Inode(In("target/two/Docs/sub/b.txt")));
-            Assert.NotEqual(Inode(In("target/one/Docs/a.txt")), Inode(In("target/two/Docs/a.txt")));
+            Assert.Equal(Inode("target/one/Docs/sub/b.txt"), Inode("target/two/Docs/sub/b.txt"));
+            Assert.NotEqual(Inode("target/one/Docs/a.txt"), Inode("target/two/Docs/a.txt"));
             Assert.Equal("alpha, changed", File.ReadAllText(In("target/two/Docs/a.txt")));
             Assert.Equal("alpha", File.ReadAllText(In("target/one/Docs/a.txt")));
             Assert.Equal("new", File.ReadAllText(In("target/two/Docs/new.txt")));
@@ -102,37 +122,112 @@ namespace GardeNo.Tests.Engine
         }
 
         [Fact]
+        public void AFileRewrittenWithTheSameSizeIsCopiedAgain()
+        {
+            Backup(Definition(), "one");
+            Write("docs/a.txt", "ALPHA");
+            File.SetLastWriteTimeUtc(In("docs/a.txt"), DateTime.UtcNow.AddMinutes(1));
+
+            Backup(Definition(), "two");
+
+            Assert.Equal("ALPHA", File.ReadAllText(In("target/two/Docs/a.txt")));
+            Assert.NotEqual(Inode("target/one/Docs/a.txt"), Inode("target/two/Docs/a.txt"));
+        }
+
+        [Fact]
         public void CleanUpRuleKeepingTheLastTwoSetsDeletesTheOldest()
         {
             BackupDefinitionTO definition = Definition();
             definition.CleanUpRules.LastBackupCount = 2;
             definition.CleanUpRules.RemoveOlderBackups = true;
 
-            Backup(definition, "one");
-            Backup(definition, "two");
-            Backup(definition, "three");
+            foreach (string name in new[] { "k1", "k2", "k3" })
+                Backup(definition, name);
+            Assert.Equal(new[] { "k1", "k2", "k3" }, Sets("target"));
 
-            Assert.False(Directory.Exists(In("target/one")));
-            Assert.True(Directory.Exists(In("target/two")));
-            Assert.True(File.Exists(In("target/three/Docs/a.txt")));
+            // the last two existing sets are kept besides the new one
+            Backup(definition, "k4");
+
+            Assert.Equal(new[] { "k2", "k3", "k4" }, Sets("target"));
+            Assert.Equal("alpha", File.ReadAllText(In("target/k2/Docs/a.txt")));
         }
 
         [Fact]
-        public void RestoreOfASetBringsBackItsFiles()
+        public void ASetMarkedForDeletionIsDeletedAtTheNextRun()
         {
             Backup(Definition(), "one");
-            BackupDefinitionTO restoreInto = Definition(BackupMode.Hardlink, "restored/docs", "restored/photos");
-            var restoreDefinition = new BackupRestoreDefinitionTO(restoreInto, BackupSetTO.Read(In("target/one"), true, FileSystem.Instance))
-            {
-                RestoreMode = RestoreMode.DeletedFiles | RestoreMode.ChangedFiles | RestoreMode.UnchangedFiles
-            };
-            var worker = new FullRestoreWorker(FileSystem.Instance);
-            worker.Configure(new ServiceLocator(), restoreDefinition, new BackupSettingsTO(), false);
-            worker.Run(false);
+            Backup(Definition(), "two");
+            BackupSetTO one = BackupSetTO.Read(In("target/one"), true, FileSystem.Instance);
+            one.MarkedForDeletion = MarkMode.Marked;
+            Assert.Equal(BackupSetManagingMode.Delete, one.ManagingMode);
+            one.Write(FileSystem.Instance, false);
+
+            Backup(Definition(), "three");
+
+            Assert.Equal(new[] { "three", "two" }, Sets("target"));
+            Assert.Equal("beta", File.ReadAllText(In("target/two/Docs/sub/b.txt")));
+        }
+
+        [Fact]
+        public void MirrorModeKeepsOneCopyInTheTargetInStepWithTheSources()
+        {
+            Backup(Definition(BackupMode.Mirror), "m");
+            Write("docs/a.txt", "alpha, changed");
+            Write("photos/e.jpg", "epsilon");
+            File.Delete(In("docs/sub/b.txt"));
+
+            Backup(Definition(BackupMode.Mirror), "m");
+
+            Assert.Equal("alpha, changed", File.ReadAllText(In("target/Docs/a.txt")));
+            Assert.Equal("epsilon", File.ReadAllText(In("target/Photos/e.jpg")));
+            Assert.False(File.Exists(In("target/Docs/sub/b.txt")));
+            Assert.Equal("gamma", File.ReadAllText(In("target/Photos/c.jpg")));
+        }
+
+        [Fact]
+        public void MoveModeMovesUnchangedFilesIntoTheNewSet()
+        {
+            Backup(Definition(BackupMode.Move), "one");
+            long unchanged = Inode("target/one/Docs/sub/b.txt");
+            Write("docs/a.txt", "alpha, changed");
+
+            Backup(Definition(BackupMode.Move), "two");
+
+            Assert.Equal(unchanged, Inode("target/two/Docs/sub/b.txt"));
+            Assert.False(File.Exists(In("target/one/Docs/sub/b.txt")));
+            Assert.Equal("alpha", File.ReadAllText(In("target/one/Docs/a.txt")));
+            Assert.Equal("alpha, changed", File.ReadAllText(In("target/two/Docs/a.txt")));
+        }
+
+        [Fact]
+        public void RestoreOfASetBringsBackItsFilesIntoAFolder()
+        {
+            Backup(Definition(), "one");
+
+            Restore("target/one", RestoreMode.DeletedFiles | RestoreMode.ChangedFiles | RestoreMode.UnchangedFiles, "restored/docs", "restored/photos");
 
             Assert.Equal("alpha", File.ReadAllText(In("restored/docs/a.txt")));
             Assert.Equal("beta", File.ReadAllText(In("restored/docs/sub/b.txt")));
             Assert.Equal("gamma", File.ReadAllText(In("restored/photos/c.jpg")));
+        }
+
+        [Fact]
+        public void RestoreOfChangedFilesLeavesDeletedAndNewFilesAlone()
+        {
+            Backup(Definition(), "one");
+            Write("docs/a.txt", "alpha, changed");
+            Write("docs/new.txt", "new");
+            File.Delete(In("photos/c.jpg"));
+
+            Restore("target/one", RestoreMode.ChangedFiles);
+
+            Assert.Equal("alpha", File.ReadAllText(In("docs/a.txt")));
+            Assert.False(File.Exists(In("photos/c.jpg")));
+            Assert.True(File.Exists(In("docs/new.txt")));
+
+            Restore("target/one", RestoreMode.DeletedFiles);
+
+            Assert.Equal("gamma", File.ReadAllText(In("photos/c.jpg")));
         }
 
         [Fact]
@@ -143,6 +238,17 @@ namespace GardeNo.Tests.Engine
             Assert.False(Directory.Exists(In("target/one")));
             var error = (BackupException)worker.OverallBackupSummary.BackupErrors.Select(e => e.Exception).Single(e => e is BackupException);
             Assert.Equal(In("missing"), error.Location);
+        }
+
+        [Fact]
+        public void ATargetThatCannotBeCreatedFailsTheRun()
+        {
+            Write("target", "a file in the target's place");
+
+            FullBackupWorker worker = Backup(Definition(), "one");
+
+            Assert.True(worker.OverallBackupSummary.FatalErrorCount > 0);
+            Assert.Equal("a file in the target's place", File.ReadAllText(In("target")));
         }
     }
 }

@@ -141,7 +141,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
 		/// </summary>
 		protected void ConfigureLogAdapter( AbstractLogAdapter logAdapter ) {
 			ArgumentChecker.CheckNotNull( logAdapter, "logAdapter" );
-			logAdapter.MessagePattern = "{DateTime} [{ThreadId}] {Message}";
+			logAdapter.MessagePattern = "{TIME:yyyy-MM-dd HH:mm:ss} {MESSAGE}";
 			logAdapter.LogFilter.LogLevels = LogLevel.Normal;
 			switch ( this.BackupSettings.LoggingLevel ) {
 				case LoggingLevel.Normal:

@@ -177,8 +177,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 					return true;
 				}), WorkerExecutionMode.Regular, WorkerExecutionMode.Regular);
 				deleteWorker.Add(finalDelete, WorkerExecutionMode.Regular, WorkerExecutionMode.Regular);
-				// created now, so it watches the workers of this group (and the scanner, see Initialize)
-				group.TargetOfflineWatcher.MaxOfflineTime = options.TargetOfflineTimeout;
+				// created now, so it watches the workers of this group (and the scanner, see Initialize); it
+				// watches the target until the new set is named (StartTargetLogsAndWatchers)
+				group.TargetOfflineWatcher.Directory = target.TargetDirectory;
 			}
 			Add(mPrepareWorkItemWorker);
 			Add(deleteWorker);

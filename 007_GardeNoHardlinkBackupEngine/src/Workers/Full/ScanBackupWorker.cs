@@ -109,14 +109,16 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             worker.StopCondition.Add(workerChacheAndResultCapacityReachedCondition.FollowerStopCondition);
             worker.State.StateChanged += (sender) => {
                 switch (sender.Value) {
-                    case WorkerState.Failed:
+                    // Stopped is the state a worker waits in until its stop condition clears
+                    // (e.g. it has caught up with the scanner); a failed (aborted) one stays down.
+                    case WorkerState.Stopped:
                     case WorkerState.FinishedSuccessful:
                     case WorkerState.FinishedWithErrors:
                         // Any terminal state moves the minimum index forward, so the cache can be
                         // trimmed behind it.
                         TrimFileVariantStore();
                         break;
-                    case WorkerState.Stopped:
+                    case WorkerState.Failed:
                         TrimFileVariantStore();
                         // A stopped main worker takes its secondary workers down with it.
                         foreach (IFileVariantStoreWorker secondary in GetSecondaryWorkers(targetIndex)) {
@@ -203,12 +205,12 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             secondary.StopCondition.Add(workerChacheAndResultCapacityReachedCondition.FollowerStopCondition);
             secondary.State.StateChanged += (sender) => {
                 switch (sender.Value) {
-                    case WorkerState.Failed:
+                    case WorkerState.Stopped:
                     case WorkerState.FinishedSuccessful:
                     case WorkerState.FinishedWithErrors:
                         TrimFileVariantStore();
                         break;
-                    case WorkerState.Stopped:
+                    case WorkerState.Failed:
                         TrimFileVariantStore();
                         // A stopped secondary aborts its main worker, which in turn aborts all its
                         // secondaries.
@@ -323,7 +325,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             var hasWorked = base.Work();
 
             // If every main worker stopped, no target can progress, so the whole pass is aborted.
-            if (hasWorked && GetAllMainWorkersInAnyOfStates(WorkerState.Stopped)) {
+            if (hasWorked && GetAllMainWorkersInAnyOfStates(WorkerState.Failed)) {
                 Abort();
             }
             return hasWorked;

@@ -13,7 +13,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
     {
         #region Fields
 
-        private static readonly Wildcard INDEXTMP_FILTER = new Wildcard(string.Format("{0}*.indextmp", FileSystem.AppGlobalFilesBasename));
+        private static readonly Wildcard INDEXTMP_FILTER = new Wildcard(string.Format("{0}*.indextmp", System.IO.Path.GetFileNameWithoutExtension(IndexConstants.INDEX_FILE_NAME)));
 
         private readonly HashSet<string> _filterOutFiles = new HashSet<string>();
 
@@ -34,7 +34,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
 
         public bool IsApplying(string root, string name, bool isDirectory)
         {
-            if (string.Equals(name, FileSystem.AppVersionFile.BaseName))
+            if (string.Equals(name, TO.BackupSetHbsTO.BACKUPSETINFO_FILENAME))
             {
                 return true;
             } else if (string.Equals(name, IndexConstants.INDEX_FILE_NAME))

@@ -43,10 +43,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
 			// Directories and files are matched by different suffixes.
 			if (fileInfo.FileType.IsDirectory())
 			{
-				return fileInfo.FileName.EndsWith(ShreddedFile.SUFFIX_SHREDDED_DIR);
+				return fileInfo.FileName.EndsWith(ShreddedFile.SHREDS_DIRECTORY_EXTENSION);
 			}
 
-			return fileInfo.FileName.EndsWith(ShreddedFile.SUFFIX_SHREDDED_FILE);
+			return fileInfo.FileName.EndsWith(ShreddedFile.SHREDDED_FILE_EXTENSION);
 		}
 
 		protected override IFileInfo DoFilter(IFileInfo fileInfo, string fullName, FileInfoFilterHitlist hitlist = null)

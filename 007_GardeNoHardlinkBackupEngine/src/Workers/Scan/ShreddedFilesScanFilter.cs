@@ -19,23 +19,23 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
 		{
 			if (isDirectory)
 			{
-				return name.EndsWith(ShreddedFile.SUFFIX_SHREDDED_DIR);
+				return name.EndsWith(ShreddedFile.SHREDS_DIRECTORY_EXTENSION);
 			}
 
-			return name.EndsWith(ShreddedFile.SUFFIX_SHREDDED_FILE);
+			return name.EndsWith(ShreddedFile.SHREDDED_FILE_EXTENSION);
 		}
 
 		public string GetFilteredName(string root, string name, bool isDirectory)
 		{
 			if (isDirectory)
 			{
-				if (name.EndsWith(ShreddedFile.SUFFIX_SHREDDED_DIR))
+				if (name.EndsWith(ShreddedFile.SHREDS_DIRECTORY_EXTENSION))
 				{
 					// Null removes the pieces directory from the listing.
 					return null;
 				}
 			}
-			else if (name.EndsWith(ShreddedFile.SUFFIX_SHREDDED_FILE))
+			else if (name.EndsWith(ShreddedFile.SHREDDED_FILE_EXTENSION))
 			{
 				// Strips a nine-character suffix, so this relies on SUFFIX_SHREDDED_FILE being
 				// nine characters long.

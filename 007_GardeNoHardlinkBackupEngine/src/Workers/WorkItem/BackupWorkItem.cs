@@ -120,7 +120,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
 
             // Security is taken from the original only when the copied target carries none, so a
             // descriptor already on the reference wins.
-            if (String.IsNullOrEmpty(target.Attributes.SecurityDescription))
+            if (String.IsNullOrEmpty(target.Attributes.SecurityDescription) && fileVariant.OriginalFileInfo != null)
             {
                 // This reads OriginalFileInfo without a null check, unlike OriginalPath and
                 // Original below, so it relies on the original being present whenever the

@@ -106,7 +106,7 @@ namespace GardeNo.IO.FileAccess {
 
         // Names the engine's workers use for the members above.
         AccessControlList = PersistentAcls, SecurityFile = PersistentAcls,
-        SecurityFileFAT = WritePermissions,
+        SecurityFileFAT = WriteAccess,
         ArchiveBit = WriteAccess,
         FileBasicInfo = WriteCreationTime,
         CaseSensitive = CaseSensitiveSearch,
