@@ -342,6 +342,12 @@ namespace GardeNo.UI.HTMLConverter
 
 			string htmlElementName = xmlReader.Name;
 
+			// The body's content belongs to the TextBlock already opened for the html element.
+			if(htmlElementName == "body") {
+				WriteHtmlContent(xmlReader, xamlWriter, insideAttibs);
+				return;
+			}
+
 			switch(htmlElementName)
 			{
 				// Recognize some elements

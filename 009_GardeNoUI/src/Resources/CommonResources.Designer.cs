@@ -84,6 +84,15 @@ namespace GardeNo.UI.Resources {
         }
         
         /// <summary>
+        ///   Sucht eine lokalisierte Zeichenfolge, die G ähnelt (Datumsformat der Dateiliste).
+        /// </summary>
+        public static string Output_DateTime {
+            get {
+                return ResourceManager.GetString("Output_DateTime", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Sucht eine lokalisierte Zeichenfolge, die Lade... ähnelt.
         /// </summary>
         public static string Msg_Loading {

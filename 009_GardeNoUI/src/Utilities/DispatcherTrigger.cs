@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -241,6 +242,66 @@ namespace GardeNo.UI.Utilities
                   Monitor.Wait(triggerLock);
                }
                return Result;
+            }
+            finally
+            {
+               waitingThreads.Remove(Thread.CurrentThread);
+            }
+         }
+      }
+
+      /// <summary>
+      /// Like <see cref="WaitForTrigger(bool)" />, but waits at most <paramref name="timeout" />.
+      /// </summary>
+      /// <returns>true when the trigger fired within the timeout; the value is then in <see cref="Result" />.</returns>
+      public bool WaitForTrigger(bool reset, TimeSpan timeout)
+      {
+         if (reset)
+         {
+            Reset();
+         }
+         if (Dispatcher.CheckAccess())
+         {
+            if (IsTriggered) return true;
+            // As in WaitForTrigger(bool) a nested loop keeps the UI alive. It ends when the timer runs out, or when a
+            // pool thread waiting for Fire posts its end.
+            DispatcherFrame waitFrame = new DispatcherFrame();
+            DispatcherTimer timer = new DispatcherTimer(timeout, DispatcherPriority.Send, (s, e) => waitFrame.Continue = false, Dispatcher);
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+               WaitOffDispatcher(timeout);
+               Dispatcher.BeginInvoke(new Action(() => waitFrame.Continue = false));
+            });
+            try
+            {
+               Dispatcher.PushFrame(waitFrame);
+            }
+            finally
+            {
+               timer.Stop();
+            }
+            return IsTriggered;
+         }
+         return WaitOffDispatcher(timeout);
+      }
+
+      private bool WaitOffDispatcher(TimeSpan timeout)
+      {
+         DateTime end = DateTime.UtcNow + timeout;
+         lock (triggerLock)
+         {
+            waitingThreads.Add(Thread.CurrentThread);
+            try
+            {
+               while (!IsTriggered)
+               {
+                  TimeSpan left = end - DateTime.UtcNow;
+                  if (left <= TimeSpan.Zero || !Monitor.Wait(triggerLock, left))
+                  {
+                     return IsTriggered;
+                  }
+               }
+               return true;
             }
             finally
             {

@@ -551,7 +551,7 @@ namespace GardeNo.UI.Utilities
                     case Warning:
                         localizedCaption = MessageBoxResources.MessageBox_Title_Warning;
                         break;
-                    case Progress:
+                    case MessageBoxType.Progress:
                         localizedCaption = MessageBoxResources.MessageBox_Title_Progress;
                         break;
                     default:
@@ -672,7 +672,7 @@ namespace GardeNo.UI.Utilities
             // given.
             var messageBoxWindow = new MessageBoxWindow
             {
-                MessageBoxType = Progress
+                MessageBoxType = MessageBoxType.Progress
             };
 
             if (localizedCaption != null)
@@ -1049,7 +1049,7 @@ namespace GardeNo.UI.Utilities
 
             messageBoxWindow = new MessageBoxWindow
             {
-                MessageBoxType = Progress
+                MessageBoxType = MessageBoxType.Progress
             };
 
             if (localizedCaption != null)

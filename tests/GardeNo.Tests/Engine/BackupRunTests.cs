@@ -19,7 +19,7 @@ namespace GardeNo.Tests.Engine
     /// configured and run as Service/Server/BackupSession and RestoreSession do, on folders in the temp
     /// directory. Each run names its new set through the naming rule "{name}".
     /// </summary>
-    public class BackupRunTests : IDisposable
+    public partial class BackupRunTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "backuprun-" + Guid.NewGuid().ToString("N"));
 

@@ -1,11 +1,13 @@
 using System.Linq;
 using System.Text;
+using GardeNo.HardlinkBackup.Engine.DS;
 using GardeNo.HardlinkBackup.Engine.FileVariant;
 using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.Engine.Workers.Delete;
+using GardeNo.HardlinkBackup.Engine.Workers.DS;
 using GardeNo.HardlinkBackup.Engine.Workers.Index;
 using GardeNo.HardlinkBackup.Engine.Workers.Init;
 using GardeNo.HardlinkBackup.Engine.Workers.Scan;
@@ -87,6 +89,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 			BackupTargetTO[] targets = backupRunDefinition.BackupTargets.ToArray();
 			mBackupTargetWorkerGroups = new BackupTargetWorkerGroup[targets.Length];
 			var deleteWorker = new SequentialWorker<IWorker>(DELETE_WORKER);
+			var dataStores = new System.Collections.Generic.List<DataStore>();
 			for (int i = 0; i < targets.Length; i++)
 			{
 				BackupTargetTO target = targets[i];
@@ -94,6 +97,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 				AbstractFileBackupWorkItemProcessor processor;
 				AbstractBackupWorkItemCalculator calculator;
 				CommandFileWriter<ShellCommands> linkScript = null;
+				DataStore dataStore = null;
 				switch (definition.BackupMode)
 				{
 					case BackupMode.Hardlink:
@@ -115,10 +119,26 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 						processor = new MirrorFileWorkItemProcessor();
 						calculator = new MirrorFileBackupWorkItemCalculator(target, processor.BackupSettings);
 						break;
+					case BackupMode.DataStore:
+						// the maintenance opens (or rebuilds) the store before the scan; the processor
+						// leaves it open for the clean-up after the delete, which closes it
+						dataStores.Add(dataStore = new DataStore(target.TargetDirectory, FileSystem));
+						processor = new DataStoreBackupWorkItemProcessor(dataStore) { LatestBackupSetLinkName = options.LatestBackupSetLinkName, DataStoreCloseBehaviour = DataStore.AutoCloseMode.LeaveOpen };
+						calculator = new DataStoreBackupWorkItemCalculator(dataStore, target, processor.BackupSettings);
+						var maintenance = new DataStoreMaintainanceWorker(dataStore, FileSystem) { DataStoreCloseBehaviour = DataStore.AutoCloseMode.UploadAndLeaveOpen, Logger = Logger };
+						Add(new MethodDelegateWorker(e =>
+						{
+							// the store records its versions as used by the new set's id
+							if (target.TargetBackupSetTO.Id == System.Guid.Empty)
+							{
+								target.TargetBackupSetTO.NewId();
+							}
+							maintenance.ExistingBackupSets = target.ExistingBackupSetsNotToDelete;
+							return true;
+						}));
+						Add(maintenance);
+						break;
 					default:
-						// DataStore mode: its calculator and processor (Workers/DS) join here with the
-						// data store (issue 9), followed by DataStoreMaintainanceWorker and
-						// DataStoreCleanUpWorker after the scan.
 						throw new BackupException("Backup mode not supported", definition.FileName, null, null, definition.BackupMode);
 				}
 				processor.BackupSettings.UseBackupCopy = options.CopyAllMetaData;
@@ -177,6 +197,18 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 					return true;
 				}), WorkerExecutionMode.Regular, WorkerExecutionMode.Regular);
 				deleteWorker.Add(finalDelete, WorkerExecutionMode.Regular, WorkerExecutionMode.Regular);
+				if (dataStore != null)
+				{
+					// the store keeps the versions used by the remaining sets and the new one
+					var cleanUp = new DataStoreCleanUpWorker(dataStore, FileSystem) { DataStoreCloseBehaviour = DataStore.AutoCloseMode.Close, Logger = Logger };
+					deleteWorker.Add(new MethodDelegateWorker(e =>
+					{
+						cleanUp.KeepBackupSets = target.ExistingBackupSets.Except(finalDelete.SuccessfulDeleterBackupSets)
+							.Except(optionalDelete != null ? optionalDelete.SuccessfulDeleterBackupSets : Enumerable.Empty<BackupSetTO>()).Concat(new[] { target.TargetBackupSetTO }).ToArray();
+						return true;
+					}), WorkerExecutionMode.Regular, WorkerExecutionMode.Regular);
+					deleteWorker.Add(cleanUp, WorkerExecutionMode.Regular, WorkerExecutionMode.Regular);
+				}
 				// created now, so it watches the workers of this group (and the scanner, see Initialize); it
 				// watches the target until the new set is named (StartTargetLogsAndWatchers)
 				group.TargetOfflineWatcher.Directory = target.TargetDirectory;
@@ -184,6 +216,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 			Add(mPrepareWorkItemWorker);
 			Add(deleteWorker);
 			Add(new MethodDelegateWorker(BuildSummaryAndNotify), WorkerExecutionMode.Final, WorkerExecutionMode.Final);
+			if (dataStores.Count > 0)
+			{
+				Add(new MethodDelegateWorker(e => { dataStores.ForEach(d => d.Dispose()); return true; }), WorkerExecutionMode.Final, WorkerExecutionMode.Final);
+			}
 			if (mShadowCopyWorker != null)
 			{
 				Add(mShadowCopyWorker.ReleaseShadowCopyWorker, WorkerExecutionMode.Final, WorkerExecutionMode.Final);

@@ -339,6 +339,17 @@ namespace GardeNo.UI.Dialogs.FileInfoBrowser
 
 
         /// <summary>
+        /// Applies the filter to every root node and its loaded descendants.
+        /// </summary>
+        private void ApplyCheckedFromFilter()
+        {
+            foreach (FileInfoTreeViewItem node in virtualRoot.Children)
+            {
+                ApplyCheckedFromFilter(node);
+            }
+        }
+
+        /// <summary>
         /// Only loaded nodes are walked into; an unloaded folder holds just the loading
         /// placeholder, which has no entry to filter.
         /// </summary>

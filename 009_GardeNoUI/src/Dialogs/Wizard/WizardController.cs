@@ -60,7 +60,7 @@ namespace GardeNo.UI.Dialogs.Wizard
         {
             get
             {
-                if (m_CurrentPage >= 0 && m_CurrentPage <= m_Pages.Count)
+                if (m_CurrentPage >= 0 && m_CurrentPage < m_Pages.Count)
                     return m_Pages[m_CurrentPage];
                 return null;
             }

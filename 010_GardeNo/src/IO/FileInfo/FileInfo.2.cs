@@ -52,6 +52,11 @@ namespace GardeNo.IO.FileInfo {
         Junction = DirectoryJunction, SymLinkDirDotNet = DirectoryJunction,
         DirectorySoftLink = DirectorySymbolicLink, ReparsePoint = DirectorySymbolicLink, Other = DirectorySymbolicLink, SymLinkDirWin32 = DirectorySymbolicLink,
         FileShredded = ShreddedFile,
+
+        // Names the UI's file browser uses: a folder node (or an entry of unknown type shown as one),
+        // and the placeholder node shown while a folder loads (no entry has this type).
+        FileOrDirectory = Directory,
+        SubLoading = 7,
     }
 
 #pragma warning restore BE0051 // Typname und Dateiname stimmen nicht überein

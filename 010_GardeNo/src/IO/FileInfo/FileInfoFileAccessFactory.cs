@@ -57,7 +57,7 @@ namespace GardeNo.IO.FileInfo
         /// <param name="readHardLinks">if set to <c>true</c> will read all hard links of a file if <see cref="IFileInfo.FileType"/> is <see cref="FileType.File"/>.</param>
         /// <returns>Returns an instance of IFileInfo.</returns>
         [SuppressMessage("ReSharper", "All")]
-        public static IFileInfo CreateFileInfo(IFileSystemEntryInfo fileEntry, IFileAccessBasicRead fileSystem, bool readHardLinks)
+        public static IFileInfo CreateFileInfo(IFileSystemEntryInfo fileEntry, IFileAccessBasicRead fileSystem, bool readHardLinks = false)
         {
             ArgumentChecker.CheckNotNull(fileEntry, "fileEntry");
             ArgumentChecker.CheckNotNull(fileSystem, "fileSystem");
