@@ -4,6 +4,7 @@ using System.Windows;
 using GardeNo.HardlinkBackup.Engine.Service;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.UI.DialogCore;
 using GardeNo.HardlinkBackup.UI.Presentation;
 using GardeNo.Utilities;

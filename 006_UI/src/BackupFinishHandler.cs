@@ -19,7 +19,7 @@ public sealed class BackupFinishHandler
     /// <summary>
     /// Get or set action after finishing the backup
     /// </summary>
-    public Engine.TO.BackupFinishAction FinishAction
+    public Engine.TO.BackupDefinition.BackupFinishAction FinishAction
     {
         get;
         set;
@@ -92,7 +92,7 @@ public sealed class BackupFinishHandler
     /// </summary>
     /// <param name="window">parent window</param>
     /// <param name="finishAction">backup finish action</param>
-    public BackupFinishHandler(Window window, Engine.TO.BackupFinishAction finishAction)
+    public BackupFinishHandler(Window window, Engine.TO.BackupDefinition.BackupFinishAction finishAction)
     {
         ArgumentChecker.CheckNotNull(window, "window");
 
@@ -139,7 +139,7 @@ public sealed class BackupFinishHandler
 
         if (showCountdown)
         {
-            if (FinishAction == Engine.TO.BackupFinishAction.None)
+            if (FinishAction == Engine.TO.BackupDefinition.BackupFinishAction.None)
             {
                 lock ((object)this)
                 {
@@ -155,7 +155,7 @@ public sealed class BackupFinishHandler
         else
         {
             if (UI.TO.OptionsTO.Instance.FinishActionDelay > 0
-                && FinishAction != Engine.TO.BackupFinishAction.None)
+                && FinishAction != Engine.TO.BackupDefinition.BackupFinishAction.None)
             {
                 waitingStartedTime = DateTime.Now;
                 windowIsVisible = true;
@@ -184,31 +184,31 @@ public sealed class BackupFinishHandler
         MessageBoxButton result = MessageBoxButton.Cancel;
         switch (FinishAction)
         {
-            case Engine.TO.BackupFinishAction.None:
+            case Engine.TO.BackupDefinition.BackupFinishAction.None:
                 {
                     return;
                 }
-            case Engine.TO.BackupFinishAction.CloseApplication:
+            case Engine.TO.BackupDefinition.BackupFinishAction.CloseApplication:
                 {
                     result = ShowCloseMessage(remainingSeconds);
                     break;
                 }
-            case Engine.TO.BackupFinishAction.LogOffUser:
+            case Engine.TO.BackupDefinition.BackupFinishAction.LogOffUser:
                 {
                     result = ShowLogOffMessage(remainingSeconds);
                     break;
                 }
-            case Engine.TO.BackupFinishAction.SuspendComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.SuspendComputer:
                 {
                     result = ShowSuspendMessage(remainingSeconds);
                     break;
                 }
-            case Engine.TO.BackupFinishAction.HibernateComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.HibernateComputer:
                 {
                     result = ShowHibernateMessage(remainingSeconds);
                     break;
                 }
-            case Engine.TO.BackupFinishAction.ShutDownComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.ShutDownComputer:
                 {
                     result = ShowShutDownMessage(remainingSeconds);
                     break;
@@ -258,32 +258,32 @@ public sealed class BackupFinishHandler
         string result;
         switch (FinishAction)
         {
-            case Engine.TO.BackupFinishAction.None:
+            case Engine.TO.BackupDefinition.BackupFinishAction.None:
                 {
                     result = GlobalStrings.BackupFinishActionNothing();
                     break;
                 }
-            case Engine.TO.BackupFinishAction.CloseApplication:
+            case Engine.TO.BackupDefinition.BackupFinishAction.CloseApplication:
                 {
                     result = GlobalStrings.BackupFinishActionClose();
                     break;
                 }
-            case Engine.TO.BackupFinishAction.LogOffUser:
+            case Engine.TO.BackupDefinition.BackupFinishAction.LogOffUser:
                 {
                     result = GlobalStrings.BackupFinishActionLogOff();
                     break;
                 }
-            case Engine.TO.BackupFinishAction.SuspendComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.SuspendComputer:
                 {
                     result = GlobalStrings.BackupFinishActionStandby();
                     break;
                 }
-            case Engine.TO.BackupFinishAction.HibernateComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.HibernateComputer:
                 {
                     result = GlobalStrings.BackupFinishActionHibernate();
                     break;
                 }
-            case Engine.TO.BackupFinishAction.ShutDownComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.ShutDownComputer:
                 {
                     result = GlobalStrings.BackupFinishActionShutdown();
                     break;
@@ -312,31 +312,31 @@ public sealed class BackupFinishHandler
 
             switch (FinishAction)
             {
-                case Engine.TO.BackupFinishAction.None:
+                case Engine.TO.BackupDefinition.BackupFinishAction.None:
                     {
                         break;
                     }
-                case Engine.TO.BackupFinishAction.CloseApplication:
+                case Engine.TO.BackupDefinition.BackupFinishAction.CloseApplication:
                     {
                         closeApplication();
                         break;
                     }
-                case Engine.TO.BackupFinishAction.LogOffUser:
+                case Engine.TO.BackupDefinition.BackupFinishAction.LogOffUser:
                     {
                         SystemUtilities.LogOffCurrentUser();
                         break;
                     }
-                case Engine.TO.BackupFinishAction.SuspendComputer:
+                case Engine.TO.BackupDefinition.BackupFinishAction.SuspendComputer:
                     {
                         SystemUtilities.SuspendComputer();
                         break;
                     }
-                case Engine.TO.BackupFinishAction.HibernateComputer:
+                case Engine.TO.BackupDefinition.BackupFinishAction.HibernateComputer:
                     {
                         SystemUtilities.HibernateComputer();
                         break;
                     }
-                case Engine.TO.BackupFinishAction.ShutDownComputer:
+                case Engine.TO.BackupDefinition.BackupFinishAction.ShutDownComputer:
                     {
                         SystemUtilities.ShutDownComputer();
                         break;
@@ -360,7 +360,7 @@ public sealed class BackupFinishHandler
         finally
         {
             if (closeApplicationAfterFinishAction
-                && FinishAction != Engine.TO.BackupFinishAction.CloseApplication)
+                && FinishAction != Engine.TO.BackupDefinition.BackupFinishAction.CloseApplication)
             {
                 Logger.Info("Close application additionally after performing finish action \"{0}\"", finishActionText);
 

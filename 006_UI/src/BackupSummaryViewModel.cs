@@ -1,14 +1,12 @@
 using System;
 
-using GardeNo.Communication;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.Engine.Workers.Delete;
-using GardeNo.HardlinkBackup.Service.Statistics.Backup;
 using GardeNo.UI.Base;
 using GardeNo.Utilities;
 using GardeNo.Worker.Statistics;
-using GardeNo.Worker.Statistics.Extensions;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.Transfer;
 using GardeNo.UI.Utilities;
 using BackupOperation = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation;
@@ -319,13 +317,13 @@ public sealed class BackupSummaryViewModel : AbstractFeature
   {
     m_copied = new StatisticsFormatView( m_statistics.CreateView( BackupOperationExtension.SIMPLE_FILE_COPY_OPERATIONS ) );
     m_linked = new StatisticsFormatView( m_statistics.CreateView( BackupOperationExtension.ALL_FILE_LINK_OPERATIONS ) );
-    m_moved = new StatisticsFormatView( m_statistics.CreateView( BackupOperation.MoveFile ) );
+    m_moved = new StatisticsFormatView( m_statistics.CreateView( BackupOperation.FileMove ) );
     m_shredded = new StatisticsFormatView( m_statistics.CreateView( BackupOperationExtension.ALL_FILE_SHRED_OPERATIONS ) );
     m_shreddedCreatedShred = new StatisticsFormatView( m_statistics.CreateView( "ShredFile.CreateShred" ) );
     m_shreddedLinkedShred = new StatisticsFormatView( m_statistics.CreateView( "ShredFile.LinkShred" ) );
     m_shreddedDuplicateShred = new StatisticsFormatView( m_statistics.CreateView( "ShredFile.DuplicateShred" ) );
-    m_unchanged = new StatisticsFormatView( m_statistics.CreateView( BackupOperation.KeepUnchanged ) );
-    m_deleted = new StatisticsFormatView( m_statistics.CreateView( BackupOperation.DeleteFile.ToString(),
+    m_unchanged = new StatisticsFormatView( m_statistics.CreateView( BackupOperation.None ) );
+    m_deleted = new StatisticsFormatView( m_statistics.CreateView( BackupOperation.FileDelete.ToString(),
       DeleteOperation.DeleteDirectory.ToString() ) );
     m_total = new StatisticsFormatView( m_statistics.CreateView( BackupOperationExtension.ALL_FILE_CREATING_OPERATIONS ) );
   }

@@ -5,6 +5,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Hardcodet.Wpf.TaskbarNotification;
 using GardeNo.HardlinkBackup.UI.Presentation;
+using GardeNo.HardlinkBackup.UI.Services;
 using GardeNo.HardlinkBackup.UI.TO;
 using GardeNo.Logging;
 using GardeNo.UI.Base;
@@ -14,6 +15,7 @@ using GardeNo.Utilities;
 
 public sealed class TrayIconFeature2 : AbstractFeature, IProgressTrayIcon, IStatusMessageService {
     readonly TaskbarIcon m_mainIcon;
+    readonly TrayIconInfoProvider trayIconInfoProvider;
 
     string m_tooltipText = null;
     bool   withWindowSwith = false;
@@ -22,6 +24,7 @@ public sealed class TrayIconFeature2 : AbstractFeature, IProgressTrayIcon, IStat
         ArgumentChecker.CheckNotNull(mainWindow, "mainWindow");
 
         MainWindow = mainWindow;
+        trayIconInfoProvider = new TrayIconInfoProvider(mainWindow);
 
         m_mainIcon = createNotifyIcon();
         if (m_mainIcon != null) {
@@ -195,6 +198,7 @@ public sealed class TrayIconFeature2 : AbstractFeature, IProgressTrayIcon, IStat
 
     public void PostMessage(MessageBoxType cl, string title, string message, object data) {
         ArgumentChecker.CheckNotNull(message, nameof(message));
+        trayIconInfoProvider.PostMessage(cl, title, message);
 
         if (!IsTaskIconAvailable) {
             return;

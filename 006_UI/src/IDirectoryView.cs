@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using GardeNo.Component;
 
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 [ServiceInterface]
 public interface IDirectoryView

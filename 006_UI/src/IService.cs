@@ -6,6 +6,7 @@ using GardeNo.Component;
 using GardeNo.HardlinkBackup.Engine.Service;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 [ServiceInterface]
 public interface IBackupDefinitionEditor

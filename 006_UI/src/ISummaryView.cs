@@ -1,6 +1,7 @@
 using GardeNo.Component;
 using GardeNo.Worker;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 [ServiceInterface]
 public interface ISummaryView

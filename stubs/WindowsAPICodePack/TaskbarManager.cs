@@ -1,6 +1,8 @@
 // Stand-in for Microsoft.WindowsAPICodePack.Taskbar (Windows API Code Pack, shell library): the taskbar progress
-// calls the UI makes. It answers as a platform without a taskbar: IsPlatformSupported is false, and the progress
-// calls only remember the state and value they were given.
+// calls the UI makes. It answers as the library does on a platform without a taskbar: IsPlatformSupported is false
+// and Instance throws PlatformNotSupportedException, so callers check IsPlatformSupported first.
+using System;
+
 namespace Microsoft.WindowsAPICodePack.Taskbar
 {
     /// <summary>The states of a taskbar button's progress bar.</summary>
@@ -16,28 +18,18 @@ namespace Microsoft.WindowsAPICodePack.Taskbar
     /// <summary>The application's taskbar button; this platform has none.</summary>
     public class TaskbarManager
     {
-        private static readonly TaskbarManager instance = new TaskbarManager();
-
         private TaskbarManager() { }
 
         /// <summary>False: there is no taskbar with progress support here.</summary>
         public static bool IsPlatformSupported => false;
 
-        public static TaskbarManager Instance => instance;
-
-        /// <summary>The last state set.</summary>
-        public TaskbarProgressBarState ProgressState { get; private set; }
-
-        /// <summary>The last value set, and its maximum.</summary>
-        public int ProgressValue { get; private set; }
-        public int ProgressMaximum { get; private set; }
-
-        public void SetProgressState(TaskbarProgressBarState state) => ProgressState = state;
-
-        public void SetProgressValue(int currentValue, int maximumValue)
+        public static TaskbarManager Instance
         {
-            ProgressValue = currentValue;
-            ProgressMaximum = maximumValue;
+            get { throw new PlatformNotSupportedException("The taskbar is not supported on this platform."); }
         }
+
+        public void SetProgressState(TaskbarProgressBarState state) { }
+
+        public void SetProgressValue(int currentValue, int maximumValue) { }
     }
 }

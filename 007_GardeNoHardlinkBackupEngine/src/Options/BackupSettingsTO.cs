@@ -42,6 +42,7 @@ namespace GardeNo.HardlinkBackup.Engine.Options {
         public static readonly PropertyDefinition E_MAIL_OPTIONS_PROPERTY = PropertyDefinition.Register<EMailOptionsTO, BackupSettingsTO>($"{nameof(EMailOptions)}", () => new EMailOptionsTO());
         public static readonly PropertyDefinition BACKUP_USER_NAME_PROPERTY = PropertyDefinition.Register<string, BackupSettingsTO>($"{nameof(BackupUserName)}", null);
         public static readonly PropertyDefinition BACKUP_APPLICATION_LOCATION_PROPERTY = PropertyDefinition.Register<string, BackupSettingsTO>($"{nameof(BackupApplicationLocation)}", null);
+        public static readonly PropertyDefinition USER_CULTURE_PROPERTY = PropertyDefinition.Register<string, BackupSettingsTO>($"{nameof(UserCulture)}", null);
 
         /// <summary>
         /// The XML element names come from nameof, so renaming a property changes the element name
@@ -124,6 +125,13 @@ namespace GardeNo.HardlinkBackup.Engine.Options {
         public string BackupApplicationLocation {
             get => GetPropertyValue<string>(BACKUP_APPLICATION_LOCATION_PROPERTY);
             set => SetPropertyValue(BACKUP_APPLICATION_LOCATION_PROPERTY, value);
+        }
+
+        /// <summary>Name of the user's UI culture, sent along like BackupUserName.</summary>
+        [XmlIgnore, DataMember]
+        public string UserCulture {
+            get => GetPropertyValue<string>(USER_CULTURE_PROPERTY);
+            set => SetPropertyValue(USER_CULTURE_PROPERTY, value);
         }
         #endregion
 

@@ -16,7 +16,14 @@ public enum BackupStatus {
     [XmlIgnore] Finished = Completed,
     [XmlIgnore] Broken = Failed,
     // a completed set whose errors are in its summary (BackupMessageHelper: COMPLETEDWITHERRORS)
-    [XmlIgnore] CompletedWithErrors = Completed
+    [XmlIgnore] CompletedWithErrors = Completed,
+    // Names used by the main program (006)
+    [XmlIgnore] Pending = Created,
+    [XmlIgnore] EMPTY = Created,
+    [XmlIgnore] Aborted = InProgress,
+    [XmlIgnore] PartlyError = Completed,
+    [XmlIgnore] Error = Failed,
+    [XmlIgnore] BROKEN = Failed
 }
 
 [Serializable]
@@ -24,7 +31,10 @@ public enum BackupSetManagingMode {
     Auto,
     Manual,
     Delete,
-    [XmlIgnore] Automatic = Auto
+    [XmlIgnore] Automatic = Auto,
+    // Names used by the main program (006)
+    [XmlIgnore] NORMAL = Auto,
+    [XmlIgnore] MARK_DELETE = Delete
 }
 
 #endregion

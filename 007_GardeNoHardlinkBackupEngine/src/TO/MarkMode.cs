@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace GardeNo.HardlinkBackup.Engine.TO;
 
@@ -6,5 +7,10 @@ namespace GardeNo.HardlinkBackup.Engine.TO;
 public enum MarkMode {
     Unmarked,
     MarkedByRule,
-    Marked
+    Marked,
+    // Names used by the main program (006)
+    [XmlIgnore] None = Unmarked,
+    [XmlIgnore] Rule = MarkedByRule,
+    [XmlIgnore] Manual = Marked,
+    [XmlIgnore] ExplicitMarked = Marked
 }

@@ -54,6 +54,7 @@ namespace GardeNo.UI.Dialogs
 
 namespace GardeNo.UI.Dialogs.Services
 {
+    using GardeNo.Component;
     using GardeNo.UI.Dialogs.MessageBox;
 
     /// <summary>
@@ -70,6 +71,7 @@ namespace GardeNo.UI.Dialogs.Services
     }
 
     /// <summary>Lets a page set the window title and show its progress; caller is the page or its name.</summary>
+    [ServiceInterface]
     public interface ITitleService
     {
         void UpdateTitle(string title, object caller);
@@ -77,6 +79,7 @@ namespace GardeNo.UI.Dialogs.Services
     }
 
     /// <summary>Posts a status message (e.g. as a tray balloon); data is the sender, e.g. a page name.</summary>
+    [ServiceInterface]
     public interface IStatusMessageService
     {
         void PostMessage(MessageBoxType type, string title, string message, object data);
@@ -96,8 +99,8 @@ namespace GardeNo.UI.Dialogs.MessageBox
         Progress = 5,
         /// <summary>A question answered with no or yes.</summary>
         NoYesQuestion = 6,
-        /// <summary>A question with two answers and cancel.</summary>
-        QuestionQuestionCancel = 7,
+        /// <summary>A question with two answers and cancel; shown like Question.</summary>
+        QuestionQuestionCancel = Question,
         /// <summary>A message that only pops up (e.g. a tray balloon).</summary>
         Popup = 8
     }
@@ -112,10 +115,9 @@ namespace GardeNo.UI.Dialogs.MessageBox
         Ok = 1, OK = Ok, ACTION = Ok, BUTTON4 = Ok,
         Yes = 2, Action = Yes, BUTTON2 = Yes,
         No = 4, BUTTON3 = No,
-        Cancel = 8, CANCEL = Cancel,
+        Cancel = 8, CANCEL = Cancel, Abort = Cancel,
         Close = 16, CLOSE = Close,
         Timer = 32,
-        Abort = 64,
         Repair = 128,
         Reinstall = 256,
         Delete = 512,

@@ -18,7 +18,8 @@ namespace GardeNo.UI.Utilities
         /// <summary>Replaces the Source by a grey copy and keeps the coloured one for UndoGreyOut.</summary>
         public static void GreyOut(this Image image)
         {
-            if (!(image.Source is BitmapSource source) || image.GetValue(ColoredSourceProperty) != null) return;
+            // A new Source set while greyed out replaces the kept coloured one.
+            if (!(image.Source is BitmapSource source) || (source is FormatConvertedBitmap grey && grey.Source == image.GetValue(ColoredSourceProperty))) return;
             image.SetValue(ColoredSourceProperty, source);
             image.Source = new FormatConvertedBitmap(source, PixelFormats.Gray32Float, null, 0);
         }

@@ -28,6 +28,8 @@ namespace GardeNo.UI.ValidationRules
             Binding binding = BindingOperations.GetBinding(control, dependencyProperty);
             if (binding != null)
             {
+                // Also checked when the model sets the value, not only when the user edits it.
+                ValidatesOnTargetUpdated = true;
                 binding.ValidationRules.Add(this);
             }
         }

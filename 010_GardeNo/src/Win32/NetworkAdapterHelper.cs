@@ -13,6 +13,8 @@ namespace GardeNo.Win32
             public NetworkProfile Parent { get; set; }
             public bool Connected { get; set; }
             public bool Selected { get; set; }
+            /// <summary>Set by callers that select profiles below this one; the profiles listed here have no children.</summary>
+            public bool ChildSelected { get; set; }
         }
 
         /// <param name="allNetworksName">Name of a profile standing for all networks, parent of every other; null for none.</param>

@@ -18,6 +18,8 @@ namespace GardeNo.Tests.UI
             Assert.Equal(MessageBoxButton.Yes, MessageBoxButton.BUTTON2);
             Assert.Equal(MessageBoxButton.No, MessageBoxButton.BUTTON3);
             Assert.Equal(MessageBoxButton.Cancel, MessageBoxButton.CANCEL);
+            // ServiceStartup offers Abort through AddDefaultMessageButtons, which only knows the default flags.
+            Assert.Equal(MessageBoxButton.Cancel, MessageBoxButton.Abort);
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using GardeNo.UI.Dialogs;
+using GardeNo.UI.Dialogs.MessageBox;
+using GardeNo.UI.Dialogs.Services;
 using Xunit;
 
 namespace GardeNo.Tests.UI
@@ -20,6 +22,13 @@ namespace GardeNo.Tests.UI
             public void Hide() => log.Add("hide " + PageName);
             public bool RequestClose() => MayClose;
             public void Close() => log.Add("close " + PageName);
+        }
+
+        private sealed class Shell : ITitleService, IStatusMessageService
+        {
+            public void UpdateTitle(string title, object caller) { }
+            public void ShowProgress(double progressValue, ProgressState progressState, object caller = null) { }
+            public void PostMessage(MessageBoxType type, string title, string message, object data) { }
         }
 
         private readonly List<string> log = new List<string>();
@@ -76,6 +85,16 @@ namespace GardeNo.Tests.UI
             Assert.True(controller.ShowPage("home"));
 
             Assert.Equal(new[] { "show home", "hide home", "show home" }, log.FindAll(e => !e.StartsWith("init")));
+        }
+
+        [Fact]
+        public void TheWindowsServicesAreAcceptedAsServices()
+        {
+            var shell = new Shell();
+            controller.RegisterService<ITitleService>(shell);
+            controller.RegisterService<IStatusMessageService>(shell);
+            Assert.Same(shell, controller.GetService<ITitleService>());
+            Assert.Same(shell, controller.GetService<IStatusMessageService>());
         }
 
         [Fact]

@@ -14,7 +14,11 @@ public enum BackupMode {
     DataStore,
     // Names of the version 2 files and readers (XmlIgnore: no duplicate values for XmlSerializer)
     [XmlIgnore] HardLink = Hardlink,
-    [XmlIgnore] NoLink = Move
+    [XmlIgnore] NoLink = Move,
+    // Names used by the main program (006)
+    [XmlIgnore] Normal = Hardlink,
+    [XmlIgnore] NORMAL = Hardlink,
+    [XmlIgnore] Sync = Mirror
 }
 
 [Serializable]
@@ -36,14 +40,18 @@ public enum VerifyMode {
 public enum MoveDetectionMode {
     Off,
     MovedOnly,
-    MovedAndRenamed
+    MovedAndRenamed,
+    // Names used by the main program (006)
+    [XmlIgnore] None = Off
 }
 
 [Serializable]
 public enum SchedulingMode {
     None,
     TimeSchedule,
-    DriveDetection
+    DriveDetection,
+    // Names used by the main program (006)
+    [XmlIgnore] USBDEVICE = DriveDetection
 }
 
 [Serializable]
@@ -59,7 +67,9 @@ public enum TriggerType {
 public enum NotificationMode {
     None,
     ShowSummary,
-    SendMail
+    SendMail,
+    // Names used by the main program (006)
+    [XmlIgnore] Mail = SendMail
 }
 
 [Serializable]
@@ -76,7 +86,15 @@ public enum BackupFinishAction {
     LogOff,
     Shutdown,
     Hibernate,
-    Standby
+    Standby,
+    // Names used by the main program (006)
+    [XmlIgnore] None = Nothing,
+    [XmlIgnore] CloseApplication = Close,
+    [XmlIgnore] ExitApplication = Close,
+    [XmlIgnore] LogOffUser = LogOff,
+    [XmlIgnore] ShutDownComputer = Shutdown,
+    [XmlIgnore] HibernateComputer = Hibernate,
+    [XmlIgnore] SuspendComputer = Standby
 }
 
 #endregion

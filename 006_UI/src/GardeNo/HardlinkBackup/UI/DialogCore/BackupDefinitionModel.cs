@@ -3,6 +3,7 @@ using GardeNo.HardlinkBackup.Engine;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.Service;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.UI.Resources;
 using GardeNo.Transfer;
 using GardeNo.UI.Utilities;

@@ -9,6 +9,7 @@ using GardeNo.Utilities.Extensions;
 using GardeNo.UI.Base;
 
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using System.Collections.ObjectModel;
 using GardeNo.Win32;
 using GardeNo.Transfer;
@@ -376,7 +377,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
 				replacer["IsDifferenLinkBehaviour"] = BackupOptions.InnerLinkBehaviour != BackupOptions.OuterLinkBehaviour;
 				
 				replacer["UseVolumneShadowCopies"] = GardeNo.UI.Converter.EnumToStringConverter.ToString(BackupOptions.UseVolumneShadowCopies);
-				replacer["OfflineTimeout"] = BackupOptions.TargetOfflineTimeout.ToNiceString();
+				replacer["OfflineTimeout"] = BackupOptions.TargetOfflineTimeout.ToNiceString(true);
 				
 				replacer["HasForbiddenNetworks"] = forbiddenNetworks.Count > 0;
 				replacer["HasOneForbiddenNetwork"] = forbiddenNetworks.Count == 1;

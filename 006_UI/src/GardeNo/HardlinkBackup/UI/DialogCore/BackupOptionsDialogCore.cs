@@ -5,8 +5,10 @@ using System.Windows.Documents;
 using GardeNo.Utilities;
 
 using GardeNo.UI.Base;
+using GardeNo.UI.Utilities;
 
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.States;
 using GardeNo.HardlinkBackup.UI.TO;
 
@@ -21,7 +23,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
 		}
 		
 		// little hack because special "." syntax
-		private static readonly string BIG_FILE_OPTIONS_IS_CHECKSUMONLY_FILES = string.Concat(HardlinkBackup.Engine.TO.BackupOptionsTO.BIG_FILE_OPTIONS_PROPERTY.PropertyName , ".IsChecksumOnlyFiles");
+		private static readonly string BIG_FILE_OPTIONS_IS_CHECKSUMONLY_FILES = string.Concat(HardlinkBackup.Engine.TO.BackupDefinition.BackupOptionsTO.BIG_FILE_OPTIONS_PROPERTY.PropertyName , ".IsChecksumOnlyFiles");
 
 		protected override void Initialize()
 		{
@@ -88,7 +90,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
 		{
 			get
 			{
-				if (this.BackupOptions.IndexMode == IndexMode.CrcRescan)
+				if (this.BackupOptions.IndexMode == IndexMode.UseNoIndex)
 				{
 					return BackupOptionsPageStrings.CalcChecksumsNoNo();
 				}

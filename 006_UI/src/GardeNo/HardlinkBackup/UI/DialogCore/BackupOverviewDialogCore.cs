@@ -9,6 +9,7 @@ using GardeNo.States;
 using GardeNo.UI.Base;
 
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 using GardeNo.HardlinkBackup.UI.TO;
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Threading;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.Logging;
 using GardeNo.UI.Base;
 using GardeNo.Utilities;

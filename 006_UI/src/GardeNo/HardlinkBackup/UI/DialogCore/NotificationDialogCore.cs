@@ -1,5 +1,6 @@
 using System.Windows.Documents;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.States;
 using GardeNo.UI.Base;
 using GardeNo.UI.Utilities;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.UI.Base;
 using GardeNo.Utilities;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.UI.Base;
 
 namespace GardeNo.HardlinkBackup.UI.DialogCore

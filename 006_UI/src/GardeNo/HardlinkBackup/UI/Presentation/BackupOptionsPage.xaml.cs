@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Controls;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.UI.DialogCore;
 using GardeNo.UI.Dialogs;
 using GardeNo.UI.Dialogs.Services;

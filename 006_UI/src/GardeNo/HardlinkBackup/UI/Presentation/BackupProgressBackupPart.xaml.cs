@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.UI.DialogCore;
 using GardeNo.Transfer;
@@ -59,29 +60,29 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             _mode = mode;
             _backupTarget = backupTarget;
 
-            BackupMode realMode = mode;
+            BackupMode? realMode = mode;  // null: restore (the engine's BackupMode has no Restore)
             if (backupOperation == BackupOperation.Backup){
                 backupGroup.Header = BackupProgressBackupPartStrings.BackupStatusGroupBoxHeader();
             } else{
                 backupGroup.Header = BackupProgressBackupPartStrings.BackupStatusGroupBoxRestoreHeader();
-                realMode = BackupMode.Restore;
+                realMode = null;
             }
 
             switch (realMode){
             case BackupMode.Normal:
-            case BackupMode.Compressed:
+            case BackupMode.DataStore:
                 _filesCountReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.LinkFilesCountProcessedMessage(), _uiData, "${", "}", ":", ",");
                 _sizeReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.LinkSizeProcessedMessage(), _uiData, "${", "}", ":", ",");
                 _currentSpeedReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.LinkCurrentSpeedMessage(), _uiData, "${", "}", ":", ",");
                 _averageSpeedReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.LinkAverageSpeedMessage(), _uiData, "${", "}", ":", ",");
                 break;
-            case BackupMode.Compare:
+            case BackupMode.Move:
                 _filesCountReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.MoveFilesCountProcessedMessage(), _uiData, "${", "}", ":", ",");
                 _sizeReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.MoveSizeProcessedMessage(), _uiData, "${", "}", ":", ",");
                 _currentSpeedReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.MoveCurrentSpeedMessage(), _uiData, "${", "}", ":", ",");
                 _averageSpeedReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.MoveAverageSpeedMessage(), _uiData, "${", "}", ":", ",");
                 break;
-            case BackupMode.Restore:
+            case null:
                 _filesCountReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.DeleteFilesCountProcessedMessage(), _uiData, "${", "}", ":", ",");
                 _sizeReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.DeleteSizeProcessedMessage(), _uiData, "${", "}", ":", ",");
                 _currentSpeedReplacer = TextVariableReplacer.FromText(BackupProgressBackupPartStrings.DeleteCurrentSpeedMessage(), _uiData, "${", "}", ":", ",");

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.UI.DialogCore;
 using GardeNo.Logging;
 using GardeNo.UI.Dialogs;
@@ -340,13 +341,13 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         {
             StringBuilder message = new StringBuilder();
             this.ScanPart.ScanSourcesText = this.dialogCore.ScanSourcesText;
-            this.BackupPart1.SetOperation(BackupOperation.Restore, BackupMode.RESTORE, null);
+            this.BackupPart1.SetOperation(BackupOperation.Restore, BackupMode.Normal, null);
             String text = this.dialogCore.GetRestoreDescription();
             this.BackupPart1.BackupDescriptionText = text;
             message.Append(text);
             message.Append(".");
 
-            this.BackupPart2.SetOperation(BackupOperation.Restore, BackupMode.RESTORE, null);
+            this.BackupPart2.SetOperation(BackupOperation.Restore, BackupMode.Normal, null);
             this.DeletePart.detailText.Text = this.dialogCore.GetDeleteDescription();
             this.DeletePart.DeleteWorkerState = WorkerState.NOT_STARTED;
             return message.ToString();

@@ -85,7 +85,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation {
         /// key and the file-copy key in one array, so ScannedFilesCopySize covers both kinds of
         /// copy.
         /// </summary>
-        private static readonly string[] SCAN_SUB_OPERATION_COPY = new string[] { BackupOperationClass.DirectoryCopy.GetAsScanSubOperation(), BackupOperationClass.FileCopy.GetAsScanSubOperation() };
+        private static readonly string[] SCAN_SUB_OPERATION_COPY = new string[] { BackupOperationClass.DirectoryCreate.GetAsScanSubOperation(), BackupOperationClass.FileCopy.GetAsScanSubOperation() };
         private static readonly string[] SCAN_SUB_OPERATION_LINK = new string[] { BackupOperationClass.FileLink.GetAsScanSubOperation() };
         private static readonly string[] SCAN_SUB_OPERATION_MOVE = new string[] { BackupOperationClass.FileMove.GetAsScanSubOperation() };
         private static readonly string[] SCAN_SUB_OPERATION_DELETE = new string[] { BackupOperationClass.FileDelete.GetAsScanSubOperation() };
@@ -175,15 +175,15 @@ namespace GardeNo.HardlinkBackup.UI.Presentation {
         /// scanStatus is still null then.
         /// </summary>
         public String ScannedFilesCount {
-            get { return StatisticsFormatView.FormatFilesCount(scanStatus.OperationStatistics.GetCount<ScanOperation>(ScanOperation.File)); }
+            get { return StatisticsFormatView.FormatFilesCount(scanStatus.OperationStatistics.GetCount<ScanOperation>(ScanOperation.ScanFile)); }
         }
 
         public String ScannedDirectoriesCount {
-            get { return StatisticsFormatView.FormatShredItems(scanStatus.OperationStatistics.GetCount<ScanOperation>(ScanOperation.Directory)); }
+            get { return StatisticsFormatView.FormatShredItems(scanStatus.OperationStatistics.GetCount<ScanOperation>(ScanOperation.ScanDirectory)); }
         }
 
         public String ScannedFilesSize {
-            get { return StatisticsFormatView.FormatFileSize(scanStatus.OperationStatistics.GetSize<ScanOperation>(ScanOperation.File)); }
+            get { return StatisticsFormatView.FormatFileSize(scanStatus.OperationStatistics.GetSize<ScanOperation>(ScanOperation.ScanFile)); }
         }
 
         public String ScannedFilesCopySize {

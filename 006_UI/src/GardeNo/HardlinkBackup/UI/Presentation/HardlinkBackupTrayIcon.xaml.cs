@@ -10,6 +10,7 @@ using Hardcodet.Wpf.TaskbarNotification;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.UI.Services;
 using GardeNo.HardlinkBackup.UI.TO;
 using GardeNo.Logging;
@@ -402,20 +403,19 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             {
                 switch (message.Type)
                 {
-                    case GardeNo.UI.Dialogs.MessageBox.MessageBoxType.Popup:
+                    case MessageTO.MessageType.Plain:
                         taskbarIcon.ShowBalloonTip(message.Title, message.Text, GlobalStrings.Hardlinkbackup16Icon());
                         break;
-                    case GardeNo.UI.Dialogs.MessageBox.MessageBoxType.Question:
-                    case GardeNo.UI.Dialogs.MessageBox.MessageBoxType.NoYesQuestion:
+                    case MessageTO.MessageType.Question:
                         taskbarIcon.ShowBalloonTip(message.Title, message.Text, BalloonIcon.None);
                         break;
-                    case GardeNo.UI.Dialogs.MessageBox.MessageBoxType.Info:
+                    case MessageTO.MessageType.Info:
                         taskbarIcon.ShowBalloonTip(message.Title, message.Text, BalloonIcon.Info);
                         break;
-                    case GardeNo.UI.Dialogs.MessageBox.MessageBoxType.Warning:
+                    case MessageTO.MessageType.Warning:
                         taskbarIcon.ShowBalloonTip(message.Title, message.Text, BalloonIcon.Warning);
                         break;
-                    case GardeNo.UI.Dialogs.MessageBox.MessageBoxType.Error:
+                    case MessageTO.MessageType.Error:
                         taskbarIcon.ShowBalloonTip(message.Title, message.Text, BalloonIcon.Error);
                         break;
                 }

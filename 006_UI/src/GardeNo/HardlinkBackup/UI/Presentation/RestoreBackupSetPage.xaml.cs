@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.UI.DialogCore;
 using GardeNo.HardlinkBackup.UI.Presentation.Controls;
 using GardeNo.UI.Dialogs;

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.Logging;
 using GardeNo.UI.Dialogs;
 using GardeNo.UI.Dialogs.Services;

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.UI.DialogCore;
 using GardeNo.UI.Dialogs;
 using GardeNo.UI.Dialogs.Services;

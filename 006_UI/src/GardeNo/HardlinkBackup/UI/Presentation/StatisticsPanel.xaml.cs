@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation
 {
@@ -25,7 +26,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         /// <summary>Shows the given summary, or the backup set's own one when none is given.</summary>
         public void Load(BackupSetTO backupSet, BackupSummaryTO summary, bool isRestore)
         {
-            viewModel.ApplyBackupSummary(isRestore ? BackupMode.Restore : backupSet?.BackupMode ?? BackupMode.Normal, summary ?? backupSet?.BackupSummary);
+            viewModel.ApplyBackupSummary(isRestore ? BackupMode.Mirror : backupSet?.BackupMode ?? BackupMode.Normal, summary ?? backupSet?.BackupSummary);
         }
     }
 }

@@ -60,6 +60,7 @@ namespace GardeNo.HardlinkBackup.UI.TO
           options = options ?? new OptionsTO();
           options.BackupUserName = Environment.UserName;
           options.BackupApplicationLocation = typeof(OptionsTO).Assembly.Location;
+          options.UserCulture = System.Globalization.CultureInfo.CurrentUICulture.Name;
           instance = options;
         }
         return instance;

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.UI.TO;
 using GardeNo.UI.Utilities;
 using GardeNo.Worker;
@@ -72,7 +73,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
                 //Update button status
                 if (backupSet.IsCompatible)
                 {
-                    if (backupSet.BackupStatus == BackupStatus.DOWNLEVEL)
+                    if (backupSet.BackupStatus == BackupStatus.Modified)
                     {
                         DeleteButton.Visibility = orgManagingMode == BackupSetManagingMode.MARK_DELETE ? Visibility.Visible : Visibility.Hidden;
                         MarkButton.Visibility = Visibility.Hidden;
@@ -85,25 +86,15 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
                         ProtectButton.Visibility = Visibility.Visible;
                     }
                     //Special
-                    switch (BackupMode)
+                    switch (BackupMode)  // the engine's BackupMode has no TEMP/PENDING/TEMP_TO_RESTORE (this property is never set, so it stays NORMAL)
                     {
                         case BackupMode.NORMAL:
-                        case BackupMode.TEMP:
                             if (backupSet.BackupStatus != BackupStatus.BROKEN && backupSet.BackupStatus != BackupStatus.EMPTY)
                             {
                                 MarkButton.Visibility = Visibility.Hidden;
                                 ProtectButton.Visibility = Visibility.Hidden;
                             }
                             MarkButton.IsEnabled = true;
-                            break;
-                        case BackupMode.PENDING:
-                            MarkButton.IsEnabled = true;
-                            break;
-                        case BackupMode.TEMP_TO_RESTORE:
-                            DeleteButton.Visibility = Visibility.Hidden;
-                            ProtectButton.Visibility = Visibility.Hidden;
-                            MarkButton.Visibility = Visibility.Visible;
-                            MarkButton.IsEnabled = false;
                             break;
                     }
                 }
@@ -196,10 +187,10 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
             {
                 switch (backupSet.BackupStatus)
                 {
-                    case BackupStatus.DOWNLEVEL:
+                    case BackupStatus.Modified:
                         DeleteButton.Visibility = Visibility.Visible;
                         break;
-                    case BackupStatus.EXPIRED:
+                    case BackupStatus.Completed:
                         MarkButton.Visibility = Visibility.Visible;
                         break;
                 }
@@ -246,11 +237,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
                     ProtectButton.BeginAnimation(OpacityProperty, fadeOut);
                 }
             }
-            if (backupSet.BackupStatus == BackupStatus.DOWNLEVEL && !backupSet.IsMarkedForDeletion)
+            if (backupSet.BackupStatus == BackupStatus.Modified && !backupSet.IsMarkedForDeletion)
             {
                 DeleteButton.Visibility = Visibility.Hidden;
             }
-            if (backupSet.BackupStatus == BackupStatus.EXPIRED && !backupSet.IsMarked)
+            if (backupSet.BackupStatus == BackupStatus.Completed && !backupSet.IsMarked)
             {
                 MarkButton.Visibility = Visibility.Hidden;
             }
@@ -264,11 +255,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
             {
                 switch (backupSet.BackupStatus)
                 {
-                    case BackupStatus.DOWNLEVEL:
+                    case BackupStatus.Modified:
                         DeleteButton.Visibility = Visibility.Visible;
                         DeleteButton.Opacity = 1;
                         break;
-                    case BackupStatus.EXPIRED:
+                    case BackupStatus.Completed:
                         MarkButton.Visibility = Visibility.Visible;
                         MarkButton.Opacity = 1;
                         break;
@@ -283,11 +274,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
             if (backupSet == null) return;
             if ((e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl) && IsMouseOver)
             {
-                if (backupSet.BackupStatus == BackupStatus.DOWNLEVEL && !backupSet.IsMarkedForDeletion)
+                if (backupSet.BackupStatus == BackupStatus.Modified && !backupSet.IsMarkedForDeletion)
                 {
                     DeleteButton.Visibility = Visibility.Hidden;
                 }
-                if (backupSet.BackupStatus == BackupStatus.EXPIRED && !backupSet.IsMarked)
+                if (backupSet.BackupStatus == BackupStatus.Completed && !backupSet.IsMarked)
                 {
                     MarkButton.Visibility = Visibility.Hidden;
                 }

@@ -1,5 +1,6 @@
 using System.Windows;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.Worker.Error;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation.Controls

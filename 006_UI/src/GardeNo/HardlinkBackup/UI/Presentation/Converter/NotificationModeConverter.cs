@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
     public sealed class NotificationModeConverter : IValueConverter {
@@ -20,10 +21,10 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
                 case NotificationMode.None:
                     return 0;
 
-                case NotificationMode.Toast:
+                case NotificationMode.ShowSummary:
                     return 1;
 
-                case NotificationMode.Tray:
+                case NotificationMode.SendMail:
                     return 2;
                 default:
                     return 0;
@@ -37,10 +38,10 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
                     return NotificationMode.None;
 
                 case 1:
-                    return NotificationMode.Toast;
+                    return NotificationMode.ShowSummary;
 
                 case 2:
-                    return NotificationMode.Tray;
+                    return NotificationMode.SendMail;
                 default:
                     return NotificationMode.None;
             }

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Windows.Data;
 using GardeNo.HardlinkBackup.Engine.Resources;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
     public sealed class SchedulingModeConverter : IValueConverter {

@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Data;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.Utilities.Extensions;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {

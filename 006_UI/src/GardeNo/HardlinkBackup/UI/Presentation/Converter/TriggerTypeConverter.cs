@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
     public sealed class TriggerTypeConverter : IValueConverter {
