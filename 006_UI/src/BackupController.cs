@@ -359,7 +359,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             // should we override the settings
             if (overrideBackupFinishAction)
             {
-                documentModel.BackupDefinition.BackupOptions.FinishAction = BackupFinishAction.None;
+                documentModel.BackupDefinition.BackupOptions.FinishAction = BackupFinishAction.Nothing;
             }
 
             // execute backup
@@ -610,7 +610,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         backupSession.Dispose();
         sessionClient = null;
 
-        if (backupFinishAction != BackupFinishAction.None)
+        if (backupFinishAction != BackupFinishAction.Nothing)
         {
             BackupFinishHandler timer = new BackupFinishHandler(MainWindow, backupFinishAction);
             Logger.Info("Start post backup action \"{1}\" in {0} seconds.", timer.GetFinishActionDelay(), timer.GetFinishActionName());
@@ -654,7 +654,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         restoreSession.Dispose();
         sessionClient = null;
 
-        if (backupFinishAction != BackupFinishAction.None)
+        if (backupFinishAction != BackupFinishAction.Nothing)
         {
             BackupFinishHandler timer = new BackupFinishHandler(MainWindow, backupFinishAction);
             Logger.Info("Start post restore action \"{1}\" in {0} seconds.", timer.GetFinishActionDelay(), timer.GetFinishActionName());
@@ -696,7 +696,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
 
         switch (sessionInfo.SessionState)
         {
-            case SessionState.Backup:
+            case SessionState.Executing:
                 if (sessionInfo.SessionType == typeof(IBackupSession))
                 {
                     Logger.Info("Connecting to executing backup definition \"{0}\"", FileName);
@@ -724,9 +724,9 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
                     ServiceLocator.GetService<IBackupRunner>().Connect(restoreSessionClient);
                 }
                 break;
-            case SessionState.None:
-            case SessionState.Finished:
-            case SessionState.LockedInUse:
+            case SessionState.Init:
+            case SessionState.Terminated:
+            case SessionState.Disposing:
                 // ignore this sessions (probably a too old lock that was not cleared)
                 break;
         }
@@ -785,12 +785,12 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
 
             switch (backupSets[i].BackupStatus)
             {
-                case BackupStatus.Aborted:
-                case BackupStatus.Pending:
+                case BackupStatus.InProgress:
+                case BackupStatus.Created:
                     overallState = WorkerState.Disposing_Aborted;
                     break;
-                case BackupStatus.PartlyError:
-                case BackupStatus.Error:
+                case BackupStatus.CompletedWithErrors:
+                case BackupStatus.Failed:
                     if(overallState == WorkerState.Disposing_Success)
                     {
                         overallState = (backupSets[i].BackupSummary.BackupErrorsAsArray.Length == 0) ? WorkerState.Disposing_Success : WorkerState.Disposing_Error;
@@ -966,7 +966,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
                 {
                     // manually close application
                     Logger.Info("Close application");
-                    actionTimer = new BackupFinishHandler(this.MainWindow, BackupFinishAction.ExitApplication);
+                    actionTimer = new BackupFinishHandler(this.MainWindow, BackupFinishAction.Close);
                     actionTimer.ExecuteFinishAction(false);
                 }
             }

@@ -155,13 +155,13 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 				if (oldBackupSets.ContainsKey(backupSet.TargetDirectory))
 				{
 					BackupSetTO oldBackupSet = oldBackupSets[backupSet.TargetDirectory];
-					if (oldBackupSet.Marked == MarkMode.ExplicitMarked)
+					if (oldBackupSet.Marked == MarkMode.Marked)
 					{
-						backupSet.Marked = MarkMode.ExplicitMarked;
+						backupSet.Marked = MarkMode.Marked;
 					}
-					if (oldBackupSet.MarkedForDeletion == MarkMode.ExplicitMarked)
+					if (oldBackupSet.MarkedForDeletion == MarkMode.Marked)
 					{
-						backupSet.MarkedForDeletion = MarkMode.ExplicitMarked;
+						backupSet.MarkedForDeletion = MarkMode.Marked;
 					}
 				}
 				if (isAsynchronously)
@@ -398,7 +398,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 
 	public static void ClearDefaultNotificationTexts(BackupDefinitionTO backupDefinition)
 	{
-		if (backupDefinition.Notifications.NotificationMode == NotificationMode.Mail)
+		if (backupDefinition.Notifications.NotificationMode == NotificationMode.SendMail)
 		{
 			string subjectChecksum = String.IsNullOrEmpty(backupDefinition.Notifications.NotificationEMailSubject)
 					? null : backupDefinition.Notifications.NotificationEMailSubject.FilterOutWhiteSpaces().ToChecksumString();
@@ -439,7 +439,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 				backupDefinition.Notifications.NotificationEMailSubject = null;
 				backupDefinition.Notifications.NotificationEMailMessage = null;
 				// mail is not available, so we need to fall back to something different than mail
-				if (backupDefinition.Notifications.NotificationMode == NotificationMode.Mail)
+				if (backupDefinition.Notifications.NotificationMode == NotificationMode.SendMail)
 				{
 					backupDefinition.Notifications.NotificationMode = NotificationMode.None;
 				}

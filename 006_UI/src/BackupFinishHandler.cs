@@ -139,7 +139,7 @@ public sealed class BackupFinishHandler
 
         if (showCountdown)
         {
-            if (FinishAction == Engine.TO.BackupDefinition.BackupFinishAction.None)
+            if (FinishAction == Engine.TO.BackupDefinition.BackupFinishAction.Nothing)
             {
                 lock ((object)this)
                 {
@@ -155,7 +155,7 @@ public sealed class BackupFinishHandler
         else
         {
             if (UI.TO.OptionsTO.Instance.FinishActionDelay > 0
-                && FinishAction != Engine.TO.BackupDefinition.BackupFinishAction.None)
+                && FinishAction != Engine.TO.BackupDefinition.BackupFinishAction.Nothing)
             {
                 waitingStartedTime = DateTime.Now;
                 windowIsVisible = true;
@@ -184,31 +184,31 @@ public sealed class BackupFinishHandler
         MessageBoxButton result = MessageBoxButton.Cancel;
         switch (FinishAction)
         {
-            case Engine.TO.BackupDefinition.BackupFinishAction.None:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Nothing:
                 {
                     return;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.CloseApplication:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Close:
                 {
                     result = ShowCloseMessage(remainingSeconds);
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.LogOffUser:
+            case Engine.TO.BackupDefinition.BackupFinishAction.LogOff:
                 {
                     result = ShowLogOffMessage(remainingSeconds);
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.SuspendComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Standby:
                 {
                     result = ShowSuspendMessage(remainingSeconds);
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.HibernateComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Hibernate:
                 {
                     result = ShowHibernateMessage(remainingSeconds);
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.ShutDownComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Shutdown:
                 {
                     result = ShowShutDownMessage(remainingSeconds);
                     break;
@@ -258,32 +258,32 @@ public sealed class BackupFinishHandler
         string result;
         switch (FinishAction)
         {
-            case Engine.TO.BackupDefinition.BackupFinishAction.None:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Nothing:
                 {
                     result = GlobalStrings.BackupFinishActionNothing();
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.CloseApplication:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Close:
                 {
                     result = GlobalStrings.BackupFinishActionClose();
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.LogOffUser:
+            case Engine.TO.BackupDefinition.BackupFinishAction.LogOff:
                 {
                     result = GlobalStrings.BackupFinishActionLogOff();
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.SuspendComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Standby:
                 {
                     result = GlobalStrings.BackupFinishActionStandby();
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.HibernateComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Hibernate:
                 {
                     result = GlobalStrings.BackupFinishActionHibernate();
                     break;
                 }
-            case Engine.TO.BackupDefinition.BackupFinishAction.ShutDownComputer:
+            case Engine.TO.BackupDefinition.BackupFinishAction.Shutdown:
                 {
                     result = GlobalStrings.BackupFinishActionShutdown();
                     break;
@@ -312,31 +312,31 @@ public sealed class BackupFinishHandler
 
             switch (FinishAction)
             {
-                case Engine.TO.BackupDefinition.BackupFinishAction.None:
+                case Engine.TO.BackupDefinition.BackupFinishAction.Nothing:
                     {
                         break;
                     }
-                case Engine.TO.BackupDefinition.BackupFinishAction.CloseApplication:
+                case Engine.TO.BackupDefinition.BackupFinishAction.Close:
                     {
                         closeApplication();
                         break;
                     }
-                case Engine.TO.BackupDefinition.BackupFinishAction.LogOffUser:
+                case Engine.TO.BackupDefinition.BackupFinishAction.LogOff:
                     {
                         SystemUtilities.LogOffCurrentUser();
                         break;
                     }
-                case Engine.TO.BackupDefinition.BackupFinishAction.SuspendComputer:
+                case Engine.TO.BackupDefinition.BackupFinishAction.Standby:
                     {
                         SystemUtilities.SuspendComputer();
                         break;
                     }
-                case Engine.TO.BackupDefinition.BackupFinishAction.HibernateComputer:
+                case Engine.TO.BackupDefinition.BackupFinishAction.Hibernate:
                     {
                         SystemUtilities.HibernateComputer();
                         break;
                     }
-                case Engine.TO.BackupDefinition.BackupFinishAction.ShutDownComputer:
+                case Engine.TO.BackupDefinition.BackupFinishAction.Shutdown:
                     {
                         SystemUtilities.ShutDownComputer();
                         break;
@@ -360,7 +360,7 @@ public sealed class BackupFinishHandler
         finally
         {
             if (closeApplicationAfterFinishAction
-                && FinishAction != Engine.TO.BackupDefinition.BackupFinishAction.CloseApplication)
+                && FinishAction != Engine.TO.BackupDefinition.BackupFinishAction.Close)
             {
                 Logger.Info("Close application additionally after performing finish action \"{0}\"", finishActionText);
 

@@ -86,7 +86,7 @@ public sealed class BackupListRefresher
 
             foreach (SessionInfoTO session in sessions)
             {
-                if (session.SessionState == SessionState.Active)
+                if (session.SessionState == SessionState.Executing)
                 {
                     if (tempDict.ContainsKey(session.Name))
                     {

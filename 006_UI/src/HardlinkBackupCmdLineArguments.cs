@@ -77,7 +77,7 @@ public sealed class HardlinkBackupCmdLineArguments : CommandLineArguments
       }
     }
 
-    if ((SilentMode || ExecuteMode || SummaryMode) ? files.Count < 1 : files.Count > 1)
+    if (Valid && ((SilentMode || ExecuteMode || SummaryMode) ? files.Count < 1 : files.Count > 1))  // a missing file is reported once, not as a wrong count too
     {
       Invalidate("CommandLineIllegalFileCount", files.Count);
     }

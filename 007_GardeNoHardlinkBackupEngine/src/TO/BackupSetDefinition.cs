@@ -16,14 +16,7 @@ public enum BackupStatus {
     [XmlIgnore] Finished = Completed,
     [XmlIgnore] Broken = Failed,
     // a completed set whose errors are in its summary (BackupMessageHelper: COMPLETEDWITHERRORS)
-    [XmlIgnore] CompletedWithErrors = Completed,
-    // Names used by the main program (006)
-    [XmlIgnore] Pending = Created,
-    [XmlIgnore] EMPTY = Created,
-    [XmlIgnore] Aborted = InProgress,
-    [XmlIgnore] PartlyError = Completed,
-    [XmlIgnore] Error = Failed,
-    [XmlIgnore] BROKEN = Failed
+    [XmlIgnore] CompletedWithErrors = Completed
 }
 
 [Serializable]
@@ -31,10 +24,7 @@ public enum BackupSetManagingMode {
     Auto,
     Manual,
     Delete,
-    [XmlIgnore] Automatic = Auto,
-    // Names used by the main program (006)
-    [XmlIgnore] NORMAL = Auto,
-    [XmlIgnore] MARK_DELETE = Delete
+    [XmlIgnore] Automatic = Auto
 }
 
 #endregion

@@ -1,5 +1,4 @@
 using System;
-using System.Xml.Serialization;
 
 namespace GardeNo.HardlinkBackup.Engine.TO;
 
@@ -7,10 +6,5 @@ namespace GardeNo.HardlinkBackup.Engine.TO;
 public enum MarkMode {
     Unmarked,
     MarkedByRule,
-    Marked,
-    // Names used by the main program (006)
-    [XmlIgnore] None = Unmarked,
-    [XmlIgnore] Rule = MarkedByRule,
-    [XmlIgnore] Manual = Marked,
-    [XmlIgnore] ExplicitMarked = Marked
+    Marked
 }

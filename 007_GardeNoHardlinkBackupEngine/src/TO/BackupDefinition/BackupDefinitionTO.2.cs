@@ -15,10 +15,8 @@ public enum BackupMode {
     // Names of the version 2 files and readers (XmlIgnore: no duplicate values for XmlSerializer)
     [XmlIgnore] HardLink = Hardlink,
     [XmlIgnore] NoLink = Move,
-    // Names used by the main program (006)
-    [XmlIgnore] Normal = Hardlink,
-    [XmlIgnore] NORMAL = Hardlink,
-    [XmlIgnore] Sync = Mirror
+    // Name used by the main program (006)
+    [XmlIgnore] Normal = Hardlink
 }
 
 [Serializable]
@@ -40,18 +38,14 @@ public enum VerifyMode {
 public enum MoveDetectionMode {
     Off,
     MovedOnly,
-    MovedAndRenamed,
-    // Names used by the main program (006)
-    [XmlIgnore] None = Off
+    MovedAndRenamed
 }
 
 [Serializable]
 public enum SchedulingMode {
     None,
     TimeSchedule,
-    DriveDetection,
-    // Names used by the main program (006)
-    [XmlIgnore] USBDEVICE = DriveDetection
+    DriveDetection
 }
 
 [Serializable]
@@ -67,9 +61,7 @@ public enum TriggerType {
 public enum NotificationMode {
     None,
     ShowSummary,
-    SendMail,
-    // Names used by the main program (006)
-    [XmlIgnore] Mail = SendMail
+    SendMail
 }
 
 [Serializable]
@@ -86,15 +78,7 @@ public enum BackupFinishAction {
     LogOff,
     Shutdown,
     Hibernate,
-    Standby,
-    // Names used by the main program (006)
-    [XmlIgnore] None = Nothing,
-    [XmlIgnore] CloseApplication = Close,
-    [XmlIgnore] ExitApplication = Close,
-    [XmlIgnore] LogOffUser = LogOff,
-    [XmlIgnore] ShutDownComputer = Shutdown,
-    [XmlIgnore] HibernateComputer = Hibernate,
-    [XmlIgnore] SuspendComputer = Standby
+    Standby
 }
 
 #endregion

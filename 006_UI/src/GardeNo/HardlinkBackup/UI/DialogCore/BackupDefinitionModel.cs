@@ -13,7 +13,7 @@ using GardeNo.Utilities;
 namespace GardeNo.HardlinkBackup.UI.DialogCore {
   public partial class BackupDefinitionModel : AbstractTO, IComparable<BackupDefinitionModel> {
     private readonly BackupRunDefinitionTO backupRunDefinition = new BackupRunDefinitionTO(new BackupDefinitionTO());
-    private readonly SessionInfoTO sessionInfo = new SessionInfoTO {SessionState = SessionState.Ready};
+    private readonly SessionInfoTO sessionInfo = new SessionInfoTO {SessionState = SessionState.Init};
     private BackupDefinitionStatus status;
     private DateTime nextExecutionTime = DateTime.MinValue;
     private BackupSetTO lastBackupSetCached = null;
@@ -147,7 +147,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
     /// <value>The backup progress promille.</value>
     public int ProgressPromille {
       get {
-        if (sessionInfo.SessionState == SessionState.Running) {
+        if (sessionInfo.SessionState == SessionState.Executing) {
           WorkerSessionInfoTO workerSessionInfo = sessionInfo.GetExtraInfo<WorkerSessionInfoTO>();
           return workerSessionInfo == null ? 0 : workerSessionInfo.Progress.GetProgressAsInt(1000);
         }
@@ -239,7 +239,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
     /// <value>The last backup date.</value>
     public DateTime LastBackupDateTime {
       get {
-        if (sessionInfo.SessionState == SessionState.Running) {
+        if (sessionInfo.SessionState == SessionState.Executing) {
           return sessionInfo.GetExtraInfo<WorkerSessionInfoTO>().Progress.StartTime;
         }
 
@@ -275,7 +275,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
     /// <value><c>true</c> if this instance is last backup failed; otherwise, <c>false</c>.</value>
     public bool IsLastBackupFailed {
       get {
-        if (sessionInfo.SessionState == SessionState.Running) {
+        if (sessionInfo.SessionState == SessionState.Executing) {
           return false;
         }
 
@@ -283,7 +283,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
         if (Status != BackupDefinitionStatus.Online || (backupSet == null))
           return false;
 
-        return backupSet.BackupStatus == BackupStatus.Aborted;
+        return backupSet.BackupStatus == BackupStatus.InProgress;
       }
     }
 
@@ -399,7 +399,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
     /// Gets a value indicating whether this instance is executing.
     /// </summary>
     /// <value><c>true</c> if this instance is executing; otherwise, <c>false</c>.</value>
-    public bool IsExecuting => sessionInfo.SessionState == SessionState.Running;
+    public bool IsExecuting => sessionInfo.SessionState == SessionState.Executing;
 
     public int CompareTo(BackupDefinitionModel other) {
       if (other == null)

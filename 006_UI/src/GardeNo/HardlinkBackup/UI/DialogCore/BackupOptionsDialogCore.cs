@@ -205,7 +205,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
 				TextVariableReplacer replacer = TextVariableReplacer.FromText(BackupOptionsPageStrings.BackupOptionsDescription(), BackupOptions);
 				replacer.TypeForName.AddUsing(BackupOptions.GetType().Namespace, BackupOptions.GetType().Assembly);
 				replacer["PartitionFileSize"] = this.MinimumFileSize;
-				replacer["IsMoveDetectionOn"] = BackupOptions.MoveDetectionMode != MoveDetectionMode.None;
+				replacer["IsMoveDetectionOn"] = BackupOptions.MoveDetectionMode != MoveDetectionMode.Off;
 				replacer["MoveDetectionMode"] = GardeNo.UI.Converter.EnumToStringConverter.ToString(BackupOptions.MoveDetectionMode);
 				replacer["HasCustomBackupSetNamingRule"] = this.HasCustomBackupSetNamingRule;
 				

@@ -83,7 +83,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
 		{
 			get
 			{
-				return !(backupModel.BackupDefinition.BackupMode == BackupMode.Sync && this.BackupModel.BackupDefinition.SourceDirectories.Count == 1) || !string.IsNullOrEmpty(this.BackupModel.BackupDefinition.SourceDirectories[0].Name);
+				return !(backupModel.BackupDefinition.BackupMode == BackupMode.Mirror && this.BackupModel.BackupDefinition.SourceDirectories.Count == 1) || !string.IsNullOrEmpty(this.BackupModel.BackupDefinition.SourceDirectories[0].Name);
 			}
 		}
 		

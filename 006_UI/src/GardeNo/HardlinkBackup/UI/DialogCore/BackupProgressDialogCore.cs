@@ -92,7 +92,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore
             {
                 if (session is BackupSessionClient backupSession) return backupSession.BackupFinishAction;
                 if (session is RestoreSessionClient restoreSession) return restoreSession.FinishAction;
-                return BackupFinishAction.None;
+                return BackupFinishAction.Nothing;
             }
             set
             {

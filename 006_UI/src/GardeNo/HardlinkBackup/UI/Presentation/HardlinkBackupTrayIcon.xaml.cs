@@ -70,7 +70,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
                 Logger.Info("Detected new drive \"{0}\" - Scanning for backup definitions", deviceName);
                 
                 var backupDefinitions = BackupDefinitionTO.FindAllBackupDefinitions(PathUtilities.GetSuffixedPathName(deviceName), null, true)
-                    .Where(bd => bd.Scheduling.SchedulingMode == SchedulingMode.USBDEVICE).ToList();
+                    .Where(bd => bd.Scheduling.SchedulingMode == SchedulingMode.DriveDetection).ToList();
                 backupDefinitions.Sort((bd1, bd2) =>
                 {
                     int result = FileNameComparer.CompareDirectoryNames(PathUtilities.GetParentPath(bd1.FileName, false), true, PathUtilities.GetParentPath(bd2.FileName, false), true);

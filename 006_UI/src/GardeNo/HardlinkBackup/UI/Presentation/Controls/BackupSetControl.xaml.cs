@@ -54,7 +54,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
             Update();
         }
 
-        private BackupSetManagingMode orgManagingMode = BackupSetManagingMode.NORMAL;
+        private BackupSetManagingMode orgManagingMode = BackupSetManagingMode.Auto;
 
         private void Update()
         {
@@ -75,7 +75,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
                 {
                     if (backupSet.BackupStatus == BackupStatus.Modified)
                     {
-                        DeleteButton.Visibility = orgManagingMode == BackupSetManagingMode.MARK_DELETE ? Visibility.Visible : Visibility.Hidden;
+                        DeleteButton.Visibility = orgManagingMode == BackupSetManagingMode.Delete ? Visibility.Visible : Visibility.Hidden;
                         MarkButton.Visibility = Visibility.Hidden;
                         ProtectButton.Visibility = Visibility.Hidden;
                     }
@@ -86,10 +86,10 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
                         ProtectButton.Visibility = Visibility.Visible;
                     }
                     //Special
-                    switch (BackupMode)  // the engine's BackupMode has no TEMP/PENDING/TEMP_TO_RESTORE (this property is never set, so it stays NORMAL)
+                    switch (BackupMode)  // the engine's BackupMode has no TEMP/PENDING/TEMP_TO_RESTORE (this property is never set, so it stays Normal)
                     {
-                        case BackupMode.NORMAL:
-                            if (backupSet.BackupStatus != BackupStatus.BROKEN && backupSet.BackupStatus != BackupStatus.EMPTY)
+                        case BackupMode.Normal:
+                            if (backupSet.BackupStatus != BackupStatus.Broken && backupSet.BackupStatus != BackupStatus.Created)
                             {
                                 MarkButton.Visibility = Visibility.Hidden;
                                 ProtectButton.Visibility = Visibility.Hidden;
@@ -139,7 +139,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
             DependencyProperty.Register(
                 "BackupMode", typeof(BackupMode),
                 typeof(BackupSetControl),
-                new FrameworkPropertyMetadata(BackupMode.NORMAL,
+                new FrameworkPropertyMetadata(BackupMode.Normal,
                     BackupModeChangedCallback));
         #endregion
 
