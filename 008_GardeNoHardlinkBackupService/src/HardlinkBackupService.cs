@@ -145,7 +145,7 @@ public class HardlinkBackupService : ServiceBase {
 				}
 
 				if( !string.IsNullOrWhiteSpace( logDirectory ) ) {
-					LogManager.Install( new FileLogAdapter( SERVICE_NAME, logDirectory ) );
+					LogManager.Install( new FileLogAdapter( SERVICE_NAME, logDirectory, null ) ); // three arguments: two bind to (directory, filenamePattern)
 					FileLogAdapter.MaintainLogDirectory( 10, logDirectory );
 				}
 			}

@@ -15,11 +15,13 @@ public interface ISessionServiceCallback {
     void PropertyChanged(string propertyName);
 
 
-    [OperationContract]
+    // Own actions: under Mono the callback operations take the service contract's name, and a
+    // callback named like a service operation (CallMethod, CallActionMethod) is taken as its reply.
+    [OperationContract(Action = "http://tempuri.org/ISessionServiceCallback/CallMethod", ReplyAction = "http://tempuri.org/ISessionServiceCallback/CallMethodResponse")]
     [FaultContract(typeof(ExceptionFault))]
     byte[] CallMethod(string targetPropertyName, string targetType, string methodName, byte[][] parameters);
 
-    [OperationContract(IsOneWay = true)]
+    [OperationContract(IsOneWay = true, Action = "http://tempuri.org/ISessionServiceCallback/CallActionMethod")]
     void CallActionMethod(string targetPropertyName, string targetType, string methodName, byte[][] parameters);
 
 }

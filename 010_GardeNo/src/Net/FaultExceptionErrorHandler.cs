@@ -8,6 +8,7 @@
 namespace GardeNo.Net
 {
   using System;
+  using System.Linq;
   using System.ServiceModel;
   using System.ServiceModel.Channels;
   using System.ServiceModel.Description;
@@ -46,7 +47,11 @@ namespace GardeNo.Net
         MessageFault msgFault = ex.CreateMessageFault();
         // The fault message uses the caller's message version and the fault's action, so the
         // client can read it as a FaultException<ExceptionFault>.
-        fault = Message.CreateMessage(version, msgFault, ex.Action);
+        // The fault travels under the operation's reply action: Mono's duplex client channel takes
+        // only messages with an action of the contract as replies and drops other faults.
+        var context = OperationContext.Current;
+        var operation = context?.EndpointDispatcher?.DispatchRuntime.Operations.FirstOrDefault(o => o.Action == context.IncomingMessageHeaders.Action);
+        fault = Message.CreateMessage(version, msgFault, operation?.ReplyAction ?? ex.Action);
       }
     }
 

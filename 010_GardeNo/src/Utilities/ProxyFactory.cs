@@ -235,14 +235,10 @@ namespace GardeNo.Utilities
 						typeBuilder.DefineMethod(methodInfo.Name, methodAttributes, CallingConventions.Standard, methodInfo.ReturnType, parameterTypes).
 							GetILGenerator();
 
-					// Local 0 holds the result, or an object slot in void methods; for a
-					// non-primitive value type, a second local of the return type is declared, and
-					// its zeroed content serves as a default result.
+					// Local 0 holds the result, or an object slot in void methods; for a value
+					// type its zeroed content serves as a default result.
 					if (!methodInfo.ReturnType.Equals(typeof (void))) {
 						methodGenerator.DeclareLocal(methodInfo.ReturnType);
-						if (methodInfo.ReturnType.IsValueType && !methodInfo.ReturnType.IsPrimitive) {
-							methodGenerator.DeclareLocal(methodInfo.ReturnType);
-						}
 					}
 					else {
 						methodGenerator.DeclareLocal(typeof (Object));
@@ -260,19 +256,15 @@ namespace GardeNo.Utilities
 					methodGenerator.Emit(OpCodes.Ldfld, handlerField);
 					// When field h is non-null, control jumps to the label that performs the
 					// handler call; in non-void methods the block below runs only with a null
-					// handler and returns null, or for a non-enum struct the zeroed second local,
-					// without calling anything.
+					// handler and returns null, or for a value type the zeroed local, without
+					// calling anything.
 					methodGenerator.Emit(OpCodes.Brtrue_S, lblSkipDefaultInvocation);
 
 					if (!methodInfo.ReturnType.Equals(typeof (void))) {
-						if (methodInfo.ReturnType.IsValueType && !methodInfo.ReturnType.IsPrimitive && !methodInfo.ReturnType.IsEnum) {
-							methodGenerator.Emit(OpCodes.Ldloc_1);
-						}
-						else {
+						if (!methodInfo.ReturnType.IsValueType) {
 							methodGenerator.Emit(OpCodes.Ldnull);
+							methodGenerator.Emit(OpCodes.Stloc_0);
 						}
-
-						methodGenerator.Emit(OpCodes.Stloc_0);
 						methodGenerator.Emit(OpCodes.Br_S, loadOperationResultLabel);
 					}
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceModel;
 using System.Threading;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.IO.Alpha;
@@ -13,6 +14,7 @@ using GardeNo.HardlinkBackup.Engine.Service.Server;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.Net;
+using GardeNo.Worker;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
 using Xunit;
@@ -59,7 +61,7 @@ namespace GardeNo.Tests.Service
         [Fact]
         public void EachContractHasItsOwnPort()
         {
-            var contracts = new[] { typeof(IHardlinkBackupService), typeof(ISchedulingService), typeof(ICallbackSessionService), typeof(ISessionManagementService), typeof(ISessionService) };
+            var contracts = new[] { typeof(IHardlinkBackupService), typeof(ISchedulingService), typeof(GardeNo.Net.Services.ICallbackSessionService), typeof(ISessionManagementService), typeof(ISessionService) };
             Assert.Equal(5, contracts.Select(c => WcfServiceHelper.GetServicePort(ServiceFixture.PORT, c)).Distinct().Count());
         }
 
@@ -131,8 +133,46 @@ namespace GardeNo.Tests.Service
         public void UnknownSessionIdIsRefused()
         {
             var client = new RestoreSessionClient(ClientServiceAccessor.CreateSessionService, "no-such-session");
-            Assert.NotEqual(SessionState.Executing, client.SessionState);
-            Assert.Throws<InvalidOperationException>(() => client.GetOverallBackupSummary(true));
+            Assert.Null(client.GetOverallBackupSummary(true)); // not connected
+            var fault = Assert.Throws<FaultException<ExceptionFault>>(() => ClientServiceAccessor.CreateSessionService(new object()).GetSessionState("no-such-session"));
+            Assert.IsType<ArgumentException>(fault.Detail.Exception);
+        }
+
+        [Fact]
+        public void BackupAndRestoreRunInSessionsWithCallbacks()
+        {
+            string source = Path.Combine(service.Root, "src"), restored = Path.Combine(service.Root, "restored");
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "beta");
+            Func<string, BackupDefinitionTO> definition = folder =>
+            {
+                var d = new BackupDefinitionTO { BackupMode = BackupMode.Hardlink, FileName = Path.Combine(service.Root, "job.hbd"), TargetDirectories = new[] { Path.Combine(service.Root, "target") } };
+                d.SourceDirectories.Add(new SourceDirectoryTO(folder, "Docs"));
+                d.BackupOptions.BackupSetNamingRule = "{name}";
+                return d;
+            };
+
+            var backup = new BackupSessionClient(ClientServiceAccessor.CreateSessionService) { DispatchAction = null };
+            var states = new System.Collections.Concurrent.ConcurrentQueue<WorkerState>();
+            var ended = new ManualResetEventSlim();
+            backup.WorkerStateChanged += (s, state) => states.Enqueue(state);
+            backup.SessionStateChanged += (s, state) => { if (state == SessionState.Terminated) ended.Set(); };
+            var run = new BackupRunDefinitionTO(definition(source));
+            run.BackupTargets[0].TargetBackupSetTO.BackupName = "one";
+            backup.ExecuteBackup(run, new BackupSettingsTO());
+            Assert.True(ended.Wait(60000));
+            Assert.Contains(WorkerState.FinishedSuccessful, states);
+            Assert.Equal(WorkerState.FinishedSuccessful, backup.WorkerState);
+            Assert.Equal("beta", File.ReadAllText(Path.Combine(service.Root, "target", "one", "Docs", "sub", "b.txt")));
+
+            var restore = new RestoreSessionClient(ClientServiceAccessor.CreateSessionService) { DispatchAction = null };
+            var restoreEnded = new ManualResetEventSlim();
+            restore.SessionStateChanged += (s, state) => { if (state == SessionState.Terminated) restoreEnded.Set(); };
+            var set = BackupSetTO.Read(Path.Combine(service.Root, "target", "one"));
+            restore.ExecuteRestore(new BackupRestoreDefinitionTO(definition(restored), set) { RestoreMode = RestoreMode.DeletedFiles | RestoreMode.ChangedFiles | RestoreMode.UnchangedFiles }, new BackupSettingsTO());
+            Assert.True(restoreEnded.Wait(60000));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(restored, "a.txt")));
         }
 
         [Fact]

@@ -43,7 +43,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
                      case MessageTO.PROTOCOL_EMAIL:
                         break;
                      default:
-                        throw new Exception("EMail not supported yet");
+                        // Not supported yet. Thrown here, it ended the timer thread and with it the service.
+                        Logger.Debug("Reminder for '{0}': protocol '{1}' not supported yet", r.HBDFile, protocol);
+                        break;
                   }
                }
             }

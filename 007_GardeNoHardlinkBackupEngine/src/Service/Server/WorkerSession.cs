@@ -184,7 +184,8 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
     }
 
     public IProgress Progress {
-      get { return worker != null ? worker.ProgressCalculator.Progress : null; }
+      // A copy, as in QuerySessionInfo: the live progress is not serializable for the client.
+      get { return worker != null ? new DefaultProgress(worker.ProgressCalculator.Progress) : null; }
     }
 
     public T QueryWorkerStatus<T>() where T : WorkerStatus {
