@@ -173,6 +173,10 @@ namespace GardeNo.Tests.Service
             restore.ExecuteRestore(new BackupRestoreDefinitionTO(definition(restored), set) { RestoreMode = RestoreMode.DeletedFiles | RestoreMode.ChangedFiles | RestoreMode.UnchangedFiles }, new BackupSettingsTO());
             Assert.True(restoreEnded.Wait(60000));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(restored, "a.txt")));
+
+            // A finished session closes itself once FINISHED_SESSION_ALIVE_TIMEOUT is over or another session is disposed.
+            Sessions.CloseSession(new BackupSessionClient(ClientServiceAccessor.CreateSessionService).SessionId);
+            Assert.True(SpinWait.SpinUntil(() => !Sessions.GetAllSessionIds(null).Contains(backup.SessionId), 10000));
         }
 
         [Fact]

@@ -93,12 +93,12 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
     }
 
     /// <summary>
-    /// Returns early once disposing or terminated, so repeated closes do not run the teardown
-    /// twice.
+    /// Returns early once disposing, so repeated closes do not run the teardown twice. (Not when
+    /// terminated: WorkerSession closes its session right after setting Terminated.)
     /// </summary>
     private void DoClose(bool skipWait = false) {
       lock (this) {
-        if (SessionState.IsInState(SessionState.Disposing, SessionState.Terminated)) {
+        if (SessionState.IsInState(SessionState.Disposing)) {
           return;
         }
       }
