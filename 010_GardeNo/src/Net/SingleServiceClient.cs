@@ -160,7 +160,9 @@ namespace GardeNo.Net
             // attached.
             this.CleanUpClientChannel();
 
-            if(toClose.State == CommunicationState.Faulted)
+            // A duplex channel (with a callback) is aborted too: under Mono its Close blocks until the
+            // close timeout, in a finalizer at process exit as well.
+            if(toClose.State == CommunicationState.Faulted || this.callbackInstance != null)
             {
               toClose.Abort();
             }

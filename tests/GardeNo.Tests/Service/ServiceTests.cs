@@ -119,7 +119,7 @@ namespace GardeNo.Tests.Service
         [Fact]
         public void SessionLifeCycle()
         {
-            var client = new BackupSessionClient(ClientServiceAccessor.CreateSessionService);
+            using var client = new BackupSessionClient(ClientServiceAccessor.CreateSessionService);
             Assert.Equal(SessionState.Init, client.SessionState);
             Assert.Equal(Environment.UserName, client.UserName);
             var info = Sessions.GetAllSessionInfos(TypeName.Create(typeof(IBackupSession))).Single(i => i.SessionId == client.SessionId);
@@ -132,7 +132,7 @@ namespace GardeNo.Tests.Service
         [Fact]
         public void UnknownSessionIdIsRefused()
         {
-            var client = new RestoreSessionClient(ClientServiceAccessor.CreateSessionService, "no-such-session");
+            using var client = new RestoreSessionClient(ClientServiceAccessor.CreateSessionService, "no-such-session");
             Assert.Null(client.GetOverallBackupSummary(true)); // not connected
             var fault = Assert.Throws<FaultException<ExceptionFault>>(() => ClientServiceAccessor.CreateSessionService(new object()).GetSessionState("no-such-session"));
             Assert.IsType<ArgumentException>(fault.Detail.Exception);
@@ -153,7 +153,7 @@ namespace GardeNo.Tests.Service
                 return d;
             };
 
-            var backup = new BackupSessionClient(ClientServiceAccessor.CreateSessionService) { DispatchAction = null };
+            using var backup = new BackupSessionClient(ClientServiceAccessor.CreateSessionService) { DispatchAction = null };
             var states = new System.Collections.Concurrent.ConcurrentQueue<WorkerState>();
             var ended = new ManualResetEventSlim();
             backup.WorkerStateChanged += (s, state) => states.Enqueue(state);
@@ -166,7 +166,7 @@ namespace GardeNo.Tests.Service
             Assert.Equal(WorkerState.FinishedSuccessful, backup.WorkerState);
             Assert.Equal("beta", File.ReadAllText(Path.Combine(service.Root, "target", "one", "Docs", "sub", "b.txt")));
 
-            var restore = new RestoreSessionClient(ClientServiceAccessor.CreateSessionService) { DispatchAction = null };
+            using var restore = new RestoreSessionClient(ClientServiceAccessor.CreateSessionService) { DispatchAction = null };
             var restoreEnded = new ManualResetEventSlim();
             restore.SessionStateChanged += (s, state) => { if (state == SessionState.Terminated) restoreEnded.Set(); };
             var set = BackupSetTO.Read(Path.Combine(service.Root, "target", "one"));
@@ -175,7 +175,8 @@ namespace GardeNo.Tests.Service
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(restored, "a.txt")));
 
             // A finished session closes itself once FINISHED_SESSION_ALIVE_TIMEOUT is over or another session is disposed.
-            Sessions.CloseSession(new BackupSessionClient(ClientServiceAccessor.CreateSessionService).SessionId);
+            using (var other = new BackupSessionClient(ClientServiceAccessor.CreateSessionService))
+                Sessions.CloseSession(other.SessionId);
             Assert.True(SpinWait.SpinUntil(() => !Sessions.GetAllSessionIds(null).Contains(backup.SessionId), 10000));
         }
 
@@ -202,7 +203,7 @@ namespace GardeNo.Tests.Service
             Assert.True(received.TryTake(out string first, 10000));
             Assert.Contains("admin@localhost", first);
 
-            var notification = new NotificationSessionClient(ClientServiceAccessor.CreateSessionService) { DispatchAction = null };
+            using var notification = new NotificationSessionClient(ClientServiceAccessor.CreateSessionService) { DispatchAction = null };
             var added = new ManualResetEventSlim();
             notification.MessageAdded += (s, r) => added.Set();
             Assert.True(notification.ConfigureEMailDefault(mail));
@@ -221,7 +222,7 @@ namespace GardeNo.Tests.Service
         [Fact]
         public void ReminderIsKept()
         {
-            var reminders = new RemindersSessionClient(ClientServiceAccessor.CreateSessionService);
+            using var reminders = new RemindersSessionClient(ClientServiceAccessor.CreateSessionService);
             var message = new MessageTO { Sender = "service@localhost", Title = "Reminder", Text = "Plug in the disk" };
             message.AddReceivers(MessageTO.PROTOCOL_EMAIL, new[] { "owner@localhost" });
             Assert.True(reminders.SetReminder(Path.Combine(service.Root, "weekly.hbd"), DateTime.Now.AddDays(7), message));
