@@ -248,6 +248,19 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
 			set
 			{
 				SetPropertyValue(TRIGGER_TYPE_PROPERTY, value);
+				// A repeating type gets the trigger the scheduling service writes and reads back for it.
+				if (value == TriggerType.Weekly && !(Trigger is WeeklyTriggerTO))
+				{
+					Trigger = new WeeklyTriggerTO();
+				}
+				else if (value == TriggerType.Monthly && !(Trigger is MonthlyTriggerTO))
+				{
+					Trigger = new MonthlyTriggerTO();
+				}
+				else if (value != TriggerType.Once && Trigger == null)
+				{
+					Trigger = new RepeatTriggerTO();
+				}
 			}
 		}
 

@@ -1,11 +1,16 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Documents;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
+using GardeNo.HardlinkBackup.UI.TO;
 using GardeNo.Logging;
+using GardeNo.UI.Converter;
 using GardeNo.UI.Dialogs;
 using GardeNo.UI.Dialogs.Services;
 using GardeNo.UI.Utilities;
@@ -34,7 +39,43 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             UserNameLabel.Content = SchedulingPageResources.UserNameLabelContent();
             UserPasswordLabel.Content = SchedulingPageResources.UserPasswordLabelContent();
             SchedulingModeComboBox.ItemsSource = Enum.GetValues(typeof(SchedulingMode));
-            TriggerTypeComboBox.ItemsSource = Enum.GetValues(typeof(TriggerType));
+            OnceTab.Header = SchedulingPageResources.OnceTabHeader();
+            HourlyTab.Header = SchedulingPageResources.HourlyTabHeader();
+            DailyTab.Header = SchedulingPageResources.DailyTabHeader();
+            WeeklyTab.Header = SchedulingPageResources.WeeklyTabHeader();
+            MonthlyTab.Header = SchedulingPageResources.MonthlyTabHeader();
+            OnceLabel.Content = SchedulingPageResources.OnceLabelContent();
+            TodayButton.Content = SchedulingPageResources.TodayButtonContent();
+            RepeatHourlyLabel.Content = SchedulingPageResources.RepeatHourlyLabelContent();
+            RepeatHourlyLabel2.Content = SchedulingPageResources.RepeatHourlyLabel2Content();
+            RepeatDailyLabel.Content = SchedulingPageResources.RepeatDailyLabelContent();
+            RepeatDailyLabel2.Content = SchedulingPageResources.RepeatDailyLabel2Content();
+            RepeatWeeklyLabel.Content = SchedulingPageResources.RepeatWeeklyLabelContent();
+            RepeatWeeklyLabel2.Content = SchedulingPageResources.RepeatWeeklyLabel2Content();
+            MonthlyLabel.Content = SchedulingPageResources.MonthlyLabelContent();
+            MonthsLabel.Content = SchedulingPageResources.MonthsLabelContent();
+            RepeatMonthlyAllMonthsCheckBox.Content = SchedulingPageResources.RepeatMonthlyAllMonthsCheckBoxContent();
+            DaysLabel.Content = SchedulingPageResources.DaysLabelContent();
+            // the trigger's days and months (WeeklyTriggerTO.IsMonday..., MonthlyTriggerTO.IsJanuary..., the days' bits)
+            foreach (DayOfWeek day in Enum.GetValues(typeof(DayOfWeek)))
+            {
+                AddCheckBox(WeekdaysPanel, CultureInfo.CurrentCulture.DateTimeFormat.DayNames[(int)day], new Binding("Trigger.Is" + day));
+            }
+            for (int month = 1; month <= 12; month++)
+            {
+                AddCheckBox(MonthsPanel, CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(month), new Binding("Trigger.Is" + CultureInfo.InvariantCulture.DateTimeFormat.GetMonthName(month)));
+            }
+            for (int day = 1; day <= 31; day++)
+            {
+                AddCheckBox(DaysPanel, day, new Binding("Trigger.DaysInMonthPartial") { Converter = ParameterValueBitMaskToBooleanConverter.Instance, ConverterParameter = day - 1 });
+            }
+        }
+
+        private static void AddCheckBox(Panel panel, object content, Binding binding)
+        {
+            CheckBox box = new CheckBox { Content = content };
+            box.SetBinding(ToggleButton.IsCheckedProperty, binding);
+            panel.Children.Add(box);
         }
 
         private IPageController PageController { get; set; }
@@ -63,6 +104,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         public bool RequestClose() => true;
 
         public void Close() { }
+
+        private void TodayButtonClick(object sender, RoutedEventArgs e)
+        {
+            Scheduling.StartTime = DateTime.Today + Scheduling.StartTime.TimeOfDay;
+        }
 
         private void UserPasswordBoxPasswordChanged(object sender, RoutedEventArgs e)
         {
@@ -96,6 +142,8 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         {
             if (Scheduling.IsScheduled)
             {
+                // the task runs this program: its location as the options hand it to the service
+                ClientServiceAccessor.SchedulingService.SetApplicationFileName(OptionsTO.Instance.BackupApplicationLocation);
                 ClientServiceAccessor.SchedulingService.SaveToScheduler(definitionFileName, Scheduling);
             }
             else

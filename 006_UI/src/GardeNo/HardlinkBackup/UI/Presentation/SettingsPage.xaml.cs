@@ -2,11 +2,13 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using GardeNo.HardlinkBackup.Engine.Options;
+using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.Workers;
 using GardeNo.HardlinkBackup.UI.TO;
 using GardeNo.Logging;
 using GardeNo.UI.Dialogs;
 using GardeNo.UI.Dialogs.Services;
+using GardeNo.UI.Utilities;
 using Settings = GardeNo.HardlinkBackup.UI.Properties.Settings;
 
 namespace GardeNo.HardlinkBackup.UI.Presentation
@@ -43,6 +45,8 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             EMailUserAddressLabel.Content = SettingsPageResources.EMailUserAddressLabelContent();
             EMailUserNameLabel.Content = SettingsPageResources.EMailUserNameLabelContent();
             EMailUserPasswordLabel.Content = SettingsPageResources.EMailUserPasswordLabelContent();
+            SendTestMailAddressLabel.Content = SettingsPageResources.SendTestMailAddressLabelContent();
+            SendTestMailButton.Content = SettingsPageResources.SendTestMailButtonContent();
             LoggingLevelComboBox.ItemsSource = Enum.GetValues(typeof(LoggingLevel));
             ParallelExecutionModeComboBox.ItemsSource = Enum.GetValues(typeof(ParallelExecutionMode));
             DataContext = OptionsTO.Instance;
@@ -86,10 +90,29 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             {
                 Settings.Default.Language = LanguageTextBox.Text;
                 OptionsTO.Instance.Save();
+                // the service mails the notifications of this user's backups through these settings
+                using (NotificationSessionClient notification = new NotificationSessionClient(ClientServiceAccessor.CreateSessionService))
+                {
+                    notification.ConfigureEMailForUser(OptionsTO.Instance.BackupUserName, OptionsTO.Instance.EMailOptions);
+                }
             }
             catch (Exception e)
             {
                 Logger.Exception(e, "Could not save the options.");
+            }
+        }
+
+        private void SendTestMailButtonClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                ClientServiceAccessor.HardlinkBackupService.SendTestMail(SendTestMailAddressTextBox.Text, SettingsPageResources.EMailTestSmtpSubject(), SettingsPageResources.EMailTestSmtpMessage(), OptionsTO.Instance.EMailOptions);
+                MessageBoxHelper.ShowInfoMessage(SettingsPageResources.EMailTestOkMessageTitle(), SettingsPageResources.EMailTestOkMessageMessage());
+            }
+            catch (Exception ex)
+            {
+                Logger.Exception(ex, "Could not send the test mail.");
+                MessageBoxHelper.ShowErrorMessage(ex.Message);
             }
         }
 
