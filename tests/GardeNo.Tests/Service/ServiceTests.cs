@@ -229,7 +229,7 @@ namespace GardeNo.Tests.Service
         }
 
         /// <summary>Accepts SMTP sessions and hands each message's envelope and data on.</summary>
-        private static void SmtpSink(TcpListener listener, System.Collections.Concurrent.BlockingCollection<string> received)
+        internal static void SmtpSink(TcpListener listener, System.Collections.Concurrent.BlockingCollection<string> received)
         {
             while (true)
             {
