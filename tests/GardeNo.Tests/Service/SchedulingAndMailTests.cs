@@ -8,6 +8,7 @@ using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.UI.TO;
+using GardeNo.Utilities;
 using Microsoft.Win32.TaskScheduler;
 using Xunit;
 
@@ -41,6 +42,20 @@ namespace GardeNo.Tests.Service
             var trigger = Assert.IsType<WeeklyTriggerTO>(loaded.Trigger);
             Assert.Equal(2, trigger.Interval);
             Assert.True(trigger.IsTuesday && !trigger.IsMonday);
+        }
+
+        [Fact]
+        public void MonthlyScheduleFromThePageKeepsItsLateDays()
+        {
+            string hbd = Path.Combine(service.Root, "monthly.hbd");
+            var scheduling = new SchedulingTO { SchedulingMode = SchedulingMode.TimeSchedule, TriggerType = TriggerType.Monthly };
+            var made = (MonthlyTriggerTO)scheduling.Trigger;
+            made.AllMonths = true;
+            made.DaysInMonthPartial = new ParameterValue<uint, uint>(1u << 19, 1u << 19); // the page's box for the 20th
+            ClientServiceAccessor.SchedulingService.SaveToScheduler(hbd, scheduling);
+
+            var loaded = (MonthlyTriggerTO)ClientServiceAccessor.SchedulingService.LoadFromScheduler(hbd, new SchedulingTO()).Trigger;
+            Assert.Equal(new[] { 20 }, loaded.DaysInMonth);
         }
 
         [Fact]

@@ -70,17 +70,17 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
 		[XmlIgnore]
 		public int[] DaysInMonth
 		{
-			// Only the low 15 bits are read here, so bit 31 (last day) never appears among the
+			// Bits 0 to 30 are the days 1 to 31; bit 31 (last day) never appears among the
 			// returned positions.
 			get
 			{
-				return BitUtilities.BitMaskToPositions(DaysInMonthMask & 32767u, 1);
+				return BitUtilities.BitMaskToPositions(DaysInMonthMask & 2147483647u, 1);
 			}
 			set
 			{
-				// Keeps only bit 12 of the old mask; every other bit, bit 31 included, is rebuilt
-				// from the positions, so setting this clears LastDayInMonth.
-				uint dirtyDaysInMonthMask = DaysInMonthMask & 4096u;
+				// Keeps only bit 31 (LastDayInMonth) of the old mask; the days are rebuilt from the
+				// positions.
+				uint dirtyDaysInMonthMask = DaysInMonthMask & 2147483648u;
 				DaysInMonthMask = (uint)(BitUtilities.PositionsToBitMask(value, -1)) | dirtyDaysInMonthMask;
 			}
 		}
