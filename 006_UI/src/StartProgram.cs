@@ -396,6 +396,7 @@ public sealed class Program
   {
     Logger.Debug("Initialize UI");
     HardlinkBackupWindow window = new HardlinkBackupWindow();
+    Application.Current.MainWindow = window;
 
     Logger.Debug("Show UI");
 
