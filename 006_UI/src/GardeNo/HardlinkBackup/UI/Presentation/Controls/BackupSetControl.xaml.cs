@@ -336,6 +336,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
             var backupSet = BackupSet;
             if (backupSet == null) return;
             bool inCheck = DeleteButton.IsChecked.HasValue && DeleteButton.IsChecked.Value;
+            if (sender != null) backupSet.IsMarkedForDeletion = inCheck;
             if (sender != null && orgManagingMode != backupSet.ManagingMode)
             {
                 ClientServiceAccessor.HardlinkBackupService.WriteBackupSet(backupSet);
@@ -363,6 +364,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
             var backupSet = BackupSet;
             if (backupSet == null) return;
             bool inCheck = ProtectButton.IsChecked.HasValue && ProtectButton.IsChecked.Value;
+            if (sender != null) backupSet.IsProtected = inCheck;
             if (sender != null && orgManagingMode != backupSet.ManagingMode)
             {
                 ClientServiceAccessor.HardlinkBackupService.WriteBackupSet(backupSet);
