@@ -49,6 +49,12 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls {
     }
 
     private void SetDataDependingOnDisplayMode() {
+      if( this.BackupDefinitionModel != null ) {
+        this.FileName.Text = this.BackupDefinitionModel.NiceFileName;
+        this.DirectoryText.Text = this.BackupDefinitionModel.DirectoryText;
+        this.Title.Text = this.BackupDefinitionModel.Title;
+        this.Source.Text = this.BackupDefinitionModel.ShortDescription;
+      }
       if( this.lastBackupDisplayMode ) {
         this.LastBackupTimeMarker.Visibility = Visibility.Visible;
         this.NextBackupTimeMarker.Visibility = Visibility.Collapsed;

@@ -40,7 +40,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter
 				return COLOR_MARKED;
 			}
 
-			if (value.ManagingMode == BackupSetManagingMode.Frozen)
+			if (value.ManagingMode == BackupSetManagingMode.Manual)
 			{
 				return COLOR_CURRENT_FROZEN;
 			}
@@ -48,10 +48,10 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter
 			switch (value.BackupStatus)
 			{
 				case BackupStatus.InProgress:
-				case BackupStatus.Complete:
+				case BackupStatus.Completed:
 					return COLOR_COMPLETE;
 
-				case BackupStatus.Cancelled:
+				case BackupStatus.Failed:
 					return COLOR_INCOMPLETE;
 			}
 

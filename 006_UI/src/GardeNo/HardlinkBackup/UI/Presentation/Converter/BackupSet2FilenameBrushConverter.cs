@@ -25,7 +25,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter
 				return COLOR_COLORED;
 			}
 
-			if (value.ManagingMode == BackupSetManagingMode.Frozen)
+			if (value.ManagingMode == BackupSetManagingMode.Manual)
 			{
 				return COLOR_COLORED;
 			}

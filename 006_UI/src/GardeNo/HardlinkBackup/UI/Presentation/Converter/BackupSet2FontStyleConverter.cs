@@ -11,7 +11,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter
 	{
 		protected override object ConvertBackupSet(BackupSetTO value, Type targetType, object parameter, CultureInfo culture)
 		{
-			if (value.IsMarkedForDeletion || value.IsMarked || value.ManagingMode != BackupSetManagingMode.ReadWrite)
+			if (value.IsMarkedForDeletion || value.IsMarked || value.ManagingMode != BackupSetManagingMode.Auto)
 			{
 				return FontStyles.Italic;
 			}

@@ -19,7 +19,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
             // COMPATIBLE
             switch ( backupSetTO.BackupStatus ) {
                 case BackupStatus.Created:
-                case BackupStatus.Initial:
+                case BackupStatus.InProgress:
                     return GlobalStrings.BackupSetStateRunning();
 
                 case BackupStatus.Failed:
@@ -48,11 +48,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
                 }
 
                 switch ( backupSetTO.MarkedForDeletion ) {
-                    case MarkMode.None:
+                    case MarkMode.Unmarked:
                         break;
-                    case MarkMode.Rule:
+                    case MarkMode.MarkedByRule:
                         return GlobalStrings.BackupSetStateDeleteByRule();
-                    case MarkMode.Manual:
+                    case MarkMode.Marked:
                         return GlobalStrings.BackupSetStateDelete();
                 }
                 return "";
@@ -62,7 +62,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
                 return GlobalStrings.BackupSetStateMarked();
             }
 
-            if (backupSetTO.ManagingMode == BackupSetManagingMode.Pinned ) {
+            if (backupSetTO.ManagingMode == BackupSetManagingMode.Manual ) {
                 return GlobalStrings.BackupSetStateProtect();
             }
             return String.IsNullOrWhiteSpace(backupSetTO.BackupName) ? "" : backupSetTO.BackupName;

@@ -19,12 +19,12 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
             else {
                 switch ( backupSetTO.BackupStatus ) {
                     case BackupStatus.Created:
-                    case BackupStatus.Initial:
+                    case BackupStatus.InProgress:
                         builder.AppendLine( GlobalStrings.BackupSetToolTipStatusInProgress() );
                         builder.AppendLine( GlobalStrings.BackupSetToolTipStatusInProgressExt() );
                         break;
-                    case BackupStatus.UNVERIFIED:
-                    case BackupStatus.Complete:
+                    case BackupStatus.Modified:
+                    case BackupStatus.Completed:
                         builder.AppendLine( GlobalStrings.BackupSetToolTipStatusCompleted() );
                         break;
                     case BackupStatus.Failed:
@@ -38,20 +38,19 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
                 builder.AppendLine( GlobalStrings.BackupSetToolTipMarked() );
             }
             switch ( backupSetTO.ManagingMode ) {
-                case BackupSetManagingMode.Normal:
-                case BackupSetManagingMode.Foreigner:
+                case BackupSetManagingMode.Auto:
                     break;
-                case BackupSetManagingMode.Pinned:
+                case BackupSetManagingMode.Manual:
                     builder.AppendLine( GlobalStrings.BackupSetToolTipManual() );
                     break;
             }
             switch ( backupSetTO.MarkedForDeletion ) {
-                case MarkMode.None:
+                case MarkMode.Unmarked:
                     break;
-                case MarkMode.Rule:
+                case MarkMode.MarkedByRule:
                     builder.AppendLine( GlobalStrings.BackupSetToolTipMarkedForDeletionByRule() );
                     break;
-                case MarkMode.Manual:
+                case MarkMode.Marked:
                     builder.AppendLine( GlobalStrings.BackupSetToolTipMarkedForDeletion() );
                     break;
             }
