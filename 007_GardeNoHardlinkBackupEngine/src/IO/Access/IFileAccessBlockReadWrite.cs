@@ -2,6 +2,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Access
 {
     using System.Security.AccessControl;
     using GardeNo.Progress;
+    using GardeNo.IO.FileAccess;
     using GardeNo.HardlinkBackup.Engine.IO.Common;
 
     /// <summary>
