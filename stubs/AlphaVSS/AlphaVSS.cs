@@ -1,17 +1,55 @@
-// Stand-in for AlphaVSS (Alphaleonis.Win32.Vss, Windows Volume Shadow Copy, not served on NuGet) and for the
-// engine's VssBackup wrapper over it, which the first commit lacks. It behaves as a machine where no snapshot
-// can be had: creating a VssBackup fails, so ShadowCopyWorker records its "not supported" warning and the
-// backup reads the live files.
+// Stand-in for AlphaVSS 1.x (Alphaleonis.Win32.Vss, Windows Volume Shadow Copy, not served on NuGet), with only
+// the members the engine's VSS/VssBackup calls. It behaves as a machine without the shadow copy service:
+// VssUtils.LoadImplementation throws UnsupportedOperatingSystemException, so ShadowCopyWorker records its
+// "Vss-Backup not supported" warning and the backup reads the live files.
 using System;
-using System.Collections.Generic;
+using System.Runtime.Serialization;
 
 namespace Alphaleonis.Win32.Vss
 {
+    public static class VssUtils
+    {
+        /// <summary>Loads the platform's VSS implementation; there is none here.</summary>
+        public static IVssImplementation LoadImplementation() => throw new UnsupportedOperatingSystemException();
+    }
+
+    public interface IVssImplementation
+    {
+        IVssBackupComponents CreateVssBackupComponents();
+    }
+
+    public interface IVssBackupComponents : IDisposable
+    {
+        void InitializeForBackup(string bstrXml);
+        IVssAsyncResult BeginGatherWriterMetadata(AsyncCallback userCallback, object stateObject);
+        void EndGatherWriterMetadata(IAsyncResult asyncResult);
+        void SetBackupState(bool selectComponents, bool backupBootableSystemState, VssBackupType backupType, bool partialFileSupport);
+        Guid StartSnapshotSet();
+        Guid AddToSnapshotSet(string volumeName, Guid providerId);
+        void PrepareForBackup();
+        void DoSnapshotSet();
+        VssSnapshotProperties GetSnapshotProperties(Guid snapshotId);
+    }
+
+    public interface IVssAsyncResult : IAsyncResult
+    {
+    }
+
+    public enum VssBackupType
+    {
+        Copy = 5
+    }
+
+    public class VssSnapshotProperties
+    {
+        public string SnapshotDeviceObject { get; }
+    }
+
     /// <summary>A volume that cannot take part in a shadow copy set.</summary>
     [Serializable]
     public class VssVolumeNotSupportedException : Exception
     {
-        public VssVolumeNotSupportedException(string volume) : base("Volume does not support shadow copies: " + volume) { }
+        protected VssVolumeNotSupportedException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
     /// <summary>No shadow copy service on this machine.</summary>
@@ -19,32 +57,7 @@ namespace Alphaleonis.Win32.Vss
     public class UnsupportedOperatingSystemException : Exception
     {
         public UnsupportedOperatingSystemException() : base("Volume Shadow Copy Service is not available on this system.") { }
-    }
-}
 
-namespace GardeNo.HardlinkBackup.Engine.VSS
-{
-    using Alphaleonis.Win32.Vss;
-
-    /// <summary>One shadow copy set over the volumes added to it.</summary>
-    public sealed class VssBackup : IDisposable
-    {
-        private readonly List<string> volumes = new List<string>();
-
-        public VssBackup() => throw new UnsupportedOperatingSystemException();
-
-        public IEnumerable<string> Volumes => volumes;
-
-        public void Setup(int timeoutSeconds) => throw new UnsupportedOperatingSystemException();
-
-        public void AddVolume(string volume) => throw new VssVolumeNotSupportedException(volume);
-
-        public void PrepareBackup() => throw new UnsupportedOperatingSystemException();
-
-        public bool ContainsVolume(string volume) => volumes.Contains(volume);
-
-        public string GetSnapshotPath(string path) => path;
-
-        public void Dispose() => volumes.Clear();
+        protected UnsupportedOperatingSystemException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }
