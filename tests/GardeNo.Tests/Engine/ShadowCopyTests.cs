@@ -8,7 +8,6 @@ using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.Engine.Workers;
-using GardeNo.Net;
 using GardeNo.Tests.Service;
 using Xunit;
 
