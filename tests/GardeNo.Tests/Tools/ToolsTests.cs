@@ -89,11 +89,11 @@ namespace GardeNo.Tests.Tools
             }
 
             var lines = output.ToString().Split('\n').Select(l => l.Trim()).ToArray();
-            Assert.Contains("MSG_RESULT_2: 3 0 1", lines);            // directories, junctions, directory links
-            Assert.Contains("MSG_RESULT_3: 7 1 3", lines);            // files, file links, hard links
-            Assert.Contains("MSG_RESULT_5: 2 " + tree, lines);        // linked inside
-            Assert.Contains("MSG_RESULT_6: 1 " + tree, lines);        // linked outside
-            Assert.Contains("MSG_RESULT_9: 650 B 650 B", lines);      // owned: a.txt once, hl_out not
+            Assert.Contains("Directories: 3, junctions: 0, directory links: 1", lines);
+            Assert.Contains("Files: 7, file links: 1, hard links: 3", lines);
+            Assert.Contains("Files linked inside: 2 (other names in " + tree + ")", lines);
+            Assert.Contains("Files linked outside: 1 (other names outside " + tree + ")", lines);
+            Assert.Contains("Size owned by it alone: 650 B (650 B)", lines);    // a.txt once, hl_out not
         }
 
         [Fact]

@@ -426,10 +426,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 					// The value sits under HKEY_USERS\<SID>\...\Run. The application therefore
 					// starts with the target list at that user's next logon.
 					RegistryKey registryKey = Registry.Users.OpenSubKey(text + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-					// The target directories are joined with the list separator and passed as the
-					// start argument. The value name is the application's file name, so a later
+					// The target directories, each in quotes, are joined with the list separator and
+					// passed as the start arguments. The value name is the application's file name, so a later
 					// run overwrites the earlier entry instead of adding a second one.
-					registryKey.SetValue(base.BackupSettings.BackupApplicationLocation.GetFileName(false), string.Format(Resources.BackupJob_Info_Registry_Start, base.BackupSettings.BackupApplicationLocation, backupTargetLocations.ToString("%", Resources.BackupJob_Info_BackupTargetsList_Item_Separator, null)));
+					registryKey.SetValue(base.BackupSettings.BackupApplicationLocation.GetFileName(false), string.Format(Resources.BackupJob_Info_Registry_Start, base.BackupSettings.BackupApplicationLocation, backupTargetLocations.ToString(Resources.BackupJob_Info_BackupTargetsList_Item_Separator, "\"{0}\"", null)));
 					registryKey.Close();
 				}
 				catch (Exception innerException)
