@@ -47,7 +47,7 @@ namespace GardeNo.HardlinkBackup.Engine.Properties
 		public static string FullBackup_DebugVariantsCalculator => "Target {0}: variant indexes from {1}, {2} of them.";
 		public static string FullBackup_Info_Finish => "Backup run finished.";
 		public static string FullBackup_Info_PrepareBackupSets => "Preparing the backup sets.";
-		public static string FullBackup_Info_Start => "Starting the {0} backup at {1} (version {2}).";
+		public static string FullBackup_Info_Start => "Starting the {0} backup at {1} ({2}).";
 		public static string Engine_ConfigDir_0_IsFileNotDirectory => "The configuration directory {0} is a file, not a directory.";
 		public static string Engine_ConfigDir_0_does_not_exist_and_cannot_be_created => "The configuration directory {0} does not exist and cannot be created.";
 	}
