@@ -391,7 +391,6 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
                 case WorkerState.Disposing_Error:
                 case WorkerState.Disposing_Aborted:
                 case WorkerState.Disposing_Success:
-                case WorkerState.FinishedWithErrors:
                     this.GetBackupSessionClosed((BackupSessionClient)session);
                     break;
             }
@@ -1231,7 +1230,6 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             case WorkerState.Disposing_Error:
             case WorkerState.Disposing_Aborted:
             case WorkerState.Disposing_Success:
-            case WorkerState.FinishedWithErrors:
                 this.GetBackupSessionClosed((BackupSessionClient)sender);
                 break;
         }
@@ -1244,7 +1242,6 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             case WorkerState.Disposing_Error:
             case WorkerState.Disposing_Aborted:
             case WorkerState.Disposing_Success:
-            case WorkerState.FinishedWithErrors:
                 this.GetRestoreSessionClosed((RestoreSessionClient)sender);
                 break;
         }

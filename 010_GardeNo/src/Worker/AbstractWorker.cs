@@ -850,6 +850,12 @@ namespace GardeNo.Worker
                     return true;
                 }
 
+                if (_pause.Value)
+                {
+                    SetPaused(true);
+                    return false;
+                }
+
                 using (_state.BlockNotifiction())
                 {
                     _state.SetValue(WorkerState.Stopped);

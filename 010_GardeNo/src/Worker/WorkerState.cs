@@ -21,9 +21,8 @@ namespace GardeNo.Worker
         Unknown = Init, NotStarted = Init, NOT_STARTED = Init,
         RUNNING = Running,
         StopRequested = Paused,
-        Disposing_Aborted = Stopped,
         Success = FinishedSuccessful, OK = FinishedSuccessful, FINISHED = FinishedSuccessful, Disposing_Success = FinishedSuccessful,
-        HintsOrInfo = FinishedWithErrors, Alert = FinishedWithErrors, FINISHED_WITH_ERROR = FinishedWithErrors,
-        CANCELED = Failed, Error = Failed, Disposing_Error = Failed
+        HintsOrInfo = FinishedWithErrors, Alert = FinishedWithErrors, FINISHED_WITH_ERROR = FinishedWithErrors, Disposing_Error = FinishedWithErrors,
+        CANCELED = Failed, Error = Failed, Disposing_Aborted = Failed
     }
 }

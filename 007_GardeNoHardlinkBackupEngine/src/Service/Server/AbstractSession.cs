@@ -76,15 +76,15 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
     }
 
     /// <summary>
-    /// By default closing runs on a background task after a wait, so clients can still read the
-    /// final state.
+    /// By default closing runs on a thread of its own (not a pool thread) after a wait, so clients
+    /// can still read the final state.
     /// </summary>
     protected void Close(bool forceImmediately = false) {
       if (forceImmediately) {
         DoClose(true);
       }
       else {
-        Task.Factory.StartNew(CloseAsync);
+        Task.Factory.StartNew(CloseAsync, TaskCreationOptions.LongRunning);
       }
     }
 
