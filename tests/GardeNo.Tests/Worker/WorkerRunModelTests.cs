@@ -124,7 +124,7 @@ namespace GardeNo.Tests.Worker
             thread.Start();
             WaitUntil(() => calls == 1);
             seq.PauseRequested.SetValue(true);
-            WaitUntil(() => seq.WorkerState == WorkerState.Stopped);
+            WaitUntil(() => seq.WorkerState == WorkerState.Paused);
             Assert.Equal(new[] { "a" }, log);
 
             seq.PauseRequested.SetValue(false);
