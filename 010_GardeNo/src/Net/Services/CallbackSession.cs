@@ -33,22 +33,24 @@ namespace GardeNo.Net.Services {
         [OperationContract(IsOneWay = true)]
         void OnSessionDisposed(string sessionId);
 
-        [OperationContract(IsOneWay = true)]
+        // Own names: under Mono the callback operations join the service contract, and a callback named
+        // like a service operation is taken as that operation's reply.
+        [OperationContract(IsOneWay = true, Name = "CallbackTargetTypeAdded")]
         void TargetTypeAdded(string sessionId, string targetTypeName);
 
-        [OperationContract]
+        [OperationContract(Name = "CallbackHasTargetType")]
         [FaultContract(typeof(ExceptionFault))]
         bool HasTargetType(string targetTypeName);
 
-        [OperationContract]
+        [OperationContract(Name = "CallbackCallMethod")]
         [FaultContract(typeof(ExceptionFault))]
         byte[] CallMethod(string targetTypeName, string methodName, byte[][] parameters);
 
-        [OperationContract]
+        [OperationContract(Name = "CallbackGetObject")]
         [FaultContract(typeof(ExceptionFault))]
         byte[] GetObject(string objectId);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "CallbackPropertyChanged")]
         void PropertyChanged(string objectId, string propertyName, byte[] propertyValue);
     }
 

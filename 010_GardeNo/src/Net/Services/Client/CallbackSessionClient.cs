@@ -79,7 +79,7 @@ namespace GardeNo.Net.Services.Client
 
 		public String AddSharedObject(AbstractTO sharedObject)
 		{
-			return this.AddSharedObject(this.SessionId + "." + Guid.NewGuid().ToString("N"), sharedObject);
+			return this.AddSharedObject(this.SessionId + "#" + Guid.NewGuid().ToString("N"), sharedObject);
 		}
 
 		private String AddSharedObject(String objectId, AbstractTO sharedObject)

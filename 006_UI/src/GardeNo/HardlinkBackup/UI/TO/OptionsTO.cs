@@ -7,6 +7,7 @@ using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.UI.Properties;
 using GardeNo.Logging;
 using GardeNo.Transfer;
+using GardeNo.Utilities;
 
 namespace GardeNo.HardlinkBackup.UI.TO
 {
@@ -67,8 +68,11 @@ namespace GardeNo.HardlinkBackup.UI.TO
       }
     }
 
-    /// <summary>Whether the tray watches only removable drives for USB-device backups.</summary>
-    public static bool DetectOnlyRemovableDrivesFromRegistry => Instance.DetectOnlyRemovableDrives;
+    private static readonly string registryPath = RegistryUtilities.GetProductKey(typeof(OptionsTO).Assembly);
+
+    /// <summary>Whether the tray watches only removable drives for USB-device backups, as Save put it into the
+    /// user's registry (the tray, another program, cannot read the main program's settings); without a value true.</summary>
+    public static bool DetectOnlyRemovableDrivesFromRegistry => !bool.FalseString.Equals(RegistryUtilities.LoadUserRegistryKey(registryPath, nameof(DetectOnlyRemovableDrives)));
 
     /// <summary>A copy of the backup settings part, as sent with each backup or restore.</summary>
     public BackupSettingsTO GetAsBackupSettings()
@@ -78,7 +82,7 @@ namespace GardeNo.HardlinkBackup.UI.TO
       return settings;
     }
 
-    /// <summary>Writes the options to the user settings.</summary>
+    /// <summary>Writes the options to the user settings, the removable-drive option also to the user's registry.</summary>
     public void Save()
     {
       var text = new StringBuilder();
@@ -86,6 +90,7 @@ namespace GardeNo.HardlinkBackup.UI.TO
         new XmlSerializer(typeof(OptionsTO)).Serialize(writer, this);
       Settings.Default.Options = text.ToString();
       Settings.Default.Save();
+      RegistryUtilities.SaveUserRegistryKey(registryPath, nameof(DetectOnlyRemovableDrives), DetectOnlyRemovableDrives.ToString());
     }
 
     public override string ToString() => ToString(false, null);

@@ -8,6 +8,7 @@ namespace GardeNo.HardlinkBackup.UI.TO
   ///   What the tray program shows for a running main program: tool tip, visibility, the last message, and
   ///   whether the main program runs with its window (UI mode).
   /// </summary>
+  [System.Serializable]
   [DataContract]
   public class TrayIconTO : AbstractDeepTO
   {
