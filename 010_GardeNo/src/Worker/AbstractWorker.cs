@@ -133,8 +133,18 @@ namespace GardeNo.Worker
                             {
                                 _pauseOrStop = false;
                             }
+                            else if (_pause.Value)
+                            {
+                                // the work stands still from here on (its sub workers wait to start)
+                                SetPaused(true);
+                            }
                         }
                     });
+                }
+                else if (_pauseOrStop)
+                {
+                    // resumed while the work was still running
+                    SetPaused(false);
                 }
             }
         }

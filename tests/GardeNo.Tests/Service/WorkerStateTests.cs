@@ -51,7 +51,7 @@ namespace GardeNo.Tests.Service
             Assert.Equal(WorkerState.Disposing_Aborted, client.WorkerState);
         }
 
-        [Fact(Skip = "passes alone; after an aborted backup in the same service the next pause never takes effect (open, see report)")]
+        [Fact]
         public void PausedIsReportedWhilePaused()
         {
             var states = new ConcurrentQueue<WorkerState>();

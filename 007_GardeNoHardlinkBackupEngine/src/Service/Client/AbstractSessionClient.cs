@@ -57,7 +57,6 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
             if (proxy != null)
             {
                 Disconnect(false);
-                ((ICommunicationObject)proxy).Abort();
             }
 
             // Clearing proxy makes IsConnected false from now on, and the state callback then
