@@ -101,6 +101,10 @@ public class HardlinkBackupService : ServiceBase {
 	/// the other callbacks.
 	/// </summary>
 	public static void Main() {
+		// Mono's WCF holds a pool thread for each listener and each open channel, and the workers'
+		// directory check needs a free one: a higher minimum keeps backups and restores from stalling.
+		System.Threading.ThreadPool.SetMinThreads( 64, 64 );
+
 		HardlinkBackupService service = new HardlinkBackupService();
 
 		System.ServiceProcess.ServiceBase.Run( service );
