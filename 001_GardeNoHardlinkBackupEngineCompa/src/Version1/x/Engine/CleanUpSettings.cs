@@ -549,7 +549,7 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version1.x.Engine
       }
       else
       {
-        if (compatibilityMode)
+        if (compatibilityMode && intervalCount != 0)
         {
           return Math.Max(1, count / intervalCount);
         }
