@@ -3,6 +3,7 @@ using GardeNo.Transfer;
 using GardeNo.Worker.Error;
 using GardeNo.Worker.Statistics;
 using System;
+using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -19,6 +20,8 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version2.x
         }
 
         private static bool installed = false;
+
+        private static readonly Dictionary<string, XmlSerializer> statisticsSerializers = new Dictionary<string, XmlSerializer> ();
 
         /// <summary>
         /// Installs the compatibility deserialization for this class.
@@ -52,11 +55,19 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version2.x
             instance.EndTime = reader.ReadContentAsDateTime ();
             reader.ReadEndElement ();
 
-            XmlRootAttribute statisticsRoot = new XmlRootAttribute ();
-            statisticsRoot.ElementName = "operationStatistics";
-            statisticsRoot.Namespace = reader.NamespaceURI;
-            statisticsRoot.IsNullable = true;
-            XmlSerializer statisticsSerializer = new XmlSerializer (typeof (OperationStatisticsTO), statisticsRoot);
+            XmlSerializer statisticsSerializer;
+            lock (statisticsSerializers)
+            {
+                if (!statisticsSerializers.TryGetValue (reader.NamespaceURI, out statisticsSerializer))
+                {
+                    XmlRootAttribute statisticsRoot = new XmlRootAttribute ();
+                    statisticsRoot.ElementName = "operationStatistics";
+                    statisticsRoot.Namespace = reader.NamespaceURI;
+                    statisticsRoot.IsNullable = true;
+                    statisticsSerializer = new XmlSerializer (typeof (OperationStatisticsTO), statisticsRoot);
+                    statisticsSerializers[reader.NamespaceURI] = statisticsSerializer;
+                }
+            }
             OperationStatisticsTO statistics = statisticsSerializer.Deserialize (reader) as OperationStatisticsTO;
             if (statistics != null)
                 instance.OperationStatistics = statistics;
@@ -70,6 +81,9 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version2.x
                 instance.BackupErrors.Add (errorEntry);
                 reader.ReadEndElement ();
             }
+
+            if (!reader.IsStartElement ())
+                reader.ReadEndElement ();
 
             return true;
         }
