@@ -86,7 +86,7 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version2.x.Engine
 
         public override string ToString ()
         {
-            return String.Format ("{0}[\"{1}\",Date={2:u},Mode={3},Status={4}]",
+            return String.Format ("{0}[Date={2:u},Mode={3},Status={4}{1}]",
                                   this.GetType ().Name,
                                   String.IsNullOrWhiteSpace (BackupName) ? "" : String.Format (",Name=\"{0}\"", BackupName),
                                   BackupDate, BackupMode, BackupStatus);
@@ -151,6 +151,7 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version2.x.Engine
                         break;
 
                     default:
+                        reader.Skip ();
                         break;
                 }
             }
