@@ -174,7 +174,7 @@ namespace GardeNo.HardlinkBackup.DirInfo
                 }
                 catch
                 {
-                  err++;
+                  System.Threading.Interlocked.Increment(ref err);
                 }
               }
 
