@@ -106,7 +106,7 @@ namespace GardeNo.HardlinkBackup.Tray
                 if(args != null && args.ExceptionObject is Exception)
                 {
                     Exception ex = (Exception)args.ExceptionObject;
-                    Logger.Exception(LogLevel.Debug, ex, Strings.Msg_UnhandledApplicationException, Thread.CurrentThread);
+                    Logger.Exception(LogLevel.Fatal, ex, Strings.Msg_UnhandledApplicationException, Thread.CurrentThread);
                 }
                 else
                 {
