@@ -3,8 +3,8 @@
  * rebuild or a shred through a ShredderFeature view model. The constructor builds the view model,
  * gives it two callbacks for error display and progress, and makes it the DataContext so both text
  * boxes bind to FilePath and TargetFilePath. Click handlers check both paths through the two
- * FilepathValidationRule instances before any operation starts. Only the shred path also asks
- * before an existing target file is replaced. Progress comes back through UpdateProgress, which
+ * FilepathValidationRule instances before any operation starts. Both the rebuild and the shred path
+ * ask before an existing target file is replaced. Progress comes back through UpdateProgress, which
  * drives the progress bar, the taskbar indicator and the status label, and a running-state
  * subscription clears the taskbar indicator once the operation stops.
  */
@@ -357,8 +357,8 @@ namespace GardeNo.HardlinkBackup.FileShredder.Presentation
                 saveFileDialog.FileName = fileName;
             }
             saveFileDialog.Filter = MessageResources.GetMessageText03();
-            // The dialog itself never asks about replacing an existing file; the only such
-            // question comes from ButtonShredClick after validation.
+            // The dialog itself never asks about replacing an existing file; that question comes
+            // from ButtonStartClick and ButtonShredClick after validation.
             saveFileDialog.OverwritePrompt = false;
 
             // Show open file dialog box
@@ -393,8 +393,13 @@ namespace GardeNo.HardlinkBackup.FileShredder.Presentation
                 return;
             }
 
-            // The rebuild starts right after validation, without the existing-target question that
-            // the shred path asks.
+            // Ask to confirm overwriting of existing file, as the shred path does
+            if (GardeNo.HardlinkBackup.Engine.IO.FileSystem.Instance.FileExists(viewModel.TargetFilePath) && MessageBoxHelper.ShowActionCancelMessage(MessageBoxType.QuestionQuestionCancel, null, string.Format(MessageResources.GetMessageText06(), viewModel.TargetFilePath), MessageResources.GetMessageText07()) == MessageBoxButton.Cancel)
+            {
+                // Cancelled
+                return;
+            }
+
             viewModel.StartRebuild(viewModel.FilePath, viewModel.TargetFilePath);
         }
 
