@@ -556,7 +556,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             // show process error, fall back to normal backup page
             if (!Program.GetSuppressed())
             {
-                MessageBoxHelper.ShowErrorMessage(sessionClient.DisconnectException, ErrorMessages.GetResourceManager(), false);
+                MessageBoxHelper.ShowErrorMessage(exception, ErrorMessages.GetResourceManager(), false);
             }
         }
     }
@@ -913,7 +913,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
 
                 this.cancelBackup.Reset();
 
-                if ((bool)dispatcher.Invoke(new Func<string, string, bool, bool>(this.OpenBackupFileAndExecuteBackup), paramFileNames[i], paramTargetBackupSetName, i < paramFileNames.Length - 1))
+                if ((bool)dispatcher.Invoke(new Func<string, string, bool, bool>(this.OpenBackupFileAndExecuteBackup), paramFileNames[i], i == paramFileNames.Length - 1 ? paramTargetBackupSetName : null, i < paramFileNames.Length - 1))
                 {
                     // wait for execution finished
                     bool cancel = this.cancelBackup.WaitForTrigger(false);
@@ -1142,7 +1142,10 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
                         if (result == MessageBoxButton.Action)
                         {
                             // save backup
-                            HasScheduledTask();
+                            if (HasScheduledTask() == false)
+                            {
+                                return false;
+                            }
                         }
                     }
                     break;
