@@ -246,7 +246,7 @@ public sealed class BackupListRefresher
             model => (model?.BackupDefinition != null) && Object.Equals(model.BackupDefinition.FileName, fileName),
             0);
 
-        return index > 0
+        return index >= 0
             ? this.definitionModels[index]
             : null;
     }
