@@ -37,7 +37,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
 		{
 			if (e.PropertyName.Equals (BackupOptionsTO.INDEX_MODE_PROPERTY.PropertyName))
 			{
-				this.FirePropertyChanged("NoChecksumCalculationLabel");
+				this.FirePropertyChanged(nameof(this.CalcChecksumsNoLabel));
 			}
 			
 			if (e.PropertyName.Equals (BIG_FILE_OPTIONS_IS_CHECKSUMONLY_FILES))
