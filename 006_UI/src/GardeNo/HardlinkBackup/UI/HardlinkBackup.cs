@@ -29,6 +29,7 @@ namespace GardeNo.HardlinkBackup.UI
     public sealed class HardlinkBackup
     {
         private static HardlinkBackupService s_BackupService;
+        private static int s_BackupServiceStarting = 0;
 
         #region Application (license) registration handling
 
@@ -361,6 +362,8 @@ namespace GardeNo.HardlinkBackup.UI
 
         private static void StartHardlinkBackupService()
         {
+            if (0 != Interlocked.CompareExchange(ref s_BackupServiceStarting, 1, 0))
+                return;
             Logger.Info(@"Starting internal service");
             var svcThread = Thread.CurrentThread.StartSubThread(@"HBSTART", () =>
                 {
