@@ -475,12 +475,13 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 			bool flag = exception != null;
 			if (flag)
 			{
+				Exception disconnectException = this._workerSession.DisconnectException;
 				this.ExitCurrentBackup(true);
 				Logger.Exception(exception, "Connection to backup service lost.", new object[0]);
 				bool flag2 = !HardlinkBackup.IsSchedule;
 				if (flag2)
 				{
-					MessageBoxHelper.ShowErrorMessage(this._workerSession.DisconnectException, ServiceStrings.MESSAGE_CONNECTION_LOST, false);
+					MessageBoxHelper.ShowErrorMessage(disconnectException, ServiceStrings.MESSAGE_CONNECTION_LOST, false);
 				}
 			}
 		}
@@ -993,7 +994,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 									bool flag6 = messageBoxButton == MessageBoxButton.Yes;
 									if (flag6)
 									{
-										this.Save();
+										if (!this.Save())
+										{
+											result2 = false;
+											return result2;
+										}
 									}
 								}
 								break;
