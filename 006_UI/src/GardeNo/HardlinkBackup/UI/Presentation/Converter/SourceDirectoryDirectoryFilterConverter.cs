@@ -19,7 +19,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
             if (fileFilterTO.DirectoryIncludePatterns.Length < 1 && fileFilterTO.DirectoryExcludePatterns.Length < 1) return BackupOverviewPageResources.SourceDirectoryControlDirectoryFilterNo();
             var sb = new StringBuilder();
             sb.Append(fileFilterTO.DirectoryIncludePatterns.ToString( ", ", "+ {0}" ));
-            if ( fileFilterTO.DirectoryIncludeWildcards.Count > 0 )
+            if ( fileFilterTO.DirectoryIncludePatterns.Length > 0 && fileFilterTO.DirectoryExcludePatterns.Length > 0 )
                 sb.Append( ", " );
             sb.Append(fileFilterTO.DirectoryExcludePatterns.ToString( ", ", "- {0}" ));
             return sb.ToString();
