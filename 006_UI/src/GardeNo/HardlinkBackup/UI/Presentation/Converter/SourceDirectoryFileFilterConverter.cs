@@ -21,7 +21,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter {
             if ( fileFilterTO.FileIncludeWildcards.Count < 1 && fileFilterTO.FileExcludeWildcards.Count < 1 ) return BackupOverviewPageResources.SourceDirectoryControlFileFilterNo();
             var sb = new StringBuilder();
             sb.Append( fileFilterTO.FileIncludePatterns.ToString( ", ", "+ {0}" ) );
-            if ( fileFilterTO.FileIncludeWildcards.Count > 0 )
+            if ( fileFilterTO.FileIncludeWildcards.Count > 0 && fileFilterTO.FileExcludeWildcards.Count > 0 )
                 sb.Append( ", " );
             sb.Append( fileFilterTO.FileExcludePatterns.ToString( ", ", "- {0}" ) );
             return sb.ToString();
