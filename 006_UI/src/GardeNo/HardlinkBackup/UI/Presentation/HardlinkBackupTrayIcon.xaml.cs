@@ -95,12 +95,12 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         #region Misc
         public static Boolean CheckIsTrayAppRunning(Boolean terminate = false)
         {
-            var currentUserName = Environment.UserName;
+            var currentSessionId = Process.GetCurrentProcess().SessionId;
             
             foreach(var process in Process.GetProcessesByName(TRAY_APPNAME))
             {
-                // Only detect processes from same user
-                if (String.IsNullOrEmpty(process.StartInfo.UserName) || process.StartInfo.UserName.Equals(currentUserName))
+                // Only detect processes from same user session
+                if (process.SessionId == currentSessionId)
                 {
                     if (terminate)
                     {
