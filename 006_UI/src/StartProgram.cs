@@ -33,6 +33,7 @@ public sealed class Program
 
   private static LicenseRegistry _LicenseRegistry;
   private static HardlinkBackupService _Service = null;
+  private static int _ServiceStarting = 0;
   private static bool _RetryInstallationId = false;
 
 
@@ -441,6 +442,8 @@ public sealed class Program
   ///
   private static void StartServicesLocally()
   {
+    if (Interlocked.CompareExchange(ref _ServiceStarting, 1, 0) != 0)
+      return;
     Logger.Info("Starting services locally within client process");
     Thread myThread = Thread.CurrentThread.StartSubThread("HardlinkBackupService-Thread", delegate {
       _Service = new HardlinkBackupService(false, Settings.Default.ServiceCommSettings.UseUserPort);
@@ -529,7 +532,7 @@ public sealed class StatisticsFormatView : DelegateOperationView
     get
     {
       double avgCount = AverageCountPerSecond;
-      return FormatCountPerSecond(avgCount);
+      return FormatCountPerSecond(avgCount, GlobalStrings.Files());
     }
   }
 
@@ -541,7 +544,7 @@ public sealed class StatisticsFormatView : DelegateOperationView
     get
     {
       double avgCount = AverageCountPerSecond;
-      return FormatCountPerSecond(avgCount);
+      return FormatCountPerSecond(avgCount, GlobalStrings.Shreds());
     }
   }
 
@@ -632,9 +635,9 @@ public sealed class StatisticsFormatView : DelegateOperationView
     }
   }
 
-  public static string FormatCountPerSecond(double speed)
+  public static string FormatCountPerSecond(double speed, string unitFormat)
   {
-    string pattern = "{0:N0} " + string.Format(CommonResources.Throughput_sec, string.Format(GlobalStrings.Files(), speed - 1.0));
+    string pattern = "{0:N0} " + string.Format(CommonResources.Throughput_sec, string.Format(unitFormat, speed - 1.0));
     if (speed <= 0.0)
     {
       return "-";
