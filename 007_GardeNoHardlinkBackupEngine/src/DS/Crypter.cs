@@ -157,7 +157,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS
               int read;
               do
               {
-                read = cryptoStreamEncrypt.Read(decrypted, 0, decrypted.Length);
+                read = cryptoStreamEncrypt.Read(decrypted, decryptedByteCount, decrypted.Length - decryptedByteCount);
                 decryptedByteCount += read;
               } while (read > 0);
             }
@@ -166,7 +166,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS
       }
       catch
       {
-        return new byte[0];
+        throw;
       }
       _crypto.Clear();
 
