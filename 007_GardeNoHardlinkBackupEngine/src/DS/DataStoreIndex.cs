@@ -129,9 +129,10 @@ namespace GardeNo.HardlinkBackup.Engine.DS
           if (_fileVersionKeyToIndexFileVersionInfoMap.ContainsKey(rawArchiveVersionName))
             _fileVersionKeyToIndexFileVersionInfoMap[rawArchiveVersionName] = entry;
           else
+          {
             _fileVersionKeyToIndexFileVersionInfoMap.Add(rawArchiveVersionName, entry);
-
-          AddFileVersionKeys(key.FullName, new[] { key });
+            AddFileVersionKeys(key.FullName, new[] { key });
+          }
         }
       }
     }
