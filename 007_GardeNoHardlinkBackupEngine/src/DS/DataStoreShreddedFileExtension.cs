@@ -45,6 +45,10 @@ namespace GardeNo.HardlinkBackup.Engine.DS
                         // read shredded file version, delete all its files and subtract its shred set from all other shredded files shred sets
 
                         var shreddedFile = ShreddedFile.Read(fileVersion.StorePath, fileAccess);
+                        if (shreddedFile == null)
+                        {
+                            return false;
+                        }
 
                         // Shreds still used by any other version of the same file must survive, so
                         // they are taken out of this set before anything is deleted.
