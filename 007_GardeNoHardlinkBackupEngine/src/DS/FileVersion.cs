@@ -129,7 +129,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 			ArgumentChecker.CheckTrue(checksum.Length == HASH_SIZE, "checksum");
 
 			// Example: length 26, timestamp part "yyyyMMdd-HHmmss", and a .txt file give
-			// "<timestamp>_1A_<64 hex>.txt", or ".hcr.gz" instead of ".txt" when encrypted and
+			// "<timestamp>_1A_<64 hex>.txt", or ".gz.hcr" instead of ".txt" when encrypted and
 			// compressed.
 			string fileName = string.Format(
 				"{1}_{2:X}_{3}.{4}",
@@ -180,18 +180,8 @@ namespace GardeNo.HardlinkBackup.Engine.DS
                 builder.Append(additionalFileExtension);
             }
 
-            // Order is fixed: original extension, extra extension, then "hcr", then "gz"; the
-            // parsing code relies on .gz being outermost.
-            if (storageFormat.IsEncrypted())
-            {
-                if (builder.Length > 0)
-                {
-                    builder.Append(".");
-                }
-
-                builder.Append(FILETYPE_ENCRYPTED_EXTENSION);
-            }
-
+            // Order is fixed: original extension, extra extension, then "gz", then "hcr"; the
+            // parsing code relies on .hcr being outermost.
             if (storageFormat.IsCompressed())
             {
                 if (builder.Length > 0)
@@ -200,6 +190,16 @@ namespace GardeNo.HardlinkBackup.Engine.DS
                 }
 
                 builder.Append(FILETYPE_COMPRESSED_EXTENSION);
+            }
+
+            if (storageFormat.IsEncrypted())
+            {
+                if (builder.Length > 0)
+                {
+                    builder.Append(".");
+                }
+
+                builder.Append(FILETYPE_ENCRYPTED_EXTENSION);
             }
 
             return builder.ToString();
@@ -385,7 +385,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 			streamName = PathUtilities.GetAlternativeDataStreamName(path, true, out file);
 
 			// check part separator
-			if (file[FILEVERSION_NAME_START_LENGTH - 1] != '_')
+			if (file.Length < FILEVERSION_NAME_START_LENGTH || file[FILEVERSION_NAME_START_LENGTH - 1] != '_')
 			{
 				streamName = null;
 				return null;
