@@ -234,8 +234,10 @@ namespace GardeNo.HardlinkBackup.Engine.DS
             // The ticks are marked as UTC when the date is rebuilt; a checksum token of any length
             // goes through FromHexContinuousString.
             return new FileVersionKey(fullName,
-                                      long.Parse(tokens[0], NumberStyles.HexNumber),
-                                      new DateTime(long.Parse(tokens[1], NumberStyles.HexNumber), DateTimeKind.Utc),
+                                      tokens[0].Length == 0 ? -1 : long.Parse(tokens[0], NumberStyles.HexNumber),
+                                      tokens[1].Length == 0
+                                          ? DateTime.MinValue
+                                          : new DateTime(long.Parse(tokens[1], NumberStyles.HexNumber), DateTimeKind.Utc),
                                       FromHexContinuousString(tokens[2]));
         }
 
