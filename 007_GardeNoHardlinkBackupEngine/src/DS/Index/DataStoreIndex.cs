@@ -291,7 +291,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
                 // Alias chains are followed recursively. A cycle through several paths is not
                 // detected.
                 if (o2.StorageFormat.IsAlias())
-                    return ResolveAlias(original);
+                    return ResolveAlias(o2.AsFileVersion());
 
                 return o2.AsFileVersion();
             }
