@@ -486,10 +486,10 @@ namespace GardeNo.HardlinkBackup.Engine.FileAccess
                 if (entry.IsDirectory)
                 {
                     Directory.SetCreationTimeUtc(path, attributes.CreationTime, PathFormat.LongFullPath);
-                    // Directories compare with Equals rather than CompareFileTimes, so the check
-                    // here is exact.
-                    restored = Directory.GetCreationTimeUtc(path, PathFormat.LongFullPath)
-                        .Equals(attributes.CreationTime);
+                    // Directories compare with CompareFileTimes, the same check used for files.
+                    restored = FileSystemEntryInfo.CompareFileTimes(
+                                   Directory.GetCreationTimeUtc(path, PathFormat.LongFullPath),
+                                   attributes.CreationTime) == 0;
                 }
                 else
                 {
