@@ -204,12 +204,12 @@ namespace GardeNo.HardlinkBackup.Engine.FileInfo
             [DebuggerStepThrough]
             get
             {
-                string directoryPath = PathUtilities.GetCleanPathName(paths[PATH_DIRECTORY_INDEX]);
+                string filePath = PathUtilities.GetCleanPathName(FilePath);
                 return
                     paths
                     .Skip(PATH_TARGETS_START_INDEX)
                     .Where(x => PathUtilities.IsAlternativeDataStreamName(x))
-                    .Select(x => directoryPath + x)
+                    .Select(x => filePath + x)
                     .ToArray();
             }
         }
@@ -438,17 +438,16 @@ namespace GardeNo.HardlinkBackup.Engine.FileInfo
         }
 
         /// <summary>
-        /// Combines modification time, length and the hex checksum by multiplying by 397 and
-        /// XOR-ing; unchecked lets the multiplication wrap on overflow instead of throwing.
+        /// Combines whether the record is a file and its length by multiplying by 397 and
+        /// XOR-ing; modification time and checksum are left out because Equals tolerates
+        /// differences in them. unchecked lets the multiplication wrap on overflow instead of throwing.
         /// </summary>
         public override int GetHashCode()
         {
             unchecked
             {
-                int hashCode = Attributes.ModificationTime.GetHashCode();
+                int hashCode = FileTypeExtension.IsFile(fileType).GetHashCode();
                 hashCode = (hashCode * 397) ^ Length.GetHashCode();
-                string checksumStr = ChecksumAsString;
-                hashCode = (hashCode * 397) ^ ((checksumStr != null) ? checksumStr.GetHashCode() : 0);
                 return hashCode;
             }
         }
