@@ -311,6 +311,10 @@ namespace GardeNo.HardlinkBackup.Engine.FileInfo
                 reader.ReadEndElement();
                 reader.ReadEndElement();
             }
+            else
+            {
+                reader.Read();
+            }
         }
 
         /// <summary>
