@@ -47,7 +47,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileInfo
         public FileInfo(FileType fileType, string path, System.IO.FileAttributes fileAttributesStruct, DateTime creationTime, DateTime modificationTime, DateTime accessTime, ObjectSecurity objectSecurity, long length, string[] alternativeDataStreams, params string[] targetPaths)
             : base(fileType, path, alternativeDataStreams, targetPaths)
         {
-            ArgumentChecker.CheckRange(length, 0, long.MaxValue, "length");
+            ArgumentChecker.CheckRange(length, -1, long.MaxValue, "length");
             attributes.SetData(fileAttributesStruct, creationTime, modificationTime, accessTime, objectSecurity);
             if (length < 0)
             {
