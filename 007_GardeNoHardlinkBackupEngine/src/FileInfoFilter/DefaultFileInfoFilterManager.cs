@@ -42,8 +42,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileInfoFilter
                         .AddExclude(FilePathFileInfoFilter.CreateDirectoryWildcardFilter("IECompatUaCache"))
                         .AddExclude(FilePathFileInfoFilter.CreateDirectoryWildcardFilter("Internet Explorer"))
                         .AddExclude(FilePathFileInfoFilter.CreateDirectoryWildcardFilter("Symbol Server"))
-                        .AddExclude(FileNameFileInfoFilter.CreateFileWildcardFilter("*.pagefile.sys"))
-                        .AddExclude(FileNameFileInfoFilter.CreateFileWildcardFilter("*.hiberfil.sys"));
+                        .AddExclude(FileNameFileInfoFilter.CreateFileWildcardFilter("pagefile.sys"))
+                        .AddExclude(FileNameFileInfoFilter.CreateFileWildcardFilter("hiberfil.sys"));
 
             // Dictionary.Add throws on a duplicate key, so each built-in filter needs a distinct
             // name.
