@@ -118,9 +118,9 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
                         var filteredFileInfo = fileFilter.GetFilteredFileInfo(root, name, originalFileInfo, fileSystem);
                         if (filteredFileInfo != null) originalFileInfo = filteredFileInfo;
                     }
-                    // After an applying filter rejects the entry, name becomes null and later
-                    // filters get a null name.
+                    // After an applying filter rejects the entry, the chain stops.
                     name = filteredName;
+                    if (name == null) break;
                 }
             }
             return originalFileInfo;
