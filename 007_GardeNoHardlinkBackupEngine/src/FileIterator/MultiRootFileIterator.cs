@@ -149,6 +149,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
                     // later roots go straight to Running, so the start entry is offered once.
                     state = fileIterator == null ? IteratorState.Started : IteratorState.Running;
 
+                    fileIterator?.Dispose();
                     var rootPath = rootEnumerator.Current.Value;
                     // Key is passed as the iterator's second argument, and Value is the root path
                     // it walks. Filter and skip callback are copied at creation, so later changes
