@@ -29,7 +29,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileParts
             IProgressMonitor progressMonitor = null, 
             FileSystem fileSystem = null)
         {
-            var partedFileDescription = PartedFileDescriptionTO.Read(filename, null);
+            var partedFileDescription = PartedFileDescriptionTO.Read(filename, fileSystem);
             partedFileDescription.RestoreFileTo(filename, targetfilename, writeSecurity, progressMonitor, fileSystem); 
         }
     }
