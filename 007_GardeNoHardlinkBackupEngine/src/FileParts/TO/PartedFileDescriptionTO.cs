@@ -186,7 +186,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileParts.TO
                     }
                     else
                     {
-                        bw.WriteCommand(ShellCommands.CopyPart, new string[] { targetpath + "\\" + partChecksum, targetpath, "/B" });
+                        bw.WriteCommand(ShellCommands.CopyPart, new string[] { partChecksum, targetpath, "/B" });
                     }
                     lastPartChecksum = partChecksum;
                 }
@@ -228,7 +228,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileParts.TO
                 FileSystem fileSystem = null)
             {
                 FilePartsWriter writer = new FilePartsWriter(filename, fileSystem, comparefiles);
-                writer.WriteFileParts(true, targetfile, progressMonitor);
+                writer.WriteFileParts(readSecurity, targetfile, progressMonitor);
                 return writer.FileDescription;
             }
 
