@@ -124,6 +124,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
             ArgumentChecker.CheckNotNull(path, w.kz(136433422));
             ShreddedFile shreddedFile = new ShreddedFile(path, FileShredsDir);
             shreddedFile.size = size;
+            shreddedFile.version = this.version;
+            shreddedFile.blockSize = this.blockSize;
             shreddedFile.attributs.CopyFrom(this.attributs);
             shreddedFile.checksum = this.checksum;
             shreddedFile.shreds.AddRange(this.shreds);
@@ -362,6 +364,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
             }
             else if (shred.Origin == ShredOrigin.SharedDuplicate)
             {
+                sharedShredsCount = Math.Max(0, sharedShredsCount - 1);
                 shred.Origin = ShredOrigin.Duplicate;
             }
         }
@@ -555,31 +558,35 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
             var writer = new BatchCommandFileWriter();
 
             writer.OpenFile(fileSystem.Open(batfilename, FileMode.CreateNew, System.IO.FileAccess.ReadWrite, FileShare.None), Encoding.Default);
-
-            writer.WriteCommand(ShellCommands.Echo, string.Format("@echo off\r\n\r\nrem restore for '{0}'\r\n", FilePath));
-
-            var dest = w.kz(136431687) + PathUtilities.DIRECTORY_SEPARATOR + PathUtilities.GetFileName(path, true);
-            writer.WriteCommand(ShellCommands.Set, writer.Variable(w.kz(136436406)), dest);
-            // In the script, the first shred is moved to the destination and each later shred is
-            // appended to it with a copy command. Running the script consumes the first shred
-            // file.
-            foreach (var fs in Shreds)
+            try
             {
-                filename = GetShredFileName(w.kz(136430108), fs.Checksum);
-                if (lastfilename == null)
-                {
-                    writer.WriteCommand(ShellCommands.Move, filename, writer.Variable(w.kz(136436406)));
-                }
-                else
-                {
-                    writer.WriteCommand(ShellCommands.Copy, writer.Variable(w.kz(136436406)), filename,
-                        writer.Variable(w.kz(136436406)), w.kz(136436549));
-                }
+                writer.WriteCommand(ShellCommands.Echo, string.Format("@echo off\r\n\r\nrem restore for '{0}'\r\n", FilePath));
 
-                lastfilename = filename;
+                var dest = w.kz(136431687) + PathUtilities.DIRECTORY_SEPARATOR + PathUtilities.GetFileName(path, true);
+                writer.WriteCommand(ShellCommands.Set, writer.Variable(w.kz(136436406)), dest);
+                // In the script, the first shred is moved to the destination and each later shred is
+                // appended to it with a copy command. Running the script consumes the first shred
+                // file.
+                foreach (var fs in Shreds)
+                {
+                    filename = GetShredFileName(w.kz(136430108), fs.Checksum);
+                    if (lastfilename == null)
+                    {
+                        writer.WriteCommand(ShellCommands.Move, filename, writer.Variable(w.kz(136436406)));
+                    }
+                    else
+                    {
+                        writer.WriteCommand(ShellCommands.Copy, writer.Variable(w.kz(136436406)), filename,
+                            writer.Variable(w.kz(136436406)), w.kz(136436549));
+                    }
+
+                    lastfilename = filename;
+                }
             }
-
-            writer.CloseFile();
+            finally
+            {
+                writer.CloseFile();
+            }
         }
 
         public static bool IsShreddedFile(string fileName, IFileAccessBasicRead fileSystem = null)
@@ -678,7 +685,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
                             }
                             else
                             {
-                                shreddedFile.shredsDirPath = hardlink + SHREDS_DIRECTORY_EXTENSION;
+                                shreddedFile.shredsDirPath = GetOriginalFilePath(hardlink) + SHREDS_DIRECTORY_EXTENSION;
                             }
 
                             if (elevatedAccess.DirectoryExists(shreddedFile.shredsDirPath))
