@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using GardeNo.IO.FileInfo;
 using GardeNo.Utilities;
 
@@ -251,9 +252,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
                 return true;
             }
 
-            // The arrays are compared with object.Equals, so only the references are compared, not
-            // the contents.
-            return Equals(other.count, count) && Equals(other.subcount, subcount);
+            // The arrays are compared element by element.
+            return other.count.SequenceEqual(count) && other.subcount.SequenceEqual(subcount);
         }
 
         public override bool Equals(object obj)
@@ -280,16 +280,31 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
         {
             unchecked
             {
-                // GetHashCode uses the array references, not their contents.
-                return ((count != null ? count.GetHashCode() : 0) * 397) ^ (subcount != null ? subcount.GetHashCode() : 0);
+                // GetHashCode uses the array contents, matching Equals.
+                return ((count != null ? GetArrayHashCode(count) : 0) * 397) ^ (subcount != null ? GetArrayHashCode(subcount) : 0);
             }
         }
 
         public object Clone()
         {
-            // MemberwiseClone shares the count and subcount arrays, so changes to a clone also
-            // change the original.
-            return MemberwiseClone();
+            // The clone gets its own copies of the count and subcount arrays.
+            FileStatistics clone = new FileStatistics();
+            Array.Copy(count, clone.count, count.Length);
+            Array.Copy(subcount, clone.subcount, subcount.Length);
+            return clone;
+        }
+
+        private static int GetArrayHashCode(ulong[] values)
+        {
+            unchecked
+            {
+                int hash = 17;
+                foreach (ulong value in values)
+                {
+                    hash = hash * 31 + value.GetHashCode();
+                }
+                return hash;
+            }
         }
 
         /// <summary>
