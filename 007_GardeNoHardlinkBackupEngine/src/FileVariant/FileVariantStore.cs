@@ -344,16 +344,16 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				}
 				else {
 					// From the finish entry the direct files are the DirectFilesCount entries just
-					// before it. Example: finish at 18 with 3 files gives 18 - 3 - 1 = 14, and the
-					// range ends at 14 + 3 - 1 = 16.
-					expectedStart = fileVariantIndex - fileVariant.DirectFilesCount - 1;					
+					// before it. Example: finish at 18 with 3 files gives 18 - 3 = 15, and the
+					// range ends at 15 + 3 - 1 = 17.
+					expectedStart = fileVariantIndex - fileVariant.DirectFilesCount;
 				}
 				int currMid;
 				var expectedEnd = expectedStart + fileVariant.DirectFilesCount - 1;
 
-				// The whole file range lies at or before the cache start, so it cannot be
+				// The whole file range lies before the cache start, so it cannot be
 				// searched.
-				if (expectedEnd <= _startIndex) {
+				if (expectedEnd < _startIndex) {
 					return OUT_OF_CACHE_INDEX;
 				}
 				if (expectedStart > _startIndex + (ulong)_fileVariantCache.Count) {
@@ -364,7 +364,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				if (currStart < 0) { currStart = 0; }
 				// A range end beyond the cache is clamped to the cache end. The search then covers
 				// only what has been pushed so far.
-				if (currEnd < 0) { currEnd = _fileVariantCache.Count; }
+				if (currEnd < 0) { currEnd = _fileVariantCache.Count - 1; }
 				while (currStart <= currEnd)
 				{
 					currMid = currStart + (currEnd - currStart) / 2;
@@ -552,6 +552,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 					}
 					if (PathUtilities.GetSuffixedPathName(name).StartsWith(PathUtilities.GetSuffixedPathName(cache.FullName)))
 					{
+						indexToTest = fileVariantIndex;
 						var siblingIndex = GetPrevSiblingForEnter(fileVariantIndex);
 						if (siblingIndex == UNKNOWN_INDEX)
 						{
@@ -891,9 +892,9 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 		public ulong RemoveCurrentDirectory() => RemoveAllInvalidAndTrip();
 
 		/// <summary>
-		/// Pops entries from the end until the last directory in work has itself been popped.
-		/// Popping its enter entry takes it off the in-work stack. The return value is the new last
-		/// index, or wraps when the cache has become empty.
+		/// Pops entries from the end until the last directory in work has itself been popped or
+		/// the cache is empty. Popping its enter entry takes it off the in-work stack. The return
+		/// value is the new last index, or wraps when the cache has become empty.
 		/// </summary>
 		internal ulong RemoveAllInvalidAndTrip()
 		{
@@ -903,7 +904,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 			do
 			{
 				invalid = Pop();
-			} while (invalid != dir);
+			} while (invalid != dir && invalid != null);
 			return GetIndexForCachePosition(_fileVariantCache.Count - 1);
 		}
 
@@ -929,10 +930,15 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 
 				if (current.IsDirectory)
 				{
-					if (_dirInWorkIterator.Last.Value == current)
+					if (_dirInWorkIterator.Count > 0 && _dirInWorkIterator.Last.Value == current)
 					{
 						_dirInWorkIterator.RemoveLast();
 						isDirectoryEnter = true;
+						ulong[] rootIndices;
+						if (_rootDirsOfStartIndex.TryGetValue(current.FullName, out rootIndices) && rootIndices[0] == cacheIndex)
+						{
+							_rootDirsOfStartIndex.Remove(current.FullName);
+						}
 					}
 					else
 					{
