@@ -69,14 +69,20 @@ namespace GardeNo.HardlinkBackup.Archivist.TO
 
             int bytesRead = 0;
 
-            do
+            try
             {
-                string blockName = BlockWriter.ReadWriteBlock(fs, blocksFolderName, buffer, hashAlgorithm, out bytesRead);
-                blockAdded(blockName);
-            } while (bytesRead > 0);
+                do
+                {
+                    string blockName = BlockWriter.ReadWriteBlock(fs, blocksFolderName, buffer, hashAlgorithm, out bytesRead);
+                    blockAdded(blockName);
+                } while (bytesRead > 0);
 
-            hashAlgorithm.TransformFinalBlock(buffer, 0, 0);
-            fs.Close();
+                hashAlgorithm.TransformFinalBlock(buffer, 0, 0);
+            }
+            finally
+            {
+                fs.Close();
+            }
 
             return FileChangeInfo.CheckSumToString(hashAlgorithm.Hash);
         }
@@ -135,8 +141,14 @@ namespace GardeNo.HardlinkBackup.Archivist.TO
                                                     newBlockFilename, 
                                                     4096,
                                                     FileOptions.BackupSemantics);
-            newBlockFile.Write(buffer, 0, bytesRead);
-            newBlockFile.Close();
+            try
+            {
+                newBlockFile.Write(buffer, 0, bytesRead);
+            }
+            finally
+            {
+                newBlockFile.Close();
+            }
 
             return currentBlockName;
         }
