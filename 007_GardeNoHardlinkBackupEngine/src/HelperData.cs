@@ -183,10 +183,10 @@ namespace GardeNo.HardlinkBackup.Engine
             var result = false;
             foreach (var attr in exchangeableAttributes)
             {
-                // Reads through getExchangeAttributes, so for an alias record the list starts
-                // empty and the stored original path is replaced by the added attributes.
-                if (getExchangeAttributes().Contains(attr)) continue;
-                this.exchangeableAttributes = getExchangeAttributes().Add(attr);
+                // Reads the stored list directly, so for an alias record the stored original path
+                // stays first and the added attributes follow it.
+                if (this.exchangeableAttributes.Contains(attr)) continue;
+                this.exchangeableAttributes = this.exchangeableAttributes.Add(attr);
                 result = true;
             }
             return result;
