@@ -388,7 +388,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Alpha
                         if (IsDirectory)
                         {
                             Alphaleonis.Win32.Filesystem.Directory.SetCreationTimeUtc(targetPath, CreationTime);
-                            ok = Alphaleonis.Win32.Filesystem.Directory.GetCreationTimeUtc(targetPath).Equals(CreationTime);
+                            ok = !(CompareFileTimes(Alphaleonis.Win32.Filesystem.Directory.GetCreationTimeUtc(targetPath), CreationTime) != 0);
                         }
                         else
                         {
