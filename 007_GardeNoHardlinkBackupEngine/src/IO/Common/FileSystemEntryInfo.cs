@@ -160,6 +160,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Common
 
             this.linkTarget = source.LinkTarget;
             this.securityInfo = source.FileSystemSecurity;
+            this.reparsePointTag = source.ReparsePointTag;
 
             int filetype = 0;
             if (source.IsDirectory) filetype |= FILE_TYPE_DIRECTORY;
@@ -318,11 +319,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Common
             // throwing.
             unchecked
             {
-                int hashCode = IsDirectory.GetHashCode();
-                hashCode = (hashCode * 397) ^ longPath.GetHashCode();
-                hashCode = (hashCode * 397) ^ fileType;
-                hashCode = (hashCode * 397) ^ (int)attributes;
-                hashCode = (hashCode * 397) ^ size.GetHashCode();
+                int hashCode = (int)attributes;
                 hashCode = (hashCode * 397) ^ (securityInfo?.GetHashCode() ?? 0);
                 hashCode = (hashCode * 397) ^ creationTime.GetHashCode();
                 hashCode = (hashCode * 397) ^ modificationTime.GetHashCode();
