@@ -112,7 +112,12 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Delegate
 			// With RecreateOnReset the source is rebuilt rather than reset, which also works for
 			// sources whose enumerators do not support Reset.
 			if (delegateEnumerable.RecreateOnReset)
+			{
+				IEnumerator<T> previous = enumerator;
 				enumerator = delegateEnumerable.CreateEnumerable().GetEnumerator();
+				if (previous != null)
+					previous.Dispose();
+			}
 			else
 				enumerator.Reset();
 			index = 0;
