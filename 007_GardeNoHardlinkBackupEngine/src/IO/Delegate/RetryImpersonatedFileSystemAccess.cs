@@ -218,7 +218,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Delegate
 				{
 					// Reset also runs unimpersonated, so enumeration restarts from the beginning
 					// under the new identity.
-					this.RetryCallMethodProxy(new Action(e.Reset), null);
+					this.RetryCallMethodProxy(new Action(e.Reset), ex);
 					e.Retrying = true;
 					return (bool) this.RetryCallMethodProxy(new Func<DelegateEnumerator<IFileSystemEntryInfo>, bool>(this.MoveNextWithPrivileges), null, e);
 				}
