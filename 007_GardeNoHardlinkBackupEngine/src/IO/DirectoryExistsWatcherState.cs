@@ -137,8 +137,15 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 				try
 				{
 					Monitor.Enter(lockObject2, ref lockTaken2);
-					this.currentCall = newCall;
-					newCall.StartNew(DirectoryExistsWatcherState.CheckTaskFactory);
+					runningCall = this.currentCall;
+					// Another caller may have started a probe since the check above; a probe still
+					// queued counts as started.
+					if (runningCall == null || (runningCall.State != CallState.Submitted && runningCall.State != CallState.Running))
+					{
+						runningCall = null;
+						this.currentCall = newCall;
+						newCall.StartNew(DirectoryExistsWatcherState.CheckTaskFactory);
+					}
 				}
 				finally
 				{
@@ -146,6 +153,12 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 					{
 						Monitor.Exit(lockObject2);
 					}
+				}
+
+				if (runningCall != null)
+				{
+					runningCall.WaitToProcessingFinished();
+					return this.GetValue(false);
 				}
 
 				// The timeout counts only from when the task starts, so time queued behind the
@@ -229,9 +242,10 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 
 		protected override void OnStateChanged(bool oldValue, bool newValue)
 		{
-			if (this.directoryExistsChanged != null)
+			var handler = this.directoryExistsChanged;
+			if (handler != null)
 			{
-				this.directoryExistsChanged(this);
+				handler(this);
 			}
 
 			base.OnStateChanged(oldValue, newValue);
