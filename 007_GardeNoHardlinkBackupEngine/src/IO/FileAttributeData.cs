@@ -457,8 +457,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
             unchecked
             {
                 // ReSharper disable NonReadonlyFieldInGetHashCode
-                var hashCode = IsDirectory.GetHashCode();
-                hashCode = (hashCode * 397) ^ (int)Attributes;
+                var hashCode = (int)Attributes;
                 hashCode = (hashCode * 397) ^ (FileSystemSecurity != null ? FileSystemSecurity.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ CreationTime.GetHashCode();
                 hashCode = (hashCode * 397) ^ ModificationTime.GetHashCode();
