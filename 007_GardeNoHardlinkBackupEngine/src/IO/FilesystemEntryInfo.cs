@@ -91,7 +91,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
             // The source's UTC timestamps are copied, so conversion to local time stays in the
             // getters.
             this.fileAttributes = entryInfo.Attributes;
-            this.filePath = entryInfo.FileName;
+            this.filePath = entryInfo.FilePath;
             this.fileSize = entryInfo.FileSize;
             this.alternateFileName = entryInfo.AlternateFileName;
             this.createdUtc = entryInfo.CreatedUtc;
