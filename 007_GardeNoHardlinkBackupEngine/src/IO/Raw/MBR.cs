@@ -199,7 +199,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Raw
         // Each CHS part is zero-padded to three digits, e.g. 000-032-033.
         string startPos=string.Format("{0:D3}-{1:D3}-{2:D3}", StartCylinder, StartHeads, StartSectors);
         string endPos=string.Format("{0:D3}-{1:D3}-{2:D3}", EndCylinder, EndHeads, EndSectors);
-        return string.Format("[{0}]{1}{2}..{3},{4}s", this.PartitionType, Bootable?"#":string.Empty, startPos, endPos, StartSector, SectorLength);
+        return string.Format("[{0}]{1}{2}..{3},{5}s", this.PartitionType, Bootable?"#":string.Empty, startPos, endPos, StartSector, SectorLength);
         }
       }
     }
