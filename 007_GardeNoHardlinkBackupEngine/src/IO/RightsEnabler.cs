@@ -77,6 +77,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
           {
           Logger.Debug("UndoImpersonationPermanent {0}", path);
           m_impersonator.UndoImpersonationPermanent();
+          m_impersonator=null;
           }
         Logger.Exception(ex, "Failed to set requested priviliges!");
 				}
