@@ -43,7 +43,11 @@ namespace GardeNo.HardlinkBackup.Engine.Options {
             // other mode's standard port. For example, enabling SSL changes 25 to 587, but a
             // custom port such as 465 stays as it is.
             set {
+                bool changed = SMTPSSL != value;
                 SetPropertyValue(SMTPSSL_PROPERTY, value);
+                if (!changed) {
+                    return;
+                }
                 if (value) {
                     if (SMTPPort == 25) {
                         SMTPPort = 587;
