@@ -253,6 +253,12 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
                         return false;
                     }
                 }
+                catch
+                {
+                    isConnected = false;
+                    sessionState = SessionState.Init;
+                    throw;
+                }
 
                 disconnectException = null;
             }
@@ -329,7 +335,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
             {
                 // failedException is null for a normal disconnect and holds the transport error
                 // when the channel was lost.
-                Dispatch(OnSessionDisconnect, failedException);
+                Dispatch(ex => disconnectEvent(this, ex), failedException);
             }
         }
 
@@ -445,6 +451,10 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
                 try
                 {
                     return proxy.GetUserName(sessionId);
+                }
+                catch (FaultException<ExceptionFault> e)
+                {
+                    throw e.Detail.Exception;
                 }
                 catch (Exception e)
                 {
