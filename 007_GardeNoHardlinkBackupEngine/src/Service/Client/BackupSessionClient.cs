@@ -206,12 +206,20 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
         
         private void OnBackupFinishActionChanged()
         {
-            BackupFinishActionChanged(this);
+            var handler = BackupFinishActionChanged;
+            if (handler != null)
+            {
+                handler(this);
+            }
         }
 
         private void OnBackupRunDefinitionChanged()
         {
-            BackupRunDefinitionChanged(this);
+            var handler = BackupRunDefinitionChanged;
+            if (handler != null)
+            {
+                handler(this);
+            }
         }
     }
 }
