@@ -235,10 +235,25 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
 				{
 					// try to reconnect, includes also TimeoutException
 					object result = null;
-					if (!sessionClient.TryReconnectToService(() => { result = this.InvokeHelper(proxy, method, args); }))
+					Exception userException = null;
+					if (!sessionClient.TryReconnectToService(() =>
+						{
+							try
+							{
+								result = this.InvokeHelper(proxy, method, args);
+							}
+							catch (FaultException<ExceptionFault> fault)
+							{
+								userException = fault.Detail.Exception;
+							}
+						}))
 					{
 						sessionClient.Disconnect(true, ex);
 						throw;
+					}
+					if (userException != null)
+					{
+						throw userException;
 					}
 					return result;
 				}
@@ -343,7 +358,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
 		/// </summary>
         ~SessionClient()
         {
-            Dispose();
+            // the remote channel may already be finalized, so only release local references
+            sessionService = null;
+            SessionStateChanged = null;
         }
 
 		/// <summary>
@@ -464,9 +481,10 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
             OnSessionStateChanged(newSessionState);
 
             // fire event
-            if (SessionStateChanged != null)
+            var handler = SessionStateChanged;
+            if (handler != null)
             {
-                Dispatch<SessionState>(state => SessionStateChanged(this, state), newSessionState);
+                Dispatch<SessionState>(state => handler(this, state), newSessionState);
             }
         }
 
@@ -564,14 +582,21 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
                         return false;
                     }
                 }
+                catch (Exception)
+                {
+                    isConnected = false;
+                    sessionState = SessionState.Init;
+                    throw;
+                }
 
                 disconnectException = null;
             }
 
 			// fire event
-			if (SessionConnected != null)
+			var connectedHandler = SessionConnected;
+			if (connectedHandler != null)
 			{
-				Dispatch(user_SessionConnected);
+				Dispatch(() => connectedHandler(this));
 			}
 
             // send current state to user
@@ -640,9 +665,10 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
 			}
 
             // fire event
-            if (SessionDisconnected != null)
+            var disconnectedHandler = SessionDisconnected;
+            if (disconnectedHandler != null)
             {
-                Dispatch<Exception>(user_SessionDisconnected, failedException);
+                Dispatch<Exception>(reason => disconnectedHandler(this, reason), failedException);
             }
         }
 
@@ -806,6 +832,11 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client
 				try
 				{
 					return sessionService.GetUserName(sessionId);
+				}
+				catch (FaultException<ExceptionFault> ex)
+				{
+					// user exception
+					throw ex.Detail.Exception;
 				}
 				catch (Exception ex)
 				{
