@@ -78,9 +78,10 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client {
     void IWorkerSessionCallback.WorkerStateChanged(WorkerState e) {
       _workerState = e;
       OnWorkerStateChanged(e);
-      if (WorkerStateChanged != null) {
+      Action<IWorkerSession, WorkerState> handler = WorkerStateChanged;
+      if (handler != null) {
         Dispatch(
-          state => WorkerStateChanged(this, state), e);
+          state => handler(this, state), e);
       }
     }
 
