@@ -126,7 +126,11 @@ namespace GardeNo.HardlinkBackup.Engine.Service
     /// Dispose/cleanup of the duplex session.
     /// </summary>
     ~HardlinkBackupClientSession() {
-      Dispose();
+      try {
+        Dispose();
+      }
+      catch {
+      }
     }
 
     /// <summary>
@@ -501,6 +505,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
       }
       catch ( Exception exception ) {
         Logger.Exception( exception, null );
+        SetFailed( exception );
       }
     }
 
@@ -531,6 +536,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
       }
       catch ( Exception exception ) {
         Logger.Exception( exception, null );
+        SetFailed( exception );
       }
     }
 
