@@ -57,9 +57,13 @@ namespace GardeNo.HardlinkBackup.Engine.Service
       if ( registryKey == null ) {
         registryKey = Registry.LocalMachine.CreateSubKey( registryPath );
       }
-      registryKey.SetValue( name, data, RegistryValueKind.String );
-      registryKey.Flush();
-      registryKey.Close();
+      try {
+        registryKey.SetValue( name, data, RegistryValueKind.String );
+        registryKey.Flush();
+      }
+      finally {
+        registryKey.Close();
+      }
     }
 
     public void SaveLocalMachineRegistryKey( string registryPath, string name, int data ) {
@@ -67,9 +71,13 @@ namespace GardeNo.HardlinkBackup.Engine.Service
       if ( registryKey == null ) {
         registryKey = Registry.LocalMachine.CreateSubKey( registryPath );
       }
-      registryKey.SetValue( name, data, RegistryValueKind.DWord );
-      registryKey.Flush();
-      registryKey.Close();
+      try {
+        registryKey.SetValue( name, data, RegistryValueKind.DWord );
+        registryKey.Flush();
+      }
+      finally {
+        registryKey.Close();
+      }
     }
 
     public void SendTestMail( string to, string subject, string message, EMailOptionsTO eMailOptions )
