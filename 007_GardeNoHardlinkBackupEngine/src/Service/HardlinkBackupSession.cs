@@ -42,6 +42,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
         private BackupSessionState _BackupState = BackupSessionState.Init;
         private FullBackupWorker _BackupWorker = null;
         private FullRestoreWorker _RestoreWorker = null;
+        private BackupSettingsTO _BackupSettings = null; // The settings of the current backup or restore run
 
         public HardlinkBackupSession(int clientProcessId, String backupUserName, IHardlinkSessionClient clientCallback,
             Action closeBackupSession)
@@ -201,6 +202,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
                 BackupFinishAction = backupRunDefinition.BackupDefinition.BackupOptions.FinishAction;
                 // Initialize backup worker
                 _BackupWorker = new FullBackupWorker(_fileSystem);
+                _BackupSettings = backupSettings;
             }
             _BackupWorker.TargetBackupSetChangedEvent += _ClientCallback.TargetBackupSetChanged;
             _BackupWorker.Configure(backupRunDefinition, _BackupUserAsUserIdentity, backupSettings);
@@ -235,6 +237,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
                 BackupFinishAction = backupRestoreDefinition.BackupDefinition.BackupOptions.FinishAction;
                 // Initialize restore worker
                 _RestoreWorker = new FullRestoreWorker(_fileSystem);
+                _BackupSettings = backupSettings;
             }
             _RestoreWorker.TargetBackupSetChangedEvent += _ClientCallback.TargetBackupSetChanged;
             _RestoreWorker.Configure(backupRestoreDefinition, _BackupUserAsUserIdentity, backupSettings);
@@ -415,6 +418,8 @@ namespace GardeNo.HardlinkBackup.Engine.Service
         private void ReleaseBackupEngine(bool isClientAlive)
         {
             bool finishActionPossible = false;
+            FullBackupWorker backupWorker = _BackupWorker;
+            FullRestoreWorker restoreWorker = _RestoreWorker;
             if (isClientAlive)
             {
                 Logger.Info("Waiting for client session to be ended.");
@@ -439,6 +444,8 @@ namespace GardeNo.HardlinkBackup.Engine.Service
             Logger.Debug("Releasing the backup engine.");
             lock (this)
             {
+                if (_BackupWorker != backupWorker || _RestoreWorker != restoreWorker)
+                    return;
                 if (_BackupWorker != null)
                     _BackupWorker.TargetBackupSetChangedEvent -= _ClientCallback.TargetBackupSetChanged;
                 _BackupWorker = null;
@@ -456,21 +463,21 @@ namespace GardeNo.HardlinkBackup.Engine.Service
                 case TO.BackupFinishAction.Standby:
                     // Sleep for a while before performing the standby...
                     if (wait)
-                        Thread.Sleep(TimeSpan.FromSeconds((double)_BackupWorker.BackupSettings.FinishActionDelay));
+                        Thread.Sleep(TimeSpan.FromSeconds((double)_BackupSettings.FinishActionDelay));
                     if (execute)
                         SystemUtilities.SuspendComputer();
                     return true;
                 case TO.BackupFinishAction.Hibernate:
                     // Sleep for a while before performing the hibernate...
                     if (wait)
-                        Thread.Sleep(TimeSpan.FromSeconds((double)_BackupWorker.BackupSettings.FinishActionDelay));
+                        Thread.Sleep(TimeSpan.FromSeconds((double)_BackupSettings.FinishActionDelay));
                     if (execute)
                         SystemUtilities.HibernateComputer();
                     return true;
                 case TO.BackupFinishAction.Shutdown:
                     // Sleep for a while before performing the shutdown...
                     if (wait)
-                        Thread.Sleep(TimeSpan.FromSeconds((double)_BackupWorker.BackupSettings.FinishActionDelay));
+                        Thread.Sleep(TimeSpan.FromSeconds((double)_BackupSettings.FinishActionDelay));
                     if (execute)
                         SystemUtilities.ShutDownComputer();
                     return true;
