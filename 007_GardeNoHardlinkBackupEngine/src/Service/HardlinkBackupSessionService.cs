@@ -207,6 +207,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
                else
                {
                   Logger.Warn("CloseBackupSession for running backup session aborted , sessionId={0}, BackupUsername={1}, clientProcessId={2}.", sessionId, backupSession.Username, backupSession.ClientProcessId);
+                  backupSession = null;
                }
             }
          }
@@ -323,6 +324,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
          catch (Exception e)
          {
             Logger.Exception(e, "HardlinkBackupSessionService.ExecuteBackup: Opertion failed with error.");
+            throw;
          }
       }
 
@@ -337,6 +339,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
          catch (Exception e)
          {
             Logger.Exception(e, "HardlinkBackupSessionService.RestoreBackup: Opertion failed with error.");
+            throw;
          }
       }
 
