@@ -188,7 +188,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
             {
                clientSession.TargetBackupSetChanged(backupTargetIndex, backupSet);
             }
-            catch (FaultException<ExceptionFault> e)
+            catch (Exception e)
             {
                DisconnectCallback(clientSession, e);
             }
