@@ -76,8 +76,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service
             {
                LoadFromSchedulerInternal(fileName, scheduling);
             }
-            catch
+            catch (Exception ex)
             {
+               Logger.Exception(ex, "Cannot load scheduling info.");
                scheduling.SchedulingMode = oldMode == SchedulingMode.TimeSchedule ? SchedulingMode.None : oldMode;
             }
          }
@@ -269,8 +270,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service
                      {
                         // it should be 'SYSTEM'. Just fix it for the Gui...
                         scheduling.UserName = SYSTEM_USERNAME;
-                        scheduling.StartOnlyIfUserIsLoggedOn = false;
                      }
+
+                     scheduling.StartOnlyIfUserIsLoggedOn = false;
 
                      break;
                   case TaskLogonType.InteractiveToken:
@@ -379,7 +381,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
             {
                var taskName = BuildNameFromFilename(fileName);
                TaskFolder bwFolder = RetrieveBwFolder(ts);
-               Task task = ts.FindTask(taskName, true);
+               Task task = this.FindTaskInFolder(bwFolder, taskName);
                if (task != null)
                {
                   // delete if already present.
