@@ -108,9 +108,16 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
           System.Threading.Monitor.Wait(_sessionService, FINISHED_SESSION_ALIVE_TIMEOUT);
         }
       }
+      IDisposable stateChange;
+      lock (this) {
+        if (SessionState.IsInState(SessionState.Disposing)) {
+          return;
+        }
+        stateChange = ChangeSessionState(SessionState.Disposing);
+      }
       Logger.Debug(@"Closing backup session {0}", SessionId);
 
-      using (ChangeSessionState(SessionState.Disposing)) {
+      using (stateChange) {
         Logger.Debug(@"Invoking callback OnSessionClosing");
         OnSessionClosing();
       }
