@@ -31,9 +31,12 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
          if (key == null) {
             key = Registry.LocalMachine.CreateSubKey(registryPath);
          }
-         key.SetValue(name, data, RegistryValueKind.String);
-         key.Flush();
-         key.Close();
+         try {
+            key.SetValue(name, data, RegistryValueKind.String);
+            key.Flush();
+         } finally {
+            key.Close();
+         }
       }
 
       public void SaveLocalMachineRegistryKey([NotNull] string registryPath, [NotNull] string name, int data)
@@ -42,9 +45,12 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
          if (key == null) {
             key = Registry.LocalMachine.CreateSubKey(registryPath);
          }
-         key.SetValue(name, data, RegistryValueKind.DWord);
-         key.Flush();
-         key.Close();
+         try {
+            key.SetValue(name, data, RegistryValueKind.DWord);
+            key.Flush();
+         } finally {
+            key.Close();
+         }
       }
 
       public void SendTestMail(string to, string subject, string message, EMailOptionsTO eMailOptions)
