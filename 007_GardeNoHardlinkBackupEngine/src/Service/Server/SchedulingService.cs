@@ -73,8 +73,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
                 {
                     this.LoadFromSchedulerImpl(fileName, scheduling);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Logger.Exception(ex, "LoadFromScheduler");
                     // Any failure while reading falls back to the caller's mode, except that a
                     // time schedule that could not be confirmed is downgraded to None, so the
                     // result never claims a scheduler task that was not read.
@@ -269,13 +270,14 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
                     {
                         case TaskLogonType.ServiceAccount:
                             // A service account task is always shown as SYSTEM, and the logged-on
-                            // flag is cleared only when the name had to be replaced.
+                            // flag is always cleared.
                             if (string.IsNullOrEmpty(scheduling.UserName) ||
                                 !scheduling.UserName.Equals(SYSTEM_USERNAME, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 scheduling.UserName = SYSTEM_USERNAME;
-                                scheduling.StartOnlyIfUserIsLoggedOn = false;
                             }
+
+                            scheduling.StartOnlyIfUserIsLoggedOn = false;
 
                             break;
                         case TaskLogonType.InteractiveToken:
@@ -392,10 +394,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
             {
                 var taskName = this.GetSchedulerTaskName(fileName);
                 var folder = this.GetTaskFolder(ts);
-                // The lookup searches all folders by the derived name, but the delete below goes
-                // to this service's folder. Deleting first means a switch to a non-time mode only
-                // removes the task.
-                var existingTask = ts.FindTask(taskName, true);
+                // The lookup and the delete below both use this service's folder. Deleting first
+                // means a switch to a non-time mode only removes the task.
+                var existingTask = this.FindTask(folder, taskName);
 
                 // first remove my existing task
                 if (existingTask != null)
