@@ -115,7 +115,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
         }
         catch ( Exception e )
         {
-          Logger.Exception ( e, "Failed to close session: {0}", e );
+          Logger.Exception ( e, "Failed to close session: {0}", sessionId );
           try
           {
             CloseSession ( sessionId );
@@ -171,11 +171,20 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
               {
                 sessionInfo = ( SessionInfoTO ) serializer.ReadObject ( infoStream );
               }
-              var sessionId   = CreateSession ( sessionInfo.SessionTypeName, sessionInfo.UserName, -1 );
+              string sessionId = null;
+              try
+              {
+                sessionId   = CreateSession ( sessionInfo.SessionTypeName, sessionInfo.UserName, -1 );
+              }
+              catch ( Exception e )
+              {
+                Logger.Exception ( e, "Failed to create session: '{0}', '{1}'", sessionInfo.Name, sessionInfo.UserName );
+              }
 
               var itemSize = stream.ReadInt32 ();
               using ( var itemStream = new MemoryStream ( stream.ReadBuffer ( itemSize ) ) )
               {
+                if ( sessionId == null ) continue;
                 try
                 {
                   var session = mSessions[ sessionId ];
