@@ -88,11 +88,13 @@ namespace GardeNo.HardlinkBackup.Engine.Service {
     /// A System.Int32
     /// </returns>
     public static int CalculateUserTcpPort(int port) {
-      var sha = new SHA1CryptoServiceProvider();
-      // The offset depends on Environment.UserName, so the port is the same for a user on each
-      // call.
-      var textData = (new UnicodeEncoding()).GetBytes(Environment.UserName);
-      var hash = sha.ComputeHash(textData);
+      byte[] hash;
+      using (var sha = new SHA1CryptoServiceProvider()) {
+        // The offset depends on Environment.UserName, so the port is the same for a user on each
+        // call.
+        var textData = (new UnicodeEncoding()).GetBytes(Environment.UserName);
+        hash = sha.ComputeHash(textData);
+      }
 
       // Adds the first four hash bytes, each 0 to 255, so the offset is 0 to 1020; with port 47686
       // the result lies from 47686 to 48706.
