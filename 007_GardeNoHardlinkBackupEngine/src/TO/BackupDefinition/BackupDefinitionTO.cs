@@ -594,7 +594,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
                 }
 
                 var backupDefinitionFiles = fileSystem.ListEntries(directory, false, true, false)
-                    .Where(e => PathUtilities.GetFileExtension(e).Equals(DEFAULT_FILENAME_EXTENSION));
+                    .Where(e => PathUtilities.GetFileExtension(e).Equals(DEFAULT_FILENAME_EXTENSION, StringComparison.OrdinalIgnoreCase));
                 foreach (var file in backupDefinitionFiles)
                 {
                     var backupDefinition = Read(file, fileSystem);
