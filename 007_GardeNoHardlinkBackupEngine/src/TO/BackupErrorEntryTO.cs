@@ -129,7 +129,19 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                         }
                         catch
                         {
-                            // ignored
+                            try
+                            {
+                                MemoryStream fallbackStream = new MemoryStream();
+                                BinaryFormatter fallbackBf = new BinaryFormatter();
+                                fallbackBf.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
+                                fallbackBf.Binder = new ExceptionSerializationBinder();
+                                fallbackBf.Serialize(fallbackStream, new Exception(value.ToString()));
+                                ExceptionSerialized = Convert.ToBase64String(fallbackStream.ToArray());
+                            }
+                            catch
+                            {
+                                ExceptionSerialized = null;
+                            }
                         }
                     }
                 }
