@@ -32,7 +32,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
         /// <summary>
         /// Describes <see cref="RestoreMode"/> property.
         /// </summary>
-        public static readonly PropertyDefinition RESTORE_MODE_PROPERTY = PropertyDefinition.Register<RestoreMode, BackupRestoreDefinitionTO>("RemoveDirectories",
+        public static readonly PropertyDefinition RESTORE_MODE_PROPERTY = PropertyDefinition.Register<RestoreMode, BackupRestoreDefinitionTO>("RestoreMode",
             RestoreMode.DeletedFiles|RestoreMode.ChangedFiles,
                 "DeletedFiles", "ChangedFiles", "UnchangedFiles", "RemoveNewFiles");
 
