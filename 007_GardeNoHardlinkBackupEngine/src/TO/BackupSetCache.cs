@@ -83,9 +83,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO
         {
             string f = PathUtilities.GetCleanPathName(fileName);
             if (f.StartsWith("\\\\?\\UNC\\")) f = f.Remove(0, 8);
-            // Strips only the leading 14 characters here; the rest of the prefix stays and is
-            // flattened with underscores.
-            if (f.StartsWith("\\\\?\\GLOBALROOT\\Device\\Mup\\")) f = f.Remove(0, 14);
+            // Strips the whole device-root prefix so the share maps like its plain UNC form.
+            if (f.StartsWith("\\\\?\\GLOBALROOT\\Device\\Mup\\")) f = f.Remove(0, 26);
             if (f.StartsWith("\\\\?\\")) f = f.Remove(0, 4);
             if (f.StartsWith("\\\\")) f = f.Remove(0, 2);
 
