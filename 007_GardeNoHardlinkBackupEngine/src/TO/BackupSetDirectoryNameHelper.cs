@@ -115,9 +115,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                     case "time":
                         return this.backupSet.BackupDate.ToString("yy-MM-dd_HH_mm", this.cultureInfo);
                     case "week_of_year":
-                        // "ww" is not a .NET date format code, so this does not yield the week
-                        // number used by the week_of_year condition.
-                        return this.backupSet.BackupDate.ToString("yyyy_ww", this.cultureInfo);
+                        // Uses the same week number as the week_of_year condition.
+                        return this.backupSet.BackupDate.ToString("yyyy", this.cultureInfo) + "_" + GetWeek(this.backupSet.BackupDate).ToString("00", this.cultureInfo);
                     case "month":
                         return this.backupSet.BackupDate.ToString("yyyy-MM", this.cultureInfo);
                     case "year":
