@@ -22,6 +22,10 @@ namespace GardeNo.HardlinkBackup.Engine.TO
 
         private static AverageDurationCounter averageReadDuration = new AverageDurationCounter();
 
+        // Serializers with a custom root are built once and reused for every write.
+        private static XmlSerializer summaryWriteSerializer;
+        private static XmlSerializer definitionWriteSerializer;
+
         /// <summary>
         /// Gets the default namespace as defined by the XML-Attribute set on this class.
         /// </summary>
@@ -263,10 +267,9 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                     }
                 } else
                 {
-                    // Text and other non-element nodes between children are stepped over here; an
-                    // element with an unknown name is entered and its children are then read by
-                    // this same loop, so unknown wrappers do not stop the read.
-                    reader.Read();
+                    // An element with an unknown name is skipped together with its whole
+                    // subtree, so unknown elements do not stop the read.
+                    reader.Skip();
                 }
             }
         }
@@ -293,22 +296,30 @@ namespace GardeNo.HardlinkBackup.Engine.TO
             {
                 // The summary is written under this class's root namespace, in the same namespace
                 // that ReadXml passes back to the serializer.
-                XmlRootAttribute root = new XmlRootAttribute();
-                root.ElementName = XML_ELEMENT_SUMMARY;
-                root.Namespace = DefaultNamespace;
-                root.IsNullable = true;
+                if (summaryWriteSerializer == null)
+                {
+                    XmlRootAttribute root = new XmlRootAttribute();
+                    root.ElementName = XML_ELEMENT_SUMMARY;
+                    root.Namespace = DefaultNamespace;
+                    root.IsNullable = true;
 
-                XmlSerializer backupSummarySerializer = new XmlSerializer(typeof(BackupSummaryTO), root );
+                    summaryWriteSerializer = new XmlSerializer(typeof(BackupSummaryTO), root );
+                }
+                XmlSerializer backupSummarySerializer = summaryWriteSerializer;
                 backupSummarySerializer.Serialize(writer, BackupSummary);
             }
             if (BackupDefinition != null)
             {
-                XmlRootAttribute root = new XmlRootAttribute();
-                root.ElementName = XML_ELEMENT_DEFINITION;
-                root.Namespace = DefaultNamespace;
-                root.IsNullable = true;
+                if (definitionWriteSerializer == null)
+                {
+                    XmlRootAttribute root = new XmlRootAttribute();
+                    root.ElementName = XML_ELEMENT_DEFINITION;
+                    root.Namespace = DefaultNamespace;
+                    root.IsNullable = true;
 
-                XmlSerializer backupDefinitionSerializer = new XmlSerializer(typeof(BackupDefinitionTO), root);
+                    definitionWriteSerializer = new XmlSerializer(typeof(BackupDefinitionTO), root);
+                }
+                XmlSerializer backupDefinitionSerializer = definitionWriteSerializer;
                 backupDefinitionSerializer.Serialize(writer, BackupDefinition);
             }
         }
