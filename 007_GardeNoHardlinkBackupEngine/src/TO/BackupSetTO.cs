@@ -253,7 +253,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
 
         /// <summary>
         /// Removes the cache folder of this set and then walks up, deleting parent folders that
-        /// hold at most one subfolder, stopping at the cache root. Errors are logged, not thrown.
+        /// hold no subfolder, stopping at the cache root. Errors are logged, not thrown.
         /// </summary>
         public void ClearCache( FileSystem fileSystem = null) {
             if( fileSystem == null ) fileSystem = FileSystem.Instance;
@@ -268,7 +268,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
                         fileSystem.DeleteDirectory(dir, true);
                         var parent = PathUtilities.GetParentPath(dir);
                         while (parent.Length > BackupSetCache.BackupSetsCacheDir.Length) {
-                            if (fileSystem.ListDirectories(parent, true).Length <= 1) fileSystem.DeleteDirectory(parent, true);
+                            if (fileSystem.ListDirectories(parent, true).Length == 0) fileSystem.DeleteDirectory(parent, true);
                             parent = PathUtilities.GetParentPath(parent);
                         }
                     }
@@ -550,7 +550,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
         }
 
         public override string ToString() {
-            return string.Format("{0} [{1}{2}] {3:yyyyMMdd-hhmmss} {4} {5}", GetType().Name, TargetDirectory, string.IsNullOrWhiteSpace(BackupName) ? string.Empty : $" ({BackupName})", BackupDate, BackupMode, BackupStatus);
+            return string.Format("{0} [{1}{2}] {3:yyyyMMdd-HHmmss} {4} {5}", GetType().Name, TargetDirectory, string.IsNullOrWhiteSpace(BackupName) ? string.Empty : $" ({BackupName})", BackupDate, BackupMode, BackupStatus);
         }
 
         public Guid Id { get { return this.BackupSetHBS.Id; } }
