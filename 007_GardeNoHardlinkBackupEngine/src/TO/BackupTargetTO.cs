@@ -245,7 +245,10 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                 if (backupSetTO.IsMarkedForDeletion)
                 {
                     if (oldestToDeleteBackupSet == null)
+                    {
+                        containsMarkedBackupSets |= backupSetTO.IsMarked;
                         oldestToDeleteBackupSet = backupSetTO;
+                    }
                     else if (oldestToDeleteBackupSet.BackupDate
                         .CompareTo(backupSetTO.BackupDate) > 0)
                     {
