@@ -149,7 +149,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                 }
                 else
                 {
-                    pat += PathUtilities.DIRECTORY_SEPARATOR + PathUtilities.DIRECTORY_SEPARATOR;
+                    pat += PathUtilities.DIRECTORY_SEPARATOR;
                 }
             }
             else if (pat.EndsWith("\r"))
@@ -290,8 +290,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO
             string fincludes = FileIncludePatterns.ToString(", ", ", ", null);
             string fexcludes = FileExcludePatterns.ToString(", ", ", ", null);
             return String.Format("{0} [directories({1}), files({2})]", GetType().Name, 
-                "include(" + dincludes + (String.IsNullOrWhiteSpace(dincludes) ? String.Empty : ", ") + dexcludes + ")", 
-                "include(" + fincludes + (String.IsNullOrWhiteSpace(fincludes) ? String.Empty : ", ") + fexcludes + ")");
+                "include(" + dincludes + "), exclude(" + dexcludes + ")", 
+                "include(" + fincludes + "), exclude(" + fexcludes + ")");
         }
 
         #endregion 
