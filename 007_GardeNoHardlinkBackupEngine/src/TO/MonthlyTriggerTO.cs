@@ -46,7 +46,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
         
         /// <summary> Days in month mask together with a mask of the bits to change </summary>
         [XmlIgnore]
-        public ParameterValue<uint, uint> DaysInMonthPartial { get => new ParameterValue<uint, uint>(DaysInMonthMask, 0x7FFF); 
+        public ParameterValue<uint, uint> DaysInMonthPartial { get => new ParameterValue<uint, uint>(DaysInMonthMask, 0x7FFFFFFF); 
             set { if (value != null) DaysInMonthMask = BitUtilities.MergeBits(DaysInMonthMask, value.Parameter, value.Value); } }
 
         #region Properties
