@@ -51,7 +51,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                 {
                     // If the link source has disappeared, the replacement is skipped without a
                     // warning.
-                    if (!FileSystem.FileExists(x.Path)) return;
+                    if (!FileSystem.FileExists(x.Path)) { workTask.Cancel(); return; }
                     int index;
                     // Same root means a move or rename; otherwise it is logged as CLONE when the
                     // file names match and as DUPLI when they differ.
@@ -79,6 +79,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                 {
                     // Any failure before the rename leaves the target untouched, so a warning is
                     // enough.
+                    workTask.Cancel();
                     ErrorProtocol.AddWarning(new BackupException("ProcessMovedFailed", e.Name, x.Path, e.Path, null, ex)); return;
                 }
 
@@ -96,7 +97,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                     // The file was counted as a copy earlier, so its count and size are taken back
                     // out of FileCopy.
                     WorkerStatus.OperationStatistics.Subtract(BackupOperation.FileCopy, OperationStatisticsTO.OperationMeasure.Count, 1);
-                    WorkerStatus.OperationStatistics.Subtract(BackupOperation.FileCopy, OperationStatisticsTO.OperationMeasure.Size, (ulong)targetEntryInfo.FileSize);
+                    WorkerStatus.OperationStatistics.Subtract(BackupOperation.FileCopy, OperationStatisticsTO.OperationMeasure.Size, (ulong)(targetEntryInfo.FileSize < 0 ? 0 : targetEntryInfo.FileSize));
                     try
                     {
                         FileSystem.DeleteFile(deletePattern);
