@@ -100,12 +100,21 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
             // so each group fires only once.
             if (fileDuplicates.IsCompleted())   // now process it
             {
+                bool owner = false;
                 lock (this)    // synchronize the sortedDictionary
                 {
-                    sortedDictionary.Remove(cacheKey);
+                    FileDuplicates current;
+                    if (sortedDictionary.TryGetValue(cacheKey, out current) && current == fileDuplicates)
+                        owner = sortedDictionary.Remove(cacheKey);
                 }
-                foreach (var el in fileDuplicates.Targets)
-                    replaceAction(el, fileDuplicates.Cache[0]);
+                if (owner)
+                    foreach (var el in fileDuplicates.Targets)
+                    {
+                        string elPath = el.Path;
+                        var source = fileDuplicates.Cache.FirstOrDefault(c => !c.Path.Equals(elPath));
+                        if (source != null)
+                            replaceAction(el, source);
+                    }
             }
             else if (detectDuplicates && fileDuplicates.Targets.Length > 1 && ifTarget)  // report on every change
                 replaceAction(compLocation, fileDuplicates.Targets[0]);
