@@ -394,10 +394,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
           handled = HardlinkFromUnchangedVariant(workItem);
           return true;
         }
-        // After a fallback copy this returns false, so the caller rethrows the original error even
-        // though the copy was made.
+        // After a fallback copy the caller treats the item as done.
         handled = FallbackBackupCopyFile(workItem);
-        return false;
+        return true;
       }
       else if (exception.InnerException is IOException && exception.InnerExceptionErrorCode == 1142)
       {
