@@ -220,7 +220,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                         backupWorkItem.Source, backupWorkItem.TargetPath, null, -1));
                     // The source checksum overrides the one returned by the copy when present; the
                     // original variant is used when both are missing.
-                    backupWorkItem.Target.Checksum = backupWorkItem.Source.Checksum;
+                    if (backupWorkItem.Source.Checksum != null)
+                        backupWorkItem.Target.Checksum = backupWorkItem.Source.Checksum;
                     if (backupWorkItem.Target.Checksum == null)
                         backupWorkItem.Target.Checksum = backupWorkItem.FileVariant.OriginalFileInfo.Checksum;
                     break;
