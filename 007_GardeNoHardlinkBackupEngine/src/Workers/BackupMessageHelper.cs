@@ -556,7 +556,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
                 BackupMessageCommand c;
                 string s;
                 // Aliases are resolved to the registered name before the lookup.
-                if (BackupMessageHelper.commandsAlias.TryGetValue(commandName, out s))
+                if (BackupMessageHelper.commandsAlias.TryGetValue(commandName.ToUpperInvariant(), out s))
                 {
                     commandName = s;
                 }
