@@ -541,6 +541,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS
         /// </summary>
         private void CreateLinkToStoreFile(BackupWorkItem backupWorkItem)
         {
+            // Get target path of file or directory (but not parents) being linked
+            string targetPath = backupWorkItem.TargetPath;
             FileVersion fileVersion;
             try
             {
@@ -564,7 +566,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS
             }
 
             // Link store file to links target names
-            LinkStoreFile(fileVersion, base.WorkItemContainer.BackupTarget.TargetBackupSet.TargetDirectory);
+            LinkStoreFile(fileVersion, targetPath, _linkBackupSet != LinkBackupSetMode.None);
         }
 
         /// <summary>
