@@ -89,6 +89,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 			GetCalculator().AddTotalWork(store.Info.FileVersionCount + store.Info.FileAliasCount);
 			// Both step trackers restart, so a second run begins at CheckDataStore.
 			mainSteps.Reset();
+			mainSteps.SetTag<IEnumerator<IBackupSet>>(null);
 			reIntegrateSteps.Reset();
 		}
 
@@ -154,11 +155,12 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 							// A stored iterator means an earlier pass was stopped, and the same
 							// enumerator is resumed.
 							IEnumerator<IBackupSet> iterator = mainSteps.GetTag<IEnumerator<IBackupSet>>(0);
-							if(iterator == null && !hasLinkBackupSets) {
+							if(iterator == null) {
 								List<IBackupSet> keepSets = existingBackupSets.Where(e => (e.BackupMode == BackupDefinition.BackupMode.Hardlink || e.BackupMode == BackupDefinition.BackupMode.LinkScript || e.BackupMode == BackupDefinition.BackupMode.Mirror || e.BackupMode == BackupDefinition.BackupMode.Move) &&
 									e.BackupStatus == BackupStatus.Completed).ToList();
 								hasLinkBackupSets = keepSets.Count > 0;
 								iterator = keepSets.GetEnumerator();
+								mainSteps.SetTag(iterator);
 							}
 							if(hasLinkBackupSets) {
 								if(!LinkBackupSets(iterator)) {
@@ -354,7 +356,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 							iterator.Dispose();
 						}
 					}
-				} catch {
+				} catch(global::System.Exception ex) {
+					HandleError(BackupException.Create(w.kz(136426617), backupSet.TargetDirectory, null, null, ex), w.kz(136426520), null);
 					Logger.Warn(w.kz(136426709), backupSet.TargetDirectory);
 				}
 				if(CheckIsStopRequested()) {
