@@ -244,7 +244,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
           {
             // Exceptions from a single entry only set hasError and the loop goes on, so one pass
             // tries every top-level entry before a retry as admin is decided.
-            hadErrors |= DeleteDirectoryRecursive(fse.FilePath, asAdmin, 1);
+            hadErrors |= !DeleteDirectoryRecursive(fse.FilePath, asAdmin, 1);
           }
           catch
           {
@@ -299,7 +299,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
 
         using (var dud = new AsyncExecutionScope(MAX_DEGREE_OF_PARALLELISM, FileSystem.AsyncExecutionScopeImpersonationHandler))
         {
-          while (!(hadErrors |= CheckIsStopRequested(false, false)) && fseEnumerator.MoveNext())
+          while (!(CheckIsStopRequested(false, false) ? (hadErrors = true) : hadErrors) && fseEnumerator.MoveNext())
           {
             // Below the counting depth each entry is added to total work only when it is reached;
             // the calculator synchronizes the parallel calls.
@@ -324,7 +324,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
                   // without descending, so the content of their target is left untouched.
                   if (e.IsRegularDirectory)
                   {
-                    hadErrors |= !DeleteDirectoryRecursive(e.FilePath, asAdmin, x + 1);
+                    if (!DeleteDirectoryRecursive(e.FilePath, asAdmin, x + 1))
+                      hadErrors = true;
                     if (hadErrors)
                       return; // no progressCalculator work necessary - already done in subs
                   }
@@ -341,7 +342,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
                 }
                 catch (Exception exc)
                 {
-                  hadErrors |= CheckIsStopRequested(true, true);
+                  if (CheckIsStopRequested(true, true))
+                    hadErrors = true;
                   if (hadErrors)
                   {
                     // no progress work - not relevant anymore
@@ -386,7 +388,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
                 }
                 catch (Exception exc)
                 {
-                  hadErrors |= CheckIsStopRequested(true, true);
+                  if (CheckIsStopRequested(true, true))
+                    hadErrors = true;
                   if (hadErrors)
                   {
                     // no progress work - not relevant anymore
