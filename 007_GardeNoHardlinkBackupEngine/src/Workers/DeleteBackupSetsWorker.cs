@@ -188,7 +188,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 		{
 			if ( backupSet.BackupStatus == BackupStatus.Modified )
 			{
-				BackupSetTO[] backupSourceSets = target.ExistingBackupSets.Where( ( bs ) => backupSet.CompareTo( bs ) < 0 && backupSet.BackupStatus == BackupStatus.Modified ).ToArray();
+				BackupSetTO[] backupSourceSets = target.ExistingBackupSets.Where( ( bs ) => backupSet.CompareTo( bs ) < 0 && bs.BackupStatus == BackupStatus.Modified ).ToArray();
 				if ( backupSourceSets.Length < 1 )
 				{
 					DeleteBackupSet( backupSet, taskMonitor );
@@ -343,8 +343,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 							}
 						}
 					}
-					catch
+					catch ( Exception cleanEx )
 					{
+						BackupException cleanBackupEx = new BackupException( "Deleting backup set", sourceSet.TargetDirectory, null, sourceSet.TargetDirectory, null, cleanEx );
+						ErrorProtocol.AddError( cleanBackupEx );
 					}
 				}
 
