@@ -45,34 +45,38 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 
         public void SendMail(string[] to, string[] cc, string subject, string message)
         {
-            MailMessage msg = new MailMessage();
-            if (to != null)
+            using (MailMessage msg = new MailMessage())
             {
-                foreach (string email in to)
+                if (to != null)
                 {
-                    msg.To.Add(new MailAddress(email));
+                    foreach (string email in to)
+                    {
+                        msg.To.Add(new MailAddress(email));
+                    }
                 }
-            }
-            if (cc != null)
-            {
-                foreach (string email in cc)
+                if (cc != null)
                 {
-                    msg.CC.Add(new MailAddress(email));
+                    foreach (string email in cc)
+                    {
+                        msg.CC.Add(new MailAddress(email));
+                    }
                 }
-            }
-            msg.Subject = subject;
-            msg.Body = message;
-            msg.From = new MailAddress(emailOptions.EMailAddress);
+                msg.Subject = subject;
+                msg.Body = message;
+                msg.From = new MailAddress(emailOptions.EMailAddress);
 
-            SmtpClient client = new SmtpClient(emailOptions.SMTPServer, emailOptions.SMTPPort);
-            if (!string.IsNullOrEmpty(emailOptions.SMTPUser))
-            {
-                NetworkCredential credential = new NetworkCredential(emailOptions.SMTPUser, emailOptions.SMTPPassword);
-                client.UseDefaultCredentials = false;
-                client.Credentials = credential;
+                using (SmtpClient client = new SmtpClient(emailOptions.SMTPServer, emailOptions.SMTPPort))
+                {
+                    if (!string.IsNullOrEmpty(emailOptions.SMTPUser))
+                    {
+                        NetworkCredential credential = new NetworkCredential(emailOptions.SMTPUser, emailOptions.SMTPPassword);
+                        client.UseDefaultCredentials = false;
+                        client.Credentials = credential;
+                    }
+                    client.EnableSsl = emailOptions.SMTPSSL;
+                    client.Send(msg);
+                }
             }
-            client.EnableSsl = emailOptions.SMTPSSL;
-            client.Send(msg);
         }
     }
 }
