@@ -232,6 +232,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 				mFileSystem.CopyFile(PathUtilities.CombinePaths(mRootDirectory, mFileName), mTemporaryFileName, false, out dummy, null);
 			}
 			mFile = mFileSystem.Open(mTemporaryFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+			try
+			{
 			mReader = XmlReader.Create(mFile, readerSettings);
 			mVersion = null; //assume old pre 2.1.217 version number was missing
 			if (mReader.ReadToFollowing("fileindex"))
@@ -278,6 +280,20 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 					{
 					}
 				}
+			}
+			}
+			catch
+			{
+				if (mReader != null)
+					mReader.Close();
+				mFile.Close();
+				mReader = null;
+				mFile = null;
+				if (mUseLocalCopy && mTemporaryFileName != null && !mTemporaryFileName.Equals(mFileName))
+				{
+					FileSystem.DeleteFile(mTemporaryFileName);
+				}
+				throw;
 			}
 			if (mVersion == null)
 			{
