@@ -198,7 +198,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
       }
       catch (Exception ex)
       {
-        Logger.Exception(ex);
+        if (Logger != null)
+          Logger.Exception(ex);
         CloseAndDelete();
         throw;
       }
@@ -317,7 +318,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
       }
       catch (Exception ex)
       {
-        Logger.Exception(ex);
+        if (Logger != null)
+          Logger.Exception(ex);
         CloseAndDelete();
         throw;
       }
