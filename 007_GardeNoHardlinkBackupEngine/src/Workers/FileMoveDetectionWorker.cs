@@ -224,7 +224,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
       {
         get
         {
-          return _targetBasePaths.Any(path => _targetFileNames.Any(path1 => !path1.Equals(path)));
+          return _targetBasePaths.Any(path => _sourceFileNames.Any(path1 => !path1.Equals(path)));
         }
       }
       #endregion
@@ -243,7 +243,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
         Logger.Message(BackupMessages.ProcessMovedFile, "Datei {0} wird durch {1} ersetzt", existingFilePath,
           replaceFilePath);
         info = FileSystem.GetFileSystemEntryInfo(existingFilePath);
-        FileSystem.DeleteFile(replaceFilePath);
+        if (_linkScript == null)
+        {
+          FileSystem.DeleteFile(replaceFilePath);
+        }
         if (Statistics != null)
         {
           Statistics.Subtract(OperationStatisticsTO.Operation.CopyFile,
