@@ -650,7 +650,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
             else if (this.fileVariantIterator.IsDirectory)
             {
               this.FinishDirectory();
-              if (this.targetPathsStack.Count > 0)
+              if (this.targetPathsStack.Count > 0 && this.fileVariantIterator.CurrentOriginalFileChangeInfo != null)
               {
                 lock (this)
                 {
@@ -847,7 +847,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 
       try
       {
-        var encoder = System.Text.Encoding.UTF8;
+        var encoder = new System.Text.UTF8Encoding(false, true);
 
         encoder.GetBytes(path);
       }
@@ -940,7 +940,12 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
             case LinkTraversalBehaviour.Splice:
               this.EnterDirectory();
               iterator.SkipCurrentDirectory();
-              return true;
+              // not entered again by the caller, so the info removed on leaving is added here
+              lock (this)
+              {
+                this.targetPathsStack.Add(changeInfos[0]);
+              }
+              return false;
           }
         }
       }
