@@ -180,11 +180,11 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
 					}
 				}
 
-				// The "hh\:mm\:ss" format drops days, so a timeout of 25 hours reads as
-				// "01:00:00". The abort reason uses "d\.hh\:mm\:ss" instead.
-				this.StopReasonOffline[ "offlineTimeout" ] = value.ToString( @"hh\:mm\:ss" );
+				// The "d\.hh\:mm\:ss" format keeps days, so a timeout of 25 hours reads as
+				// "1.01:00:00". The abort reason uses the same format.
+				this.StopReasonOffline[ "offlineTimeout" ] = value.ToString( @"d\.hh\:mm\:ss" );
 				if ( _networkConnectionWatcher != null ) {
-					_networkConnectionWatcher.StopReasonParameters[ "offlineTimeout" ] = value.ToString( @"hh\:mm\:ss" );
+					_networkConnectionWatcher.StopReasonParameters[ "offlineTimeout" ] = value.ToString( @"d\.hh\:mm\:ss" );
 				}
 			}
 		}
