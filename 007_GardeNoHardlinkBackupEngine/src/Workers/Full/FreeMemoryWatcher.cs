@@ -113,7 +113,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
 								ScanBackupSettingsTO.Instance.CacheSizeState.Value);
 						}
 					}
-					else if (this.FileVariantStore.CacheSize >= (ScanBackupSettingsTO.Instance.CacheSizeState.Value * 0.95)) {
+					else if (freePhysicalMemory > minFreePhysicalMemory &&
+					         this.FileVariantStore.CacheSize >= (ScanBackupSettingsTO.Instance.CacheSizeState.Value * 0.95)) {
 						// Here the headroom above the minimum is converted into cache units. This
 						// branch is taken only when the cache has reached 95% of the configured
 						// limit.
