@@ -151,9 +151,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
 				Directory = restoreDefinition.RestoreBackupSet.TargetDirectory,
 				MaxOfflineTime = restoreDefinition.BackupDefinition.BackupOptions.TargetOfflineTimeout
 			};
-			// If CreateLogger threw above, fileLogAdapters may still be null here and this loop
-			// would fail; the catch only logs the error and goes on.
-			foreach (var logAdapter in fileLogAdapters) {
+			// If CreateLogger threw above, fileLogAdapters may still be null here and the loop
+			// then adds no adapters; the catch only logs the error and goes on.
+			foreach (var logAdapter in fileLogAdapters ?? new FileLogAdapter[0]) {
                 _targetOfflineWatcher.AddLogAdapter(logAdapter);
             }
 
