@@ -103,7 +103,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             RubberBandCondition workerChacheAndResultCapacityReachedCondition = new RubberBandCondition(FileScanner, worker);
 
             workerChacheAndResultCapacityReachedCondition.Logger = Logger;
-            workerChacheAndResultCapacityReachedCondition.Configure(ScanBackupSettingsTO.Instance.CacheSizeState, ScanBackupSettingsTO.Instance.MainRubberBandCondition);
+            workerChacheAndResultCapacityReachedCondition.Configure(scanBackupSettings.CacheSizeState, scanBackupSettings.MainRubberBandCondition);
 
             FileScanner.StopCondition.Add(workerChacheAndResultCapacityReachedCondition.LeaderStopCondition);
             worker.StopCondition.Add(workerChacheAndResultCapacityReachedCondition.FollowerStopCondition);
@@ -157,7 +157,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             IWorker mainWorker = GetMainWorker(targetIndex);
 
             if (mainWorker == null) {
-                throw new ArgumentException("Main worker with target index {0} not found.");
+                throw new ArgumentException(String.Format("Main worker with target index {0} not found.", targetIndex));
             }
 
             int workerIndex = FindFirstWorkerIndexForRole(GetSecondaryWorkerRole(targetIndex, ROLE_OPTIONAL));
@@ -199,7 +199,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             RubberBandCondition workerChacheAndResultCapacityReachedCondition = new RubberBandCondition(mainWorker, secondary);
 
             workerChacheAndResultCapacityReachedCondition.Logger = Logger;
-            workerChacheAndResultCapacityReachedCondition.Configure(ScanBackupSettingsTO.Instance.CacheSizeState, ScanBackupSettingsTO.Instance.SecondaryRubberBandCondition);
+            workerChacheAndResultCapacityReachedCondition.Configure(scanBackupSettings.CacheSizeState, scanBackupSettings.SecondaryRubberBandCondition);
 
             mainWorker.StopCondition.Add(workerChacheAndResultCapacityReachedCondition.LeaderStopCondition);
             secondary.StopCondition.Add(workerChacheAndResultCapacityReachedCondition.FollowerStopCondition);
