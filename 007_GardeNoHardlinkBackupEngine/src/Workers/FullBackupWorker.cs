@@ -638,7 +638,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers {
       // final completion message
       if (failed) {
         for (int backupTargetIndex = 0; backupTargetIndex < BackupRunDefinition.BackupTargets.Count; backupTargetIndex++) {
-          if (!initializeBackupWorker.TargetFileLogAdapters[backupTargetIndex].IsOnline &&
+          if (initializeBackupWorker.TargetFileLogAdapters[backupTargetIndex] != null &&
+              !initializeBackupWorker.TargetFileLogAdapters[backupTargetIndex].IsOnline &&
               !initializeBackupWorker
                 .AttachLogAdapter(BackupRunDefinition.BackupTargets[backupTargetIndex].BackupSet,
                   initializeBackupWorker.TargetFileLogAdapters[backupTargetIndex])) {
