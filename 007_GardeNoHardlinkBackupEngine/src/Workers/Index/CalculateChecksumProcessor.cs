@@ -265,6 +265,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index
 								checksum = FileSystem.CalcChecksumForFile(IO.ShadowCopyLocations.GetOriginPathForShadowPath(targetFileInfo.FilePath), m_copyFileOptions,
 									workTask.CreateProgressMonitor(-1));
 							}
+							else
+								throw;
 						}
 
 						// teile checksumme allen Links mit
@@ -333,7 +335,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index
 			// The error names the file chosen by GetChecksumTargetFileInfo, which is called again
 			// for the failed item.
 			ErrorProtocol.Add(ErrorSeverity.Normal, BackupException.CreateThrowed(nameof(BackupMessages.ErrorWhileCalcChecksum),
-				workItem.FullName, exception, GetChecksumTargetFileInfo(workItem).FilePath));
+				workItem.FullName, exception, GetChecksumTargetFileInfo(workItem)?.FilePath));
 		}
 
 		#endregion
