@@ -364,6 +364,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
                     wasError = true;
                 }
             }
+            directoryStack.Clear();
+            backupStream = null;
             return !wasError;
         }
 
@@ -648,7 +650,6 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
                         StringComparison.InvariantCulture) && j < names.Length; j++) {
                         names[i] = names[i] + ConfigConstants.INDEX_ALTERNATIVEDATASTREAMNAMES_SEP_SEP + names[j];
                         names[j] = null;
-                        j++;
                         isConcatenateNeeded = true;
                     }
                     names[i] = names[i].Replace(ConfigConstants.INDEX_ALTERNATIVEDATASTREAMNAMES_SEP2_ESCAPE, ConfigConstants.INDEX_ALTERNATIVEDATASTREAMNAMES_SEP_SEP).Replace(ConfigConstants
