@@ -242,7 +242,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index
             }
             catch (Exception ex)
             {
-                Logger.Exception(ex);
+                Logger?.Exception(ex);
                 CloseAndDelete();
                 throw;
             }
@@ -367,7 +367,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index
             }
             catch (Exception ex)
             {
-                Logger.Exception(ex);
+                Logger?.Exception(ex);
                 CloseAndDelete();
                 throw;
             }
