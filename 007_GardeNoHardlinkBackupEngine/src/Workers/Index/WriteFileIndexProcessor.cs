@@ -103,7 +103,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
       } catch (Exception ex) {
         HandleError(Error.ErrorSeverity.Error, BackupException.Create(ErrorCode.Write_Index, ErrorMessage.Write_Index, ErrorMessage.Write_Index, null, ex), Role);
         // log all errors write to index, but stop to write index
+        var writer = fileIndexWriter;
         fileIndexWriter = null;
+        writer.Discard();
         task.Cancel();
       }
     }
@@ -120,7 +122,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
       } catch (Exception ex) {
         HandleError(Error.ErrorSeverity.Error, BackupException.Create(ErrorCode.Write_Index, ErrorMessage.Write_Index, ErrorMessage.Write_Index, null, ex), Role);
         // log all errors write to index, but stop to write index
+        var writer = fileIndexWriter;
         fileIndexWriter = null;
+        writer.Discard();
         task.Cancel();
       }
     }
@@ -138,7 +142,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
       } catch (Exception ex) {
         HandleError(Error.ErrorSeverity.Error, BackupException.Create(ErrorCode.Write_Index, ErrorMessage.Write_Index, ErrorMessage.Write_Index, null, ex), Role);
         // log all errors write to index, but stop to write index
+        var writer = fileIndexWriter;
         fileIndexWriter = null;
+        writer.Discard();
         task.Cancel();
       }
     }
