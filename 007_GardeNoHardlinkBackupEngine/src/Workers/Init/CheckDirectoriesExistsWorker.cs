@@ -224,8 +224,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init {
     /// <param name="rootPath">The root path.</param>
     /// <param name="maximumTimeout">The maximum timeout.</param>
     private bool WaitForDriveAvailable(string rootPath, TimeSpan maximumTimeout) {
-      IWorkTask recorder = RecordTask(TASKID_INITIALIZE_WAIT_DRIVE_AVAILABLE, 1, Message.RootPathName, rootPath, Message.MaximumTimeout, maximumTimeout);
+      using (var recorder = RecordTask(TASKID_INITIALIZE_WAIT_DRIVE_AVAILABLE, 1, Message.RootPathName, rootPath, Message.MaximumTimeout, maximumTimeout))
       using (var driveLetter = new DirectoryExistsWatcherState(rootPath, FileSystem)) {
+       try {
         AbstractBooleanState driveWatcher;
         if (networkConnectionWatcher != null) {
           // With a network watcher, both the network and the root directory must be available
@@ -234,8 +235,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init {
         } else {
           driveWatcher = driveLetter;
         }
-        // When the drive is already available, the task is left neither finished nor cancelled.
+        // When the drive is already available, the task is finished at once.
         if (driveWatcher.GetValue(true)) {
+          recorder.Finish();
           return true;
         } else {
           Logger.Info(Message.WaitForDriveAvailable, rootPath, maximumTimeout.ToNiceString(true));
@@ -244,13 +246,17 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init {
             recorder.Finish();
             return true;
           } else {
-            recorder.Cancel();
             // On timeout this throws only if a stop was requested; otherwise it returns false, and
             // the caller ignores that result.
             CheckIsStopRequested();
+            recorder.Cancel();
             return false;
           }
         }
+       } catch {
+         recorder.Cancel();
+         throw;
+       }
       }
     }
 
