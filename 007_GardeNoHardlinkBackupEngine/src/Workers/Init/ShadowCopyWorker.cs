@@ -55,7 +55,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init
       // volumes, the rest of 50 for preparing, and 10 at the end.
       _prepareVssBackup = new MethodDelegateWorker(e =>
         {
-          e.ProgressCalculator.TotalWork = 100;
+          e.ProgressCalculator.TotalWork = 50 + _fileVariantStore.BaseEntries.Length + Math.Max(1, 50 - _fileVariantStore.BaseEntries.Length);
           e.Logger.Info("Prepare volume shadow copies");
 
           var jobPrepareVssBackup = e.RecordTask(TASKID_INITIALIZE_VOLUME_SHADOW_COPY, 40);
@@ -103,9 +103,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init
 
             jobPrepareVssBackup.Finish();
 
-            // Weight is 50 minus the number of base entries; with more than 50 base entries this
-            // becomes zero or negative.
-            jobPrepareVssBackup = e.RecordTask(TASKID_PREPARE_VOLUME_SHADOW_COPY, 50 - _fileVariantStore.BaseEntries.Length, "Volumes", _vssBackup.Volumes.ToString("; ", "", ""));
+            // Weight is 50 minus the number of base entries, but at least 1; the total work above
+            // grows accordingly when there are 50 or more base entries.
+            jobPrepareVssBackup = e.RecordTask(TASKID_PREPARE_VOLUME_SHADOW_COPY, Math.Max(1, 50 - _fileVariantStore.BaseEntries.Length), "Volumes", _vssBackup.Volumes.ToString("; ", "", ""));
 
             _vssBackup.PrepareBackup();
 
