@@ -72,10 +72,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init
       var recordTask = RecordTask(TASKID_INITIALIZE_VALIDATE_BACKUP_DEFINITION, 1);
       Logger.Info("Validate Backup Definition: {0}", BackupDefinition.FileName);
 
-      var targetDirectories = new HashSet<String>();
+      var targetDirectories = new HashSet<String>(System.IO.Path.DirectorySeparatorChar == '\\' ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 
-      // Target directories must be non-blank and unique; comparison is exact and case-sensitive,
-      // so paths differing only in case pass.
+      // Target directories must be non-blank and unique; on Windows comparison ignores case,
+      // so paths differing only in case are duplicates there.
       foreach (var targetDirectory in BackupDefinition.TargetDirectories)
       {
         if (string.IsNullOrWhiteSpace(targetDirectory)) throw new BackupException("Empty Target Directory", "Backup Aborted");
