@@ -535,7 +535,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
           {
             this.FinishDirectory();
 
-            if( this.m_directoryFileInfos.Count > 0 )
+            if( this.m_directoryFileInfos.Count > 0 &&
+                this.m_fileVariantIterator.CurrentOriginalFileInfo != null )
             {
               lock( this )
               {
@@ -1036,7 +1037,13 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
               e.Revert();
               iterator.SkipCurrentDirectory();
 
-              return true;
+              // Work does not enter it again, so the info popped on leaving is pushed here.
+              lock( this )
+              {
+                m_directoryFileInfos.Add( fileInfos[ 0 ] );
+              }
+
+              return false;
           }
         }
       }
