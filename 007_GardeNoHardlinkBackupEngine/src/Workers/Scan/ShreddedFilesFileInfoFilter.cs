@@ -28,12 +28,13 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Scan
 		}
 
 		/// <summary>
-		/// This constructor leaves _readShreddedFiles false, so DoFilter never reads the pieces.
+		/// This constructor sets _readShreddedFiles to true, so DoFilter reads the pieces.
 		/// </summary>
 		public ShreddedFilesFileInfoFilter(string name, IFileAccessBasicRead fileAccess) : base(name)
 		{
 			ArgumentChecker.CheckNotNull(fileAccess, nameof(fileAccess));
 			_fileAccess = fileAccess;
+			_readShreddedFiles = true;
 		}
 
 		public IFileAccessBasicRead FileAccess => _fileAccess;
