@@ -411,7 +411,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
                 case BackupOperation.ShredFile:
                 case BackupOperation.ShreddedFileSync:
                 case BackupOperation.ShreddedFileRebuild:
-                    return 1014;
+                    return 1024;
 
                 case BackupOperation.DirectoryCreate:
                 case BackupOperation.DirectoryInnerJunction:
