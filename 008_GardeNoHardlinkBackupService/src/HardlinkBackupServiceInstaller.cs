@@ -55,12 +55,12 @@ public class HardlinkBackupServiceInstaller:Installer {
 	}
 
 	/// <summary>
-	/// Waits at most one second. InvalidOperationException, which ServiceController raises when the
-	/// service is not installed or cannot be stopped, is ignored.
+	/// Waits at most one second; a timeout is ignored. InvalidOperationException, which ServiceController
+	/// raises when the service is not installed or cannot be stopped, is ignored too.
 	/// </summary>
 	private void StopService( object sender, InstallEventArgs e ) {
 		try {
-			ServiceController sc = new ServiceController( serviceInstaller.ServiceName );
+			using ServiceController sc = new ServiceController( serviceInstaller.ServiceName );
 			TimeSpan          t  = TimeSpan.FromMilliseconds( 1000 );
 
 			sc.Stop();
@@ -68,13 +68,18 @@ public class HardlinkBackupServiceInstaller:Installer {
 		}
 		catch( InvalidOperationException ) {
 		}
+		catch( System.ServiceProcess.TimeoutException ) {
+		}
 	}
 
 	private void StartService( object sender, InstallEventArgs e ) {
 		try {
-			ServiceController sc = new ServiceController( serviceInstaller.ServiceName );
+			using ServiceController sc = new ServiceController( serviceInstaller.ServiceName );
 
 			if( sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending ) {
+				if( sc.Status == ServiceControllerStatus.StopPending ) {
+					sc.WaitForStatus( ServiceControllerStatus.Stopped );
+				}
 				sc.Start();
 			}
 		}
