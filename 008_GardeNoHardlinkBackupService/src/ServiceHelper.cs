@@ -15,7 +15,7 @@ public static class ServiceHelper {
 
     public static bool StartService(string serviceName, bool stopIfRunning) {
 		try {
-			ServiceController sc = new ServiceController( serviceName );
+			using ServiceController sc = new ServiceController( serviceName );
 			if( stopIfRunning ) {
 				// if we want to start even if already running, stop it first
 				if( sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.Paused || sc.Status == ServiceControllerStatus.PausePending || sc.Status == ServiceControllerStatus.ContinuePending ) {
