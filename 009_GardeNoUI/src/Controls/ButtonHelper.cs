@@ -103,7 +103,7 @@ namespace GardeNo.UI.Controls
             element.SetValue(MousePressedBackgroundProperty, value);
         }
 
-        public static Brush GetCornerRadius(DependencyObject element)
+        public static Brush GetMousePressedBackground(DependencyObject element)
         {
             return (Brush)element.GetValue(MousePressedBackgroundProperty);
         }
@@ -122,7 +122,7 @@ namespace GardeNo.UI.Controls
             }
         }
 
-        public static int GetMousePressedBackground(DependencyObject element)
+        public static int GetCornerRadius(DependencyObject element)
         {
             return (int)element.GetValue(CornerRadiusProperty);
         }
