@@ -21,7 +21,7 @@ namespace GardeNo.UI.Controls
 
 		public static readonly DependencyProperty TextProperty =
 			DependencyProperty.RegisterAttached("Text", typeof(string), typeof(RichTextBoxExtension),
-				new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextPropertyChanged));
+				new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextPropertyChanged));
 
 		private static void OnTextPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
