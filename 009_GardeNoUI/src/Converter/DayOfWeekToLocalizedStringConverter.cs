@@ -47,7 +47,14 @@ namespace GardeNo.UI.Converter
         {
             // Only a full day name in the current culture parses; an abbreviation or a name from
             // another culture throws FormatException.
-            return DateTime.ParseExact(value.ToString(), "dddd", CultureInfo.CurrentCulture).DayOfWeek;
+            string text = value.ToString();
+            int index = Array.FindIndex(CultureInfo.CurrentCulture.DateTimeFormat.DayNames,
+                name => string.Equals(name, text, StringComparison.CurrentCultureIgnoreCase));
+            if (index < 0)
+            {
+                throw new FormatException();
+            }
+            return (DayOfWeek)index;
         }
 
         #endregion
