@@ -179,15 +179,13 @@ namespace GardeNo.UI.Dialogs.FileInfoBrowser
                 this.childsLoaded = true;
             }
 
-            // The initializer runs before the node is in childs, so the parent recomputation it
-            // triggers sees only the siblings added earlier. Without an explicit value the child
-            // copies this node's state, which may be null.
-            FileInfoTreeViewItem result = new FileInfoTreeViewItem(this, child, name)
-            {
-                IsChecked = isChecked.HasValue ? isChecked : this.IsChecked
-            };
+            // The node is put in childs before its state is set, so the parent recomputation it
+            // triggers sees it together with the siblings added earlier. Without an explicit value
+            // the child copies this node's state, which may be null.
+            FileInfoTreeViewItem result = new FileInfoTreeViewItem(this, child, name);
 
             this.childs.Add(result);
+            result.IsChecked = isChecked.HasValue ? isChecked : this.IsChecked;
             return result;            
         }
 
