@@ -36,6 +36,7 @@ namespace GardeNo.UI.Dialogs.MessageBox
             WindowStartupLocation = Owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
             DataContext = this;
             _result = null;
+            Closed += (s, e) => _timer.Stop();
 
             // The countdown ticks once per second on the UI thread, so the tick handler may touch
             // controls directly.
