@@ -19,7 +19,7 @@ namespace GardeNo.UI.Dialogs {
 	public class OnPageVisibleBooleanState : AbstractBooleanState {
 
 		/// <summary>
-		/// Reads of this set in CheckState happen outside the lock taken by AddPageName and
+		/// Reads of this set in CheckState happen inside the same lock taken by AddPageName and
 		/// RemovePageName.
 		/// </summary>
 		private readonly HashSet<string> _observedPageNames = new HashSet<string>();
@@ -42,14 +42,14 @@ namespace GardeNo.UI.Dialogs {
 			
             this._pageController = pageController;
 		    this._enabledOnPage = enableOnPage;
-			// Subscribing keeps this instance reachable from the controller until Dispose removes
-			// the handler.
-			pageController.OnPageSwitch += OnPageSwitch;
 			for (int i = 0; i < pageNames.Length; i++ )
 			{
 				ArgumentChecker.CheckNotNull(pageNames[i], "pageNames[" + i + "]");
 				AddPageName(pageNames[i]);
 			}
+			// Subscribing keeps this instance reachable from the controller until Dispose removes
+			// the handler.
+			pageController.OnPageSwitch += OnPageSwitch;
 			CheckState();
 		}
 
@@ -104,7 +104,11 @@ namespace GardeNo.UI.Dialogs {
             if (pageName == null) {
                 SetValue(!_enabledOnPage);
             } else {
-                SetValue(_observedPageNames.Contains(pageName) ? _enabledOnPage : !_enabledOnPage);
+                bool observed;
+                lock (this) {
+                    observed = _observedPageNames.Contains(pageName);
+                }
+                SetValue(observed ? _enabledOnPage : !_enabledOnPage);
             }
 
 		}
