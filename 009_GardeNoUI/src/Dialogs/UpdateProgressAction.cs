@@ -79,8 +79,14 @@ namespace GardeNo.UI.Dialogs
                             // thread afterwards.
                             var progressDialog = (ProgressDialog)Application.Current.Dispatcher.Invoke((Func<string, Action<ProgressDialog>, ProgressDialog>)ShowProgressDialog, version.ApplicationName, null);
                             /* perform the update */
-                            startUpdate = version.StartCurrentVersionUpdate(progressDialog.ProgressMonitor);
-                            Application.Current.Dispatcher.Invoke((Action)progressDialog.Close);
+                            try
+                            {
+                                startUpdate = version.StartCurrentVersionUpdate(progressDialog.ProgressMonitor);
+                            }
+                            finally
+                            {
+                                Application.Current.Dispatcher.Invoke((Action)progressDialog.Close);
+                            }
                         }
                     }
                     // This is the update's result. It is false when the user declined.
