@@ -189,9 +189,9 @@ namespace GardeNo.UI.Dialogs.Wizard
                 else
                 {
                     int pageIndex = m_Pages.FindIndex(m_CurrentPage + 1, (p) => p.PageName.Equals(pageName));
-                    if (pageIndex < 0 && m_CurrentPage > 1)
+                    if (pageIndex < 0 && m_CurrentPage > 0)
                     {
-                        pageIndex = m_Pages.FindIndex(0, m_CurrentPage - 1, p => p.PageName.Equals(pageName));
+                        pageIndex = m_Pages.FindIndex(0, m_CurrentPage, p => p.PageName.Equals(pageName));
                     }
                     // A name that is not found gives -1, which is treated below like running past
                     // the last page.
@@ -234,7 +234,7 @@ namespace GardeNo.UI.Dialogs.Wizard
                 if (pageName.Equals("Default")) m_CurrentPage--;
                 else
                 {
-                    int pageIndex = m_Pages.FindIndex(0, m_CurrentPage - 1, p => p.PageName.Equals(pageName));
+                    int pageIndex = m_Pages.FindIndex(0, m_CurrentPage, p => p.PageName.Equals(pageName));
                     if (pageIndex < 0 && m_CurrentPage < m_Pages.Count - 1)
                     {
                         pageIndex = m_Pages.FindIndex(m_CurrentPage + 1, p => p.PageName.Equals(pageName));
