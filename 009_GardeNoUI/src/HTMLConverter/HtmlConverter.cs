@@ -111,7 +111,7 @@ namespace GardeNo.UI.HTMLConverter
 							propertyValue = "VisitedLinkColor=\"" + xmlReader.Value + "\"";
 							break;
 						case "link":
-							propertyValue = "Width=\"" + xmlReader.Value + "\"";
+							propertyValue = "LinkColor=\"" + xmlReader.Value + "\"";
 							break;
 						case "leftmargin":
 							propertyValue = "\"" + ExtractMarginData(xmlReader.Value) + "\"";
@@ -179,10 +179,10 @@ namespace GardeNo.UI.HTMLConverter
 		}
 
         private static string ConvertSizeString(string size) {
-            // A value starting with "-" keeps the minus and drops the next two characters, so
-            // "-12px" becomes "-px". A value shorter than three characters throws.
+            // A value starting with "-" keeps the minus and the characters after it, so
+            // "-12px" stays "-12px".
             if (size.StartsWith("-")) {
-                size = "-" + size.Substring(3);
+                size = "-" + size.Substring(1);
             }
             return size;
         }
