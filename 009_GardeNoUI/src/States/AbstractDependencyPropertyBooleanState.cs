@@ -24,7 +24,7 @@ namespace GardeNo.UI.States {
             // descriptor, object and delegate.
             foreach(EventHandlerEntry eventHandlerEntry in _registrations) {
                 eventHandlerEntry.descriptor.RemoveValueChanged(
-                    eventHandlerEntry.dependencyObject, eventHandlerEntry.eventHandler
+                    eventHandlerEntry.dependencyObject, eventHandlerEntry.registeredHandler
                 );
             }
         }
@@ -44,15 +44,28 @@ namespace GardeNo.UI.States {
             EventHandlerEntry eventHandlerEntry = new EventHandlerEntry {
                 descriptor       = dependencyPropertyDescriptor,
                 dependencyObject = control,
-                eventHandler     = eventHandler
+                eventHandler     = eventHandler,
+                registeredHandler = CreateWeakHandler(eventHandler)
             };
             // The entry is recorded before the handler is attached, so the finalizer sees every
             // subscription that was made.
             _registrations = _registrations.Add(eventHandlerEntry);
-            dependencyPropertyDescriptor.AddValueChanged(control, eventHandler);
+            dependencyPropertyDescriptor.AddValueChanged(control, eventHandlerEntry.registeredHandler);
             // Runs the handler once straight away, so Value matches the current property value
             // before any change happens.
             eventHandler(control, new EventArgs());
+        }
+
+
+        /// ---------------------------------------------------------------------
+        private static EventHandler CreateWeakHandler(EventHandler eventHandler) {
+            WeakReference weakHandler = new WeakReference(eventHandler);
+            return (sender, e) => {
+                EventHandler target = weakHandler.Target as EventHandler;
+                if(target != null) {
+                    target(sender, e);
+                }
+            };
         }
 
 
@@ -64,6 +77,8 @@ namespace GardeNo.UI.States {
             public DependencyObject             dependencyObject;
             /// -----------------------------------------------------------------
             public EventHandler                 eventHandler;
+            /// -----------------------------------------------------------------
+            public EventHandler                 registeredHandler;
         }
     }
 }
