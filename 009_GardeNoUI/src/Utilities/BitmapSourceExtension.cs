@@ -5,9 +5,13 @@ namespace GardeNo.UI.Utilities {
     using System.ComponentModel;
     using System.Windows.Media.Imaging;
     using System.Windows.Interop;
+    using System.Runtime.InteropServices;
 
 
     public static class BitmapSourceExtension {
+        [DllImport("gdi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool DeleteObject(IntPtr hObject);
         /// ---------------------------------------------------------------------
         public static BitmapSource ToBitmapSource(this Image source) {
             // Copies the image into a Bitmap so that any Image subclass can be converted. The copy
@@ -21,7 +25,7 @@ namespace GardeNo.UI.Utilities {
         public static BitmapSource ToBitmapSource(this Bitmap source) {
             BitmapSource bitmapSource = null;
 
-            // GetHbitmap creates a GDI bitmap handle; this method never releases it.
+            // GetHbitmap creates a GDI bitmap handle; it is released once the conversion is done.
             IntPtr bitmapHandle = source.GetHbitmap();
             try {
                 bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(
@@ -33,6 +37,9 @@ namespace GardeNo.UI.Utilities {
                 // A failed conversion returns null instead of throwing, so callers must check for
                 // null.
                 bitmapSource = null;
+            }
+            finally {
+                DeleteObject(bitmapHandle);
             }
             return bitmapSource;
         }
