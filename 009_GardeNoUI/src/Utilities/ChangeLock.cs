@@ -117,10 +117,11 @@ namespace GardeNo.UI.Utilities {
 
             /// -----------------------------------------------------------------
             public void Dispose() {
-                // Every Dispose calls Exit again. Once the first call has released the object,
+                // Only the first Dispose calls Exit. Once it has released the object,
                 // later calls change nothing.
                 if (_dependend != null) {
                     _changeLock.Exit(_dependend);
+                    _dependend = null;
                 }
             }
         }
