@@ -81,7 +81,7 @@ namespace GardeNo.UI.Utilities {
             var hb = (max - b) / delta;
 
             // Chooses the sextant from the largest and smallest channel. For pure red (r=1, g=b=0)
-            // this gives 5+1=6, and 6/6 = 1, the same hue as 0.
+            // this gives 5+1=6, which wraps to 0, the same hue.
             if (r == max) {
                 h = g == min ? 5.0 + hb : 1.0 - hg;
             } else if (g == max) {
@@ -90,7 +90,7 @@ namespace GardeNo.UI.Utilities {
                 h = r == min ? 3.0 + hg : 5.0 - hr;
             }
 
-            h = h / 6.0;
+            h = (h >= 6.0 ? h - 6.0 : h) / 6.0;
         }
         /// ---------------------------------------------------------------------
         public static Color FromHsl(double h, double s, double l){
@@ -110,9 +110,8 @@ namespace GardeNo.UI.Utilities {
             if (max > .0) {
                 var min   = l + l - max;
                 var sv    = (max - min) / max;
-                h         = h * 6.0;
-                // h=1 gives sextant 6, which no case handles, so r, g and b all stay at l and the
-                // result is a gray.
+                h         = h * 6.0 % 6.0;
+                // h=1 gives 6, which wraps to sextant 0, the same hue.
                 int sextant = (int) h;
                 var fract = h - sextant;
                 var vsf   = max * sv * fract;
