@@ -137,8 +137,8 @@ namespace GardeNo.UI.Utilities
                 case TimeDisplayMode.SecondsAndMilliseconds:
                 case TimeDisplayMode.WholeMilliseconds:
                     // The milliseconds are appended after the long time. Example: 17:44:05.123.
-                    // Note that date.ToString("T") here ignores the culture argument.
-                    return string.Format(culture, "{0}{1}.{2}", datePrefix, date.ToString("T"), date.ToString("fff"));
+                    // The long time uses the culture argument, like the other branches.
+                    return string.Format(culture, "{0}{1}.{2}", datePrefix, date.ToString("T", culture), date.ToString("fff"));
 
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -221,9 +221,8 @@ namespace GardeNo.UI.Utilities
                     // Hours".
                     var daysTime = timeSpan.Days == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Day", culture), timeSpan.Days.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Days", culture), timeSpan.Days.ToString("N0", culture));
                     var hourTime = timeSpan.Hours == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hour", culture), timeSpan.Hours.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.Hours.ToString("N0", culture));
-                    // This CompositeComma lookup passes no culture, so it uses the current UI
-                    // culture and not the culture argument.
-                    return daysTime + CommonResources.ResourceManager.GetString("CompositeComma") + hourTime;
+                    // This CompositeComma lookup uses the culture argument.
+                    return daysTime + CommonResources.ResourceManager.GetString("CompositeComma", culture) + hourTime;
 
                 case TimeDisplayMode.WholeHours:
                     return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.TotalHours.ToString("N0", culture));
@@ -235,7 +234,7 @@ namespace GardeNo.UI.Utilities
                     var fnhours = timeSpan.Hours == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hour", culture), timeSpan.Hours.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.Hours.ToString("N0", culture));
                     var minutes = timeSpan.Minutes == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minute", culture), timeSpan.Minutes.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minutes", culture), timeSpan.Minutes.ToString("N0", culture));
 
-                    return fnhours + CommonResources.ResourceManager.GetString("CompositeComma") + minutes;
+                    return fnhours + CommonResources.ResourceManager.GetString("CompositeComma", culture) + minutes;
 
                 case TimeDisplayMode.WholeMinutes:
                     return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minutes", culture), timeSpan.TotalMinutes.ToString("N0", culture));
