@@ -227,13 +227,12 @@ namespace GardeNo.UI.Utilities
             var bindingObjects = new List<BindingBase>();
 
             var properties = new List<DependencyProperty>();
-            // Dependency and attached properties are both collected. An attached property that
-            // also has a DependencyProperty may be listed twice, so the same binding can appear
-            // twice.
+            // Dependency and attached properties are both collected. A property listed by both
+            // helpers is examined only once, so each binding appears once.
             properties.AddRange(element.GetDependencyProperties());
             properties.AddRange(element.GetAttachedProperties());
 
-            foreach (var property in properties)
+            foreach (var property in properties.Distinct())
             {
                 var bindingBase = BindingOperations.GetBindingBase(element, property);
                 if (bindingBase != null)
