@@ -63,21 +63,26 @@ namespace GardeNo.UI.Utilities
             {
                // The lock is created per call, so the stop action only wakes this one waiter.
                object stopLock = new object();
+               bool stopped = false;
                Action stopAction = () =>
                                    {
                                       lock (stopLock)
                                       {
+                                         stopped = true;
                                          Monitor.PulseAll(stopLock);
                                       }
                                    };
-               // The stop action is handed out before this thread enters the wait. A pulse sent in
-               // that gap is lost, and the full sleepTime then elapses.
+               // The stop action is handed out before this thread enters the wait. A stop sent in
+               // that gap is recorded in the flag, so the wait is then skipped.
                setStopAction(stopAction);
                lock (stopLock)
                {
                   // Monitor.Wait returns either when pulsed or when sleepTime runs out. Either way
                   // the method then returns, and the caller cannot tell which one happened.
-                  Monitor.Wait(stopLock, sleepTime);
+                  if (!stopped)
+                  {
+                     Monitor.Wait(stopLock, sleepTime);
+                  }
                }
             }
          }
