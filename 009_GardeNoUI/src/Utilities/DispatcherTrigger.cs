@@ -190,14 +190,16 @@ namespace GardeNo.UI.Utilities
          // another thread.
          if (Dispatcher.CheckAccess())
          {
-            // The check and the frame creation are under separate locks. A Fire arriving between
-            // them would be overwritten by the new frame, so this path relies on Fire being posted
-            // to this same thread.
+            // The frame creation checks IsTriggered again under the lock, so a Fire arriving after
+            // the first check is not overwritten by the new frame.
             if (!IsTriggered)
             {
                lock (triggerLock)
                {
-                  frame = new DispatcherFrame();
+                  if (!IsTriggered)
+                  {
+                     frame = new DispatcherFrame();
+                  }
                   waitingThreads.Add(Thread.CurrentThread);
                }
 
