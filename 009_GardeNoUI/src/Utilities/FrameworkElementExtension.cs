@@ -17,7 +17,7 @@ namespace GardeNo.UI.Utilities
         public static Drawing.Image ToImage(this FrameworkElement frameworkElement)
         {
             // Get control bitmap
-            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)frameworkElement.ActualWidth, (int)frameworkElement.ActualHeight, 90, 90, PixelFormats.Default);
+            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)frameworkElement.ActualWidth, (int)frameworkElement.ActualHeight, 96, 96, PixelFormats.Default);
             renderTargetBitmap.Render(frameworkElement);
 
             // Set bitmap as Image Source
@@ -30,9 +30,9 @@ namespace GardeNo.UI.Utilities
             Size size = image.DesiredSize;
 
             image.Arrange(new Rect(new System.Windows.Point(0, 0), size));
-            // At 90 DPI, Width is reported in 96-DPI units, so a 900-pixel-wide element gives
-            // Width 960.
-            RenderTargetBitmap bmp = new RenderTargetBitmap((int)renderTargetBitmap.Width, (int)renderTargetBitmap.Height, 90, 90, PixelFormats.Default);
+            // At 96 DPI, Width in 96-DPI units equals the pixel width, so a 900-pixel-wide element gives
+            // Width 900.
+            RenderTargetBitmap bmp = new RenderTargetBitmap((int)renderTargetBitmap.Width, (int)renderTargetBitmap.Height, 96, 96, PixelFormats.Default);
             bmp.Render(image);
 
             // Add to image stream and return as bitmap
