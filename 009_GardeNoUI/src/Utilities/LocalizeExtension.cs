@@ -155,7 +155,7 @@ namespace GardeNo.UI.Utilities
         /// <summary>
         /// Identifies the <see cref="ResourceNameProperty"/> attached property. This field is read-only.
         /// </summary>
-        public static readonly DependencyProperty ResourceNameProperty = DependencyProperty.RegisterAttached("ResourceAssembly", typeof(string), typeof(LocalizeExtension), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
+        public static readonly DependencyProperty ResourceNameProperty = DependencyProperty.RegisterAttached("ResourceName", typeof(string), typeof(LocalizeExtension), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
 
         #endregion
 
@@ -396,7 +396,7 @@ namespace GardeNo.UI.Utilities
             // The global resource is appended unless it was the one requested, which keeps its
             // managers from being listed twice.
             if (!resourceName.Equals(GLOBAL_RESOURCE_NAME + ".resources")
-                && ResourceManagerEntries.TryGetValue(GLOBAL_RESOURCE_NAME+".resources", out entries))
+                && ResourceManagerEntries.TryGetValue(GLOBAL_RESOURCE_NAME, out entries))
             {
                 foreach (ResourceManagerEntry entry in entries)
                 {
@@ -446,7 +446,7 @@ namespace GardeNo.UI.Utilities
                     // "App.Strings" for "App.Strings.resources", is the base name that
                     // ResourceManager expects.
                     string resourcePlusExt = resource.Substring(0, resource.Length - 10);
-                    int locale_ep = resourcePlusExt.Substring(0, resourcePlusExt.Length - 15).LastIndexOf('.');
+                    int locale_ep = resourcePlusExt.LastIndexOf('.');
                     string actualResName = locale_ep < 0 ? resourcePlusExt : resourcePlusExt.Substring(locale_ep + 1);
                     // The manager is bound to this assembly, so culture lookups search satellite
                     // assemblies of this assembly only.
@@ -518,8 +518,13 @@ namespace GardeNo.UI.Utilities
                 throw new IllegalStateException("Service IProvideValueTarget is missing.");
             }
 
-            // Cast rather than "as": a target that is not a DependencyObject, such as a shared
-            // template placeholder, throws at this point.
+            // A target that is not a DependencyObject, such as a shared template placeholder,
+            // gets the extension itself so it is evaluated again when the template is applied.
+            if (pvt.TargetObject != null && !(pvt.TargetObject is DependencyObject))
+            {
+                return this;
+            }
+
             DependencyObject target = (DependencyObject)pvt.TargetObject;
             string propertyName = GetName(pvt.TargetProperty);
             string resourceName = GetName(target);
@@ -549,8 +554,8 @@ namespace GardeNo.UI.Utilities
             }
 
             // This check comes after the designer check on purpose, so unnamed elements still show
-            // a placeholder in the designer. At run time they are logged and get null.
-            if (propertyName == null || resourceName == null)
+            // a placeholder in the designer. At run time they are logged and get null unless a Key is set.
+            if (propertyName == null || (resourceName == null && string.IsNullOrEmpty(Key)))
             {
                 Logger.Error("Service IProvideValueTarget cannot be detected.");
 
