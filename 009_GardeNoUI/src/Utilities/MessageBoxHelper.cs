@@ -818,8 +818,8 @@ namespace GardeNo.UI.Utilities
         /// <summary>
         /// Runs the delegate in the background while a modal progress box blocks. The window's
         /// Result, which holds the delegate's return value, is handed back. It is null for Action
-        /// delegates, and the typed Func overloads cast it to R. This overload does not switch
-        /// threads itself, but BuildWaitMessage does.
+        /// delegates, and the typed Func overloads cast it to R. This overload switches to the UI
+        /// thread itself before building and showing the window.
         /// </summary>
         public static object ShowAsyncActionWaitMessage(string localizedCaption,
                                                         string localizedMessage,
@@ -827,6 +827,16 @@ namespace GardeNo.UI.Utilities
                                                         object[] input,
                                                         params object[] parameters)
         {
+            // Handle UI thread
+            if (Application.Current.Dispatcher.InvokeIfNeeded(ShowAsyncActionWaitMessage,
+                                                              out object result,
+                                                              localizedCaption,
+                                                              localizedMessage,
+                                                              asynchronousAction,
+                                                              input,
+                                                              parameters))
+                return result;
+
             var messageBoxWindow = BuildWaitMessage(localizedCaption,
                                                     localizedMessage,
                                                     false,
