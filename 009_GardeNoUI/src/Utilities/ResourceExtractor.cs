@@ -14,8 +14,8 @@ namespace GardeNo.UI.Utilities
         [STAThread]
         private static void AutoMain(string[] args)
         {
-            // The check only needs ".lang" at the end, so a ".lang.xaml" path does not pass it.
-            if (args.Length > 0 && args[0].EndsWith(".lang"))
+            // The check needs ".lang.xaml" at the end of the path.
+            if (args.Length > 0 && args[0].EndsWith(".lang.xaml"))
             {
                 ExtractLocalizedResources(args[0]);
             }
@@ -31,13 +31,19 @@ namespace GardeNo.UI.Utilities
             // "ui_variables.txt".
             int pointDelimiter = xamlFile.IndexOf(".lang");
             TextWriter writer = new StreamWriter(xamlFile.Substring(0, pointDelimiter) + "_variables.txt");
-            XmlDocument xamlDocument = new XmlDocument();
-            // With no resolver, external DTDs and entities are not fetched while loading.
-            xamlDocument.XmlResolver = null;
-            xamlDocument.Load(xamlFile);
-            ExtractLocalizedElements(xamlDocument, writer);
-            writer.Flush();
-            writer.Close();
+            try
+            {
+                XmlDocument xamlDocument = new XmlDocument();
+                // With no resolver, external DTDs and entities are not fetched while loading.
+                xamlDocument.XmlResolver = null;
+                xamlDocument.Load(xamlFile);
+                ExtractLocalizedElements(xamlDocument, writer);
+                writer.Flush();
+            }
+            finally
+            {
+                writer.Close();
+            }
         }
 
         private static void ExtractLocalizedElements(XmlNode node, TextWriter writer)
@@ -65,7 +71,7 @@ namespace GardeNo.UI.Utilities
                         }
                         else
                         {
-                            if (attribute.Name.Equals("Key"))
+                            if (attribute.LocalName.Equals("Key"))
                             {
                                 foundKey = true;
                                 keyName = attribute.Value;
