@@ -180,6 +180,9 @@ namespace GardeNo.Component
 					"A component part must be flagged with the attribute GardeNo.Components.ComponentPartAttribute.");
 			lock (this)
 			{
+				if (componentParts.Contains(type))
+					return;
+
 				componentParts.Add(type);
 
 				Type baseType;
