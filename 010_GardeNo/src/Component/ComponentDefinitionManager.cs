@@ -66,8 +66,10 @@ namespace GardeNo.Component
         {
             ArgumentChecker.CheckNotNull(queryType, "queryType");
             List<ComponentDefinition> results = new List<ComponentDefinition>();
-            // Unlike creation, this enumeration takes no lock, so a concurrent create can make it
-            // throw.
+            // Like creation, this enumeration takes the instance lock, so a concurrent create cannot
+            // make it throw.
+            lock (this)
+            {
             foreach (ComponentDefinition definition in _componentDefinitions.Values)
             {
                 if (definition.GetImplementationsFor(queryType).Length > 0)
@@ -81,6 +83,7 @@ namespace GardeNo.Component
                         return null;
                     }
                 }
+            }
             }
             if (results.Count == 1)
             {
@@ -96,12 +99,15 @@ namespace GardeNo.Component
         {
             ArgumentChecker.CheckNotNull(queryType, "queryType");
             List<ComponentDefinition> results = new List<ComponentDefinition>();
+            lock (this)
+            {
             foreach (ComponentDefinition definition in _componentDefinitions.Values)
             {
                 if (definition.GetImplementationsFor(queryType).Length > 0)
                 {
                     results.Add(definition);
                 }
+            }
             }
             return results.ToArray();
         }
