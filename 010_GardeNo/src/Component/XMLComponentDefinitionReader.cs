@@ -42,7 +42,10 @@ namespace GardeNo.Component
                 // assembly can hold several definition files.
                 if (name.EndsWith(COMPONENT_XML_FILENAME))
                 {
-                    InternalRead(assembly.GetManifestResourceStream(name), assembly);
+                    using (Stream resourceStream = assembly.GetManifestResourceStream(name))
+                    {
+                        InternalRead(resourceStream, assembly);
+                    }
                 }
             }
         }
@@ -50,9 +53,11 @@ namespace GardeNo.Component
         public void Read(string fileName, Assembly loadAssembly = null)
         {
             ArgumentChecker.CheckNotNull(fileName, "fileName");
-            // The stream is never disposed here, so the file stays open until it is collected.
-            FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            InternalRead(fileStream, loadAssembly);
+            // The stream is disposed once reading ends, so the file is closed right away.
+            using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                InternalRead(fileStream, loadAssembly);
+            }
         }
 
         private void InternalRead(Stream stream, Assembly loadAssembly)
@@ -80,23 +85,25 @@ namespace GardeNo.Component
             // needs network access.
             resourceResolver.SetResourceAlias(@"http://components.example/DTD/component_1.0.dtd", "component_1.0.dtd");
             settings.XmlResolver = resourceResolver;
-            XmlReader reader = XmlReader.Create(stream, settings);
-            reader.Read();
-            if (reader.ReadToFollowing("components"))
+            using (XmlReader reader = XmlReader.Create(stream, settings))
             {
-                if (reader.ReadToFollowing("component"))
+                reader.Read();
+                if (reader.ReadToFollowing("components"))
                 {
-                    // Reading relies on the DTD allowing only component elements here; any other
-                    // start element would keep this loop from advancing.
-                    while (reader.IsStartElement())
+                    if (reader.ReadToFollowing("component"))
                     {
-                        if (reader.IsStartElement("component"))
+                        // Reading relies on the DTD allowing only component elements here; any other
+                        // start element would keep this loop from advancing.
+                        while (reader.IsStartElement())
                         {
-                            ReadComponent(reader, loadAssembly);
-                            reader.ReadToNextSibling("component");
+                            if (reader.IsStartElement("component"))
+                            {
+                                ReadComponent(reader, loadAssembly);
+                                reader.ReadToNextSibling("component");
+                            }
                         }
+                        reader.Read();
                     }
-                    reader.Read();
                 }
             }
         }
