@@ -63,6 +63,8 @@ namespace GardeNo.IO {
                         int    blockBufferSize    = bufferSize;
                         long   blockPosition      = fileLength;
 
+                        progressMonitorTask.TotalWork += bufferSize;
+
                         limitedConcurrencyTaskScheduler.HasCapacity.WaitOne();
                         task = tf.StartNew(() => {
                             try {
