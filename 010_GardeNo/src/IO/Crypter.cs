@@ -110,7 +110,7 @@ namespace GardeNo.IO {
                         using(CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read)) {
                             int read;
                             do {
-                                read = cryptoStream.Read(decryptedBytes, 0, decryptedBytes.Length);
+                                read = cryptoStream.Read(decryptedBytes, decryptedByteCount, decryptedBytes.Length - decryptedByteCount);
                                 decryptedByteCount += read;
                             } while (read > 0);
                         }
