@@ -174,12 +174,20 @@ namespace GardeNo.IO.FileAccess {
         }
 
         public FileStream OpenRead(FileShare fileShare = FileShare.None) {
+            if (IsOpen) {
+                Close();
+            }
+
             stream = FileAccess.OpenRead(OpenFilePath, fileShare);
             state = state == State.Cached || state == State.Uploaded ? State.OpenedCache : State.OpenedSource;
             return stream;
         }
 
         public FileStream OpenWrite(FileMode fileMode = FileMode.Create, System.IO.FileAccess fileAccess = System.IO.FileAccess.Write, FileShare share = FileShare.None) {
+            if (IsOpen) {
+                Close();
+            }
+
             stream = FileAccess.Open(OpenFilePath, fileMode, fileAccess, share);
             state = state == State.Cached || state == State.Uploaded ? State.OpenedCache : State.OpenedSource;
             return stream;
