@@ -88,11 +88,16 @@ namespace GardeNo.IO.FileAccess
             path = PathUtilities.GetSuffixedPathName(path);
             // First() throws InvalidOperationException when no drive root is a prefix of the path;
             // this method never returns null.
-            return DriveInfo.GetDrives().First(d => path.StartsWith(PathUtilities.GetSuffixedPathName(d.RootDirectory.FullName)));
+            return DriveInfo.GetDrives().First(d => path.StartsWith(PathUtilities.GetSuffixedPathName(d.RootDirectory.FullName), StringComparison.OrdinalIgnoreCase));
         }
 
         public static bool IsOnNetworkDrive(this IFileAccessBasicRead fileAccess, string path)
         {
+            Uri uri;
+            if (Uri.TryCreate(path, UriKind.Absolute, out uri) && uri.IsUnc)
+            {
+                return true;
+            }
             var driveInfo = GetDriveInfoForDirectory(fileAccess, path);
             // The null check can never be true, because the lookup above throws instead of
             // returning null.
