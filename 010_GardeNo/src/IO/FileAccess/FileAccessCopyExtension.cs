@@ -64,6 +64,7 @@ namespace GardeNo.IO.FileAccess
             IProgressMonitorTask fileCopyTask = progressMonitor.StartTask("Copy file", 0, nameof(sourceFile), sourceFile, nameof(targetFile), targetFile);
             string[] alternativeDataStreams = null;
             string originalTarget = null;
+            bool keepExistingTarget = false;
             try
             {
                 // read entry attributes
@@ -85,6 +86,7 @@ namespace GardeNo.IO.FileAccess
                 catch { }
                 // Without Overwrite, an existing target is opened with FileMode.Create and
                 // rewritten in place.
+                keepExistingTarget = ((copyOptions & CopyFileOptions.Overwrite) == 0) && trgFileAccess.FileExists(targetFile);
                 if (((copyOptions & CopyFileOptions.Overwrite) != 0) && trgFileAccess.FileExists(targetFile))
                 {
                     if ((copyOptions & CopyFileOptions.OverwriteDirect) != 0)
@@ -183,8 +185,12 @@ namespace GardeNo.IO.FileAccess
                 try
                 {
                     // Deletes whatever targetFile points to at this moment: the temporary copy
-                    // before the swap, or the final file after it.
-                    trgFileAccess.DeleteFile(targetFile, fileCopyTask);
+                    // before the swap, or the final file after it. A target that existed without
+                    // Overwrite, or a temporary copy whose original is already gone, is kept.
+                    if (!keepExistingTarget && (originalTarget == null || trgFileAccess.FileExists(originalTarget)))
+                    {
+                        trgFileAccess.DeleteFile(targetFile, fileCopyTask);
+                    }
                 }
                 catch { }
                 fileCopyTask.Cancel();
@@ -257,12 +263,13 @@ namespace GardeNo.IO.FileAccess
                     // TotalWork grows with each stream copied, so alternate streams are added to
                     // the same task as the main data.
                     fileCopyTask.TotalWork += srcFileSize;
+                    var startWork = fileCopyTask.CurrentWork;
                     copyProgressHandler = (len) =>
                         {
-                            // The handler gets the total copied so far; subtracting CurrentWork
-                            // turns it into the increment Worked expects. Returning false asks the
-                            // copy to stop.
-                            fileCopyTask.Worked(len - fileCopyTask.CurrentWork);
+                            // The handler gets the total copied so far for this stream; adding the
+                            // work done before it and subtracting CurrentWork turns it into the
+                            // increment Worked expects. Returning false asks the copy to stop.
+                            fileCopyTask.Worked(startWork + len - fileCopyTask.CurrentWork);
                             return !fileCopyTask.CancelRequested;
                         };
                 }
