@@ -533,11 +533,7 @@ namespace GardeNo.IO.FileAccess
 		{
 			// Combines the fields by multiplying by 397 and applying XOR; in the default unchecked
 			// context the overflow wraps around.
-			int result = IsDirectory.GetHashCode();
-			result = (result*397) ^ longPath.GetHashCode();
-			result = (result*397) ^ fileType;
-			result = (result*397) ^ (int) attributes;
-			result = (result*397) ^ size.GetHashCode();
+			int result = (int) attributes;
 			result = (result*397) ^ (securityInfo?.GetHashCode() ?? 0);
 			result = (result*397) ^ creationTime.GetHashCode();
 			result = (result*397) ^ modificationTime.GetHashCode();
@@ -554,9 +550,10 @@ namespace GardeNo.IO.FileAccess
 		/// </returns>
 		public override string ToString()
 		{
-			return string.Format("Attributes={0}\n" +
-			                     "Permissions={1}\n" +
-			                     "Times=({2}/{3}/{4})",
+			return string.Format("Type={0}\n" +
+			                     "Attributes={1}\n" +
+			                     "Permissions={2}\n" +
+			                     "Times=({3}/{4}/{5})",
 				IsDirectory ? "Directory" : "File", Attributes, SecurityDescription, CreationTime,
 				ModificationTime, AccessTime, Warnings);
 		}
