@@ -225,8 +225,8 @@ namespace GardeNo.IO.FileInfo
 		{
 			get
 			{
-				string cleanPath = PathUtilities.GetCleanPathName(paths[0]);
-				// Each path is the cleaned paths[0] concatenated directly with a prefixed stream
+				string cleanPath = PathUtilities.GetCleanPathName(FilePath);
+				// Each path is the cleaned file path concatenated directly with a prefixed stream
 				// entry.
 				return paths.Skip(2).Where(e => PathUtilities.IsAlternativeDataStreamName(e, false))
 					.Select(e => cleanPath + e).ToArray();
@@ -465,10 +465,8 @@ namespace GardeNo.IO.FileInfo
 
 		public override int GetHashCode()
 		{
-			// Built from modification time, length and the hex checksum.
-			int result = Attributes.ModificationTime.GetHashCode();
-			result = (result*397) ^ Length.GetHashCode();
-			result = (result*397) ^ (ChecksumAsString?.GetHashCode() ?? 0);
+			// Built from length only, since Equals tolerates time differences and may ignore the checksum.
+			int result = Length.GetHashCode();
 			return result;
 		}
 	}
