@@ -178,7 +178,7 @@ namespace GardeNo.IO.FileInfo
             this.ModificationTime = reader.GetAttributeAsDateTime(ATTR_MODIFICATIONTIME);
             this.AccessTime = reader.GetAttributeAsDateTime(ATTR_ACCESSTIME);
 
-            // An empty element holds no child, so reading ends here without consuming an end tag.
+            // An empty element holds no child and has no end tag, so only the element itself is consumed.
             if (!reader.IsEmptyElement)
             {
                 reader.Read(); // Advance to next tag
@@ -193,6 +193,10 @@ namespace GardeNo.IO.FileInfo
                 // parent element; the next call then moves past the enclosing item.
                 reader.ReadEndElement();                                     // terminating security descriptor or parent automatically
                 reader.ReadEndElement();                                     // terminating item
+            }
+            else
+            {
+                reader.Read();
             }
         }
 
