@@ -30,8 +30,8 @@ namespace GardeNo.IO.FileInfo
                 string[] alternativeDataStreams = null,
                 params string[] targetPaths)
         {
-            // The default fileLength of -1 reaches FileInfo, whose range check expects a length of
-            // 0 or more.
+            // FileInfo's range check expects a length of 0 or more, so a negative (unknown)
+            // fileLength such as the default of -1 is passed on as 0.
             return CreateFileInfo(
                     fileType,
                     path,
@@ -40,7 +40,7 @@ namespace GardeNo.IO.FileInfo
                     modificationTime,
                     DateTime.MinValue,
                     (FileSystemSecurity)null,
-                    fileLength,
+                    Math.Max(0L, fileLength),
                     alternativeDataStreams,
                     targetPaths);
         }
