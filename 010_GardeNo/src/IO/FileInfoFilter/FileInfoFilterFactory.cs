@@ -132,7 +132,7 @@ public static class FileInfoFilterFactory
 					if (filter!=null) return filter;
 				}
 				// An error is recorded only when no parser accepts the text.
-				AddError(text);
+				AddError(new ParsePosition(text.Text,0));
 				return null;
 			}
 			finally
