@@ -72,7 +72,7 @@ public class FileInfoFilterHitlist
 		return GetType().Name+"["+
 			ArrayExtension.ToString<IFileInfoFilter>(includes,";","+:",null)+
 			(includes.Count>0 ? "," : string.Empty)+
-			ArrayExtension.ToString<IFileInfoFilter>(excludes,";","+:",null)+"]";
+			ArrayExtension.ToString<IFileInfoFilter>(excludes,";","-:",null)+"]";
 	}
 
 	#endregion
