@@ -160,6 +160,8 @@ namespace GardeNo.IO.FileInfoFilter
       String name = filterName.FilterOut(new string(System.IO.Path.GetInvalidFileNameChars())).TrimEnd();
       ArgumentChecker.CheckTrue(!String.IsNullOrEmpty(name), "filterName");
       // check...
+      if (DateTime.Now.Subtract(filterNamesTime).CompareTo(refreshInterval) >= 0)
+        RefreshFilterNames();
       if (filterNames.Contains(name))
         return true;
       // The original filterName is passed on, since the parent applies the same cleanup itself.
