@@ -132,6 +132,10 @@ namespace GardeNo.IO.FileInfoFilter
                 // Any parse or conversion failure throws, and the catch below turns it into a null
                 // result. The cast to long can also overflow for values above long.MaxValue.
                 long size = (long)ByteUnitConverter.ConvertByteUnitToByte(ByteUnitConverter.Parse(position.Text.Substring(1), out unit, null), unit);
+                if (lessThan && size == 0)
+                {
+                    return null;
+                }
 
                 sizeFilter = new FileSizeFileInfoFilter(newname, lessThan ? -size : size);
                 foreach (var subfilterpart in subfilters)
