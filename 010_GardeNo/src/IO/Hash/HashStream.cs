@@ -285,6 +285,8 @@ namespace GardeNo.IO.Hash
                 // The exception is thrown here instead of on Read for one simple reason:
                 // Dispose would hide the use IOException if a second exception is thrown from
                 // within a "using" statement.
+                _hashAlgorithm.Dispose();
+                _state = StateType.Closed;
                 throw new IOException(string.Format("HashStream.Dispose(): computed hash is different from originally set value: '{0}' <> '{1}'.",
                     ToString(computedHash), ToString(_hashCode)));
             }
