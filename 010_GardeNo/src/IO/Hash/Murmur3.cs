@@ -123,7 +123,7 @@ namespace GardeNo.IO.Hash
         public void Initialize()
         {
             _h1 = _seed;
-            _h2 = 0;
+            _h2 = _seed;
             _length = 0;
             _hashBytes = null;
             _used = 0;
