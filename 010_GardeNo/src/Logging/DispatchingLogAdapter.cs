@@ -44,6 +44,7 @@ namespace GardeNo.Logging
 
 
 		private ILogAdapter[] logAdapters = new ILogAdapter[] { };
+		private readonly object syncRoot = new object();
 		/// <summary>
 		/// Indexed read-only view over the adapters, built from Count, Get and a lookup by name
 		/// that returns -1 when the name is absent; there is no setter.
@@ -69,7 +70,7 @@ namespace GardeNo.Logging
 				Get,     // get
 				adapterName =>     // indexOf
 				{
-					lock (logAdapters)
+					lock (syncRoot)
 					{
 						for (int i = 0; i < logAdapters.Length; ++i)
 							if (logAdapters[i].Name.Equals(adapterName))
@@ -120,6 +121,7 @@ namespace GardeNo.Logging
 		{
 			get
 			{
+				lock (syncRoot)
 				if (!effectiveLogLevelValid)
 				{
 					// Adapters of neither kind contribute no levels. Example: a file adapter
@@ -172,7 +174,7 @@ namespace GardeNo.Logging
 			ArgumentChecker.CheckNotNull(logAdapter, nameof(logAdapter));
 			ArgumentChecker.CheckNotNull(logAdapter.Name, "logAdapter.Name");
 
-			lock (logAdapters)
+			lock (syncRoot)
 			{
 				if (IsInstalled(logAdapter.Name))
 					ArgumentChecker.Fail("LogAdapter already installed!", new object[] { });
@@ -186,12 +188,13 @@ namespace GardeNo.Logging
 
 		public void Clear()
 		{
-			lock (logAdapters)
+			lock (syncRoot)
 			{
 				// Every installed adapter is disposed, not just detached.
 				foreach (var l in logAdapters)
 					l.Dispose();
 				logAdapters = new ILogAdapter[] { };
+				effectiveLogLevelValid = false;
 			}
 		}
 
@@ -199,7 +202,7 @@ namespace GardeNo.Logging
 		{
 			ArgumentChecker.CheckNotNull(adapterName, nameof(adapterName));
 
-			lock (logAdapters)
+			lock (syncRoot)
 			{
 				foreach (var adapter in logAdapters)
 					if (adapter.Name.Equals(adapterName))
@@ -207,6 +210,7 @@ namespace GardeNo.Logging
 						// Only the first adapter with a matching name is removed and disposed, and
 						// the method returns immediately.
 						logAdapters = logAdapters.Remove(adapter);
+						effectiveLogLevelValid = false;
 						adapter.Dispose();
 						return;
 					}
@@ -218,7 +222,7 @@ namespace GardeNo.Logging
 		{
 			ArgumentChecker.CheckNotNull(adapterName, nameof(adapterName));
 
-			lock (logAdapters)
+			lock (syncRoot)
 			{
 				return Enumerable.Any(logAdapters, adapter => adapter.Name.Equals(adapterName));
 			}
@@ -229,7 +233,7 @@ namespace GardeNo.Logging
 			ArgumentChecker.CheckNotNull(logAdapter, nameof(logAdapter));
 			ArgumentChecker.CheckNotNull(logAdapter.Name, "logAdapter.Name");
 
-			lock (logAdapters)
+			lock (syncRoot)
 			{
 				// C# locks are re-entrant, so the nested lock that Install takes on the same
 				// thread does not block.
@@ -249,7 +253,7 @@ namespace GardeNo.Logging
 
 		private int Count()
 		{
-			lock (logAdapters)
+			lock (syncRoot)
 			{
 				return logAdapters.Length;
 			}
@@ -257,7 +261,7 @@ namespace GardeNo.Logging
 
 		private ILogAdapter Get(int index)
 		{
-			lock (logAdapters)
+			lock (syncRoot)
 			{
 				return logAdapters[index];
 			}
