@@ -383,15 +383,18 @@ namespace GardeNo.Logging
 		/// </summary>
 		public override void Dispose()
 		{
-			var s = writer;
-			if (s != null)
+			lock (LockObject)
 			{
-				try
+				var s = writer;
+				if (s != null)
 				{
-					s.Close();
+					try
+					{
+						s.Close();
+					}
+					catch { }
+					writer = null;
 				}
-				catch { }
-				writer = null;
 			}
 		}
 
