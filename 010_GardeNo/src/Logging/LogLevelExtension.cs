@@ -88,7 +88,7 @@ namespace GardeNo.Logging
                     sb.Append(ToLog4String(subLogLevels[i]));
                 }
             }
-            else if (strLength >= 3 * subLogLevels.Length - 1)
+            else if (strLength >= 4 * subLogLevels.Length - 1)
             {
                 for (int i = 0; i < subLogLevels.Length; i++)
                 {
@@ -203,7 +203,7 @@ namespace GardeNo.Logging
             {
                 case NONE: return nameof(NONE).ToUpper();
                 case ALL: return nameof(ALL).ToUpper();
-                case LogLevel.Debug: return nameof(LogLevel.Debug).ToUpper();
+                case LogLevel.Debug: return nameof(LogLevel.Debug).ToUpper().Substring(0, 3) + " ";
                 // Fixed literal, because the first four letters of the name would not be a
                 // readable tag for Timing.
                 case LogLevel.Timing: return "TIME";
@@ -231,7 +231,7 @@ namespace GardeNo.Logging
                 case LogLevel.Info: return nameof(LogLevel.Info).ToUpper() + "  ";
                 // The underscore pads the 3-letter tag to 5 chars so it stays distinct from the
                 // 3-char form. Parse accepts "MSG_" for the same reason.
-                case LogLevel.Message: return nameof(LogLevel.Message).ToUpper().Substring(0, 3) + "_ ";
+                case LogLevel.Message: return "MSG_ ";
                 case LogLevel.Warn: return nameof(LogLevel.Warn).ToUpper() + "  ";
                 case LogLevel.Error: return nameof(LogLevel.Error).ToUpper() + " ";
                 case LogLevel.Fatal: return nameof(LogLevel.Fatal).ToUpper() + " ";
@@ -284,14 +284,17 @@ namespace GardeNo.Logging
                         break;
                     case "DEBUG":
                     case "DBG":
+                    case "DEB":
                         result |= LogLevel.Debug;
                         break;
                     case "TIMING":
                     case "TIME":
                     case "TIMNG":
+                    case "TIM":
                         result |= LogLevel.Timing;
                         break;
                     case "INFO":
+                    case "INF":
                         result |= LogLevel.Info;
                         break;
                     case "MSG":
@@ -313,6 +316,7 @@ namespace GardeNo.Logging
                     case "FATAL":
                     case "FTL":
                     case "FTAL":
+                    case "FAT":
                         result |= LogLevel.Fatal;
                         break;
                     case "ALL":
