@@ -65,15 +65,18 @@ namespace GardeNo.Net
             objEmail.IsBodyHtml = isHtml;
             objEmail.Body = isHtml ? message.Replace("\n", "<br />") : message;
             objEmail.From = new MailAddress(EMailAddress);
-            var smtpClient = new SmtpClient(SMTPServer, SMTPPort);
-            if (!string.IsNullOrEmpty(SMTPUser))
+            using (objEmail)
+            using (var smtpClient = new SmtpClient(SMTPServer, SMTPPort))
             {
-                NetworkCredential cred = new NetworkCredential(SMTPUser, SMTPPassword);
-                smtpClient.UseDefaultCredentials = false;
-                smtpClient.Credentials = cred;
+                if (!string.IsNullOrEmpty(SMTPUser))
+                {
+                    NetworkCredential cred = new NetworkCredential(SMTPUser, SMTPPassword);
+                    smtpClient.UseDefaultCredentials = false;
+                    smtpClient.Credentials = cred;
+                }
+                smtpClient.EnableSsl = SMTPSSL;
+                smtpClient.Send(objEmail);
             }
-            smtpClient.EnableSsl = SMTPSSL;
-            smtpClient.Send(objEmail);
         }
     }
 }
