@@ -27,10 +27,32 @@ namespace GardeNo.Net
             ArgumentChecker.CheckNotNull(exception, "exception");
             this.exceptionTypeName = exception.GetType().FullName;
             this.exceptionToString = exception.ToString();
-            MemoryStream memoryStream = new MemoryStream();
-             BinaryFormatter binaryFormatter = new BinaryFormatter();
-            binaryFormatter.Serialize(memoryStream, exception);
-            this.exceptionSerialized = memoryStream.ToArray();
+            try
+            {
+                MemoryStream memoryStream = new MemoryStream();
+                BinaryFormatter binaryFormatter = new BinaryFormatter();
+                binaryFormatter.Serialize(memoryStream, exception);
+                this.exceptionSerialized = memoryStream.ToArray();
+            }
+            catch (Exception)
+            {
+                this.exceptionSerialized = null;
+            }
+        }
+
+        private sealed class ExceptionTypeBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, false);
+                if (type != null && (typeof(Exception).IsAssignableFrom(type)
+                    || type.FullName == "System.Collections.ListDictionaryInternal"
+                    || type.FullName == "System.Runtime.Serialization.SafeSerializationManager"))
+                {
+                    return type;
+                }
+                throw new SerializationException("Type not permitted: " + typeName);
+            }
         }
 
         private void RebuildException()
@@ -41,6 +63,7 @@ namespace GardeNo.Net
                 {
                     MemoryStream memoryStream = new MemoryStream(exceptionSerialized);
                     BinaryFormatter binaryFormatter = new BinaryFormatter();
+                    binaryFormatter.Binder = new ExceptionTypeBinder();
                     exception = (Exception)binaryFormatter.Deserialize(memoryStream);
                 }
                 catch (Exception)
@@ -48,6 +71,11 @@ namespace GardeNo.Net
                     exception = new ServerException(exceptionTypeName, exceptionToString);
                     exceptionSerialized = null;
                 }
+            }
+            else if (exception == null)
+            {
+                // The exception could not be serialized when the fault was built, so only its text is left.
+                exception = new ServerException(exceptionTypeName, exceptionToString);
             }
         }
 
