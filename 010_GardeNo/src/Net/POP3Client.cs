@@ -63,7 +63,7 @@ namespace GardeNo.Net
             while (true)
             {
                 response = GetResponse();
-                if (response == ".")
+                if (response == ".\r\n" || response == ".\n")
                 {
                     break;
                 }
@@ -97,7 +97,7 @@ namespace GardeNo.Net
             while (true)
             {
                 response = GetResponse();
-                if (response == ".")
+                if (response == ".\r\n" || response == ".\n")
                 {
                     break;
                 }
@@ -136,6 +136,7 @@ namespace GardeNo.Net
                 var buff2 = new byte[2];
                 int bytesData = ns.Read(buff2, 0, 1);
                 if (bytesData != 1) break;
+                if (bytes == buff.Length) System.Array.Resize(ref buff, buff.Length * 2);
                 buff[bytes] = buff2[0];
                 bytes++;
             } while (((char)buff[bytes - 1]) != '\n');
