@@ -94,6 +94,27 @@ namespace GardeNo.Tests.Compatibility
         }
 
         [Fact]
+        public void Version1DefinitionBefore10WithZeroIntervalsIsRead()
+        {
+            Directory.CreateDirectory(temp);
+            string definition = Path.Combine(temp, "old.hbd");
+            File.WriteAllText(definition, File.ReadAllText(Data("V1/job.hbd")).Replace("version=\"1.2\"", "version=\"0.9\"").Replace("days=\"7\"", "days=\"0\""));
+            Assert.Equal(0, BackupDefinitionTO.Read(definition).CleanUpRules.DailyBackupCount);
+        }
+
+        [Fact]
+        public void Version2ElementAfterASummaryWithErrorsIsRead()
+        {
+            Directory.CreateDirectory(temp);
+            File.WriteAllText(Path.Combine(temp, BackupSetHbsTO.BACKUPSETINFO_FILENAME),
+                File.ReadAllText(Data("V2/backupset.hbs")).Replace("urn:version2", BackupSetHbsTOCompatibilityReader.VERSION_2_NAMESPACE)
+                    .Replace("<name>Daily</name>", "").Replace("</summary>", "</summary><name>Daily</name>"));
+            BackupSetHbsTO set = BackupSetHbsTO.Read(temp);
+            Assert.Single(set.BackupSummary.BackupErrors);
+            Assert.Equal("Daily", set.BackupName);
+        }
+
+        [Fact]
         public void UnknownOrMalformedOldFilesAreNotRead()
         {
             Directory.CreateDirectory(temp);
