@@ -34,5 +34,12 @@ namespace GardeNo.Tests.UI
             string xaml = HtmlConverter.ConvertHtmlToXaml("<p topmargin=\"1.2,3\">x</p>", false);
             Assert.Contains("Margin=\"&quot;3,2&quot;\"", xaml);
         }
+
+        [Fact]
+        public void NegativeOneDigitMarginIsKept()
+        {
+            string xaml = HtmlConverter.ConvertHtmlToXaml("<p rightmargin=\"-5\">x</p>", false);
+            Assert.Contains("Margin=\"&quot;-5&quot; \"", xaml);
+        }
     }
 }
