@@ -121,5 +121,15 @@ namespace GardeNo.Tests.DataStore
             Assert.Null(reopened.FindFileVersion("b.txt", dropped.VersionTime, dropped.Length, dropped.Checksum));
             reopened.Dispose();
         }
+
+        [Fact]
+        public void EncryptedAndCompressedStoreNameParsesBack()
+        {
+            var format = StorageFormat.Encrypted | StorageFormat.Compressed;
+            FileVersion created = FileVersion.Create("docs/a.txt", new DateTime(2024, 5, 1, 12, 0, 0), 26, new byte[32], format, Path.Combine(root, "store"));
+
+            FileVersion parsed = FileVersion.ParseFromFileName("docs/a.txt", created.StorePath, out _);
+            Assert.Equal(format, parsed.StorageFormat);
+        }
     }
 }
