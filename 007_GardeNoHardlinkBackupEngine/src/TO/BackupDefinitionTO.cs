@@ -496,7 +496,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
             if (!fileSystem.DirectoryExists(directory)) return;
             if (recursionDepth > MAX_BACKUPDEFINITION_RECURSION_DEPTH) return;
 
-            foreach (var file in fileSystem.ListEntries(directory, false, true, false, null).Where(x => PathUtilities.GetFileExtension(x, false).Equals(DEFAULT_FILENAME_EXTENSION)))
+            foreach (var file in fileSystem.ListEntries(directory, false, true, false, null).Where(x => PathUtilities.GetFileExtension(x, false).Equals(DEFAULT_FILENAME_EXTENSION, StringComparison.OrdinalIgnoreCase)))
             {
                var result = Read(file, fileSystem);
                if (result != null)

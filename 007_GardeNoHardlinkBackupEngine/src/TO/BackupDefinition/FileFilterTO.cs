@@ -352,8 +352,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
 			return String.Format(
 			    "{0}[Directories:{1}][Files:{2}]",
 			    GetType().Name,
-			    ", [" + dirIncludePatterns + (string.IsNullOrWhiteSpace(dirIncludePatterns) ? string.Empty : ", ") + dirExcludePatterns + "]",
-			    ", [" + fileIncludePatterns + (string.IsNullOrWhiteSpace(fileIncludePatterns) ? string.Empty : ", ") + fileExcludePatterns + "]"
+			    ", [" + dirIncludePatterns + "], exclude [" + dirExcludePatterns + "]",
+			    ", [" + fileIncludePatterns + "], exclude [" + fileExcludePatterns + "]"
 			);
 		}
 

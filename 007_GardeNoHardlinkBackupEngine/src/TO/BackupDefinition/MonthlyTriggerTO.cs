@@ -107,8 +107,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO.BackupDefinition
 		{
 			get
 			{
-				// Pairs the whole mask with the 32767 mask (bits 0 to 14) for a partial merge.
-				return new ParameterValue<uint, uint>(DaysInMonthMask, 32767u);
+				// Pairs the whole mask with the day bits 0 to 30 (days 1 to 31) for a partial merge.
+				return new ParameterValue<uint, uint>(DaysInMonthMask, 2147483647u);
 			}
 			set
 			{
