@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Xml.Serialization;
+using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.Service.Client;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
@@ -56,6 +58,18 @@ namespace GardeNo.Tests.Service
 
             var loaded = (MonthlyTriggerTO)ClientServiceAccessor.SchedulingService.LoadFromScheduler(hbd, new SchedulingTO()).Trigger;
             Assert.Equal(new[] { 20 }, loaded.DaysInMonth);
+        }
+
+        [Fact]
+        public void MailPort587WithoutSslSurvivesSaving()
+        {
+            var serializer = new XmlSerializer(typeof(EMailOptionsTO));
+            var written = new StringWriter();
+            serializer.Serialize(written, new EMailOptionsTO { SMTPServer = "mail.example", SMTPPort = 587 });
+
+            var read = (EMailOptionsTO)serializer.Deserialize(new StringReader(written.ToString()));
+            Assert.False(read.SMTPSSL);
+            Assert.Equal(587, read.SMTPPort);
         }
 
         [Fact]

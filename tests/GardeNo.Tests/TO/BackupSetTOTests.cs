@@ -1,0 +1,44 @@
+using System;
+using System.Globalization;
+using System.IO;
+using GardeNo.HardlinkBackup.Engine.TO;
+using Xunit;
+
+namespace GardeNo.Tests.TO
+{
+    /// <summary>A backup set's cache folder and its folder name.</summary>
+    public class BackupSetTOTests
+    {
+        [Fact]
+        public void ClearingOneSetsCacheKeepsTheOtherSetsCache()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "cache-" + Guid.NewGuid().ToString("N"));
+            var first = new BackupSetTO(Path.Combine(root, "2024-03-01"), (string)null);
+            var second = new BackupSetTO(Path.Combine(root, "2024-03-08"), (string)null);
+            Directory.CreateDirectory(first.CacheDirectory);
+            Directory.CreateDirectory(second.CacheDirectory);
+            try
+            {
+                first.ClearCache();
+
+                Assert.False(Directory.Exists(first.CacheDirectory));
+                Assert.True(Directory.Exists(second.CacheDirectory));
+            }
+            finally
+            {
+                string parent = Path.GetDirectoryName(second.CacheDirectory);
+                if (Directory.Exists(parent))
+                    Directory.Delete(parent, true);
+            }
+        }
+
+        [Fact]
+        public void WeekOfYearNamesDifferFromWeekToWeek()
+        {
+            var helper = new BackupSetDirectoryNameHelper("{week_of_year}") { CultureInfo = CultureInfo.InvariantCulture };
+
+            Assert.Equal("2024_10", helper.CalculateBackupDirectoryName(new BackupSetTO("a", (string)null) { BackupDate = new DateTime(2024, 3, 4) }));
+            Assert.Equal("2024_11", helper.CalculateBackupDirectoryName(new BackupSetTO("b", (string)null) { BackupDate = new DateTime(2024, 3, 11) }));
+        }
+    }
+}
