@@ -2,8 +2,11 @@ using System.IO;
 using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
+using GardeNo.HardlinkBackup.Engine.Workers.DS;
 using GardeNo.HardlinkBackup.Engine.Workers.Full;
+using GardeNo.Worker;
 using Xunit;
+using Store = GardeNo.HardlinkBackup.Engine.DS.DataStore;
 
 namespace GardeNo.Tests.Engine
 {
@@ -34,6 +37,23 @@ namespace GardeNo.Tests.Engine
 
             foreach (string name in new[] { "docs/a.txt", "docs/new.txt", "docs/sub/b.txt", "photos/c.jpg" })
                 Assert.Equal(File.ReadAllBytes(In(name)), File.ReadAllBytes(In("restored/" + name)));
+        }
+
+        [Fact]
+        public void TheStoreMaintenanceRunsAgainAfterLinkingAHardlinkSet()
+        {
+            Backup(Definition(), "one");
+            var maintenance = new DataStoreMaintainanceWorker(new Store(In("target"), FileSystem.Instance), FileSystem.Instance)
+            {
+                ExistingBackupSets = new IBackupSet[] { BackupSetTO.Read(In("target/one"), true, FileSystem.Instance) }
+            };
+
+            maintenance.Run(false);
+            Assert.Equal(WorkerState.FinishedSuccessful, maintenance.WorkerState);
+            maintenance.Reset();
+            maintenance.Run(false);
+
+            Assert.Equal(WorkerState.FinishedSuccessful, maintenance.WorkerState);
         }
     }
 }
