@@ -31,10 +31,11 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client {
     /// callback thread, and nothing happens when no handler is attached.
     /// </summary>
     void INotificationSessionCallBack.MessageAdded(string[] e) {
-      if (MessageAdded != null) {
+      Action<INotificationSession, string[]> handler = MessageAdded;
+      if (handler != null) {
         Dispatch(
           path =>
-            MessageAdded(
+            handler(
               this, path), e);
       }
     }

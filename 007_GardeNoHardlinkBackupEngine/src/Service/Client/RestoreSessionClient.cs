@@ -96,8 +96,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client {
             _finishAction = ServerSession.FinishAction;
           }
 
-          if (FinishActionChanged != null) {
-            Dispatch(() => FinishActionChanged(this));
+          var handler = FinishActionChanged;
+          if (handler != null) {
+            Dispatch(() => handler(this));
           }
         }
         catch (Exception e) {
