@@ -47,6 +47,19 @@ namespace GardeNo.Tests.Service
         }
 
         [Fact]
+        public void SystemTaskLoadsWithoutTheLoggedOnFlag()
+        {
+            string hbd = Path.Combine(service.Root, "system.hbd");
+            var scheduling = WeeklyFromPage();
+            scheduling.UserName = "SYSTEM";
+            ClientServiceAccessor.SchedulingService.SaveToScheduler(hbd, scheduling);
+
+            var loaded = ClientServiceAccessor.SchedulingService.LoadFromScheduler(hbd, new SchedulingTO { UserName = "SYSTEM", StartOnlyIfUserIsLoggedOn = true });
+            Assert.Equal(SchedulingMode.TimeSchedule, loaded.SchedulingMode);
+            Assert.False(loaded.StartOnlyIfUserIsLoggedOn);
+        }
+
+        [Fact]
         public void MonthlyScheduleFromThePageKeepsItsLateDays()
         {
             string hbd = Path.Combine(service.Root, "monthly.hbd");

@@ -228,6 +228,35 @@ namespace GardeNo.Tests.Service
             Assert.True(reminders.SetReminder(Path.Combine(service.Root, "weekly.hbd"), DateTime.Now.AddDays(7), message));
         }
 
+        public interface ISnapshotTestSession : ISession { }
+
+        public class SnapshotTestSession : AbstractSession, ISnapshotTestSession
+        {
+            public SnapshotTestSession(Type sessionType, string sessionId, int clientProcessId, string userName, ISessionServiceService sessionService)
+                : base(sessionType, sessionId, clientProcessId, userName, sessionService) { }
+        }
+
+        [Fact]
+        public void SnapshotResumeGoesOnAfterASessionOfAnUnknownType()
+        {
+            string file = Path.Combine(service.Root, "sessions.snap");
+            using (var stream = File.Create(file))
+                foreach (var type in new[] { typeof(IRestoreSession), typeof(ISnapshotTestSession) })
+                {
+                    var info = new MemoryStream();
+                    new System.Runtime.Serialization.DataContractSerializer(typeof(SessionInfoTO)).WriteObject(info, new SessionInfoTO { SessionType = type, Name = "job.hbd", UserName = "backup" });
+                    GardeNo.Utilities.Serialization.StreamExtension.Write(stream, (int)info.Length);
+                    stream.Write(info.ToArray(), 0, (int)info.Length);
+                    GardeNo.Utilities.Serialization.StreamExtension.Write(stream, 1);
+                    stream.WriteByte(0);
+                }
+
+            using var sessions = new SessionService(file);
+            sessions.RegisterSessionImplementation<ISnapshotTestSession, SnapshotTestSession>();
+            sessions.ResumeFromSnapShot();
+            Assert.Equal("job.hbd", sessions.GetAllSessionInfos(TypeName.Create(typeof(ISnapshotTestSession))).Single().Name);
+        }
+
         /// <summary>Accepts SMTP sessions and hands each message's envelope and data on.</summary>
         internal static void SmtpSink(TcpListener listener, System.Collections.Concurrent.BlockingCollection<string> received)
         {
