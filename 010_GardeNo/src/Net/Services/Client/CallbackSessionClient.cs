@@ -42,7 +42,10 @@ namespace GardeNo.Net.Services.Client
 
 			Type targetType = typeof(TTarget);
 
-			this.targetsByTypeDict.Add(targetType, target);
+			lock (this.targetsByTypeDict)
+			{
+				this.targetsByTypeDict.Add(targetType, target);
+			}
 
 			this.ServiceHolder.Service.TargetTypeAdded(this.SessionId, targetType.AssemblyQualifiedName);
 		}
@@ -68,9 +71,12 @@ namespace GardeNo.Net.Services.Client
 		{
 			Object target = null;
 
-			if (this.targetsByTypeDict.TryGetValue(targetType, out target))
+			lock (this.targetsByTypeDict)
 			{
-				return target;
+				if (this.targetsByTypeDict.TryGetValue(targetType, out target))
+				{
+					return target;
+				}
 			}
 			return null;
 		}
@@ -114,24 +120,31 @@ namespace GardeNo.Net.Services.Client
 		{
 			ArgumentChecker.CheckNotNull(objectId, Messages.KEY_NULL);
 
+			CallbackSessionClient.ShareContainer container;
 			lock (this)
 			{
-				CallbackSessionClient.ShareContainer container;
 				if (this.sharedDataByObjectId.TryGetValue(objectId, out container))
 				{
 					return container.GetSharedObject();
 				}
+			}
 
-				AbstractTO sharedObj = (AbstractTO)BytesToObject(this.ServiceHolder.Service.GetObject(objectId));
+			AbstractTO sharedObj = (AbstractTO)BytesToObject(this.ServiceHolder.Service.GetObject(objectId));
 
-				if (sharedObj != null)
+			if (sharedObj != null)
+			{
+				lock (this)
 				{
+					if (this.sharedDataByObjectId.TryGetValue(objectId, out container))
+					{
+						return container.GetSharedObject();
+					}
 					this.AddSharedObject(objectId, sharedObj);
 					return sharedObj;
 				}
-
-				return null;
 			}
+
+			return null;
 		}
 
 		public T GetSharedObject<T>(String objectId) where T : AbstractTO
@@ -364,14 +377,7 @@ namespace GardeNo.Net.Services.Client
 
 			for (int i = 0; i < parameters.Length; i++)
 			{
-				try
-				{
-					parameters[i] = BytesToObject(paramData[i]);
-				}
-				catch (Exception)
-				{
-					parameters[i] = null;
-				}
+				parameters[i] = BytesToObject(paramData[i]);
 			}
 
 			// Search class:
@@ -379,6 +385,11 @@ namespace GardeNo.Net.Services.Client
 
 			// Get instance
 			Object target = this.GetTarget(targetType);
+
+			if (target == null)
+			{
+				throw new InvalidOperationException("No target registered for type " + targetId);
+			}
 
 			// Invoke method:
 			object result = targetType.InvokeMember(methodName, BindingFlags.InvokeMethod, null, target, parameters);
