@@ -14,6 +14,7 @@ namespace GardeNo.Net.Services.Client
 		public DistributedObjectsClient(IServiceHolder<IDistributedObjectsServerService> serviceHolder)
 			: base(TIMEOUT)
 		{
+			this.Init(serviceHolder);
 		}
 
 
