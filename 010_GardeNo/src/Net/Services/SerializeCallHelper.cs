@@ -80,7 +80,7 @@ namespace GardeNo.Net.Services {
 			// deserialize the parameters
 			object[] args = new object[parameters.Length];
 			for (int i = 0; i < args.Length; i++) {
-				try { args[i] = DeserializeObject(parameters[i]); } catch (Exception) { args[i] = null; }
+				try { args[i] = DeserializeObject(parameters[i]); } catch (Exception ex) { throw new ArgumentException("parameter " + i + " could not be deserialized", nameof(parameters), ex); }
 			}
 
 			// resolve the type and the object (if needed)
