@@ -37,9 +37,12 @@ namespace GardeNo.Net.Services.Server {
 		/// </summary>
 		/// <param name="sessionId">the session ID to be initialized</param>
 		protected override void OnSessionDisposed(string sessionId, IDistributedObjectsClientCallback callback, ISet<string> sessionStoreObject) {
-			// clean up all objects, mapping to the specified session
+			// clean up all objects, mapping to the specified session; the session is already gone,
+			// so UnregisterObject would not find it: the other sessions are notified here
 			foreach (string objectId in sessionStoreObject) {
-				this.UnregisterObject(sessionId, objectId);
+				foreach (IDistributedObjectsClientCallback c in this.GetAllSessionCallbacks(delegate(string s) { return !s.Equals(sessionId); })) {
+					try { c.RemovedObject(objectId); } catch { }
+				}
 			}
 		}
 
