@@ -40,10 +40,13 @@ namespace GardeNo.Net
     {
       get
       {
-        this.EnsureProxyCreated();
-        // The channel came from a ChannelFactory<TServiceType>, so casting it back to the contract
-        // succeeds.
-        return (TServiceType)this.clientChannel;
+        lock (this)
+        {
+          this.EnsureProxyCreated();
+          // The channel came from a ChannelFactory<TServiceType>, so casting it back to the contract
+          // succeeds.
+          return (TServiceType)this.clientChannel;
+        }
       }
     }
 
@@ -53,26 +56,41 @@ namespace GardeNo.Net
       {
         // Creating the channel before reading or writing means the timeout belongs to the same
         // channel that Service will return.
-        this.EnsureProxyCreated();//the proxy is created on demand delay the delegate binding
-        return this.clientChannel.OperationTimeout;
+        lock (this)
+        {
+          this.EnsureProxyCreated();//the proxy is created on demand delay the delegate binding
+          return this.clientChannel.OperationTimeout;
+        }
       }
 
       set
       {
-        this.EnsureProxyCreated();//the proxy is created on demand delay the delegate binding
-        this.clientChannel.OperationTimeout = value;
+        lock (this)
+        {
+          this.EnsureProxyCreated();//the proxy is created on demand delay the delegate binding
+          this.clientChannel.OperationTimeout = value;
+        }
       }
     }
 
     ~SingleServiceClient()
     {
-      this.Dispose();
+      this.Dispose(false);
     }
 
     public void Dispose()
     {
-      Logger.Debug("DISPOSING", new object[] { });
-      this.Close();
+      this.Dispose(true);
+      GC.SuppressFinalize(this);
+    }
+
+    private void Dispose(bool disposing)
+    {
+      if (disposing)
+      {
+        Logger.Debug("DISPOSING", new object[] { });
+        this.Close();
+      }
     }
 
     protected void EnsureProxyCreated()
@@ -132,6 +150,12 @@ namespace GardeNo.Net
     {
       Logger.Error("HANDLED EVENT. Client {0} faulted", new object[] { this });
       this.CleanUpClientChannel();
+      try
+      {
+        ((ICommunicationObject)sender).Abort();
+      }
+      catch
+      { }
       // The null check skips raising the event when nobody has subscribed.
       if (this.ChannelFaulted != null)
       {
@@ -173,7 +197,7 @@ namespace GardeNo.Net
           }
           catch(Exception e)
           {
-            // Close errors are only logged, so Dispose and the finalizer do not throw.
+            // Close errors are only logged, so Dispose does not throw.
             Logger.Exception(e, "Error closign the channel of client {0}", new object[] { typeof(TServiceType).FullName });
           }
         }
