@@ -189,11 +189,16 @@ namespace GardeNo.Net
 		/// <param name="e">the original parameters.</param>
 		private void OnHostFaulted(object sender, EventArgs e)
 		{
-			Logger.Error("Faulted WCF Service Host {host}, trying to reinitialize.", this);
-			// If the Start call fails, m_serviceHost is left null, and the next call to Start
-			// builds a new host.
-			InitializeServiceHost();
-			Start();
+			lock (this)
+			{
+				if (m_stopped)
+					return;
+				Logger.Error("Faulted WCF Service Host {host}, trying to reinitialize.", this);
+				// If the Start call fails, m_serviceHost is left null, and the next call to Start
+				// builds a new host.
+				InitializeServiceHost();
+				Start();
+			}
 		}
 
 		#endregion
