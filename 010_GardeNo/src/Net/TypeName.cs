@@ -58,9 +58,25 @@ namespace GardeNo.Net
 		{
 			get
 			{
-				// Cuts the name at its first comma. For example, System.Int32, mscorlib,
+				// Cuts the name at its first comma outside generic argument brackets. For example, System.Int32, mscorlib,
 				// Version=... yields System.Int32, and a name without a comma is returned whole.
-				var index = fullTypeName.IndexOf(',');
+				var index = -1;
+				var depth = 0;
+				for (var i = 0; i < fullTypeName.Length && index < 0; i++)
+				{
+					if (fullTypeName[i] == '[')
+					{
+						depth++;
+					}
+					else if (fullTypeName[i] == ']')
+					{
+						depth--;
+					}
+					else if (fullTypeName[i] == ',' && depth == 0)
+					{
+						index = i;
+					}
+				}
 				if (index < 0)
 				{
 					return fullTypeName;
