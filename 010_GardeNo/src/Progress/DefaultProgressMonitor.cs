@@ -252,7 +252,7 @@ namespace GardeNo.Progress
 		/// </summary>
 		public IProgressMonitorTask CurrentTask
 		{
-			get { return m_innerMonitor.CurrentTask; }
+			get { return m_innerMonitor != null ? m_innerMonitor.CurrentTask : null; }
 		}
 
 		/// <summary>
