@@ -176,7 +176,11 @@ namespace GardeNo.Progress
 		/// </summary>
 		public DateTime EstimatedFinishTime
 		{
-			get { return DateTime.Now.Add(RemainingTime); }
+			get
+			{
+				var remaining = RemainingTime;
+				return remaining == TimeSpan.MaxValue ? DateTime.MaxValue : DateTime.Now.Add(remaining);
+			}
 		}
 
 		/// <summary>
