@@ -205,7 +205,9 @@ namespace GardeNo.Progress
             {
 				case WorkTask.TaskEvent.WORKED:
                     KeyValuePair<WorkTask, Double> parentTask;
-                    if ( __currentTasks.TryGetValue( workerTask, out parentTask ) )
+                    Boolean found;
+                    lock ( this ) found = __currentTasks.TryGetValue( workerTask, out parentTask );
+                    if ( found )
                     {
                         // Index 0 holds ticks used as the run duration, index 1 the work count and
                         // index 2 the size change, in the order they are passed to
