@@ -30,11 +30,13 @@ namespace GardeNo.States
 	        get
 	        {
 	            // An explicitly set reason wins. Otherwise the Reason of the first part whose
-	            // Value is true is returned, or null if there is none.
+	            // Value equals the AND's value is returned: a false part, which makes the AND
+	            // false, or else the first true part; null if there is none.
 	            if ( __reason == null )
 	            {
+	                Boolean value = Value;
 	                for ( Int32 i = 0; i < Count; i++ )
-	                    if ( this[i].Value )
+	                    if ( this[i].Value == value )
 	                        return this[i].Reason;
 	            }
 	            return __reason;
