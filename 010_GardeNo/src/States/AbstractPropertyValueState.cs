@@ -34,7 +34,7 @@ namespace GardeNo.States
             this.source = target;
             this.propertyName = propertyName;
 
-            target.PropertyChanged += (e, i) => Check();
+            target.PropertyChanged += OnSourcePropertyChanged;
 
             // Computes the initial value right away so the state reflects the property from
             // construction on.
@@ -49,12 +49,14 @@ namespace GardeNo.States
         public INotifyPropertyChanged Target
         {
             get { return this.source; }
-            // Replacing the target does not move the PropertyChanged subscription made in the
-            // constructor; only the value is re-evaluated here.
+            // Replacing the target moves the PropertyChanged subscription to the new target
+            // and re-evaluates the value.
             set {
                 ArgumentChecker.CheckNotNull(value, "value");
 
+                source.PropertyChanged -= OnSourcePropertyChanged;
                 source = value;
+                source.PropertyChanged += OnSourcePropertyChanged;
 
                 Check();
             }
@@ -85,6 +87,11 @@ namespace GardeNo.States
             var v = GetPropertyValue(Target, PropertyName);
 
             SetValue(CalculateStateValue(v));
+        }
+
+        private void OnSourcePropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            Check();
         }
 
 		#region Static methods
