@@ -221,7 +221,7 @@ namespace GardeNo.States
             StateChanged += handler;
             // Cancellation fires the trigger with the current value so the loop wakes up and can
             // return false.
-            cancellationToken.Register(() => trigger.Fire(Value));
+            var registration = cancellationToken.Register(() => trigger.Fire(Value));
 
             try
             {
@@ -244,6 +244,7 @@ namespace GardeNo.States
             finally
             {
                 StateChanged -= handler;
+                registration.Dispose();
             }
         }
         
