@@ -32,8 +32,8 @@ namespace GardeNo.States
 
         public new IConditionalBooleanState Source
         {
-            // The cast fails for the name constructor if the given state is not conditional.
-            get { return (IConditionalBooleanState)base.Source; }
+            // Null for the name constructor if the given state is not conditional.
+            get { return base.Source as IConditionalBooleanState; }
         }
 
         #endregion
