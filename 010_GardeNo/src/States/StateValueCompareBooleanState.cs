@@ -45,15 +45,19 @@ namespace GardeNo.States
         public StateValueCompareBooleanState(string name, IState<T> compareState, params T[] compareValue)
             : base(name, compareState)
         {
-            // The base constructor already ran Check with an empty list, yet Check is not called
+            // The base constructor already ran Check with an empty list, so Check is called
             // again after the values are added.
             foreach (T value in compareValue) values = values.Add(value);
+
+            Check();
         }
 
         public StateValueCompareBooleanState(IState<T> compareState, params T[] compareValue)
             : base(compareState)
         {
             foreach (T value in compareValue) values = values.Add(value);
+
+            Check();
         }
 
         public StateValueCompareBooleanState(IState<T> compareState)
