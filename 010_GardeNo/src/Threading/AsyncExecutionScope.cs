@@ -115,12 +115,15 @@ namespace GardeNo.Threading {
     /// action's own exception to the caller.
     /// </summary>
     private void ExecuteAction(ExecuteActionCaller caller) {
+      var previousScope = cur_async_exec_scope;
       try {
         cur_async_exec_scope = this;
 
         caller.Action.DynamicInvoke(caller.Parameters);
       } catch (TargetInvocationException ex) {
         throw ex.InnerException;
+      } finally {
+        cur_async_exec_scope = previousScope;
       }
     }
     #endregion
