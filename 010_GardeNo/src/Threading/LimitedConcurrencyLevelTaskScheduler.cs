@@ -103,7 +103,19 @@ namespace GardeNo.Threading {
 
     protected sealed override bool TryDequeue(Task task) {
       lock (this.list) {
-        return this.list.Remove(task);
+        if (!this.list.Remove(task)) {
+          return false;
+        }
+
+        if (this.list.Count < this.main_max_degree_of_parallelism) {
+          this.task_has_capacity.Set();
+        }
+
+        if (this.list.Count <= 0) {
+          this.task_all_scheduled.Set();
+        }
+
+        return true;
       }
     }
 
