@@ -74,6 +74,7 @@ namespace GardeNo.Threading {
     /// wait.
     /// </summary>
     public void Start(Boolean fireImmediately = false) {
+      Int64 generation;
       lock (this) {
         if (this.is_running) {
           throw new IllegalStateException("already running");
@@ -82,6 +83,7 @@ namespace GardeNo.Threading {
         this.start_time = DateTime.Now;
         this.tick_count = 0;
         this.is_running = true;
+        generation = ++this.run_generation;
       }
 
       var thread = Thread.CurrentThread.CreateSubThread<Boolean>(this.Name, fire_immediately => {
@@ -109,7 +111,7 @@ namespace GardeNo.Threading {
               // is_running is read again after the wait, so a Stop during the sleep ends the loop
               // without another tick.
               lock (this) {
-                loop = this.is_running;
+                loop = this.is_running && this.run_generation == generation;
 
                 if (loop) {
                   this.tick_count++;
@@ -159,8 +161,9 @@ namespace GardeNo.Threading {
           this.is_waiting = true;
           // The loop repeats after spurious wakeups until the time is up, Stop, or
           // FireImmediately.
-          while (this.is_running && (!this.fire_immediately) && DateTime.Now.Subtract(start).CompareTo(timeSpan) <= 0) {
-            Monitor.Wait(this, timeSpan);
+          TimeSpan remaining;
+          while (this.is_running && (!this.fire_immediately) && (remaining = timeSpan.Subtract(DateTime.Now.Subtract(start))).Ticks > 0) {
+            Monitor.Wait(this, remaining);
           }
         } finally {
           this.is_waiting = false;
@@ -170,8 +173,9 @@ namespace GardeNo.Threading {
     }
 
     protected virtual void OnTimerTick() {
-      if (Tick != null) {
-        Tick.Invoke(this);
+      var tick = Tick;
+      if (tick != null) {
+        tick.Invoke(this);
       }
     }
 
@@ -181,6 +185,7 @@ namespace GardeNo.Threading {
     private static int timer_count = 0;
 
     private Boolean is_running;
+    private Int64 run_generation;
     private Boolean is_waiting;
     private Boolean fire_immediately;
     /// <summary>
