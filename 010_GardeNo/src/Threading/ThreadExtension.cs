@@ -269,7 +269,7 @@ namespace GardeNo.Threading
         /// <param name="param3">Third parameter to be passed forn the runMethod</param>
         /// <returns>The subthread</returns>
         public static Thread StartSubThread<T1, T2, T3>(this Thread thread, string name, Action<T1, T2, T3> runMethod, T1 param1,
-                                                        T3 param2, T2 param3)
+                                                        T2 param2, T3 param3)
         {
             return StartSubThread(thread, name, new Action<T1, T2, T3>(runMethod.Invoke), new object[] { param1, param2, param3 });
         }
@@ -396,6 +396,7 @@ namespace GardeNo.Threading
             int erg = 1;
             // The loop ends on the -1 of an entry with no parent, or as soon as an id has no live
             // entry. A cycle in parent links would not end it.
+            lock (syncRoot)
             while (managedId >= 0)
             {
                 DataPerThread dataPerThread = GetDataPerThread(managedId);
@@ -423,11 +424,14 @@ namespace GardeNo.Threading
         public static void SetSubThreadRunDelegate(this Thread thread, RunDelegateDelegate runDelegate, bool useForSubSubThreads = true)
         {
             ArgumentChecker.CheckNotNull(thread, "thread");
-            // This creates the entry if it is missing. The two property writes that follow are not
+            // This creates the entry if it is missing. The two property writes that follow are
             // done under syncRoot.
-            DataPerThread dataPerThread = GetDataPerThread(thread);
-            dataPerThread.RunDelegate = runDelegate;
-            dataPerThread.UseForSubSubThreads = useForSubSubThreads;
+            lock (syncRoot)
+            {
+                DataPerThread dataPerThread = GetDataPerThread(thread);
+                dataPerThread.RunDelegate = runDelegate;
+                dataPerThread.UseForSubSubThreads = useForSubSubThreads;
+            }
         }
 
         /// <summary>
