@@ -422,8 +422,9 @@ namespace GardeNo.Transfer
                 resultBuilder.Append("(null)");
             else if (value.GetType().IsArray)
             {
-                // Like CloneValue, this cast fails for arrays of value types.
-                object[] array = (object[])value;
+                // The elements are copied into an object array, so arrays of value types are boxed.
+                object[] array = new object[((Array)value).Length];
+                ((Array)value).CopyTo(array, 0);
                 if (array.Length == 0)
                     resultBuilder.Append("{}");
                 else
@@ -529,11 +530,16 @@ namespace GardeNo.Transfer
         public override int GetHashCode()
         {
             int hash = 0;
-            // The hash covers the raw slots, including redirector objects, and changes whenever
-            // the values change. 397 is the multiplier, so with two slots the result is
-            // (h0*397)^h1.
-            for (int i = 0; i < PropertyCount; i++)
-                hash = hash * 397 ^ (propertyValues[i] != null ? propertyValues[i].GetHashCode() : 0);
+            // The hash covers the unwrapped property values as Equals sees them, and changes
+            // whenever the values change. Enumerables other than strings count as 0, because
+            // Equals compares them element by element. 397 is the multiplier, so with two slots
+            // the result is (h0*397)^h1.
+            PropertyDefinition[] propertyDefinitions = PropertyDefinition.GetAllPropertyDefinitions(GetType());
+            for (int i = 0; i < propertyDefinitions.Length; i++)
+            {
+                object value = GetPropertyValue(propertyDefinitions[i]);
+                hash = hash * 397 ^ (value == null || (value is IEnumerable && !(value is string)) ? 0 : value.GetHashCode());
+            }
             return hash;
         }
 
