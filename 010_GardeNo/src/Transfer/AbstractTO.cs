@@ -82,9 +82,10 @@ namespace GardeNo.Transfer
         {
             // The field is not serialized, so after deserialization it is null until someone
             // subscribes again; the null check covers that case and the case of no listeners.
-            if (propertyChangedEvent != null)
+            PropertyChangedEventHandler handler = propertyChangedEvent;
+            if (handler != null)
             {
-                propertyChangedEvent.Invoke(this, new PropertyChangedEventArgs(propertyName));
+                handler.Invoke(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
