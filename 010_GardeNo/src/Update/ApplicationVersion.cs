@@ -81,9 +81,10 @@ namespace GardeNo.Update
 		{
 			try
 			{
-				WebResponse response = WebRequest.Create(location).GetResponse();
-				this.ReadApplicationVersion(response.GetResponseStream());
-				response.Close();
+				using (WebResponse response = WebRequest.Create(location).GetResponse())
+				{
+					this.ReadApplicationVersion(response.GetResponseStream());
+				}
 				if (!applicationName.Equals(this.ApplicationName))
 				{
 					throw new ArgumentException(Encoding.Unicode.GetString(Convert.FromBase64String("MgECAAAADgABAAAAU/FAYAEAAAB1APEAJgMQAAYAAAAJ8SXp33UA8RzxPehBAgQPAQHxIwECAQECAgECAAcB8XjxWu54KgBtMfEr8WzxMvEtOQECAQ==")) + location);
