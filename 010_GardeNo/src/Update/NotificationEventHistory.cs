@@ -21,6 +21,8 @@ namespace GardeNo.Update
 
         private Action<NotificationEventHistory, INotificationEvent> _eventRecorded;
 
+        private Action _eventsRemoved;
+
         /// <summary>
         /// Initialize a new instance of the NotificationEventHistory type.
         /// </summary>
@@ -79,7 +81,10 @@ namespace GardeNo.Update
         {
             ArgumentChecker.CheckNotNull(id, nameof(id));
 
-            _events.RemoveAll(e => e.Id.Equals(id) && e.Type.Equals(type));
+            if (_events.RemoveAll(e => e.Id.Equals(id) && e.Type.Equals(type)) > 0)
+            {
+                _eventsRemoved?.Invoke();
+            }
         }
 
         /// <summary>
@@ -172,6 +177,19 @@ namespace GardeNo.Update
 
             // Hook up to event and update the property whenever it is raised
             EventRecorded += (h, localEvent) =>
+            {
+                try
+                {
+                    changedProperty.SetValue(propertyChanged, ToString(), null);
+                }
+                catch
+                {
+                    /* Ignore if we have trouble updating the property */
+                }
+            };
+
+            // Update the property whenever events are removed
+            _eventsRemoved += () =>
             {
                 try
                 {
