@@ -195,6 +195,8 @@ namespace GardeNo.Update
             var task = progressMonitor.StartTask(Langstrings.P_DOWNLOADING_VERSION_BUNDLE, _files.Count);
             task[Langstrings.PK_FROM] = applicationUri;
             task[Langstrings.PK_TO] = downloadDir;
+            var dirExisted = Directory.Exists(downloadDir);
+            var writtenFiles = new List<string>();
             task.SubtaskWork = 1;
             try
             {
@@ -226,6 +228,7 @@ namespace GardeNo.Update
                         }
 
                         var fs = new FileStream(toURI, FileMode.Create);
+                        writtenFiles.Add(toURI);
                         WebResponse response = null;
                         try
                         {
@@ -256,9 +259,19 @@ namespace GardeNo.Update
             }
             catch (Exception)
             {
-                if (Directory.Exists(downloadDir))
+                if (!dirExisted && Directory.Exists(downloadDir))
                 {
                     Directory.Delete(downloadDir, true);
+                }
+                else
+                {
+                    foreach (var file in writtenFiles)
+                    {
+                        if (File.Exists(file))
+                        {
+                            File.Delete(file);
+                        }
+                    }
                 }
 
                 task.Cancel();
