@@ -51,7 +51,7 @@ namespace GardeNo.Utilities
             _callIndex++;
             try
             {
-                ArgumentChecker.CheckTrue(i < _callers.Length, $"No more callers to invoke at {_callers[_callers.Length - 1]}");
+                ArgumentChecker.CheckTrue(i < _callers.Length, $"No more callers to invoke at {(_callers.Length > 0 ? _callers[_callers.Length - 1] : null)}");
                 _callers[i].DynamicInvoke(this);
             }
             catch (TargetInvocationException e)
