@@ -107,14 +107,16 @@ namespace GardeNo.Utilities
                 return;
             }
 
-            var e = enumerable.GetEnumerator();
-            int index = 0;
-            
-            while (e.MoveNext())
+            using (var e = enumerable.GetEnumerator())
             {
-                // We call CheckNotNull to get higher-resolution stack traces
-                CheckNotNull(e.Current, $"{argName}[{index}]");
-                index++;
+                int index = 0;
+            
+                while (e.MoveNext())
+                {
+                    // We call CheckNotNull to get higher-resolution stack traces
+                    CheckNotNull(e.Current, $"{argName}[{index}]");
+                    index++;
+                }
             }
         }
 
