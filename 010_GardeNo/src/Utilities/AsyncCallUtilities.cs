@@ -77,6 +77,13 @@ namespace GardeNo.Utilities {
     }
 
     /// <summary>
+    /// Returns the result of the call handler and releases the handler.
+    /// </summary>
+    static object ResultAndDispose(CallHandler ch) {
+      using (ch) return ch.Result;
+    }
+
+    /// <summary>
     /// Invokes a function with 1 parameter.
     /// </summary>
     /// <typeparam name="T1">The type of the parameter.</typeparam>
@@ -97,7 +104,7 @@ namespace GardeNo.Utilities {
       // The automatic processing signal is always used here, because the typed overloads do not
       // return the handler. If the call times out, Result is still null, so default(TResult) is
       // returned and completed is false.
-      var res = TimeoutInvoke(function, timeout, taskScheduler, out completed, true, param1).Result;
+      var res = ResultAndDispose(TimeoutInvoke(function, timeout, taskScheduler, out completed, true, param1));
       // The null check avoids an invalid cast when TResult is a value type and the result has not
       // been set.
       return res == null ? default(TResult) : (TResult)(res);
@@ -128,7 +135,7 @@ namespace GardeNo.Utilities {
       T1 param1, T2 param2) {
       ArgumentChecker.CheckNotNull(function, "function");
 
-      var res = TimeoutInvoke(function, timeout, taskScheduler, out completed, true, param1, param2).Result;
+      var res = ResultAndDispose(TimeoutInvoke(function, timeout, taskScheduler, out completed, true, param1, param2));
       return res == null ? default(TResult) : (TResult)(res);
     }
 
@@ -160,7 +167,7 @@ namespace GardeNo.Utilities {
       T3 param3) {
       ArgumentChecker.CheckNotNull(function, "function");
 
-      var res = TimeoutInvoke(function, timeout, taskScheduler, out completed, true, param1, param2, param3).Result;
+      var res = ResultAndDispose(TimeoutInvoke(function, timeout, taskScheduler, out completed, true, param1, param2, param3));
       return res == null ? default(TResult) : (TResult)(res);
     }
 
@@ -182,7 +189,7 @@ namespace GardeNo.Utilities {
       ArgumentChecker.CheckNotNull(function, "function");
 
       // A null scheduler makes the call run through Task.Factory, the default scheduler.
-      var res = TimeoutInvoke(function, timeout, null, out completed, true, param1).Result;
+      var res = ResultAndDispose(TimeoutInvoke(function, timeout, null, out completed, true, param1));
       return res == null ? default(TResult) : (TResult)(res);
     }
 
@@ -205,7 +212,7 @@ namespace GardeNo.Utilities {
     public static TResult TimeoutInvoke<T1, T2, TResult>(this Func<T1, T2, TResult> function, TimeSpan timeout, out bool completed, T1 param1, T2 param2) {
       ArgumentChecker.CheckNotNull(function, "function");
 
-      var res = TimeoutInvoke(function, timeout, null, out completed, true, param1, param2).Result;
+      var res = ResultAndDispose(TimeoutInvoke(function, timeout, null, out completed, true, param1, param2));
       return res == null ? default(TResult) : (TResult)(res);
     }
 
@@ -234,7 +241,7 @@ namespace GardeNo.Utilities {
         T1 param1, T2 param2, T3 param3) {
       ArgumentChecker.CheckNotNull(function, "function");
 
-      var res = TimeoutInvoke(function, timeout, null, out completed, true, param1, param2, param3).Result;
+      var res = ResultAndDispose(TimeoutInvoke(function, timeout, null, out completed, true, param1, param2, param3));
       return res == null ? default(TResult) : (TResult)(res);
     }
 
@@ -506,9 +513,9 @@ namespace GardeNo.Utilities {
       /// Waits until the call has finished execution 
       /// </summary> 
       public void WaitToFinishExecution() {
-        // task.Wait rethrows the delegate's exception wrapped in an AggregateException; this catch
-        // swallows it along with all other exceptions.
-        try { task.Wait(); } catch { /* if the task has been disposed so be it */ };
+        // task.Wait rethrows the delegate's exception wrapped in an AggregateException; only
+        // ObjectDisposedException is caught, so that exception reaches the caller.
+        try { task.Wait(); } catch (ObjectDisposedException) { /* if the task has been disposed so be it */ };
       }
 
       /// <summary>
@@ -520,7 +527,7 @@ namespace GardeNo.Utilities {
       /// </returns>
       public bool WaitToFinishExecution(TimeSpan timeout) {
         try {
-          // Returns false on timeout. Unlike the untimed overload, only ObjectDisposedException is
+          // Returns false on timeout. As in the untimed overload, only ObjectDisposedException is
           // caught, so an exception from the delegate reaches the caller.
           return task.Wait(timeout);
         } catch (ObjectDisposedException) { return false; }
