@@ -125,8 +125,9 @@ namespace GardeNo.Utilities {
 
       // The blocked state is read before the change, so the event fires only on a transition from
       // unblocked to blocked.
-      var blocked = IsBlocked;
+      bool blocked;
       lock (this) {
+        blocked = IsBlocked;
         // A source is stored at most once, so blocking again with the same source changes nothing
         // and needs only one unblock.
         if (!sources.Contains(source)) {
@@ -141,10 +142,11 @@ namespace GardeNo.Utilities {
         }
       }
 
-      if (blocked && blocking != null) {
+      var handler = blocking;
+      if (blocked && handler != null) {
         // Handlers run outside the lock, so they can call back into this blocker without holding
         // it.
-        blocking(this);
+        handler(this);
       }
     }
 
@@ -155,8 +157,9 @@ namespace GardeNo.Utilities {
     public void UnBlockResource(object source) {
       ArgumentChecker.CheckNotNull(source, "source");
 
-      var unblocked = IsBlocked;
+      bool unblocked;
       lock (this) {
+        unblocked = IsBlocked;
         // Removing a source that never blocked has no effect and fires no event.
         sources.Remove(source);
 
@@ -164,8 +167,9 @@ namespace GardeNo.Utilities {
         unblocked = !(IsBlocked == unblocked);
       }
 
-      if (unblocked && unblocking != null) {
-        unblocking(this);
+      var handler = unblocking;
+      if (unblocked && handler != null) {
+        handler(this);
       }
     }
     #endregion
