@@ -162,6 +162,9 @@ namespace GardeNo.Utilities {
         return;
       }
       lock (this) {
+        if (offline) {
+          return;
+        }
         // remember that offline i.e. not file is open
         offline = true;
         // The writer is flushed and closed before being set to null, so no buffered text is lost.
