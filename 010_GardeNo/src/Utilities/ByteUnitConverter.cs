@@ -133,7 +133,7 @@ namespace GardeNo.Utilities
 			// less significant values must be more exact, that is why the choice is made
 			if (unit == ByteUnit.Byte)
 			{
-				return "###.#";
+				return "##0.#";
 			}
 			// Larger values get fewer decimals, so the output stays at about four significant
 			// digits. The leading '#' prints nothing for a zero integer part, so 0.5 shows as
@@ -229,18 +229,18 @@ namespace GardeNo.Utilities
 		{
 			if (shortUnitIdentifier)
 			{
-				// The number is formatted with the current culture. The culture argument only
-				// selects the resource text of the unit name.
+				// The number is formatted with the culture argument, or the current culture if it is
+				// null. The culture argument also selects the resource text of the unit name.
 				return String.Format(
 					Strings.ByteUnitFormat,
-					value.ToString(numberFormat),
+					value.ToString(numberFormat, culture),
 					Strings.ResourceManager.GetString(_SHORT_BYTE_UNIT_IDENTIFIERS[(int)unit], culture));
 			}
 			else
 			{
 				return String.Format(
 					Strings.ByteUnitFormat,
-					value.ToString(numberFormat),
+					value.ToString(numberFormat, culture),
 					Strings.ResourceManager.GetString(_LONG_BYTE_UNIT_IDENTIFIERS[(int)unit], culture));
 			}
 		}
