@@ -24,10 +24,10 @@ namespace GardeNo.Utilities.Command
 			DefineCommandPattern(ShellCommands.CopyPlusWithOptions, @"if not exist $ copy $ $ $", ParamType.Path, ParamType.Path, ParamType.Path, ParamType.Option);
 			DefineCommandPattern(ShellCommands.Link, @"mklink $ $", ParamType.Path, ParamType.Path);
 			DefineCommandPattern(ShellCommands.SymLink, @"mklink/j $ $", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.SymLinkDir, @"mklink/j/$ $", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.JunctionDir, @"mklink/h/$ $", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.SymLinkDir, @"mklink/d $ $", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.JunctionDir, @"mklink/j $ $", ParamType.Path, ParamType.Path);
 			DefineCommandPattern(ShellCommands.Delete, @"del $", ParamType.Path);
-			DefineCommandPattern(ShellCommands.DeleteDir, @"rd/s$ $", ParamType.Path);
+			DefineCommandPattern(ShellCommands.DeleteDir, @"rd/s $", ParamType.Path);
 			DefineCommandPattern(ShellCommands.MakeDir, @"mkdir $", ParamType.Path);
 			DefineCommandPattern(ShellCommands.Set, @"set $=$", ParamType.VariableName, ParamType.Path);
 
@@ -36,9 +36,9 @@ namespace GardeNo.Utilities.Command
 			// Set default environment
 			WriteCommand(ShellCommands.Echo, "Batch file started.");
 			WriteLine("echo.");
-			// The leading variable marker sends this argument through ParameterToVariableValue
-			// instead of path handling, so it is not made relative or quoted.
-			WriteCommand(ShellCommands.ChangeDir, "$$%~dp0");
+			// The script directory is written as a raw line, since %~dp0 is not a %name% variable
+			// and is not made relative or quoted.
+			WriteLine("cd %~dp0 > NUL");
 
 			// ReSharper restore ExplicitCallerInfoArgument
 		}
