@@ -29,16 +29,16 @@ namespace GardeNo.Utilities.Command
 			DefineCommandPattern(ShellCommands.CopyPlusWithOptions, @"cp {3} {0} {1}/{2}", ParamType.Path, ParamType.Path, ParamType.Path, ParamType.Option);
 			DefineCommandPattern(ShellCommands.Link, @"ln -sf {0} {1}", ParamType.Path, ParamType.Path);
 
-			DefineCommandPattern(ShellCommands.SymLink, @"ln -s -f {1}{0}", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.SymLinkDir, @"ln -s -f {1}{0}", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.JunctionDir, @"ln -s -f {1}{0}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.SymLink, @"ln -s -f {0} {1}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.SymLinkDir, @"ln -s -f {0} {1}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.JunctionDir, @"ln -s -f {0} {1}", ParamType.Path, ParamType.Path);
 
 			DefineCommandPattern(ShellCommands.Delete, @"rm {0}", ParamType.Path);
 			DefineCommandPattern(ShellCommands.DeleteDir, @"rm -r -f {0}", ParamType.Path);
 
 			DefineCommandPattern(ShellCommands.MakeDir, @"mkdir -p {0}", ParamType.Path);
 
-            DefineCommandPattern(ShellCommands.Set, @"${0}=""{1}""", new ParamType[] { ParamType.VariableName, ParamType.Path });
+            DefineCommandPattern(ShellCommands.Set, @"{0}={1}", new ParamType[] { ParamType.VariableName, ParamType.Path });
 
 			// define variable
 			WriteLine(@"echo_echo=""echo""");
