@@ -30,10 +30,10 @@ namespace GardeNo.Utilities
 		}
 
 		/// <summary>
-		/// The duration handed on is always non-negative, whichever date is later.
+		/// The duration handed on is negative when end is earlier than start; the first constructor normalizes it.
 		/// </summary>
 		public DateRange(DateTime start, DateTime end) : this(ArgumentChecker.CheckNotNull(start, @"start"),
-			ArgumentChecker.CheckNotNull(end, @"end") >= start ? end.Subtract(start) : start.Subtract(end))
+			ArgumentChecker.CheckNotNull(end, @"end").Subtract(start))
 		{
 		}
 
