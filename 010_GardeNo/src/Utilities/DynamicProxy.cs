@@ -99,7 +99,8 @@ namespace GardeNo.Utilities
     {
       string[] required = GetAllProperties(interfaceType).Select(s => s.ToString()).Distinct().ToArray();
       string[] available = GetAllProperties(implementationType).Select(m => m.ToString()).Distinct().ToArray();
-      return required.All(t => available.Contains(t));
+      return required.All(t => available.Contains(t))
+        && GetAllProperties(interfaceType).Where(p => p.CanWrite).All(p => implementationType.GetProperty(p.Name, p.PropertyType, p.GetIndexParameters().Select(i => i.ParameterType).ToArray())?.GetSetMethod() != null);
     }
 
     private static bool EventsMatch(System.Type interfaceType, System.Type implementationType)
@@ -150,9 +151,10 @@ namespace GardeNo.Utilities
 
     private static string GetTypeName(System.Type type)
     {
-      string arguments = String.Join(", ", type.GetGenericArguments().Select(t => t.Name).ToArray());
+      string arguments = String.Join(", ", type.GetGenericArguments().Select(t => GetTypeName(t)).ToArray());
+      string name = @type.DeclaringType != null && !@type.IsGenericParameter ? $"{GetTypeName(@type.DeclaringType)}${@type.Name}" : $"{@type.Namespace?.Replace('.', '$')}.{@type.Name}";
 
-      return $"{@type.Namespace.Replace('.', '$')}.{@type.Name}{(String.IsNullOrEmpty(arguments) ? String.Empty : ", " + arguments)}";
+      return $"{name}{(String.IsNullOrEmpty(arguments) ? String.Empty : ", " + arguments)}";
     }
 
     private static System.Type BuildProxyType(System.Type interfaceType, System.Type implementationType, string typeName)
@@ -194,7 +196,7 @@ namespace GardeNo.Utilities
         // The index parameter types are used both to find the target property and as the emitted
         // accessor's parameters.
         System.Type[] indexTypes = property.GetIndexParameters().Select(p => p.ParameterType).ToArray();
-        PropertyBuilder propertyBuilder = typeBuilder.DefineProperty(property.Name, PropertyAttributes.None, property.PropertyType, new[] { property.PropertyType });
+        PropertyBuilder propertyBuilder = typeBuilder.DefineProperty(property.Name, PropertyAttributes.None, property.PropertyType, indexTypes);
         // Looked up by name, type and index types; LooksLike has already ensured that a matching
         // member exists.
         PropertyInfo target = implementationType.GetProperty(property.Name, property.PropertyType, indexTypes);
