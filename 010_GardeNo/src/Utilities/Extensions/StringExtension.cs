@@ -750,10 +750,9 @@ namespace GardeNo.Utilities.Extensions
 					if (c == qchar)
 					{
 						bInside = true;
-						// previousPos is only incremented, not moved to i + 1. This skips the
-						// opening quote only when the quoted part starts where previousPos already
-						// is, for example at index 0 or straight after a closing quote.
-						previousPos++;
+						// previousPos moves past the opening quote, so the text before it is
+						// dropped along with the quote.
+						previousPos = i + 1;
 					}
 				}
 			}
