@@ -171,7 +171,7 @@ namespace GardeNo.Utilities.Extensions
 			for (i = index; i < text.Length; ++i)
 			{
 				// check if variable end sequence is found
-				if (deepness <= 0 && !bInside && text.StartsWith(searchString, i, StringComparison.Ordinal))
+				if (deepness <= 0 && !bInside && !bEsc && text.StartsWith(searchString, i, StringComparison.Ordinal))
 					// return variable end position
 					return i;
 				// skip escaped all
@@ -230,6 +230,7 @@ namespace GardeNo.Utilities.Extensions
 									deepness++;
 									// jump position
 									i = i + bracesIn[b].Length - 1;
+									found = false;
 								}
 							}
 						}
