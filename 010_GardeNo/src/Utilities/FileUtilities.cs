@@ -24,7 +24,7 @@ namespace GardeNo.Utilities
         /// Win32 CreateSymbolicLink also takes the link name first; dwFlags 1 marks a directory
         /// target and 0 a file target.
         /// </summary>
-        [DllImport("kernel32.dll", CharSet = (CharSet.Unicode))]
+        [DllImport("kernel32.dll", CharSet = (CharSet.Unicode), SetLastError = (true))]
         static extern bool CreateSymbolicLink(string lpSymlinkFileName, string lpTargetFileName, uint dwFlags);
 
         /// <summary>
