@@ -49,16 +49,19 @@ namespace GardeNo.Utilities
             ArgumentChecker.CheckNotNull(listener, "listener");
             lock (this)
             {
-                // The return value of the extension is dropped and the field is not reassigned.
-                listeners.Remove(listener);
+                // The extension produces a new array without the listener and the field is reassigned.
+                listeners = listeners.Remove(listener);
             }
         }
 
         /// <summary>Removes all listeners.</summary>
         public void Clear()
         {
-            // Replaced without taking the lock that the other members use.
-            listeners = new T[0];
+            // Replaced under the same lock that the other members use.
+            lock (this)
+            {
+                listeners = new T[0];
+            }
         }
     }
 }
