@@ -122,12 +122,12 @@ namespace GardeNo.Utilities
             }
             else
             {
-                // Without a namespace the first manifest name ending in the local name wins, so
-                // "a.xsd" also matches "Schemas.data.xsd"; order follows the assembly's resource
+                // Without a namespace the first manifest name equal to the local name, or ending in
+                // '.' followed by the local name, wins; order follows the assembly's resource
                 // list.
                 foreach (String name in resourceAssembly.GetManifestResourceNames())
                 {
-                    if(name.EndsWith(localname))
+                    if(name == localname || name.EndsWith("." + localname))
                     {
                         return name;
                     }
