@@ -48,12 +48,12 @@ namespace GardeNo.Utilities
                         ref s, // Konstanten auf der rechten Seite der Gleichung
                         num - 2);
                 }
-                n = 0;
-                r = 0;
+                n = 1;
+                r = knownSamples[0].Key;
                 // Finds the largest key below z; n is the index of the right end of that interval.
-                // r starts at 0, so with all keys at or below zero, or z at or before the first
-                // key, n stays 0 and h[0] and s[-1] are used.
-                for (int l = 0; l < knownSamples.Count; l++) {
+                // r starts at the first key, so z at or before the first key uses the first
+                // interval.
+                for (int l = 0; l < knownSamples.Count - 1; l++) {
                     if (knownSamples[l].Key < z) {
                         if (knownSamples[l].Key > r) {
                             r = knownSamples[l].Key;
@@ -62,7 +62,7 @@ namespace GardeNo.Utilities
                     }
                 }
                 // d runs from 0 at the left sample up to h[n] at the right sample; z beyond the
-                // last key gives n=num, which is past the end of the arrays.
+                // last key uses the last interval.
                 double d = z - r;
                 double i1 = h[n] - d;
                 double t1 = (-s[n - 1] / 6.0 * (i1 + h[n]) * d + knownSamples[n - 1].Value) * i1;
