@@ -60,10 +60,6 @@ namespace GardeNo.Utilities
                         if (enumerators[i].MoveNext())
                         {
                             indices[i] = ei.Valid;
-                            // Only inputs advanced in this call are counted, so an input that is
-                            // still Valid from earlier does not keep the merge going once all
-                            // others are exhausted.
-                            validEnumC++;
                         }
                         else
                         {
@@ -72,12 +68,13 @@ namespace GardeNo.Utilities
                     }
                     if (indices[i] != ei.Disposed)
                     {
-                        // The null check seeds the minimum for reference types; for value types
-                        // default(T) is never null and then takes part in the comparison.
-                        if (commonValue == null || comparer.Compare(commonValue, enumerators[i].Current) > 0)
+                        // Every input still holding an element is counted, so a pending one keeps
+                        // the merge going; the first such input seeds the minimum.
+                        if (validEnumC == 0 || comparer.Compare(commonValue, enumerators[i].Current) > 0)
                         {
                             commonValue = enumerators[i].Current;
                         }
+                        validEnumC++;
                     }
                 }
             }
