@@ -56,7 +56,7 @@ namespace GardeNo.Utilities
         public String LocalizeObject(Object value, String postfix = null, String fallbackMessage = null)
         {
             String localName = GetLocalNameOfObject(value, postfix);
-            return FormatMessage(localName == null ? fallbackMessage : localName, value);
+            return FormatMessage(localName ?? fallbackMessage ?? (value == null ? null : value.ToString()), value);
         }
 
         /// <summary>Gets the local name of a given Objects.</summary>
@@ -94,13 +94,13 @@ namespace GardeNo.Utilities
             }
             
             // If the specific key is missing, the type name plus postfix is tried; if that is
-            // missing too, the raw ToString text is used.
+            // missing too, null is returned and the caller uses the fallback or the raw ToString text.
             if(GetResourceValue(resourceKey, cultureInfo) == null)
             {
                 resourceKey = type.Name + postfix;
                 if (GetResourceValue(resourceKey, cultureInfo) == null)
                 {
-                    return value.ToString();
+                    return null;
                 }
             }
             Object objValue = GetResourceValue(resourceKey, cultureInfo);
