@@ -8,6 +8,7 @@
  * object graph depth-first for a name and returns the path that reaches it.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using GardeNo.Utilities.Properties;
 
@@ -46,6 +47,9 @@ namespace GardeNo.Utilities
                 prevValue = value; 
                 value = GetPropertyValue(value, propertyPathItems [i]);
             }
+            if (value == null) {
+                throw new ArgumentException(String.Format(Resources.PropertyUtilities_PathFailedOnNullProperty, propertyPathItems [propertyPathItems.Length - 1], propertyPathItems [propertyPathItems.Length - 2], prevValue));
+            }
             // The runtime type of the reached object is used, so a property declared only on a
             // derived class is still found.
             SetPropertyValue (value, value.GetType (), propertyPathItems [propertyPathItems.Length - 1], propertyValue);
@@ -72,6 +76,9 @@ namespace GardeNo.Utilities
                 }
                 prevValue = value; 
                 value = GetPropertyValue(value, propertyPathItems [i]);
+            }
+            if (value == null) {
+                throw new ArgumentException(String.Format(Resources.PropertyUtilities_PathFailedOnNullProperty, propertyPathItems [propertyPathItems.Length - 1], propertyPathItems [propertyPathItems.Length - 2], prevValue));
             }
             SetPropertyValueAsString (value, value.GetType (), propertyPathItems [propertyPathItems.Length - 1], propertyValue);
         }
@@ -122,11 +129,20 @@ namespace GardeNo.Utilities
                 /// <param name="recurse">If <code>true</code>, sub-properties of the specified value are inspects; sub-properties may contain sub-sub-properties, and so on.</param>
                 /// <param name="rootPath">Starting path, null by default, must not be empty.</param>
                 public static String FindPropertyPath(Object value, String name, bool ignoreCase = true, bool recurse = true, string rootPath = null) {
+                        return FindPropertyPath (value, name, ignoreCase, recurse, rootPath, new List<object> ());
+                }
+
+                private static String FindPropertyPath(Object value, String name, bool ignoreCase, bool recurse, string rootPath, List<object> visited) {
                         // A null or empty name ends the search with no result, and so does a null
                         // object, which includes a null sub-property reached by recursion.
                         if (string.IsNullOrEmpty (name) || value == null) {
                                 return null;
                         }
+                        // An object already searched is not searched again, so reference cycles end.
+                        if (visited.Any (v => ReferenceEquals (v, value))) {
+                                return null;
+                        }
+                        visited.Add (value);
 
 			// Properties are visited in the order GetProperties returns them, and the first hit
 			// wins depth-first: if Address comes before Name and Address itself has a Name,
@@ -166,7 +182,7 @@ namespace GardeNo.Utilities
                                                         // comes back as "A.B.C".
                                                         string subResult = FindPropertyPath (
                                                                                    subValue, name, ignoreCase, true,
-							           String.IsNullOrEmpty (rootPath) ? valueProperty.Name : rootPath + "." + valueProperty.Name);
+							           String.IsNullOrEmpty (rootPath) ? valueProperty.Name : rootPath + "." + valueProperty.Name, visited);
                                                         if (subResult != null) {
                                                                 return subResult;
                                                         }
@@ -248,18 +264,22 @@ namespace GardeNo.Utilities
 				// The string is converted according to the property's declared type: "Green" or
 				// "green" into an enum property yields that member, because Enum.Parse ignores
 				// case here, and "42" into an int property becomes 42 through Convert.ChangeType.
+				Type targetType = Nullable.GetUnderlyingType(valueProperty.PropertyType) ?? valueProperty.PropertyType;
 				if (valueProperty.PropertyType == typeof(string)) {
 					actualPropertyValue = propertyValue;
-				} else if (valueProperty.PropertyType.IsEnum) {
-					actualPropertyValue = Enum.Parse(valueProperty.PropertyType, propertyValue, true);
-				} else if (typeof(IConvertible).IsAssignableFrom(valueProperty.PropertyType)) {
+				} else if (targetType != valueProperty.PropertyType && String.IsNullOrEmpty(propertyValue)) {
+					actualPropertyValue = null;
+				} else if (targetType.IsEnum) {
+					actualPropertyValue = Enum.Parse(targetType, propertyValue, true);
+				} else if (targetType == typeof(Guid)) {
+					actualPropertyValue = new Guid(propertyValue);
+				} else if (typeof(IConvertible).IsAssignableFrom(targetType)) {
 					// Convert.ChangeType uses the current culture, so text such as "1.5" is read
 					// according to that culture's decimal separator.
-					actualPropertyValue = Convert.ChangeType(propertyValue, valueProperty.PropertyType);
+					actualPropertyValue = Convert.ChangeType(propertyValue, targetType);
 				}
-				// For a type that is neither string, enum nor IConvertible, such as a
-				// Nullable<int> property, actualPropertyValue stays null, and null is what gets
-				// set.
+				// For a type that is neither string, enum, Guid nor IConvertible (or a nullable
+				// of these), actualPropertyValue stays null, and null is what gets set.
 				valueProperty.SetValue(value, actualPropertyValue, null);
 			} else {
 				throw new ArgumentException(String.Format(Resources.PropertyUtilities_PropertyNotExisting, propertyName, valueType.FullName));
