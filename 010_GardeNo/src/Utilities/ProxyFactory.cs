@@ -59,6 +59,10 @@ namespace GardeNo.Utilities
 			opCodes.Add(typeof (Single), OpCodes.Ldind_R4);
 			opCodes.Add(typeof (UInt16), OpCodes.Ldind_U2);
 			opCodes.Add(typeof (UInt32), OpCodes.Ldind_U4);
+			opCodes.Add(typeof (Byte), OpCodes.Ldind_U1);
+			opCodes.Add(typeof (SByte), OpCodes.Ldind_I1);
+			opCodes.Add(typeof (Char), OpCodes.Ldind_U2);
+			opCodes.Add(typeof (UInt64), OpCodes.Ldind_I8);
 		}
 
 		private ProxyFactory() {
@@ -111,7 +115,7 @@ namespace GardeNo.Utilities
 				else {
 					resultType = CreateProxyType(handler, objType.GetInterfaces(), typeName);
 				}
-				proxiesByType.Add(typeName, resultType);
+				proxiesByType[typeName] = resultType;
 			}
 
 			// create the proxy instance and return it to the caller
@@ -125,9 +129,9 @@ namespace GardeNo.Utilities
 		/// <param name="objType">The interface that the proxy must implement.</param>
 		/// <returns>The proxy object.</returns>
 		public Object Create(IProxyInvocationHandler handler, Type objType) {
-			// This overload passes false, so objType's own GetInterfaces list decides what the
-			// proxy implements.
-			return Create(handler, objType, false);
+			// This overload tells Create whether objType is an interface, so an interface is
+			// implemented itself and for a class its GetInterfaces list decides.
+			return Create(handler, objType, objType.IsInterface);
 		}
 
 		/// <summary>
@@ -245,8 +249,9 @@ namespace GardeNo.Utilities
 					}
 					// The argument array gets a local only when there are arguments to copy into
 					// it.
+					LocalBuilder argsLocal = null;
 					if (paramCount > 0) {
-						methodGenerator.DeclareLocal(typeof (Object[]));
+						argsLocal = methodGenerator.DeclareLocal(typeof (Object[]));
 					}
 					Label lblSkipDefaultInvocation = methodGenerator.DefineLabel();
 					loadOperationResultLabel = methodGenerator.DefineLabel();
@@ -288,9 +293,9 @@ namespace GardeNo.Utilities
 					methodGenerator.Emit(OpCodes.Ldc_I4, paramCount);
 					methodGenerator.Emit(OpCodes.Newarr, typeof (Object));
 					if (paramCount > 0) {
-						methodGenerator.Emit(OpCodes.Stloc_1);
+						methodGenerator.Emit(OpCodes.Stloc, argsLocal);
 						for (i = 0; i < paramCount; i++) {
-							methodGenerator.Emit(OpCodes.Ldloc_1);
+							methodGenerator.Emit(OpCodes.Ldloc, argsLocal);
 							methodGenerator.Emit(OpCodes.Ldc_I4, i);
 							// Argument 0 is the proxy itself, so parameter i sits in argument i +
 							// 1; value-type arguments are boxed so they fit the object array.
@@ -300,22 +305,22 @@ namespace GardeNo.Utilities
 							}
 							methodGenerator.Emit(OpCodes.Stelem_Ref);
 						}
-						methodGenerator.Emit(OpCodes.Ldloc_1);
+						methodGenerator.Emit(OpCodes.Ldloc, argsLocal);
 					}
 
 					// The according method will be invoked in the place of target object
 					methodGenerator.Emit(OpCodes.Callvirt, typeof (IProxyInvocationHandler).GetMethod("Invoke", new Type[] { typeof(Object), typeof(MethodInfo), typeof(Object[])} ));
 
 					// The stack now holds Invoke's object result. A value-type result is unboxed
-					// to an address and read back: an enum as a 4-byte integer, another struct
-					// with Ldobj, and a primitive with the op code from opCodes. An int result,
+					// to an address and read back: an enum or another struct with Ldobj, and a
+					// primitive with the op code from opCodes. An int result,
 					// for example, goes through Unbox and Ldind_I4.
 					if (!methodInfo.ReturnType.Equals(typeof (void))) {
 						// Unwrap has to be performed manually, because Emit has been used to generate the code.
 						if (methodInfo.ReturnType.IsValueType) {
 							methodGenerator.Emit(OpCodes.Unbox, methodInfo.ReturnType);
 							if (methodInfo.ReturnType.IsEnum) {
-								methodGenerator.Emit(OpCodes.Ldind_I4);
+								methodGenerator.Emit(OpCodes.Ldobj, methodInfo.ReturnType);
 							}
 							else if (!methodInfo.ReturnType.IsPrimitive) {
 								methodGenerator.Emit(OpCodes.Ldobj, methodInfo.ReturnType);
@@ -344,7 +349,10 @@ namespace GardeNo.Utilities
 			// through a derived one also gets a body.
 			Type[] baseInterfaces = interfaceType.GetInterfaces();
 			foreach (Type baseInterfaceType in baseInterfaces) {
-				AddInterfaceMethods(baseInterfaceType, handlerField, typeBuilder);
+				if (Array.IndexOf(typeBuilder.GetInterfaces(), baseInterfaceType) < 0) {
+					typeBuilder.AddInterfaceImplementation(baseInterfaceType);
+					AddInterfaceMethods(baseInterfaceType, handlerField, typeBuilder);
+				}
 			}
 		}
 
