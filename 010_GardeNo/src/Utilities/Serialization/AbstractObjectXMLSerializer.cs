@@ -96,9 +96,9 @@ namespace GardeNo.Utilities.Serialization
             if (concreteType == null) {
                 throw new InvalidCastException ("Deserialization of " + abstractType.Name + " failed, because type of serialized data does not exist.");
             }
-            // The accepted types are TAbstractType itself and classes derived from it;
-            // IsSubclassOf follows the base-class chain.
-            if (concreteType != abstractType && !concreteType.IsSubclassOf (abstractType)) {
+            // The accepted types are TAbstractType itself and types derived from it or implementing it;
+            // IsAssignableFrom follows both the base-class chain and the implemented interfaces.
+            if (concreteType != abstractType && !abstractType.IsAssignableFrom (concreteType)) {
                 throw new InvalidCastException ("Deserialization of " + abstractType.Name + " failed, because deserialized type " +
                     concreteType.Name + " is not of, or is not a subclass of, the expected type.");
             }
