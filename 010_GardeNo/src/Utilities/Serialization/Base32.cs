@@ -73,10 +73,13 @@ namespace GardeNo.Utilities.Serialization
             int numBytes = str.Length * 5 / 8;
             byte[] bytes = new Byte[numBytes];
 
-            str = str.ToUpper();
+            str = str.ToLower();
 
             // check for tiny strings:
             if (str.Length < 3) {
+                if (numBytes == 0) {
+                    return bytes;
+                }
                 bytes[0] = (byte) (base32Chars.IndexOf(str[0]) | base32Chars.IndexOf(str[1]) << 5);
                 return bytes;
             }
