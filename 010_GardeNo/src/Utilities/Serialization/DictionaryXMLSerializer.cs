@@ -3,9 +3,9 @@
  * part of a class that XmlSerializer handles. Each entry becomes an Item element whose KeyType and
  * valueType attributes hold the assembly-qualified runtime types of the key and the value. These
  * are followed by the key and the value, each serialized with an XmlSerializer for its type.
- * Reading resolves both attributes with ReadType, which accepts only TK or TP and their
- * subclasses, and adds each deserialized pair to the wrapped dictionary. The implicit conversions
- * wrap a dictionary and unwrap it again without copying it.
+ * Reading resolves both attributes with ReadType, which accepts only TK or TP and the types
+ * derived from or implementing them, and adds each deserialized pair to the wrapped dictionary.
+ * The implicit conversions wrap a dictionary and unwrap it again without copying it.
  */
 using System;
 using System.Collections.Generic;
@@ -109,13 +109,18 @@ namespace GardeNo.Utilities.Serialization
             map.Clear();
             // Consumes the wrapper's start tag; after that, every start element is read as an Item
             // until a node that is not a start element, such as the wrapper's end tag, comes next.
+            bool isEmpty = reader.IsEmptyElement;
             reader.ReadStartElement();
+            if (isEmpty) {
+                return;
+            }
             while (reader.IsStartElement()) {
                 KeyValuePair<TK, TP> entry = ReadKeyValue(reader);
                 // Dictionary.Add throws ArgumentException when the XML contains the same key
                 // twice.
                 map.Add(entry.Key, entry.Value);
             }
+            reader.ReadEndElement();
         }
 
         /// <summary>
@@ -185,10 +190,10 @@ namespace GardeNo.Utilities.Serialization
 			if (type == null) {
 				throw new InvalidCastException("Deserialization of " + abstractType.Name + " failed, because type of serialized data does not exist.");
 			}
-			// A type must be the expected type or a class derived from it; an Item whose valueType
-			// names an unrelated class fails with InvalidCastException before anything is
-			// deserialized.
-			if (type != abstractType && !type.IsSubclassOf (abstractType)) {
+			// A type must be the expected type or one derived from or implementing it; an Item
+			// whose valueType names an unrelated class fails with InvalidCastException before
+			// anything is deserialized.
+			if (!abstractType.IsAssignableFrom (type)) {
 				throw new InvalidCastException("Deserialization of " + abstractType.Name + " failed, because deserialized type " +
 					type.Name + " is not of, or is not a subclass of, the expected type.");
 			}
