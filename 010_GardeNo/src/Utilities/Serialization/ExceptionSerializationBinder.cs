@@ -22,14 +22,14 @@ namespace GardeNo.Utilities.Serialization
 			string bindedAssemblyType = typeName + ", " + assemblyName;
 			Type type = null;
 			try {
-				// Each fallback runs only if the lookup before it throws; a null result from this
-				// first lookup skips the fallbacks and goes to the check below.
-				type = Type.GetType (bindedAssemblyType);
+				// Each fallback runs only if the lookup before it throws; this first lookup throws
+				// when the type is not found, so the fallbacks run.
+				type = Type.GetType (bindedAssemblyType, true);
 			} catch {
 				// second pass: try to lookup the exception class without system version and architecture
 				try {
 					bindedAssemblyType = typeName + ", " + assemblyName.Substring (0, Math.Min (assemblyName.IndexOf (','), assemblyName.Length));
-					type = Type.GetType (bindedAssemblyType);
+					type = Type.GetType (bindedAssemblyType, true);
 				} catch {
 					// third pass: try to lookup the exception class by its type name only
 					try {
