@@ -90,7 +90,7 @@ namespace GardeNo.Utilities.Serialization {
          ArgumentChecker.CheckNotNull(writer, nameof(writer));
          ArgumentChecker.CheckNotNull(elementName, nameof(elementName));
          if (!value.Equals(DateTime.MinValue))
-            writer.WriteElementString(elementName, value.ToUniversalTime().ToString(TIMESTAMP_PATTERN));
+            writer.WriteElementString(elementName, value.ToUniversalTime().ToString(TIMESTAMP_PATTERN, CultureInfo.InvariantCulture));
       }
 
       /// <summary>
@@ -136,7 +136,7 @@ namespace GardeNo.Utilities.Serialization {
          if (value.Equals(DateTime.MinValue))
             writer.WriteAttributeString(attributeName, String.Empty);
          else
-            writer.WriteAttributeString(attributeName, value.ToUniversalTime().ToString(TIMESTAMP_PATTERN));
+            writer.WriteAttributeString(attributeName, value.ToUniversalTime().ToString(TIMESTAMP_PATTERN, CultureInfo.InvariantCulture));
       }
 
       /// <summary>
@@ -161,7 +161,7 @@ namespace GardeNo.Utilities.Serialization {
          if (value.Equals(DateTime.MinValue))
             writer.WriteAttributeString(attributeName, String.Empty);
          else
-            writer.WriteAttributeString(attributeName, value.ToString(DATE_PATTERN));
+            writer.WriteAttributeString(attributeName, value.ToString(DATE_PATTERN, CultureInfo.InvariantCulture));
       }
 
       /// <summary>
