@@ -10,9 +10,9 @@ namespace GardeNo.Utilities.Serialization {
       private static PropertyInfo LineNumberOffset;
       private static PropertyInfo LinePositionOffset;
 
-      private static PropertyInfo CharPos;
-      private static PropertyInfo charsUsed;
-      private static PropertyInfo charBuffer;
+      private static FieldInfo charPosField;
+      private static FieldInfo charsUsedField;
+      private static FieldInfo charBufferField;
 
       public static long GetPosition(this XmlReader xr, StreamReader underlyingStreamReader) {
          long basePos = underlyingStreamReader.BaseStream.Position;
@@ -43,30 +43,30 @@ namespace GardeNo.Utilities.Serialization {
       }
 
       private static long GetCharBuffer(StreamReader streamReader) {
-         if (charBuffer == null) {
-            charBuffer = streamReader
+         if (charBufferField == null) {
+            charBufferField = streamReader
                       .GetType()
-                      .GetProperty("charBuffer", BindingFlags.NonPublic | BindingFlags.Instance);
+                      .GetField("charBuffer", BindingFlags.NonPublic | BindingFlags.Instance);
          }
-         return ((byte[])charBuffer.GetValue(streamReader, null)).Length;
+         return ((char[])charBufferField.GetValue(streamReader)).Length;
       }
 
       private static long GetCharsUsed(StreamReader streamReader) {
-         if (charsUsed == null) {
-            charsUsed = streamReader
+         if (charsUsedField == null) {
+            charsUsedField = streamReader
                       .GetType()
-                      .GetProperty("charsUsed", BindingFlags.NonPublic | BindingFlags.Instance);
+                      .GetField("charsUsed", BindingFlags.NonPublic | BindingFlags.Instance);
          }
-         return (int)charsUsed.GetValue(streamReader, null);
+         return (int)charsUsedField.GetValue(streamReader);
       }
 
       private static int GetCharPos(StreamReader streamReader) {
-         if (CharPos == null) {
-            CharPos = streamReader
+         if (charPosField == null) {
+            charPosField = streamReader
                       .GetType()
-                      .GetProperty("charPos", BindingFlags.NonPublic | BindingFlags.Instance);
+                      .GetField("charPos", BindingFlags.NonPublic | BindingFlags.Instance);
          }
-         return (int)CharPos.GetValue(streamReader, null);
+         return (int)charPosField.GetValue(streamReader);
       }
    }
 }
