@@ -208,7 +208,7 @@ namespace GardeNo.Utilities
             double sum2 = 0.0;
             double sum3 = 0.0;
             double sum4 = 0.0;
-            for (int ip = 0; ip < m_length; ip++)
+            for (int ip = 0; ip < m_length - 1; ip++)
             {
                 sum1 += m_d2y[ip];
                 sum2 += delta1[ip];
