@@ -72,7 +72,7 @@ namespace GardeNo.Utilities
                 return String.Empty;
             }
 
-            if (span.Hours > 0)
+            if ((int)span.TotalHours > 0)
             {
                 return String.Format("{0}:{1,2:00} {2}", (int)span.TotalHours, span.Minutes, includeUnit ? "hour(s)" : String.Empty);
             }
@@ -425,6 +425,10 @@ namespace GardeNo.Utilities
 
             // change to byte string base 36 to 16
             inputString = ConvertBase(36, 16, inputString);
+            if (inputString.Length % 2 != 0)
+            {
+                inputString = "0" + inputString;
+            }
             byte[] result = new byte[inputString.Length / 2];
             for (int c = 0; c < inputString.Length; c = c + 2)
             {
@@ -462,7 +466,7 @@ namespace GardeNo.Utilities
             s = s.ToUpper();
             if (from < 2 || from > 36 || to < 2 || to > 36)
             {
-                return "Numeric Base Error Only between 2 an 36 possibel";
+                throw new ArgumentOutOfRangeException("from", "Numeric Base Error Only between 2 an 36 possibel");
             }
 
             int[] n;
@@ -497,14 +501,14 @@ namespace GardeNo.Utilities
                 }
                 else
                 {
-                    return ("illegal symbol(s) in calling string");
+                    throw new ArgumentException("illegal symbol(s) in calling string", "s");
                 }
             }
             foreach (int v in ss)
             {
                 if (v >= from)
                 {
-                    return ("from-base is too small");
+                    throw new ArgumentException("from-base is too small", "s");
                 }
             }
             y = length * (from / to + 1);
