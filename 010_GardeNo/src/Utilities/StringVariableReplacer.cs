@@ -185,7 +185,7 @@ namespace GardeNo.Utilities {
             // The tail is taken up to endPosition, not to the end of the source. For example, with
             // source "ab{x}cd", a range of 0 to 7 and "{x}" replaced by "Z", this appends "cd" and
             // the result is "abZcd".
-            if (controller.IsAddingText && i < SourceString.Length) {
+            if (controller.IsAddingText && i < endPosition) {
                 controller.StringBuilder.Append(SourceString, i, endPosition - i);
             }
             return controller.StringBuilder.ToString();
