@@ -128,13 +128,14 @@ namespace GardeNo.Utilities {
                 startInfo.Arguments = arguments;
             }
             try {
-                Process process = Process.Start(startInfo);
-                if (waitForSuccess) {
-                    // This blocks the caller until the child process exits.
-                    process.WaitForExit();
-                    return process.ExitCode == 0;
+                using (Process process = Process.Start(startInfo)) {
+                    if (waitForSuccess) {
+                        // This blocks the caller until the child process exits.
+                        process.WaitForExit();
+                        return process.ExitCode == 0;
+                    }
+                    return true;
                 }
-                return true;
             } catch (Exception) {
                 return false;
             }
@@ -153,8 +154,8 @@ namespace GardeNo.Utilities {
             if (hkcuKey == null) {
                 hkcuKey = Registry.CurrentUser;
             }
-            // OpenSubKey returns null if the RunOnce key is missing, so the next line would throw.
-            RegistryKey key = hkcuKey.OpenSubKey(RUN_ONCE_REGISTRY_KEY, true);
+            // CreateSubKey opens the RunOnce key for writing, or creates it if it is missing.
+            RegistryKey key = hkcuKey.CreateSubKey(RUN_ONCE_REGISTRY_KEY);
             // Writing an existing appName replaces its value, so there is at most one entry per
             // name.
             key.SetValue(appName, startString);
@@ -170,6 +171,9 @@ namespace GardeNo.Utilities {
             // This always uses Registry.CurrentUser, even when the entry was added through a
             // custom hkcuKey.
             RegistryKey key = Registry.CurrentUser.OpenSubKey(RUN_ONCE_REGISTRY_KEY, true);
+            if (key == null) {
+                return;
+            }
             // The false argument makes removal of a missing value a no-op.
             key.DeleteValue(appName, false);
             key.Close();
@@ -201,14 +205,15 @@ namespace GardeNo.Utilities {
         /// <param name="arguments">The command line arguments to use when starting the process.</param>
         /// <returns><c>true</c> if the process was started, otherwise <c>false</c>.</returns>
         public static bool StartProcess(string filename, params string[] arguments) {
-            Process p = new Process();
-            p.StartInfo.FileName = filename;
-            // The arguments are joined with quote-space-quote between them. For example, {"a b",
-            // "c"} becomes a b" "c, which keeps each argument separate only when the extension
-            // adds the outer quotes.
-            p.StartInfo.Arguments = arguments.ToString("\" \"", null, null);
-            p.StartInfo.CreateNoWindow = true;
-            return p.Start();
+            using (Process p = new Process()) {
+                p.StartInfo.FileName = filename;
+                // The arguments are joined with quote-space-quote between them. For example, {"a b",
+                // "c"} becomes a b" "c, which keeps each argument separate only when the extension
+                // adds the outer quotes.
+                p.StartInfo.Arguments = arguments.ToString("\" \"", null, null);
+                p.StartInfo.CreateNoWindow = true;
+                return p.Start();
+            }
         }
 
         /// <summary>
