@@ -1312,9 +1312,9 @@ namespace GardeNo.Utilities
         private static object DoCurrentValue(StringVariable var, IStringReplacementController ctrl, string key)
         {
             var ctx = (Stack<object>)ctrl.Context;
-            // The stack enumerates from the top, so LastOrDefault returns the bottom-most,
-            // outermost ForEachInfo rather than the innermost one.
-            var data = (ForEachInfo)ctx.LastOrDefault(ctx1 => ctx1 is ForEachInfo);
+            // The stack enumerates from the top, so FirstOrDefault returns the innermost
+            // ForEachInfo.
+            var data = (ForEachInfo)ctx.FirstOrDefault(ctx1 => ctx1 is ForEachInfo);
 
             if (data != null)
             {
@@ -1336,7 +1336,7 @@ namespace GardeNo.Utilities
         private static int DoIndex(StringVariable var, IStringReplacementController ctrl)
         {
             var ctx = (Stack<object>)ctrl.Context;
-            var data = (ForEachInfo)ctx.LastOrDefault(ctx1 => ctx1 is ForEachInfo);
+            var data = (ForEachInfo)ctx.FirstOrDefault(ctx1 => ctx1 is ForEachInfo);
 
             if (data != null)
             {
@@ -1351,7 +1351,7 @@ namespace GardeNo.Utilities
         private static bool DoHasNext(StringVariable var, IStringReplacementController ctrl)
         {
             var ctx = (Stack<object>)ctrl.Context;
-            var data = (ForEachInfo)ctx.LastOrDefault(ctx1 => ctx1 is ForEachInfo);
+            var data = (ForEachInfo)ctx.FirstOrDefault(ctx1 => ctx1 is ForEachInfo);
 
             if (data != null)
             {
@@ -1370,7 +1370,7 @@ namespace GardeNo.Utilities
         private static ForRange DoForRange(StringVariable var, IStringReplacementController ctrl)
         {
             var ctx = (Stack<object>)ctrl.Context;
-            var data = (ForEachInfo)ctx.LastOrDefault(ctx1 => ctx1 is ForEachInfo);
+            var data = (ForEachInfo)ctx.FirstOrDefault(ctx1 => ctx1 is ForEachInfo);
 
             if (data != null)
             {
@@ -1513,7 +1513,7 @@ namespace GardeNo.Utilities
                 }
                 if (valueList.Length > 1)
                 {
-                    result = PropertyHelper.GetProperty(result, valueList.ToString("."), false);
+                    result = PropertyHelper.GetProperty(result, string.Join(".", valueList, 1, valueList.Length - 1), false);
                 }
 
                 return result;
