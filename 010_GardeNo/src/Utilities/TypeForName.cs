@@ -80,10 +80,18 @@ namespace GardeNo.Utilities
         {
             ArgumentChecker.CheckNotNull(typeName, "typeName");
 
+            KeyValuePair<String, Assembly>[] usings;
+            Assembly[] assemblies;
+            lock (this)
+            {
+                usings = namespaceUsings.ToArray();
+                assemblies = loadedAssemblies.Values.ToArray();
+            }
+
             // Shortcuts are tried before plain names: with a using for Foo.Bar, the name MyClass
             // is looked up as Foo.Bar.MyClass in that namespace's assembly, and that match wins
             // over any other candidate.
-            foreach (KeyValuePair<String, Assembly> kvp in namespaceUsings)
+            foreach (KeyValuePair<String, Assembly> kvp in usings)
             {
                 Type t;
                 if (TryTypeFromAssembly(FinalTypeName(kvp.Key, typeName), kvp.Value, out t))
@@ -92,7 +100,7 @@ namespace GardeNo.Utilities
 
             // Fallback: the name as given, which must then be namespace-qualified, is tried in
             // every registered assembly.
-            foreach (Assembly assembly in loadedAssemblies.Values)
+            foreach (Assembly assembly in assemblies)
             {
                 Type t;
                 if (TryTypeFromAssembly(typeName, assembly, out t))
