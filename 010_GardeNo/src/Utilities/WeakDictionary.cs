@@ -162,14 +162,20 @@ namespace GardeNo.Utilities
             // Find bucket
             List<KeyValuePair<WeakReference, Object>> bucket = null;
             dictionary.TryGetValue(nonnullKey.GetHashCode(), out bucket);
-            // Reports true even when no bucket or entry exists for the key, so the result does not
-            // tell whether anything was removed.
+            // Reports false when no bucket or live entry exists for the key, so the result tells
+            // whether anything was removed.
             if (bucket == null)
-                return true;
+                return false;
 
             //If this key is found
-            bucket.RemoveAll(kvp => !kvp.Key.IsAlive || Object.Equals(nonnullKey, kvp.Key.Target));
-            return true;
+            Boolean removed = false;
+            bucket.RemoveAll(kvp =>
+            {
+                Boolean match = kvp.Key.IsAlive && Object.Equals(nonnullKey, kvp.Key.Target);
+                removed = removed || match;
+                return !kvp.Key.IsAlive || match;
+            });
+            return removed;
         }
 
         /// <summary>
