@@ -93,7 +93,7 @@ namespace GardeNo.Win32
             mo.Path = new ManagementPath($@"Win32_LogicalDisk='{driveLetter}'");
             UInt32 DriveType = Convert.ToUInt32(mo["DriveType"]);
             String NetworkDrive = Convert.ToString(mo["ProviderName"]);
-            mo = null;
+            mo.Dispose();
 
             // DriveType 4 is a network drive, the same value as System.IO.DriveType.Network; for
             // such drives ProviderName holds the UNC path of the mapped share, which becomes the
@@ -137,19 +137,31 @@ namespace GardeNo.Win32
 
             try
             {
-                foreach (ManagementObject win32DiskDrive in new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive").Get())
+                using (ManagementObjectSearcher diskDriveSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive"))
+                using (ManagementObjectCollection diskDrives = diskDriveSearcher.Get())
+                foreach (ManagementObject win32DiskDrive in diskDrives)
+                using (win32DiskDrive)
                 {
-                    foreach (ManagementObject win32DiskPartition in new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{win32DiskDrive["DeviceID"]}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition").Get())
+                    using (ManagementObjectSearcher partitionSearcher = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{win32DiskDrive["DeviceID"]}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
+                    using (ManagementObjectCollection partitions = partitionSearcher.Get())
+                    foreach (ManagementObject win32DiskPartition in partitions)
+                    using (win32DiskPartition)
                     {
                         if (win32DiskPartition != null)
                         {
-                            foreach (ManagementObject win32LogicalDisk in new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{win32DiskPartition["DeviceID"]}'}} WHERE AssocClass = Win32_LogicalDiskToPartition").Get())
+                            using (ManagementObjectSearcher logicalDiskSearcher = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{win32DiskPartition["DeviceID"]}'}} WHERE AssocClass = Win32_LogicalDiskToPartition"))
+                            using (ManagementObjectCollection logicalDisks = logicalDiskSearcher.Get())
+                            foreach (ManagementObject win32LogicalDisk in logicalDisks)
+                            using (win32LogicalDisk)
                             {
                                 if (win32LogicalDisk != null)
                                 {
-                                    ManagementObjectCollection.ManagementObjectEnumerator logicalDiskEnumerator = new ManagementObjectSearcher($"SELECT * FROM Win32_LogicalDisk WHERE DeviceID = '{win32LogicalDisk["DeviceID"]}'").Get().GetEnumerator();
+                                    using (ManagementObjectSearcher deviceSearcher = new ManagementObjectSearcher($"SELECT * FROM Win32_LogicalDisk WHERE DeviceID = '{win32LogicalDisk["DeviceID"]}'"))
+                                    using (ManagementObjectCollection devices = deviceSearcher.Get())
+                                    using (ManagementObjectCollection.ManagementObjectEnumerator logicalDiskEnumerator = devices.GetEnumerator())
+                                    {
                                     logicalDiskEnumerator.MoveNext();
-                                    ManagementObject logicalDisk = (ManagementObject)logicalDiskEnumerator.Current;
+                                    using (ManagementObject logicalDisk = (ManagementObject)logicalDiskEnumerator.Current)
                                     if (logicalDisk != null)
                                     {
                                         UInt32 driveType = Convert.ToUInt32(logicalDisk["DriveType"]);
@@ -163,10 +175,10 @@ namespace GardeNo.Win32
                                                 case 5: // CD-ROM
                                                     break;
                                                 default:
-                                                    if (!win32DiskDrive["Model"].ToString().ToLowerInvariant().Contains("FASP") &&
-                                                        !win32DiskDrive["Model"].ToString().ToLowerInvariant().Contains("Floppy") &&
-                                                        !win32DiskDrive["PNPDeviceID"].ToString().ToLowerInvariant().Contains("USB") &&
-                                                        !win32DiskDrive["PNPDeviceID"].ToString().ToLowerInvariant().Contains("SCSI"))
+                                                    if (!win32DiskDrive["Model"].ToString().ToLowerInvariant().Contains("fasp") &&
+                                                        !win32DiskDrive["Model"].ToString().ToLowerInvariant().Contains("floppy") &&
+                                                        !win32DiskDrive["PNPDeviceID"].ToString().ToLowerInvariant().Contains("usb") &&
+                                                        !win32DiskDrive["PNPDeviceID"].ToString().ToLowerInvariant().Contains("scsi"))
                                                     {
                                                         continue;
                                                     }
@@ -174,6 +186,7 @@ namespace GardeNo.Win32
                                             }
                                             return true;
                                         }
+                                    }
                                     }
                                 }
                             }
@@ -209,6 +222,10 @@ namespace GardeNo.Win32
             catch
             {
                 return (Int32)System.IO.DriveType.Unknown;
+            }
+            finally
+            {
+                mo.Dispose();
             }
         }
         
