@@ -73,7 +73,16 @@ namespace GardeNo.Win32
 				// Tweaks the ForegroundLockTimeout setting,
 				// calls SetForeground, then restores ForegroundLockTimeout.
 				IntPtr timeout = IntPtr.Zero;
-				WindowsFunctions.SystemParametersInfo(0x2000, 0, timeout, 0);
+				IntPtr timeoutBuffer = Marshal.AllocHGlobal(sizeof(int));
+				try
+				{
+					WindowsFunctions.SystemParametersInfo(0x2000, 0, timeoutBuffer, 0);
+					timeout = (IntPtr)Marshal.ReadInt32(timeoutBuffer);
+				}
+				finally
+				{
+					Marshal.FreeHGlobal(timeoutBuffer);
+				}
 				WindowsFunctions.SystemParametersInfo(0x2001, 0, dummy, 0x0002);
 				WindowsFunctions.BringWindowToTop(hWnd);
 				WindowsFunctions.SetForegroundWindow(hWnd);
