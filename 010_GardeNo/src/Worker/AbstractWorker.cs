@@ -392,7 +392,7 @@ namespace GardeNo.Worker
             WorkerStatus status = (WorkerStatus) GetWorkerStatus<WorkerStatus>().Clone();
             status.WorkerId = this.Id;
             status.WorkerRole = this._parentSettings == null ? null : this._parentSettings.Role;
-            _cachedWorkerStatus.WorkerTag = this._workerTag;
+            status.WorkerTag = this._workerTag;
             status.LastQueryTime = DateTime.Now;
             status.StopReason = StopReason;
 
@@ -525,7 +525,7 @@ namespace GardeNo.Worker
                 }
                 _stateChange.WaitForTrigger(true);
             }
-            return State.Value != WorkerState.Stopped && State.Value != WorkerState.Paused;
+            return State.Value != WorkerState.Stopped && State.Value != WorkerState.Paused && State.Value != WorkerState.Failed;
         }
 
         /// <summary>
@@ -557,7 +557,7 @@ namespace GardeNo.Worker
                 _stateChange.WaitForTrigger(true);
             }
 
-            return State.Value != WorkerState.Init;
+            return State.Value != WorkerState.Failed;
         }
 
         /// <summary>
