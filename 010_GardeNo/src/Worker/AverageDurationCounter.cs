@@ -92,7 +92,7 @@ namespace GardeNo.Worker
                 }
                 else
                 {
-                    return TimeSpan.FromTicks((long)((ulong)totalDuration.Ticks / work * perWork));
+                    return TimeSpan.FromTicks((long)((decimal)totalDuration.Ticks * perWork / work));
                 }
             }
         }
