@@ -71,6 +71,10 @@ namespace GardeNo.Worker.Error
                     exceptionSerialized = null;
                 }
             }
+            else if (exception == null)
+            {
+                exception = new ServerException(exceptionTypeName, exceptionToString);
+            }
         }
 
         /// <summary>
