@@ -108,8 +108,9 @@ namespace GardeNo.Worker
 					var currentWorker = parentWorker.GetWorker(i);
 					if (currentWorker != this)
 					{
-						// These handlers are never removed here, so repeated Initialize calls add
-						// another subscription each time.
+						// Remove any earlier subscription first, so repeated Initialize calls keep
+						// a single handler per sibling.
+						currentWorker.State.StateChanged -= OtherWorkerStateChanged;
 						currentWorker.State.StateChanged += OtherWorkerStateChanged;
 					}
 				}
@@ -170,6 +171,19 @@ namespace GardeNo.Worker
 
 		protected override void Finalize(Boolean failed)
 		{
+			// unregister from state change events of all other workers
+			var parentWorker = Parent as IManagerWorker;
+			if (parentWorker != null)
+			{
+				for (Int32 i = 0; i < parentWorker.CountWorkers(); i++)
+				{
+					var currentWorker = parentWorker.GetWorker(i);
+					if (currentWorker != this)
+					{
+						currentWorker.State.StateChanged -= OtherWorkerStateChanged;
+					}
+				}
+			}
 		}
 
 		#endregion
