@@ -287,7 +287,14 @@ namespace GardeNo.Worker.Progress
                 case WorkTask.TaskEvent.PROGESS:
                     // PROGESS events for tasks that are not in the map are dropped. The progress
                     // data are popped only for recorded tasks.
-                    if (currentWorkTasks.TryGetValue(workTask, out KeyValuePair<WorkTask, double> keyParent))
+                    bool isRecorded;
+                    KeyValuePair<WorkTask, double> keyParent;
+                    lock (this)
+                    {
+                        isRecorded = currentWorkTasks.TryGetValue(workTask, out keyParent);
+                    }
+
+                    if (isRecorded)
                     {
                         // The data layout used here is [0] run duration in ticks, [1] work done,
                         // [2] size change.
