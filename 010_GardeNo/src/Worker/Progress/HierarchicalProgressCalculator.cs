@@ -39,7 +39,7 @@ namespace GardeNo.Worker.Progress
         private readonly long[] totalWorkPerLevel;
         private readonly long[] currentWorkPerLevel;
         /// <summary>
-        /// A raw sum of all work ever added. It is never clamped or reduced by explicit sets.
+        /// A raw sum of all work ever added. It is never reduced by explicit sets.
         /// </summary>
         private long totalCurrentWork = 0;
         private int currentLevel;
@@ -206,8 +206,8 @@ namespace GardeNo.Worker.Progress
                 return;
             }
 
-            // Adding to an unknown (-1) total starts from -1. Example: -1 + 5 gives a total of 4.
-            SetTotalWork(level, totalWorkPerLevel[level] + totalWork);
+            // Adding to an unknown (-1) total starts from 0. Example: adding 5 to an unknown total gives 5.
+            SetTotalWork(level, Math.Max(0, totalWorkPerLevel[level]) + totalWork);
         }
 
         /// <summary>Sets the total work for this progress in the specific hierarchy level. Only positive values 
@@ -342,7 +342,7 @@ namespace GardeNo.Worker.Progress
                 currentWorkPerLevel[level] = newLevelCurrentWork;
 
                 // total current work is always raising independently of set work method
-                totalCurrentWork += work;
+                totalCurrentWork += setCurrentWork ? Math.Max(0, workIncrement) : work;
 
                 // return work to be added to super level
                 addedWork = workIncrement;
@@ -402,11 +402,11 @@ namespace GardeNo.Worker.Progress
             // and the current level is a finer granularity, then it doesnt make any difference
             progressMonitor.UpdateProgress += (progress, monitor, m)  =>
             {
-                // The returned value becomes the next call's lastCallWork, so each update replaces
+                // The returned increments are summed into lastCallWork, so each update replaces
                 // the monitor's previous contribution instead of adding to it.
                 if (progress >= 0 && work >= 0)
                 {
-                    lastCallWork = UpdateProgress(level, progress, work, lastCallWork);
+                    lastCallWork += UpdateProgress(level, progress, work, lastCallWork);
                 }
 
                 if (monitor != null)
@@ -511,9 +511,9 @@ namespace GardeNo.Worker.Progress
                 }
 
                 progress += progressInLevel * currentSubWorkProgress; // ratio for current level to overall/lastLevel
-                // A level total of 0 makes this ratio infinite. The deeper levels are then
-                // weighted by that value.
-                currentSubWorkProgress = currentSubWorkProgress / totalWorkPerLevel[i]; // ratio for next level
+                // A level total of 0 counts the level as complete, so the deeper levels are
+                // weighted by 0.
+                currentSubWorkProgress = totalWorkPerLevel[i] == 0 ? 0 : currentSubWorkProgress / totalWorkPerLevel[i]; // ratio for next level
             }
 
             return progress;
