@@ -373,6 +373,10 @@ namespace GardeNo.Worker.Progress
       {
         lock (this)
         {
+          if (m_operations.Values.Any(o => o.TotalWork < 0L))
+          {
+            return -1L;
+          }
           return m_operations.Values.Select(o => o.TotalWork).Sum();
         }
       }
@@ -385,7 +389,7 @@ namespace GardeNo.Worker.Progress
         lock (this)
         {
           // Sums the capped per-operation progress, not CurrentWork, which also includes size.
-          return m_operations.Values.Select(o => o.PlausibleTotalWork).Sum();
+          return m_operations.Values.Select(o => Math.Max(0L, o.PlausibleTotalWork)).Sum();
         }
       }
     }
@@ -611,8 +615,10 @@ namespace GardeNo.Worker.Progress
           }
 
           // Weights sum to 1 because the denominator is the sum of these same durations; if that
-          // sum is 0 the division yields NaN or infinity.
-          weight = ((double)operation.ExpectedRemainingDuration.Ticks) / operationTotalDurationTicks;
+          // sum is 0 each operation is weighted equally.
+          weight = operationTotalDurationTicks > 0.0
+            ? ((double)operation.ExpectedRemainingDuration.Ticks) / operationTotalDurationTicks
+            : 1.0 / m_operations.Count;
 
           downloadProgress += weight * progress;
         }
