@@ -43,9 +43,9 @@ namespace GardeNo.Worker.Progress
 
     protected override double CalculateProgress(IProgress currentProgress, out TimeSpan remaingingTime)
     {
-      remaingingTime = ProgressHelper.CalculateRemainingDurationSum(Workers.Select(e => e.ProgressCalculator));
+      remaingingTime = ProgressHelper.CalculateRemainingDurationSum(Workers.Where(e => e != null).Select(e => e.ProgressCalculator));
 
-      return ProgressHelper.CalculateProgress(Workers.Select(e => e.ProgressCalculator));
+      return ProgressHelper.CalculateProgress(Workers.Where(e => e != null).Select(e => e.ProgressCalculator));
     }
 
     protected virtual TimeSpan CalculateTypicalDuration()
