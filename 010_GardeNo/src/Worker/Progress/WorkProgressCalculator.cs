@@ -36,7 +36,7 @@ namespace GardeNo.Worker.Progress
       {
         // With a per-unit rate and a known positive total, the estimate is rate times total; 2 ms
         // per unit over 500 units gives 1 s.
-        return HasTypicalDurationSet && (TotalWork > 0) 
+        return (m_typicalDurationPerWork > TimeSpan.Zero) && (TotalWork > 0) 
                 ? TimeSpan.FromTicks(m_typicalDurationPerWork.Ticks * TotalWork)
                 : base.TypicalDuration;
       }
@@ -101,6 +101,8 @@ namespace GardeNo.Worker.Progress
       ArgumentChecker.CheckRange(totalSubWork, 0L, int.MaxValue);
       ArgumentChecker.CheckTrue(0.0d <= progress && progress <= 1.0d, "progress");
 
+      lock(this)
+      {
       long currentWork = CurrentWork;
 
       // !!!Vorsicht!!!: dieser Trick klappt nur, wenn der gesamte Bereich von Workern aufgeteilt wird, welche jeweils einen WorkProgressCalculator verwenden.
@@ -109,7 +111,8 @@ namespace GardeNo.Worker.Progress
       m_currentWork = currentWork - lastCallWork + (long)(progress * totalSubWork);
       // Returns the new running contribution for the sub-range, which the caller passes back as
       // lastCallWork.
-      return Math.Max(0L, m_currentWork - currentWork);
+      return (long)(progress * totalSubWork);
+      }
     }
 
     public IProgressMonitor CreateProgressMonitor(long work = -1)
