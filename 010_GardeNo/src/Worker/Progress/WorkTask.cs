@@ -470,13 +470,20 @@ namespace GardeNo.Worker.Progress
 			set
 			{
 				TaskInfo.TotalWork = value;
+				long previousWork = this.TaskInfo.Work;
 				// apply again, because the value can be less
-				this.Work = this.TaskInfo.Work;
+				this.Work = previousWork;
 				// Only when allowed does the parent budget follow the new total; otherwise
 				// ExternalWork scales Work into the fixed parent budget.
 				if (this.m_AllowChangeOfExternalTotalWork)
 				{
 					m_ExternalTotalWork = TaskInfo.TotalWork;
+				}
+				// When Work stayed the same, the fraction still changed with the new total.
+				if (previousWork == this.TaskInfo.Work)
+				{
+					ReportProgress();
+					NotifyProgress();
 				}
 			}
 		}
@@ -484,7 +491,7 @@ namespace GardeNo.Worker.Progress
 		/// <summary>
 		/// Gets the parent unit of computations.
 		/// </summary>
-		public long ExternalWork { get { return m_ExternalTotalWork * Work / TotalWork; } }
+		public long ExternalWork { get { return TotalWork == 0 ? m_ExternalTotalWork : m_ExternalTotalWork * Work / TotalWork; } }
 
 		/// <summary>
 		/// The remaining amount of units of computation, until the task is done.
@@ -577,9 +584,9 @@ namespace GardeNo.Worker.Progress
 		/// </returns>
 		private long HandleSubTaskBadged(double progress, long work, long old)
         {
-            // Both counts are limited to the int range although stored as long.
-            ArgumentChecker.CheckRange(old, 0, int.MaxValue, nameof(old));
-            ArgumentChecker.CheckRange(work, 0, int.MaxValue, nameof(work));
+            // Both counts are limited to the long range.
+            ArgumentChecker.CheckRange(old, 0, long.MaxValue, nameof(old));
+            ArgumentChecker.CheckRange(work, 0, long.MaxValue, nameof(work));
             ArgumentChecker.CheckTrue(0 <= progress && progress <= 1, nameof(progress));
             // The sub-task's share is rounded down, e.g. progress 0.25 of a 10 unit share gives 2.
             long oldBudged = (long)(progress * work);
