@@ -350,7 +350,7 @@ namespace GardeNo.Worker
                 value = 1;
             }
 			// factor < 1 and value == d // -> // value = d - 1
-			else if (factor < 1 && value == m_MaxDistance)
+			else if (factor < 1 && value == m_MaxDistance && m_MaxDistance > 0)
             {
                 // A factor below one stays under the maximum, e.g. 0.99 of 10 rounds to 10 and
                 // becomes 9. With a maximum of zero nothing is changed.
@@ -431,7 +431,9 @@ namespace GardeNo.Worker
             using (TextWriter writer = new StringWriter(builder))
             {
                 XmlSerializer s = new XmlSerializer(typeof(RubberBandConditionConfiguration));
-                s.Serialize(writer, this);
+                var copy = new RubberBandConditionConfiguration();
+                copy.CopyFrom(this);
+                s.Serialize(writer, copy);
                 // Closing the writer leaves the built text in the StringBuilder, which is read
                 // after the using block.
                 writer.Close();
