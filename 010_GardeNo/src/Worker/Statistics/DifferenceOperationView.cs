@@ -199,9 +199,9 @@ namespace GardeNo.Worker.Statistics
         // Caculate the average size in a given time
         public ulong GetAverageSizePerTime(TimeSpan time)
         {
-            // Dividing before multiplying truncates: for example Size 1000 over 3000 ticks gives 0
-            // per tick, so the result is 0 for any time. A Duration of zero ticks throws.
-            return (Size / (ulong)Duration.Ticks) * (ulong)time.Ticks;
+            // Multiplying before dividing keeps the fraction: for example Size 1000 over 3000 ticks
+            // and a time of 6000 ticks gives 2000. A Duration of zero ticks throws.
+            return (ulong)((decimal)Size * (ulong)time.Ticks / (ulong)Duration.Ticks);
         }
 
         #endregion
