@@ -53,7 +53,7 @@ namespace GardeNo.Worker.Statistics
 		/// XML-serialized.
 		/// </summary>
 		[NonSerialized]
-		private readonly IDictionary<string, DateRange> lastRecordedDurations = new Dictionary<string, DateRange>();
+		private IDictionary<string, DateRange> lastRecordedDurations = new Dictionary<string, DateRange>();
 		/// <summary>
 		/// The position of a name in this array is its operation index; values holds
 		/// MEASURES.Length entries per operation in the same order.
@@ -669,6 +669,10 @@ namespace GardeNo.Worker.Statistics
 			TimeSpan complementaryDuration = duration.Duration;
 			lock (this)
 			{
+				if (lastRecordedDurations == null)
+				{
+					lastRecordedDurations = new Dictionary<string, DateRange>();
+				}
 				lastRecordedDurations.TryGetValue(operation, out lastDuration);
 				if (lastDuration != null)
 				{
@@ -676,11 +680,9 @@ namespace GardeNo.Worker.Statistics
 					if (intersection != null)
 					{
 						// When the new range lies wholly inside the overlap, nothing is added and
-						// the stored range is dropped, so the next call has nothing to compare
-						// against.
+						// the stored range is kept for the next call to compare against.
 						if (intersection.Duration.Equals(duration.Duration))
 						{
-							lastDuration = null;
 							complementaryDuration = TimeSpan.Zero;
 						}
 						else
@@ -758,22 +760,35 @@ namespace GardeNo.Worker.Statistics
 
 		/// <summary>
 		/// Merges every measure of each operation in the other instance, optionally filtered by
-		/// name, and registers operations missing here. Reading from the other instance takes its
-		/// lock while this one is held.
+		/// name, and registers operations missing here. The other instance is read under its own
+		/// lock before this one is taken.
 		/// </summary>
 		public void Add(OperationStatisticsTO statistics, Predicate<string> operationFilter = null)
 		{
 			ArgumentChecker.CheckNotNull(statistics, "statistics");
-			lock (this)
+			var snapshot = new List<KeyValuePair<string, UInt64[]>>();
+			lock (statistics)
 			{
 				foreach (string operation in statistics.Operations)
 				{
 					if ((null == operationFilter) || operationFilter(operation))
 					{
+						var measured = new UInt64[MEASURES.Length];
 						foreach (OperationMeasure measure in MEASURES)
 						{
-							Add(operation, measure, statistics.Get(operation, measure));
+							measured[(int)measure] = statistics.Get(operation, measure);
 						}
+						snapshot.Add(new KeyValuePair<string, UInt64[]>(operation, measured));
+					}
+				}
+			}
+			lock (this)
+			{
+				foreach (var entry in snapshot)
+				{
+					foreach (OperationMeasure measure in MEASURES)
+					{
+						Add(entry.Key, measure, entry.Value[(int)measure]);
 					}
 				}
 			}
@@ -850,7 +865,14 @@ namespace GardeNo.Worker.Statistics
 		#region ICloneable Members
 		public object Clone()
 		{
-			return (OperationStatisticsTO)MemberwiseClone();
+			lock (this)
+			{
+				var clone = (OperationStatisticsTO)MemberwiseClone();
+				clone.values = (UInt64[])values.Clone();
+				clone.operations = (string[])operations.Clone();
+				clone.lastRecordedDurations = (lastRecordedDurations == null) ? new Dictionary<string, DateRange>() : new Dictionary<string, DateRange>(lastRecordedDurations);
+				return clone;
+			}
 		}
 		#endregion
 
@@ -865,7 +887,7 @@ namespace GardeNo.Worker.Statistics
 			{
 				return true;
 			}
-			return Object.Equals(other.values, this.values);
+			return this.operations.SequenceEqual(other.operations) && this.values.SequenceEqual(other.values);
 		}
 		#endregion IEquatable<OperationStatistics> Members
 
