@@ -350,11 +350,12 @@ namespace GardeNo.Worker.WorkItem
             // listeners, so a container does not report another container's items.
             if (workItem.Mark == 0 || workItem.Mark == this.mark)
             {
-                // The field is read twice, here and at the call, with no local copy. A removal on
-                // another thread between the two reads could leave the call with null.
-                if (this.workItemStateListener != null)
+                // The field is read once into a local copy, so a removal on another thread cannot
+                // leave the call with null.
+                Action<TWorkItem> listener = this.workItemStateListener;
+                if (listener != null)
                 {
-                    this.workItemStateListener(workItem);
+                    listener(workItem);
                 }
             }
         }
