@@ -389,12 +389,15 @@ namespace GardeNo.Worker.WorkItem
                 // wait for all remaining work items to be processed
                 if (!processResult[0])
                 {
-                    // This waits for the items that run in parallel. Items that stopped while
-                    // waiting are dispatched once more, and the result of that second dispatch is
-                    // not checked.
+                    // This waits for the items that run in parallel. Unfinished items are
+                    // dispatched once more only if no stop was raised while waiting, and a stop
+                    // from that second dispatch ends the run.
                     scope.Wait();
                     // check work items again
-                    DispatchWorkingPulledbackWorkItems(scope);
+                    if (!processResult[0] && !DispatchWorkingPulledbackWorkItems(scope))
+                    {
+                        processResult[0] = true;
+                    }
                 }
             }
 
