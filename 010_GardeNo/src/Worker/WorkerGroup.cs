@@ -37,13 +37,13 @@ namespace GardeNo.Worker
             ArgumentChecker.CheckNotNull(worker, "worker");
             lock(this)
             {
-                _list.Add(worker);
                 // A null or whitespace role adds the worker without a role. A role that is already
-                // taken makes Dictionary.Add throw after the worker has been added to the list.
+                // taken makes Dictionary.Add throw before the worker has been added to the list.
                 if(!string.IsNullOrWhiteSpace(role))
                 {
                     _roles.Add(role, worker);
                 }
+                _list.Add(worker);
             }
             // The callback runs outside the lock, so overrides can use the group without
             // deadlocking.
@@ -123,9 +123,12 @@ namespace GardeNo.Worker
         {
             get
             {
-                // The indexers, GetWorker, Count and the enumerator read without the lock used by
-                // Add.
-                return _list[index];
+                // The indexers, GetWorker, Count and the enumerator read under the lock used by
+                // Add; the enumerator walks a copy.
+                lock(this)
+                {
+                    return _list[index];
+                }
             }
         }
 
@@ -139,7 +142,10 @@ namespace GardeNo.Worker
             {
                 ArgumentChecker.CheckNotNull(role, "role");
                 // An unknown role throws KeyNotFoundException and does not return null.
-                return _roles[role];
+                lock(this)
+                {
+                    return _roles[role];
+                }
             }
         }
 
@@ -157,7 +163,10 @@ namespace GardeNo.Worker
             var testType = typeof(T);
             // The first worker in insertion order that has type T is returned. When none matches,
             // the result is null, which fails the cast for a non-nullable value type T.
-            return (T) ((object) _list.FirstOrDefault(testType.IsInstanceOfType));
+            lock(this)
+            {
+                return (T) ((object) _list.FirstOrDefault(testType.IsInstanceOfType));
+            }
         }
 
         /// <summary>
@@ -168,7 +177,10 @@ namespace GardeNo.Worker
         {
             get
             {
-                return _list.Count;
+                lock(this)
+                {
+                    return _list.Count;
+                }
             }
         }
 
@@ -177,7 +189,10 @@ namespace GardeNo.Worker
         /// </summary>
         public IEnumerator<IWorker> GetEnumerator()
         {
-            return _list.GetEnumerator();
+            lock(this)
+            {
+                return _list.ToList().GetEnumerator();
+            }
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
