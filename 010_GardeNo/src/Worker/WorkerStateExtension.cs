@@ -145,9 +145,9 @@ namespace GardeNo.Worker {
                 case WorkerState.FinishedSuccessful:
                 case WorkerState.FinishedWithErrors:
                 case WorkerState.Failed:
-                    // An Init or working other state replaces a terminal one, so
-                    // Failed.ActiveState(Init) returns Init.
-                    return otherState.IsTerminated() ? workerState : otherState;
+                    // Only a working other state replaces a terminal one, so
+                    // Failed.ActiveState(Init) returns Failed.
+                    return otherState.IsWorking() ? otherState : workerState;
 
                 default:
                     // Any state value not listed above is returned unchanged and ignores the other
