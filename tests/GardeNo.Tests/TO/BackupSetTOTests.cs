@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using GardeNo.HardlinkBackup.Engine.TO;
@@ -39,6 +40,18 @@ namespace GardeNo.Tests.TO
 
             Assert.Equal("2024_10", helper.CalculateBackupDirectoryName(new BackupSetTO("a", (string)null) { BackupDate = new DateTime(2024, 3, 4) }));
             Assert.Equal("2024_11", helper.CalculateBackupDirectoryName(new BackupSetTO("b", (string)null) { BackupDate = new DateTime(2024, 3, 11) }));
+        }
+
+        [Fact]
+        public void AnEqualSetIsFoundInASetOfSets()
+        {
+            // the backup-set deleter keeps its excluded sets in a HashSet (DeleteBackupTargetBackupSetsWorker)
+            var set = new BackupSetTO("2024-03-01", (string)null);
+            var excluded = new HashSet<BackupSetTO> { set };
+            var copy = (BackupSetTO)set.Clone();
+
+            Assert.Equal(set, copy);
+            Assert.True(excluded.Contains(copy));
         }
     }
 }
