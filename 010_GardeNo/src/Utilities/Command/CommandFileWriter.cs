@@ -170,6 +170,10 @@ namespace GardeNo.Utilities.Command
 
 			lock(this)
 			{
+				if (_offline)
+				{
+					return;
+				}
 				_offline = true;
 				_stream.Flush();
 				_stream.Close();
