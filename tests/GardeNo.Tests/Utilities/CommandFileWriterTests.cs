@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using System.Text;
+using GardeNo.Utilities.Command;
+using Xunit;
+
+namespace GardeNo.Tests.Utilities
+{
+    public class CommandFileWriterTests
+    {
+        [Fact]
+        public void ShellScriptLinksTheTargetToTheSource()
+        {
+            string script = Path.Combine(Path.GetTempPath(), "linkto-" + Guid.NewGuid().ToString("N") + ".sh");
+            try
+            {
+                var writer = new UnixShellCommandFileWriter();
+                writer.WriteCommand(ShellCommands.CreateSymbolicLink, "/srv/data/a.txt", "/srv/backup/a.txt");
+                writer.WriteCommand(ShellCommands.CreateDirectorySymbolicLink, "/srv/data/dir", "/srv/backup/dir");
+                writer.WriteToFile(script, Encoding.UTF8);
+
+                Assert.Equal(new[] { "echo_echo=\"echo\"", "ln -s -f \"/srv/data/a.txt\" \"/srv/backup/a.txt\"", "ln -s -f \"/srv/data/dir\" \"/srv/backup/dir\"" },
+                    File.ReadAllLines(script));
+            }
+            finally
+            {
+                File.Delete(script);
+            }
+        }
+    }
+}
