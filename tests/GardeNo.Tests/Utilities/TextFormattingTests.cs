@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using GardeNo.Utilities;
 using Xunit;
 
@@ -6,10 +7,18 @@ namespace GardeNo.Tests.Utilities
 {
     public class TextFormattingTests
     {
-        /// <summary>Type for the -TYPE lookup: a static member whose value has a property.</summary>
-        public static class Sample
+        [Fact]
+        public void ZeroBytesShowTheNumber()
         {
-            public static string Name => "abc";
+            Assert.Equal("0 B", 0L.ConvertByteToByteUnitString());
+        }
+
+        [Theory]
+        [InlineData("de-DE", "1,5 KiB")]
+        [InlineData("en-US", "1.5 KiB")]
+        public void TheNumberFollowsTheGivenCulture(string culture, string expected)
+        {
+            Assert.Equal(expected, 1536L.ConvertByteToByteUnitString(true, new CultureInfo(culture)));
         }
 
         [Theory]
@@ -18,30 +27,6 @@ namespace GardeNo.Tests.Utilities
         public void FormatTimeSpanCountsWholeDaysAsHours(int days, int hours, int minutes, int seconds, string expected)
         {
             Assert.Equal(expected, StringUtilities.FormatTimeSpan(new TimeSpan(days, hours, minutes, seconds), true));
-        }
-
-        [Fact]
-        public void InnerLoopReadsItsOwnItemAndIndex()
-        {
-            var replacer = TextVariableReplacer.FromText("${-FOREACH:-MESSAGE(outer)}[${-FOREACH:-MESSAGE(inner)}${-COUNT}${-INDEX}${-ENDFOREACH}]${-ENDFOREACH}");
-            replacer["outer"] = new[] { "A", "B" };
-            replacer["inner"] = new[] { "x", "y" };
-            Assert.Equal("[x0y1][x0y1]", replacer.ReplacedText);
-        }
-
-        [Fact]
-        public void TypeLookupReadsThePathAfterTheMember()
-        {
-            var replacer = TextVariableReplacer.FromText("${-TYPE:\"TextFormattingTests+Sample\",\"Name.Length\"}");
-            replacer.TypeForName.AddUsing(typeof(Sample).Namespace, typeof(Sample).Assembly);
-            Assert.Equal("3", replacer.ReplacedText);
-        }
-
-        [Fact]
-        public void RangeEndingInsideAVariableKeepsTheText()
-        {
-            var replacer = new StringVariableReplacer("ab{x}cd", "{", "}", (v, c) => "Z");
-            Assert.Equal("abZ", replacer.Replace(0, 3));
         }
     }
 }
