@@ -111,10 +111,10 @@ namespace GardeNo.Worker.Progress
 
       public void AddTotalWork(long work)
       {
-        var totalWork = TotalWork + work;
+        var totalWork = Math.Max(0L, TotalWork) + work;
 
-        // Adding to an unknown total (-1) or subtracting too much clamps to 0 instead of staying
-        // negative; for example -1 + 5 gives 4, but -1 - 3 gives 0.
+        // Adding to an unknown total (-1) starts from 0, and subtracting too much clamps to 0
+        // instead of staying negative; for example adding 5 to an unknown total gives 5.
         if (totalWork < 0)
         {
           SetTotalWork(0);
