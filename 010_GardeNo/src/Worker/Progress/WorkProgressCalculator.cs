@@ -59,7 +59,8 @@ namespace GardeNo.Worker.Progress
 
     public void AddTotalWork(long totalWork)
     {
-      TotalWork += totalWork;
+      // Adding to an unknown (-1) total starts from 0.
+      TotalWork = Math.Max(0L, TotalWork) + totalWork;
     }
 
     public long CurrentWork
