@@ -161,5 +161,15 @@ namespace GardeNo.Tests.Worker
             Assert.Equal(WorkerState.Failed, b.WorkerState);
             Assert.Equal(WorkerState.Failed, seq.WorkerState);
         }
+
+        [Theory]
+        [InlineData(WorkerState.Failed, WorkerState.Init, WorkerState.Failed)]
+        [InlineData(WorkerState.FinishedSuccessful, WorkerState.Init, WorkerState.FinishedSuccessful)]
+        [InlineData(WorkerState.Init, WorkerState.Failed, WorkerState.Failed)]
+        [InlineData(WorkerState.Failed, WorkerState.Running, WorkerState.Running)]
+        public void SummaryStatePrefersAnyWorkStateOverTheInitialOne(WorkerState state, WorkerState other, WorkerState expected)
+        {
+            Assert.Equal(expected, state.ActiveState(other));
+        }
     }
 }
