@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
@@ -77,6 +79,31 @@ namespace GardeNo.Tests.TO
             Assert.True(set.IsProtected); // managing mode Manual
             Assert.False(set.IsUnavailable);
             Assert.Single(BackupSetTO.FindAllBackupSets(root, null, false, null, false));
+        }
+
+        [Fact]
+        public void SetWrittenUnderADotTimeSeparatorKeepsItsDates()
+        {
+            // regional settings with "." between hours, minutes and seconds (as in Finnish)
+            CultureInfo saved = Thread.CurrentThread.CurrentCulture;
+            CultureInfo culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.DateTimeFormat.TimeSeparator = ".";
+            string directory = Path.Combine(root, "set");
+            BackupSetHbsTO written = CreateSet(directory);
+            Thread.CurrentThread.CurrentCulture = culture;
+            try
+            {
+                written.Write(directory);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = saved;
+            }
+
+            BackupSetHbsTO read = BackupSetHbsTO.Read(directory);
+            Assert.Equal(written.BackupDate, read.BackupDate.ToUniversalTime());
+            Assert.Equal(written.BackupSummary.StartTime, read.BackupSummary.StartTime);
+            Assert.Equal(written.BackupSummary.EndTime, read.BackupSummary.EndTime);
         }
 
         [Fact]
