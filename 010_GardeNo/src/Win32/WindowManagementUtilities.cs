@@ -18,8 +18,7 @@ namespace GardeNo.Win32
 		#region Static methods
 		public static WindowInfo[] ListTaskbarWindows()
 		{
-			var handles = TaskbarWindowEnumerator.GetTaskbarWindows();
-			return handles;
+			return TaskbarWindowEnumerator.GetTaskbarWindows();
 		}
 
 		/// <summary>
