@@ -385,15 +385,15 @@ namespace GardeNo.Threading
         }
 
         /// <summary>
-        /// Walks from the thread up its parent chain and returns the first RunDelegate found. erg
+        /// Walks from the thread up its parent chain and returns the first RunDelegate found. depth
         /// counts the levels: 1 is the creator itself. For example, if the delegate sits on the
-        /// grandparent, erg is 3, and the delegate is returned only when UseForSubSubThreads is
+        /// grandparent, depth is 3, and the delegate is returned only when UseForSubSubThreads is
         /// true.
         /// </summary>
         private static RunDelegateDelegate GetThreadRunDelegate(Thread thread)
         {
             int managedId = thread.ManagedThreadId;
-            int erg = 1;
+            int depth = 1;
             // The loop ends on the -1 of an entry with no parent, or as soon as an id has no live
             // entry. A cycle in parent links would not end it.
             lock (syncRoot)
@@ -404,12 +404,12 @@ namespace GardeNo.Threading
                 {
                     if (dataPerThread.RunDelegate != null)
                     {
-                        if (!dataPerThread.UseForSubSubThreads && erg > 1)
+                        if (!dataPerThread.UseForSubSubThreads && depth > 1)
                             return null;
                         return dataPerThread.RunDelegate;
                     }
                     managedId = dataPerThread.ParentManagedId;
-                    erg ++;
+                    depth ++;
                 }
                 else
                     return null;
