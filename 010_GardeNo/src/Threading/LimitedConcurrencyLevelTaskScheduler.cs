@@ -55,7 +55,7 @@ namespace GardeNo.Threading {
       ThreadPool.UnsafeQueueUserWorkItem(_ => {
         // Marks this pool thread as one of this scheduler's workers, which is the only place tasks
         // may be inlined.
-        here_is_thread = true;
+        is_worker_thread = true;
 
         try {
           while (true) {
@@ -82,13 +82,13 @@ namespace GardeNo.Threading {
             TryExecuteTask(item);
           } 
         } finally {
-          here_is_thread = false;
+          is_worker_thread = false;
         }
       }, null);
     }
 
     protected sealed override Boolean TryExecuteTaskInline(Task task, Boolean taskWasPreviouslyQueued) {
-      if (!here_is_thread) {
+      if (!is_worker_thread) {
         return false;
       }
 
@@ -143,7 +143,7 @@ namespace GardeNo.Threading {
         
 
     [ThreadStatic]
-    private static bool here_is_thread;
+    private static bool is_worker_thread;
 
     private readonly LinkedList<Task> list = new LinkedList<Task>();
     private readonly int main_max_degree_of_parallelism;
