@@ -21,7 +21,7 @@ namespace GardeNo.Net {
 		/// True means the current call is not being logged; thread-static because one instance
 		/// serves calls on many threads.
 		/// </summary>
-		[ThreadStatic] private static bool isBeforeInvoked;
+		[ThreadStatic] private static bool skipLogging;
 
 		private Regex filterOutRegex;
 		private readonly ThreadLocal<ITimingLogger> threadLocalTimingLogger;
@@ -69,7 +69,7 @@ namespace GardeNo.Net {
 		}
 
 		public void BeforeSendReply(ref Message reply, object correlationState) {
-			if (!isBeforeInvoked) {
+			if (!skipLogging) {
 				ITimingLogger timingLogger = threadLocalTimingLogger.Value;
 				// A null reply only replaces the pending log text and a fault reply is logged
 				// here; other replies are left to AfterCall.
@@ -88,15 +88,15 @@ namespace GardeNo.Net {
 				ITimingLogger timingLogger = threadLocalTimingLogger.Value;
 				Logger.Log(logLevel, "Calling service method {0} with {1}", operationName, StringUtilities.ArrayToString(inputs, ", "));
 				timingLogger.Restart("Executed service method");
-				isBeforeInvoked = false;
+				skipLogging = false;
 			} else {
-				isBeforeInvoked = true;
+				skipLogging = true;
 			}
 			return null;
 		}
 
 		public void AfterCall(string operationName, object[] outputs, object returnValue, object correlationState) {
-			if (!isBeforeInvoked) {
+			if (!skipLogging) {
 				ITimingLogger timingLogger = threadLocalTimingLogger.Value;
 				timingLogger.SetMessage("Executed service method {0} (return value: {1})", operationName, returnValue);
 				timingLogger.Log();
