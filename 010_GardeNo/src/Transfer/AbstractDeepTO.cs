@@ -503,19 +503,19 @@ namespace GardeNo.Transfer
         {
             IEnumerator enumerator1 = enum1.GetEnumerator();
             IEnumerator enumerator2 = enum2.GetEnumerator();
-            bool erg1 = true;
-            bool erg2 = true;
+            bool hasNext1 = true;
+            bool hasNext2 = true;
             try
             {
                 // The non-short-circuit & keeps the loop going while both enumerators still have
                 // items. The loop is exited through the returns inside.
-                while (erg1 & erg2)
+                while (hasNext1 & hasNext2)
                 {
-                    erg1 = enumerator1.MoveNext();
-                    erg2 = enumerator2.MoveNext();
-                    if (erg1 != erg2)
+                    hasNext1 = enumerator1.MoveNext();
+                    hasNext2 = enumerator2.MoveNext();
+                    if (hasNext1 != hasNext2)
                         return false;
-                    if (erg1 && !object.Equals(enumerator1.Current, enumerator2.Current))
+                    if (hasNext1 && !object.Equals(enumerator1.Current, enumerator2.Current))
                         return false;
                 }
                 return true;
