@@ -275,9 +275,9 @@ namespace GardeNo.Logging
             // Parses each part of the '|'-joined output of ToLogString, case-insensitively and
             // ignoring surrounding blanks. Unknown tokens, including the question-mark fallbacks,
             // are skipped rather than rejected.
-            foreach (string tmpStr in str.Split('|'))
+            foreach (string token in str.Split('|'))
             {
-                string checkStr = tmpStr.Trim().ToUpperInvariant();
+                string checkStr = token.Trim().ToUpperInvariant();
                 switch (checkStr)
                 {
                     case "NONE":
