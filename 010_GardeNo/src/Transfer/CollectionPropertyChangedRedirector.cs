@@ -147,9 +147,9 @@ namespace GardeNo.Transfer
             {
                 lock (changeRedirectors)
                 {
-                    foreach (PropertyChangedRedirector tmp in changeRedirectors)
+                    foreach (PropertyChangedRedirector redirector in changeRedirectors)
                     {
-                        tmp.Dispose();
+                        redirector.Dispose();
                     }
                     changeRedirectors.Clear();
                 }
