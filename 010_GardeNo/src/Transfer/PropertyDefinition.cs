@@ -111,15 +111,15 @@ namespace GardeNo.Transfer
                 // throws. The same name may still be used by a base type.
                 if (owningPropertyDefinitions.ContainsKey(owningType))
                 {
-                    PropertyDefinition[] tmp = owningPropertyDefinitions[owningType];
-                    if (tmp.Any((i) => i.PropertyName.Equals(propertyName)))
+                    PropertyDefinition[] ownedDefinitions = owningPropertyDefinitions[owningType];
+                    if (ownedDefinitions.Any((i) => i.PropertyName.Equals(propertyName)))
                     {
                         throw new ArgumentException($"Property '{propertyName}' has been already registered for type '{owningType}'!");
                     }
                     // The local index is the position in the owning type's array, assigned in
                     // registration order, e.g. the third definition registered for a type gets 2.
-                    localIndex = tmp.Length;
-                    owningPropertyDefinitions[owningType] = tmp.Add(this);
+                    localIndex = ownedDefinitions.Length;
+                    owningPropertyDefinitions[owningType] = ownedDefinitions.Add(this);
                 }
                 else
                 {
