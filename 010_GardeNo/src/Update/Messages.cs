@@ -55,8 +55,7 @@ namespace GardeNo.Update
 			messageTO.Title = title;
 			messageTO.Text = message;
 			messageTO.RepeatInterval = repeatInterval;
-			MessageTO msg = messageTO;
-			this.AddMessage(msg);
+			this.AddMessage(messageTO);
 		}
 
 		private void AddMessage(MessageTO msg)
