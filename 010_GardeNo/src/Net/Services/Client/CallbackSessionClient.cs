@@ -392,9 +392,7 @@ namespace GardeNo.Net.Services.Client
 			}
 
 			// Invoke method:
-			object result = targetType.InvokeMember(methodName, BindingFlags.InvokeMethod, null, target, parameters);
-
-			return ObjectToBytes(result);
+			return ObjectToBytes(targetType.InvokeMember(methodName, BindingFlags.InvokeMethod, null, target, parameters));
 		}
 
 		public byte[] GetObject(string objectId)
