@@ -80,8 +80,7 @@ namespace GardeNo.Component
 		/// </summary>
 		public bool HasService(Type type)
 		{
-			ComponentDefinition definition = componentDefinitionManager.GetUniqueImplementingComponentFor(type);
-			return (definition != null);
+			return componentDefinitionManager.GetUniqueImplementingComponentFor(type) != null;
 		}
 
 		public object GetService(Type type)
