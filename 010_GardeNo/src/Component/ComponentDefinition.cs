@@ -150,9 +150,7 @@ namespace GardeNo.Component
 
 			// Passing true makes GetType throw when the name does not resolve in that assembly,
 			// instead of returning null.
-			Type componentPartType = AssemblyHelper.GetAssembly().GetType(typeName, true);
-
-			AddComponentPart(componentPartType);
+			AddComponentPart(AssemblyHelper.GetAssembly().GetType(typeName, true));
 		}
 
 		/// <summary>
