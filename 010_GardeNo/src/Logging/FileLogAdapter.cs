@@ -492,9 +492,7 @@ namespace GardeNo.Logging
 			{
 				// The log directory is derived with PathUtilities.GetParentPath from the path of
 				// the per-user roaming-and-local configuration file.
-				String directory = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
-
-				return PathUtilities.GetParentPath(directory, false);
+				return PathUtilities.GetParentPath(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath, false);
 			}
 		}
 
