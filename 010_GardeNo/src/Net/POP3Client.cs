@@ -133,11 +133,11 @@ namespace GardeNo.Net
             int bytes = 0;
             do
             {
-                var buff2 = new byte[2];
-                int bytesData = ns.Read(buff2, 0, 1);
+                var readBuffer = new byte[2];
+                int bytesData = ns.Read(readBuffer, 0, 1);
                 if (bytesData != 1) break;
                 if (bytes == buff.Length) System.Array.Resize(ref buff, buff.Length * 2);
-                buff[bytes] = buff2[0];
+                buff[bytes] = readBuffer[0];
                 bytes++;
             } while (((char)buff[bytes - 1]) != '\n');
             return enc.GetString(buff, 0, bytes);
