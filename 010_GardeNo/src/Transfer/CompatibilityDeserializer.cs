@@ -145,9 +145,9 @@ namespace GardeNo.Transfer
                 // reader already.
                 try
                 {
-                    foreach (XmlDeserializationMethodDelegate tmp in xmlDeserializationMethods)
+                    foreach (XmlDeserializationMethodDelegate xmlDeserializationMethod in xmlDeserializationMethods)
                     {
-                        if (tmp(reader, instance))
+                        if (xmlDeserializationMethod(reader, instance))
                         {
                             result = true;
                             break;
@@ -172,11 +172,11 @@ namespace GardeNo.Transfer
             }
             if (xmlDeserializationFactories != null)
             {
-                foreach (XmlDeserializationFactoryDelegate tmpMethod in xmlDeserializationFactories)
+                foreach (XmlDeserializationFactoryDelegate xmlDeserializationFactory in xmlDeserializationFactories)
                 {
                     try
                     {
-                        T result = tmpMethod(reader, parameters);
+                        T result = xmlDeserializationFactory(reader, parameters);
                         // The first factory that does not throw wins, even if it returns null.
                         return result;
                     }
