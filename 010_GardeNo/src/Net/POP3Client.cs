@@ -85,8 +85,7 @@ namespace GardeNo.Net
             message.Bytes = pop3message.Bytes;
             message.Number = pop3message.Number;
 
-            string cmd = "RETR " + pop3message.Number + "\r\n";
-            SendCommand(cmd);
+            SendCommand("RETR " + pop3message.Number + "\r\n");
             string response = GetResponse();
             if (response.Substring(0, 3) != "+OK")
             {
@@ -108,8 +107,7 @@ namespace GardeNo.Net
 
         public void Delete(Pop3Message pop3message)
         {
-            string cmd = "DELE " + pop3message.Number + "\r\n";
-            SendCommand(cmd);
+            SendCommand("DELE " + pop3message.Number + "\r\n");
             string response = GetResponse();
             if (response.Substring(0, 3) != "+OK")
             {
