@@ -176,9 +176,8 @@ namespace GardeNo.Transfer
                 {
                     try
                     {
-                        T result = xmlDeserializationFactory(reader, parameters);
                         // The first factory that does not throw wins, even if it returns null.
-                        return result;
+                        return xmlDeserializationFactory(reader, parameters);
                     }
                     catch (Exception ex)
                     {
