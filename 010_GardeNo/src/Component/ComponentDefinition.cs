@@ -235,11 +235,11 @@ namespace GardeNo.Component
 				if (managedImplementations.ContainsKey(managedType))
 				{
 					Type[] implementorsOfManagedType = managedImplementations[managedType];
-					Type[] temp = new Type[implementorsOfManagedType.Length + 1];
+					Type[] extendedImplementors = new Type[implementorsOfManagedType.Length + 1];
 
-					Array.Copy(implementorsOfManagedType, temp, implementorsOfManagedType.Length);
-					temp[implementorsOfManagedType.Length] = componentType;
-					managedImplementations[managedType] = temp;
+					Array.Copy(implementorsOfManagedType, extendedImplementors, implementorsOfManagedType.Length);
+					extendedImplementors[implementorsOfManagedType.Length] = componentType;
+					managedImplementations[managedType] = extendedImplementors;
 				}
 				else
 					managedImplementations[managedType] = new Type[] {componentType};
