@@ -252,24 +252,24 @@ namespace GardeNo.Component
 		/// </summary>
 		public override string ToString()
 		{
-			StringBuilder temp = new StringBuilder();
+			StringBuilder result = new StringBuilder();
 			bool first = true;
 
-			temp.Append(GetType().Name + "(Id='");
-			temp.Append(id);
-			temp.Append("',ManagedTypes=[");
+			result.Append(GetType().Name + "(Id='");
+			result.Append(id);
+			result.Append("',ManagedTypes=[");
 
 			foreach (KeyValuePair<Type, Type[]> entry in managedImplementations)
 			{
 				if (first)
 					first = false;
 				else
-					temp.Append(',');
+					result.Append(',');
 
-				temp.Append(entry.Key.Name);
+				result.Append(entry.Key.Name);
 			}
 
-			temp.Append("],ComponentParts=[");
+			result.Append("],ComponentParts=[");
 			first = true;
 
 			foreach (Type type in componentParts)
@@ -277,14 +277,14 @@ namespace GardeNo.Component
 				if (first)
 					first = false;
 				else
-					temp.Append(',');
+					result.Append(',');
 
-				temp.Append(type.Name);
+				result.Append(type.Name);
 			}
 
-			temp.Append("])");
+			result.Append("])");
 
-			return temp.ToString();
+			return result.ToString();
 		}
 	}
 }

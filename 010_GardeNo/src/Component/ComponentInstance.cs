@@ -183,26 +183,26 @@ namespace GardeNo.Component
 		/// </summary>
 		public override string ToString()
 		{
-			StringBuilder temp = new StringBuilder();
+			StringBuilder result = new StringBuilder();
 			bool first = true;
 
-			temp.Append(GetType().Name + "(Id='");
-			temp.Append(componentDefinition.Id);
-			temp.Append("',ComponentTypeToComponentInstanceMap=[");
+			result.Append(GetType().Name + "(Id='");
+			result.Append(componentDefinition.Id);
+			result.Append("',ComponentTypeToComponentInstanceMap=[");
 
 			foreach (KeyValuePair<Type, object> entry in componentTypeToInstanceMap)
 			{
 				if (first)
 					first = false;
 				else
-					temp.Append(',');
+					result.Append(',');
 
-				temp.Append(entry.Value);
+				result.Append(entry.Value);
 			}
 
-			temp.Append("])");
+			result.Append("])");
 
-			return temp.ToString();
+			return result.ToString();
 		}
 	}
 }
