@@ -127,15 +127,15 @@ namespace GardeNo.Logging
 					// Adapters of neither kind contribute no levels. Example: a file adapter
 					// filtering Error|Warn plus a console adapter filtering Info give
 					// Error|Warn|Info, which is then masked by this adapter's own filter.
-					var l = (LogLevel.None);
+					var levels = (LogLevel.None);
 
 					foreach (var adapter in LogAdapters)
 						if (adapter is AbstractLogAdapter)
-							l |= ((AbstractLogAdapter)adapter).LogFilter.LogLevels;
+							levels |= ((AbstractLogAdapter)adapter).LogFilter.LogLevels;
 						else if (adapter is LogManagerLogAdapter)
-							l |= ((LogManagerLogAdapter)adapter).LogManager.LogFilter.LogLevels;
+							levels |= ((LogManagerLogAdapter)adapter).LogManager.LogFilter.LogLevels;
 
-					effectiveLogLevel = l;
+					effectiveLogLevel = levels;
 					effectiveLogLevelValid = true;
 				}
 				return (effectiveLogLevel & this.LogFilter.LogLevels);
@@ -191,8 +191,8 @@ namespace GardeNo.Logging
 			lock (syncRoot)
 			{
 				// Every installed adapter is disposed, not just detached.
-				foreach (var l in logAdapters)
-					l.Dispose();
+				foreach (var adapter in logAdapters)
+					adapter.Dispose();
 				logAdapters = new ILogAdapter[] { };
 				effectiveLogLevelValid = false;
 			}
