@@ -242,8 +242,8 @@ namespace GardeNo.Logging
 							// parts are fed to the selected error format.
 							if (m.Message.StartsWith(InstanceLogger.EXCEPTION_MARKER))
 							{
-								var ss = m.Message.Substring(InstanceLogger.EXCEPTION_MARKER.Length).Split('|');
-								return String.Format(logExceptionStackTrace, ss);
+								var parts = m.Message.Substring(InstanceLogger.EXCEPTION_MARKER.Length).Split('|');
+								return String.Format(logExceptionStackTrace, parts);
 							}
 							return m.Message;
 
