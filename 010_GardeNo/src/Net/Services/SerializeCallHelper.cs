@@ -46,14 +46,14 @@ namespace GardeNo.Net.Services {
 			ArgumentChecker.CheckNotNull(method.DeclaringType, nameof(method.DeclaringType));
 
 			// serialize all parameters
-			byte[][] p = new byte[((parameters == null) ? 0 : parameters.Length)][];
+			byte[][] serializedParameters = new byte[((parameters == null) ? 0 : parameters.Length)][];
 			if (parameters != null) {
 				for (int i = 0; i < parameters.Length; i++) {
-					p[i] = SerializeCallHelper.SerializeObject(parameters[i]);
+					serializedParameters[i] = SerializeCallHelper.SerializeObject(parameters[i]);
 				}
 			}
 			try {
-				return SerializeCallHelper.DeserializeObject(callMethod(method.DeclaringType.AssemblyQualifiedName, method.Name, p));
+				return SerializeCallHelper.DeserializeObject(callMethod(method.DeclaringType.AssemblyQualifiedName, method.Name, serializedParameters));
 			}
 			catch (FaultException<ExceptionFault> ex) {
 				throw ex.Detail.Exception;
