@@ -13,7 +13,7 @@ namespace GardeNo.Logging
         /// <summary>
         /// Constant that contains all Log-Levels.
         /// </summary>
-        public const LogLevel ALL = (LogLevel)(LogLevel.Debug | LogLevel.Timing | LogLevel.Info | LogLevel.Message | LogLevel.Warn | LogLevel.Error | LogLevel.Fatal);
+        public const LogLevel ALL = LogLevel.Debug | LogLevel.Timing | LogLevel.Info | LogLevel.Message | LogLevel.Warn | LogLevel.Error | LogLevel.Fatal;
 
         /// <summary>
         /// Constant that contains no Log-Level.
