@@ -18,7 +18,7 @@ namespace GardeNo.Logging
         /// <summary>
         /// Constant that contains no Log-Level.
         /// </summary>
-        public const LogLevel NONE = (LogLevel)0;
+        public const LogLevel NONE = LogLevel.None;
 
         /// <summary>
         /// Array that contains all Log-Levels.
