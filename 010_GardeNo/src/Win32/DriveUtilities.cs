@@ -98,7 +98,7 @@ namespace GardeNo.Win32
             // DriveType 4 is a network drive, the same value as System.IO.DriveType.Network; for
             // such drives ProviderName holds the UNC path of the mapped share, which becomes the
             // root.
-            if (DriveType == 4)
+            if (DriveType == (UInt32)System.IO.DriveType.Network)
                 return NetworkDrive;
 
             return driveLetter + Path.DirectorySeparatorChar.ToString();
@@ -171,8 +171,8 @@ namespace GardeNo.Win32
                                         {
                                             switch (driveType)
                                             {
-                                                case 2: // removable media
-                                                case 5: // CD-ROM
+                                                case (UInt32)System.IO.DriveType.Removable: // removable media
+                                                case (UInt32)System.IO.DriveType.CDRom: // CD-ROM
                                                     break;
                                                 default:
                                                     if (!win32DiskDrive["Model"].ToString().ToLowerInvariant().Contains("fasp") &&
