@@ -131,18 +131,18 @@ namespace GardeNo.Transfer
         {
             // MemberwiseClone shares the value array, so the clone gets its own array. Listeners
             // are cleared so that subscribers of the original do not receive the clone's events.
-            AbstractDeepTO erg = (AbstractDeepTO)MemberwiseClone();
+            AbstractDeepTO clone = (AbstractDeepTO)MemberwiseClone();
             if (propertyValues != null)
-                erg.propertyValues = new object[propertyValues.Length];
-            erg.ClearListeners();
+                clone.propertyValues = new object[propertyValues.Length];
+            clone.ClearListeners();
             foreach (PropertyDefinition propertyDefinition in PropertyDefinition.GetAllPropertyDefinitions(GetType()))
             {
                 object value = GetPropertyValue(propertyDefinition);
                 // Every value is cloned through ClonePropertyValue. Nested ICloneable values are
                 // deep-copied, and other values are shared by reference.
-                erg.SetPropertyValue(propertyDefinition, ClonePropertyValue(propertyDefinition, value));
+                clone.SetPropertyValue(propertyDefinition, ClonePropertyValue(propertyDefinition, value));
             }
-            return erg;
+            return clone;
         }
 
         /// <summary>Clone a property value</summary>
@@ -336,11 +336,11 @@ namespace GardeNo.Transfer
         /// <param name="propertyDefinition">Defines the property of the current instance the value should be retrieved for</param>
         protected T GetPropertyValue<T>(PropertyDefinition propertyDefinition)
         {
-            object erg = GetPropertyValue(propertyDefinition);
-            if (erg == null)
+            object value = GetPropertyValue(propertyDefinition);
+            if (value == null)
                 return default(T);
             // The cast throws if the stored value is not a T. It does not return null.
-            return (T)erg;
+            return (T)value;
         }
 
         /// <summary>Returns the current property value for the given property definition</summary>
