@@ -118,9 +118,9 @@ namespace GardeNo.Update
         /// </returns>
         public override string ToString()
         {
-            var sw = new StringBuilder();
+            var stringBuilder = new StringBuilder();
 
-            using (TextWriter textWriter = new StringWriter(sw))
+            using (TextWriter textWriter = new StringWriter(stringBuilder))
             {
                 // Start by making an array, since the XmlSerializer can not handle a list
                 var xmlSerializer = new XmlSerializer(typeof(NotificationEvent[]));
@@ -128,7 +128,7 @@ namespace GardeNo.Update
                 textWriter.Close();
             }
 
-            return StringUtilities.EncryptString(sw.ToString(), true);
+            return StringUtilities.EncryptString(stringBuilder.ToString(), true);
         }
 
         /// <summary>.
