@@ -30,8 +30,7 @@ namespace GardeNo.Net
             IErrorHandler handler = CreateInstance();
             foreach (ChannelDispatcherBase cdb in serviceHostBase.ChannelDispatchers)
             {
-                ChannelDispatcher cd = (ChannelDispatcher)cdb;
-                cd.ErrorHandlers.Add(handler);
+                ((ChannelDispatcher)cdb).ErrorHandlers.Add(handler);
             }
         }
 
