@@ -167,8 +167,7 @@ namespace GardeNo.Net
 			// factory is used and the instance is ignored.
 			if (callbackinstance != null && haveCallBack)
 			{
-				var context = new InstanceContext(callbackinstance);
-				factory = new DuplexChannelFactory<TServiceType>(context, binding, endpointAddress);
+				factory = new DuplexChannelFactory<TServiceType>(new InstanceContext(callbackinstance), binding, endpointAddress);
 			}
 			else
 			{
