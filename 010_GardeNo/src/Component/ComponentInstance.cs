@@ -112,8 +112,7 @@ namespace GardeNo.Component
 				// Init runs in part order, only after every part of the component has been wired.
 				foreach (Type componentPart in componentParts)
 				{
-					object instance = componentTypeToInstanceMap[componentPart];
-					IInitializable initializable = instance as IInitializable;
+					IInitializable initializable = componentTypeToInstanceMap[componentPart] as IInitializable;
 
 					if (initializable != null)
 						initializable.Init();
@@ -129,8 +128,7 @@ namespace GardeNo.Component
 				// indexer that finds a unique part type throws KeyNotFoundException.
 				foreach (Type componentType in componentDefinition.ComponentParts)
 				{
-					object componentImplementation = componentTypeToInstanceMap[componentType];
-					IDisposable disposable = componentImplementation as IDisposable;
+					IDisposable disposable = componentTypeToInstanceMap[componentType] as IDisposable;
 
 					if (disposable != null)
 						disposable.Dispose();
