@@ -13,7 +13,7 @@ namespace GardeNo.Net.Services.Server {
 		IncludeExceptionDetailInFaults = true
 		)]
 	public class CallbackSessionService : SessionService<ICallbackSessionClientCallback, object>, ICallbackSessionService {
-		#region [CallbackDistributedObjectService] ctor 
+		#region [CallbackSessionService] ctor 
 		public CallbackSessionService()
 			: base() {
 		}

@@ -15,16 +15,16 @@ namespace GardeNo.Net.Services.Server {
 		)]
 	public class SessionService<TCallbackType, TStoreType> : ISessionService {
 
-		#region [SessionServiceProxy] members 
+		#region [SessionService] members 
 		private readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
 		#endregion
-		#region [SessionServiceProxy] Events 
+		#region [SessionService] Events 
 		public event Action<string, object> SessionOpened;
 
 		public event Action<string, object> SessionDisposed;
 
 		#endregion
-		#region [SessionServiceProxy] public methods 
+		#region [SessionService] public methods 
 
 		/// <summary>
 		/// Override this method to discriminate client callbacks from each other.
