@@ -3,6 +3,6 @@ namespace GardeNo.Utilities
     public partial class MergeEnumerator<T>
     {
         /// <summary>State of an input enumerator (see the constructor).</summary>
-        private enum ei { Invalid, Valid, Old, Disposed }
+        private enum EnumeratorState { Invalid, Valid, Old, Disposed }
     }
 }
