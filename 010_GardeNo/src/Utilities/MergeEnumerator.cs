@@ -10,7 +10,7 @@ namespace GardeNo.Utilities
     {
         private readonly IEnumerator<T>[] enumerators;
         // States of input enumerators
-        private readonly EnumeratorState[] indices;
+        private readonly EnumeratorState[] states;
         private readonly IComparer<T> comparer;
 
         /// <summary>Creates a new instance.</summary>
@@ -23,12 +23,12 @@ namespace GardeNo.Utilities
             ArgumentChecker.CheckAllNotNull(enumerators, "enumerators");
             this.comparer = comparer;
             this.enumerators = enumerators;
-            this.indices = new EnumeratorState[enumerators.Length];
+            this.states = new EnumeratorState[enumerators.Length];
             for (Int32 i = 0; i < enumerators.Length; i++)
             {
                 // Invalid means not started yet, Valid means positioned but not yet yielded, Old
                 // means it holds the value just yielded, Disposed means exhausted.
-                indices[i] = EnumeratorState.Invalid;
+                states[i] = EnumeratorState.Invalid;
             }
         }
 
@@ -38,7 +38,7 @@ namespace GardeNo.Utilities
             for (Int32 i = 0; i < enumerators.Length; i++)
             {
                 enumerators[i].Dispose();
-                this.indices[i] = EnumeratorState.Disposed;
+                this.states[i] = EnumeratorState.Disposed;
             }
         }
 
@@ -50,23 +50,23 @@ namespace GardeNo.Utilities
             T commonValue = default(T);
             for (Int32 i = 0; i < this.enumerators.Length; i++)
             {
-                if (indices[i] != EnumeratorState.Disposed)
+                if (states[i] != EnumeratorState.Disposed)
                 {
-                    if (indices[i] == EnumeratorState.Invalid
-                        || indices[i] == EnumeratorState.Old)
+                    if (states[i] == EnumeratorState.Invalid
+                        || states[i] == EnumeratorState.Old)
                     {
                         // Only inputs that took part in the last yield, or have not started yet,
                         // are advanced; Valid ones keep their pending element.
                         if (enumerators[i].MoveNext())
                         {
-                            indices[i] = EnumeratorState.Valid;
+                            states[i] = EnumeratorState.Valid;
                         }
                         else
                         {
-                            indices[i] = EnumeratorState.Disposed;
+                            states[i] = EnumeratorState.Disposed;
                         }
                     }
-                    if (indices[i] != EnumeratorState.Disposed)
+                    if (states[i] != EnumeratorState.Disposed)
                     {
                         // Every input still holding an element is counted, so a pending one keeps
                         // the merge going; the first such input seeds the minimum.
@@ -82,18 +82,18 @@ namespace GardeNo.Utilities
             {
                 for (Int32 i = 0; i < this.enumerators.Length; i++)
                 {
-                    if (indices[i] != EnumeratorState.Invalid
-                        && indices[i] != EnumeratorState.Disposed)
+                    if (states[i] != EnumeratorState.Invalid
+                        && states[i] != EnumeratorState.Disposed)
                     {
                         // Equals, not the comparer, picks the inputs that are yielded; an input
                         // that the comparer rates equal but Equals does not stays pending.
                         if (Object.Equals(commonValue, enumerators[i].Current))
                         {
-                            indices[i] = EnumeratorState.Old;
+                            states[i] = EnumeratorState.Old;
                         }
                         else
                         {
-                            indices[i] = EnumeratorState.Valid;
+                            states[i] = EnumeratorState.Valid;
 
                         }
                     }
@@ -112,7 +112,7 @@ namespace GardeNo.Utilities
             for (Int32 i = 0; i < enumerators.Length; i++)
             {
                 enumerators[i].Reset();
-                indices[i] = EnumeratorState.Invalid;
+                states[i] = EnumeratorState.Invalid;
             }
         }
 
@@ -128,7 +128,7 @@ namespace GardeNo.Utilities
                 // before MoveNext or after the end.
                 for (Int32 i = 0; i < enumerators.Length; i++)
                 {
-                    if (indices[i] == EnumeratorState.Old)
+                    if (states[i] == EnumeratorState.Old)
                     {
                         return enumerators[i].Current;
                     }
