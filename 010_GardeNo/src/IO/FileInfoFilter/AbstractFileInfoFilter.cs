@@ -44,7 +44,7 @@ namespace GardeNo.IO.FileInfoFilter
 			}
 		}
 
-		protected virtual string CalculateGenericName() => (string) null;
+		protected virtual string CalculateGenericName() => null;
 
 		public virtual bool Applies(IFileInfo fileInfo, string fullName = null) => true;
 
@@ -57,7 +57,7 @@ namespace GardeNo.IO.FileInfoFilter
 		{
 			if (fileInfo == null)
 			{
-				return (IFileInfo) null;
+				return null;
 			}
 			if (fullName != null)
 			{
@@ -77,9 +77,9 @@ namespace GardeNo.IO.FileInfoFilter
 
 		public virtual IEnumerable<IFileInfoFilter> FindFilters(Predicate<IFileInfoFilter> filterFilter = null, bool traverseOnlyFiltered = false)
 		{
-			if (filterFilter == null || filterFilter((IFileInfoFilter) this))
+			if (filterFilter == null || filterFilter(this))
 			{
-				yield return (IFileInfoFilter) this;
+				yield return this;
 			}
 		}
 
@@ -87,7 +87,7 @@ namespace GardeNo.IO.FileInfoFilter
 		/// Shared by every filter type: maps an XML element name to the type that reads it. Group
 		/// filters use it to turn child elements back into filters.
 		/// </summary>
-		protected static readonly IDictionary<string, Type> xmlKnownTypes = (IDictionary<string, Type>) new Dictionary<string, Type>();
+		protected static readonly IDictionary<string, Type> xmlKnownTypes = new Dictionary<string, Type>();
 		protected virtual void ReadXml(XmlReader reader)
 		{
 			string attribute = reader.GetAttribute(StringStatics.XML_ATTRIBUTE_NAME);
@@ -97,7 +97,7 @@ namespace GardeNo.IO.FileInfoFilter
 			}
 			else
 			{
-				this.name = (string) null;
+				this.name = null;
 			}
 		}
 
@@ -129,7 +129,7 @@ namespace GardeNo.IO.FileInfoFilter
 			{
 				return false;
 			}
-			if (object.ReferenceEquals((object) this, obj))
+			if (object.ReferenceEquals(this, obj))
 			{
 				return true;
 			}
