@@ -164,7 +164,7 @@ namespace GardeNo.IO.FileInfoFilter
 				{
 					hitlist.AddExclude(this);
 				}
-				return (IFileInfo) null;
+				return null;
 			}
 			IFileInfoFilter[] myFilters;
 
@@ -181,7 +181,7 @@ namespace GardeNo.IO.FileInfoFilter
 					{
 						hitlist.AddExclude(this);
 					}
-					return (IFileInfo) null;
+					return null;
 				}
 			}
 			if (hitlist != null)
@@ -198,10 +198,10 @@ namespace GardeNo.IO.FileInfoFilter
 		/// </summary>
 		public override IEnumerable<IFileInfoFilter> FindFilters(Predicate<IFileInfoFilter> filterFilter = null, bool traverseOnlyFiltered = false)
 		{
-			bool yield = filterFilter == null || filterFilter((IFileInfoFilter) this);
+			bool yield = filterFilter == null || filterFilter(this);
 			if (yield)
 			{
-				yield return (IFileInfoFilter) this;
+				yield return this;
 			}
 			if (yield || !traverseOnlyFiltered)
 			{
@@ -299,14 +299,14 @@ namespace GardeNo.IO.FileInfoFilter
 			{
 				return false;
 			}
-			if (object.ReferenceEquals((object) this, obj))
+			if (object.ReferenceEquals(this, obj))
 			{
 				return true;
 			}
 			AbstractGroupFileInfoFilter abstractGroupFileInfoFilter = obj as AbstractGroupFileInfoFilter;
 			// Groups are equal only when their names match and their filters and metadata match in
 			// the same order.
-			return (abstractGroupFileInfoFilter != null && base.Equals((object) abstractGroupFileInfoFilter) && this.filters.ArrayEquals(abstractGroupFileInfoFilter.filters, false) && this.metadata.ArrayEquals(abstractGroupFileInfoFilter.metadata, false));
+			return (abstractGroupFileInfoFilter != null && base.Equals(abstractGroupFileInfoFilter) && this.filters.ArrayEquals(abstractGroupFileInfoFilter.filters, false) && this.metadata.ArrayEquals(abstractGroupFileInfoFilter.metadata, false));
 		}
 
 		/// <summary>
@@ -430,7 +430,7 @@ namespace GardeNo.IO.FileInfoFilter
 						}
 					}
 				}
-				childFilterStrings = (IList<ParsePosition>) new List<ParsePosition>();
+				childFilterStrings = new List<ParsePosition>();
 				// Parts are split from the start of the part list (after the name or the local divider).
 				subDivider = groupSeperator;
 				while (subDivider >= 0)
@@ -463,7 +463,7 @@ namespace GardeNo.IO.FileInfoFilter
 			{
 				localFilterString = null;
 				filterName = null;
-				childFilterStrings = (IList<ParsePosition>) null;
+				childFilterStrings = null;
 			}
 			return childFilterStrings;
 		}
