@@ -22,8 +22,8 @@ namespace GardeNo.IO.FileInfo
 			this.error = error;
 		}
 
-		private static readonly IFileAttributes tc = new FileAttributes();
-		public override IFileAttributes Attributes => tc;
+		private static readonly IFileAttributes defaultAttributes = new FileAttributes();
+		public override IFileAttributes Attributes => defaultAttributes;
 		public override bool HasError => true;
 
 		private readonly Exception error;
