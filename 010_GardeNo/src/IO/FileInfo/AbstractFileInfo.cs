@@ -311,8 +311,7 @@ namespace GardeNo.IO.FileInfo
 					// equal, so Equals returns true for them.
 					if ((Checksum != null) && (other.Checksum != null) && (Checksum.Length == other.Checksum.Length))
 					{
-						int cmpResult = CompareFileChecksums(Checksum, other.Checksum);
-						return cmpResult;
+						return CompareFileChecksums(Checksum, other.Checksum);
 					}
 
 					// if checksum not available, only length and time stamps will matter
@@ -466,8 +465,7 @@ namespace GardeNo.IO.FileInfo
 		public override int GetHashCode()
 		{
 			// Built from length only, since Equals tolerates time differences and may ignore the checksum.
-			int result = Length.GetHashCode();
-			return result;
+			return Length.GetHashCode();
 		}
 	}
 }
