@@ -177,8 +177,7 @@ namespace GardeNo.Utilities.Serialization
 			TK key = (TK)new XmlSerializer(keyType).Deserialize(reader);
 			TP value = (TP)new XmlSerializer(valueType).Deserialize(reader);
 			reader.ReadEndElement ();
-			var result = new KeyValuePair<TK, TP>(key, value);
-			return result;
+			return new KeyValuePair<TK, TP>(key, value);
 		}		
 		
 		private Type ReadType (XmlReader reader, string propertyName, Type abstractType) {
