@@ -716,8 +716,7 @@ namespace GardeNo.Utilities
 				{
 					if (state == ProgressMonitorTaskState.Initial || state == ProgressMonitorTaskState.Running)
 					{
-						var diff2 = DateTime.Now;
-						return diff2.Subtract(startTime);
+						return DateTime.Now.Subtract(startTime);
 					}
 					else
 					{
