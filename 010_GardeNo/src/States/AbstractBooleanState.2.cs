@@ -23,10 +23,10 @@ namespace GardeNo.States
                 	OnListenersAdded();
             }
             remove {
-                var wasEmpty = ListenerCount > 0;
+                var hadListeners = ListenerCount > 0;
                 ((AbstractState<bool>)this).StateChanged -= value;
 
-                if (wasEmpty && ListenerCount <= 0)
+                if (hadListeners && ListenerCount <= 0)
                 	OnListenersRemoved();
             }
         }

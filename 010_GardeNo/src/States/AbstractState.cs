@@ -50,10 +50,10 @@ namespace GardeNo.States
             remove {
                 // Holds whether listeners existed before removal; OnListenersRemoved fires only
                 // when the count drops to zero.
-                var wasEmpty = ListenerCount > 0;
+                var hadListeners = ListenerCount > 0;
                 RemoveStateChanged(value);
 
-                if (wasEmpty && ListenerCount <= 0)
+                if (hadListeners && ListenerCount <= 0)
                 	OnListenersRemoved();
             }
         }
@@ -100,10 +100,10 @@ namespace GardeNo.States
                 	OnListenersAdded();
             }
             remove {
-                var wasEmpty = ListenerCount > 0;
+                var hadListeners = ListenerCount > 0;
                 RemovePropertyChanged(value);
 
-                if (wasEmpty && ListenerCount <= 0)
+                if (hadListeners && ListenerCount <= 0)
                 	OnListenersRemoved();
             }
         }
