@@ -110,7 +110,7 @@ namespace GardeNo.IO.FileAccess {
                         }
 
                         using (FileStream targetOutput = fileAccessLocal.Open(cacheFile, FileMode.Create, System.IO.FileAccess.Write)) {
-                            sourceInput.AsyncCopyTo(targetOutput, 1024 * 1024, e => workedCallback != null && workedCallback(sourceLengthCopy, e));
+                            sourceInput.AsyncCopyTo(targetOutput, StreamExtension.DEFAULT_BUFFER_SIZE, e => workedCallback != null && workedCallback(sourceLengthCopy, e));
                         }
                     }
                 }
@@ -159,7 +159,7 @@ namespace GardeNo.IO.FileAccess {
                                 // Keep -1
                             }
 
-                            inFs.AsyncCopyTo(outputFile, 1024 * 1024, e => workedCallback != null && workedCallback(sourceLengthCopy, e));
+                            inFs.AsyncCopyTo(outputFile, StreamExtension.DEFAULT_BUFFER_SIZE, e => workedCallback != null && workedCallback(sourceLengthCopy, e));
                         }
                     }
                 }
