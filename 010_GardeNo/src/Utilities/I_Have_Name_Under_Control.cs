@@ -193,7 +193,7 @@ namespace GardeNo.Utilities
 		readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
 		readonly long finalParentWork;
 
-		long totalWork = -1;
+		long totalWork = ProgressMonitorConstants.UNKNOWN_WORK;
 		readonly IProgressSubTaskController progressSubTaskController;
 
 		ProgressMonitorTaskState state;
@@ -218,7 +218,7 @@ namespace GardeNo.Utilities
 
 			// Any negative total is normalized to -1, the single "unknown" marker tested
 			// throughout.
-			this.totalWork = totalWork < 0 ? -1 : totalWork;
+			this.totalWork = totalWork < 0 ? ProgressMonitorConstants.UNKNOWN_WORK : totalWork;
 			this.finalParentWork = finalParentWork < 0 ? -1 : finalParentWork;
 
 			state = ProgressMonitorTaskState.Started;
@@ -561,7 +561,7 @@ namespace GardeNo.Utilities
 			}
 			set
 			{
-				if (value < 0) totalWork = -1;
+				if (value < 0) totalWork = ProgressMonitorConstants.UNKNOWN_WORK;
 				else totalWork = value;
 				FireProgressChanged();
 			}
@@ -606,7 +606,7 @@ namespace GardeNo.Utilities
 						return TotalWork;
 					default:
 						// Worked already caps at the total; this check repeats the cap on reads.
-						if (totalWork != -1)
+						if (totalWork != ProgressMonitorConstants.UNKNOWN_WORK)
 						{
 							if (worked >= totalWork)
 							{
@@ -623,7 +623,7 @@ namespace GardeNo.Utilities
 
 		public bool IsTotalWorkTerminated
 		{
-			get { return !(totalWork == -1); }
+			get { return !(totalWork == ProgressMonitorConstants.UNKNOWN_WORK); }
 		}
 		#endregion
 		#region || Progress
@@ -635,7 +635,7 @@ namespace GardeNo.Utilities
 				lock (this)
 				{
 					// -1 means the total is unknown, so no fraction can be given.
-					if (totalWork == -1)
+					if (totalWork == ProgressMonitorConstants.UNKNOWN_WORK)
 					{
 						return -1.0;
 					}
@@ -767,7 +767,7 @@ namespace GardeNo.Utilities
 				{
 					// Without a known total no estimate is possible; MaxValue stands for unknown
 					// and RemainingTime maps it to TimeSpan.MaxValue.
-					if (TotalWork == -1) return DateTime.MaxValue;
+					if (TotalWork == ProgressMonitorConstants.UNKNOWN_WORK) return DateTime.MaxValue;
 					DateTime oldETA;
 					lock (this) oldETA = finishTime;
 					// The controller may smooth the estimate against the previous one; the result
@@ -799,7 +799,7 @@ namespace GardeNo.Utilities
 				state = ProgressMonitorTaskState.Running;
 
 				worked += amount;
-				if (totalWork != -1 && worked > totalWork)
+				if (totalWork != ProgressMonitorConstants.UNKNOWN_WORK && worked > totalWork)
 				{
 					worked = totalWork;
 				}
