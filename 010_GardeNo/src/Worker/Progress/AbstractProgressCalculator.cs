@@ -105,10 +105,9 @@ namespace GardeNo.Worker.Progress
 			}
 			set
 			{
-				var unitTestValue = TimeSpan.Zero;
 				// Zero is allowed and negative durations are rejected. The message placeholders
 				// are not filled in.
-				ArgumentChecker.CheckTrue(unitTestValue.CompareTo(value) <= 0,
+				ArgumentChecker.CheckTrue(TimeSpan.Zero.CompareTo(value) <= 0,
 				                          "Typical duration (={0}) must be greater than {1}");
 				this.typicalDuration = value;
 			}
