@@ -114,17 +114,17 @@ namespace GardeNo.IO.FileInfoFilter
             }
 
             PatternType patternType = isAlreadyRegex ? PatternType.Regex : PatternType.Wildcard;
-            var sizeFilter = new FullNamePatternFileInfoFilter(newname, isdirectory ? FileType.Directory | FileType.DirectoryJunction | FileType.DirectorySymbolicLink : FileType.File | FileType.FileHardlink | FileType.FileSymbolicLink, regexPattern, patternType);
+            var fullNameFilter = new FullNamePatternFileInfoFilter(newname, isdirectory ? FileType.Directory | FileType.DirectoryJunction | FileType.DirectorySymbolicLink : FileType.File | FileType.FileHardlink | FileType.FileSymbolicLink, regexPattern, patternType);
             foreach (var subfilterpart in subfilters)
             {
                 var subfilter = parseMethod(subfilterpart, true);
                 if (subfilter != null)
                 {
-                    sizeFilter.Add(subfilter);
+                    fullNameFilter.Add(subfilter);
                 }
             }
 
-            return sizeFilter;
+            return fullNameFilter;
         }
 
         /// <inheritdoc />
