@@ -415,8 +415,8 @@ namespace GardeNo.Utilities
         public static string GetHashValue(string message)
         {
             SHA1CryptoServiceProvider hasher = new SHA1CryptoServiceProvider();
-            var computerNameInBytes = new UnicodeEncoding().GetBytes(message);
-            return ToBase36String(hasher.ComputeHash(computerNameInBytes));
+            var messageBytes = new UnicodeEncoding().GetBytes(message);
+            return ToBase36String(hasher.ComputeHash(messageBytes));
         }
 
         public static byte[] FromBase36String(string inputString)
