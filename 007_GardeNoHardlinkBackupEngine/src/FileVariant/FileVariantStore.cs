@@ -292,19 +292,19 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				}
 				var fileVariantIndex = bEntryIndex[0];
 				var fileVariant = this[fileVariantIndex];
-				var isIsDirectoryEnterPreferred = fileVariant != null;
+				var isDirectoryEnterPreferred = fileVariant != null;
 				// Falls back to the finish index [1]. That is UNKNOWN_INDEX while the root is
 				// still open, and then the helper finds nothing.
-				if (!isIsDirectoryEnterPreferred) { fileVariantIndex = bEntryIndex[1]; }
+				if (!isDirectoryEnterPreferred) { fileVariantIndex = bEntryIndex[1]; }
 
-				fileVariantIndex = GetIndexForNameHelper(name, fileVariantIndex, isIsDirectoryEnterPreferred);
+				fileVariantIndex = GetIndexForNameHelper(name, fileVariantIndex, isDirectoryEnterPreferred);
 				if (fileVariantIndex == UNKNOWN_INDEX || fileVariantIndex == OUT_OF_CACHE_INDEX)
 				{
 					return fileVariantIndex;
 				}
 				if (this[fileVariantIndex].FullName.Equals(name))
 				{
-					if (isIsDirectoryEnterPreferred) {
+					if (isDirectoryEnterPreferred) {
 						return fileVariantIndex;
 					}
 					// A match found while walking finish entries is converted back to its enter
@@ -313,7 +313,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				}
 				// No directory matched exactly, so the name is taken as a direct file of the
 				// deepest matching directory.
-				return GetIndexForNameHelperNotFound(fileVariantIndex, PathUtilities.GetLastPathSegment(name), isIsDirectoryEnterPreferred);
+				return GetIndexForNameHelperNotFound(fileVariantIndex, PathUtilities.GetLastPathSegment(name), isDirectoryEnterPreferred);
 			}
 		}
 
@@ -322,7 +322,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 		/// contiguous, sorted by FileNameComparer, and sit just before the directory's finish
 		/// entry.
 		/// </summary>
-		private ulong GetIndexForNameHelperNotFound(ulong fileVariantIndex, string lastPathSegment, bool isIsDirectoryEnterPreferred)
+		private ulong GetIndexForNameHelperNotFound(ulong fileVariantIndex, string lastPathSegment, bool isDirectoryEnterPreferred)
 		{
 			IFileVariant fileVariant;
 			int currStart;
@@ -339,7 +339,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				ulong expectedStart;
 				// From the enter entry, skip every subdirectory pair and their files. Example:
 				// enter at 10 with 1 subdirectory holding 2 files gives 10 + 2 + 2 + 1 = 15.
-				if (isIsDirectoryEnterPreferred) {
+				if (isDirectoryEnterPreferred) {
 					expectedStart = fileVariantIndex + fileVariant.TotalSubDirsCount * 2 + fileVariant.TotalSubDirsFilesCount + 1;
 				}
 				else {
@@ -496,11 +496,11 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 		/// the searched name and moves to the next sibling otherwise. indexToTest remembers the
 		/// last directory descended into, so a miss can fall back to it as the parent of a file.
 		/// </summary>
-		private ulong GetIndexForNameHelper(string name, ulong fileVariantIndex, bool isIsDirectoryEnterPreferred)
+		private ulong GetIndexForNameHelper(string name, ulong fileVariantIndex, bool isDirectoryEnterPreferred)
 		{
 			var cache = this[fileVariantIndex];
 			var indexToTest = fileVariantIndex;
-			if (isIsDirectoryEnterPreferred)
+			if (isDirectoryEnterPreferred)
 			{
 				while (cache != null && cache.IsDirectory)
 				{
