@@ -183,8 +183,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 
 		public IFileVariantCursor CreateCursor()
 		{
-			var result = new FileVariantCursor(this);
-			return result;
+			return new FileVariantCursor(this);
 		}
 
 
