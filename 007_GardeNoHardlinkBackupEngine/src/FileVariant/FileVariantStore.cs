@@ -255,11 +255,11 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 		{
 			lock (this)
 			{
-				var result0 = GetChildIndices(GetIndexForName(name));
-				var result = new IFileVariant[result0.Length];
-				for (var t = 0; t < result0.Length; t++)
+				var childIndices = GetChildIndices(GetIndexForName(name));
+				var result = new IFileVariant[childIndices.Length];
+				for (var t = 0; t < childIndices.Length; t++)
 				{
-					result[t] = this[result0[t]];
+					result[t] = this[childIndices[t]];
 				}
 				return result;
 			}
