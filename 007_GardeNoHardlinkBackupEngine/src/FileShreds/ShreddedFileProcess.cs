@@ -268,13 +268,13 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 				// blocks are handed to the async scope. Disposing the scope in the finally block
 				// waits for them before the attributes and checksum are set.
 				for (int fileShredIndex = 0; fileShredIndex < source.ShredsCount; fileShredIndex++) {
-					FileShred						fsy							= source.GetFileShred(fileShredIndex);
-					multipleProgressMonitor.SubtaskWork		= fsy.Length;
+					FileShred						sourceShred							= source.GetFileShred(fileShredIndex);
+					multipleProgressMonitor.SubtaskWork		= sourceShred.Length;
 
-					IProgressMonitorTask				progressTask			= multipleProgressMonitor.StartTask(ShreddedFileHelper.PROGRESS_TASK_NAME, fsy.Length + 10, ShreddedFileHelper.PROGRESS_TASK_ORIGIN, fileShredIndex, ShreddedFileHelper.PROGRESS_TASK_SHREDORIGIN, ShredOrigin.Single, ShreddedFileHelper.PROGRESS_TASK_CHECKSUM, fsy.Checksum);
+					IProgressMonitorTask				progressTask			= multipleProgressMonitor.StartTask(ShreddedFileHelper.PROGRESS_TASK_NAME, sourceShred.Length + 10, ShreddedFileHelper.PROGRESS_TASK_ORIGIN, fileShredIndex, ShreddedFileHelper.PROGRESS_TASK_SHREDORIGIN, ShredOrigin.Single, ShreddedFileHelper.PROGRESS_TASK_CHECKSUM, sourceShred.Checksum);
 					try {
-						string								shredFileName			= shreddedFile.GetShredFileName(fsy.Checksum);
-						string								sourceShredFilePath		= source.GetShredFileName(fsy.Checksum);
+						string								shredFileName			= shreddedFile.GetShredFileName(sourceShred.Checksum);
+						string								sourceShredFilePath		= source.GetShredFileName(sourceShred.Checksum);
 
 						string								shreddedFilePath					= null;
 
@@ -282,13 +282,13 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 
 						bool								foundInternally			= false;
 
-						fileIndices				= shreddedFile.GetFileShredIndices(fsy.Checksum);
+						fileIndices				= shreddedFile.GetFileShredIndices(sourceShred.Checksum);
 						if (fileIndices.Length != 0) {
 							progressTask["fileShredIndex"]													= (fileIndices.Length != 0) ? fileIndices[0] : fileShredIndex;
 						} else {
 							foreach (IShreddedFile innerIndirectShreddedFile in innerIndirectShreddedFiles) {
-								if (innerIndirectShreddedFile.GetFileShred(out fileIndices, fsy.Checksum, fsy.Length) != null) {
-									sourceShredFilePath = innerIndirectShreddedFile.GetShredFileName(fsy.Checksum);
+								if (innerIndirectShreddedFile.GetFileShred(out fileIndices, sourceShred.Checksum, sourceShred.Length) != null) {
+									sourceShredFilePath = innerIndirectShreddedFile.GetShredFileName(sourceShred.Checksum);
 									shreddedFilePath	= innerIndirectShreddedFile.FilePath;
 									foundInternally		= true;
 
@@ -320,7 +320,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 							progressTask["fileShredIndex"]												= (fileIndices != null && fileIndices.Length != 0) ? fileIndices[0] : fileShredIndex;
 						}
 
-						FileShred							fileShred			= shreddedFile.InsertShred(fileShredIndex, fsy.Checksum, fsy.Length, foundInternally);
+						FileShred							fileShred			= shreddedFile.InsertShred(fileShredIndex, sourceShred.Checksum, sourceShred.Length, foundInternally);
 						ShredOrigin							shredOrigin			= fileShred.Origin;
 
 						progressTask[ShreddedFileHelper.PROGRESS_TASK_SHREDORIGIN]						= shredOrigin;
@@ -346,7 +346,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 								case ShredOrigin.Single: {
 									lock (fileShred) {
 										byte[]								data;
-										LoadShredData(this.FileAccessInfoWrite, sourceShredFilePath, fsy.Checksum, out data, true, progressTask);
+										LoadShredData(this.FileAccessInfoWrite, sourceShredFilePath, sourceShred.Checksum, out data, true, progressTask);
 
 										WriteShred(fileShredIndex, shredFileName, fileShred, data, true, progressTask);
 										progressTask.Finish();
@@ -364,7 +364,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 												// match. Otherwise loading is put off until linking
 												// has failed.
 												if (overrideVersionShredFileNameComputation) {
-													LoadShredData(this.FileAccessInfoWrite, sourceShredFilePath, fsy.Checksum, out data, true, progressTask);
+													LoadShredData(this.FileAccessInfoWrite, sourceShredFilePath, sourceShred.Checksum, out data, true, progressTask);
 												} else {
 													data									= null;
 												}
@@ -375,7 +375,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 												// from a file.
 												if (!DuplicateFileShredManaged(asyncFileShredIndex, shredFileName, sourceShredFilePath, fileShred, data, progressTask, false)) {
 													if (data == null) {
-														LoadShredData(this.FileAccessInfoWrite, sourceShredFilePath, fsy.Checksum, out data, true, progressTask);
+														LoadShredData(this.FileAccessInfoWrite, sourceShredFilePath, sourceShred.Checksum, out data, true, progressTask);
 													}
 													WriteShred(asyncFileShredIndex, shredFileName, fileShred, data, true, progressTask);
 												}
