@@ -190,11 +190,11 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 
 			// The checksum algorithm is passed only when Verify is set; the public string overload
 			// always adds Verify.
-			CopyResult		rcfsr	= outputStream.BlockWriteFile(filePath, GetFileShred, shreddedFile.Length, copyFileOptions.Includes(CopyFileOptions.Verify) ? FileAccessInfoWrite.CreateChecksumHashAlgorithm() : null, copyFileOptions.Includes(CopyFileOptions.Parallel), progressMonitor);
+			CopyResult		copyResult	= outputStream.BlockWriteFile(filePath, GetFileShred, shreddedFile.Length, copyFileOptions.Includes(CopyFileOptions.Verify) ? FileAccessInfoWrite.CreateChecksumHashAlgorithm() : null, copyFileOptions.Includes(CopyFileOptions.Parallel), progressMonitor);
 
 			// The rebuilt file's whole checksum must equal the stored one. A mismatch throws after
 			// the output has already been written.
-			if (!shreddedFile.ChecksumAsString.Equals(ShreddedFile.ChecksumToString(rcfsr.Checksum))) {
+			if (!shreddedFile.ChecksumAsString.Equals(ShreddedFile.ChecksumToString(copyResult.Checksum))) {
 				throw new Exception(string.Format("Checksum of decompressed file '{0}' is not equal to original one of '{1}'!", shreddedFile.ShreddedFilePath, filePath));
 			}
 		}
@@ -233,10 +233,10 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 			shreddedFile.Clear(blockLength);
 			// The whole-file checksum comes from the same pass that produces the blocks, so the
 			// file is read only once.
-			CopyResult				rcfsr					= stream.BlockReadFile(fsei.FilePath, shreddedFile.BlockLength, AddFileShred, FileAccessInfoWrite.CreateChecksumHashAlgorithm(), AsyncExecutionScope.GetMaxDegreeOfParallelism(-1), progressMonitor);
+			CopyResult				copyResult					= stream.BlockReadFile(fsei.FilePath, shreddedFile.BlockLength, AddFileShred, FileAccessInfoWrite.CreateChecksumHashAlgorithm(), AsyncExecutionScope.GetMaxDegreeOfParallelism(-1), progressMonitor);
 
 			shreddedFile.FileAttributesWritable.SetData(fsei.Attributes, fsei.CreationTime, fsei.ModificationTime, fsei.AccessTime, fsei.FileSystemSecurity);
-			shreddedFile.Checksum	= rcfsr.Checksum;
+			shreddedFile.Checksum	= copyResult.Checksum;
 		}
 
 
