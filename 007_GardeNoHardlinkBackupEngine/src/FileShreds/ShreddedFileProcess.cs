@@ -427,7 +427,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 		{
 			// The task weight is the block length plus 100: hashing reports 90 and the index
 			// update reports 10, and the rest is reported while the shred is written.
-			IProgressMonitorTask				shredProgressMonitorTask				= progressMonitor.StartTask(ShreddedFileHelper.PROGRESS_TASK_NAME, (long)(bufferLength + 100), ShreddedFileHelper.PROGRESS_TASK_SHREDINDEX, fileShredIndex);
+			IProgressMonitorTask				shredProgressMonitorTask				= progressMonitor.StartTask(ShreddedFileHelper.PROGRESS_TASK_NAME, bufferLength + 100, ShreddedFileHelper.PROGRESS_TASK_SHREDINDEX, fileShredIndex);
 			try {
 				// Each call creates its own hash algorithm because calls can run in parallel and a
 				// HashAlgorithm instance must not be used by two threads at once.
@@ -586,7 +586,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 
 		private bool WriteShred(int fileShredIndex, string shredFilePath, FileShred fileShred, byte[] data, bool verify, IProgressMonitorTask progressMonitorTask)
 		{
-			progressMonitorTask.SubtaskWork		= (long)fileShred.Length;
+			progressMonitorTask.SubtaskWork		= fileShred.Length;
 			CopyResult			fileCopyStatus	= this.FileAccessBasic.WriteAllBytes(shredFilePath, CopyFileOptions.Verify, data, fileShred.Length, progressMonitorTask);
 
 			// The checksum compare here ignores case, unlike the other checksum compares in this
@@ -618,9 +618,9 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 
 		private bool VerifyShredFileData(int fileShredIndex, string filePath, FileShred fileShred, byte[] data, int dataLength, bool throwOnFailure, IProgressMonitor progressMonitor)
 		{
-			IProgressMonitorTask				verifyTask							= progressMonitor.StartTask(ShreddedFileHelper.PROGRESS_TASK_VERIFY_NAME, (long)dataLength, ShreddedFileHelper.PROGRESS_TASK_ORIGIN, fileShredIndex, ShreddedFileHelper.PROGRESS_TASK_CHECKSUM, fileShred.Checksum, ShreddedFileHelper.PROGRESS_TASK_SHREDORIGIN, fileShred.Origin, ShreddedFileHelper.PROGRESS_TASK_SHREDFILENAME, filePath);
+			IProgressMonitorTask				verifyTask							= progressMonitor.StartTask(ShreddedFileHelper.PROGRESS_TASK_VERIFY_NAME, dataLength, ShreddedFileHelper.PROGRESS_TASK_ORIGIN, fileShredIndex, ShreddedFileHelper.PROGRESS_TASK_CHECKSUM, fileShred.Checksum, ShreddedFileHelper.PROGRESS_TASK_SHREDORIGIN, fileShred.Origin, ShreddedFileHelper.PROGRESS_TASK_SHREDFILENAME, filePath);
 
-			verifyTask.SubtaskWork				= (long)dataLength;
+			verifyTask.SubtaskWork				= dataLength;
 			bool								result								= VerifyShreddedDataCheck(filePath, data, dataLength, progressMonitor);
 
 			verifyTask.Finish();
