@@ -901,14 +901,14 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
                 var shredChecksum = reader.GetAttribute(w.kz(136432594));
                 ShredOrigin origin;
                 string origintext = reader.GetAttribute(w.kz(136436683));
-                bool shred = false;
+                bool shared = false;
                 if (origintext != null)
                 {
                     origin = (ShredOrigin) System.Enum.Parse(typeof (ShredOrigin), origintext);
-                    shred = origin == ShredOrigin.Shared || origin == ShredOrigin.SharedDuplicate;
+                    shared = origin == ShredOrigin.Shared || origin == ShredOrigin.SharedDuplicate;
                 }
 
-                AppendShred(shredChecksum, shredLength, shred);
+                AppendShred(shredChecksum, shredLength, shared);
                 if (reader.IsEmptyElement)
                 {
                     reader.Read();
