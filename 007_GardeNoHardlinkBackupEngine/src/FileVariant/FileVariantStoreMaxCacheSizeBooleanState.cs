@@ -48,11 +48,11 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant {
             this.Check();
         }
 
-        private void OnFileVariantChanged(IFileVariant fileVariant, FileVariantStore.IndexType indexType, ulong size) {
+        private void OnFileVariantChanged(IFileVariant fileVariant, FileVariantStore.IndexType indexType, ulong index) {
             this.Check();
         }
 
-        private void OnFileVariantStoreTrimmed(ulong size) {
+        private void OnFileVariantStoreTrimmed(ulong trimToIndex) {
             this.Check();
         }
 
