@@ -77,7 +77,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
                 {
                     // Falls back to Directory when the original file info is missing so that
                     // GetFileTypeIndex does not throw.
-                    FileType type = (FileType?) fileVariant.OriginalFileInfo?.FileType ?? FileType.Directory;
+                    FileType type = fileVariant.OriginalFileInfo?.FileType ?? FileType.Directory;
                     fileStatistics.AddSubDirectory(type, fileVariant.FileStatistics);
                 }
             }
