@@ -30,10 +30,10 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
         /// 18), 32 in total. For example, Changed has state index 4, so its count slot is 14 + 4*2
         /// = 22 and its size slot is 23.
         /// </summary>
-        private static readonly int COUNT_FILETYPES_SIZE = FILETYPES.Length * 2;
+        private static readonly int COUNT_FILETYPES_SIZE = FILETYPES.Length * COUNT_MEASURES;
 
-        private readonly ulong[] count = new ulong[COUNT_FILETYPES_SIZE + (FILECOMPARESTATES.Length * 2)];
-        private readonly ulong[] subcount = new ulong[COUNT_FILETYPES_SIZE + (FILECOMPARESTATES.Length * 2)];
+        private readonly ulong[] count = new ulong[COUNT_FILETYPES_SIZE + (FILECOMPARESTATES.Length * COUNT_MEASURES)];
+        private readonly ulong[] subcount = new ulong[COUNT_FILETYPES_SIZE + (FILECOMPARESTATES.Length * COUNT_MEASURES)];
 
         public void Clear()
         {
