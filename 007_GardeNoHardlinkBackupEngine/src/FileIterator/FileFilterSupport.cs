@@ -105,7 +105,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
             }
             // Each filter's file info result replaces the current one; a null result keeps the
             // previous info.
-            var originalFileInfo = fileInfo;
+            var resultFileInfo = fileInfo;
             foreach (var fileFilter in fileFilterList)
             {
                 // The directory flag comes from the file info as the chain started, not from any
@@ -115,15 +115,15 @@ namespace GardeNo.HardlinkBackup.Engine.FileIterator
                     string filteredName = fileFilter.GetFilteredName(root, name, fileInfo.FileType.IsDirectory());
                     if (filteredName != null)
                     {
-                        var filteredFileInfo = fileFilter.GetFilteredFileInfo(root, name, originalFileInfo, fileSystem);
-                        if (filteredFileInfo != null) originalFileInfo = filteredFileInfo;
+                        var filteredFileInfo = fileFilter.GetFilteredFileInfo(root, name, resultFileInfo, fileSystem);
+                        if (filteredFileInfo != null) resultFileInfo = filteredFileInfo;
                     }
                     // After an applying filter rejects the entry, the chain stops.
                     name = filteredName;
                     if (name == null) break;
                 }
             }
-            return originalFileInfo;
+            return resultFileInfo;
         }
 
         #endregion
