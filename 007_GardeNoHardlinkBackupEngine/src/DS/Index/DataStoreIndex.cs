@@ -169,11 +169,11 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
                                    // A listed version with no per-version record is dropped.
                                    // Survivors take their storage GUID and format from that
                                    // record.
-                                   FilesTableEntry srch = FilesTable(FilesTableEntry.CreateKey(e));
+                                   FilesTableEntry filesTableEntry = FilesTable(FilesTableEntry.CreateKey(e));
 
-                                   return srch == null
+                                   return filesTableEntry == null
                                               ? null
-                                              : e.ChangeStorage(srch.DataStoreGuid, srch.StorageFormat);
+                                              : e.ChangeStorage(filesTableEntry.DataStoreGuid, filesTableEntry.StorageFormat);
                                }
                               ).
                         Where(e => e != null && (length < 0 || e.Length == length)); ;
@@ -217,11 +217,11 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
                                   if (e == null)
                                       return null;
 
-                                  FilesTableEntry srch = FilesTable(FilesTableEntry.CreateKey(e));
+                                  FilesTableEntry filesTableEntry = FilesTable(FilesTableEntry.CreateKey(e));
 
-                                  return srch == null
+                                  return filesTableEntry == null
                                              ? null
-                                             : e.ChangeStorage(srch.DataStoreGuid, srch.StorageFormat);
+                                             : e.ChangeStorage(filesTableEntry.DataStoreGuid, filesTableEntry.StorageFormat);
                               }
                              ).
                        Where(e => e != null);
