@@ -283,17 +283,17 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
                     alias.DataStoreGuid, alias.StorageFormat & ~StorageFormat.Alias
                     );
 
-                FilesTableEntry o2 = FilesTable(FilesTableEntry.CreateKey(original));
+                FilesTableEntry originalEntry = FilesTable(FilesTableEntry.CreateKey(original));
 
-                if (o2 == null)
+                if (originalEntry == null)
                     return null;
 
                 // Alias chains are followed recursively. A cycle through several paths is not
                 // detected.
-                if (o2.StorageFormat.IsAlias())
-                    return ResolveAlias(o2.AsFileVersion());
+                if (originalEntry.StorageFormat.IsAlias())
+                    return ResolveAlias(originalEntry.AsFileVersion());
 
-                return o2.AsFileVersion();
+                return originalEntry.AsFileVersion();
             }
 
             return fileVersion;
