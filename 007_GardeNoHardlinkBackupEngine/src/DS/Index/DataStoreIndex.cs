@@ -446,8 +446,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
                 RemoveChecksum(fileVersion);
             }
 
-            string key2 = CreateFilesKey(fullName);
-            this.db.Remove(key2);
+            this.db.Remove(CreateFilesKey(fullName));
         }
 
         public FileVersionChangeResult AddUsedBy(FileVersion fileVersion, Guid backupSetId,
@@ -574,14 +573,12 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
 
             // Format "ticks?length?checksum" in hex. Unset fields stay empty, so length 255 with
             // time and checksum unset gives "?000000FF?".
-            string str =
+            return
                 ((fileVersion.VersionTime == DateTime.MinValue) ? string.Empty : fileVersion.VersionTime.Ticks.ToString("X8", CultureInfo.InvariantCulture)) +
                 '?' +
                 ((fileVersion.Length < 0) ? string.Empty : fileVersion.Length.ToString("X8")) +
                 '?' +
                 (fileVersion.Checksum == null ? string.Empty : fileVersion.ChecksumString);
-
-            return str;
         }
 
         private FileVersion ParseFileVersionTable(string fullName, string s)
@@ -617,13 +614,11 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
 
             // Format "path?ticks?length". The path comes first, so a '?' inside it would break the
             // split in ParseTable1.
-            string str =
+            return
                 fileVersion.FullName + '?' +
                 ((fileVersion.VersionTime == DateTime.MinValue) ? string.Empty : fileVersion.VersionTime.Ticks.ToString("X8", CultureInfo.InvariantCulture)) +
                 '?' +
                 ((fileVersion.Length < 0) ? string.Empty : fileVersion.Length.ToString("X8"));
-
-            return str;
         }
 
         private FileVersion ParseTable1(string s, byte[] checksum)
