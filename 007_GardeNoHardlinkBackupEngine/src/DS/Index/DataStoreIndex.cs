@@ -588,15 +588,15 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
 
             // Both '?' separators are required. The checksum part is taken as everything after the
             // second one.
-            int i1 = s.IndexOf('?');
-            int i2 = s.IndexOf('?', i1 + 1);
-            ArgumentChecker.CheckTrue(i1 >= 0 && i2 >= 0, "Invalid table entry");
+            int firstSeparator = s.IndexOf('?');
+            int secondSeparator = s.IndexOf('?', firstSeparator + 1);
+            ArgumentChecker.CheckTrue(firstSeparator >= 0 && secondSeparator >= 0, "Invalid table entry");
 
             return new FileVersion(
                        fullName,
-                       i1 < 1 ? DateTime.MinValue : new DateTime(long.Parse(s.Substring(0, i1), NumberStyles.HexNumber), DateTimeKind.Utc),
-                       i2 == i1 + 1 ? -1L : long.Parse(s.Substring(i1 + 1, i2 - i1 - 1), NumberStyles.HexNumber),
-                       i2 < s.Length - 1 ? s.Substring(i2 + 1) : null,
+                       firstSeparator < 1 ? DateTime.MinValue : new DateTime(long.Parse(s.Substring(0, firstSeparator), NumberStyles.HexNumber), DateTimeKind.Utc),
+                       secondSeparator == firstSeparator + 1 ? -1L : long.Parse(s.Substring(firstSeparator + 1, secondSeparator - firstSeparator - 1), NumberStyles.HexNumber),
+                       secondSeparator < s.Length - 1 ? s.Substring(secondSeparator + 1) : null,
                        repoRoot,
                        default(StorageFormat)
                    );
@@ -626,16 +626,16 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
             ArgumentChecker.CheckNotNull(checksum, "checksum");
             ArgumentChecker.CheckNotNull(s, "s");
 
-            int i1 = s.IndexOf('?');
+            int firstSeparator = s.IndexOf('?');
             // The search starts after the first '?', so an entry with only one separator fails the
             // check below.
-            int i2 = s.IndexOf('?', i1 + 1);
-            ArgumentChecker.CheckTrue(i1 >= 0 && i2 >= 0, "Invalid table entry");
+            int secondSeparator = s.IndexOf('?', firstSeparator + 1);
+            ArgumentChecker.CheckTrue(firstSeparator >= 0 && secondSeparator >= 0, "Invalid table entry");
 
             return new FileVersion(
-                       s.Substring(0, i1),
-                       i2 == i1 + 1 ? DateTime.MinValue : new DateTime(long.Parse(s.Substring(i1 + 1, i2 - i1 - 1), NumberStyles.HexNumber), DateTimeKind.Utc),
-                       i2 < s.Length - 1 ? long.Parse(s.Substring(i2 + 1), NumberStyles.HexNumber) : -1L,
+                       s.Substring(0, firstSeparator),
+                       secondSeparator == firstSeparator + 1 ? DateTime.MinValue : new DateTime(long.Parse(s.Substring(firstSeparator + 1, secondSeparator - firstSeparator - 1), NumberStyles.HexNumber), DateTimeKind.Utc),
+                       secondSeparator < s.Length - 1 ? long.Parse(s.Substring(secondSeparator + 1), NumberStyles.HexNumber) : -1L,
                        checksum,
                        repoRoot,
                        default(StorageFormat)
