@@ -127,16 +127,13 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 
         public static IEnumerable<IShreddedFile> GetAllFileVersionsAsShreddedFile(this DataStore dataStore, string fullName)
         {
-            // Held in a local so the lazy Select reads the store's FileAccess when it is
-            // enumerated.
-            DataStore store = dataStore;
             // Lazy: each shred file is read only while the sequence is enumerated, and versions
             // whose description cannot be read (null) are skipped.
             return
                 dataStore
                     .FindAllFileVersions(fullName, true)
                     .Where(e => e.GetAdditionalStorageFileExtension(false).Equals(SHREDDED_FILE_STORAGE_FILE_EXTENSION))
-                    .Select(e => ShreddedFile.Read(e.StorePath, store.FileAccess))
+                    .Select(e => ShreddedFile.Read(e.StorePath, dataStore.FileAccess))
                     .Where(e => e != null);
         }
 
