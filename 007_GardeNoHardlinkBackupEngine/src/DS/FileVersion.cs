@@ -132,7 +132,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 			// "<timestamp>_1A_<64 hex>.txt", or ".gz.hcr" instead of ".txt" when encrypted and
 			// compressed.
 			string fileName = string.Format(
-				"{1}_{2:X}_{3}.{4}",
+				FILEVERSION_NAME_PATTERN,
 				PathUtilities.GetFileName(fullName, false),
 				changeDate.ToString(TIMESTAMP_PATTERN, CULTURE_INFO_EN),
 				length,
@@ -385,7 +385,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 			streamName = PathUtilities.GetAlternativeDataStreamName(path, true, out file);
 
 			// check part separator
-			if (file.Length < FILEVERSION_NAME_START_LENGTH || file[FILEVERSION_NAME_START_LENGTH - 1] != '_')
+			if (file.Length < FILEVERSION_NAME_START_LENGTH || file[FILEVERSION_NAME_START_LENGTH - 1] != FILEVERSION_NAME_PART_SEPARATOR)
 			{
 				streamName = null;
 				return null;
