@@ -23,18 +23,18 @@ namespace GardeNo.HardlinkBackup.Engine.DS.Index
         {
             ArgumentChecker.CheckTrue(IsValidKey(key), "key");
             Key = key;
-            string[] k = key.Substring(KEY_PREFIX.Length).Split('?');
-            string[] v = value.Split('?');
-            FullName = string.Join("?", k, 0, k.Length - 3);
-            VersionTime = new DateTime(long.Parse(k[k.Length - 3], NumberStyles.HexNumber), DateTimeKind.Utc);
-            Length = long.Parse(k[k.Length - 2], NumberStyles.HexNumber);
-            Checksum = FileVersion.ParseChecksumString(k[k.Length - 1]);
-            DataStoreGuid = v[0];
-            StorageFormat = (StorageFormat)byte.Parse(v[1], CultureInfo.InvariantCulture);
-            OriginalName = v[2].Length == 0 ? null : v[2];
-            LastWriteTimeUtc = new DateTime(long.Parse(v[3], NumberStyles.HexNumber), DateTimeKind.Utc);
-            backupSetIds = v[4].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse).ToList();
-            alternativeDataStreamNames = v[5].Split(new[] { '*' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            string[] keyParts = key.Substring(KEY_PREFIX.Length).Split('?');
+            string[] valueParts = value.Split('?');
+            FullName = string.Join("?", keyParts, 0, keyParts.Length - 3);
+            VersionTime = new DateTime(long.Parse(keyParts[keyParts.Length - 3], NumberStyles.HexNumber), DateTimeKind.Utc);
+            Length = long.Parse(keyParts[keyParts.Length - 2], NumberStyles.HexNumber);
+            Checksum = FileVersion.ParseChecksumString(keyParts[keyParts.Length - 1]);
+            DataStoreGuid = valueParts[0];
+            StorageFormat = (StorageFormat)byte.Parse(valueParts[1], CultureInfo.InvariantCulture);
+            OriginalName = valueParts[2].Length == 0 ? null : valueParts[2];
+            LastWriteTimeUtc = new DateTime(long.Parse(valueParts[3], NumberStyles.HexNumber), DateTimeKind.Utc);
+            backupSetIds = valueParts[4].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse).ToList();
+            alternativeDataStreamNames = valueParts[5].Split(new[] { '*' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
         public FilesTableEntry(FileVersion fileVersion, string[] alternativeDataStreamNames, Guid[] backupSetIds)
