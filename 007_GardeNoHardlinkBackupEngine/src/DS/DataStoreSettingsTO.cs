@@ -244,8 +244,8 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 		{
 			// Gives the same XML as Write, which makes it useful for logging and comparing
 			// settings.
-			var x = new StringBuilder();
-			using (TextWriter writer = new StringWriter(x))
+			var builder = new StringBuilder();
+			using (TextWriter writer = new StringWriter(builder))
 			{
 				var serializer = new XmlSerializer(typeof(DataStoreSettingsTO));
 				serializer.Serialize(writer, this);
@@ -254,7 +254,7 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 				writer.Close();
 			}
 
-			return x.ToString();
+			return builder.ToString();
 		}
 	}
 }
