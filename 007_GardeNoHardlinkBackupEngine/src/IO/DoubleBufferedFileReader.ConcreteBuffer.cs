@@ -99,13 +99,13 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 					{
 						throw new IllegalStateException("A read operation is already pending.");
 					}
-					var idx0 = currentIndex < 0 ? 0 : currentIndex;
+					var previousIdx = currentIndex < 0 ? 0 : currentIndex;
 					var idx = currentIndex < 0 ? 0 : currentIndex ^ 1;
-					bufferNumbers[idx] = bufferNumbers[idx0] + step;
+					bufferNumbers[idx] = bufferNumbers[previousIdx] + step;
 					bufferLengths[idx] = -1;
 					// step counts whole blocks from the previous slot's offset. For example, with
 					// 4096-byte blocks, offset 8192 and step 1, the next offset is 12288.
-					var offset = fileOffsets[idx0] + (step * buffers[0].Length);
+					var offset = fileOffsets[previousIdx] + (step * buffers[0].Length);
 					fileOffsets[idx] = offset;
 					currentIndex = idx;
 					// currentIndex advances even when the end is reached, so the following
