@@ -169,7 +169,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 			}
 		}
 
-		public FileStream OpenRead(string path, FileShare share, CopyFileOptions copyFileOptions = (CopyFileOptions) 0, int bufferSize = -1)
+		public FileStream OpenRead(string path, FileShare share, CopyFileOptions copyFileOptions = CopyFileOptions.None, int bufferSize = -1)
 		{
 			return this.Open(path, FileMode.Open, System.IO.FileAccess.Read, share, copyFileOptions, bufferSize);
 		}
