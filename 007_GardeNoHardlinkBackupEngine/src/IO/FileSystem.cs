@@ -26,9 +26,9 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 		IFileAccessBasicRead, IFileAccess, IFileAccessBasic, IFileAccessAttributes, IFileAccessHardlink,
 		IFilesystemServices
 	{
-		private FileSystem(IFileSystemAccess e)
+		private FileSystem(IFileSystemAccess fileSystemAccess)
 		{
-			this.InstallFileSystemAccess(e);
+			this.InstallFileSystemAccess(fileSystemAccess);
 		}
 
 		public void InstallFileSystemAccess(IFileSystemAccess fileSystemAccess)
