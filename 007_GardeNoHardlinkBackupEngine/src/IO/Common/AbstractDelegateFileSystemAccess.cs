@@ -16,6 +16,8 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Common
 	/// </summary>
 	public abstract class AbstractDelegateFileSystemAccess : IFileSystemAccess
 	{
+		// Evaluated once per process. The symbolic link privilege is only requested when the
+		// OS is at least Vista, so older systems never ask for a privilege they do not have.
 		private static readonly bool ms_reallyUseVistaPrivileges = OSUtilities.IsOSAtLeastVista();
 
 		public const int DEFAULT_COPY_BUFFER_SIZE = 4096;
@@ -267,8 +269,6 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Common
 			// Read only after the call returns. If the target throws, the out parameter is never
 			// assigned, because the exception leaves the method first.
 			param4 = (T4) arguments[3];
-			// Evaluated once per process. The symbolic link privilege is only requested when the
-			// OS is at least Vista, so older systems never ask for a privilege they do not have.
 			return result;
 		}
 
