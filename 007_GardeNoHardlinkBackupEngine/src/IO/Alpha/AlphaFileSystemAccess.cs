@@ -319,17 +319,17 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Alpha
 
         public IVolumeInformation GetVolumeInformationFor(string path)
         {
-            var v = Volume.GetVolumeInfo(Volume.GetVolumePathName(path));
-            return new VolumeInformation(v.Name, v.FullPath, v.SerialNumber.ToString(), v.MaximumComponentLength, v.FileSystemName, v.CasePreservedNames,
-                v.CaseSensitiveSearch, v.Compression, v.NamedStreams, v.PersistentAcls, v.ReadOnlyVolume, v.SupportsEncryption, v.SupportsObjectIds,
-                v.SupportsReparsePoints, v.SupportsHardLinks, v.SupportsSparseFiles, v.UnicodeOnDisk, v.VolumeIsCompressed, v.VolumeQuotas);
+            var volume = Volume.GetVolumeInfo(Volume.GetVolumePathName(path));
+            return new VolumeInformation(volume.Name, volume.FullPath, volume.SerialNumber.ToString(), volume.MaximumComponentLength, volume.FileSystemName, volume.CasePreservedNames,
+                volume.CaseSensitiveSearch, volume.Compression, volume.NamedStreams, volume.PersistentAcls, volume.ReadOnlyVolume, volume.SupportsEncryption, volume.SupportsObjectIds,
+                volume.SupportsReparsePoints, volume.SupportsHardLinks, volume.SupportsSparseFiles, volume.UnicodeOnDisk, volume.VolumeIsCompressed, volume.VolumeQuotas);
         }
 
         public IDiskSpaceInfo GetDiskSpaceInfo(string path)
         {
-            var d = Volume.GetDiskFreeSpace(path);
-            return new DiskSpaceInfo(d.DriveName, d.FreeBytesAvailable, d.TotalNumberOfBytes, d.TotalNumberOfFreeBytes, d.SectorsPerCluster, d.BytesPerSector,
-                (int)d.NumberOfFreeClusters, d.TotalNumberOfClusters);
+            var diskSpace = Volume.GetDiskFreeSpace(path);
+            return new DiskSpaceInfo(diskSpace.DriveName, diskSpace.FreeBytesAvailable, diskSpace.TotalNumberOfBytes, diskSpace.TotalNumberOfFreeBytes, diskSpace.SectorsPerCluster, diskSpace.BytesPerSector,
+                (int)diskSpace.NumberOfFreeClusters, diskSpace.TotalNumberOfClusters);
         }
 
         [RequirePrivilege(PrivilegeAccess.Write)]
