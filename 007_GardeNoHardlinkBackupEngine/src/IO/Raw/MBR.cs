@@ -133,65 +133,65 @@ namespace GardeNo.HardlinkBackup.Engine.IO.Raw
       /// <summary>
       /// Receives one 16-byte table entry, not a whole sector.
       /// </summary>
-      internal Partition(byte[] sector)
+      internal Partition(byte[] entry)
         {
-        Sector=sector;
+        Entry=entry;
         }
-      private byte[] Sector {get; set;}
+      private byte[] Entry {get; set;}
 
       public Boolean Bootable
         {
-        get {return Sector[0]==0x80;}
+        get {return Entry[0]==0x80;}
         }
 
 
       public PartitionType PartitionType
         {
         // Type bytes not named in PartitionType still cast, giving an unnamed enum value.
-        get {return (PartitionType)Sector[4];}
+        get {return (PartitionType)Entry[4];}
         }
 
       public Byte StartHeads
         {
-        get {return Sector[1];}
+        get {return Entry[1];}
         }
 
       public Byte StartSectors
         {
-        get {return (Byte)(Sector[2] & 0x3F);}
+        get {return (Byte)(Entry[2] & 0x3F);}
         }
 
       public UInt16 StartCylinder
         {
         // The 10-bit cylinder takes its top two bits from bits 6-7 of byte 2. Example: byte 2 =
         // 0xC1 and byte 3 = 0x05 give StartSectors 1 and cylinder (0xC0 << 2) | 5 = 773.
-        get {return (UInt16)((Sector[2] & 0xC0) << 2 | Sector[3]);}
+        get {return (UInt16)((Entry[2] & 0xC0) << 2 | Entry[3]);}
         }
 
       public Byte EndHeads
         {
-        get {return Sector[5];}
+        get {return Entry[5];}
         }
 
       public Byte EndSectors
         {
-        get {return (Byte)(Sector[6] & 0x3F);}
+        get {return (Byte)(Entry[6] & 0x3F);}
         }
 
       public UInt16 EndCylinder
         {
-        get {return (UInt16)((Sector[6] & 0xC0) << 2 | Sector[7]);}
+        get {return (UInt16)((Entry[6] & 0xC0) << 2 | Entry[7]);}
         }
 
       public UInt32 StartSector
         {
         // Little-endian 32-bit LBA. Example: bytes 00 08 00 00 give 2048.
-        get {return (UInt32)(Sector[8] | (Sector[9] << 8) | (Sector[10] << 16) | (Sector[11] << 24));}
+        get {return (UInt32)(Entry[8] | (Entry[9] << 8) | (Entry[10] << 16) | (Entry[11] << 24));}
         }
 
       public UInt32 SectorLength
         {
-        get {return (UInt32)(Sector[12] | (Sector[13] << 8) | (Sector[14] << 16) | (Sector[15] << 24));}
+        get {return (UInt32)(Entry[12] | (Entry[13] << 8) | (Entry[14] << 16) | (Entry[15] << 24));}
         }
 
       public override string ToString()
