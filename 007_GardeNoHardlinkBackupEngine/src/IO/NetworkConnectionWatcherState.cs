@@ -28,7 +28,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
     public static readonly TimeSpan RECHECK_INTERVAL = TimeSpan.FromSeconds(30);
     private readonly SingleThreadTimer m_recheckTimer;
     private readonly HashSet<string> m_forbiddenProfileNames = new HashSet<string>();
-    private NetworkAdapterHelper.NetworkProfile[] m_offendingProfiles;
+    private NetworkAdapterHelper.NetworkProfile[] m_connectedProfiles;
 
     private StringParameters m_reasonParameters = new StringParameters("reasonParameters");
 
@@ -61,12 +61,12 @@ namespace GardeNo.HardlinkBackup.Engine.IO
       {
       try
         {
-        m_offendingProfiles=NetworkAdapterHelper.ListNetworkProfiles(null, true, false).Where(e => e.Connected).ToArray();
+        m_connectedProfiles=NetworkAdapterHelper.ListNetworkProfiles(null, true, false).Where(e => e.Connected).ToArray();
         // A profile is allowed when the walk from it up through Parent ends at null without
         // meeting a forbidden name. Example: forbidden {"Public"} and one connected "Office"
         // profile whose parent is "Public": the walk stops on "Public", so online is false and the
         // reason is RestrictedNetwork.
-        bool online= m_offendingProfiles.Any(e => {
+        bool online= m_connectedProfiles.Any(e => {
           while(e!=null && !m_forbiddenProfileNames.Contains(e.Name))
              {
              e=e.Parent;
@@ -77,10 +77,10 @@ namespace GardeNo.HardlinkBackup.Engine.IO
        
         if(!online)
           {
-          // Names every connected profile, since m_offendingProfiles holds all of them. No
+          // Names every connected profile, since m_connectedProfiles holds all of them. No
           // connected profile gives an empty list and the reason NotConnected.
-          m_reasonParameters["connectionProfiles"]=string.Join(", ", m_offendingProfiles.Select(e => e.Name));
-          m_reasonParameters["reason"]=m_offendingProfiles.Length==0?"NotConnected":"RestrictedNetwork";
+          m_reasonParameters["connectionProfiles"]=string.Join(", ", m_connectedProfiles.Select(e => e.Name));
+          m_reasonParameters["reason"]=m_connectedProfiles.Length==0?"NotConnected":"RestrictedNetwork";
           }
         return online;
         }
