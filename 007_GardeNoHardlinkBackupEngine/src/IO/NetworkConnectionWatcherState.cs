@@ -80,7 +80,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
           // Names every connected profile, since m_connectedProfiles holds all of them. No
           // connected profile gives an empty list and the reason NotConnected.
           m_reasonParameters["connectionProfiles"]=string.Join(", ", m_connectedProfiles.Select(e => e.Name));
-          m_reasonParameters["reason"]=m_connectedProfiles.Length==0?"NotConnected":"RestrictedNetwork";
+          m_reasonParameters["reason"]=m_connectedProfiles.Length==0?"NotConnected":STOP_REASON_FORBIDDEN_NETWORK_PROFILE;
           }
         return online;
         }
