@@ -230,24 +230,24 @@ namespace GardeNo.HardlinkBackup.Engine.IO
         {
             get
             {
-                string x;
+                string sddl;
                 if (securityInfo != null)
                 {
                     try
                     {
                         // Owner, group and access go into the SDDL string; a failure returns null
                         // instead of throwing, so serialization and ToString keep working.
-                        x = securityInfo.GetSecurityDescriptorSddlForm(COPY_ACL_SECTIONS);
+                        sddl = securityInfo.GetSecurityDescriptorSddlForm(COPY_ACL_SECTIONS);
                     }
                     catch
                     {
-                        x = null;
+                        sddl = null;
                     }
                 }
                 else
                     return null;
 
-                return x;
+                return sddl;
             }
 
             set
