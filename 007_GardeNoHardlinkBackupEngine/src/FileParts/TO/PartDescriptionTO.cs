@@ -45,7 +45,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileParts.TO
         {
             get
             {
-                return ((string)(base.GetPropertyValue<string>(PartDescriptionTO.CHECKSUM_PROPERTY)));
+                return base.GetPropertyValue<string>(PartDescriptionTO.CHECKSUM_PROPERTY);
             }
             set
             {
@@ -59,7 +59,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileParts.TO
         {
             get
             {
-                return ((long)(base.GetPropertyValue<long>(PartDescriptionTO.LENGTH_PROPERTY)));
+                return base.GetPropertyValue<long>(PartDescriptionTO.LENGTH_PROPERTY);
             }
             set
             {
@@ -73,7 +73,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileParts.TO
         {
             get
             {
-                return ((PartOrigin)(base.GetPropertyValue<PartOrigin>(PartDescriptionTO.ORIGIN_PROPERTY)));
+                return base.GetPropertyValue<PartOrigin>(PartDescriptionTO.ORIGIN_PROPERTY);
             }
             set
             {
