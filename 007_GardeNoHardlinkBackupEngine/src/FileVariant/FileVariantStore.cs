@@ -616,8 +616,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 					{
 						return IndexType.DirectoryEnterIndex;
 					}
-					var step0 = index + cache.TotalSubDirsCount * 2 + cache.DirectFilesCount + cache.TotalSubDirsFilesCount + 1;
-					var finishedCache = this[step0];
+					var finishIndex = index + cache.TotalSubDirsCount * 2 + cache.DirectFilesCount + cache.TotalSubDirsFilesCount + 1;
+					var finishedCache = this[finishIndex];
 					if (finishedCache != null && finishedCache.IsDirectory && Object.Equals(finishedCache.FullName, cache.FullName))
 					{
 						return IndexType.DirectoryEnterIndex;
@@ -663,8 +663,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				{
 					return directoryIndex;
 				}
-				var step0 = directoryIndex + cache.TotalSubDirsCount * 2 + cache.DirectFilesCount + cache.TotalSubDirsFilesCount + 1;
-				var finishedCache = this[step0];
+				var finishIndex = directoryIndex + cache.TotalSubDirsCount * 2 + cache.DirectFilesCount + cache.TotalSubDirsFilesCount + 1;
+				var finishedCache = this[finishIndex];
 				if (finishedCache != null && finishedCache.IsDirectory && Object.Equals(finishedCache.FullName, cache.FullName))
 				{
 					return directoryIndex;
