@@ -427,11 +427,11 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				{
 					return current - fileVariant.DirectFilesCount - 1;
 				}
-				var result0 = current - fileVariant.DirectFilesCount - 1;
-				var firstSubdir = this[result0];
+				var lastChildIndex = current - fileVariant.DirectFilesCount - 1;
+				var firstSubdir = this[lastChildIndex];
 				// An entry with this directory's own name is its enter entry, which means there
 				// are no subdirectories.
-				return firstSubdir == null || !firstSubdir.IsDirectory || fileVariant.FullName.Equals(firstSubdir.FullName) ? UNKNOWN_INDEX : result0;
+				return firstSubdir == null || !firstSubdir.IsDirectory || fileVariant.FullName.Equals(firstSubdir.FullName) ? UNKNOWN_INDEX : lastChildIndex;
 			}
 		}
 
@@ -452,13 +452,13 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				var parentName = fileVariant.ParentName;
 				// Example: enter at 10 with 1 subdirectory, 2 files inside it and 3 direct files
 				// gives 10 + 2 + 3 + 2 + 2 = 19.
-				var step1 = current + fileVariant.TotalSubDirsCount * 2 + fileVariant.DirectFilesCount + fileVariant.TotalSubDirsFilesCount + 2;
-				fileVariant = this[step1];
+				var nextSiblingIndex = current + fileVariant.TotalSubDirsCount * 2 + fileVariant.DirectFilesCount + fileVariant.TotalSubDirsFilesCount + 2;
+				fileVariant = this[nextSiblingIndex];
 				if (fileVariant == null || !fileVariant.IsDirectory || !Object.Equals(fileVariant.ParentName, parentName))
 				{
 					return UNKNOWN_INDEX;
 				}
-				return step1;
+				return nextSiblingIndex;
 			}
 		}
 
@@ -475,18 +475,18 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				var parentName = fileVariant.ParentName;
 				// The same span counted backwards from a finish entry. It is checked first so that
 				// the unsigned subtraction cannot wrap below zero.
-				var step1 = fileVariant.TotalSubDirsCount * 2 + fileVariant.DirectFilesCount + fileVariant.TotalSubDirsFilesCount + 2;
-				if (step1 > current)
+				var siblingSpan = fileVariant.TotalSubDirsCount * 2 + fileVariant.DirectFilesCount + fileVariant.TotalSubDirsFilesCount + 2;
+				if (siblingSpan > current)
 				{
 					return OUT_OF_CACHE_INDEX;
 				}
-				var result0 = current - step1;
-				fileVariant = this[result0];
+				var previousSiblingIndex = current - siblingSpan;
+				fileVariant = this[previousSiblingIndex];
 				if (fileVariant == null || !fileVariant.IsDirectory || !Object.Equals(fileVariant.ParentName, parentName))
 				{
 					return UNKNOWN_INDEX;
 				}
-				return result0;
+				return previousSiblingIndex;
 			}
 		}
 
