@@ -1013,12 +1013,12 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 						((DirectoryFileVariant)LastDirInWork).BeforeNewChild(fileVariant);
 					}
 					_fileVariantCache.Add(fileVariant);
-					var stopDetection = GetIndexForCachePosition(_fileVariantCache.Count - 1);
+					var finishIndex = GetIndexForCachePosition(_fileVariantCache.Count - 1);
 					if (_rootDirsOfStartIndex.ContainsKey(fileVariant.FullName))
 					{
-						_rootDirsOfStartIndex[fileVariant.FullName][1] = stopDetection;
+						_rootDirsOfStartIndex[fileVariant.FullName][1] = finishIndex;
 					}
-					currentIndex = stopDetection;
+					currentIndex = finishIndex;
 					isDirectoryEnter = false;
 				}
 				else
