@@ -367,12 +367,12 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				while (currStart <= currEnd)
 				{
 					currMid = currStart + (currEnd - currStart) / 2;
-					var mapping = FileNameComparer.CompareFileNames(_fileVariantCache[currMid].Name, lastPathSegment);
-					if (mapping == 0)
+					var comparison = FileNameComparer.CompareFileNames(_fileVariantCache[currMid].Name, lastPathSegment);
+					if (comparison == 0)
 					{
 						return GetIndexForCachePosition(currMid);
 					}
-					else if (mapping < 0) {
+					else if (comparison < 0) {
 						currStart = currMid + 1;
 					}
 					else {
