@@ -231,8 +231,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileVariant
 				var result = new List<IFileVariant>(_rootDirsOfStartIndex.Count);
 				foreach (var entry in _rootDirsOfStartIndex.Values)
 				{
-					var preResult = this[entry[0]];
-					if (preResult != null) { result.Add(preResult); }
+					var root = this[entry[0]];
+					if (root != null) { result.Add(root); }
 				}
 				return result.ToArray();
 			}
