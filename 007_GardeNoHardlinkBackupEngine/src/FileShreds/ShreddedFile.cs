@@ -869,16 +869,16 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
             var size = long.Parse(reader.GetAttribute(w.kz(136431550)), NumberStyles.Integer);
             var blocksize = int.Parse(reader.GetAttribute(w.kz(136436523)), NumberStyles.Integer);
             var checksum = reader.GetAttribute(w.kz(136432594));
-            string str;
+            string versionText;
             // Records without a version attribute are treated as 1.0, which selects the older
             // shred directory layout.
-            if ((str = reader.GetAttribute(w.kz(136436541))) == null)
+            if ((versionText = reader.GetAttribute(w.kz(136436541))) == null)
             {
                 version = VERSION_1_0;
             }
             else
             {
-                version = Version.Parse(str);
+                version = Version.Parse(versionText);
             }
 
             var shredsDir = reader.GetAttribute(w.kz(136433422));
