@@ -58,7 +58,6 @@ namespace GardeNo.HardlinkBackup.Engine.IO
 
     public static AsyncStreamProcessingResult AsyncCalculateChecksum(this Stream input, int maxBufferSize, int maxBufferCount, HashAlgorithm hashAlg, bool useAsyncApi=false)
       {
-      HashAlgorithm ha=hashAlg;
       AsyncStreamProcessor asyncStreamProcessor=new AsyncStreamProcessor(input, maxBufferSize, maxBufferCount, useAsyncApi, 0L, -1L, 0);
       // Each buffer is ended with FinishProcessing after hashing, or with CancelProcessing
       // carrying the exception when hashing throws. That way an error reaches the processor
@@ -67,7 +66,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
         {
           try
             {
-            AsyncStreamProcessor.AsyncStreamWriteProcessor.CalculateBlockChecksum(ha, buffer);
+            AsyncStreamProcessor.AsyncStreamWriteProcessor.CalculateBlockChecksum(hashAlg, buffer);
 			      buffer.FinishProcessing();
             }
           catch(Exception ex)
