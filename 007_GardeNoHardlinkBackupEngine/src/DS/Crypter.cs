@@ -108,8 +108,8 @@ namespace GardeNo.HardlinkBackup.Engine.DS
 
     public CryptoStream Decrypt(Stream fromStream)
     {
-      var encryptor = _crypto.CreateDecryptor(_key, _vector);
-      return new CryptoStream(fromStream, encryptor, CryptoStreamMode.Read);
+      var decryptor = _crypto.CreateDecryptor(_key, _vector);
+      return new CryptoStream(fromStream, decryptor, CryptoStreamMode.Read);
     }
 
     /// <summary>
@@ -148,11 +148,11 @@ namespace GardeNo.HardlinkBackup.Engine.DS
       _crypto.Mode = CipherMode.CBC;
       try
       {
-        using (ICryptoTransform encryptor = _crypto.CreateDecryptor(_key, _vector))
+        using (ICryptoTransform decryptor = _crypto.CreateDecryptor(_key, _vector))
         {
           using (MemoryStream memoryStreamEncrypt = new MemoryStream(value))
           {
-            using (CryptoStream cryptoStreamEncrypt = new CryptoStream(memoryStreamEncrypt, encryptor, CryptoStreamMode.Read))
+            using (CryptoStream cryptoStreamEncrypt = new CryptoStream(memoryStreamEncrypt, decryptor, CryptoStreamMode.Read))
             {
               int read;
               do
