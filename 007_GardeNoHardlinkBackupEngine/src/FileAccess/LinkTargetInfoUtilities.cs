@@ -10,13 +10,13 @@ namespace GardeNo.HardlinkBackup.Engine.FileAccess
 {
     internal static class LinkTargetInfoUtilities
     {
-        public static String CreateTargetPath(String longFullPath, FileSystemEntryInfo fse)
+        public static String CreateTargetPath(String longFullPath, FileSystemEntryInfo entry)
         {
             try
             {
                 // Only reparse points are asked for link info; any other entry returns null
                 // directly.
-                LinkTargetInfo target = fse.IsReparsePoint
+                LinkTargetInfo target = entry.IsReparsePoint
                     ? File.GetLinkTargetInfo(longFullPath, PathFormat.LongFullPath)
                     : null;
 
@@ -46,14 +46,14 @@ namespace GardeNo.HardlinkBackup.Engine.FileAccess
         /// PrintName is preferred. Otherwise SubstituteName has its \??\ prefix removed; for
         /// example \??\C:\x gives C:\x.
         /// </summary>
-        private static String CreateTargetPath(this LinkTargetInfo lti)
+        private static String CreateTargetPath(this LinkTargetInfo linkTargetInfo)
         {
-            if (!String.IsNullOrWhiteSpace(lti.PrintName))
-                return lti.PrintName.GetShortPath();
+            if (!String.IsNullOrWhiteSpace(linkTargetInfo.PrintName))
+                return linkTargetInfo.PrintName.GetShortPath();
 
-            if (!String.IsNullOrWhiteSpace(lti.SubstituteName))
+            if (!String.IsNullOrWhiteSpace(linkTargetInfo.SubstituteName))
             {
-                String s = lti.SubstituteName;
+                String s = linkTargetInfo.SubstituteName;
 
                 if (s.StartsWith(@"\??\"))
                     s = s.Substring(4);
