@@ -2,7 +2,7 @@ using System;
 
 namespace GardeNo.HardlinkBackup.Engine.Service.Client;
 
-// The events, DispatchAction and ReconnectAction are declared in ISessionClient.2.cs.
+// The events, DispatchAction and ReconnectAction are declared in ISessionClient.Events.cs.
 public partial interface ISessionClient : IDisposable, ISession
 {
     string ClientId { get; }
