@@ -29,7 +29,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     #endregion
 
 
-    private readonly BackupSetTO bco;
+    private readonly BackupSetTO backupSet;
 
     public DeleteBackupSetWorker(
       BackupSetTO backupSet,
@@ -42,7 +42,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     {
       ArgumentChecker.CheckNotNull(backupSet, "backupSet");
 
-      this.bco = backupSet;
+      this.backupSet = backupSet;
 
       CalculateTotalWork();
     }
@@ -52,24 +52,24 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
       GetProgressCalculator().TypicalDurationPerWork = DEFAULT_DELETE_FILE_TIME;
 
       // Could be on server
-      if (bco.IsUnavailable)
+      if (backupSet.IsUnavailable)
       {
         // An unreachable set counts as a single unit of work because only the cache is deleted.
         GetProgressCalculator().TotalWork = 1;
         return;
       }
 
-      bco.EnsureSummaryRead(FileSystem);
+      backupSet.EnsureSummaryRead(FileSystem);
 
-      if (bco.BackupSummary != null)
+      if (backupSet.BackupSummary != null)
       {
         UInt64 misc =
-          bco.BackupSummary.OperationStatistics.GetCount(BackupOperationExtension.ALL_RAW_CREATING_FILE_OPERATIONS);
-        misc += bco.BackupSummary.OperationStatistics.GetCount(BackupOperationExtension.ALL_DIRECTORY_CREATING_OPERATIONS);
+          backupSet.BackupSummary.OperationStatistics.GetCount(BackupOperationExtension.ALL_RAW_CREATING_FILE_OPERATIONS);
+        misc += backupSet.BackupSummary.OperationStatistics.GetCount(BackupOperationExtension.ALL_DIRECTORY_CREATING_OPERATIONS);
 
         // DeleteOperation.ShredFile ("Hidden") is much slower as other delete versions: it has to do many more write actions! 
         UInt64 shreded =
-          bco.BackupSummary.OperationStatistics.GetCount(BackupOperationExtension.ALL_FILE_SHRED_OPERATIONS);
+          backupSet.BackupSummary.OperationStatistics.GetCount(BackupOperationExtension.ALL_FILE_SHRED_OPERATIONS);
         // Each shredded entry is weighted as 258 plain deletes (257 extra write passes plus the
         // delete itself), e.g. 10 shredded files add 2580 units of expected work.
         misc += shreded * 257 + shreded;
@@ -78,7 +78,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
         {
           GetProgressCalculator().ExpectedOverallTotalWork = (long) misc;
           TimeSpan deleteTime =
-            bco.BackupSummary.OperationStatistics.GetAverageDurationPerCount(DeleteOperation.DeleteFile,
+            backupSet.BackupSummary.OperationStatistics.GetAverageDurationPerCount(DeleteOperation.DeleteFile,
               DeleteOperation.DeleteDirectory);
           // An average of 100 ticks (10 microseconds) or less is treated as missing or meaningless
           // statistics, so the 10 ms default is kept instead.
@@ -96,7 +96,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
 
     public BackupSetTO BackupSet
     {
-      get { return bco; }
+      get { return backupSet; }
     }
 
     protected override IProgressCalculator CreateProgressCalculator()
@@ -128,25 +128,25 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     {
       // No further try of calculation here, it is not the right place
       CheckIsStopRequested(false, false);
-      GetWorkerStatus().SetDeleteBackupSetName(bco.BackupName);
-      GetWorkerStatus().SetDeleteBackupSetDirectory(bco.TargetDirectory);
+      GetWorkerStatus().SetDeleteBackupSetName(backupSet.BackupName);
+      GetWorkerStatus().SetDeleteBackupSetDirectory(backupSet.TargetDirectory);
       // Total work and the start message are added only on the first call, so repeated calls do
       // not count the top-level step twice.
       if (CallCount <= 1)
       {
-        Logger.Message(BackupMessages.DeleteBackupSet, "Loesche Backupmenge: \"%s\"", bco.TargetDirectory);
+        Logger.Message(BackupMessages.DeleteBackupSet, "Loesche Backupmenge: \"%s\"", backupSet.TargetDirectory);
         GetProgressCalculator().AddTotalWork(1);
       }
 
       bool hadErrors = false;
-      if (bco.IsUnavailable)
+      if (backupSet.IsUnavailable)
       {
         // Can't delete server, just delete cache... (if cache exists)
         try
         {
           // The target is unreachable, so only the local cache is removed; any exception here is
           // ignored and leaves hadErrors unchanged.
-          hadErrors = !DeleteDirectoryRecursive(bco.CacheDirectory, true, 0);
+          hadErrors = !DeleteDirectoryRecursive(backupSet.CacheDirectory, true, 0);
         }
         catch (Exception)
         {
@@ -172,34 +172,34 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
               if (hasError) // still delete error? can not do more...
               {
                 throw BackupException.Create("Konnte beim Loeschen der Backupmenge nicht alle Daten loeschen.",
-                  bco.TargetDirectory, null, bco.TargetDirectory);
+                  backupSet.TargetDirectory, null, backupSet.TargetDirectory);
               }
 
               try
               {
                 // The per-entry passes have emptied the target, so this mainly removes the target
                 // directory itself; any failure becomes one BackupException.
-                hadErrors = !DeleteDirectoryRecursive(bco.TargetDirectory, true, 0);
+                hadErrors = !DeleteDirectoryRecursive(backupSet.TargetDirectory, true, 0);
               }
               catch (RetryDeleteException)
               {
                 throw BackupException.Create("Konnte beim Loeschen der Backupmenge nicht alle Daten loeschen.",
-                  bco.TargetDirectory, null, bco.TargetDirectory);
+                  backupSet.TargetDirectory, null, backupSet.TargetDirectory);
               }
               catch (Exception exc)
               {
                 throw BackupException.Create("Konnte beim Loeschen der Backupmenge nicht alle Daten loeschen.",
-                  bco.TargetDirectory, null, bco.TargetDirectory, null, exc);
+                  backupSet.TargetDirectory, null, backupSet.TargetDirectory, null, exc);
               }
 
               // Delete cache
               try
               {
-                if (FileSystem.DirectoryExists(bco.CacheDirectory))
+                if (FileSystem.DirectoryExists(backupSet.CacheDirectory))
                 {
                   // Cache removal errors are ignored, but a false result still marks the worker as
                   // failed.
-                  hadErrors = hadErrors || !DeleteDirectoryRecursive(bco.CacheDirectory, true, 0);
+                  hadErrors = hadErrors || !DeleteDirectoryRecursive(backupSet.CacheDirectory, true, 0);
                 }
               }
               catch (Exception)
@@ -216,7 +216,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
               hadErrors |= CheckIsStopRequested(true, true);
               if (!hadErrors)
               {
-                HandleError(exc, bco.TargetDirectory, "Fehler beim Loeschen der Backupmenge!");
+                HandleError(exc, backupSet.TargetDirectory, "Fehler beim Loeschen der Backupmenge!");
               }
             }
           }
@@ -230,10 +230,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     {
       bool hadErrors = false;
       hasError = false;
-      if (FileSystem.DirectoryExists(bco.TargetDirectory))
+      if (FileSystem.DirectoryExists(backupSet.TargetDirectory))
       {
         IFileSystemEntryInfo[] contentOfTargetDir =
-          FileSystem.ListFileSystemEntries(bco.TargetDirectory, true, false, true, null, false).ToArray();
+          FileSystem.ListFileSystemEntries(backupSet.TargetDirectory, true, false, true, null, false).ToArray();
         GetProgressCalculator().AddTotalWork(contentOfTargetDir.Length); // only real delete work
         // The stop check runs before every entry and is OR-ed into hadErrors, so a stop request
         // ends the loop and also marks the pass as failed.
@@ -270,7 +270,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
       GetProgressCalculator().LevelDown();
       try
       {
-        GetWorkerStatus().SetDeleteDirectoryName(PathUtilities.GetRelativePath(bco.TargetDirectory, directoryPath));
+        GetWorkerStatus().SetDeleteDirectoryName(PathUtilities.GetRelativePath(backupSet.TargetDirectory, directoryPath));
         GetWorkerStatus().SetDeleteFileName(null);
         IEnumerator<IFileSystemEntryInfo> fseEnumerator = FileSystem
           .ListFileSystemEntries(directoryPath, true, true, true, null, false)
@@ -351,7 +351,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
                   }
 
                   hadDeleteErrors = true;
-                  BackupException brex = new BackupException("Konnte Verzeichnis nicht loeschen.", bco.TargetDirectory, null,
+                  BackupException brex = new BackupException("Konnte Verzeichnis nicht loeschen.", backupSet.TargetDirectory, null,
                     e.FilePath, null, exc);
                   if (asAdmin)
                   {
@@ -369,7 +369,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
 
                 GetProgressCalculator().Worked(1);
                 GetWorkerStatus()
-                  .SetDeleteDirectoryName(PathUtilities.GetRelativePath(bco.TargetDirectory, directoryPath));
+                  .SetDeleteDirectoryName(PathUtilities.GetRelativePath(backupSet.TargetDirectory, directoryPath));
               }, fse, level);
             }
             else if (fse.IsFile)
@@ -397,7 +397,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
                   }
 
                   hadDeleteErrors = true;
-                  BackupException brex = new BackupException("Konnte Datei nicht loeschen.", bco.TargetDirectory, null,
+                  BackupException brex = new BackupException("Konnte Datei nicht loeschen.", backupSet.TargetDirectory, null,
                     e.FilePath, null, exc);
                   if (asAdmin)
                   {
@@ -449,7 +449,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
             hadErrors |= CheckIsStopRequested(true, true);
             if (!hadErrors)
             {
-              brex = new BackupException("Konnte Verzeichnis nicht loeschen.", bco.TargetDirectory, null, directoryPath, null, exc);
+              brex = new BackupException("Konnte Verzeichnis nicht loeschen.", backupSet.TargetDirectory, null, directoryPath, null, exc);
               hadDeleteErrors = true;
               if (asAdmin)
               {
@@ -508,12 +508,12 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
       {
         if (ErrorProtocol.ErrorCount <= 0)
         {
-          Logger.Message(BackupMessages.DeleteBackupSet, "Loeschvorgang abgeschlossen: \"%s\"", bco.TargetDirectory);
+          Logger.Message(BackupMessages.DeleteBackupSet, "Loeschvorgang abgeschlossen: \"%s\"", backupSet.TargetDirectory);
         }
         else
         {
           Logger.Message(BackupMessages.DeleteBackupSet, "Loeschvorgang mit Fehlern abgeschlossen: \"%s\"",
-            bco.TargetDirectory);
+            backupSet.TargetDirectory);
         }
       }
     }
