@@ -18,9 +18,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     public const string ROLE_DELETE_BACKUPSET = "DeleteBackupSetRole";
     public const string ROLE_EXTRA_BACKUPSET = "ExtraRole";
 
-    private readonly BackupTargetTO bdd;
-    private readonly ISet<BackupSetTO> bde = new HashSet<BackupSetTO>();
-    private readonly ISet<BackupSetTO> bdf = new HashSet<BackupSetTO>();
+    private readonly BackupTargetTO backupTarget;
+    private readonly ISet<BackupSetTO> excludedBackupSets = new HashSet<BackupSetTO>();
+    private readonly ISet<BackupSetTO> successfulDeletedBackupSets = new HashSet<BackupSetTO>();
 
     public DeleteBackupTargetBackupSetsWorker(
       BackupTargetTO backupTarget,
@@ -30,17 +30,17 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     {
       ArgumentChecker.CheckNotNull(backupTarget, "backupTarget");
       
-      this.bdd = backupTarget;
+      this.backupTarget = backupTarget;
     }
 
     public BackupTargetTO BackupTarget
     {
-      get { return bdd; }
+      get { return backupTarget; }
     }
 
     public ISet<BackupSetTO> SuccessfulDeleterBackupSets
     {
-      get { return bdf; }
+      get { return successfulDeletedBackupSets; }
     }
 
     /// <summary>
@@ -51,7 +51,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     /// </value>
     public ISet<BackupSetTO> ExcludedBackupSets
     {
-      get { return bde; }
+      get { return excludedBackupSets; }
     }
 
     #region AbstractWorker implementation
@@ -59,7 +59,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     protected override void Initialize()
     {
       // Emptied on every start, so the result set only holds sets from the latest run.
-      bdf.Clear();
+      successfulDeletedBackupSets.Clear();
       base.Initialize();
     }
 
@@ -79,7 +79,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
     {
       if (subWorker.WorkerState == WorkerState.FinishedSuccessful && subWorker is DeleteBackupSetWorker)
       {
-        bdf.Add(((DeleteBackupSetWorker) subWorker).BackupSet);
+        successfulDeletedBackupSets.Add(((DeleteBackupSetWorker) subWorker).BackupSet);
       }
     }
 
@@ -96,9 +96,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
 
     private void InitSubWorker()
     {
-      foreach (BackupSetTO backupSet in bdd.MarkedBackupSetsForDeletion)
+      foreach (BackupSetTO backupSet in backupTarget.MarkedBackupSetsForDeletion)
       {
-        if (bde == null || !bde.Contains(backupSet))
+        if (excludedBackupSets == null || !excludedBackupSets.Contains(backupSet))
         {
           DeleteBackupSetWorker dbw = new DeleteBackupSetWorker(backupSet, FileSystem);
           // Each delete worker runs after the previous one has finished, in the order given by
