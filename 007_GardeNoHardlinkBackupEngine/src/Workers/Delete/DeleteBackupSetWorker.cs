@@ -297,7 +297,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
         bool hadErrors = false;
         bool hadDeleteErrors = false;
 
-        using (var dud = new AsyncExecutionScope(MAX_DEGREE_OF_PARALLELISM, FileSystem.AsyncExecutionScopeImpersonationHandler))
+        using (var scope = new AsyncExecutionScope(MAX_DEGREE_OF_PARALLELISM, FileSystem.AsyncExecutionScopeImpersonationHandler))
         {
           while (!(CheckIsStopRequested(false, false) ? (hadErrors = true) : hadErrors) && fseEnumerator.MoveNext())
           {
@@ -316,7 +316,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
             {
               // Subdirectories recurse synchronously so that LevelDown/LevelUp on the shared
               // calculator stays nested; only file deletes run in parallel.
-              dud.RunSync((e, x) =>
+              scope.RunSync((e, x) =>
               {
                 try
                 {
@@ -376,7 +376,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Delete
             {
               // File deletes run in parallel, so hadErrors and hadDeleteErrors are written from
               // several threads; the level is captured now because CurrentLevel may move on.
-              dud.RunAsync((e, x) =>
+              scope.RunAsync((e, x) =>
               {
                 GetWorkerStatus().SetDeleteFileName(PathUtilities.GetFileName(e.FilePath, true));
                 Logger.Message(BackupMessages.DeleteFile, "Loesche Datei: \"%s\"", e.FilePath);
