@@ -22,21 +22,21 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init {
       this.backupTargets = backupTargets.ToArray();
       ArgumentChecker.CheckAllNotNull(this.backupTargets, "backupTargets");
       backupMode = backupDefinition.BackupMode;
-      // calculate cpas, which must be supported by the target
-      FileSystemCapability cpas = FileSystemCapability.SecurityFileFAT | FileSystemCapability.MetaData;
+      // calculate capabilities, which must be supported by the target
+      FileSystemCapability capabilities = FileSystemCapability.SecurityFileFAT | FileSystemCapability.MetaData;
       if (backupDefinition.BackupOptions.CopySecurityInformation) {
-        cpas |= FileSystemCapability.SecurityFile;
+        capabilities |= FileSystemCapability.SecurityFile;
       }
       if (backupDefinition.BackupOptions.CopyAllMetaData) {
         // Hard link support is only required when all metadata is copied.
-        cpas |= FileSystemCapability.HardLinks;
+        capabilities |= FileSystemCapability.HardLinks;
       }
       if (backupMode == BackupMode.Move || backupDefinition.BackupOptions.InnerLinkBehaviour == LinkTraversalBehaviour.Splice || backupDefinition.BackupOptions.OuterLinkBehaviour == LinkTraversalBehaviour.Splice) {
-        cpas |= FileSystemCapability.SymbolicLinksDirectory;
+        capabilities |= FileSystemCapability.SymbolicLinksDirectory;
       }
       // Mirror mode always reuses its previous target.
       this.allowTargetExists = allowTargetExists  || backupMode == BackupMode.Mirror;
-      this.requiredCapabilities = cpas;
+      this.requiredCapabilities = capabilities;
     }
 
     protected override bool Work() {
