@@ -671,27 +671,27 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
             if (sourceDirSeparator == null)
                 sourceDirSeparator = string.Empty;
 
-            int i2;
+            int i;
             int s;
-            int cfs;
+            int filterCount;
             SourceDirectoryTO dir;
             System.Text.StringBuilder fsb;
             System.Text.StringBuilder msg = new System.Text.StringBuilder();
-            for (i2 = 0; i2 < this.BackupDefinition.SourceDirectories.Count; i2++)
+            for (i = 0; i < this.BackupDefinition.SourceDirectories.Count; i++)
             {
-                dir = this.BackupDefinition.SourceDirectories[i2];
+                dir = this.BackupDefinition.SourceDirectories[i];
                 string filters = string.Empty;
-                // cfs is the total number of filters across all four lists. It is passed as field
+                // filterCount is the total number of filters across all four lists. It is passed as field
                 // {2} even when no filter pattern is given.
-                cfs = dir.Filter.DirectoryIncludePatterns.Length
+                filterCount = dir.Filter.DirectoryIncludePatterns.Length
                          + dir.Filter.DirectoryExcludePatterns.Length
                          + dir.Filter.FileIncludePatterns.Length
                          + dir.Filter.FileExcludePatterns.Length;
-                if (cfs > 0 && filterPattern != null)
+                if (filterCount > 0 && filterPattern != null)
                 {
                     fsb = new System.Text.StringBuilder();
                     // s counts filters from 1 across all four lists, so the separator goes after
-                    // every filter except the last. With cfs = 3, the separator follows filters 1
+                    // every filter except the last. With filterCount = 3, the separator follows filters 1
                     // and 2 only.
                     s = 1;
 
@@ -700,25 +700,25 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
                         // Filter pattern fields: {0} is 1 for include and -1 for exclude, {1} is
                         // -1 for directory and 1 for file, {2} is the filter text, {3} is the
                         // separator.
-                        fsb.AppendFormat(filterPattern, 1, -1, filter, s < cfs ? filterSeparator : string.Empty);
+                        fsb.AppendFormat(filterPattern, 1, -1, filter, s < filterCount ? filterSeparator : string.Empty);
                         s++;
                     }
 
                     foreach (string filter in dir.Filter.DirectoryExcludePatterns)
                     {
-                        fsb.AppendFormat(filterPattern, -1, -1, filter, s < cfs ? filterSeparator : string.Empty);
+                        fsb.AppendFormat(filterPattern, -1, -1, filter, s < filterCount ? filterSeparator : string.Empty);
                         s++;
                     }
 
                     foreach (string filter in dir.Filter.FileIncludePatterns)
                     {
-                        fsb.AppendFormat(filterPattern, 1, 1, filter, s < cfs ? filterSeparator : string.Empty);
+                        fsb.AppendFormat(filterPattern, 1, 1, filter, s < filterCount ? filterSeparator : string.Empty);
                         s++;
                     }
 
                     foreach (string filter in dir.Filter.FileExcludePatterns)
                     {
-                        fsb.AppendFormat(filterPattern, -1, 1, filter, s < cfs ? filterSeparator : string.Empty);
+                        fsb.AppendFormat(filterPattern, -1, 1, filter, s < filterCount ? filterSeparator : string.Empty);
                         s++;
                     }
 
@@ -728,9 +728,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
                 // separator, with the separator left empty after the last source.
                 msg.AppendFormat(pattern, dir.Name,
                                             dir.Path,
-                                            cfs,
+                                            filterCount,
                                             filters,
-                                            i2 < this.BackupDefinition.SourceDirectories.Count - 1 ? sourceDirSeparator : string.Empty);
+                                            i < this.BackupDefinition.SourceDirectories.Count - 1 ? sourceDirSeparator : string.Empty);
             }
             return msg.ToString();
         }
