@@ -87,18 +87,18 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 
 		protected override void RestoreState(WorkerSerialState serialState)
 		{
-			BackupRunDefinitionTO value = serialState.GetValue<BackupRunDefinitionTO>("BackupRunDefinition");
-			BackupSettingsTO value2 = serialState.GetValue<BackupSettingsTO>("BackupSettings");
+			BackupRunDefinitionTO backupRunDefinition = serialState.GetValue<BackupRunDefinitionTO>("BackupRunDefinition");
+			BackupSettingsTO backupSettings = serialState.GetValue<BackupSettingsTO>("BackupSettings");
 			// The impersonator is rebuilt before Configure, because the restored run needs the
 			// scheduled user's credentials. It is only set when both the user name and the
 			// encrypted password were saved.
-			if (value.BackupDefinition.Scheduling.UserName != null && value.BackupDefinition.Scheduling.PasswordEncrypted != null)
+			if (backupRunDefinition.BackupDefinition.Scheduling.UserName != null && backupRunDefinition.BackupDefinition.Scheduling.PasswordEncrypted != null)
 			{
-				this.FileSystem.Impersonator = new Impersonator(value.BackupDefinition.Scheduling.UserName, value.BackupDefinition.Scheduling.Password);
+				this.FileSystem.Impersonator = new Impersonator(backupRunDefinition.BackupDefinition.Scheduling.UserName, backupRunDefinition.BackupDefinition.Scheduling.Password);
 			}
 			// The final true tells Configure that this is a restore, not a fresh start. The backup
 			// set is copied in afterwards, from the saved state.
-			this.Configure(base.LocalSessionsServiceLocator, value, value2, true);
+			this.Configure(base.LocalSessionsServiceLocator, backupRunDefinition, backupSettings, true);
 			base.Common.BackupSet.CopyFrom(serialState.GetValue<BackupSetTO>("BackupSet"), null);
 			base.RestoreState(serialState);
 		}
