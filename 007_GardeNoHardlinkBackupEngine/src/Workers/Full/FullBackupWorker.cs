@@ -139,31 +139,31 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 			{
 				worker.ProgressCalculator.TotalWork = 1L;
 				IWorkTask workTask = worker.ProgressCalculator.RecordTask("RunPreBackupCommand", 1L, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
-				string text = this.BackupRunDefinition.BackupDefinition.BackupOptions.PreBackupCommand;
-				uint num;
+				string command = this.BackupRunDefinition.BackupDefinition.BackupOptions.PreBackupCommand;
+				uint exitCode;
 				try
 				{
 					base.Logger.Info(Resources.BackupJob_PreBackupCommand_Run, new object[]
 					{
-						text
+						command
 					});
-					num = this.doRunCommandAsUser(text);
+					exitCode = this.doRunCommandAsUser(command);
 					base.Logger.Info(Resources.BackupJob_PreBackupCommand_RunInfo, new object[]
 					{
-						num
+						exitCode
 					});
 					workTask.Finish();
 				}
 				catch (Exception innerException)
 				{
 					workTask.Cancel();
-					throw new BackupException(Resources.BackupJob_PreBackupCommand_RunException, text, null, this.BackupRunDefinition.BackupDefinition.BackupOptions.PreBackupCommand, null, innerException);
+					throw new BackupException(Resources.BackupJob_PreBackupCommand_RunException, command, null, this.BackupRunDefinition.BackupDefinition.BackupOptions.PreBackupCommand, null, innerException);
 				}
 				// A nonzero exit code fails the job even though the command itself ran. The task
 				// has already been finished, so progress is not cancelled in this case.
-				if (num != 0U)
+				if (exitCode != 0U)
 				{
-					throw new BackupException(Resources.BackupJob_PreBackupCommand_RunException_ReturnCode, text, null, this.BackupRunDefinition.BackupDefinition.BackupOptions.PreBackupCommand, num);
+					throw new BackupException(Resources.BackupJob_PreBackupCommand_RunException_ReturnCode, command, null, this.BackupRunDefinition.BackupDefinition.BackupOptions.PreBackupCommand, exitCode);
 				}
 			}
 			return true;
@@ -277,27 +277,27 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 		{
 			if (this.BackupRunDefinition.BackupDefinition.BackupOptions.IsPostBackupCommandEnabled)
 			{
-				string text = this.BackupRunDefinition.BackupDefinition.BackupOptions.PostBackupCommand;
-				uint num;
+				string command = this.BackupRunDefinition.BackupDefinition.BackupOptions.PostBackupCommand;
+				uint exitCode;
 				try
 				{
 					base.Logger.Info(Resources.BackupJob_PostBackupCommand_Run, new object[]
 					{
-						text
+						command
 					});
-					num = this.doRunCommandAsUser(text);
+					exitCode = this.doRunCommandAsUser(command);
 					base.Logger.Info(Resources.BackupJob_PostBackupCommand_RunInfo, new object[]
 					{
-						num
+						exitCode
 					});
 				}
 				catch (Exception innerException)
 				{
-					throw new BackupException(Resources.BackupJob_PostBackupCommand_RunException, text, null, this.BackupRunDefinition.BackupDefinition.BackupOptions.PostBackupCommand, null, innerException);
+					throw new BackupException(Resources.BackupJob_PostBackupCommand_RunException, command, null, this.BackupRunDefinition.BackupDefinition.BackupOptions.PostBackupCommand, null, innerException);
 				}
-				if (num != 0U)
+				if (exitCode != 0U)
 				{
-					throw new BackupException(Resources.BackupJob_PostBackupCommand_RunException_ReturnCode, text, null, this.BackupRunDefinition.BackupDefinition.BackupOptions.PostBackupCommand, num);
+					throw new BackupException(Resources.BackupJob_PostBackupCommand_RunException_ReturnCode, command, null, this.BackupRunDefinition.BackupDefinition.BackupOptions.PostBackupCommand, exitCode);
 				}
 			}
 			return true;
