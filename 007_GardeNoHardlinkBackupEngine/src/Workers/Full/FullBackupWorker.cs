@@ -240,10 +240,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 			// Variant indices are laid out back to back across targets, starting at 1. With two
 			// targets holding 2 and 3 marked sets, the first gets start 1 and length 2, and the
 			// second gets start 3 and length 3. The loop never hands out index 0.
-			int num = 1;
+			int variantStartIndex = 1;
 			for (int j = 0; j < this.mBackupTargetWorkerGroups.Length; j++)
 			{
-				this.mBackupTargetWorkerGroups[j].BackupWorkItemContainer.BackupWorkItemCalculator.VariantStartIndex = num;
+				this.mBackupTargetWorkerGroups[j].BackupWorkItemContainer.BackupWorkItemCalculator.VariantStartIndex = variantStartIndex;
 				this.mBackupTargetWorkerGroups[j].BackupWorkItemContainer.BackupWorkItemCalculator.VariantIndexLength = this.mBackupTargetWorkerGroups[j].BackupTarget.MarkedBackupSets.Length;
 				base.Logger.Debug(Resources.FullBackup_DebugVariantsCalculator, new object[]
 				{
@@ -251,7 +251,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 					this.mBackupTargetWorkerGroups[j].BackupWorkItemContainer.BackupWorkItemCalculator.VariantStartIndex,
 					this.mBackupTargetWorkerGroups[j].BackupWorkItemContainer.BackupWorkItemCalculator.VariantIndexLength
 				});
-				num += this.mBackupTargetWorkerGroups[j].BackupWorkItemContainer.BackupWorkItemCalculator.VariantIndexLength;
+				variantStartIndex += this.mBackupTargetWorkerGroups[j].BackupWorkItemContainer.BackupWorkItemCalculator.VariantIndexLength;
 				workTask.Worked(10L);
 			}
 			return true;
