@@ -387,22 +387,22 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 		{
 			BackupSetTO[] backupSetTOs = (from bt in this.BackupRunDefinition.BackupTargets
 			select bt.TargetBackupSetTO).ToArray<BackupSetTO>();
-			bool flag = false;
+			bool notify = false;
 			switch (this.BackupRunDefinition.BackupDefinition.Notifications.NotificationCause)
 			{
 			case NotificationCause.Always:
-				flag = true;
+				notify = true;
 				break;
 			// Errors in the summary or an aborted earlier run both count. OnlyIfFailed looks only
 			// at the aborted state.
 			case NotificationCause.OnlyIfErrorsOccured:
-				flag = (isAbortedRestored || overallBackupSummary.ErrorCount > 0);
+				notify = (isAbortedRestored || overallBackupSummary.ErrorCount > 0);
 				break;
 			case NotificationCause.OnlyIfFailed:
-				flag = isAbortedRestored;
+				notify = isAbortedRestored;
 				break;
 			}
-			if (!flag)
+			if (!notify)
 			{
 				return;
 			}
@@ -416,16 +416,16 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 				{
 					string[] backupTargetLocations = (from bt in backupSetTOs
 					select bt.TargetDirectory).ToArray<string>();
-					string text;
+					string userSid;
 					using (this.FileSystem.Impersonator?.Impersonate())
 					{
 						// The SID is read under impersonation, so the Run entry is written into
 						// the backup user's hive and not the service account's.
-						text = WindowsIdentity.GetCurrent().User.Value;
+						userSid = WindowsIdentity.GetCurrent().User.Value;
 					}
 					// The value sits under HKEY_USERS\<SID>\...\Run. The application therefore
 					// starts with the target list at that user's next logon.
-					RegistryKey registryKey = Registry.Users.OpenSubKey(text + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+					RegistryKey registryKey = Registry.Users.OpenSubKey(userSid + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Run", true);
 					// The target directories, each in quotes, are joined with the list separator and
 					// passed as the start arguments. The value name is the application's file name, so a later
 					// run overwrites the earlier entry instead of adding a second one.
