@@ -175,7 +175,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 			// The weight of 10 + 100 per target matches the Worked calls below. Each target gets
 			// 70 in the first loop, 20 in the second and 10 in the last, and the source entries
 			// add 10 once. With two targets that is 210 in total.
-			IWorkTask workTask = worker.ProgressCalculator.RecordTask("PrepareBackupSets", (long)(10 + 100 * this.mBackupTargetWorkerGroups.Length), null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+			IWorkTask workTask = worker.ProgressCalculator.RecordTask("PrepareBackupSets", 10 + 100 * this.mBackupTargetWorkerGroups.Length, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
 			using (this.FileSystem.Impersonator?.Impersonate())
 			{
 				this.BackupRunDefinition.UpdateBackupTargets();
@@ -307,7 +307,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 		{
 			// The total of 11 + 2 per target is 1 for the overall summary, 10 for the
 			// notification, and 1 per target for each of the two DoBuildSummaries passes.
-			worker.ProgressCalculator.TotalWork = (long)(11 + 2 * this.mBackupTargetWorkerGroups.Length);
+			worker.ProgressCalculator.TotalWork = 11 + 2 * this.mBackupTargetWorkerGroups.Length;
 			DateTime now = DateTime.Now;
 			// When the previous state was Aborted, the notification rules below treat this run as
 			// failed.
@@ -361,7 +361,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 		private void DoBuildSummaries(IDelegateWorker worker, DateTime endTime, bool forceStatisticsUpdate)
 		{
 			this.OverallBackupSummary.UpdateFrom(base.ErrorProtocol, true, null);
-			IWorkTask workTask = worker.ProgressCalculator.RecordTask("BuildSummaries", (long)this.mBackupTargetWorkerGroups.Length, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+			IWorkTask workTask = worker.ProgressCalculator.RecordTask("BuildSummaries", this.mBackupTargetWorkerGroups.Length, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
 			for (int i = 0; i < this.mBackupTargetWorkerGroups.Length; i++)
 			{
 				BackupTargetWorkerGroup backupTargetWorkerGroup = this.mBackupTargetWorkerGroups[i];
