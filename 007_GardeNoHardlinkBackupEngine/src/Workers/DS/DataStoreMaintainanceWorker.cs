@@ -369,14 +369,14 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 
 		protected override void Finalize(bool failed) {
 			base.Finalize(failed);
-			// The flag is true when the store content may have changed.
-			bool flag = reIntegrate || hasLinkBackupSets;
+			// storeChanged is true when the store content may have changed.
+			bool storeChanged = reIntegrate || hasLinkBackupSets;
 			// If nothing changed, a requested upload is replaced by only leaving the store open.
-			DataStore.AutoCloseMode autoCloseMode = (closeBehaviour == DataStore.AutoCloseMode.UploadAndLeaveOpen && !flag ? DataStore.AutoCloseMode.LeaveOpen : closeBehaviour);
+			DataStore.AutoCloseMode autoCloseMode = (closeBehaviour == DataStore.AutoCloseMode.UploadAndLeaveOpen && !storeChanged ? DataStore.AutoCloseMode.LeaveOpen : closeBehaviour);
 			store.AutoClose(autoCloseMode);
 			// The non-short-circuit & gives the same result here, because both sides are plain
 			// bools.
-			if(!failed & flag) {
+			if(!failed & storeChanged) {
 				if(ErrorProtocol.ErrorCount > 0) {
 					Logger.Info(w.kz(136426677), store.TargetDirectory);
 				} else {
