@@ -423,18 +423,18 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
       {
         if (FileSystem.FileExists(workItem.FileVariant[unchangedFileVariantIndex].FilePath))
         {
-          bool flag;
+          bool linked;
           try
           {
             HardLinkFile(workItem.FullName, workItem.FileVariant[unchangedFileVariantIndex].FilePath, workItem.TargetPath);
-            flag = true;
+            linked = true;
           }
           catch
           {
             // A failed link to one variant only moves on to the next.
             continue;
           }
-          return flag;
+          return linked;
         }
       }
       return FallbackBackupCopyFile(workItem);
