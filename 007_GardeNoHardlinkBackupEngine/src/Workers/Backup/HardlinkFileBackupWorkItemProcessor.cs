@@ -241,9 +241,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
             }
             catch (BackupException ex)
             {
-              bool flag;
+              bool handled;
               // The error is rethrown unless it was handled and the item was actually backed up.
-              if (!HandleHardlinkError(ex, backupWorkItem, out flag) || !flag)
+              if (!HandleHardlinkError(ex, backupWorkItem, out handled) || !handled)
                 throw;
             }
           }
@@ -267,8 +267,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
             }
             catch (BackupException ex)
             {
-              bool flag;
-              if (!HandleHardlinkError(ex, backupWorkItem, out flag) || !flag)
+              bool handled;
+              if (!HandleHardlinkError(ex, backupWorkItem, out handled) || !handled)
                 throw;
             }
           }
