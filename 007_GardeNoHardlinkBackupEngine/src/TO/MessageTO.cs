@@ -154,9 +154,9 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
          // address, only that one is removed, ignoring case.
          Receivers = Receivers.Where(
                  receiver => {
-                    string recProtocol = GetReceiverProtocol(receiver, out var recRecAdr);
+                    string recProtocol = GetReceiverProtocol(receiver, out var recAddress);
                     return String.IsNullOrWhiteSpace(recProtocol) || !recProtocol.Equals(protocol, StringComparison.OrdinalIgnoreCase)
-                        || (receiverAdress != null && !receiverAdress.Equals(recRecAdr, StringComparison.OrdinalIgnoreCase));
+                        || (receiverAdress != null && !receiverAdress.Equals(recAddress, StringComparison.OrdinalIgnoreCase));
                  }).ToArray();
       }
 
