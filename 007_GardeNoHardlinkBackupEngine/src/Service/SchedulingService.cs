@@ -448,7 +448,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
             }
             else if (string.IsNullOrEmpty(scheduling.Password) && v12SupportAvailable)
             {
-               // use minimum requirements for the logon type to avoid access denied errors if SchedulingService runs as LocalSystem, which does not provide the password. (TfsBug 895)
+               // use minimum requirements for the logon type to avoid access denied errors if SchedulingService runs as LocalSystem, which does not provide the password.
                td.Principal.LogonType = TaskLogonType.S4U;
             }
             else
