@@ -224,8 +224,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
 				return null;
 			}
 			BaseEntry baseEntry = FileVariantStore.GetBaseEntry(fileVariant.FullName);
-			string[] names = FileVariantStore.GetInnerNamesFor(baseEntry, targetPaths, directory, sourceVariantIndex);
-			return names;
+			return FileVariantStore.GetInnerNamesFor(baseEntry, targetPaths, directory, sourceVariantIndex);
 		}
 
 		public virtual IInnerFilesFilter CreateInnerFilesFilter(BaseEntry baseEntry)
