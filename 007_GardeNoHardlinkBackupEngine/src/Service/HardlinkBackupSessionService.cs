@@ -398,8 +398,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service
       public byte[] QueryStatusInfo(string sessionId)
       {
          HardlinkBackupSession backupSession = GetBackupSession(sessionId);
-         byte[] statusInfo = backupSession.QueryBackupStatusInfo();
-         return statusInfo;
+         return backupSession.QueryBackupStatusInfo();
       }
 
       public void AbortBackup(string sessionId, bool fail, string abortReason)
