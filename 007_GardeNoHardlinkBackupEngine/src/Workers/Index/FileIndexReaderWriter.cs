@@ -381,8 +381,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
             xw.WriteStartElement(ConvertFileTypeToTag(fileInfo.FileType));
             xw.WriteAttributeString(ConfigConstants.INDEX_ATTRIBUTENAME_NAME, name);
             // Only a string Extended value is stored. Any other type is not written.
-            if (fileInfo.Extended is string eta) {
-                xw.WriteAttributeString(ConfigConstants.INDEX_ATTRIBUTENAME_EXTENDED, eta);
+            if (fileInfo.Extended is string extended) {
+                xw.WriteAttributeString(ConfigConstants.INDEX_ATTRIBUTENAME_EXTENDED, extended);
             }
             // A directory element stays open and its entry stays on the stack. It is closed later
             // by AdvanceDirectories, WriteEndDirectory or Close.
