@@ -257,24 +257,24 @@ namespace GardeNo.HardlinkBackup.Engine.Workers
 					{
 						string sv = mReader.GetAttribute("version");
 						int firstDot = sv.IndexOf('.');
-						int major = 0, minro = 0, revision = 0;
+						int major = 0, minor = 0, revision = 0;
 						major = firstDot > 0 ? int.Parse(sv.Substring(0, firstDot)) : int.Parse(sv);
 						if (firstDot > 0)
 						{
 							int secondDot = sv.IndexOf('.', firstDot + 1);
-							minro = secondDot > 0
+							minor = secondDot > 0
 								? int.Parse(sv.Substring(firstDot + 1, secondDot - firstDot - 1))
 								: int.Parse(sv.Substring(firstDot + 1));
 							if (secondDot > 0)
 							{
-								int thridDot = sv.IndexOf('.', secondDot + 1);
-								revision = thridDot > 0
-									? int.Parse(sv.Substring(secondDot + 1, thridDot - secondDot - 1))
+								int thirdDot = sv.IndexOf('.', secondDot + 1);
+								revision = thirdDot > 0
+									? int.Parse(sv.Substring(secondDot + 1, thirdDot - secondDot - 1))
 									: int.Parse(sv.Substring(secondDot + 1));
 							}
 						}
 
-						mVersion = new Version(major, minro, 0, revision);
+						mVersion = new Version(major, minor, 0, revision);
 					}
 					catch
 					{
