@@ -191,14 +191,14 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init
     /// Does nothing when VSS was never created or was already released, so it can run after a
     /// failed prepare.
     /// </summary>
-    private bool ReleaseVssBackup(IDelegateWorker e)
+    private bool ReleaseVssBackup(IDelegateWorker worker)
     {
       if (_vssBackup != null)
       {
-        e.ProgressCalculator.TotalWork = 100;
-        var jobReleaseVssBackup = e.RecordTask(TASKID_RELEASE_VOLUME_SHADOW_COPY, 100);
+        worker.ProgressCalculator.TotalWork = 100;
+        var jobReleaseVssBackup = worker.RecordTask(TASKID_RELEASE_VOLUME_SHADOW_COPY, 100);
 
-        e.Logger.Info("Release volume shadow copies");
+        worker.Logger.Info("Release volume shadow copies");
 
         _vssBackup.Dispose();
         // Cleared so a second release does not dispose the same object twice.
