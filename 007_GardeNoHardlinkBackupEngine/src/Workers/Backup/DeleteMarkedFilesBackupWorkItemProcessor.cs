@@ -98,18 +98,18 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
             }
         }
 
-        private IWorkTask GenerateWorkTaskForConfigBackupWorkItem(BackupWorkItem e)
+        private IWorkTask GenerateWorkTaskForConfigBackupWorkItem(BackupWorkItem backupWorkItem)
         {
             IWorkTask returnValue = null;
             try
             {
                 // The name on disk must match the last path segment exactly, with ordinal and
                 // case-sensitive comparison, so an entry that differs only by case is not deleted.
-                if (FileSystem.GetFileSystemEntryInfo(e.TargetPath, false).FileName.Equals(PathUtilities.GetLastPathSegment(e.TargetPath), StringComparison.Ordinal))
+                if (FileSystem.GetFileSystemEntryInfo(backupWorkItem.TargetPath, false).FileName.Equals(PathUtilities.GetLastPathSegment(backupWorkItem.TargetPath), StringComparison.Ordinal))
                 {
-                    returnValue = ProgressCalculator.RecordTask(e.GetOperationId(true), e.TotalWork);
-                    returnValue.Size = e.Target.Length;
-                    returnValue.Set(e);
+                    returnValue = ProgressCalculator.RecordTask(backupWorkItem.GetOperationId(true), backupWorkItem.TotalWork);
+                    returnValue.Size = backupWorkItem.Target.Length;
+                    returnValue.Set(backupWorkItem);
                 }
                 return returnValue;
             }
