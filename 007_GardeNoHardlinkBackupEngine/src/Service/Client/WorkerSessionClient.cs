@@ -75,13 +75,13 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client {
     /// <summary>
     /// The field and the subclass hook run on the callback thread, before the event is dispatched.
     /// </summary>
-    void IWorkerSessionCallback.WorkerStateChanged(WorkerState e) {
-      _workerState = e;
-      OnWorkerStateChanged(e);
+    void IWorkerSessionCallback.WorkerStateChanged(WorkerState workerState) {
+      _workerState = workerState;
+      OnWorkerStateChanged(workerState);
       Action<IWorkerSession, WorkerState> handler = WorkerStateChanged;
       if (handler != null) {
         Dispatch(
-          state => handler(this, state), e);
+          state => handler(this, state), workerState);
       }
     }
 
