@@ -85,20 +85,20 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Client {
       }
     }
 
-    void IWorkerSessionCallback.RecordErrorEntry(ErrorEntry e) {
+    void IWorkerSessionCallback.RecordErrorEntry(ErrorEntry errorEntry) {
       if (!IsConnected) {
         return;
       }
-      _errorProtocol.Add(e);
+      _errorProtocol.Add(errorEntry);
     }
 
-    void IWorkerSessionCallback.CancelEnabledChanged(bool e) {
+    void IWorkerSessionCallback.CancelEnabledChanged(bool enableCancel) {
       if (!IsConnected) {
         return;
       }
       // The server flag is combined with the local permission, so a user without permission never
       // gets an enabled cancel button.
-      _cancelButtonState.SetValue(PermissionCancelBackup && e);
+      _cancelButtonState.SetValue(PermissionCancelBackup && enableCancel);
     }
 
 
