@@ -49,9 +49,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service {
     /// Known logon-related HRESULTs map to specific codes; every other value becomes
     /// GeneralFailure.
     /// </summary>
-    private static string DetermineSchedulingError(int e) {
+    private static string DetermineSchedulingError(int hresult) {
       // The cast to uint lets negative HRESULTs match the hex case labels.
-      switch ((uint)e) {
+      switch ((uint)hresult) {
         case 0x8007052E:
         case 0x80070534:
           return ERROR_CODE_LOGON_FAILURE;
