@@ -173,8 +173,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init {
         // Missing alternate data stream support only adds a warning to the error protocol and
         // never aborts.
         if (capablities.IsUnsupported(FileSystemCapability.MetaData)) {
-          BackupException wx = new BackupException(ErrorMessage.AccessRightsCheckAlternativeDataStreamsSupportSupportWarning, targetDirectory, null, targetDirectory);
-          ErrorProtocol.AddWarning(wx);
+          BackupException warning = new BackupException(ErrorMessage.AccessRightsCheckAlternativeDataStreamsSupportSupportWarning, targetDirectory, null, targetDirectory);
+          ErrorProtocol.AddWarning(warning);
         }
       }
       if (requiredCapabilities.IsIncluded(FileSystemCapability.HardLinks)) {
