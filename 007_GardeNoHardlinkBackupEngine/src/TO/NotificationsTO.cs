@@ -71,12 +71,12 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
                 if (value == null)
                     NotificationEMailTo = new string[0];
                 else {
-                    var tmp1 = value.Split(';');
-                    var tmp2 = new System.Collections.Generic.List<string>();
-                    foreach (var addr in tmp1)
+                    var parts = value.Split(';');
+                    var addresses = new System.Collections.Generic.List<string>();
+                    foreach (var addr in parts)
                         if (!string.IsNullOrWhiteSpace(addr))
-                            tmp2.Add(addr.Trim());
-                    NotificationEMailTo = tmp2.ToArray();
+                            addresses.Add(addr.Trim());
+                    NotificationEMailTo = addresses.ToArray();
                 }
             } 
         }
@@ -95,12 +95,12 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
                 if (value == null)
                     NotificationEMailCc = new string[0];
                 else {
-                    var tmp1 = value.Split(';');
-                    var tmp2 = new System.Collections.Generic.List<string>();
-                    foreach (var addr in tmp1)
+                    var parts = value.Split(';');
+                    var addresses = new System.Collections.Generic.List<string>();
+                    foreach (var addr in parts)
                         if (!string.IsNullOrWhiteSpace(addr))
-                            tmp2.Add(addr.Trim());
-                    NotificationEMailCc = tmp2.ToArray();
+                            addresses.Add(addr.Trim());
+                    NotificationEMailCc = addresses.ToArray();
                 }
             } 
         }
