@@ -545,13 +545,13 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 				return;
 			}
 			DateTime endTime = this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.EndTime;
-			TimeSpan timeSpan = endTime.Subtract(this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.StartTime);
+			TimeSpan duration = endTime.Subtract(this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.StartTime);
 			// This switches the whole thread to the invariant culture, and it stays that way after
 			// the method returns. Dates and numbers in the statistics log are therefore
 			// culture-neutral.
 			Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 			Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture;
-			TimeSpan timeSpan2 = this.mBackupTargetWorkerGroups[targetIndex].HasTargetOfflineWatcher ? this.mBackupTargetWorkerGroups[targetIndex].TargetOfflineWatcher.OfflineTime : TimeSpan.Zero;
+			TimeSpan offlineTime = this.mBackupTargetWorkerGroups[targetIndex].HasTargetOfflineWatcher ? this.mBackupTargetWorkerGroups[targetIndex].TargetOfflineWatcher.OfflineTime : TimeSpan.Zero;
 			logger.Info(Resources.BackupJob_Info_Finished, new object[0]);
 			ILogger logger2 = logger;
 			// When start and end fall on the same date, the from-to text is used. Otherwise the
@@ -563,8 +563,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 			{
 				startTime,
 				endTime,
-				timeSpan.ToNiceString(true, null),
-				(timeSpan2.CompareTo(BackupOptionsTO.MINIMUM_TARGET_OFFLINE_TIMEOUT) <= 0) ? string.Empty : string.Format(Resources.BackupJob_Info_TargetOfflineTime, timeSpan2.ToNiceString(true, null))
+				duration.ToNiceString(true, null),
+				(offlineTime.CompareTo(BackupOptionsTO.MINIMUM_TARGET_OFFLINE_TIMEOUT) <= 0) ? string.Empty : string.Format(Resources.BackupJob_Info_TargetOfflineTime, offlineTime.ToNiceString(true, null))
 			});
 			ulong copiedFileCount = operationStatistics.GetCopiedFileCount();
 			if (copiedFileCount > 0UL)
