@@ -246,11 +246,11 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 									Logger = Logger,
 									WorkTaskRecorder = GetCalculator()
 								};
-								IFileIterator iterator2 = backupSetFiles.GetFileIterator(store.CacheDirectory, out cachePath);
+								IFileIterator fileIterator = backupSetFiles.GetFileIterator(store.CacheDirectory, out cachePath);
 								try {
-									while(iterator2.MoveNext()) {
-										if(iterator2.Current.IsFile) {
-											FileVersion fileVersion = store.FindFileVersion(iterator2.Current.Name, iterator2.Current.FileInfo.Attributes.ModificationTime, iterator2.Current.FileInfo.Length, iterator2.Current.FileInfo.Checksum);
+									while(fileIterator.MoveNext()) {
+										if(fileIterator.Current.IsFile) {
+											FileVersion fileVersion = store.FindFileVersion(fileIterator.Current.Name, fileIterator.Current.FileInfo.Attributes.ModificationTime, fileIterator.Current.FileInfo.Length, fileIterator.Current.FileInfo.Checksum);
 											// A file with no matching stored version is skipped.
 											// It is not stored again here.
 											if(fileVersion != null) {
@@ -264,8 +264,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS {
 									HandleError(BackupException.Create(w.kz(136426617), backupSet.TargetDirectory, cachePath, null, e), w.kz(136426520), null);
 									Logger.Warn(w.kz(136426549), backupSet.TargetDirectory);
 								} finally {
-									if(iterator2 != null) {
-										iterator2.Dispose();
+									if(fileIterator != null) {
+										fileIterator.Dispose();
 									}
 								}
 								if(CheckIsStopRequested()) {
