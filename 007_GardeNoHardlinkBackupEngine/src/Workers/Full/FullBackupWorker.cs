@@ -553,13 +553,12 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full
 			Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture;
 			TimeSpan offlineTime = this.mBackupTargetWorkerGroups[targetIndex].HasTargetOfflineWatcher ? this.mBackupTargetWorkerGroups[targetIndex].TargetOfflineWatcher.OfflineTime : TimeSpan.Zero;
 			logger.Info(Resources.BackupJob_Info_Finished, new object[0]);
-			ILogger logger2 = logger;
 			// When start and end fall on the same date, the from-to text is used. Otherwise the
 			// start-from text is used.
 			string message = (this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.StartTime.Date == this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.EndTime.Date) ? Resources.BackupJob_Info_FinishedFromTo : Resources.BackupJob_Info_StartFrom;
 			DateTime startTime = this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.StartTime;
 			endTime = this.BackupRunDefinition.BackupTargets[targetIndex].TargetBackupSetTO.BackupSummary.EndTime;
-			logger2.Info(message, new object[]
+			logger.Info(message, new object[]
 			{
 				startTime,
 				endTime,
