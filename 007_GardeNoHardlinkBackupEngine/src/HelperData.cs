@@ -263,27 +263,27 @@ namespace GardeNo.HardlinkBackup.Engine
     internal sealed class TargetBackupSetHandler : IBackupTarget
     {
         private readonly string targetDir;
-        private readonly BackupSetTO targetBackupSets;
+        private readonly BackupSetTO targetBackupSet;
         public TargetBackupSetHandler(string targetDir)
         {
             ArgumentChecker.CheckNotNull(targetDir, "لدh");
             this.targetDir = targetDir;
-            this.targetBackupSets = new BackupSetTO();
+            this.targetBackupSet = new BackupSetTO();
         }
 
         public string TargetDirectory { get { return targetDir; } }
         /// <summary>
         /// Gives the name of the current set as its path relative to the target directory.
         /// </summary>
-        public string TargetBackupSetName { get { return PathUtilities.GetRelativePath(targetDir, targetBackupSets.TargetDirectory, false); } }
-        public IBackupSet TargetBackupSet { get { return targetBackupSets; } }
+        public string TargetBackupSetName { get { return PathUtilities.GetRelativePath(targetDir, targetBackupSet.TargetDirectory, false); } }
+        public IBackupSet TargetBackupSet { get { return targetBackupSet; } }
 
         public void Collect(BackupSetTO targetBackupSet)
         {
             ArgumentChecker.CheckNotNull(targetBackupSet, "ینسرتبآ مانشیم راگرد");
             // Copies into the one held instance so that callers holding TargetBackupSet see the
             // new set.
-            targetBackupSets.CopyFrom(targetBackupSet);
+            this.targetBackupSet.CopyFrom(targetBackupSet);
         }
     }
 }
