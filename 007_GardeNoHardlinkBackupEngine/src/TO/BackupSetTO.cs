@@ -410,27 +410,27 @@ namespace GardeNo.HardlinkBackup.Engine.TO {
             try {
                 BackupSetHbsTO backupSetHbs = BackupSetHbsTO.Read(directory, includeSummary, fileSystem);
                 if (backupSetHbs == null) return null;
-                BackupSetTO tO = new BackupSetTO(directory, backupSetHbs);
+                BackupSetTO backupSet = new BackupSetTO(directory, backupSetHbs);
                 if (backupSetHbs.BackupSetDirectory != null) {
-                    tO.TargetDirectory = backupSetHbs.BackupSetDirectory;
-                    tO.IsUnavailable = !directory.Equals(backupSetHbs.BackupSetDirectory);
+                    backupSet.TargetDirectory = backupSetHbs.BackupSetDirectory;
+                    backupSet.IsUnavailable = !directory.Equals(backupSetHbs.BackupSetDirectory);
                 } else {
-                    tO.TargetDirectory = directory;
+                    backupSet.TargetDirectory = directory;
                 }
                 if (backupSetHbs.LogFile != null) {
-                    tO.LogFile = PathUtilities.CombinePaths(tO.TargetDirectory, backupSetHbs.LogFile);
+                    backupSet.LogFile = PathUtilities.CombinePaths(backupSet.TargetDirectory, backupSetHbs.LogFile);
                 } else {
                     // Without a stored log name the first file matching the log pattern in the
                     // folder is used, or null if none.
-                    tO.LogFile = fileSystem.ListEntries(directory, false, true, false, string.Format(BACKUPLOG_FILENAME_PATTERN, "*")).FirstOrDefault();
+                    backupSet.LogFile = fileSystem.ListEntries(directory, false, true, false, string.Format(BACKUPLOG_FILENAME_PATTERN, "*")).FirstOrDefault();
                 }
                 // Marks and protection are rebuilt from the persisted ManagingMode; assigning them
                 // here runs UpdateBackupSetManagingMode again, which leaves the mode unchanged.
-                if (tO.ManagingMode == BackupSetManagingMode.Delete) {
-                    tO.MarkedForDeletion = MarkMode.Marked;
+                if (backupSet.ManagingMode == BackupSetManagingMode.Delete) {
+                    backupSet.MarkedForDeletion = MarkMode.Marked;
                 }
-                tO.IsProtected = tO.ManagingMode == BackupSetManagingMode.Manual;
-                return tO;
+                backupSet.IsProtected = backupSet.ManagingMode == BackupSetManagingMode.Manual;
+                return backupSet;
             } catch (Exception) {
                 return COMPATIBILITY_DESERIALIZER.Read(directory, fileSystem);
             }
