@@ -35,9 +35,9 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
       private void ReminderScheduler_Tick(SingleThreadTimer sende)
       {
          var now = DateTime.Now;
-         var dRs = reminderSettings.Reminders.Where(r => r.CheckDate.CompareTo(now) <= 0).ToArray();
-         if(dRs.Length > 0) {
-            foreach(var r in dRs) {
+         var dueReminders = reminderSettings.Reminders.Where(r => r.CheckDate.CompareTo(now) <= 0).ToArray();
+         if(dueReminders.Length > 0) {
+            foreach(var r in dueReminders) {
                foreach(var protocol in r.Message.ReceiverProtocols) {
                   switch(protocol) {
                      case MessageTO.PROTOCOL_EMAIL:
