@@ -12,7 +12,7 @@ namespace GardeNo
     }
 
     /// <summary>
-    /// Holder for the obfuscated native calls of m.cs (handle release functions). The natives are not part of the
+    /// Holder for the obfuscated native calls of SafeHandles.cs (handle release functions). The natives are not part of the
     /// sources: ko does nothing, kh reports success.
     /// </summary>
     internal static class al
