@@ -33,7 +33,7 @@ namespace GardeNo.HardlinkBackup.Engine.Compatibility.Version1.x
         {
             try
             {
-                Engine.BackupDefinition definition = new Engine.BackupDefinition (filename, (string)null);
+                Engine.BackupDefinition definition = new Engine.BackupDefinition (filename, null);
                 BackupDefinitionTO backupDefinition = new BackupDefinitionTO ();
                 backupDefinition.FileName = filename;
                 backupDefinition.TargetDirectory = definition.BackupPath;
