@@ -35,7 +35,7 @@ namespace GardeNo.HardlinkBackup.DirInfo
 
           Console.Write(Resources.MSG_STEP_ACQUIRE, directory);
 
-          if (!((AbstractDelegateFileSystemAccess)FileSystem.Instance).DirectoryExists(directory))
+          if (!FileSystem.Instance.DirectoryExists(directory))
           {
             throw new DirectoryNotFoundException(directory);
           }
@@ -158,7 +158,7 @@ namespace GardeNo.HardlinkBackup.DirInfo
               {
                 try
                 {
-                  singleLink = ((AbstractDelegateFileSystemAccess)FileSystem.Instance).EnumerateHardlinks(fileInfo.FilePath).Any(target =>
+                  singleLink = FileSystem.Instance.EnumerateHardlinks(fileInfo.FilePath).Any(target =>
                     {
                       if (PathUtilities.IsParentOrEqual(dir, target))
                       {
