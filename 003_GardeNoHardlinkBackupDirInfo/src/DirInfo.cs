@@ -108,7 +108,7 @@ namespace GardeNo.HardlinkBackup.DirInfo
       int i = 0;
       int err = 0;
       var dirStats = new System.Collections.Generic.Stack<Engine.FileVariant.FileStatistics>();
-      FileStatistics rfs = null;
+      FileStatistics rootStatistics = null;
       using (var executionContext = new Threading.AsyncExecutionScope(4))
       {
         executionContext.ParallelOptions.MaxDegreeOfParallelism = 4;
@@ -126,9 +126,9 @@ namespace GardeNo.HardlinkBackup.DirInfo
                 lock (dirStats)
                 {
                   dirStats.Push(new FileStatistics());
-                  if (rfs == null)
+                  if (rootStatistics == null)
                   {
-                    rfs = dirStats.First();
+                    rootStatistics = dirStats.First();
                   }
                 }
               }
@@ -188,9 +188,9 @@ namespace GardeNo.HardlinkBackup.DirInfo
 
           i++;
 
-          if (callback != null && rfs != null && i > 100)
+          if (callback != null && rootStatistics != null && i > 100)
           {
-            callback(rfs);
+            callback(rootStatistics);
             IdentityCache.CleanUp();
 
             i = 0;
