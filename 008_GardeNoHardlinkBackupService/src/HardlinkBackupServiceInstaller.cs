@@ -61,10 +61,9 @@ public class HardlinkBackupServiceInstaller:Installer {
 	private void StopService( object sender, InstallEventArgs e ) {
 		try {
 			using ServiceController sc = new ServiceController( serviceInstaller.ServiceName );
-			TimeSpan          t  = TimeSpan.FromMilliseconds( 1000 );
 
 			sc.Stop();
-			sc.WaitForStatus( ServiceControllerStatus.Stopped, t );
+			sc.WaitForStatus( ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds( 1000 ) );
 		}
 		catch( InvalidOperationException ) {
 		}
