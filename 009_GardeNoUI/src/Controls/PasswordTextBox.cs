@@ -77,13 +77,13 @@ namespace GardeNo.UI.Controls
 
 			// Replacing Text resets the caret and selection, so they are saved here and put back,
 			// which keeps the caret after the character just typed.
-			var sci = CaretIndex;
-			var sss = SelectionStart;
-			var sl = SelectionLength;
+			var caretIndex = CaretIndex;
+			var selectionStart = SelectionStart;
+			var selectionLength = SelectionLength;
 			this.Text = text;
-			CaretIndex = sci;
-			SelectionStart = sss;
-			SelectionLength = sl;
+			CaretIndex = caretIndex;
+			SelectionStart = selectionStart;
+			SelectionLength = selectionLength;
 
 			selfupdate = false;
 		}
