@@ -59,14 +59,12 @@ namespace GardeNo.UI.Controls
 
 		public static string GetText(DependencyObject dp)
 		{
-			var field = dp.GetValue(TextProperty) as string;
-			return field;
+			return dp.GetValue(TextProperty) as string;
 		}
 
 		public static string GetText(this RichTextBox box)
 		{
-			var field = box.GetValue(TextProperty) as string;
-			return field;
+			return box.GetValue(TextProperty) as string;
 		}
 
 		public static void SetText(DependencyObject dp, string value)
