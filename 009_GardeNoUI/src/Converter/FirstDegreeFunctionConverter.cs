@@ -110,24 +110,24 @@ namespace GardeNo.UI.Converter
             return (ConvertNullable(value, 0.0) - _summand) / f;
         }
 
-        private double ConvertNullable(object d, double n)
+        private double ConvertNullable(object value, double defaultValue)
         {
             double val;
 
-            if (d != null)
+            if (value != null)
             {
                 try
                 {
-                    val = System.Convert.ToDouble(d);
+                    val = System.Convert.ToDouble(value);
                 }
                 catch
                 {
-                    val = n;
+                    val = defaultValue;
                 }
             }
             else
             {
-                val = n;
+                val = defaultValue;
             }
 
             return val;
