@@ -42,8 +42,7 @@ namespace GardeNo.UI.HTMLConverter
 				return string.Empty;
 			}
 
-			string xaml = buffer.ToString();
-			return xaml;
+			return buffer.ToString();
 		}
 
 		/// <summary>
@@ -153,8 +152,7 @@ namespace GardeNo.UI.HTMLConverter
 						case "href":
 							// Backslashes become forward slashes, so "a\b.htm" is stored as
 							// "a/b.htm".
-							string linkValue = xmlReader.Value.Replace("\\", "/");
-							xamlWriter.WriteAttributeString("Tag", linkValue);
+							xamlWriter.WriteAttributeString("Tag", xmlReader.Value.Replace("\\", "/"));
 							break;
 						case "id":
 							xamlWriter.WriteAttributeString("Uid", xmlReader.Value);
