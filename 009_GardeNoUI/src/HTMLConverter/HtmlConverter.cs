@@ -389,10 +389,10 @@ namespace GardeNo.UI.HTMLConverter
 					xamlElementName = "LineBreak";
 					break;
 				case "img":
-					string attAnswer = xmlReader.GetAttribute("width");
+					string width = xmlReader.GetAttribute("width");
 					// The listed width values, or no width at all, make the image a Path element.
 					// Any other width makes it an Image.
-					if(attAnswer == null || attAnswer == "toolbox" || attAnswer == "positionarrow" || attAnswer == "0" || attAnswer == "17" || attAnswer == "30")
+					if(width == null || width == "toolbox" || width == "positionarrow" || width == "0" || width == "17" || width == "30")
 					{
 						xamlElementName = "Path";
 					}
