@@ -16,10 +16,10 @@ namespace GardeNo.UI.Utilities {
         public static BitmapSource ToBitmapSource(this Image source) {
             // Copies the image into a Bitmap so that any Image subclass can be converted. The copy
             // is disposed once the conversion is done.
-            Bitmap bitmapSource = new Bitmap(source);
-            BitmapSource arSource = ToBitmapSource(bitmapSource);
-            bitmapSource.Dispose();
-            return arSource;
+            Bitmap bitmap = new Bitmap(source);
+            BitmapSource result = ToBitmapSource(bitmap);
+            bitmap.Dispose();
+            return result;
         }
         /// ---------------------------------------------------------------------
         public static BitmapSource ToBitmapSource(this Bitmap source) {
