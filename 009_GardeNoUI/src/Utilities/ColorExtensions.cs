@@ -10,10 +10,10 @@ namespace GardeNo.UI.Utilities {
             // Each channel is interpolated as a float and then truncated to a byte, so, for
             // example, 0.5 between 0 and 255 gives 127.
             return Color.FromArgb(
-                (byte)((float)colour.A).Lerp((float)to.A, amount),
-                (byte)((float)colour.R).Lerp((float)to.R, amount),
-                (byte)((float)colour.G).Lerp((float)to.G, amount),
-                (byte)((float)colour.B).Lerp((float)to.B, amount) 
+                (byte)((float)colour.A).Lerp(to.A, amount),
+                (byte)((float)colour.R).Lerp(to.R, amount),
+                (byte)((float)colour.G).Lerp(to.G, amount),
+                (byte)((float)colour.B).Lerp(to.B, amount) 
             );
         }
         /// ---------------------------------------------------------------------
