@@ -231,10 +231,10 @@ namespace GardeNo.UI.Utilities
                     return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.TotalHours.ToString("N1", culture));
 
                 case TimeDisplayMode.HoursAndMinutes:
-                    var fnhours = timeSpan.Hours == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hour", culture), timeSpan.Hours.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.Hours.ToString("N0", culture));
+                    var hours = timeSpan.Hours == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hour", culture), timeSpan.Hours.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Hours", culture), timeSpan.Hours.ToString("N0", culture));
                     var minutes = timeSpan.Minutes == 1 ? string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minute", culture), timeSpan.Minutes.ToString("N0", culture)) : string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minutes", culture), timeSpan.Minutes.ToString("N0", culture));
 
-                    return fnhours + CommonResources.ResourceManager.GetString("CompositeComma", culture) + minutes;
+                    return hours + CommonResources.ResourceManager.GetString("CompositeComma", culture) + minutes;
 
                 case TimeDisplayMode.WholeMinutes:
                     return string.Format(culture, CommonResources.ResourceManager.GetString("TimeSpan_Minutes", culture), timeSpan.TotalMinutes.ToString("N0", culture));
