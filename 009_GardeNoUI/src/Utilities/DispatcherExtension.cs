@@ -97,8 +97,7 @@ namespace GardeNo.UI.Utilities
       public static void InvokeDelayed(this Dispatcher dispatcher, TimeSpan sleepTime, Delegate methodDelegate,
                                        params object[] parameters)
       {
-         DispatcherWaitTimer doubleDelegateTimer = new DispatcherWaitTimer(dispatcher, DispatcherPriority.Normal,
-                                                                           sleepTime, methodDelegate, parameters);
+         new DispatcherWaitTimer(dispatcher, DispatcherPriority.Normal, sleepTime, methodDelegate, parameters);
       }
 
       public static void InvokeDelayed(this Dispatcher dispatcher, TimeSpan sleepTime, Action methodDelegate)
