@@ -27,9 +27,8 @@ namespace GardeNo.UI.Utilities
 
             // Image is not drawn without this trick
             image.Measure(new Size((int)frameworkElement.ActualWidth, (int)frameworkElement.ActualHeight));
-            Size size = image.DesiredSize;
 
-            image.Arrange(new Rect(new System.Windows.Point(0, 0), size));
+            image.Arrange(new Rect(new System.Windows.Point(0, 0), image.DesiredSize));
             // At 96 DPI, Width in 96-DPI units equals the pixel width, so a 900-pixel-wide element gives
             // Width 900.
             RenderTargetBitmap bmp = new RenderTargetBitmap((int)renderTargetBitmap.Width, (int)renderTargetBitmap.Height, 96, 96, PixelFormats.Default);
