@@ -436,7 +436,6 @@ namespace GardeNo.UI.Utilities
             {
                 return;
             }
-            _ = assembly.GetName().Name;
 
             foreach (string resource in assembly.GetManifestResourceNames())
             {
