@@ -444,12 +444,12 @@ namespace GardeNo.UI.Utilities
                     // Removes the 10-character ".resources" suffix. The result, such as
                     // "App.Strings" for "App.Strings.resources", is the base name that
                     // ResourceManager expects.
-                    string resourcePlusExt = resource.Substring(0, resource.Length - 10);
-                    int locale_ep = resourcePlusExt.LastIndexOf('.');
-                    string actualResName = locale_ep < 0 ? resourcePlusExt : resourcePlusExt.Substring(locale_ep + 1);
+                    string baseName = resource.Substring(0, resource.Length - 10);
+                    int lastDot = baseName.LastIndexOf('.');
+                    string actualResName = lastDot < 0 ? baseName : baseName.Substring(lastDot + 1);
                     // The manager is bound to this assembly, so culture lookups search satellite
                     // assemblies of this assembly only.
-                    ResourceManager resourceManager = new ResourceManager(resourcePlusExt, assembly);
+                    ResourceManager resourceManager = new ResourceManager(baseName, assembly);
                     AddManagerToAssemblyManagers(actualResName, assembly, resourceManager);
                 }
                 else if (resource.EndsWith(".resources"))
