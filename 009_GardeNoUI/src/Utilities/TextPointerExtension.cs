@@ -62,7 +62,7 @@ namespace GardeNo.UI.Utilities
                     // The original run is shortened, not replaced, so pointers into it and its
                     // properties stay in place.
                     run.Text = run.Text.Substring(text.Length);
-                    var copy = (Run)run.Clone();
+                    var copy = run.Clone();
                     copy.Text = text;
                     run.SiblingInlines.InsertBefore(run, copy);
                     run.SiblingInlines.InsertBefore(run, replace);
