@@ -348,7 +348,7 @@ namespace GardeNo.UI.Utilities
                 resourceName = resourceName.Substring(0, resourceName.Length - 5);
             }
 
-            List<ResourceManager> rtn;
+            List<ResourceManager> result;
             List<ResourceManager> namedEntries;
             ResourceManagerEntry[] entries;
             string resourceNameFallBack = null;
@@ -361,7 +361,7 @@ namespace GardeNo.UI.Utilities
                 resourceName += ".resources";
             }
 
-            rtn = new List<ResourceManager>();
+            result = new List<ResourceManager>();
             namedEntries = new List<ResourceManager>();
 
             if (ResourceManagerEntries.TryGetValue(resourceName, out entries))
@@ -370,7 +370,7 @@ namespace GardeNo.UI.Utilities
                 {
                     if (assembly != null && assembly.Equals(entry.GetAssembly()))
                     {
-                        rtn.Add(entry.GetResourceManager());
+                        result.Add(entry.GetResourceManager());
                     }
                     else
                     { 
@@ -384,7 +384,7 @@ namespace GardeNo.UI.Utilities
                 {
                     if (assembly != null && assembly.Equals(entry.GetAssembly()))
                     {   
-                        rtn.Add(entry.GetResourceManager());
+                        result.Add(entry.GetResourceManager());
                     }
                     else
                     {
@@ -402,7 +402,7 @@ namespace GardeNo.UI.Utilities
                 {
                     if (assembly != null && assembly.Equals(entry.GetAssembly()))
                     {
-                        rtn.Add(entry.GetResourceManager());
+                        result.Add(entry.GetResourceManager());
                     }
                     else
                     {
@@ -413,11 +413,11 @@ namespace GardeNo.UI.Utilities
 
             // Result order: matching-assembly managers from the named resource, then those from
             // the global resource, then all other managers in the same order.
-            rtn.AddRange(namedEntries);
+            result.AddRange(namedEntries);
 
             // Returns an array copy, so later registrations do not change a sequence already
             // handed out.
-            return rtn.ToArray();
+            return result.ToArray();
         }
 
         /// <summary>
