@@ -51,7 +51,7 @@ public sealed class Program
         StartupArguments commandLineArgs = StartupArguments.GetDefault();
         // The flag has to be stored in the shared settings before Initialize receives them;
         // without the option it is false.
-        Settings.Default.ServiceCommSettings.UseUserPort = commandLineArgs.IsHelpRequested();
+        Settings.Default.ServiceCommSettings.UseUserPort = commandLineArgs.IsUserPortRequested();
         ClientServiceAccessor.Initialize(Settings.Default.ServiceCommSettings);
 
         Application app = new Application();

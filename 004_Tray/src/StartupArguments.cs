@@ -1,7 +1,7 @@
 /*
  * Parses the process command line into a single flag. The option named by the OPTION resource sets
  * it, while any other option or any plain parameter invalidates the arguments. Program reads the
- * flag through IsHelpRequested on the shared instance returned by GetDefault.
+ * flag through IsUserPortRequested on the shared instance returned by GetDefault.
  */
 using GardeNo.Utilities.Command;
 using System;
@@ -35,7 +35,7 @@ public sealed class StartupArguments : CommandLineArguments
         return StartupArguments.INSTANCE;
     }
 
-    public bool IsHelpRequested()
+    public bool IsUserPortRequested()
     {
         return this._useUserPort;
     }

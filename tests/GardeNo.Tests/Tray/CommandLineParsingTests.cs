@@ -20,11 +20,11 @@ namespace GardeNo.Tests.Tray
             // HardlinkBackupTrayIcon.EnsureTrayAppRunning starts the tray with "-portable" in portable mode.
             var portable = new StartupArguments("-portable");
             Assert.True(portable.IsArgumentsValid());
-            Assert.True(portable.IsHelpRequested());
+            Assert.True(portable.IsUserPortRequested());
 
             var plain = new StartupArguments("");
             Assert.True(plain.IsArgumentsValid());
-            Assert.False(plain.IsHelpRequested());
+            Assert.False(plain.IsUserPortRequested());
         }
 
         [Fact]
@@ -33,7 +33,7 @@ namespace GardeNo.Tests.Tray
             var args = new StartupArguments("-silent backup.hbd");
 
             Assert.False(args.IsArgumentsValid());
-            Assert.False(args.IsHelpRequested());
+            Assert.False(args.IsUserPortRequested());
             Assert.Equal(2, args.ValidationMessageIds.Length);
         }
 
