@@ -47,9 +47,9 @@ public sealed class StartupArguments : CommandLineArguments
 
     /// <summary>
     /// Repeating the option only sets the flag again, and with no arguments the flag stays false;
-    /// argsCount and optionsCount are not used.
+    /// optionCount and parameterCount are not used.
     /// </summary>
-    protected override void ParseCommandLineArguments(CommandLineArguments.CommandLineArgument[] arguments, int argsCount, int optionsCount)
+    protected override void ParseCommandLineArguments(CommandLineArguments.CommandLineArgument[] arguments, int optionCount, int parameterCount)
     {
         foreach (CommandLineArguments.CommandLineArgument argument in arguments)
         {
