@@ -452,7 +452,7 @@ public sealed class CommandLineOptions : CommandLineArguments
         _inputFilePath = inputFilePath;
     }
 
-    protected override void ParseCommandLineArguments(CommandLineArgument[] arguments, int startIndex, int length)
+    protected override void ParseCommandLineArguments(CommandLineArgument[] arguments, int optionCount, int parameterCount)
     {
         SetInputFilePath(null);
         foreach (var argument in arguments)
