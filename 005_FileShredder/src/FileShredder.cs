@@ -29,12 +29,12 @@ public sealed partial class ShredderFeature : AbstractFeature
     /// <summary>
     /// The selected file path
     /// </summary>
-    private string _defaultFilePath;
+    private string _filePath;
 
     /// <summary>
     /// The target file path
     /// </summary>
-    private string _defaultTargetFilePath;
+    private string _targetFilePath;
 
     /// <summary>
     /// True if the file path is empty
@@ -230,20 +230,20 @@ public sealed partial class ShredderFeature : AbstractFeature
     /// </summary>
     public string FilePath
     {
-        get { return _defaultFilePath; }
+        get { return _filePath; }
         set
         {
-            if (Equals(value, _defaultFilePath))
+            if (Equals(value, _filePath))
             {
                 return;
             }
 
-            _defaultFilePath = value;
+            _filePath = value;
 
             // Check the file name and set to rebuild mode
-            if (!string.IsNullOrWhiteSpace(_defaultFilePath))
+            if (!string.IsNullOrWhiteSpace(_filePath))
             {
-                _rebuildMode.SetValue(ShreddedFile.IsShreddedFile(_defaultFilePath));
+                _rebuildMode.SetValue(ShreddedFile.IsShreddedFile(_filePath));
             }
 
             if (RebuildMode.IsEnabled())
@@ -265,16 +265,16 @@ public sealed partial class ShredderFeature : AbstractFeature
 
     public string TargetFilePath
     {
-        get { return _defaultTargetFilePath; }
+        get { return _targetFilePath; }
 
         set
         {
-            if (Equals(value, _defaultTargetFilePath))
+            if (Equals(value, _targetFilePath))
             {
                 return;
             }
 
-            _defaultTargetFilePath = value;
+            _targetFilePath = value;
 
             // Reset statistics if something changes
             ResetStatistics();
