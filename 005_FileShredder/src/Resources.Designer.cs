@@ -59,17 +59,17 @@ internal sealed class ErrorResources
         return GetResourceManager().GetString("CommandLineArguments_INVALID", resourceCulture);
     }
 
-    internal static string GetErrorText04()
+    internal static string GetFileNotFoundText()
     {
         return GetResourceManager().GetString("CommandLineArguments_FILE_NOT_FOUND", resourceCulture);
     }
 
-    internal static string GetErrorText05()
+    internal static string GetTooManyFilesText()
     {
         return GetResourceManager().GetString("CommandLineArguments_TOO_MANY_FILES", resourceCulture);
     }
 
-    internal static string GetErrorText06()
+    internal static string GetUnknownOptionText()
     {
         return GetResourceManager().GetString("CommandLineArguments_UNKNOW_OPTION", resourceCulture);
     }
