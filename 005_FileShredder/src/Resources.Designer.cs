@@ -85,14 +85,14 @@ internal sealed class ErrorResources
 /// </summary>
 [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
 [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-internal sealed class CommonResources2
+internal sealed class CommonResources
 {
 
     private static global::System.Resources.ResourceManager resourceMan;
 
     private static global::System.Globalization.CultureInfo resourceCulture;
 
-    internal CommonResources2()
+    internal CommonResources()
     {
     }
 
@@ -103,7 +103,7 @@ internal sealed class CommonResources2
     {
         if (resourceMan == null)
         {
-            resourceMan = new global::System.Resources.ResourceManager("GardeNo.HardlinkBackup.FileShredder.CommonResources", typeof(CommonResources2).Assembly);
+            resourceMan = new global::System.Resources.ResourceManager("GardeNo.HardlinkBackup.FileShredder.CommonResources", typeof(CommonResources).Assembly);
         }
         return resourceMan;
     }
