@@ -93,52 +93,52 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// </summary>
     private event Action<string> BackupClosed;
 
-    public void AddMessageHandler(Action<string> handler)
+    public void AddBackupFileLoadedHandler(Action<string> handler)
     {
         BackupFileLoaded += handler;
     }
 
-    public void RemoveMessageHandler(Action<string> handler)
+    public void RemoveBackupFileLoadedHandler(Action<string> handler)
     {
         BackupFileLoaded -= handler;
     }
 
-    public void AddProgressHandler(Action<string, string> handler)
+    public void AddBackupFileCreatedHandler(Action<string, string> handler)
     {
         BackupFileCreated += handler;
     }
 
-    public void RemoveProgressHandler(Action<string, string> handler)
+    public void RemoveBackupFileCreatedHandler(Action<string, string> handler)
     {
         BackupFileCreated -= handler;
     }
 
-    public void AddCompletedHandler(Action<string> handler)
+    public void AddBackupStartedHandler(Action<string> handler)
     {
         BackupStarted += handler;
     }
 
-    public void RemoveCompletedHandler(Action<string> handler)
+    public void RemoveBackupStartedHandler(Action<string> handler)
     {
         BackupStarted -= handler;
     }
 
-    public void AddFailedHandler(Action<string> handler)
+    public void AddBackupFinishedHandler(Action<string> handler)
     {
         BackupFinished += handler;
     }
 
-    public void RemoveFailedHandler(Action<string> handler)
+    public void RemoveBackupFinishedHandler(Action<string> handler)
     {
         BackupFinished -= handler;
     }
 
-    public void AddCancelledHandler(Action<string> handler)
+    public void AddBackupClosedHandler(Action<string> handler)
     {
         BackupClosed += handler;
     }
 
-    public void RemoveCancelledHandler(Action<string> handler)
+    public void RemoveBackupClosedHandler(Action<string> handler)
     {
         BackupClosed -= handler;
     }

@@ -59,16 +59,16 @@ public enum BackupState
 [ServiceInterface]
 public interface IBackupController
 {
-  void AddMessageHandler(Action<string> callback);
-  void RemoveMessageHandler(Action<string> callback);
-  void AddProgressHandler(Action<string, string> callback);
-  void RemoveProgressHandler(Action<string, string> callback);
-  void AddCompletedHandler(Action<string> callback);
-  void RemoveCompletedHandler(Action<string> callback);
-  void AddFailedHandler(Action<string> callback);
-  void RemoveFailedHandler(Action<string> callback);
-  void AddCancelledHandler(Action<string> callback);
-  void RemoveCancelledHandler(Action<string> callback);
+  void AddBackupFileLoadedHandler(Action<string> callback);
+  void RemoveBackupFileLoadedHandler(Action<string> callback);
+  void AddBackupFileCreatedHandler(Action<string, string> callback);
+  void RemoveBackupFileCreatedHandler(Action<string, string> callback);
+  void AddBackupStartedHandler(Action<string> callback);
+  void RemoveBackupStartedHandler(Action<string> callback);
+  void AddBackupFinishedHandler(Action<string> callback);
+  void RemoveBackupFinishedHandler(Action<string> callback);
+  void AddBackupClosedHandler(Action<string> callback);
+  void RemoveBackupClosedHandler(Action<string> callback);
 
   BackupState CurrentBackupState { get; }
 

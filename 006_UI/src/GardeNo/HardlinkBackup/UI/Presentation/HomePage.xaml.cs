@@ -99,10 +99,10 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             PageController = controller;
             IBackupController backupDefinitionPage = controller.GetService<IBackupController>();
 
-            backupDefinitionPage.AddMessageHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
-            backupDefinitionPage.AddProgressHandler(new Action<string, string>(CurrentBackupSaved));
-            backupDefinitionPage.AddCompletedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
-            backupDefinitionPage.AddFailedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
+            backupDefinitionPage.AddBackupFileLoadedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
+            backupDefinitionPage.AddBackupFileCreatedHandler(new Action<string, string>(CurrentBackupSaved));
+            backupDefinitionPage.AddBackupStartedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
+            backupDefinitionPage.AddBackupFinishedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
 
             lastExecutedView = new ListCollectionView(definitionModels);
             lastExecutedView.CustomSort = new BackupDefinitionNameComparer();
