@@ -207,7 +207,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Creates a new backup file.
     /// </summary>
-    public bool CanStartBackup()
+    public bool NewBackupFile()
     {
         // close old document
         if (SetScriptMode(false) == false)

@@ -76,7 +76,7 @@ public interface IBackupController
   string NiceFileName { get; }
   bool IsScriptMode { get; }
 
-  bool CanStartBackup();
+  bool NewBackupFile();
   bool Start();
   void Reset();
   bool CanRestoreSession(SessionInfoTO session);

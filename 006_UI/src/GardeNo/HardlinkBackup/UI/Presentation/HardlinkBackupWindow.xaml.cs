@@ -189,7 +189,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         private void NewCommand(object sender, ExecutedRoutedEventArgs e)
         {
-            pageController.GetService<IBackupController>().CanStartBackup();
+            pageController.GetService<IBackupController>().NewBackupFile();
         }
 
         private void OpenCommand(object sender, ExecutedRoutedEventArgs e)
