@@ -235,7 +235,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Opens a backup file.
     /// </summary>
-    public bool OpenBackupSet()
+    public bool OpenBackupFile()
     {
         // close old document
         if (SetScriptMode(false) == false)
@@ -250,7 +250,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
 
         if (openFileDlg.ShowDialog(MainWindow).Value)
         {
-            return IsBackupPathValid(openFileDlg.FileName);
+            return OpenBackupFile(openFileDlg.FileName);
         }
 
         return false;
@@ -260,7 +260,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// Opens the backup file.
     /// </summary>
     /// <param name="fileName">Name of the file.</param>
-    public bool IsBackupPathValid(string fileName)
+    public bool OpenBackupFile(string fileName)
     {
         return this.OpenBackupFile(fileName, true);
     }
@@ -346,7 +346,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         ArgumentChecker.CheckNotNull(fileName, "fileName");
 
         // open backup file
-        bool loadResult = IsBackupPathValid(fileName);
+        bool loadResult = OpenBackupFile(fileName);
         if (loadResult)
         {
             // should we update the backup set name

@@ -80,7 +80,7 @@ public interface IBackupController
   bool Start();
   void Reset();
   bool CanRestoreSession(SessionInfoTO session);
-  bool IsBackupPathValid(string path);
+  bool OpenBackupFile(string fileName);
   bool AreSourcesValid(string[] sources);
   bool HasSourceFiles();
   void StopBackup();
@@ -92,7 +92,7 @@ public interface IBackupController
   bool IsReadOnlyTarget();
   bool CanRunInBackground();
   bool SetScriptMode(bool isScriptMode);
-  bool OpenBackupSet();
+  bool OpenBackupFile();
   bool BackToBackupSelection();
   void CreateNewBackupDefinition();
 }

@@ -136,7 +136,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             {
                 if (HardlinkBackupCmdLineArguments.Current.StartUpFiles.Length > 0)
                 {
-                    pageController.GetService<IBackupController>().IsBackupPathValid(HardlinkBackupCmdLineArguments.Current.StartUpFiles[0]);
+                    pageController.GetService<IBackupController>().OpenBackupFile(HardlinkBackupCmdLineArguments.Current.StartUpFiles[0]);
                 }
             }
         }
@@ -194,7 +194,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         private void OpenCommand(object sender, ExecutedRoutedEventArgs e)
         {
-            pageController.GetService<IBackupController>().OpenBackupSet();
+            pageController.GetService<IBackupController>().OpenBackupFile();
         }
 
         private void SaveCommand(object sender, ExecutedRoutedEventArgs e)

@@ -431,7 +431,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             }
             else
             {
-                page.IsBackupPathValid(model.BackupRunDefinition.BackupDefinition.FileName);
+                page.OpenBackupFile(model.BackupRunDefinition.BackupDefinition.FileName);
             }
         }
 
