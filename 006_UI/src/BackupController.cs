@@ -975,7 +975,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Saves the backup file.
     /// </summary>
-    public bool HasScheduledTask()
+    public bool SaveBackupFile()
     {
         if(ValidatePages(true) == false)
         {
@@ -984,7 +984,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
 
         if (FileName == null)
         {
-            return IsReadOnlyTarget();
+            return SaveAsBackupFile();
         }
         else
         {
@@ -1047,7 +1047,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Saves the backup file under a new name.
     /// </summary>
-    public bool IsReadOnlyTarget()
+    public bool SaveAsBackupFile()
     {
         if (ValidatePages(true) == false)
         {
@@ -1142,7 +1142,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
                         if (result == MessageBoxButton.Action)
                         {
                             // save backup
-                            if (HasScheduledTask() == false)
+                            if (SaveBackupFile() == false)
                             {
                                 return false;
                             }

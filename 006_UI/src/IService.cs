@@ -88,8 +88,8 @@ public interface IBackupController
   bool ExistsBackupSet(string backupSetName);
   bool CanRestore(BackupRestoreDefinitionTO restoreDefinition);
   void ExecuteScript(string[] args, string definitionFileName);
-  bool HasScheduledTask();
-  bool IsReadOnlyTarget();
+  bool SaveBackupFile();
+  bool SaveAsBackupFile();
   bool CanRunInBackground();
   bool SetScriptMode(bool isScriptMode);
   bool OpenBackupFile();

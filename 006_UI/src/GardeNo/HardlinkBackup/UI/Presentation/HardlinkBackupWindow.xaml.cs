@@ -199,11 +199,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         private void SaveCommand(object sender, ExecutedRoutedEventArgs e)
         {
-            pageController.GetService<IBackupController>().HasScheduledTask();
+            pageController.GetService<IBackupController>().SaveBackupFile();
         }
         private void SaveAsCommand(object sender, ExecutedRoutedEventArgs e)
         {
-            pageController.GetService<IBackupController>().IsReadOnlyTarget();
+            pageController.GetService<IBackupController>().SaveAsBackupFile();
         }
 
         private void StopCommand(object sender, ExecutedRoutedEventArgs e)
