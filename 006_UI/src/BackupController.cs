@@ -210,7 +210,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     public bool NewBackupFile()
     {
         // close old document
-        if (SetScriptMode(false) == false)
+        if (CloseBackupFile(false) == false)
         {
             return false;
         }
@@ -238,7 +238,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     public bool OpenBackupFile()
     {
         // close old document
-        if (SetScriptMode(false) == false)
+        if (CloseBackupFile(false) == false)
         {
             return false;
         }
@@ -271,7 +271,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         ArgumentChecker.CheckNotNull(fileName, "fileName");
 
         // close old document
-        if (SetScriptMode(false) == false)
+        if (CloseBackupFile(false) == false)
         {
             return false;
         }
@@ -529,7 +529,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Closes the open definition and returns to the home page.
     /// </summary>
-    public void Reset() => SetScriptMode(true);
+    public void Reset() => CloseBackupFile(true);
 
     public bool IsBackupRunning() => CurrentBackupState == BackupState.Executing;
 
@@ -548,7 +548,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     {
         if(exception != null)
         {
-            SetScriptMode(true);
+            CloseBackupFile(true);
 
             // log
             Logger.Exception(exception, "An fatal error occurred while executing backup:");
@@ -678,7 +678,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         ArgumentChecker.CheckNotNull(sessionInfo, "sessionInfo");
 
         // close old document
-        if (this.SetScriptMode(false) == false)
+        if (this.CloseBackupFile(false) == false)
         {
             return false;
         }
@@ -932,7 +932,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
                     }
 
                     // close backup file
-                    if (!dispatcher.Invoke(new Func<bool>(this.CanRunInBackground)))
+                    if (!dispatcher.Invoke(new Func<bool>(this.CloseBackupFile)))
                     {
                         throw new IllegalStateException("Could not close backup.");
                     }
@@ -1083,9 +1083,9 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Closes the backup file.
     /// </summary>
-    public bool CanRunInBackground()
+    public bool CloseBackupFile()
     {
-        return this.SetScriptMode(true);
+        return this.CloseBackupFile(true);
     }
 
     private bool isClosing = false;
@@ -1094,7 +1094,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// Closes the backup file.
     /// </summary>
     /// <param name="showMainPage">if set to <c>true</c> [show main page].</param>
-    public bool SetScriptMode(bool showMainPage)
+    public bool CloseBackupFile(bool showMainPage)
     {
         if (this.isClosing)
         {

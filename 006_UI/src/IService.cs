@@ -90,8 +90,8 @@ public interface IBackupController
   void ExecuteScript(string[] args, string definitionFileName);
   bool SaveBackupFile();
   bool SaveAsBackupFile();
-  bool CanRunInBackground();
-  bool SetScriptMode(bool isScriptMode);
+  bool CloseBackupFile();
+  bool CloseBackupFile(bool showMainPage);
   bool OpenBackupFile();
   bool BackToBackupSelection();
   void CreateNewBackupDefinition();

@@ -208,7 +208,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         private void StopCommand(object sender, ExecutedRoutedEventArgs e)
         {
-            pageController.GetService<IBackupController>().CanRunInBackground();
+            pageController.GetService<IBackupController>().CloseBackupFile();
         }
 
         private void ExecuteCommand(object sender, ExecutedRoutedEventArgs e)
@@ -296,7 +296,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             {
                 e.Cancel = true;
             }
-            else if (!pageController.GetService<IBackupController>().SetScriptMode(false) || !this.pageController.RequestCloseApplication())
+            else if (!pageController.GetService<IBackupController>().CloseBackupFile(false) || !this.pageController.RequestCloseApplication())
             {
                 e.Cancel = true;
             }
