@@ -363,7 +363,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             }
 
             // execute backup
-            return HasSourceFiles();
+            return ExecuteBackup();
         }
 
         return false;
@@ -423,7 +423,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Executes the backup.
     /// </summary>
-    public bool HasSourceFiles()
+    public bool ExecuteBackup()
     {
         if (CurrentBackupState != BackupState.Modifying)
         {
@@ -524,7 +524,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Starts the backup of the open definition.
     /// </summary>
-    public bool Start() => HasSourceFiles();
+    public bool Start() => ExecuteBackup();
 
     /// <summary>
     /// Closes the open definition and returns to the home page.

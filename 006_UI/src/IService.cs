@@ -82,7 +82,7 @@ public interface IBackupController
   bool CanRestoreSession(SessionInfoTO session);
   bool OpenBackupFile(string fileName);
   bool AreSourcesValid(string[] sources);
-  bool HasSourceFiles();
+  bool ExecuteBackup();
   void StopBackup();
   bool IsBackupRunning();
   bool ExistsBackupSet(string backupSetName);

@@ -213,7 +213,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         private void ExecuteCommand(object sender, ExecutedRoutedEventArgs e)
         {
-            pageController.GetService<IBackupController>().HasSourceFiles();
+            pageController.GetService<IBackupController>().ExecuteBackup();
         }
 
         private void CloseCommand(object sender, ExecutedRoutedEventArgs e)
