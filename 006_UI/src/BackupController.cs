@@ -481,7 +481,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Executes the backup restore.
     /// </summary>
-    public bool CanRestore(BackupRestoreDefinitionTO restoreDefinition)
+    public bool ExecuteRestore(BackupRestoreDefinitionTO restoreDefinition)
     {
         if (CurrentBackupState != BackupState.Modifying)
         {

@@ -86,7 +86,7 @@ public interface IBackupController
   void StopBackup();
   bool IsBackupRunning();
   bool ExistsBackupSet(string backupSetName);
-  bool CanRestore(BackupRestoreDefinitionTO restoreDefinition);
+  bool ExecuteRestore(BackupRestoreDefinitionTO restoreDefinition);
   void ExecuteScript(string[] args, string definitionFileName);
   bool SaveBackupFile();
   bool SaveAsBackupFile();

@@ -58,7 +58,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
                 case MessageBoxButton.CANCEL:
                     break;
                 case MessageBoxButton.ACTION:
-                    PageController.GetService<IBackupController>().CanRestore(dialogCore.BackupRestoreDefinition);
+                    PageController.GetService<IBackupController>().ExecuteRestore(dialogCore.BackupRestoreDefinition);
                     break;
             }
         }
