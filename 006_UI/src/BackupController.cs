@@ -335,7 +335,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
     }
 
-    public bool ExistsBackupSet(string fileName)
+    public bool OpenBackupFileAndExecuteBackup(string fileName)
     {
         return OpenBackupFileAndExecuteBackup(fileName, null, false);
     }

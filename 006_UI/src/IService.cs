@@ -85,7 +85,7 @@ public interface IBackupController
   bool ExecuteBackup();
   void StopBackup();
   bool IsBackupRunning();
-  bool ExistsBackupSet(string backupSetName);
+  bool OpenBackupFileAndExecuteBackup(string fileName);
   bool ExecuteRestore(BackupRestoreDefinitionTO restoreDefinition);
   void ExecuteScript(string[] args, string definitionFileName);
   bool SaveBackupFile();

@@ -438,7 +438,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         private void BackupDefinitionControlStart(object sender, RoutedEventArgs e)
         {
             BackupDefinitionModel model = (BackupDefinitionModel)((BackupDefinitionControl)sender).DataContext;
-            PageController.GetService<IBackupController>().ExistsBackupSet(model.BackupRunDefinition.BackupDefinition.FileName);
+            PageController.GetService<IBackupController>().OpenBackupFileAndExecuteBackup(model.BackupRunDefinition.BackupDefinition.FileName);
         }
         #endregion
     }
