@@ -673,7 +673,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// Connects to a backup session.
     /// </summary>
     /// <param name="sessionInfo">The session info.</param>
-    public bool CanRestoreSession(SessionInfoTO sessionInfo)
+    public bool ConnectSession(SessionInfoTO sessionInfo)
     {
         ArgumentChecker.CheckNotNull(sessionInfo, "sessionInfo");
 

@@ -79,7 +79,7 @@ public interface IBackupController
   bool NewBackupFile();
   bool Start();
   void Reset();
-  bool CanRestoreSession(SessionInfoTO session);
+  bool ConnectSession(SessionInfoTO sessionInfo);
   bool OpenBackupFile(string fileName);
   bool AreSourcesValid(string[] sources);
   bool ExecuteBackup();

@@ -427,7 +427,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
             if (model.IsExecuting)
             {
-                page.CanRestoreSession(model.SessionInfo);
+                page.ConnectSession(model.SessionInfo);
             }
             else
             {
