@@ -734,10 +734,10 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     }
 
     /// <summary>
-    /// Executes the backup for target backup sets.
+    /// Shows the summary of the given backup sets.
     /// </summary>
     /// <param name="backupSetDirectories">The backup set directories.</param>
-    public bool AreSourcesValid(params string[] backupSetDirectories)
+    public bool ShowBackupSetsSummary(params string[] backupSetDirectories)
     {
         ArgumentChecker.CheckNotNull(backupSetDirectories, "backupSetDirectories");
         for (int i = 0; i < backupSetDirectories.Length; i++)

@@ -81,7 +81,7 @@ public interface IBackupController
   void Reset();
   bool ConnectSession(SessionInfoTO sessionInfo);
   bool OpenBackupFile(string fileName);
-  bool AreSourcesValid(string[] sources);
+  bool ShowBackupSetsSummary(string[] backupSetDirectories);
   bool ExecuteBackup();
   void StopBackup();
   bool IsBackupRunning();

@@ -125,7 +125,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         {
             if (HardlinkBackupCmdLineArguments.Current.SummaryMode)
             {
-                pageController.GetService<IBackupController>().AreSourcesValid(HardlinkBackupCmdLineArguments.Current.StartUpFiles);                
+                pageController.GetService<IBackupController>().ShowBackupSetsSummary(HardlinkBackupCmdLineArguments.Current.StartUpFiles);                
             }
             else if ((HardlinkBackupCmdLineArguments.Current.SilentMode)
               || (HardlinkBackupCmdLineArguments.Current.ExecuteMode))
