@@ -852,7 +852,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     /// <summary>
     /// Reopens the backup file.
     /// </summary>
-    public bool BackToBackupSelection()
+    public bool ReopenBackupFile()
     {
         // check call
         if (CurrentBackupState != BackupState.Finshed)

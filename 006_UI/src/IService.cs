@@ -93,7 +93,7 @@ public interface IBackupController
   bool CloseBackupFile();
   bool CloseBackupFile(bool showMainPage);
   bool OpenBackupFile();
-  bool BackToBackupSelection();
+  bool ReopenBackupFile();
   void CreateNewBackupDefinition();
 }
 

@@ -225,7 +225,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         {
             if ((pageController.CurrentPageName != null) && pageController.CurrentPageName.Equals(SummaryPage.NAME))
             {
-                pageController.GetService<IBackupController>().BackToBackupSelection();
+                pageController.GetService<IBackupController>().ReopenBackupFile();
             }
             else if (pageController.CurrentPageName != null)
             {
