@@ -314,7 +314,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
     }
 
-    public void CreateNewBackupDefinition()
+    public void ShowCurrentBackupPage()
     {
         switch (this.CurrentBackupState)
         {

@@ -94,7 +94,7 @@ public interface IBackupController
   bool CloseBackupFile(bool showMainPage);
   bool OpenBackupFile();
   bool ReopenBackupFile();
-  void CreateNewBackupDefinition();
+  void ShowCurrentBackupPage();
 }
 
 /// <summary>Service client</summary>

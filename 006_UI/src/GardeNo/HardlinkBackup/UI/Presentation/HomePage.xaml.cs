@@ -419,7 +419,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
             if (page.FileName != null && model.BackupDefinition.FileName != null && page.FileName.Equals(model.BackupDefinition.FileName))
             {
-                page.CreateNewBackupDefinition();
+                page.ShowCurrentBackupPage();
                 return;
             }
 
