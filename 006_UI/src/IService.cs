@@ -87,7 +87,7 @@ public interface IBackupController
   bool IsBackupRunning();
   bool OpenBackupFileAndExecuteBackup(string fileName);
   bool ExecuteRestore(BackupRestoreDefinitionTO restoreDefinition);
-  void ExecuteScript(string[] args, string definitionFileName);
+  void ExecuteScript(string[] backupFileNames, string targetBackupSetNameForLast);
   bool SaveBackupFile();
   bool SaveAsBackupFile();
   bool CloseBackupFile();
