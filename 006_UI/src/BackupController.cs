@@ -391,11 +391,11 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
                 case WorkerState.Disposing_Error:
                 case WorkerState.Disposing_Aborted:
                 case WorkerState.Disposing_Success:
-                    this.GetBackupSessionClosed((BackupSessionClient)session);
+                    this.OnBackupSessionClosed((BackupSessionClient)session);
                     break;
             }
         };
-        access.SessionDisconnected += this.GetSessionDisconnected;
+        access.SessionDisconnected += this.OnSessionDisconnected;
         access.ReconnectAction = ServiceStartup.TryStartService;
         return access;
     }
@@ -414,8 +414,8 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
 
         access.DispatchAction = new DispatcherAction(Application.Current.Dispatcher).BeginInvoke;
-        access.WorkerStateChanged += this.GetRestoreSessionWorkerStateChanged;
-        access.SessionDisconnected += this.GetSessionDisconnected;
+        access.WorkerStateChanged += this.OnRestoreSessionWorkerStateChanged;
+        access.SessionDisconnected += this.OnSessionDisconnected;
         access.ReconnectAction = ServiceStartup.TryStartService;
         return access;
     }
@@ -544,7 +544,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
     }
 
-    private void GetSessionDisconnected(ISession session, Exception exception)
+    private void OnSessionDisconnected(ISession session, Exception exception)
     {
         if(exception != null)
         {
@@ -579,7 +579,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
     }
 
-    private void GetBackupSessionClosed(BackupSessionClient backupSession)
+    private void OnBackupSessionClosed(BackupSessionClient backupSession)
     {
         ArgumentChecker.CheckNotNull(backupSession, "backupSession");
 
@@ -625,7 +625,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
     }
 
-    private void GetRestoreSessionClosed(RestoreSessionClient restoreSession)
+    private void OnRestoreSessionClosed(RestoreSessionClient restoreSession)
     {
         ArgumentChecker.CheckNotNull(restoreSession, "restoreSession");
 
@@ -1226,26 +1226,26 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
     }
 
-    private void GetBackupSessionClosed(IWorkerSession sender, WorkerState state)
+    private void OnBackupSessionWorkerStateChanged(IWorkerSession sender, WorkerState state)
     {
         switch (state)
         {
             case WorkerState.Disposing_Error:
             case WorkerState.Disposing_Aborted:
             case WorkerState.Disposing_Success:
-                this.GetBackupSessionClosed((BackupSessionClient)sender);
+                this.OnBackupSessionClosed((BackupSessionClient)sender);
                 break;
         }
     }
 
-    private void GetRestoreSessionWorkerStateChanged(IWorkerSession sender, WorkerState state)
+    private void OnRestoreSessionWorkerStateChanged(IWorkerSession sender, WorkerState state)
     {
         switch (state)
         {
             case WorkerState.Disposing_Error:
             case WorkerState.Disposing_Aborted:
             case WorkerState.Disposing_Success:
-                this.GetRestoreSessionClosed((RestoreSessionClient)sender);
+                this.OnRestoreSessionClosed((RestoreSessionClient)sender);
                 break;
         }
     }
