@@ -39,7 +39,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
     private readonly IPageController pageController;
     private IWorkerSessionClient sessionClient;
     private readonly IBackupDefinitionEditor documentModel = new BackupDefinitionFeature();
-    private BackupState currentBackupOperation = BackupState.None;
+    private BackupState currentBackupState = BackupState.None;
     private readonly Trigger<bool> cancelBackup = new Trigger<bool>();
     private BackupFinishHandler postActionTimer = null;
     #endregion
@@ -158,15 +158,15 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
 
     public BackupState CurrentBackupState
     {
-        get { return currentBackupOperation; }
+        get { return currentBackupState; }
         private set
         {
-            if (currentBackupOperation == value)
+            if (currentBackupState == value)
             {
                 return;
             }
 
-            currentBackupOperation = value;
+            currentBackupState = value;
             FirePropertyChanged("CurrentBackupState");
         }
     }
