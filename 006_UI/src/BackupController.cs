@@ -867,7 +867,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         // activate page
         pageController.ShowPage(BackupOverviewPage.NAME);
 
-        documentModel.SaveBackupDefinition();
+        documentModel.ReloadExistingBackupSets();
 
         // fire event
         if (BackupFileLoaded != null)

@@ -52,7 +52,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 				case "BackupDefinition.BackupMode":
 
 					// refresh all sets
-					SaveBackupDefinition();
+					ReloadExistingBackupSets();
 
 					break;
 
@@ -86,7 +86,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 
 	public ObservableCollection<BackupSetTO> ExistingBackupSets => m__ExistingBackupSets;
 
-	public void SaveBackupDefinition()
+	public void ReloadExistingBackupSets()
 	{
 		if (m__CurrentlyLoading)
 		{
@@ -335,7 +335,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 			OnBackupDirtyChanged("New", false);
 		}
 
-		SaveBackupDefinition();
+		ReloadExistingBackupSets();
 	}
 
 	/// <summary>
@@ -392,7 +392,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 			OnBackupDirtyChanged("Load", false);
 		}
 
-		SaveBackupDefinition();
+		ReloadExistingBackupSets();
 		return true;
 	}
 

@@ -37,7 +37,7 @@ public interface IBackupDefinitionEditor
 
   int CountFiles(string backupSetName);
   void RefreshBackupSets();
-  void SaveBackupDefinition();
+  void ReloadExistingBackupSets();
   void SwitchOfflineTarget();
   GardeNo.States.IBooleanState IsRefreshingBackupSetsState { get; }
 
