@@ -218,7 +218,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         Logger.Info("Creating new backup definition.");
 
         // create new document
-        documentModel.SelectBackupSetByName(null);
+        documentModel.NewBackupDefinition(null);
 
         // set state
         CurrentBackupState = BackupState.Modifying;
@@ -798,7 +798,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             }
         }
 
-        documentModel.SelectBackupSetByName(GlobalStrings.BackupSummaryTitle());
+        documentModel.NewBackupDefinition(GlobalStrings.BackupSummaryTitle());
 
         ShowSummary(BackupOperation.Backup, new BackupDefinitionTO(), overallState, backupSets, null, false);
 

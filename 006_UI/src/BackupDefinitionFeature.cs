@@ -290,7 +290,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 	/// Create a new backup definition
 	/// </summary>
 	/// <param name="fileName">The filename to save backup definition to</param>
-	public void SelectBackupSetByName(string fileName = null)
+	public void NewBackupDefinition(string fileName = null)
 	{
 		Logger.Info("Creating a new BackupDefinition");
 

@@ -41,7 +41,7 @@ public interface IBackupDefinitionEditor
   void SwitchOfflineTarget();
   GardeNo.States.IBooleanState IsRefreshingBackupSetsState { get; }
 
-  void SelectBackupSetByName(string backupSetName);
+  void NewBackupDefinition(string fileName);
   bool IsBackupSetNameTaken(string backupSetName);
   void DeleteBackupSet(string backupSetName);
   bool ValidateDefinition();
