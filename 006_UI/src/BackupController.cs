@@ -278,7 +278,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
 
         Logger.Info("Loading \"{0}\"", fileName);
 
-        if (documentModel.IsBackupSetNameTaken(fileName))
+        if (documentModel.LoadBackupDefinition(fileName))
         {
             ServiceLocator.GetService<IScheduleEditor>().LoadFromScheduler();
             

@@ -342,7 +342,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 	/// Load a backup definition from file
 	/// </summary>
 	/// <param name="fileName">The filename to load backup definition from</param>
-	public bool IsBackupSetNameTaken(string fileName)
+	public bool LoadBackupDefinition(string fileName)
 	{
 		Logger.Info("Loading a BackupDefinition from file \"{0}\"", fileName);
 

@@ -42,7 +42,7 @@ public interface IBackupDefinitionEditor
   GardeNo.States.IBooleanState IsRefreshingBackupSetsState { get; }
 
   void NewBackupDefinition(string fileName);
-  bool IsBackupSetNameTaken(string backupSetName);
+  bool LoadBackupDefinition(string fileName);
   void DeleteBackupSet(string backupSetName);
   bool ValidateDefinition();
   void PrepareBackupRunDefinition();
