@@ -1000,7 +1000,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         string oldFileName = FileName;
         try
         {
-            documentModel.DeleteBackupSet(fileName);
+            documentModel.SaveBackupDefinition(fileName);
             ServiceLocator.GetService<IScheduleEditor>().SaveToScheduler(fileName);
         }
         catch (Exception e)

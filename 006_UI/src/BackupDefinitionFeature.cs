@@ -463,7 +463,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 	/// Save a backup definition to file
 	/// </summary>
 	/// <param name="fileName">The filename to save backup definition to</param>
-	public void DeleteBackupSet(string fileName)
+	public void SaveBackupDefinition(string fileName)
 	{
 		Logger.Info("Saving a BackupDefinition to file \"{0}\"", fileName);
 

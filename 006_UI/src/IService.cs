@@ -43,7 +43,7 @@ public interface IBackupDefinitionEditor
 
   void NewBackupDefinition(string fileName);
   bool LoadBackupDefinition(string fileName);
-  void DeleteBackupSet(string backupSetName);
+  void SaveBackupDefinition(string fileName);
   bool ValidateDefinition();
   void PrepareBackupRunDefinition();
 }
