@@ -1193,7 +1193,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
             }
 
             // close document
-            bool closed = this.documentModel.ValidateDefinition();
+            bool closed = this.documentModel.CloseBackupDefinition();
 
             if (closed == false)
             {

@@ -487,7 +487,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 	/// <summary>
 	/// Close current backup definition
 	/// </summary>
-	public bool ValidateDefinition()
+	public bool CloseBackupDefinition()
 	{
 		Logger.Info("Closing current BackupDefinition");
 

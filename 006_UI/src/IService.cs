@@ -44,7 +44,7 @@ public interface IBackupDefinitionEditor
   void NewBackupDefinition(string fileName);
   bool LoadBackupDefinition(string fileName);
   void SaveBackupDefinition(string fileName);
-  bool ValidateDefinition();
+  bool CloseBackupDefinition();
   void PrepareBackupRunDefinition();
 }
 
