@@ -238,7 +238,7 @@ public sealed class BackupDefinitionFeature : AbstractFeature, IBackupDefinition
 		}
 	}
 
-	public int CountFiles(string targetDirectory)
+	public int GetTargetNumber(string targetDirectory)
 	{
 		if (!HasSecondBackupTarget)
 		{

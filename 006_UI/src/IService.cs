@@ -35,7 +35,7 @@ public interface IBackupDefinitionEditor
 
   bool HasChangedSinceLastSave { get; }
 
-  int CountFiles(string backupSetName);
+  int GetTargetNumber(string targetDirectory);
   void RefreshBackupSets();
   void ReloadExistingBackupSets();
   void SwitchOfflineTarget();

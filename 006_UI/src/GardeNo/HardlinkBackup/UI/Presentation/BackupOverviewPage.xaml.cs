@@ -50,7 +50,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             PageController = controller;
             dialogCore.ServiceLocator = controller;
             DataContext = dialogCore;
-            ExistingBackupSetsListView.Tag = new System.Func<string, int>(dialogCore.BackupModel.CountFiles);
+            ExistingBackupSetsListView.Tag = new System.Func<string, int>(dialogCore.BackupModel.GetTargetNumber);
         }
 
         public void Show(params object[] parameters)

@@ -25,7 +25,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation {
     public void Initialize( IPageController controller ) {
       this.PageController = controller;
       this.dialogCore.ServiceLocator = (IServiceManager) controller;
-      this.ExistingBackupSetsListView.Tag = new System.Func<string, int>( this.dialogCore.BackupModel.CountFiles );
+      this.ExistingBackupSetsListView.Tag = new System.Func<string, int>( this.dialogCore.BackupModel.GetTargetNumber );
     }
 
     public void Show( params object[] parameters ) { }
