@@ -79,7 +79,7 @@ public sealed class BackupFinishHandler
     /// </summary>
     public bool IsActionDone()
     {
-        lock ((object)this)
+        lock (this)
         {
             return finishActionExecuted;
         }
@@ -141,7 +141,7 @@ public sealed class BackupFinishHandler
         {
             if (FinishAction == Engine.TO.BackupDefinition.BackupFinishAction.Nothing)
             {
-                lock ((object)this)
+                lock (this)
                 {
                     finishActionExecuted = true;
                 }
@@ -343,7 +343,7 @@ public sealed class BackupFinishHandler
                     }
             }
 
-            lock ((object)this)
+            lock (this)
             {
                 finishActionExecuted = true;
             }
