@@ -47,7 +47,7 @@ public sealed class BackupFinishHandler
     /// <summary>
     /// True while waiting for the finish action to start
     /// </summary>
-    private bool windowIsVisible = false;
+    private bool isWaitingForFinishAction = false;
 
     /// <summary>
     /// Flag for executed finish action
@@ -102,7 +102,7 @@ public sealed class BackupFinishHandler
 
         window.IsVisibleChanged += (_, __) =>
         {
-            if (GetWindow().IsVisible && windowIsVisible)
+            if (GetWindow().IsVisible && isWaitingForFinishAction)
             {
                 GetWindow().Dispatcher.BeginInvoke((Action)continueWaiting);
             }
@@ -117,7 +117,7 @@ public sealed class BackupFinishHandler
             .Subtract(DateTime.Now.Subtract(waitingStartedTime));
         if (timeLeft.TotalSeconds >= 1)
         {
-            windowIsVisible = false;
+            isWaitingForFinishAction = false;
 
             notifyRemainingSeconds((int)timeLeft.TotalSeconds);
 
@@ -135,7 +135,7 @@ public sealed class BackupFinishHandler
     /// <param name="showCountdown">true, if the countdown message is shown at once</param>
     public void ExecuteFinishAction(bool showCountdown)
     {
-        windowIsVisible = false;
+        isWaitingForFinishAction = false;
 
         if (showCountdown)
         {
@@ -158,7 +158,7 @@ public sealed class BackupFinishHandler
                 && FinishAction != Engine.TO.BackupDefinition.BackupFinishAction.Nothing)
             {
                 waitingStartedTime = DateTime.Now;
-                windowIsVisible = true;
+                isWaitingForFinishAction = true;
 
                 if (Application.Current != null)
                 {
@@ -167,7 +167,7 @@ public sealed class BackupFinishHandler
                         action => { sleepAction = action; });
                 }
 
-                if (windowIsVisible)
+                if (isWaitingForFinishAction)
                 {
                     PerformFinishAction(false);
                 }
