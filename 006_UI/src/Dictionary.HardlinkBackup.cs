@@ -7,9 +7,8 @@ public static class HardlinkBackupKeywords {
     public static void RegisterBackupVariables(this StringParameters p_keywords) {
         p_keywords.AddVariableResolver("Drive", (name, p) => {
             var dir  = p["Directory"];
-            var root = PathUtilities.GetRootPath(dir);
 
-            return root;
+            return PathUtilities.GetRootPath(dir);
         });
 
         p_keywords.AddVariableResolver("OfflineTimeSpan", (name, p) => {
