@@ -26,9 +26,9 @@ public static class HardlinkBackupKeywords {
 
             if (value != null && max != null) {
                 var start   = DateTime.Parse(value, CultureInfo.InvariantCulture);
-                var current = TimeSpan.Parse(max);
+                var maxOfflineTime = TimeSpan.Parse(max);
 
-                return current.Subtract(DateTime.Now.Subtract(start)).ToNiceString(true, TimeSpan.FromSeconds(1), null);
+                return maxOfflineTime.Subtract(DateTime.Now.Subtract(start)).ToNiceString(true, TimeSpan.FromSeconds(1), null);
             }
 
             return null;
