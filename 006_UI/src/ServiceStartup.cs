@@ -16,7 +16,7 @@ public static class ServiceStartup
 {
   #region constant and static fields
 
-  private static int s_serviceWaitingTime = 5;
+  private static int s_maxRetryCount = 5;
 
   #endregion
 
@@ -24,12 +24,12 @@ public static class ServiceStartup
 
   public static int GetMaxRetryCount( )
   {
-    return s_serviceWaitingTime;
+    return s_maxRetryCount;
   }
 
   public static void SetMaxRetryCount(int number)
   {
-    s_serviceWaitingTime = number;
+    s_maxRetryCount = number;
   }
 
   /// <summary>
@@ -47,7 +47,7 @@ public static class ServiceStartup
     {
       retry = false;
 
-      for ( int timeCounter = 0; !retVal && timeCounter < s_serviceWaitingTime; )
+      for ( int timeCounter = 0; !retVal && timeCounter < s_maxRetryCount; )
       {
         try
         {
