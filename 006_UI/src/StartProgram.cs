@@ -519,8 +519,7 @@ public sealed class StatisticsFormatView : DelegateOperationView
   {
     get
     {
-      double avgSpeed = AverageSizePerSecond;
-      return FormatSpeed(avgSpeed);
+      return FormatSpeed(AverageSizePerSecond);
     }
   }
 
@@ -531,8 +530,7 @@ public sealed class StatisticsFormatView : DelegateOperationView
   {
     get
     {
-      double avgCount = AverageCountPerSecond;
-      return FormatCountPerSecond(avgCount, GlobalStrings.Files());
+      return FormatCountPerSecond(AverageCountPerSecond, GlobalStrings.Files());
     }
   }
 
@@ -543,8 +541,7 @@ public sealed class StatisticsFormatView : DelegateOperationView
   {
     get
     {
-      double avgCount = AverageCountPerSecond;
-      return FormatCountPerSecond(avgCount, GlobalStrings.Shreds());
+      return FormatCountPerSecond(AverageCountPerSecond, GlobalStrings.Shreds());
     }
   }
 
