@@ -593,7 +593,7 @@ public sealed class StatisticsFormatView : DelegateOperationView
   /// Returns language specific representation of directory count
   /// for use in status bar.
   /// </summary>
-  public static string FormatCountItems(ulong count)
+  public static string FormatDirectoriesCount(ulong count)
   {
     return string.Format("{0:N0} {1}", count, string.Format(GlobalStrings.Directories(), count - 1));
   }
