@@ -602,7 +602,7 @@ public sealed class StatisticsFormatView : DelegateOperationView
   /// Returns language specific representation of count in directories
   /// for use in status bar.
   /// </summary>
-  public static string FormatShredItems(ulong count)
+  public static string FormatInDirectoriesCount(ulong count)
   {
     return string.Format("{0:N0} {1}", count, string.Format(GlobalStrings.InDirectories(), count - 1));
   }

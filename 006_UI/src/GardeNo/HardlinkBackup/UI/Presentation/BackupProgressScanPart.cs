@@ -179,7 +179,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation {
         }
 
         public String ScannedDirectoriesCount {
-            get { return StatisticsFormatView.FormatShredItems(scanStatus.OperationStatistics.GetCount<ScanOperation>(ScanOperation.ScanDirectory)); }
+            get { return StatisticsFormatView.FormatInDirectoriesCount(scanStatus.OperationStatistics.GetCount<ScanOperation>(ScanOperation.ScanDirectory)); }
         }
 
         public String ScannedFilesSize {
