@@ -13,14 +13,14 @@ using GardeNo.UI.Dialogs.MessageBox;
 using GardeNo.UI.Dialogs.Services;
 using GardeNo.Utilities;
 
-public sealed class TrayIconFeature2 : AbstractFeature, IProgressTrayIcon, IStatusMessageService {
+public sealed class TrayIconFeature : AbstractFeature, IProgressTrayIcon, IStatusMessageService {
     readonly TaskbarIcon m_mainIcon;
     readonly TrayIconInfoProvider trayIconInfoProvider;
 
     string m_tooltipText = null;
     bool   withWindowSwith = false;
 
-    public TrayIconFeature2(HardlinkBackupWindow mainWindow) {
+    public TrayIconFeature(HardlinkBackupWindow mainWindow) {
         ArgumentChecker.CheckNotNull(mainWindow, "mainWindow");
 
         MainWindow = mainWindow;

@@ -73,7 +73,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             CommandBindings.Add(new CommandBinding(HardlinkBackupCommands.AboutCommand, AboutCommand));
             CommandBindings.Add(new CommandBinding(ApplicationCommands.Help, HelpCommand));
 
-            new TrayIconFeature2(this).ServiceLocator = pageController;
+            new TrayIconFeature(this).ServiceLocator = pageController;
 
             closeApplicationEnabledBooleanState = ANDBooleanState.Create(ConstantBooleanState.TrueBooleanState);
             homeSelectedSate = new OnPageVisibleBooleanState(pageController, false, HomePage.NAME, SettingsPage.NAME, AboutPage.NAME);
