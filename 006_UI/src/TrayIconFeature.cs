@@ -196,9 +196,9 @@ public sealed class TrayIconFeature : AbstractFeature, IProgressTrayIcon, IStatu
     public void ReportProgress(ProgressState progressState, double progressPercent) {
     }
 
-    public void PostMessage(MessageBoxType cl, string title, string message, object data) {
+    public void PostMessage(MessageBoxType type, string title, string message, object data) {
         ArgumentChecker.CheckNotNull(message, nameof(message));
-        trayIconInfoProvider.PostMessage(cl, title, message);
+        trayIconInfoProvider.PostMessage(type, title, message);
 
         if (!IsTaskIconAvailable) {
             return;
@@ -208,7 +208,7 @@ public sealed class TrayIconFeature : AbstractFeature, IProgressTrayIcon, IStatu
             if (!Program.GetSuppressed() || OptionsTO.Instance.VisualOptions.ShowBallonTipsWhenSilent) {
                 var tooltipShowStyle = BalloonIcon.None;
 
-                switch (cl) {
+                switch (type) {
                     case MessageBoxType.Information: tooltipShowStyle = BalloonIcon.Info;    break;
 
                     case MessageBoxType.Warning:     tooltipShowStyle = BalloonIcon.Warning; break;
