@@ -188,9 +188,8 @@ public sealed class TrayIconFeature : AbstractFeature, IProgressTrayIcon, IStatu
 
         var alwaysShown       = OptionsTO.Instance.VisualOptions.AlwaysShowTrayIcon || Program.GetSuppressed();
         var shownAsMiminized  = (OptionsTO.Instance.VisualOptions.MinimizeToTrayIcon && MainWindow.WindowState == WindowState.Minimized);
-        var visibility        = (alwaysShown || shownAsMiminized) ? Visibility.Visible : Visibility.Collapsed;
 
-        m_mainIcon.Visibility = visibility;
+        m_mainIcon.Visibility = (alwaysShown || shownAsMiminized) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public void ReportProgress(ProgressState progressState, double progressPercent) {
