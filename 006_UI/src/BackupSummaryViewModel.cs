@@ -121,8 +121,7 @@ public sealed class BackupSummaryViewModel : AbstractFeature
   {
     get
     {
-      TimeSpan span = m_backupSummary.EndTime.Subtract( m_backupSummary.StartTime );
-      return span.ToNiceString( true );
+      return m_backupSummary.EndTime.Subtract( m_backupSummary.StartTime ).ToNiceString( true );
     }
   }
 
