@@ -97,12 +97,12 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         public void Initialize(IPageController controller)
         {
             PageController = controller;
-            IBackupController backupDefinitionPage = controller.GetService<IBackupController>();
+            IBackupController backupController = controller.GetService<IBackupController>();
 
-            backupDefinitionPage.AddBackupFileLoadedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
-            backupDefinitionPage.AddBackupFileCreatedHandler(new Action<string, string>(CurrentBackupSaved));
-            backupDefinitionPage.AddBackupStartedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
-            backupDefinitionPage.AddBackupFinishedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
+            backupController.AddBackupFileLoadedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
+            backupController.AddBackupFileCreatedHandler(new Action<string, string>(CurrentBackupSaved));
+            backupController.AddBackupStartedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
+            backupController.AddBackupFinishedHandler(new Action<string>(EnsureCurrentBackupIsUpToDate));
 
             lastExecutedView = new ListCollectionView(definitionModels);
             lastExecutedView.CustomSort = new BackupDefinitionNameComparer();
