@@ -415,11 +415,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
                 return;
             }
 
-            IBackupController page = PageController.GetService<IBackupController>();
+            IBackupController backupController = PageController.GetService<IBackupController>();
 
-            if (page.FileName != null && model.BackupDefinition.FileName != null && page.FileName.Equals(model.BackupDefinition.FileName))
+            if (backupController.FileName != null && model.BackupDefinition.FileName != null && backupController.FileName.Equals(model.BackupDefinition.FileName))
             {
-                page.ShowCurrentBackupPage();
+                backupController.ShowCurrentBackupPage();
                 return;
             }
 
@@ -427,11 +427,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
             if (model.IsExecuting)
             {
-                page.ConnectSession(model.SessionInfo);
+                backupController.ConnectSession(model.SessionInfo);
             }
             else
             {
-                page.OpenBackupFile(model.BackupRunDefinition.BackupDefinition.FileName);
+                backupController.OpenBackupFile(model.BackupRunDefinition.BackupDefinition.FileName);
             }
         }
 
