@@ -163,9 +163,7 @@ namespace GardeNo.HardlinkBackup.UI.TO
     /// <param name="other">An object to compare with this object.</param>
     public bool Equals(OptionsTO other)
     {
-      bool res = base.Equals(other);
-
-      return res;
+      return base.Equals(other);
     }
 
     #endregion IEquatable<OptionsTO>
