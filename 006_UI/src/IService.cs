@@ -103,7 +103,7 @@ public interface IBackupRunner
 {
   void Connect(IWorkerSessionClient sessionClient);
   void Disconnect();
-  bool RequestCloseBackup(out bool cancelUpdate);
+  bool RequestCloseBackup(out bool abortBackup);
   BackupFinishAction BackupFinishAction { get; }
 
 }
