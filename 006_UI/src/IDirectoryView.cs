@@ -8,6 +8,6 @@ using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 [ServiceInterface]
 public interface IDirectoryView
 {
-  void LoadAndShowNewDirectory(SourceDirectoryTO source, bool includeSystem, System.Action<SourceDirectoryTO, bool> OkCallback);
-  void LoadAndShowExisting(SourceDirectoryTO source, bool includeSystem, System.Action<SourceDirectoryTO, bool> OkCallback, IEnumerable<string> checkForPrefixUnique);
+  void LoadAndShowNewDirectory(SourceDirectoryTO sourceDirectory, bool isSingleMirror, System.Action<SourceDirectoryTO, bool> sourceUpdatedAction);
+  void LoadAndShowExisting(SourceDirectoryTO sourceDirectory, bool isSingleMirror, System.Action<SourceDirectoryTO, bool> sourceUpdatedAction, IEnumerable<string> validNames);
 }
