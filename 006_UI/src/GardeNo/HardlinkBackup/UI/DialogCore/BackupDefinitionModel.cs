@@ -384,8 +384,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
           return "";
         }
 
-        TextVariableReplacer replacer = TextVariableReplacer.FromText(HomePageStrings.DescriptionPattern(), BackupDefinition);
-        return replacer.ReplacedText;
+        return TextVariableReplacer.FromText(HomePageStrings.DescriptionPattern(), BackupDefinition).ReplacedText;
       }
     }
 
