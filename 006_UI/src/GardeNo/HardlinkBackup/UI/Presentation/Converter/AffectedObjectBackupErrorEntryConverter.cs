@@ -13,8 +13,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Converter
 		{
 			if (value.Exception is BackupException)
 			{
-				BackupException be = (BackupException)value.Exception;
-				return be.Location;
+				return ((BackupException)value.Exception).Location;
 			}
 
 			else
