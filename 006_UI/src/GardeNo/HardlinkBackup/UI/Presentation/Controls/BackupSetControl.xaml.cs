@@ -317,17 +317,17 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
             if (calcNumberFunc == null) return;
             var backupSet = BackupSet;
             if (backupSet == null) return;
-            int dirCount = (int)calcNumberFunc.DynamicInvoke(backupSet.TargetDirectory);
-            if (dirCount <= 0)
+            int dirNumber = (int)calcNumberFunc.DynamicInvoke(backupSet.TargetDirectory);
+            if (dirNumber <= 0)
             {
                 NumberBox.Visibility = Visibility.Collapsed;
             }
             else
             {
-                NumberText.Text = dirCount.ToString();
+                NumberText.Text = dirNumber.ToString();
                 NumberBox.Visibility = Visibility.Visible;
-                NumberBox.Background = dirCount == 1 ? DIR1_BRUSH : DIR2_BRUSH;
-                NumberText.Foreground = dirCount == 1 ? DIR1_FBRUSH : DIR2_FBRUSH;
+                NumberBox.Background = dirNumber == 1 ? DIR1_BRUSH : DIR2_BRUSH;
+                NumberText.Foreground = dirNumber == 1 ? DIR1_FBRUSH : DIR2_FBRUSH;
             }
         }
 
