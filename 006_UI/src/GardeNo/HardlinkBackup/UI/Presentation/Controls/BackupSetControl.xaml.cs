@@ -387,8 +387,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
 
         private void BackupSetOnClick(object sender, RoutedEventArgs e)
         {
-            RoutedEventArgs eventArgs = new RoutedEventArgs(OpenEvent);
-            RaiseEvent(eventArgs);
+            RaiseEvent(new RoutedEventArgs(OpenEvent));
             e.Handled = true;
         }
 
