@@ -115,20 +115,17 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls {
     // click event handlers
 
     private void DeleteButton_Click( object sender, RoutedEventArgs e ) {
-      var loRoutedEventArgs = new RoutedEventArgs( BackupDefinitionControl.DeleteEvent );
-      this.RaiseEvent( loRoutedEventArgs );
+      this.RaiseEvent( new RoutedEventArgs( BackupDefinitionControl.DeleteEvent ) );
       e.Handled = true;
     }
 
     private void StartButton_Click( object sender, RoutedEventArgs e ) {
-      var loRoutedEventArgs = new RoutedEventArgs( BackupDefinitionControl.StartEvent );
-      this.RaiseEvent( loRoutedEventArgs );
+      this.RaiseEvent( new RoutedEventArgs( BackupDefinitionControl.StartEvent ) );
       e.Handled = true;
     }
 
     private void SelectButton_Click( object sender, RoutedEventArgs e ) {
-      var loRoutedEventArgs = new RoutedEventArgs( BackupDefinitionControl.OpenEvent );
-      this.RaiseEvent( loRoutedEventArgs );
+      this.RaiseEvent( new RoutedEventArgs( BackupDefinitionControl.OpenEvent ) );
       e.Handled = true;
     }
   }
