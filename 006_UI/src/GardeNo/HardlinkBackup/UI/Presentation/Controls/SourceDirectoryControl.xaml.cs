@@ -93,15 +93,13 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
 
 		private void SelectButtonClick(object sender, RoutedEventArgs e)
 		{
-			RoutedEventArgs args = new RoutedEventArgs(OpenEvent);
-			this.RaiseEvent(args);
+			this.RaiseEvent(new RoutedEventArgs(OpenEvent));
 			e.Handled = true;
 		}
 
 		private void RemoveButtonClick(object sender, RoutedEventArgs e)
 		{
-			RoutedEventArgs args = new RoutedEventArgs(RemoveEvent);
-			this.RaiseEvent(args);
+			this.RaiseEvent(new RoutedEventArgs(RemoveEvent));
 			e.Handled = true;
 		}
 	}
