@@ -76,23 +76,23 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls {
     protected override void OnMouseEnter( MouseEventArgs e ) {
       base.OnMouseEnter( e );
       if( !TO.OptionsTO.Instance.VisualOptions.TouchMode ) {
-        var da = new DoubleAnimation(
+        var fadeIn = new DoubleAnimation(
             0, 1, TimeSpan.FromMilliseconds( 250 ) )
           {
             BeginTime = TimeSpan.FromMilliseconds( 500 )
           };
-        this.StartButton.BeginAnimation( OpacityProperty, da );
-        this.DeleteButton.BeginAnimation( OpacityProperty, da );
+        this.StartButton.BeginAnimation( OpacityProperty, fadeIn );
+        this.DeleteButton.BeginAnimation( OpacityProperty, fadeIn );
       }
     }
 
     protected override void OnMouseLeave( MouseEventArgs e ) {
       base.OnMouseLeave( e );
       if( !TO.OptionsTO.Instance.VisualOptions.TouchMode ) {
-        var da = new DoubleAnimation(
+        var fadeOut = new DoubleAnimation(
             1, 0, TimeSpan.FromMilliseconds( 250 ) );
-        this.StartButton.BeginAnimation( OpacityProperty, da );
-        this.DeleteButton.BeginAnimation( OpacityProperty, da );
+        this.StartButton.BeginAnimation( OpacityProperty, fadeOut );
+        this.DeleteButton.BeginAnimation( OpacityProperty, fadeOut );
       }
     }
 
