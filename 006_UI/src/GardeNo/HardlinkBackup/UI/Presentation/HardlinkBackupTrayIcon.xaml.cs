@@ -287,12 +287,12 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
         private static void StartHardlinkBackup(string executeBackupDefinition = null)
         {
             Logger.Info("Start HardlinkBackup{0}", executeBackupDefinition == null ? "": String.Format(" with backup definition\"{0}\"", executeBackupDefinition));
-            var si = new ProcessStartInfo(typeof(HardlinkBackupTrayIcon).Assembly.Location);
+            var startInfo = new ProcessStartInfo(typeof(HardlinkBackupTrayIcon).Assembly.Location);
             if (executeBackupDefinition != null)
             {
-                si.Arguments = String.Format("-{0} \"{1}\"", "silent", executeBackupDefinition);
+                startInfo.Arguments = String.Format("-{0} \"{1}\"", "silent", executeBackupDefinition);
             }
-            Process.Start(si);
+            Process.Start(startInfo);
         }
         public void CanExecuteCloseCommand(object sender, CanExecuteRoutedEventArgs e)
         {
