@@ -58,7 +58,7 @@ public sealed class Program
         app.Startup += new StartupEventHandler(ApplicationStartup);
         // Run needs a main window, so this one has zero size, sits off-screen, stays hidden and is
         // kept out of the taskbar.
-        Window w = new Window
+        Window mainWindow = new Window
         {
             Width = 0,
             Height = 0,
@@ -71,8 +71,8 @@ public sealed class Program
             WindowState = WindowState.Minimized
         };
 
-        w.Closed += new EventHandler(delegate { });
-        app.Run(w); // The application doesn't use the main window, but we have to define one
+        mainWindow.Closed += new EventHandler(delegate { });
+        app.Run(mainWindow); // The application doesn't use the main window, but we have to define one
     }
 
     private static void ApplicationUnhandledException(object sender, UnhandledExceptionEventArgs e)
