@@ -143,20 +143,20 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         private string ChooseFile(string currentPath, string filename)
         {
-            var saveFileDialog = new OpenFileDialog();
+            var openFileDialog = new OpenFileDialog();
             if (!string.IsNullOrEmpty(currentPath) && FileSystem.Instance.DirectoryExists(currentPath))
             {
-                saveFileDialog.InitialDirectory = currentPath;
+                openFileDialog.InitialDirectory = currentPath;
             }
             if (!string.IsNullOrWhiteSpace(filename))
             {
-                saveFileDialog.FileName = filename;
+                openFileDialog.FileName = filename;
             }
-            saveFileDialog.Filter = GlobalStrings.AllFilesFilter();
-            var result = saveFileDialog.ShowDialog(this.GetParentWindow());
+            openFileDialog.Filter = GlobalStrings.AllFilesFilter();
+            var result = openFileDialog.ShowDialog(this.GetParentWindow());
             if (result == true)
             {
-                return saveFileDialog.FileName;
+                return openFileDialog.FileName;
             }
             return null;
         }
