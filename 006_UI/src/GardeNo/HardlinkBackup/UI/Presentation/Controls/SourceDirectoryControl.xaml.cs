@@ -42,9 +42,9 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
 			base.OnMouseEnter(e);
 			if (!OptionsTO.Instance.VisualOptions.TouchMode)
 			{
-				DoubleAnimation da = new DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(250));
-				da.BeginTime = TimeSpan.FromMilliseconds(500);
-				this.RemoveButton.BeginAnimation(OpacityProperty, da);
+				DoubleAnimation fadeIn = new DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(250));
+				fadeIn.BeginTime = TimeSpan.FromMilliseconds(500);
+				this.RemoveButton.BeginAnimation(OpacityProperty, fadeIn);
 			}
 		}
 
@@ -53,8 +53,8 @@ namespace GardeNo.HardlinkBackup.UI.Presentation.Controls
 			base.OnMouseLeave(e);
 			if (!OptionsTO.Instance.VisualOptions.TouchMode)
 			{
-				DoubleAnimation da = new DoubleAnimation(1.0, 0.0, TimeSpan.FromMilliseconds(250));
-				this.RemoveButton.BeginAnimation(OpacityProperty, da);
+				DoubleAnimation fadeOut = new DoubleAnimation(1.0, 0.0, TimeSpan.FromMilliseconds(250));
+				this.RemoveButton.BeginAnimation(OpacityProperty, fadeOut);
 			}
 		}
 
