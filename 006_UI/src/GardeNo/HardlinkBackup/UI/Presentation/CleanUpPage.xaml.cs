@@ -24,7 +24,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation {
 
     public void Initialize( IPageController controller ) {
       this.PageController = controller;
-      this.dialogCore.ServiceLocator = (IServiceManager) controller;
+      this.dialogCore.ServiceLocator = controller;
       this.ExistingBackupSetsListView.Tag = new System.Func<string, int>( this.dialogCore.BackupModel.GetTargetNumber );
     }
 
