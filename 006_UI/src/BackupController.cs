@@ -56,7 +56,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         
         this.pageController = pageController;
 
-        ServiceLocator = (IServiceManager)pageController;
+        ServiceLocator = pageController;
         this.IsScriptMode = false;
         this.ServiceLocator.RegisterService<IBackupController>(this);
         this.ServiceLocator.RegisterService<IBackupDefinitionEditor>(documentModel);
