@@ -42,9 +42,9 @@ public sealed class Program
   public static readonly LicenseType EnterpriseLicense = new LicenseType("E", "Enterprise", 2);
 
 
-  private static MutableBooleanState _IsWindowVisible = new MutableBooleanState(true);
+  private static MutableBooleanState _IsSuppressed = new MutableBooleanState(true);
   private static ANDBooleanState _MinimizeInTrayState = ANDBooleanState.Create(
-    _IsWindowVisible,
+    _IsSuppressed,
     HardlinkBackupCmdLineArguments.Current.SilentMode
       ? ConstantBooleanState.TrueBooleanState
       : ConstantBooleanState.FalseBooleanState
@@ -57,7 +57,7 @@ public sealed class Program
 
   public static void SetSuppressed(bool value)
   {
-    _IsWindowVisible.SetValue(value);
+    _IsSuppressed.SetValue(value);
   }
 
   public static IBooleanState GetSuppressionState()
