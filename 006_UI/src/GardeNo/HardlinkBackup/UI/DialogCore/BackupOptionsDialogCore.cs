@@ -139,13 +139,13 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
 					}
 					else
 					{
-						backupModel.BackupDefinition.BackupOptions.BigFileOptions.PartitionFilesMinSize = 1024*1024*500;
+						backupModel.BackupDefinition.BackupOptions.BigFileOptions.PartitionFilesMinSize = BigFileOptionsTO.DEFAULT_PARTITION_FILE_SIZE;
 					}
 					
 				}
 				else
 				{
-					backupModel.BackupDefinition.BackupOptions.BigFileOptions.PartitionFilesMinSize = 1024*1024*500;
+					backupModel.BackupDefinition.BackupOptions.BigFileOptions.PartitionFilesMinSize = BigFileOptionsTO.DEFAULT_PARTITION_FILE_SIZE;
 				}
 			}
 		}
