@@ -515,8 +515,8 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         public bool RequestClose()
         {
-            bool pendingBackup;
-            return this.RequestCloseBackup(out pendingBackup);
+            bool abortBackup;
+            return this.RequestCloseBackup(out abortBackup);
         }
 
         public void Close()
