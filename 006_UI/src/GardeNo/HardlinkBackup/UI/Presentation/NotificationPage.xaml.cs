@@ -105,9 +105,9 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         public void StartHyperlinkClick(object sender, RoutedEventArgs e)
         {
-            if (sender is System.Windows.Documents.Hyperlink hl)
+            if (sender is System.Windows.Documents.Hyperlink hyperlink)
             {
-                String uri = hl.NavigateUri.ToString();
+                String uri = hyperlink.NavigateUri.ToString();
                 if (uri.StartsWith(INSERT_URI_PREFIX))
                 {
                     uri = uri.Substring(INSERT_URI_PREFIX.Length);
