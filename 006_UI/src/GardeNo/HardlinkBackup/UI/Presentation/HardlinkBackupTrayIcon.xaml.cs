@@ -161,7 +161,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
 
         private void SelectSession()
         {
-            var sessionId = FindBestSession(out var traySI);
+            var sessionId = FindBestSession(out var trayIconInfoProvider);
             if (sessionId == selectedSessionId)
             {
                 //unchanged
@@ -169,7 +169,7 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             }
             Logger.Info("Connecting to client-session with id {0}", sessionId);
             selectedSessionId = sessionId;
-            selectedTrayIconInfoProvider = traySI;
+            selectedTrayIconInfoProvider = trayIconInfoProvider;
             if ((selectedSessionId != null) && (selectedTrayIconInfoProvider != null))
             {
                 TrayIcon = callbackSessionClient.GetSharedObject<TrayIconTO>(selectedTrayIconInfoProvider.GetTaskIconObjectId());
