@@ -198,11 +198,11 @@ namespace GardeNo.HardlinkBackup.UI.Presentation
             {
                 if (callbackSessionClient.HasRemoteInterface<ITrayIconInfoProvider>(sessionId))
                 {
-                    var tiip = callbackSessionClient.CreateRemoteProxy<ITrayIconInfoProvider>(sessionId);
-                    if (tiip.CanConnect(Environment.UserName, uiSessionFound))
+                    var infoProvider = callbackSessionClient.CreateRemoteProxy<ITrayIconInfoProvider>(sessionId);
+                    if (infoProvider.CanConnect(Environment.UserName, uiSessionFound))
                     {
                         bestSessionId = sessionId;
-                        trayIconInfoProvider = tiip;
+                        trayIconInfoProvider = infoProvider;
                         if (uiSessionFound)
                         {
                             break;
