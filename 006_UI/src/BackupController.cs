@@ -383,7 +383,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
 
         access.DispatchAction = new DispatcherAction(Application.Current.Dispatcher).BeginInvoke;
-        access.BackupRunDefinitionChanged += UpdateSystemAfterBackupStart;
+        access.BackupRunDefinitionChanged += OnBackupRunDefinitionChanged;
         access.WorkerStateChanged += (IWorkerSession session, WorkerState state) => {
 
             switch (state)
@@ -561,7 +561,7 @@ public sealed partial class BackupController : AbstractFeature, IBackupControlle
         }
     }
 
-    private void UpdateSystemAfterBackupStart(IBackupSession session)
+    private void OnBackupRunDefinitionChanged(IBackupSession session)
     {
         // special target backup set updating when session stared remotely
         // we will lose the real target backup set connection
