@@ -28,7 +28,7 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
 			string.Format(GardeNo.UI.Resources.CommonResources.TimeSpan_Days, "").Trim(),
 		};
 		
-		private int offlineTimoutResolution = (int)0;
+		private int offlineTimoutResolution = 0;
 		
 		private ObservableCollection<NetworkProfile> networkProfiles = new ObservableCollection<NetworkProfile>();
 		private ObservableCollection<NetworkProfile> selectedNetworkProfiles = new ObservableCollection<NetworkProfile>();
