@@ -36,7 +36,7 @@ namespace GardeNo.Utilities {
     /// <param name="pos">The position of the bit to be checked.</param>
     /// <returns>True if the bit at the given position is set, otherwise false.</returns>
     public static bool IsBitSet(byte data, int pos) {
-      ArgumentChecker.CheckRange(pos, 0, (int)8, "pos");
+      ArgumentChecker.CheckRange(pos, 0, 8, "pos");
       // The byte is widened to int, and the mask is a uint, so the comparison works on the wider
       // type.
       return (data & (1u << pos)) != 0;
@@ -51,7 +51,7 @@ namespace GardeNo.Utilities {
     /// <returns>The integer value with the specifed bit set. </returns>
     public static uint SetBit(uint data, int pos,bool value)  {
       ArgumentChecker.CheckRange(pos, 0, 32, "pos");
-      uint msk = (uint)(1u<< pos);
+      uint msk = 1u<< pos;
       // The target bit is always cleared first, so a single OR sets it and a false value leaves it
       // cleared.
       data &= ~msk;
