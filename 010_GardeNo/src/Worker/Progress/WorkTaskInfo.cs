@@ -56,17 +56,17 @@ namespace GardeNo.Worker.Progress
         /// The definition of the size.
         /// </summary>
         public static readonly PropertyDefinition SIZE_PROPERTY =
-            PropertyDefinition.Register<long, WorkTaskInfo>("size", (long)0);
+            PropertyDefinition.Register<long, WorkTaskInfo>("size", 0);
         /// <summary>
         /// The definition of the total units of computation.
         /// </summary>
         public static readonly PropertyDefinition TOTAL_WORK_PROPERTY =
-            PropertyDefinition.Register<long, WorkTaskInfo>("totalWork", (long)0);
+            PropertyDefinition.Register<long, WorkTaskInfo>("totalWork", 0);
         /// <summary>
         /// The definition of the units of computation done.
         /// </summary>
         public static readonly PropertyDefinition WORK_PROPERTY =
-            PropertyDefinition.Register<long, WorkTaskInfo>("work", (long)0);
+            PropertyDefinition.Register<long, WorkTaskInfo>("work", 0);
 
         /// <summary>
         /// Sets the named arguments.
