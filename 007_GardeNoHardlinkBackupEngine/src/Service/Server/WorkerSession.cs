@@ -211,7 +211,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
       }
 
       if (worker != null) {
-        ((MutableBooleanState)worker.PauseRequested).SetValue(true);
+        worker.PauseRequested.SetValue(true);
       }
     }
 
@@ -223,7 +223,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server {
       }
 
       if (worker != null) {
-        ((MutableBooleanState)worker.PauseRequested).SetValue(false);        
+        worker.PauseRequested.SetValue(false);        
       }
     }
 
