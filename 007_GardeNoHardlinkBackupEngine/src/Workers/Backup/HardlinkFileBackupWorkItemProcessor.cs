@@ -471,10 +471,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
       try
       {
         var operationId = backupWorkItem.GetOperationId(false);
-        var currentWorkTask = ((AbstractWorkTaskProgressCalculator) ProgressCalculator).GetCurrentWorkTask(operationId);
+        var currentWorkTask = ProgressCalculator.GetCurrentWorkTask(operationId);
         currentWorkTask?.Revert();
         backupWorkItem.SetBackupOperation(BackupOperation.FileCopy, backupWorkItem.Original);
-        using (var workTask = ((AbstractWorkTaskProgressCalculator) ProgressCalculator).RecordTask(backupWorkItem.GetOperationId(false),
+        using (var workTask = ProgressCalculator.RecordTask(backupWorkItem.GetOperationId(false),
           backupWorkItem.TotalWork))
         {
           workTask.Set(backupWorkItem);
