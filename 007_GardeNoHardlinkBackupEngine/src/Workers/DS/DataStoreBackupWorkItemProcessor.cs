@@ -155,7 +155,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.DS
         protected override void InitializeWork()
         {
             base.InitializeWork();
-            ((AbstractWorkTaskProgressCalculator)this.ProgressCalculator).RegisterWorkTaskOperationStatistics(this.WorkerStatus.OperationStatistics);
+            this.ProgressCalculator.RegisterWorkTaskOperationStatistics(this.WorkerStatus.OperationStatistics);
 
             // The scripts are created before the store is opened, so the script files exist even
             // when opening the store fails below. FileMode.Create truncates scripts left by an
