@@ -324,7 +324,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Full {
             worker.ProgressCalculator.TotalWork = 12;
             worker.ProgressCalculator.RegisterWorkTaskOperationStatistics(worker.WorkerStatus.OperationStatistics);
             var endTime = DateTime.Now;
-            using (var opProxy = ((IWorkTaskRecorder)worker.ProgressCalculator).RecordTask("task_buildOverallSummary", 1))
+            using (var opProxy = worker.ProgressCalculator.RecordTask("task_buildOverallSummary", 1))
             {
                 OverallBackupSummary.OperationStatistics.Clear();
                 OverallBackupSummary.EndTime = endTime;
