@@ -45,7 +45,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Init
       _backupDefinition = backupDefinition;
       _resume = resume;
 
-      ((IProgressCalculator)ProgressCalculator).TypicalDuration = TimeSpan.FromMilliseconds(100);
+      ProgressCalculator.TypicalDuration = TimeSpan.FromMilliseconds(100);
     }
 
     #endregion
