@@ -44,7 +44,7 @@ namespace GardeNo.Worker
                                     String argName9 = null, Object argValue9 = null,
                                     String argName10 = null, Object argValue10 = null)
         {
-            return ((IWorkTaskRecorder)(this.ProgressCalculator)).RecordTask(taskId, totalWork,
+            return this.ProgressCalculator.RecordTask(taskId, totalWork,
                                     argName1, argValue1, argName2, argValue2, argName3, argValue3,
                                     argName4, argValue4, argName5, argValue5, argName6, argValue6,
                                     argName7, argValue7, argName8, argValue8, argName9, argValue9,
