@@ -748,7 +748,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
         /// </summary>
         public static Version? CurrentFileVersion {   get {
             Version i = AssemblyHelper.AssemblyVersion;
-            return new Version(i.Major, i.Minor, 0, (int)i.MinorRevision);
+            return new Version(i.Major, i.Minor, 0, i.MinorRevision);
         }}
 
         public virtual void Dispose() {  Close();  }
