@@ -291,7 +291,7 @@ public sealed class Program
     if (!HardlinkBackupCmdLineArguments.Current.SilentMode)
     {
 
-      SplashScreen ss = new SplashScreen((ImageSource)GlobalStrings.Hardlinkbackup64Bitmap().ToBitmapSource());
+      SplashScreen ss = new SplashScreen(GlobalStrings.Hardlinkbackup64Bitmap().ToBitmapSource());
 
       if (GetLicenseRegistry().Registered
         && GetLicenseRegistry().ExpirationDate.CompareTo(LicenseRegistry.UNRESTRICTED_DATE) < 0)
