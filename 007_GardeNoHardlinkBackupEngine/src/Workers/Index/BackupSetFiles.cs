@@ -163,7 +163,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
             }
 
             // fail safe: return file iterator
-            FileIterator.FileIterator fileIterator = new FileIterator.FileIterator(backupSet.TargetDirectory, null, ((IFileAccess)fileAccess).ElevateTo<IFileAccessInfoRead>());
+            FileIterator.FileIterator fileIterator = new FileIterator.FileIterator(backupSet.TargetDirectory, null, fileAccess.ElevateTo<IFileAccessInfoRead>());
 
             // Security info is not read in the fallback walk.
             fileIterator.ReadSecurityInfo = false;
@@ -176,7 +176,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
             string indexFileName;
             // Each enumeration opens a fresh iterator; the cast assumes every iterator returned
             // also enumerates IIteratedFileEntry.
-            return (IEnumerator<IIteratedFileEntry>)GetFileIterator(null, out indexFileName);
+            return GetFileIterator(null, out indexFileName);
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
