@@ -496,7 +496,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
                     td.Triggers.Add(new TimeTrigger(scheduling.StartTime));
                     break;
                 case TriggerType.Hourly:
-                    var hourlyTrigger = (DailyTrigger)td.Triggers.Add(new DailyTrigger(1));
+                    var hourlyTrigger = td.Triggers.Add(new DailyTrigger(1));
                     hourlyTrigger.StartBoundary = scheduling.StartTime;
                     // The 24 hour duration makes the repetition cover the whole day before the
                     // next daily start. Example: interval 6 starting at 02:00 fires at 02, 08, 14
@@ -505,12 +505,12 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
                     hourlyTrigger.Repetition.Interval = TimeSpan.FromHours(scheduling.Trigger.Interval);
                     break;
                 case TriggerType.Daily:
-                    ((DailyTrigger)td.Triggers.Add(new DailyTrigger((short)scheduling.Trigger.Interval))).StartBoundary = scheduling.StartTime;
+                    td.Triggers.Add(new DailyTrigger((short)scheduling.Trigger.Interval)).StartBoundary = scheduling.StartTime;
                     break;
                 case TriggerType.Weekly:
                     // The Sunday and interval 1 given to the constructor are placeholders that are
                     // replaced straight after. If no day flag is set, GetDaysOfWeek returns 0.
-                    var weeklyTrigger = (WeeklyTrigger)td.Triggers.Add(new WeeklyTrigger(DaysOfTheWeek.Sunday, 1));
+                    var weeklyTrigger = td.Triggers.Add(new WeeklyTrigger(DaysOfTheWeek.Sunday, 1));
                     weeklyTrigger.StartBoundary = scheduling.StartTime;
                     weeklyTrigger.WeeksInterval = (short)scheduling.Trigger.Interval;
                     weeklyTrigger.DaysOfWeek = GetDaysOfWeek((WeeklyTriggerTO)scheduling.Trigger);
@@ -518,7 +518,7 @@ namespace GardeNo.HardlinkBackup.Engine.Service.Server
                 case TriggerType.Monthly:
                     // The constructor values are overwritten by the months and days from the
                     // transfer object.
-                    var monthlyTrigger = (MonthlyTrigger)td.Triggers.Add(new MonthlyTrigger(1, MonthsOfTheYear.AllMonths));
+                    var monthlyTrigger = td.Triggers.Add(new MonthlyTrigger(1, MonthsOfTheYear.AllMonths));
                     var mt = (MonthlyTriggerTO)scheduling.Trigger;
                     monthlyTrigger.StartBoundary = scheduling.StartTime;
                     monthlyTrigger.MonthsOfYear = GetMonthsOfTheYear(mt);
