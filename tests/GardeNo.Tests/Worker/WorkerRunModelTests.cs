@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using GardeNo.Worker;
+using GardeNo.Worker.Error;
 using Xunit;
 using Mode = GardeNo.Worker.ParentSettings.WorkerExecutionMode;
 
@@ -160,6 +161,14 @@ namespace GardeNo.Tests.Worker
             Assert.Equal(WorkerState.Failed, a.WorkerState);
             Assert.Equal(WorkerState.Failed, b.WorkerState);
             Assert.Equal(WorkerState.Failed, seq.WorkerState);
+        }
+
+        [Fact]
+        public void AnErrorProtocolWithThresholdZeroStoresTheFirstErrorAsTooMuchErrors()
+        {
+            var protocol = new ErrorProtocol(0);
+            protocol.Add(ErrorSeverity.Error, new InvalidOperationException("first"));
+            Assert.IsType<TooMuchErrorsException>(protocol.ErrorEntries.Single().Exception);
         }
 
         [Theory]

@@ -197,9 +197,9 @@ namespace GardeNo.Worker.Error
 						if (this.errorCount >= this.Threshold
 						 || this.errorList.Count >= Int32.MaxValue - 2)
 						{
-							// ... and there is at least one error
-							if (this.errorList.Count > 0
-							 && !(this.errorList.Last().Exception is TooMuchErrorsException))
+							// ... and the log is empty or does not end with a TooMuchErrorsException yet
+							if (this.errorList.Count == 0
+							 || !(this.errorList.Last().Exception is TooMuchErrorsException))
 							{
 								// add a "Too much errors exception".
 								entry = new ErrorEntry(ErrorSeverity.Fatal,
