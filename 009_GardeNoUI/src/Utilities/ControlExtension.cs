@@ -107,7 +107,10 @@ namespace GardeNo.UI.Utilities
                 }
                 else if (button.Content is UIElement)
                 {
-                    dockPanel.Children.Add((UIElement)button.Content);
+                    // The element leaves the button first, as an element has only one parent.
+                    var content = (UIElement)button.Content;
+                    button.Content = null;
+                    dockPanel.Children.Add(content);
                 }
 
                 // Each call wraps the content again, so calling this twice gives two shields.
