@@ -175,16 +175,22 @@ namespace GardeNo.UI.Dialogs {
 		public bool ShowLastPage() {
 			string pageName;
 			lock (this) {
-				// Both the current and the previous entry are removed because ShowPage adds the
-				// previous page again. If ShowPage is refused, both entries stay removed.
 				pageName = GetLastPageName(1);
 				if (pageName == null) {
 					return false;
 				}
-				_pageNameHistory.RemoveAt(_pageNameHistory.Count - 1);
-				_pageNameHistory.RemoveAt(_pageNameHistory.Count - 1);
 			}
-			return ShowPage(pageName);
+			// ShowPage asks and hides the current page and adds the previous page again; only then
+			// are the current and the previous entry before it removed. If ShowPage is refused, the
+			// history stays as it was.
+			if (!ShowPage(pageName)) {
+				return false;
+			}
+			lock (this) {
+				_pageNameHistory.RemoveAt(_pageNameHistory.Count - 2);
+				_pageNameHistory.RemoveAt(_pageNameHistory.Count - 2);
+			}
+			return true;
 		}
 
         /// <summary>

@@ -78,6 +78,20 @@ namespace GardeNo.Tests.UI
         }
 
         [Fact]
+        public void ShowLastPageAsksAndHidesTheCurrentPageAndKeepsTheHistoryOnARefusal()
+        {
+            controller.ShowPage("home");
+            controller.ShowPage("edit");
+            edit.Valid = false;
+            Assert.False(controller.ShowLastPage());
+            Assert.Equal("home", controller.GetLastPageName(1));
+
+            edit.Valid = true;
+            Assert.True(controller.ShowLastPage());
+            Assert.Equal(new[] { "show home", "hide home", "show edit", "hide edit", "show home" }, log.FindAll(e => !e.StartsWith("init")));
+        }
+
+        [Fact]
         public void HiddenPageIsShownAgainByShowPage()
         {
             controller.ShowPage("home");
