@@ -27,5 +27,25 @@ namespace GardeNo.Tests.Utilities
                 File.Delete(script);
             }
         }
+
+        [Fact]
+        public void BatchScriptLinksTheTargetToTheSource()
+        {
+            string script = Path.Combine(Path.GetTempPath(), "linkto-" + Guid.NewGuid().ToString("N") + ".bat");
+            try
+            {
+                var writer = new BatchCommandFileWriter();
+                writer.WriteCommand(ShellCommands.CreateHardlink, "C:/data/a.txt", "C:/backup/a.txt");
+                writer.WriteToFile(script, Encoding.UTF8);
+
+                // mklink takes the new link first, then the file it points to.
+                Assert.Equal(new[] { "echo/Batch file started.", "echo.", "cd %~dp0 > NUL", "mklink \"C:\\backup\\a.txt\" \"C:\\data\\a.txt\"" },
+                    File.ReadAllLines(script));
+            }
+            finally
+            {
+                File.Delete(script);
+            }
+        }
     }
 }

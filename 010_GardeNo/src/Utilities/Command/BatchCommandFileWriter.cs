@@ -15,21 +15,21 @@ namespace GardeNo.Utilities.Command
 		/// </summary>
 		public BatchCommandFileWriter()
 		{
-			DefineCommandPattern(ShellCommands.Comment, "rem $", ParamType.Text);
-			DefineCommandPattern(ShellCommands.Echo, "echo/$", ParamType.Text);
-			DefineCommandPattern(ShellCommands.ChangeDir, @"cd $ > NUL", ParamType.Path);
-			DefineCommandPattern(ShellCommands.Move, @"move $ $", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.Copy, @"copy $ $", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.CopyWithOptions, @"copy $ $ $", ParamType.Path, ParamType.Path, ParamType.Option);
-			DefineCommandPattern(ShellCommands.CopyPlusWithOptions, @"if not exist $ copy $ $ $", ParamType.Path, ParamType.Path, ParamType.Path, ParamType.Option);
-			DefineCommandPattern(ShellCommands.Link, @"mklink $ $", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.SymLink, @"mklink/j $ $", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.SymLinkDir, @"mklink/d $ $", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.JunctionDir, @"mklink/j $ $", ParamType.Path, ParamType.Path);
-			DefineCommandPattern(ShellCommands.Delete, @"del $", ParamType.Path);
-			DefineCommandPattern(ShellCommands.DeleteDir, @"rd/s $", ParamType.Path);
-			DefineCommandPattern(ShellCommands.MakeDir, @"mkdir $", ParamType.Path);
-			DefineCommandPattern(ShellCommands.Set, @"set $=$", ParamType.VariableName, ParamType.Path);
+			DefineCommandPattern(ShellCommands.Comment, "rem {0}", ParamType.Text);
+			DefineCommandPattern(ShellCommands.Echo, "echo/{0}", ParamType.Text);
+			DefineCommandPattern(ShellCommands.ChangeDir, @"cd {0} > NUL", ParamType.Path);
+			DefineCommandPattern(ShellCommands.Move, @"move {0} {1}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.Copy, @"copy {0} {1}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.CopyWithOptions, @"copy {0} {1} {2}", ParamType.Path, ParamType.Path, ParamType.Option);
+			DefineCommandPattern(ShellCommands.CopyPlusWithOptions, @"if not exist {0} copy {1} {2} {3}", ParamType.Path, ParamType.Path, ParamType.Path, ParamType.Option);
+			DefineCommandPattern(ShellCommands.Link, @"mklink {1} {0}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.SymLink, @"mklink/j {1} {0}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.SymLinkDir, @"mklink/d {1} {0}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.JunctionDir, @"mklink/j {1} {0}", ParamType.Path, ParamType.Path);
+			DefineCommandPattern(ShellCommands.Delete, @"del {0}", ParamType.Path);
+			DefineCommandPattern(ShellCommands.DeleteDir, @"rd/s {0}", ParamType.Path);
+			DefineCommandPattern(ShellCommands.MakeDir, @"mkdir {0}", ParamType.Path);
+			DefineCommandPattern(ShellCommands.Set, @"set {0}={1}", ParamType.VariableName, ParamType.Path);
 
 			// ReSharper disable ExplicitCallerInfoArgument
 
