@@ -411,11 +411,11 @@ namespace GardeNo.HardlinkBackup.Engine.IO
                 return true;
 
             // Timestamps must match exactly here, without the tolerance of CompareFileTimes, and
-            // Warnings are not compared; the static Equals on the security objects gives true when
-            // both are null.
+            // Warnings are not compared; the security objects do not compare their rules, so their
+            // SDDL forms are compared, which gives true when both are null.
             return
                 Attributes == other.Attributes &&
-                Equals(FileSystemSecurity, other.FileSystemSecurity) &&
+                Equals(SecurityDescription, other.SecurityDescription) &&
                 CreationTime.Equals(other.CreationTime) &&
                 ModificationTime.Equals(other.ModificationTime) &&
                 AccessTime.Equals(other.AccessTime);
@@ -458,7 +458,7 @@ namespace GardeNo.HardlinkBackup.Engine.IO
             {
                 // ReSharper disable NonReadonlyFieldInGetHashCode
                 var hashCode = (int)Attributes;
-                hashCode = (hashCode * 397) ^ (FileSystemSecurity != null ? FileSystemSecurity.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (SecurityDescription != null ? SecurityDescription.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ CreationTime.GetHashCode();
                 hashCode = (hashCode * 397) ^ ModificationTime.GetHashCode();
                 hashCode = (hashCode * 397) ^ AccessTime.GetHashCode();

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
+using GardeNo.HardlinkBackup.Engine.IO;
 using Xunit;
 using FileAttributes = GardeNo.IO.FileInfo.FileAttributes;
 
@@ -32,6 +33,20 @@ namespace GardeNo.Tests.IO
                 Assert.Equal(System.IO.FileAttributes.Archive, read.Attributes);
                 Assert.True(reader.IsStartElement("next"));
             }
+        }
+
+        [Fact]
+        public void AttributeDataReadBackEqualsTheWrittenOne()
+        {
+            var time = new DateTime(2024, 5, 1, 12, 0, 0);
+            var written = new FileAttributeData { Attributes = System.IO.FileAttributes.Archive, CreationTime = time, ModificationTime = time, AccessTime = time, SecurityDescription = "O:BAG:BAD:(A;;FA;;;BA)" };
+            var serializer = new XmlSerializer(typeof(FileAttributeData));
+            var text = new StringWriter();
+            serializer.Serialize(text, written);
+
+            var read = (FileAttributeData)serializer.Deserialize(new StringReader(text.ToString()));
+            Assert.Equal(written, read);
+            Assert.Equal(written.GetHashCode(), read.GetHashCode());
         }
     }
 }
