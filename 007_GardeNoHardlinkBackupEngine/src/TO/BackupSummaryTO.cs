@@ -356,8 +356,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO
         }
 
         /// <summary>
-        /// The severity comes from the element name; an unknown name returns null and does not move
-        /// the reader.
+        /// The severity comes from the element name; an element of an unknown name is skipped and
+        /// gives null.
         /// </summary>
         private BackupErrorEntryTO ReadErrorEntry(XmlReader reader)
         {
@@ -378,6 +378,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                     break;
 
                 default:
+                    reader.Skip();
                     return null;
             }
 

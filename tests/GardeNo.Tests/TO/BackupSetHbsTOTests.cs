@@ -107,6 +107,22 @@ namespace GardeNo.Tests.TO
         }
 
         [Fact]
+        public void AnErrorEntryOfAnUnknownNameIsPassedOver()
+        {
+            string directory = Path.Combine(root, "set");
+            CreateSet(directory).Write(directory);
+            string file = Path.Combine(directory, BackupSetHbsTO.BACKUPSETINFO_FILENAME);
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<warning ", "<note>x</note><warning "));
+
+            BackupSetHbsTO read = null;
+            var reading = new Thread(() => read = BackupSetHbsTO.Read(directory)) { IsBackground = true };
+            reading.Start();
+            Assert.True(reading.Join(10000));
+            Assert.Equal(1, read.BackupSummary.WarningCount);
+            Assert.Equal(1, read.BackupSummary.ErrorCount);
+        }
+
+        [Fact]
         public void MissingOrMalformedSetFile()
         {
             string directory = Path.Combine(root, "set");
