@@ -7,6 +7,7 @@ using GardeNo.HardlinkBackup.Engine.Options;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
 using GardeNo.HardlinkBackup.Engine.Workers;
+using GardeNo.HardlinkBackup.Engine.Workers.Backup;
 using GardeNo.HardlinkBackup.Engine.Workers.Full;
 using GardeNo.Utilities;
 using Mono.Unix;
@@ -132,6 +133,17 @@ namespace GardeNo.Tests.Engine
 
             Assert.Equal("ALPHA", File.ReadAllText(In("target/two/Docs/a.txt")));
             Assert.NotEqual(Inode("target/one/Docs/a.txt"), Inode("target/two/Docs/a.txt"));
+        }
+
+        [Fact]
+        public void AnInnerCopyCountsTheKilobytesItCopiesAsWork()
+        {
+            var file = GardeNo.IO.FileInfo.FileInfoFactory.CreateFileInfo(GardeNo.IO.FileInfo.FileType.File, In("docs/a.txt"), DateTime.Now, 5000);
+            var innerCopy = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation.FileInnerCopy;
+
+            Assert.Equal(4, innerCopy.GetTotalWork(file));
+            Assert.Equal(4, GardeNo.HardlinkBackup.Engine.Workers.WorkItem.BackupWorkItem.CalculateTotalWork(innerCopy,
+                new GardeNo.HardlinkBackup.Engine.FileVariant.FileVariant("a.txt", "Docs", new[] { file })));
         }
 
         [Fact]

@@ -136,7 +136,6 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                 default:
                 case BackupOperation.None:
                 case BackupOperation.DirectoryDelete:
-                case BackupOperation.FileInnerCopy:
                 case BackupOperation.FileMove:
                 case BackupOperation.FileDelete:
                     return 0;
@@ -147,6 +146,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                 case BackupOperation.DirectoryOuterSoftlink:
                     return 1;
                 case BackupOperation.FileCopy:
+                case BackupOperation.FileInnerCopy:
                 case BackupOperation.ShredFile:
                 case BackupOperation.ShreddedFileSync:
                 case BackupOperation.ShreddedFileRebuild:

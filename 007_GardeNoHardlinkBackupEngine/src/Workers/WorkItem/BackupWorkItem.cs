@@ -332,7 +332,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
 
         /// <summary>
         /// Work units: byte-copying operations count kilobytes, metadata operations count 1, moves
-        /// and inner copies count 0.
+        /// count 0.
         /// </summary>
         public static long CalculateTotalWork(BackupOperation operation, IFileVariant fileVariant)
         {
@@ -342,10 +342,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
             switch (operation)
             {
                 case BackupOperation.None:
-                case BackupOperation.FileInnerCopy:
                 case BackupOperation.FileMove:
                     break;
                 case BackupOperation.FileCopy:
+                case BackupOperation.FileInnerCopy:
                 case BackupOperation.ShredFile:
                 case BackupOperation.ShreddedFileSync:
                 case BackupOperation.ShreddedFileRebuild:
@@ -380,8 +380,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.WorkItem
         }
 
         /// <summary>
-        /// Unlike CalculateTotalWork, DirectoryDelete and FileDelete weigh 0 here, and names that
-        /// do not parse also give 0 instead of throwing.
+        /// Unlike CalculateTotalWork, DirectoryDelete, FileDelete and FileInnerCopy weigh 0 here, and
+        /// names that do not parse also give 0 instead of throwing.
         /// </summary>
         public static int GetBackupOperationWorkFactor(string operation)
         {
