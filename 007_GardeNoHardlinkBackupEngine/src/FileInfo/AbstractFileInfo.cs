@@ -84,8 +84,8 @@ namespace GardeNo.HardlinkBackup.Engine.FileInfo
             //adding alternative data stream paths
             for (int i = 0; i < alternativeDataStreamsCount; i++)
             {
-                string name = PathUtilities.GetAlternativeDataStreamName(alternativeDataStreams[i]);
-                paths[PATH_TARGETS_START_INDEX + targetPathsCount + i] = IdentityCache.Get(string.Format("{0}{1}", string.Empty, name));
+                string name = PathUtilities.GetAlternativeDataStreamName(alternativeDataStreams[i], false);
+                paths[PATH_TARGETS_START_INDEX + targetPathsCount + i] = IdentityCache.Get(string.Format("{0}{1}", GardeNo.IO.MountManager.ADS_PREFIX, name));
             }
         }
 
@@ -190,7 +190,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileInfo
                     .Skip(PATH_TARGETS_START_INDEX)
                     .Where(x => PathUtilities.IsAlternativeDataStreamName(x))
                     .ToArray()
-                    .Select(x => PathUtilities.GetAlternativeDataStreamName(x))
+                    .Select(x => PathUtilities.GetAlternativeDataStreamName(x, false))
                     .ToArray();
             }
         }
