@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using GardeNo.HardlinkBackup.Engine.Service;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.UI.DialogCore;
 using Xunit;
@@ -88,6 +89,16 @@ namespace GardeNo.Tests.UI006
             var sorted = new[] { unscheduled, later, soon }.OrderBy(m => m, comparer).ToArray();
             Assert.Equal(new[] { soon, later, unscheduled }, sorted);
             Assert.True(comparer.Compare(sameTime, soon) < 0, "same time: by file name");
+        }
+
+        [Fact]
+        public void RunningEntryBeforeItsFirstProgressHasNoLastBackupDate()
+        {
+            BackupDefinitionModel model = Model("a.hbd", default(DateTime));
+            var session = new SessionInfoTO { SessionState = SessionState.Executing };
+            typeof(BackupDefinitionModel).GetField("sessionInfo", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(model, session);
+
+            Assert.Equal(DateTime.MinValue, model.LastBackupDateTime);
         }
 
         /// <summary>A home page entry without reading its file (its constructor loads the definition and needs WPF).</summary>

@@ -240,7 +240,8 @@ namespace GardeNo.HardlinkBackup.UI.DialogCore {
     public DateTime LastBackupDateTime {
       get {
         if (sessionInfo.SessionState == SessionState.Executing) {
-          return sessionInfo.GetExtraInfo<WorkerSessionInfoTO>().Progress.StartTime;
+          WorkerSessionInfoTO workerSessionInfo = sessionInfo.GetExtraInfo<WorkerSessionInfoTO>();
+          return workerSessionInfo == null ? DateTime.MinValue : workerSessionInfo.Progress.StartTime;
         }
 
         BackupSetTO backupSet = LastBackupSet;
