@@ -78,9 +78,9 @@ namespace GardeNo.UI.Utilities
         {
             ArgumentChecker.CheckNotNull(button, nameof(button));
 
-            // The shield is added only on Vista or later and only when the process is not
-            // elevated. Otherwise the button is left unchanged.
-            if (OSUtilities.IsOSAtLeastVista() && !UacHelper.IsProcessElevated)
+            // The shield is added only when showShield is set, on Vista or later and when the
+            // process is not elevated. Otherwise the button is left unchanged.
+            if (showShield && OSUtilities.IsOSAtLeastVista() && !UacHelper.IsProcessElevated)
             {
                 var shieldBitmap = Imaging.CreateBitmapSourceFromHIcon(
                     drawing.SystemIcons.Shield.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
