@@ -175,6 +175,10 @@ namespace GardeNo.UI.Dialogs.Wizard
         /// <exception cref="InvalidOperationException">If the wizard has been not be correctly initialized</exception>
         public bool NavigateNext()
         {
+            // A call off the UI thread is marshalled before m_Lock is taken, so it does not hold
+            // the lock while a click on the UI thread waits for it.
+            if (!m_WizardDialog.Frame.Dispatcher.CheckAccess())
+                return (bool)m_WizardDialog.Frame.Dispatcher.Invoke((Func<bool>)NavigateNext);
             lock (m_Lock)
             {
                 // The index is saved so that it can be restored when the move fails.
@@ -222,6 +226,10 @@ namespace GardeNo.UI.Dialogs.Wizard
         /// <exception cref="InvalidOperationException">If the wizard has been not be correctly initialized</exception>
         public bool NavigatePrevious()
         {
+            // A call off the UI thread is marshalled before m_Lock is taken, so it does not hold
+            // the lock while a click on the UI thread waits for it.
+            if (!m_WizardDialog.Frame.Dispatcher.CheckAccess())
+                return (bool)m_WizardDialog.Frame.Dispatcher.Invoke((Func<bool>)NavigatePrevious);
             lock (m_Lock)
             {
                 int page = m_CurrentPage;
