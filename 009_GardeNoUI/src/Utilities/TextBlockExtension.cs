@@ -15,15 +15,15 @@ namespace GardeNo.UI.Utilities
         public static void SetFormattedText(this TextBlock textBlock, string formattedText)
         {
             int off = 0;
-            // Only these bold names are searched, and the closing pattern "</b" has no ">", so its
-            // length decides where the next segment starts.
-            var variable = formattedText.FindNextVariable(off, "<b>", "<strong>", "<bold>", "</b");
+            // Each "<...>" is a tag; its ReplaceString is the whole tag, so its length decides where
+            // the next segment starts.
+            var variable = formattedText.FindNextVariable(off, "<", ">");
             Stack<string> tags = new Stack<string>();
             List<Inline> inlines = new List<Inline>();
             while (variable != null)
             {
                 int len = variable.Position - off;
-                if (variable.Name.StartsWith("</"))
+                if (variable.ReplaceString.StartsWith("</"))
                 {
                     // A closing tag pops the innermost open tag and styles the text before it;
                     // with nothing open the text is plain.
@@ -36,11 +36,11 @@ namespace GardeNo.UI.Utilities
                     if (len > 0) inlines.Add(CreateInlineForTag(ctag, formattedText.Substring(off, len)));
                     // Tags are stored lowercased so they can be matched against the lowercase case
                     // labels.
-                    tags.Push(variable.Name.ToLowerInvariant());
+                    tags.Push(variable.ReplaceString.ToLowerInvariant());
                 }
                 // Scanning resumes just past the matched tag.
                 off = variable.Position + variable.Length;
-                variable = formattedText.FindNextVariable(off, "<b>", "<strong>", "<bold>", "</b");
+                variable = formattedText.FindNextVariable(off, "<", ">");
             }
             int lastLen = formattedText.Length - off;
             if (lastLen > 0)
@@ -59,7 +59,8 @@ namespace GardeNo.UI.Utilities
 
         private static Inline CreateInlineForTag(string tag, string text)
         {
-            // Untagged text and unknown tags, such as "<strong>", become plain runs.
+            // Untagged text and unknown tags become plain runs; "<strong>" and "<bold>" are bold
+            // like "<b>".
             if (tag == null) return new Run(text);
             switch (tag)
             {
@@ -68,6 +69,8 @@ namespace GardeNo.UI.Utilities
                 case "<medium>":
                     return new Run(text) { FontWeight = FontWeights.Medium };
                 case "<b>":
+                case "<strong>":
+                case "<bold>":
                     return new Run(text) { FontWeight = FontWeights.Bold };
                 case "<i>":
                     return new Italic(new Run(text));
