@@ -564,19 +564,19 @@ namespace GardeNo.HardlinkBackup.Engine.FileShreds
 
                 var dest = w.kz(136431687) + PathUtilities.DIRECTORY_SEPARATOR + PathUtilities.GetFileName(path, true);
                 writer.WriteCommand(ShellCommands.Set, writer.Variable(w.kz(136436406)), dest);
-                // In the script, the first shred is moved to the destination and each later shred is
-                // appended to it with a copy command. Running the script consumes the first shred
-                // file.
+                // In the script, the first shred is copied to the destination and each later shred is
+                // appended to it with a copy command. The shred files stay in place, as a shred may
+                // recur in this file or be shared with other versions.
                 foreach (var fs in Shreds)
                 {
                     filename = GetShredFileName(w.kz(136430108), fs.Checksum);
                     if (lastfilename == null)
                     {
-                        writer.WriteCommand(ShellCommands.Move, filename, writer.Variable(w.kz(136436406)));
+                        writer.WriteCommand(ShellCommands.Copy, filename, writer.Variable(w.kz(136436406)));
                     }
                     else
                     {
-                        writer.WriteCommand(ShellCommands.Copy, writer.Variable(w.kz(136436406)), filename,
+                        writer.WriteCommand(ShellCommands.CopyPlusWithOptions, writer.Variable(w.kz(136436406)), filename,
                             writer.Variable(w.kz(136436406)), w.kz(136436549));
                     }
 

@@ -62,5 +62,25 @@ namespace GardeNo.Tests.DataStore
             File.Delete(damaged);
             Assert.ThrowsAny<IOException>(() => ShreddedFileHelper.RebuildFileTo(shredded.FilePath, Path.Combine(root, "rebuilt2.bin"), CopyFileOptions.None));
         }
+
+        [Fact]
+        public void RestoreScriptLeavesTheSharedShredsInPlace()
+        {
+            // Block 0 and block 2 hold the same content, which the store keeps as one shred file.
+            var shredded = new ShreddedFile(Path.Combine(root, "big.bin"));
+            shredded.AppendShred("AA01", 4096, false);
+            shredded.AppendShred("BB02", 4096, false);
+            shredded.AppendShred("AA01", 4096, false);
+            shredded.WriteRestoreBat();
+
+            // The shreds are copied, never moved or overwritten: each later one is appended to the file.
+            string[] lines = File.ReadAllLines(shredded.RestoreBatFileName);
+            Assert.Equal(new[]
+                {
+                    "copy \"136430108\\AA\\AA01.shred\" %136436406%",
+                    "copy /136436549 %136436406% + \"136430108\\BB\\BB02.shred\" %136436406%",
+                    "copy /136436549 %136436406% + \"136430108\\AA\\AA01.shred\" %136436406%"
+                }, lines.Skip(lines.Length - 3));
+        }
     }
 }

@@ -21,7 +21,7 @@ namespace GardeNo.Utilities.Command
 			DefineCommandPattern(ShellCommands.Move, @"move {0} {1}", ParamType.Path, ParamType.Path);
 			DefineCommandPattern(ShellCommands.Copy, @"copy {0} {1}", ParamType.Path, ParamType.Path);
 			DefineCommandPattern(ShellCommands.CopyWithOptions, @"copy {0} {1} {2}", ParamType.Path, ParamType.Path, ParamType.Option);
-			DefineCommandPattern(ShellCommands.CopyPlusWithOptions, @"if not exist {0} copy {1} {2} {3}", ParamType.Path, ParamType.Path, ParamType.Path, ParamType.Option);
+			DefineCommandPattern(ShellCommands.CopyPlusWithOptions, @"copy {3} {0} + {1} {2}", ParamType.Path, ParamType.Path, ParamType.Path, ParamType.Option);
 			DefineCommandPattern(ShellCommands.Link, @"mklink {1} {0}", ParamType.Path, ParamType.Path);
 			DefineCommandPattern(ShellCommands.SymLink, @"mklink/j {1} {0}", ParamType.Path, ParamType.Path);
 			DefineCommandPattern(ShellCommands.SymLinkDir, @"mklink/d {1} {0}", ParamType.Path, ParamType.Path);
