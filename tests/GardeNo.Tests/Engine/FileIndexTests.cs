@@ -49,5 +49,25 @@ namespace GardeNo.Tests.Engine
 
             Assert.Equal(5L, ReadFirst(stream.ToArray()).Length);
         }
+
+        [Fact]
+        public void AReaderReopenedOnItsOwnStreamReadsFromTheStart()
+        {
+            var stream = new MemoryStream();
+            using (var writer = new FileIndexReaderWriter())
+            {
+                writer.OpenWrite(stream, root);
+                writer.Write("a.txt", FileInfoFactory.CreateFileInfo(FileType.File, Path.Combine(root, "a.txt"), DateTime.Now, 5L));
+                Assert.True(writer.Close());
+            }
+
+            using (var reader = new FileIndexReaderWriter())
+            {
+                reader.OpenRead(new MemoryStream(stream.ToArray()), root);
+                reader.Read(out _, out _, out _, out _);
+                reader.Reopen(null);
+                Assert.Equal(5L, reader.Read(out _, out _, out _, out _).Length);
+            }
+        }
     }
 }

@@ -175,8 +175,9 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
                 this.crypter     = crypter;
                 // The XML is encrypted first and the ciphertext is then compressed, so the crypter
                 // stream writes into the GZip stream, which writes into the backup stream.
-                // OpenRead must unwrap these layers in the reverse order.
-                gzipStream = new GZipStream(backupStream, CompressionMode.Compress);
+                // OpenRead must unwrap these layers in the reverse order. The backup stream is left
+                // open on Close, so Reopen can reuse it; its owner closes it.
+                gzipStream = new GZipStream(backupStream, CompressionMode.Compress, true);
                 decryptedGzipStream = crypter == null ? null : crypter.Encrypt(gzipStream);
                 XmlWriterSettings settings = new XmlWriterSettings {
                     Indent = true,
@@ -208,7 +209,7 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Index {
                 Close();
                 backupStream        = source;
                 this.crypter        = crypter;
-                gzipStream          = new GZipStream(backupStream, CompressionMode.Decompress);
+                gzipStream          = new GZipStream(backupStream, CompressionMode.Decompress, true);
                 // This mirrors OpenWrite: decompress first, then decrypt the decompressed bytes.
                 decryptedGzipStream = crypter == null ? null : crypter.Decrypt(gzipStream);
                 XmlReaderSettings settings = new XmlReaderSettings {
