@@ -219,7 +219,7 @@ namespace GardeNo.HardlinkBackup.Engine.FileParts.TO
                 }
                 catch (Exception)
                 {
-                    return new PartedFileDescriptionTO();
+                    throw;
                 }
             }
 
