@@ -157,12 +157,12 @@ namespace GardeNo.Transfer
                 return ((ICloneable)value).Clone();
             if (typeof(IList).IsAssignableFrom(propertyDefinition.PropertyType))
             {
-                // The list comes from the definition's DefaultValue, and the elements are added to
-                // that object.
-                IList defaultList = (IList)propertyDefinition.DefaultValue;
+                // A new list of the value's own type takes the cloned elements, so neither the
+                // list nor the definition's default value is shared.
+                IList clonedList = (IList)Activator.CreateInstance(value.GetType());
                 foreach (object listElement in (IList)value)
-                    defaultList.Add(CloneValue(listElement));
-                return defaultList;
+                    clonedList.Add(CloneValue(listElement));
+                return clonedList;
             }
             return value;
         }

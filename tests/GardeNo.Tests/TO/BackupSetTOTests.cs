@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using GardeNo.HardlinkBackup.Engine.TO;
+using GardeNo.Transfer;
 using Xunit;
 
 namespace GardeNo.Tests.TO
@@ -52,6 +53,22 @@ namespace GardeNo.Tests.TO
 
             Assert.Equal(set, copy);
             Assert.True(excluded.Contains(copy));
+        }
+
+        private class NamesTO : AbstractDeepTO
+        {
+            public static readonly PropertyDefinition NAMES_PROPERTY = PropertyDefinition.Register<List<string>, NamesTO>("Names");
+            public List<string> Names { get => GetPropertyValue<List<string>>(NAMES_PROPERTY); set => SetPropertyValue(NAMES_PROPERTY, value); }
+        }
+
+        [Fact]
+        public void AListPropertyWithoutADefaultIsClonedIntoANewList()
+        {
+            var names = new NamesTO { Names = new List<string> { "a" } };
+            var copy = (NamesTO)names.Clone();
+
+            Assert.Equal(new[] { "a" }, copy.Names);
+            Assert.NotSame(names.Names, copy.Names);
         }
     }
 }
