@@ -153,11 +153,13 @@ namespace GardeNo.Utilities.Serialization
 			// The attribute names KeyType and valueType differ in case and must stay exactly as
 			// they are, because ReadKeyValue reads them back by these names.
 			writer.WriteAttributeString ("KeyType", key.GetType().AssemblyQualifiedName);
-			writer.WriteAttributeString ("valueType", value.GetType().AssemblyQualifiedName);
+			Type valueType = value == null ? typeof(TP) : value.GetType();
+			writer.WriteAttributeString ("valueType", valueType.AssemblyQualifiedName);
 			// The runtime types are used, so a value of a class derived from TP is written with
-			// its own members; the attributes above let the reader pick the same types.
+			// its own members; the attributes above let the reader pick the same types. A null
+			// value is written as a nil element of TP, which reads back as null.
 			new XmlSerializer(key.GetType()).Serialize(writer, key);
-			new XmlSerializer(value.GetType()).Serialize(writer, value);
+			new XmlSerializer(valueType).Serialize(writer, value);
 			writer.WriteEndElement ();
 		}
 
