@@ -140,12 +140,11 @@ namespace GardeNo.Transfer
             }
             if (xmlDeserializationMethods != null)
             {
-                // The try surrounds the whole loop, so the first exception ends the attempts and
-                // the remaining methods are not tried; a failing method may also have advanced the
-                // reader already.
-                try
+                // Each method has its own try, so an exception moves on to the next method like in
+                // Read; a failing method may have advanced the reader already.
+                foreach (XmlDeserializationMethodDelegate xmlDeserializationMethod in xmlDeserializationMethods)
                 {
-                    foreach (XmlDeserializationMethodDelegate xmlDeserializationMethod in xmlDeserializationMethods)
+                    try
                     {
                         if (xmlDeserializationMethod(reader, instance))
                         {
@@ -153,10 +152,10 @@ namespace GardeNo.Transfer
                             break;
                         }
                     }
-                }
-                catch
-                {
-                    Debug.WriteLine($@"??? FAILED to get Users from ""{reader}"" ???");
+                    catch
+                    {
+                        Debug.WriteLine($@"??? FAILED to get Users from ""{reader}"" ???");
+                    }
                 }
             }
             return result;

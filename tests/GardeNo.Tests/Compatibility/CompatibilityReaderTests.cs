@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Xml;
 using GardeNo.HardlinkBackup.Engine.Compatibility;
 using GardeNo.HardlinkBackup.Engine.Compatibility.Version2.x;
 using GardeNo.HardlinkBackup.Engine.TO;
 using GardeNo.HardlinkBackup.Engine.TO.BackupDefinition;
+using GardeNo.Transfer;
 using GardeNo.Worker.Error;
 using GardeNo.Worker.Statistics;
 using Xunit;
@@ -128,6 +130,15 @@ namespace GardeNo.Tests.Compatibility
             Exception error = Assert.ThrowsAny<Exception>(() => BackupSetHbsTO.Read(temp));
             Assert.Contains("Invalid file format", error.InnerException.Message);
             Assert.Null(BackupSetTO.Read(temp));
+        }
+
+        [Fact]
+        public void AnXmlMethodAfterOneThatThrowsIsTried()
+        {
+            var deserializer = new CompatibilityDeserializer<BackupSummaryTO>();
+            deserializer.AddXmlDeserializationMethod((reader, summary) => throw new XmlException("older format"));
+            deserializer.AddXmlDeserializationMethod((reader, summary) => true);
+            Assert.True(deserializer.ReadXml(XmlReader.Create(new StringReader("<summary/>")), new BackupSummaryTO()));
         }
     }
 }
