@@ -20,7 +20,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO
     {
         /// <summary>
         /// Copy of BackupErrors handed out by BackupErrorsAsArray; it is built on first read after
-        /// being cleared, and is not serialized.
+        /// being cleared, is cleared when entries are added to or removed from BackupErrors, and is
+        /// not serialized.
         /// </summary>
         [NonSerialized]
         private BackupErrorEntryTO[] cachedBackupErrorEntries;
@@ -65,8 +66,7 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                         ? EndTime
                         : backupSummary.EndTime;
 
-                // Reads the other summary's cached array, so entries added to it after that array
-                // was built are not copied.
+                // Reads the other summary's array, which holds all of its current entries.
                 foreach (var entry in backupSummary.BackupErrorsAsArray)
                     BackupErrors.Add(entry);
 
@@ -182,8 +182,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                     () => new OperationStatisticsTO());
 
         /// <summary>
-        /// The getter builds a snapshot only once. Later edits to BackupErrors are not seen until
-        /// the setter runs again.
+        /// The getter builds a snapshot once and reuses it until entries are added to or removed
+        /// from BackupErrors.
         /// </summary>
         public BackupErrorEntryTO[] BackupErrorsAsArray
         {
@@ -199,9 +199,8 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                 }
                 return cachedBackupErrorEntries;
             }
-            // Replaces every entry with the given array and keeps that same array as the cache.
-            // Null leaves the collection empty and makes the next read build a new, empty
-            // snapshot.
+            // Replaces every entry with the given array; adding them clears the cache, so the next
+            // read builds a new snapshot. Null leaves the collection empty.
             set
             {
                 var errorCollection = BackupErrors;
@@ -286,6 +285,18 @@ namespace GardeNo.HardlinkBackup.Engine.TO
         public bool Equals(BackupSummaryTO other)
         {
             return base.Equals(other);
+        }
+
+        /// <summary>
+        /// An entry added to or removed from BackupErrors (reported as "BackupErrors.Item[n]")
+        /// clears the cached array before listeners are told, so BackupErrorsAsArray then builds
+        /// a new one.
+        /// </summary>
+        protected override void OnPropertyChanged(string propertyName)
+        {
+            if (propertyName.StartsWith(BACKUP_ERRORS_PROPERTY.PropertyName))
+                cachedBackupErrorEntries = null;
+            base.OnPropertyChanged(propertyName);
         }
 
         /// <summary>

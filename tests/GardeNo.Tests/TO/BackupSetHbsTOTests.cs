@@ -82,6 +82,20 @@ namespace GardeNo.Tests.TO
         }
 
         [Fact]
+        public void ErrorsAddedAfterTheArrayWasReadAreWritten()
+        {
+            string directory = Path.Combine(root, "set");
+            BackupSetHbsTO written = CreateSet(directory);
+            Assert.Equal(2, written.BackupSummary.BackupErrorsAsArray.Length);
+            var later = new BackupSummaryTO();
+            later.BackupErrors.Add(new BackupErrorEntryTO { Severity = ErrorSeverity.Fatal, TimeOccurred = DateTime.UtcNow, ExceptionSerialized = "disk full" });
+            written.BackupSummary.Add(later);
+            written.Write(directory);
+
+            Assert.Equal(1, BackupSetHbsTO.Read(directory).BackupSummary.FatalErrorCount);
+        }
+
+        [Fact]
         public void SetWrittenUnderADotTimeSeparatorKeepsItsDates()
         {
             // regional settings with "." between hours, minutes and seconds (as in Finnish)
