@@ -346,7 +346,10 @@ namespace GardeNo.HardlinkBackup.Engine.TO
                     // start element.
                     if (!reader.IsStartElement())
                         reader.ReadEndElement();
-                    if (reader.IsStartElement(
+                    // An empty errors element ("<errors />") has no end tag of its own.
+                    if (reader.IsStartElement(XML_ELEMENT_BACKUP_ERRORS) && reader.IsEmptyElement)
+                        reader.Read();
+                    else if (reader.IsStartElement(
                         XML_ELEMENT_BACKUP_ERRORS))
                     {
                         reader.ReadStartElement();

@@ -137,6 +137,21 @@ namespace GardeNo.Tests.TO
         }
 
         [Fact]
+        public void AnEmptyErrorsElementIsPassedOver()
+        {
+            string directory = Path.Combine(root, "set");
+            CreateSet(directory).Write(directory);
+            string file = Path.Combine(directory, BackupSetHbsTO.BACKUPSETINFO_FILENAME);
+            string text = File.ReadAllText(file);
+            int end = text.IndexOf("</errors>") + "</errors>".Length;
+            File.WriteAllText(file, text.Substring(0, text.IndexOf("<errors>")) + "<errors />" + text.Substring(end));
+
+            BackupSetHbsTO read = BackupSetHbsTO.Read(directory);
+            Assert.Empty(read.BackupSummary.BackupErrors);
+            Assert.Equal("Documents and photos", read.BackupDefinition.Description);
+        }
+
+        [Fact]
         public void MissingOrMalformedSetFile()
         {
             string directory = Path.Combine(root, "set");
