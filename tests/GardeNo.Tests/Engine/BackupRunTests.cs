@@ -147,6 +147,15 @@ namespace GardeNo.Tests.Engine
         }
 
         [Fact]
+        public void AnOuterDirectorySoftlinkCreatesATargetOnlyWithOuterLinks()
+        {
+            var outerSoftlink = GardeNo.HardlinkBackup.Engine.Workers.Backup.BackupOperation.DirectoryOuterSoftlink;
+
+            Assert.False(outerSoftlink.TargetFileCreating(true, false, false));
+            Assert.True(outerSoftlink.TargetFileCreating(true, true, false));
+        }
+
+        [Fact]
         public void CleanUpRuleKeepingTheLastTwoSetsDeletesTheOldest()
         {
             BackupDefinitionTO definition = Definition();

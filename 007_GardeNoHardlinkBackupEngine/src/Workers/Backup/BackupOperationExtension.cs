@@ -96,8 +96,8 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
         
         /// <summary>
         /// Tells whether an operation produces a target entry under the given filters. FileDelete
-        /// is always false. DirectoryOuterJunction needs both the directory flag and the outer-link
-        /// flag. Any operation not listed is true.
+        /// is always false. DirectoryOuterJunction and DirectoryOuterSoftlink need both the directory
+        /// flag and the outer-link flag. Any operation not listed is true.
         /// </summary>
         public static bool TargetFileCreating(this BackupOperation operation, bool includeDirectories, bool includeOuterLinks, bool includeNone)
         {
@@ -108,10 +108,10 @@ namespace GardeNo.HardlinkBackup.Engine.Workers.Backup
                 case BackupOperation.DirectoryCreate:
                 case BackupOperation.DirectoryInnerJunction:
                 case BackupOperation.DirectoryInnerSoftlink:
-                case BackupOperation.DirectoryOuterSoftlink:
                 case BackupOperation.DirectoryDelete:
                     return includeDirectories;
                 case BackupOperation.DirectoryOuterJunction:
+                case BackupOperation.DirectoryOuterSoftlink:
                     return includeDirectories && includeOuterLinks;
                 case BackupOperation.FileOuterHardlink:
                 case BackupOperation.FileOuterSoftlink:
