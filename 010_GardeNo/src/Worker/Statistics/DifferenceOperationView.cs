@@ -160,8 +160,9 @@ namespace GardeNo.Worker.Statistics
         {
             get
             {
-                // With Count zero the long division throws DivideByZeroException; for example 10 s
-                // over 4 operations gives 2.5 s each.
+                // With Count zero the result is TimeSpan.Zero, as in OperationStatisticsTO; for
+                // example 10 s over 4 operations gives 2.5 s each.
+                if (Count == 0) return TimeSpan.Zero;
                 return TimeSpan.FromTicks(Duration.Ticks / (long)Count);
             }
         }
@@ -171,7 +172,8 @@ namespace GardeNo.Worker.Statistics
         {
             get
             {
-                // Throws when the difference in Size is zero.
+                // TimeSpan.Zero when the difference in Size is zero.
+                if (Size == 0) return TimeSpan.Zero;
                 return TimeSpan.FromTicks(Duration.Ticks / (long)Size);
             }
         }
@@ -200,7 +202,8 @@ namespace GardeNo.Worker.Statistics
         public ulong GetAverageSizePerTime(TimeSpan time)
         {
             // Multiplying before dividing keeps the fraction: for example Size 1000 over 3000 ticks
-            // and a time of 6000 ticks gives 2000. A Duration of zero ticks throws.
+            // and a time of 6000 ticks gives 2000. A Duration of zero ticks gives Size unscaled.
+            if (Duration.Ticks == 0) return Size;
             return (ulong)((decimal)Size * (ulong)time.Ticks / (ulong)Duration.Ticks);
         }
 
