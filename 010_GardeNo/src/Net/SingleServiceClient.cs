@@ -20,6 +20,10 @@ namespace GardeNo.Net
     /// Null means no channel is held, and the next Service or OperationTimeout access creates one.
     /// </summary>
     private IClientChannel clientChannel;
+    /// <summary>
+    /// The timeout a caller set, kept for the channels created after this one; Zero when none was set.
+    /// </summary>
+    private TimeSpan operationTimeout = TimeSpan.Zero;
 
     public SingleServiceClient(IClientChannelFactory clientChannelFactory, object callbackinstance = null)
     {
@@ -69,6 +73,7 @@ namespace GardeNo.Net
         {
           this.EnsureProxyCreated();//the proxy is created on demand delay the delegate binding
           this.clientChannel.OperationTimeout = value;
+          this.operationTimeout = value;
         }
       }
     }
@@ -109,9 +114,10 @@ namespace GardeNo.Net
     {
       lock (this)
       {
-        // Zero means no earlier timeout exists, so the timeout is copied only when an old channel
-        // is still held; for example, 30 seconds on the old channel is set on the new one.
-        var operationTimeOut = TimeSpan.Zero;
+        // Zero means no timeout was set, so the new channel keeps the binding's; otherwise the
+        // timeout a caller set (or the one of an old channel still held), for example 30 seconds,
+        // is set on the new one.
+        var operationTimeOut = this.operationTimeout;
         //if the client is faulted cleanup this instance and create one a new
         if (this.clientChannel != null)
         {
