@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+using GardeNo.HardlinkBackup.Engine.IO;
 using GardeNo.IO.FileInfo;
 using GardeNo.IO.FileInfoFilter;
 using Xunit;
@@ -60,6 +65,27 @@ namespace GardeNo.Tests.IO
             Assert.Null(FileInfoFilterFactory.Parse("{=docs/readme.txt}", false, out var errors));
             Assert.Equal("{=docs/readme.txt}", errors.Single().Text);
             Assert.Throws<ArgumentException>(() => FileNameFileInfoFilter.CreateFileWildcardFilter("docs/readme.txt"));
+        }
+
+        /// <summary>A filter class without an XmlRoot name, which the filter manager cannot write.</summary>
+        public class UnnamedFilter : IFileInfoFilter, IXmlSerializable
+        {
+            public string Name => "unnamed";
+            public bool Applies(IFileInfo fileInfo, string fullName = null) => true;
+            public IFileInfo Filter(IFileInfo fileInfo, string fullName = null, FileInfoFilterHitlist hitlist = null) => fileInfo;
+            public bool IsIncluded(IFileInfo fileInfo, string fullName = null) => true;
+            public string GetFilterString(bool asPart = false) => "{=unnamed}";
+            public IEnumerable<IFileInfoFilter> FindFilters(Predicate<IFileInfoFilter> filterFilter = null, bool traverseOnlyFiltered = false) => new IFileInfoFilter[0];
+            public XmlSchema GetSchema() => null;
+            public void ReadXml(XmlReader reader) { }
+            public void WriteXml(XmlWriter writer) { }
+        }
+
+        [Fact]
+        public void StoringAFilterThatCannotBeWrittenFails()
+        {
+            var manager = new FileInfoFilterManager(Path.Combine(Path.GetTempPath(), "filters-" + Guid.NewGuid()), FileSystem.Instance);
+            Assert.Throws<ArgumentException>(() => manager.StoreFileFilter("mine", new UnnamedFilter()));
         }
     }
 }

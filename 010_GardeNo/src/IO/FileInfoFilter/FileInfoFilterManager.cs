@@ -315,9 +315,10 @@ namespace GardeNo.IO.FileInfoFilter
       } // try...
       catch (Exception exc)
       {
-        // Store errors are logged and swallowed, so the caller sees no exception when a write
-        // fails.
+        // Store errors are logged and passed on, so the caller learns that the filter was not
+        // saved.
         Logger.Exception(LogLevel.Error, exc, "Unable to store filter '{0}' [{1}]!", filterName, path);
+        throw;
       } // catch...
       finally
       {
